@@ -1,0 +1,636 @@
+#region Usings
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel.Design;
+using System.Drawing;
+using System.IO;
+using System.Resources;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
+using System.Windows.Forms;
+using System.Windows.Forms.VisualStyles;
+using System.Xml;
+using System.Xml.Serialization;
+#endregion // Usings
+
+namespace ComponentOwl.BetterListView
+{
+	#region BetterListView
+	public partial class BetterListView :
+		BetterListViewBase,
+		System.Collections.Generic.IEnumerable<BetterListViewItem>
+	{
+		#region Properties
+		internal InteractionContext SelectionState
+		{
+			get
+			{
+				return arrangeState;
+			}
+		}
+
+		internal SelectionSnapshot CurrentSelection
+		{
+			get
+			{
+				return currentSelection;
+			}
+		}
+
+		internal FocusTarget CurrentFocus
+		{
+			get
+			{
+				return focusedElement;
+			}
+		}
+
+		internal BetterListViewHitTestInfo HitTestResult
+		{
+			get
+			{
+				return hitTestInfo2;
+			}
+		}
+		#endregion // Properties
+
+		#region Methods
+		private void SelectByDragRectangle(global::SelectionState state, System.Drawing.Point location, ref SelectionSnapshot selection)
+		{
+			System.Drawing.Rectangle rectangle = this.GetSelectionRectangle(location);
+
+			if (rectangle.Width < System.Windows.Forms.SystemInformation.DragSize.Width &&
+				rectangle.Height < System.Windows.Forms.SystemInformation.DragSize.Height)
+			{
+				return;
+			}
+
+			System.Drawing.Point contentOffset = ContentOffset;
+			System.Drawing.Point clientOffset = ContentToClientOffset;
+
+			BetterListViewItem firstItem = null;
+			BetterListViewItemSet items = new BetterListViewItemSet();
+
+			bool invert = state.e;
+			bool add = state.f;
+
+			if (!DragSelectionInversion)
+			{
+				if (invert)
+				{
+					invert = false;
+					add = true;
+				}
+			}
+
+			System.Drawing.Point topLeft = new System.Drawing.Point(rectangle.Left + clientOffset.X, rectangle.Top + clientOffset.Y);
+			System.Drawing.Point topRight = new System.Drawing.Point(rectangle.Right - 1 + clientOffset.X, rectangle.Top + clientOffset.Y);
+			System.Drawing.Point bottomLeft = new System.Drawing.Point(rectangle.Left + clientOffset.X, rectangle.Bottom - 1 + clientOffset.Y);
+			System.Drawing.Point bottomRight = new System.Drawing.Point(rectangle.Right - 1 + clientOffset.X, rectangle.Bottom - 1 + clientOffset.Y);
+
+			int itemIndexMin;
+			int itemIndexMax;
+			bool showItems = ShowSubItemRows;
+
+			if (showItems)
+			{
+				BetterListViewLayoutItems layoutItems = LayoutItemsCurrent;
+				int[] itemIndices = new int[4]
+				{
+					((IBetterListViewLayoutElementSelectable)layoutItems.b(allItems, topLeft)).k,
+					((IBetterListViewLayoutElementSelectable)layoutItems.b(allItems, topRight)).k,
+					((IBetterListViewLayoutElementSelectable)layoutItems.b(allItems, bottomLeft)).k,
+					((IBetterListViewLayoutElementSelectable)layoutItems.b(allItems, bottomRight)).k
+				};
+
+				itemIndexMin = System.Math.Min(System.Math.Min(itemIndices[0], itemIndices[1]), System.Math.Min(itemIndices[2], itemIndices[3]));
+				itemIndexMax = System.Math.Max(System.Math.Max(itemIndices[0], itemIndices[1]), System.Math.Max(itemIndices[2], itemIndices[3]));
+			}
+			else
+			{
+				itemIndexMin = 0;
+				itemIndexMax = 0;
+			}
+
+			int groupIndexMin;
+			int groupIndexMax;
+			bool showGroups = ShowGroupHeaders;
+
+			if (showGroups)
+			{
+				BetterListViewLayoutGroups layoutGroups = LayoutGroupsCurrent;
+				int[] groupIndices = new int[4]
+				{
+					((IBetterListViewLayoutElementSelectable)layoutGroups.b(groups, topLeft)).k,
+					((IBetterListViewLayoutElementSelectable)layoutGroups.b(groups, topRight)).k,
+					((IBetterListViewLayoutElementSelectable)layoutGroups.b(groups, bottomLeft)).k,
+					((IBetterListViewLayoutElementSelectable)layoutGroups.b(groups, bottomRight)).k
+				};
+
+				groupIndexMin = System.Math.Min(System.Math.Min(groupIndices[0], groupIndices[1]), System.Math.Min(groupIndices[2], groupIndices[3]));
+				groupIndexMax = System.Math.Max(System.Math.Max(groupIndices[0], groupIndices[1]), System.Math.Max(groupIndices[2], groupIndices[3]));
+			}
+			else
+			{
+				groupIndexMin = 0;
+				groupIndexMax = 0;
+			}
+
+			if (showItems)
+			{
+				for (int index = itemIndexMin; index <= itemIndexMax; index++)
+				{
+					BetterListViewItem item = allItems[index];
+					System.Drawing.Rectangle boundsSelection = ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).i).BoundsSelection;
+					boundsSelection.Offset(contentOffset);
+
+					bool intersects = rectangle.IntersectsWith(boundsSelection);
+					bool isSelected;
+
+					if (invert)
+					{
+						isSelected = intersects ^ state.d.Contains(item);
+					}
+					else if (add)
+					{
+						isSelected = intersects || state.d.Contains(item);
+					}
+					else
+					{
+						isSelected = intersects;
+					}
+
+					if (isSelected)
+					{
+						if (firstItem == null)
+						{
+							firstItem = item;
+						}
+
+						items.Add(item);
+					}
+				}
+			}
+
+			if (invert || add)
+			{
+				foreach (BetterListViewItem item in state.d)
+				{
+					if (item == null || ((IBetterListViewStateElement)item).State != global::ElementState.Displayed)
+					{
+						items.Add(item);
+					}
+				}
+			}
+
+			if (showGroups)
+			{
+				for (int index = groupIndexMin; index <= groupIndexMax; index++)
+				{
+					BetterListViewGroup group = groups[index];
+
+					if (!group.IsExpanded)
+					{
+						System.Drawing.Rectangle boundsOuter = ((IBetterListViewLayoutElementDisplayable)group).i.BoundsOuter;
+						boundsOuter.Offset(contentOffset);
+
+						if (rectangle.IntersectsWith(boundsOuter))
+						{
+							items.AddRange(group.d(this));
+						}
+					}
+				}
+			}
+
+			if (firstItem != null)
+			{
+				selection.c = firstItem;
+			}
+
+			selection.a(this.au(items), items);
+
+			this.l(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+		}
+
+		private void RaiseSelectedItemsChanged(BetterListViewReadOnlyItemSet items)
+		{
+			BetterListViewReadOnlyItemSet selectedItems = new BetterListViewReadOnlyItemSet(SelectedItemKeys);
+
+			if (items.EqualsContent(selectedItems) || IsSelectionChangedSuspended)
+			{
+				return;
+			}
+
+			try
+			{
+				BeginUpdate();
+
+				BetterListViewItemCollection itemsFirst = new BetterListViewItemCollection(items);
+				BetterListViewItemCollection itemsSecond = new BetterListViewItemCollection(selectedItems);
+
+				itemsFirst.Sort(ItemComparers.o_);
+				itemsSecond.Sort(ItemComparers.o_);
+
+				OnSelectedItemsChanged(new BetterListViewSelectedItemsChangedEventArgs(BetterListViewSelectionChangeMode.MouseDragSelectionEnd, itemsFirst, itemsSecond));
+			}
+			finally
+			{
+				EndUpdate(true);
+			}
+		}
+
+		/// <summary>Loads content of the control from specified file.</summary>
+		/// <param name="filename">The file name and path to load the content from.</param>
+		public void LoadContentBinary(string filename)
+		{
+			ArgumentGuard.aa(filename, ResourceStrings.a(29921));
+
+			using (FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+			{
+				LoadContentBinary(stream);
+			}
+		}
+
+		/// <summary>Loads content of the list view from specified stream.</summary>
+		/// <param name="stream"><see cref="Stream"/> to load the content from.</param>
+		public void LoadContentBinary(Stream stream)
+		{
+			ArgumentGuard.aw(stream, ResourceStrings.a(13427));
+			ArgumentGuard.g(stream.CanRead, ResourceStrings.a(13434));
+
+			ApplyContent((BetterListViewContent)new BinaryFormatter().Deserialize(stream));
+		}
+
+		/// <summary>Saves content of the control to specified file.</summary>
+		/// <param name="filename">The file name and path to save the content to.</param>
+		public void SaveContentBinary(string filename)
+		{
+			ArgumentGuard.z(filename, ResourceStrings.a(29921));
+
+			using (FileStream stream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None))
+			{
+				SaveContentBinary(stream);
+			}
+		}
+
+		/// <summary>Saves content of the control to specified stream.</summary>
+		/// <param name="stream"><see cref="Stream"/> to save the content to.</param>
+		public void SaveContentBinary(Stream stream)
+		{
+			ArgumentGuard.aw(stream, ResourceStrings.a(13427));
+			ArgumentGuard.g(stream.CanWrite, ResourceStrings.a(13417));
+
+			new BinaryFormatter().Serialize(stream, CreateContent());
+		}
+
+		/// <summary>Loads content of the control from specified file.</summary>
+		/// <param name="filename">File name and path to load the content from.</param>
+		public void LoadContentXml(string filename)
+		{
+			ArgumentGuard.aa(filename, ResourceStrings.a(29921));
+
+			using (XmlTextReader reader = new XmlTextReader(filename))
+			{
+				reader.WhitespaceHandling = WhitespaceHandling.None;
+				reader.XmlResolver = null;
+
+				LoadContentXml(reader);
+			}
+		}
+
+		/// <summary>Loads content of the list view from specified text reader.</summary>
+		/// <param name="reader"><see cref="XmlReader"/> to load the content from.</param>
+		public void LoadContentXml(XmlReader reader)
+		{
+			ArgumentGuard.aw(reader, ResourceStrings.a(31591));
+
+			ApplyContent((BetterListViewContent)new XmlSerializer(typeof(BetterListViewContent)).Deserialize(reader));
+		}
+
+		/// <summary>Saves content of the control to specified file.</summary>
+		/// <param name="filename">The file name and path to save the content to.</param>
+		public void SaveContentXml(string filename)
+		{
+			ArgumentGuard.z(filename, ResourceStrings.a(29921));
+
+			using (XmlTextWriter writer = new XmlTextWriter(filename, Encoding.UTF8))
+			{
+				writer.Formatting = System.Xml.Formatting.Indented;
+
+				SaveContentXml(writer);
+			}
+		}
+
+		/// <summary>Saves content of the control to specified text writer.</summary>
+		/// <param name="writer"><see cref="XmlWriter"/> to save the content to.</param>
+		public void SaveContentXml(XmlWriter writer)
+		{
+			ArgumentGuard.aw(writer, ResourceStrings.a(31526));
+
+			new XmlSerializer(typeof(BetterListViewContent)).Serialize(writer, CreateContent());
+		}
+
+		private BetterListViewContent CreateContent()
+		{
+			return new BetterListViewContent(Columns.GetRange(0, Columns.Count), Groups.GetRange(0, Groups.Count), Items.GetRange(0, Items.Count));
+		}
+
+		private void ApplyContent(BetterListViewContent content)
+		{
+			try
+			{
+				BeginUpdate();
+
+				Columns.Clear();
+				Columns.AddRange(content.Columns);
+
+				Groups.Clear();
+				Groups.AddRange(content.Groups);
+
+				Items.Clear();
+				Items.AddRange(content.Items);
+			}
+			finally
+			{
+				EndUpdate();
+			}
+		}
+
+		internal override void RefreshView()
+		{
+			if (IsUpdating || Disposing || IsDisposed || CachedGraphics == null)
+			{
+				return;
+			}
+
+			this.ProcessInvalidation();
+
+			base.RefreshView();
+
+			this.ExecutePostponedCalls(PostponedCallKind.c);
+		}
+
+		internal void SetSelectionState(InteractionContext state)
+		{
+			InteractionContext stateOld = SelectionState;
+
+			if (state == stateOld)
+			{
+				return;
+			}
+
+			arrangeState = state;
+
+			if (stateOld.a == BetterListViewState.ItemSelection && state.a == BetterListViewState.Normal)
+			{
+				this.l(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+
+				return;
+			}
+
+			this.InvalidateStateArea(stateOld);
+			this.InvalidateStateArea(state);
+		}
+
+		internal void SetSelection(SelectionSnapshot selection, BetterListViewSelectionChangeMode mode)
+		{
+			SelectionSnapshot selectionOld = CurrentSelection;
+
+			if (selection == selectionOld)
+			{
+				return;
+			}
+
+			selectedIndices.a();
+			selectedItemCache.a();
+
+			currentSelection = selection;
+
+			if (!selection.q_.EqualsContent(selectionOld.q_) && !IsSelectionChangedSuspended)
+			{
+				List<KeyValuePair<BetterListViewItem, BetterListViewAddress>> itemsRemoved = new List<KeyValuePair<BetterListViewItem, BetterListViewAddress>>();
+
+				foreach (KeyValuePair<BetterListViewItem, BetterListViewAddress> pair in selectionOld.q_)
+				{
+					BetterListViewItem item = pair.Key;
+
+					if (ReferenceEquals(item.ListView, this) && !selection.q_.ContainsKey(item))
+					{
+						itemsRemoved.Add(pair);
+					}
+				}
+
+				List<KeyValuePair<BetterListViewItem, BetterListViewAddress>> itemsAdded = new List<KeyValuePair<BetterListViewItem, BetterListViewAddress>>();
+
+				foreach (KeyValuePair<BetterListViewItem, BetterListViewAddress> pair in selection.q_)
+				{
+					BetterListViewItem item = pair.Key;
+
+					if (ReferenceEquals(item.ListView, this) && !selectionOld.q_.ContainsKey(item))
+					{
+						itemsAdded.Add(pair);
+					}
+				}
+
+				int countChanged = itemsRemoved.Count + itemsAdded.Count;
+				BetterListViewItem[] itemsChanged = null;
+
+				if (countChanged != 0)
+				{
+					itemsChanged = new BetterListViewItem[countChanged];
+					KeyValuePair<BetterListViewAddress, bool>[] changes = new KeyValuePair<BetterListViewAddress, bool>[countChanged];
+
+					int index = 0;
+
+					foreach (KeyValuePair<BetterListViewItem, BetterListViewAddress> pair in itemsRemoved)
+					{
+						itemsChanged[index] = pair.Key;
+						changes[index] = new KeyValuePair<BetterListViewAddress, bool>(pair.Value, false);
+						index++;
+					}
+
+					foreach (KeyValuePair<BetterListViewItem, BetterListViewAddress> pair in itemsAdded)
+					{
+						itemsChanged[index] = pair.Key;
+						changes[index] = new KeyValuePair<BetterListViewAddress, bool>(pair.Value, true);
+						index++;
+					}
+
+					Array.Sort<BetterListViewItem, KeyValuePair<BetterListViewAddress, bool>>(itemsChanged, changes, ItemComparers.o_);
+
+					for (index = 0; index < countChanged; index++)
+					{
+						BetterListViewItem item = itemsChanged[index];
+						BetterListViewAddress address = changes[index].Key;
+						bool isSelected = changes[index].Value;
+
+						OnItemSelectionChanged(new BetterListViewItemSelectionChangedEventArgs(isSelected, item, address, address.Index));
+					}
+				}
+
+				BetterListViewItemCollection itemsNew = new BetterListViewItemCollection(selection.q_.Keys);
+				BetterListViewItemCollection itemsOld = new BetterListViewItemCollection(selectionOld.q_.Keys);
+
+				itemsNew.Sort(ItemComparers.o_);
+				itemsOld.Sort(ItemComparers.o_);
+
+				OnSelectedItemsChanged(new BetterListViewSelectedItemsChangedEventArgs(mode, itemsNew, itemsOld));
+				OnSelectedIndexChanged(this, EventArgs.Empty);
+
+				if (itemsChanged != null)
+				{
+					System.Drawing.Point offset = ContentOffset;
+					int top = int.MaxValue;
+					int bottom = int.MinValue;
+					int left = int.MaxValue;
+					int right = int.MinValue;
+
+					foreach (BetterListViewItem item in itemsChanged)
+					{
+						System.Drawing.Rectangle boundsItem = ((IBetterListViewLayoutElementDisplayable)item).i.BoundsOuterExtended;
+
+						top = Math.Min(top, boundsItem.Top);
+						bottom = Math.Max(bottom, boundsItem.Bottom);
+						left = Math.Min(left, boundsItem.Left);
+						right = Math.Max(right, boundsItem.Right);
+					}
+
+					System.Drawing.Rectangle boundsInvalidated = System.Drawing.Rectangle.Intersect(new System.Drawing.Rectangle(left + offset.X, top + offset.Y, right - left + 1, bottom - top + 1), BoundsContent);
+
+					if (LayoutItemsCurrent.SingleBoundary)
+					{
+						boundsInvalidated = new System.Drawing.Rectangle(boundsInvalidated.Left, boundsInvalidated.Top - 1, boundsInvalidated.Width, boundsInvalidated.Height + 2);
+					}
+
+					this.m(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsInvalidated);
+				}
+
+				if (itemsNew.Count == 1)
+				{
+					BetterListViewItem item = itemsNew[0];
+
+					if (item.ListView != null)
+					{
+						AccessibilityNotifyClients(AccessibleEvents.Selection, AccessibilityHelper.a(item));
+					}
+				}
+				else if (itemsAdded.Count == 1 && itemsRemoved.Count == 0)
+				{
+					BetterListViewItem item = itemsAdded[0].Key;
+
+					if (item.ListView != null)
+					{
+						AccessibilityNotifyClients(AccessibleEvents.SelectionAdd, AccessibilityHelper.a(item));
+					}
+				}
+				else if (itemsAdded.Count == 0 && itemsRemoved.Count == 1)
+				{
+					BetterListViewItem item = itemsRemoved[0].Key;
+
+					if (item.ListView != null)
+					{
+						AccessibilityNotifyClients(AccessibleEvents.SelectionRemove, AccessibilityHelper.a(item));
+					}
+				}
+				else
+				{
+					AccessibilityNotifyClients(AccessibleEvents.SelectionWithin, 0);
+				}
+			}
+
+			if (dataSource != null && mode != BetterListViewSelectionChangeMode.DataBinding)
+			{
+				this.SyncPositionFromItems();
+			}
+		}
+
+		internal void SetFocusedElement(FocusTarget focus, BetterListViewSelectionChangeMode mode)
+		{
+			FocusTarget focusOld = CurrentFocus;
+
+			if (focus == focusOld)
+			{
+				return;
+			}
+
+			if (mode == BetterListViewSelectionChangeMode.Keyboard)
+			{
+				FocusRectangleDisplay = true;
+			}
+
+			BetterListViewGroup groupOld = focusedElement.a as BetterListViewGroup;
+			BetterListViewGroup groupNew = focus.a as BetterListViewGroup;
+			BetterListViewItem itemOld = focusedElement.a as BetterListViewItem;
+			BetterListViewItem itemNew = focus.a as BetterListViewItem;
+			int columnIndexOld = (itemOld != null) ? focusedElement.b : -1;
+			int columnIndexNew = (itemNew != null) ? focus.b : -1;
+
+			BetterListViewFocusedItemChangedEventArgs eventArgs = new BetterListViewFocusedItemChangedEventArgs(groupOld, itemOld, columnIndexOld, groupNew, itemNew, columnIndexNew);
+
+			focusedElement = focus;
+
+			bool singleBoundary = LayoutItemsCurrent.SingleBoundary;
+
+			if (groupOld != null && ReferenceEquals(groupOld.ListView, this))
+			{
+				System.Drawing.Rectangle boundsGroupOld = ((IBetterListViewLayoutElementDisplayable)groupOld).i.BoundsOuterExtended;
+				boundsGroupOld.Offset(ContentOffset);
+				this.m(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsGroupOld);
+			}
+
+			if (groupNew != null)
+			{
+				System.Drawing.Rectangle boundsGroupNew = ((IBetterListViewLayoutElementDisplayable)groupNew).i.BoundsOuterExtended;
+				boundsGroupNew.Offset(ContentOffset);
+				this.m(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsGroupNew);
+			}
+
+			if (itemOld != null && ReferenceEquals(itemOld.ListView, this))
+			{
+				System.Drawing.Rectangle boundsItemOld = ((IBetterListViewLayoutElementDisplayable)itemOld).i.BoundsOuterExtended;
+				boundsItemOld.Offset(ContentOffset);
+
+				if (singleBoundary)
+				{
+					boundsItemOld = new System.Drawing.Rectangle(boundsItemOld.Left, boundsItemOld.Top - 1, boundsItemOld.Width, boundsItemOld.Height + 2);
+				}
+
+				this.m(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsItemOld);
+			}
+
+			if (itemNew != null)
+			{
+				System.Drawing.Rectangle boundsItemNew = ((IBetterListViewLayoutElementDisplayable)itemNew).i.BoundsOuterExtended;
+				boundsItemNew.Offset(ContentOffset);
+
+				if (singleBoundary)
+				{
+					boundsItemNew = new System.Drawing.Rectangle(boundsItemNew.Left, boundsItemNew.Top - 1, boundsItemNew.Width, boundsItemNew.Height + 2);
+				}
+
+				this.m(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsItemNew);
+			}
+
+			OnFocusedItemChanged(eventArgs);
+
+			if (itemNew == null || itemNew.ListView == null)
+			{
+				return;
+			}
+
+			int objectId = AccessibilityHelper.a(itemNew);
+
+			if (ViewInternal == BetterListViewViewInternal.DetailsColumns)
+			{
+				AccessibilityNotifyClients(AccessibleEvents.Focus, objectId, columnIndexNew);
+			}
+			else
+			{
+				AccessibilityNotifyClients(AccessibleEvents.Focus, objectId);
+			}
+		}
+		#endregion // Methods
+	}
+	#endregion // BetterListView
+}

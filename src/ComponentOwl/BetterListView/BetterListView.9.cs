@@ -1,0 +1,1225 @@
+namespace ComponentOwl.BetterListView
+{
+   using System;
+   using System.Collections.Generic;
+   using System.ComponentModel;
+   using System.Diagnostics.CodeAnalysis;
+   using System.Windows.Forms;
+   using System.Collections;
+   using System.ComponentModel.Design;
+
+   public partial class BetterListView : BetterListViewBase, IEnumerable<BetterListViewItem>, IEnumerable
+   {
+      #region Protected methods
+
+      /// <include file='doc/BetterListView.xml' path='docs/docpage[@file="BetterListView.xml"]/class[@name="BetterListView"]/member[@name="M:ProcessCmdKey(System.Windows.Forms.Message@,System.Windows.Forms.Keys)"]/*' />
+      protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+      {
+         // While a label edit is active, no command key is handled here and the base is skipped
+         // too. Returning false leaves the key to normal message dispatch.
+         if (this.SelectionState.a == BetterListViewState.LabelEdit)
+         {
+            return false;
+         }
+
+         // An updating or read-only control leaves every key to the base implementation and writes
+         // no state back.
+         if (!this.IsUpdating && !this.ReadOnly)
+         {
+            var stateTemp = this.SelectionState;
+            var focusedElementTemp = this.CurrentFocus;
+            var selectedElementLastTemp = this.CurrentSelection;
+            var keyDataOffset = false;
+
+            // Any key except Space drops a pending ItemBeforeCheckKeyboard back to Normal. The
+            // change is persisted below even when the key is not handled.
+            if (stateTemp.a == BetterListViewState.ItemBeforeCheckKeyboard && keyData != Keys.Space)
+            {
+               stateTemp.a = BetterListViewState.Normal;
+            }
+
+            var keyHandled = false;
+            var ctrlPressed = (keyData & Keys.Control) == Keys.Control;
+            var shiftPressed = (keyData & Keys.Shift) == Keys.Shift;
+            // Only Shift and Control are stripped. An arrow key combined with Alt therefore
+            // matches none of the branches below and goes to the base unhandled.
+            var keyCode = keyData & (~Keys.Shift & ~Keys.Control);
+
+            // With no items nothing is navigated, but the state, selection and focus are still
+            // written back below before the base sees the key.
+            if (this.Items.Count > 0)
+            {
+               // Handle arrow keys
+               if (keyCode == Keys.Up)
+               {
+                  focusedElementTemp = this.GetNavigationTarget(focusedElementTemp, BetterListViewTargetElement.Up);
+                  keyDataOffset = focusedElementTemp.b > 0;
+                  keyHandled = true;
+               }
+               else if (keyCode == Keys.Down)
+               {
+                  focusedElementTemp = this.GetNavigationTarget(focusedElementTemp, BetterListViewTargetElement.Down);
+                  keyDataOffset = focusedElementTemp.b > 0;
+                  keyHandled = true;
+               }
+               else if (keyCode == Keys.Left)
+               {
+                  var focusedGroup = focusedElementTemp.a as BetterListViewGroup;
+
+                  // Collapsing an expanded group takes priority; the scrolling test below runs
+                  // only when nothing was collapsed.
+                  if (focusedGroup != null && this.ShowGroupExpandButtons && this.LayoutGroupsCurrent.AllowsExpandableGroups && focusedGroup.AllowShowExpandButton && focusedGroup.IsExpanded)
+                  {
+                     try
+                     {
+                        // BeginUpdate and EndUpdate sit in try/finally so that an exception from
+                        // the IsExpanded setter cannot leave the pair unbalanced.
+                        this.BeginUpdate();
+                        focusedGroup.IsExpanded = false;
+                     }
+                     finally
+                     {
+                        this.EndUpdate(true);
+                     }
+
+                     keyHandled = true;
+                  }
+
+                  // In vertical group layout, Left on a group header scrolls horizontally and
+                  // never moves to another group.
+                  if (!keyHandled && focusedGroup != null && this.LayoutGroupsCurrent.OrientationVertical)
+                  {
+                     var prevPos = this.ScrollPositionHorizontal;
+                     // The position is clamped at Minimum. When it is already there, newPos equals
+                     // prevPos and no update is started, but the key still counts as handled.
+                     var newPos = Math.Max(this.ScrollPositionHorizontal - this.HScrollBar.SmallChange, this.HScrollBar.Minimum);
+
+                     if (newPos != prevPos)
+                     {
+                        try
+                        {
+                           this.BeginUpdate();
+                           this.ScrollPositionHorizontal = newPos;
+                        }
+                        finally
+                        {
+                           this.EndUpdate(true);
+                        }
+                     }
+
+                     keyHandled = true;
+                  }
+
+                  var focusedItem = focusedElementTemp.a as BetterListViewItem;
+
+                  if (!keyHandled && focusedItem != null && this.View == BetterListViewView.Details)
+                  {
+                     // A focus past the first column moves one column left. If sub-item focus is
+                     // not allowed, keyHandled stays false, and the block below moves to a group
+                     // or scrolls instead of collapsing or going to the parent.
+                     if (focusedElementTemp.b > 0)
+                     {
+                        var focusedTempItem = (BetterListViewItem)focusedElementTemp.a;
+                        var subItemTempIndex = focusedElementTemp.b - 1;
+                        bool allowFocusSubItem;
+
+                        switch (this.SubItemFocusBehavior)
+                        {
+                           case BetterListViewSubItemFocusBehavior.None: allowFocusSubItem = false; break;
+                           case BetterListViewSubItemFocusBehavior.All: allowFocusSubItem = true; break;
+                           case BetterListViewSubItemFocusBehavior.Auto: allowFocusSubItem = focusedTempItem.AllowSelectChildItems; break;
+                           // An enum variable can hold any integer, so a value outside the three
+                           // members throws here.
+                           default: throw new ApplicationException("SubItemFocusBehavior = " + this.SubItemFocusBehavior + " is not supported");
+                        }
+
+                        if (allowFocusSubItem)
+                        {
+                           // Skips hidden columns leftwards but never goes below 0, so index 0 is
+                           // used even if its column is hidden. For example, from b 3 with columns
+                           // 2 and 1 hidden, the result is 0.
+                           while (subItemTempIndex > 0 && !this.Columns[subItemTempIndex].Visible)
+                           {
+                              subItemTempIndex--;
+                           }
+
+                           focusedElementTemp = new SelectionTarget(focusedTempItem, subItemTempIndex);
+                           keyDataOffset = true;
+                           keyHandled = true;
+                        }
+                     }
+                     else if (this.ShowItemExpandButtons && focusedItem.ChildItems.Count > 0 && focusedItem.AllowShowExpandButton && focusedItem.IsExpanded)
+                     {
+                        try
+                        {
+                           this.BeginUpdate();
+                           focusedItem.IsExpanded = false;
+                        }
+                        finally
+                        {
+                           this.EndUpdate(true);
+                        }
+
+                        keyHandled = true;
+                     }
+                     else if (focusedItem.ParentItem != null)
+                     {
+                        // With nothing to collapse, Left climbs to the parent item at index 0.
+                        focusedElementTemp = new SelectionTarget(focusedItem.ParentItem, 0);
+                        keyDataOffset = false;
+                        keyHandled = true;
+                     }
+
+                     // Reached when none of the steps above applied. Afterwards keyHandled is
+                     // always true, so the generic Left navigation further down never runs for
+                     // items in Details view.
+                     if (!keyHandled)
+                     {
+                        var nearestGroup = this.at(focusedItem, true);
+
+                        if (nearestGroup != null)
+                        {
+                           focusedElementTemp = new SelectionTarget(nearestGroup);
+                           keyDataOffset = false;
+                        }
+                        else
+                        {
+                           var prevPos = this.ScrollPositionHorizontal;
+                           var newPos = Math.Max(this.ScrollPositionHorizontal - this.HScrollBar.SmallChange, this.HScrollBar.Minimum);
+
+                           if (newPos != prevPos)
+                           {
+                              try
+                              {
+                                 this.BeginUpdate();
+                                 this.ScrollPositionHorizontal = newPos;
+                              }
+                              finally
+                              {
+                                 this.EndUpdate(true);
+                              }
+                           }
+                        }
+
+                        keyHandled = true;
+                     }
+                  }
+
+                  if (!keyHandled)
+                  {
+                     // Fallback for views other than Details and for groups that were not handled
+                     // above.
+                     focusedElementTemp = this.GetNavigationTarget(focusedElementTemp, BetterListViewTargetElement.Left);
+                     keyDataOffset = false;
+                     keyHandled = true;
+                  }
+               }
+               else if (keyCode == Keys.Right)
+               {
+                  var focusedGroup = focusedElementTemp.a as BetterListViewGroup;
+
+                  if (focusedGroup != null && this.ShowGroupExpandButtons && this.LayoutGroupsCurrent.AllowsExpandableGroups && focusedGroup.AllowShowExpandButton && !focusedGroup.IsExpanded)
+                  {
+                     try
+                     {
+                        this.BeginUpdate();
+                        focusedGroup.IsExpanded = true;
+                     }
+                     finally
+                     {
+                        this.EndUpdate(true);
+                     }
+
+                     keyHandled = true;
+                  }
+
+                  if (!keyHandled && focusedGroup != null && this.LayoutGroupsCurrent.OrientationVertical)
+                  {
+                     var prevPos = this.ScrollPositionHorizontal;
+                     // The upper bound Maximum - LargeChange + 1 is the largest value a Windows
+                     // Forms scroll bar reaches through user interaction. With Maximum 500 and
+                     // LargeChange 100 the cap is 401, so from 390 with SmallChange 20 the
+                     // position becomes 401, not 410.
+                     var newPos = Math.Min(this.ScrollPositionHorizontal + this.HScrollBar.SmallChange, this.HScrollBar.Maximum - this.HScrollBar.LargeChange + 1);
+
+                     if (newPos != prevPos)
+                     {
+                        try
+                        {
+                           this.BeginUpdate();
+                           this.ScrollPositionHorizontal = newPos;
+                        }
+                        finally
+                        {
+                           this.EndUpdate(true);
+                        }
+                     }
+
+                     keyHandled = true;
+                  }
+
+                  var focusedItem = focusedElementTemp.a as BetterListViewItem;
+
+                  if (!keyHandled && focusedItem != null && this.View == BetterListViewView.Details)
+                  {
+                     if (this.ShowItemExpandButtons && focusedItem.ChildItems.Count > 0 && focusedItem.AllowShowExpandButton && !focusedItem.IsExpanded)
+                     {
+                        try
+                        {
+                           this.BeginUpdate();
+                           focusedItem.IsExpanded = true;
+                        }
+                        finally
+                        {
+                           this.EndUpdate(true);
+                        }
+
+                        keyHandled = true;
+                     }
+                     else if (focusedElementTemp.b < ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)focusedItem).i).SubItemBounds.Count - 1)
+                     {
+                        var focusedTempItem = (BetterListViewItem)focusedElementTemp.a;
+                        var subItemTempIndex = focusedElementTemp.b + 1;
+                        bool allowFocusSubItem;
+
+                        switch (this.SubItemFocusBehavior)
+                        {
+                           case BetterListViewSubItemFocusBehavior.None: allowFocusSubItem = false; break;
+                           case BetterListViewSubItemFocusBehavior.All: allowFocusSubItem = true; break;
+                           case BetterListViewSubItemFocusBehavior.Auto: allowFocusSubItem = focusedTempItem.AllowSelectChildItems; break;
+                           default: throw new ApplicationException("SubItemFocusBehavior = " + this.SubItemFocusBehavior + " is not supported");
+                        }
+
+                        if (allowFocusSubItem)
+                        {
+                           // Skips hidden columns rightwards but stops at the last column even if
+                           // that column is hidden.
+                           while (subItemTempIndex < this.Columns.Count - 1 && !this.Columns[subItemTempIndex].Visible)
+                           {
+                              subItemTempIndex++;
+                           }
+
+                           focusedElementTemp = new SelectionTarget(focusedTempItem, subItemTempIndex);
+                           keyDataOffset = true;
+                           keyHandled = true;
+                        }
+                     }
+
+                     if (!keyHandled)
+                     {
+                        var prevPos = this.ScrollPositionHorizontal;
+                        var newPos = Math.Min(this.ScrollPositionHorizontal + this.HScrollBar.SmallChange, this.HScrollBar.Maximum - this.HScrollBar.LargeChange + 1);
+
+                        if (newPos != prevPos)
+                        {
+                           try
+                           {
+                              this.BeginUpdate();
+                              this.ScrollPositionHorizontal = newPos;
+                           }
+                           finally
+                           {
+                              this.EndUpdate(true);
+                           }
+                        }
+
+                        keyHandled = true;
+                     }
+                  }
+
+                  if (!keyHandled)
+                  {
+                     focusedElementTemp = this.GetNavigationTarget(focusedElementTemp, BetterListViewTargetElement.Right);
+                     keyDataOffset = false;
+                     keyHandled = true;
+                  }
+               }
+
+               // Selection and scrolling run only when the target's c is false and the target
+               // differs from the current focus. A key that only expanded, collapsed or scrolled
+               // leaves the target unchanged and skips this block.
+               if (!focusedElementTemp.c && focusedElementTemp != this.CurrentFocus)
+               {
+                  try
+                  {
+                     // The unbraced modifier check below governs only the group-header test. Ctrl
+                     // without Shift moves the focus alone and leaves the selection as it is,
+                     // while EnsureSelectionVisible runs for every modifier combination.
+                     this.BeginUpdate();
+                     // Perform selection change in suitable modifier mode
+                     if (!ctrlPressed || shiftPressed)
+
+                        if (!(focusedElementTemp.a is BetterListViewGroup) || (GroupHeaderBehavior & BetterListViewGroupHeaderBehavior.KeyboardSelectAndFocus) == BetterListViewGroupHeaderBehavior.KeyboardSelectAndFocus)
+                        {
+                           // Group headers take the selection only when GroupHeaderBehavior
+                           // contains every bit of KeyboardSelectAndFocus; items pass that test
+                           // unconditionally.
+                           this.UpdateSelection(focusedElementTemp.a, ctrlPressed, shiftPressed, SelectionFlags.b | SelectionFlags.h, BetterListViewSelectionChangeMode.Keyboard, ref selectedElementLastTemp, ref focusedElementTemp);
+                        }
+
+                     // Show the focused element
+                     this.EnsureSelectionVisible(focusedElementTemp, keyDataOffset);
+                  }
+                  finally
+                  {
+                     this.EndUpdate(true);
+                  }
+               }
+            }
+
+            // Persist changed variables in members since local ones are not shared outside
+            this.SetSelectionState(stateTemp);
+            // These run on every path past the edit, updating and read-only checks, handled or
+            // not, so the stored selection, focus and hit test are resynchronised from the
+            // temporaries.
+            this.SetSelection(selectedElementLastTemp, BetterListViewSelectionChangeMode.Keyboard);
+            this.SetFocusedElement(focusedElementTemp, BetterListViewSelectionChangeMode.Keyboard);
+            this.UpdateHitTest(this.HitTest());
+            // Redraw
+            this.RefreshView();
+
+            if (keyHandled)
+            {
+               // Returning true keeps the key from reaching the base implementation and its
+               // default arrow-key handling.
+               return true;
+            }
+         }
+
+         return base.ProcessCmdKey(ref msg, keyData);
+      }
+
+      private void EnsureSelectionVisible(SelectionTarget focusedElement, bool keyDataOffset)
+      {
+         if (keyDataOffset)
+         {
+            // With the sub-item flag set, the target must be an item whose b is not -1; otherwise
+            // an item or a group is accepted.
+            ArgumentGuard.g(focusedElement.a is BetterListViewItem && focusedElement.b != -1, ResourceStrings.a(12646));
+         }
+         else
+         {
+            ArgumentGuard.g(focusedElement.a is BetterListViewItem || focusedElement.a is BetterListViewGroup, ResourceStrings.a(13047));
+         }
+
+         if (keyDataOffset)
+         {
+            this.EnsureVisible((BetterListViewElementBase)((BetterListViewItem)focusedElement.a).SubItems[focusedElement.b]);
+         }
+         else
+         {
+            this.EnsureVisible(focusedElement.a);
+         }
+
+         // Show focused sub item
+         if (focusedElement.b != -1 && (focusedElement.b > 0 || keyDataOffset))
+         {
+            this.EnsureVisible((BetterListViewElementBase)((BetterListViewItem)focusedElement.a).SubItems[focusedElement.b]);
+         }
+         else
+         {
+            this.EnsureVisible(focusedElement.a);
+         }
+      }
+
+      // This function calculates a view element to be focused by specified navigation element saving its index
+      private SelectionTarget GetNavigationTarget(SelectionTarget sourceElement, BetterListViewTargetElement targetElement)
+      {
+         // With c set, the source is not used. Focus goes to the first item, else to the first
+         // group unless that is the default group, else to po.
+         if (!sourceElement.c)
+         {
+            var sourceItem = sourceElement.a as BetterListViewItem;
+
+            if (sourceItem != null)
+            {
+               return this.GetItemNavigationTarget(sourceElement, targetElement);
+            }
+
+            var sourceGroup = sourceElement.a as BetterListViewGroup;
+
+            if (sourceGroup != null)
+            {
+               return this.GetGroupNavigationTarget(sourceElement, targetElement);
+            }
+
+            throw new ApplicationException("BetterListView.CalculateItemElement(): " + sourceElement.a.GetType().FullName + " is not supported type");
+         }
+
+         if (this.allItems.Count > 0)
+         {
+            return new SelectionTarget(this.allItems[0], 0);
+         }
+
+         if (this.ShowGroups && this.groups.Count > 0)
+         {
+            if (object.ReferenceEquals(this.groups[0], this.defaultGroup))
+            {
+               return SelectionTarget.po;
+            }
+
+            return new SelectionTarget(this.groups[0]);
+         }
+
+         return SelectionTarget.po;
+      }
+
+      // This function calculates a view element to be focused by specified navigation element saving its index (for groups)
+      private SelectionTarget GetGroupNavigationTarget(SelectionTarget sourceElement, BetterListViewTargetElement targetElement)
+      {
+         var sourceGroup = (BetterListViewGroup)sourceElement.a;
+         var sourceIndex = ((IBetterListViewLayoutElementSelectable)sourceGroup).k;
+         BetterListViewGroup newGroup;
+
+         switch (targetElement)
+         {
+            case BetterListViewTargetElement.Up:
+               int newGroupIndex;
+
+               if (this.CircularSelection)
+               {
+                  newGroupIndex = sourceIndex > 0 ? sourceIndex - 1 : this.groups.Count - 1;
+                  newGroup = this.groups[newGroupIndex];
+
+                  if (object.ReferenceEquals(newGroup, this.defaultGroup) && !this.ShowDefaultGroupHeader && newGroup.x_ == -1)
+                  {
+                     newGroupIndex = this.groups.Count - 1;
+                  }
+               }
+               else
+               {
+                  newGroupIndex = sourceIndex - 1;
+               }
+
+               // The != test stops a single group from wrapping onto itself: with one group,
+               // sourceIndex 0 wraps to 0 and the source is kept. Without circular selection, an
+               // index of -1 also keeps the source.
+               if (newGroupIndex >= 0 && newGroupIndex != sourceIndex)
+               {
+                  newGroup = this.groups[newGroupIndex];
+
+                  // Moving up from a header enters the previous group at its x_ item when that
+                  // group is expanded, otherwise its header if shown.
+                  if (newGroup.IsExpanded && newGroup.x_ != -1)
+                  {
+                     return new SelectionTarget(this.allItems[newGroup.x_], 0);
+                  }
+
+                  if (this.IsGroupHeaderVisible(newGroup))
+                  {
+                     return new SelectionTarget(newGroup);
+                  }
+
+                  return sourceElement;
+               }
+
+               return sourceElement;
+            case BetterListViewTargetElement.Down:
+               int newGroupIndex2;
+
+               if (this.CircularSelection)
+               {
+                  newGroupIndex2 = sourceIndex < this.groups.Count - 1 ? sourceIndex + 1 : 0;
+               }
+               else
+               {
+                  newGroupIndex2 = sourceIndex + 1;
+               }
+
+               if (newGroupIndex2 < this.groups.Count && newGroupIndex2 != sourceIndex)
+               {
+                  newGroup = this.groups[newGroupIndex2];
+
+                  // Down from an expanded header first enters this group's own items at w_, before
+                  // the next group is considered. The same holds when there is no next group.
+                  if (sourceGroup.IsExpanded && sourceGroup.w_ != -1)
+                  {
+                     return new SelectionTarget(this.allItems[sourceGroup.w_], 0);
+                  }
+
+                  if (this.IsGroupHeaderVisible(newGroup))
+                  {
+                     return new SelectionTarget(newGroup);
+                  }
+
+                  return sourceElement;
+               }
+
+               if (sourceGroup.IsExpanded && sourceGroup.w_ != -1)
+               {
+                  return new SelectionTarget(this.allItems[sourceGroup.w_], 0);
+               }
+
+               return sourceElement;
+            case BetterListViewTargetElement.Left:
+               // Vertical group layout has no sideways neighbour; the caller scrolls instead.
+               if (this.LayoutGroupsCurrent.OrientationVertical)
+               {
+                  return sourceElement;
+               }
+
+               int newGroupIndex3;
+
+               if (this.CircularSelection)
+               {
+                  newGroupIndex3 = sourceIndex > 0 ? sourceIndex - 1 : this.groups.Count - 1;
+               }
+               else
+               {
+                  newGroupIndex3 = sourceIndex - 1;
+               }
+
+               if (newGroupIndex3 >= 0 && newGroupIndex3 != sourceIndex)
+               {
+                  newGroup = this.groups[newGroupIndex3];
+
+                  if (this.IsGroupHeaderVisible(newGroup))
+                  {
+                     return new SelectionTarget(newGroup);
+                  }
+
+                  return sourceElement;
+               }
+               else
+               {
+                  return sourceElement;
+               }
+            case BetterListViewTargetElement.Right:
+               if (this.LayoutGroupsCurrent.OrientationVertical)
+               {
+                  return sourceElement;
+               }
+
+               int newGroupIndex4;
+
+               if (this.CircularSelection)
+               {
+                  newGroupIndex4 = sourceIndex < this.groups.Count - 1 ? sourceIndex + 1 : 0;
+               }
+               else
+               {
+                  newGroupIndex4 = sourceIndex + 1;
+               }
+
+               if (newGroupIndex4 < this.groups.Count && newGroupIndex4 != sourceIndex)
+               {
+                  newGroup = this.groups[newGroupIndex4];
+
+                  if (this.IsGroupHeaderVisible(newGroup))
+                  {
+                     return new SelectionTarget(newGroup);
+                  }
+
+                  return sourceElement;
+               }
+               else
+               {
+                  return sourceElement;
+               }
+            case BetterListViewTargetElement.PageUp:
+               BetterListViewGroup nearestPrevGroup = null;
+
+               // Finds the nearest earlier group that has w_ and a visible header. Paging then
+               // restarts from an item: this group's w_ if it has one, else that group's x_.
+               for (var i = sourceIndex - 1; i >= 0; i--)
+               {
+                  newGroup = this.groups[i];
+
+                  if (newGroup.w_ != -1 && this.IsGroupHeaderVisible(newGroup))
+                  {
+                     nearestPrevGroup = newGroup;
+                     break;
+                  }
+               }
+
+               if (nearestPrevGroup != null)
+               {
+                  var newElement = this.allItems[sourceGroup.w_ != -1 ? sourceGroup.w_ : nearestPrevGroup.x_];
+                  return this.GetItemNavigationTarget(new SelectionTarget(newElement, 0), BetterListViewTargetElement.PageUp);
+               }
+
+               // Without such a group, headers are paged only when GroupHeaderBehavior contains
+               // KeyboardFocus. A null result from the layout falls back to the first group.
+               if ((this.GroupHeaderBehavior & BetterListViewGroupHeaderBehavior.KeyboardFocus) == BetterListViewGroupHeaderBehavior.KeyboardFocus)
+               {
+                  var target = this.LayoutGroupsCurrent.d(this.groups, sourceIndex, this.contentExtent.a, this.groupRange.c, 0, this.groups.Count - 1, BetterListViewTargetElement.PageUp);
+                  target = target ?? this.groups[0];
+
+                  if (this.IsGroupHeaderVisible(target))
+                  {
+                     return new SelectionTarget(target);
+                  }
+               }
+
+               return sourceElement;
+            case BetterListViewTargetElement.PageDown:
+               BetterListViewGroup nearestNextGroup = null;
+
+               for (var i = sourceIndex + 1; i < this.groups.Count; i++)
+               {
+                  newGroup = this.groups[i];
+
+                  if (newGroup.w_ != -1 && this.IsGroupHeaderVisible(newGroup))
+                  {
+                     nearestNextGroup = newGroup;
+                     break;
+                  }
+               }
+
+               if (nearestNextGroup != null)
+               {
+                  var newElement = this.allItems[sourceGroup.w_ != -1 ? sourceGroup.w_ : nearestNextGroup.x_];
+                  return this.GetItemNavigationTarget(new SelectionTarget(newElement, 0), BetterListViewTargetElement.PageDown);
+               }
+
+               if ((this.GroupHeaderBehavior & BetterListViewGroupHeaderBehavior.KeyboardFocus) == BetterListViewGroupHeaderBehavior.KeyboardFocus)
+               {
+                  var target = this.LayoutGroupsCurrent.d(this.groups, sourceIndex, this.contentExtent.a, this.groupRange.c, 0, this.groups.Count - 1, BetterListViewTargetElement.PageDown);
+                  // A null result falls back to the last group.
+                  target = target ?? this.groups[this.groups.Count - 1];
+
+                  if (this.IsGroupHeaderVisible(target))
+                  {
+                     return new SelectionTarget(target);
+                  }
+               }
+
+               return sourceElement;
+            case BetterListViewTargetElement.Home:
+               newGroup = this.groups[0];
+
+               // Home prefers the first group's w_ item over its header.
+               if (newGroup.w_ != -1)
+               {
+                  return new SelectionTarget(this.allItems[newGroup.w_], 0);
+               }
+
+               if (this.IsGroupHeaderVisible(newGroup))
+               {
+                  return new SelectionTarget(newGroup);
+               }
+
+               return sourceElement;
+            case BetterListViewTargetElement.End:
+               newGroup = this.groups[this.groups.Count - 1];
+
+               // End prefers the last group's x_ item over its header.
+               if (newGroup.x_ != -1)
+               {
+                  return new SelectionTarget(this.allItems[newGroup.x_], 0);
+               }
+
+               if (this.IsGroupHeaderVisible(newGroup))
+               {
+                  return new SelectionTarget(newGroup);
+               }
+
+               return sourceElement;
+            default:
+               throw new ApplicationException("BetterListView.CalculateGroupElement(): " + targetElement + " is not supported targetElement");
+         }
+      }
+
+      // This function calculates a view element to be focused by specified navigation element saving its index (for items)
+      private SelectionTarget GetItemNavigationTarget(SelectionTarget sourceElement, BetterListViewTargetElement targetElement)
+      {
+         var sourceItem = (BetterListViewItem)sourceElement.a;
+         var sourceGroup = this.at(sourceItem, false);
+
+         var layoutItems = this.LayoutItemsCurrent;
+
+         int pageUpDownMovement;
+
+         // The page size comes from itemRange when items are shown, else from groupRange, else 0.
+         if (this.ShowItems)
+         {
+            pageUpDownMovement = this.itemRange.c;
+         }
+         else if (this.ShowGroupHeaders)
+         {
+            pageUpDownMovement = this.groupRange.c;
+         }
+         else
+         {
+            pageUpDownMovement = 0;
+         }
+
+         BetterListViewItem newViewItem;
+
+         // The layout is asked only when the group has both w_ and x_; otherwise the
+         // group-to-group code below decides.
+         if (sourceGroup.w_ != -1 && sourceGroup.x_ != -1)
+         {
+            // The page size is capped at allItems.Count.
+            newViewItem = layoutItems.d(this.allItems, ((IBetterListViewLayoutElementSelectable)sourceItem).k, sourceGroup.y_.a, Math.Min(pageUpDownMovement, this.allItems.Count), sourceGroup.w_, sourceGroup.x_, targetElement);
+         }
+         else
+         {
+            newViewItem = null;
+         }
+
+         if (newViewItem != null)
+         {
+            int subItemIndex;
+
+            switch (this.SubItemFocusBehavior)
+            {
+               case BetterListViewSubItemFocusBehavior.None: subItemIndex = 0; break;
+               case BetterListViewSubItemFocusBehavior.All: subItemIndex = sourceElement.b; break;
+               case BetterListViewSubItemFocusBehavior.Auto: subItemIndex = newViewItem.AllowSelectChildItems ? sourceElement.b : 0; break;
+               default: throw new ApplicationException("SubItemFocusBehavior = " + this.SubItemFocusBehavior + " is not supported");
+            }
+
+            // The kept index is capped at the target item's last SubItemBounds index. For example,
+            // b 4 on an item with 3 bounds becomes 2.
+            return new SelectionTarget(newViewItem, Math.Min(subItemIndex, ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)newViewItem).i).SubItemBounds.Count - 1));
+         }
+
+         var sourceGroupIndex = ((IBetterListViewLayoutElementSelectable)sourceGroup).k;
+
+         switch (targetElement)
+         {
+            case BetterListViewTargetElement.Up:
+               int newGroupIndex;
+
+               // In circular mode the loop ends after returning to the starting group; otherwise
+               // it returns at group 0.
+               do
+               {
+                  // The current group's header is checked first, so Up from its edge lands on its
+                  // own header when that header is shown. Only then does the loop move to earlier
+                  // groups and enter their x_ item.
+                  if (this.IsGroupHeaderVisible(sourceGroup))
+                  {
+                     return new SelectionTarget(sourceGroup);
+                  }
+
+                  newGroupIndex = ((IBetterListViewLayoutElementSelectable)sourceGroup).k;
+
+                  if (this.CircularSelection)
+                  {
+                     newGroupIndex = newGroupIndex == 0 ? this.groups.Count - 1 : newGroupIndex - 1;
+                  }
+                  else
+                  {
+                     if (newGroupIndex == 0)
+                     {
+                        return sourceElement;
+                     }
+
+                     newGroupIndex--;
+                  }
+
+                  sourceGroup = this.groups[newGroupIndex];
+
+                  if (sourceGroup.x_ != -1)
+                  {
+                     return new SelectionTarget(this.allItems[sourceGroup.x_], sourceElement.b);
+                  }
+               }
+               while (!this.CircularSelection || newGroupIndex != sourceGroupIndex);
+
+               return sourceElement;
+            case BetterListViewTargetElement.Down:
+               int newGroupIndexDown;
+
+               do
+               {
+                  newGroupIndexDown = ((IBetterListViewLayoutElementSelectable)sourceGroup).k;
+
+                  if (this.CircularSelection)
+                  {
+                     newGroupIndexDown = newGroupIndexDown < this.groups.Count - 1 ? newGroupIndexDown + 1 : 0;
+                  }
+                  else
+                  {
+                     if (newGroupIndexDown == this.groups.Count - 1)
+                     {
+                        return sourceElement;
+                     }
+
+                     newGroupIndexDown++;
+                  }
+
+                  sourceGroup = this.groups[newGroupIndexDown];
+
+                  // Down prefers the next group's header and enters its w_ item only when the
+                  // header is hidden.
+                  if (this.IsGroupHeaderVisible(sourceGroup))
+                  {
+                     return new SelectionTarget(sourceGroup);
+                  }
+                  else if (sourceGroup.w_ != -1)
+                  {
+                     return new SelectionTarget(this.allItems[sourceGroup.w_], sourceElement.b);
+                  }
+               }
+               while (!this.CircularSelection || newGroupIndexDown != sourceGroupIndex);
+
+               return sourceElement;
+            case BetterListViewTargetElement.Left:
+               BetterListViewGroup visibleGroup = null;
+
+               if (this.CircularSelection)
+               {
+                  for (var i = sourceGroupIndex - 1; i >= 0; i--)
+                  {
+                     var group = this.groups[i];
+
+                     if (group.w_ != -1)
+                     {
+                        visibleGroup = group;
+                        break;
+                     }
+                  }
+
+                  if (visibleGroup == null)
+                  {
+                     // The wrap-around scan includes the source group itself, so with no other
+                     // candidate the move can stay within the same group.
+                     for (var i = this.groups.Count - 1; i >= sourceGroupIndex; i--)
+                     {
+                        var group = this.groups[i];
+
+                        if (group.w_ != -1)
+                        {
+                           visibleGroup = group;
+                           break;
+                        }
+                     }
+                  }
+               }
+               else
+               {
+                  for (var i = sourceGroupIndex - 1; i >= 0; i--)
+                  {
+                     var group = this.groups[i];
+
+                     if (group.w_ != -1)
+                     {
+                        visibleGroup = group;
+                        break;
+                     }
+                  }
+               }
+
+               if (visibleGroup != null)
+               {
+                  // In vertical orientation the move lands on the neighbour group's x_ item and
+                  // keeps b.
+                  if (layoutItems.OrientationVertical)
+                  {
+                     return new SelectionTarget(this.allItems[visibleGroup.x_], sourceElement.b);
+                  }
+
+                  // Worked example with the fields as used here: visibleGroup u_ 10, v_ 22 and
+                  // y_.a 5 give 22 - (12 % 5) = 20. A source item with j 33 in a group with u_ 30
+                  // and y_.a 5 adds (33 - 30) % 5 = 3, giving 23, which the next line caps at 22.
+                  // Both y_.a values must be non-zero, or the modulo throws DivideByZeroException.
+                  var newIndex = visibleGroup.v_ - ((visibleGroup.v_ - visibleGroup.u_) % visibleGroup.y_.a) + ((((IBetterListViewLayoutElementDisplayable)sourceItem).j - sourceGroup.u_) % sourceGroup.y_.a);
+                  newIndex = Math.Min(newIndex, visibleGroup.v_);
+
+                  // Steps back over entries whose ab_ is false. If it runs past index 0, the focus
+                  // stays where it was.
+                  while (newIndex >= 0 && !this.visibleItems[newIndex].ab_)
+                  {
+                     newIndex--;
+                  }
+
+                  if (newIndex >= 0)
+                  {
+                     return new SelectionTarget(this.visibleItems[newIndex], 0);
+                  }
+                  else
+                  {
+                     return sourceElement;
+                  }
+               }
+               else
+               {
+                  return sourceElement;
+               }
+            case BetterListViewTargetElement.Right:
+               BetterListViewGroup visibleGroup2 = null;
+
+               if (this.CircularSelection)
+               {
+                  for (var i = sourceGroupIndex + 1; i < this.groups.Count; i++)
+                  {
+                     var group = this.groups[i];
+
+                     if (group.w_ != -1)
+                     {
+                        visibleGroup2 = group;
+                        break;
+                     }
+                  }
+
+                  if (visibleGroup2 == null)
+                  {
+                     for (var i = 0; i <= sourceGroupIndex; i++)
+                     {
+                        var group = this.groups[i];
+
+                        if (group.w_ != -1)
+                        {
+                           visibleGroup2 = group;
+                           break;
+                        }
+                     }
+                  }
+               }
+               else
+               {
+                  for (var i = sourceGroupIndex + 1; i < this.groups.Count; i++)
+                  {
+                     var group = this.groups[i];
+
+                     if (group.w_ != -1)
+                     {
+                        visibleGroup2 = group;
+                        break;
+                     }
+                  }
+               }
+
+               if (visibleGroup2 != null)
+               {
+                  if (layoutItems.OrientationVertical)
+                  {
+                     return new SelectionTarget(this.allItems[visibleGroup2.w_], sourceElement.b);
+                  }
+
+                  // Example: visibleGroup2 u_ 40 and v_ 47, with a source offset of (33 - 30) % 5
+                  // = 3, give 43, and the next line caps it at v_. sourceGroup.y_.a must be
+                  // non-zero.
+                  var newIndex = visibleGroup2.u_ + ((((IBetterListViewLayoutElementDisplayable)sourceItem).j - sourceGroup.u_) % sourceGroup.y_.a);
+                  newIndex = Math.Min(newIndex, visibleGroup2.v_);
+
+                  // Steps forward over entries whose ab_ is false. If it runs past the last
+                  // visible entry, the focus stays where it was.
+                  while (newIndex < this.visibleItems.Count && !this.visibleItems[newIndex].ab_)
+                  {
+                     newIndex++;
+                  }
+
+                  if (newIndex < this.visibleItems.Count)
+                  {
+                     return new SelectionTarget(this.visibleItems[newIndex], 0);
+                  }
+                  else
+                  {
+                     return sourceElement;
+                  }
+               }
+               else
+               {
+                  return sourceElement;
+               }
+            case BetterListViewTargetElement.PageUp:
+               var newIndex1 = ((IBetterListViewLayoutElementDisplayable)sourceItem).j;
+               // Example: j 25 and a page of 10 give index 15. If that entry's ab_ is false, the
+               // search goes back towards 0, then forward up to but not including j. With no match
+               // the focus stays.
+               var pageIndex1 = Math.Max(newIndex1 - pageUpDownMovement, 0);
+               var found1 = this.visibleItems[pageIndex1].ab_;
+
+               if (!found1)
+               {
+                  for (var i = pageIndex1 - 1; i >= 0; i--)
+                  {
+                     if (this.visibleItems[i].ab_)
+                     {
+                        pageIndex1 = i;
+                        found1 = true;
+                        break;
+                     }
+                  }
+               }
+
+               if (!found1)
+               {
+                  for (var i = pageIndex1 + 1; i < newIndex1; i++)
+                  {
+                     if (this.visibleItems[i].ab_)
+                     {
+                        pageIndex1 = i;
+                        found1 = true;
+                        break;
+                     }
+                  }
+               }
+
+               if (found1)
+               {
+                  return new SelectionTarget(this.visibleItems[pageIndex1], sourceElement.b);
+               }
+
+               return sourceElement;
+            case BetterListViewTargetElement.PageDown:
+               var newIndex2 = ((IBetterListViewLayoutElementDisplayable)sourceItem).j;
+               // Clamped at the last visible index. The fallback search runs back down to, but not
+               // including, j.
+               var pageIndex2 = Math.Min(newIndex2 + pageUpDownMovement, this.visibleItems.Count - 1);
+               var found2 = this.visibleItems[pageIndex2].ab_;
+
+               if (!found2)
+               {
+                  for (var i = pageIndex2 + 1; i < this.visibleItems.Count; i++)
+                  {
+                     if (this.visibleItems[i].ab_)
+                     {
+                        pageIndex2 = i;
+                        found2 = true;
+                        break;
+                     }
+                  }
+               }
+
+               if (!found2)
+               {
+                  for (var i = pageIndex2 - 1; i > newIndex2; i--)
+                  {
+                     if (this.visibleItems[i].ab_)
+                     {
+                        pageIndex2 = i;
+                        found2 = true;
+                        break;
+                     }
+                  }
+               }
+
+               if (found2)
+               {
+                  return new SelectionTarget(this.visibleItems[pageIndex2], sourceElement.b);
+               }
+
+               return sourceElement;
+            case BetterListViewTargetElement.Home:
+               // Home and End ignore groups and keep the source's b.
+               return new SelectionTarget(this.allItems[0], sourceElement.b);
+            case BetterListViewTargetElement.End:
+               return new SelectionTarget(this.allItems[this.allItems.Count - 1], sourceElement.b);
+            default:
+               throw new ApplicationException("BetterListView.CalculateGroupElement(): " + targetElement + " is not supported targetElement");
+         }
+      }
+
+      #endregion
+
+      #region Public methods
+
+      /// <include file='doc/BetterListView.xml' path='docs/docpage[@file="BetterListView.xml"]/class[@name="BetterListView"]/member[@name="M:BeginEdit"]/*' />
+      public void BeginEdit()
+      {
+         var focusedTempSubItem = this.FocusedSubItem;
+
+         // With no focused sub-item there is nothing to edit, and the call does nothing.
+         if (focusedTempSubItem == null)
+         {
+            return;
+         }
+
+         this.BeginSubItemEdit(focusedTempSubItem, true);
+      }
+
+      /// <include file='doc/BetterListView.xml' path='docs/docpage[@file="BetterListView.xml"]/class[@name="BetterListView"]/member[@name="M:BeginEdit(ComponentOwl.BetterListView.BetterListViewSubItem)"]/*' />
+      public void BeginEdit(BetterListViewSubItem subItem)
+      {
+         ArgumentGuard.aw(subItem, "subItem");
+
+         // A sub-item outside any collection, or in a collection not attached to a control, is
+         // ignored. Otherwise editing starts on its owning control, which need not be this one.
+         if (subItem.OwnerCollection == null)
+         {
+            return;
+         }
+
+         var ownControl = subItem.OwnerCollection.OwnerControl;
+
+         if (ownControl == null)
+         {
+            return;
+         }
+
+         ((BetterListView)ownControl).BeginSubItemEdit(subItem, true);
+      }
+
+      /// <include file='doc/BetterListView.xml' path='docs/docpage[@file="BetterListView.xml"]/class[@name="BetterListView"]/member[@name="M:EndEdit"]/*' />
+      public void EndEdit()
+      {
+         // We just pass LabelEditDefaultAccept property by default for the caller which we know.
+         this.EndEdit(this.LabelEditDefaultAccept);
+      }
+
+      /// <include file='doc/BetterListView.xml' path='docs/docpage[@file="BetterListView.xml"]/class[@name="BetterListView"]/member[@name="M:EndEdit(System.Boolean)"]/*' />
+      public void EndEdit(bool accept)
+      {
+         this.EndLabelEdit(true, accept);
+      }
+      #endregion
+
+      #region Private methods
+
+      // This method performs begin edit action by mouse or keyboard
+      private void BeginSubItemEdit(BetterListViewSubItem subItem, bool immediate)
+      {
+         var focusedTempState = this.SelectionState;
+         var editContext = focusedTempState.i;
+
+         // A pending delayed start or an edit already in progress makes the request a no-op, so
+         // repeated requests during the double-click wait do not restart the timer.
+         if (this.labelEditTimer.Enabled)
+         {
+            return;
+         }
+
+         if (focusedTempState.a == BetterListViewState.LabelEditInit || focusedTempState.a == BetterListViewState.LabelEdit)
+         {
+            return;
+         }
+
+         editContext.a = subItem;
+
+         // Set changed state variables to local variables to work on
+         focusedTempState.a = BetterListViewState.LabelEditInit;
+         focusedTempState.i = editContext;
+
+         // Perform various state-change work
+         this.SetSelectionState(focusedTempState);
+
+         // The state is switched to LabelEditInit before either path, which also makes further
+         // requests return early.
+         if (immediate)
+         {
+            this.BeginLabelEdit();
+            return;
+         }
+
+         // Use asynchronous switching from 'LabelEditInit' to 'LabelEdit'; using time interval which may be affected by a double-click to avoid its checking problems
+         this.labelEditTimer.Start();
+      }
+
+      private void InitializeEventHandlers()
+      {
+         this.labelEditTimer = new Timer();
+         // Waiting the system double-click time lets a double-click arrive before a delayed edit
+         // starts. This Windows Forms Timer raises Tick on the UI thread.
+         this.labelEditTimer.Interval = SystemInformation.DoubleClickTime;
+         this.labelEditTimer.Tick += this.OnLabelEditTimerTick;
+
+         this.onEmbeddedControlLeave = this.OnLabelEditCancelRequested;
+         this.layoutChangedHandler = this.OnLabelEditLeave;
+         this.onEmbeddedRequestAccept = this.OnEmbeddedAcceptRequested;
+         this.invalidateHandler = this.OnEmbeddedCancelRequested;
+      }
+
+      // This function performs edit end action by mouse or keyboard
+      private bool FinishLabelEdit(bool focusingRequest)
+      {
+         // We just pass LabelEditDefaultAccept property as accepting flag for the callers who do not know.
+         return this.EndLabelEdit(focusingRequest, this.LabelEditDefaultAccept);
+      }
+      #endregion
+   }
+}

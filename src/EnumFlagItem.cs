@@ -1,0 +1,62 @@
+using System.ComponentModel.Design;
+
+internal sealed class EnumFlagItem
+{
+    #region Public Properties
+
+    public bool IsSingleFlag
+    {
+        // True for a power of two, and also for 0. For example, 4 & 3 == 0 gives true, while 6 & 5
+        // == 4 gives false.
+        get { return ((_value & (_value - 1)) == 0); }
+    }
+
+    public int FlagValue
+    {
+        get { return _value; }
+    }
+
+    #endregion
+
+    #region Variables
+
+    private readonly string _name;
+    private readonly int _value;
+
+    #endregion
+
+    #region Constructors
+
+    public EnumFlagItem(string name, int value)
+    {
+        var aux = name;
+        var aux2 = ResourceStrings.a(14976);
+
+        ArgumentGuard.ar(aux, aux2);
+
+        _name = name;
+        _value = value;
+    }
+
+    #endregion
+
+    #region Methods
+
+    public bool HasFlag(EnumFlagItem item)
+    {
+        var aux = ReferenceEquals(this, item);
+        var aux2 = ResourceStrings.a(14984);
+
+        ArgumentGuard.e(aux, aux2);
+
+        // Only a single-flag item can be contained in another item's value.
+        return IsSingleFlag && ((_value & item.FlagValue) == _value);
+    }
+
+    public override string ToString()
+    {
+        return _name;
+    }
+
+    #endregion
+}
