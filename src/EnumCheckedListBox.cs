@@ -34,9 +34,9 @@ internal sealed class EnumCheckedListBox
         set
         {
             var aux = value;
-            var aux2 = ResourceStrings.a(31339);
+            var aux2 = ResourceStrings.Get(31339);
 
-            ArgumentGuard.aw(aux, aux2);
+            ArgumentGuard.NotNull(aux, aux2);
 
             // The type is taken first, then the items are rebuilt, and only then checked to match
             // the value.

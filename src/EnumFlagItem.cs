@@ -30,9 +30,9 @@ internal sealed class EnumFlagItem
     public EnumFlagItem(string name, int value)
     {
         var aux = name;
-        var aux2 = ResourceStrings.a(14976);
+        var aux2 = ResourceStrings.Get(14976);
 
-        ArgumentGuard.ar(aux, aux2);
+        ArgumentGuard.NotNull(aux, aux2);
 
         _name = name;
         _value = value;
@@ -45,9 +45,9 @@ internal sealed class EnumFlagItem
     public bool HasFlag(EnumFlagItem item)
     {
         var aux = ReferenceEquals(this, item);
-        var aux2 = ResourceStrings.a(14984);
+        var aux2 = ResourceStrings.Get(14984);
 
-        ArgumentGuard.e(aux, aux2);
+        ArgumentGuard.FailIf(aux, aux2);
 
         // Only a single-flag item can be contained in another item's value.
         return IsSingleFlag && ((_value & item.FlagValue) == _value);

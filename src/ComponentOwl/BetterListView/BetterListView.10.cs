@@ -14,8 +14,8 @@ namespace ComponentOwl.BetterListView
         #region Usage
         public Rectangle GetColumnHeaderRect(int indexColumn)
         {
-            ArgumentGuard.Check(Columns.Count != 0, ResourceStrings.Get(19833));
-            ArgumentGuard.CheckRange(indexColumn, 0, Columns.Count - 1, ResourceStrings.Get(12937));
+            ArgumentGuard.Assert(Columns.Count != 0, ResourceStrings.Get(19833));
+            ArgumentGuard.Range(indexColumn, 0, Columns.Count - 1, ResourceStrings.Get(12937));
             var columnHeaderBounds = GetColumnHeaderBounds(Columns[indexColumn]);
             // An empty rectangle means no bounds are available, for example while updating.
             return columnHeaderBounds != null ? columnHeaderBounds.BoundsOuter : Rectangle.Empty;
@@ -23,7 +23,7 @@ namespace ComponentOwl.BetterListView
 
         public BetterListViewGroupBounds GetGroupBounds(BetterListViewGroup group)
         {
-            ArgumentGuard.CheckNotNull(group, ResourceStrings.Get(28251));
+            ArgumentGuard.NotNull(group, ResourceStrings.Get(28251));
             if (IsUpdating)
                 return null;
             if (!ShowGroupHeaders)
@@ -45,15 +45,15 @@ namespace ComponentOwl.BetterListView
 
         public Rectangle GetGroupRect(int indexGroup)
         {
-            ArgumentGuard.Check(Groups.Count != 0, ResourceStrings.Get(12925));
-            ArgumentGuard.CheckRange(indexGroup, 0, Groups.Count - 1, ResourceStrings.Get(12911));
+            ArgumentGuard.Assert(Groups.Count != 0, ResourceStrings.Get(12925));
+            ArgumentGuard.Range(indexGroup, 0, Groups.Count - 1, ResourceStrings.Get(12911));
             var groupBounds = GetGroupBounds(Groups[indexGroup]);
             return groupBounds != null ? groupBounds.BoundsOuter : Rectangle.Empty;
         }
 
         public BetterListViewItemBounds GetItemBounds(BetterListViewItem item)
         {
-            ArgumentGuard.CheckNotNull(item, ResourceStrings.Get(31407));
+            ArgumentGuard.NotNull(item, ResourceStrings.Get(31407));
             if (IsUpdating)
                 return null;
             if (!ShowItems)
@@ -80,16 +80,16 @@ namespace ComponentOwl.BetterListView
 
         public Rectangle GetItemRect(int indexItem)
         {
-            ArgumentGuard.Check(Items.Count != 0, ResourceStrings.Get(20100));
-            ArgumentGuard.CheckRange(indexItem, 0, Items.Count - 1, ResourceStrings.Get(12882));
+            ArgumentGuard.Assert(Items.Count != 0, ResourceStrings.Get(20100));
+            ArgumentGuard.Range(indexItem, 0, Items.Count - 1, ResourceStrings.Get(12882));
             var itemBounds = GetItemBounds(Items[indexItem]);
             // The extended outer bounds are used here, so the rectangle covers the whole item.
             return itemBounds != null ? itemBounds.BoundsOuterExtended : Rectangle.Empty;
         }
         public Rectangle GetItemRect(int indexItem, BetterListViewItemBoundsPortion itemBoundsPortion)
         {
-            ArgumentGuard.Check(Items.Count != 0, ResourceStrings.Get(20100));
-            ArgumentGuard.CheckRange(indexItem, 0, Items.Count - 1, ResourceStrings.Get(12882));
+            ArgumentGuard.Assert(Items.Count != 0, ResourceStrings.Get(20100));
+            ArgumentGuard.Range(indexItem, 0, Items.Count - 1, ResourceStrings.Get(12882));
             var itemBounds = GetItemBounds(Items[indexItem]);
             if (itemBounds == null)
                 return Rectangle.Empty;
@@ -117,7 +117,7 @@ namespace ComponentOwl.BetterListView
         }
         public BetterListViewSubItemBounds GetSubItemBounds(BetterListViewSubItem subItem)
         {
-            ArgumentGuard.CheckNotNull(subItem, ResourceStrings.Get(27693));
+            ArgumentGuard.NotNull(subItem, ResourceStrings.Get(27693));
             if (IsUpdating)
                 return null;
             if (!ShowItems)
@@ -134,10 +134,10 @@ namespace ComponentOwl.BetterListView
         }
         public Rectangle GetSubItemRect(int indexItem, int indexColumn)
         {
-            ArgumentGuard.Check(Items.Count != 0, ResourceStrings.Get(20100));
-            ArgumentGuard.CheckRange(indexItem, 0, Items.Count - 1, ResourceStrings.Get(12882));
-            ArgumentGuard.Check(Columns.Count != 0, ResourceStrings.Get(19833));
-            ArgumentGuard.CheckRange(indexColumn, 0, Columns.Count - 1, ResourceStrings.Get(12937));
+            ArgumentGuard.Assert(Items.Count != 0, ResourceStrings.Get(20100));
+            ArgumentGuard.Range(indexItem, 0, Items.Count - 1, ResourceStrings.Get(12882));
+            ArgumentGuard.Assert(Columns.Count != 0, ResourceStrings.Get(19833));
+            ArgumentGuard.Range(indexColumn, 0, Columns.Count - 1, ResourceStrings.Get(12937));
             var itemBounds = GetSubItemBounds(Items[indexItem].SubItems[indexColumn]);
             return itemBounds != null ? itemBounds.BoundsOuter : Rectangle.Empty;
         }

@@ -315,7 +315,7 @@ namespace ComponentOwl.BetterListView
       {
         // Zero and negative heights are rejected before the equality check, so an invalid value is
         // refused even if it matches the current one.
-        ArgumentGuard.Require(value > 0, ResourceStrings.Get(26552));
+        ArgumentGuard.IsTrue(value > 0, ResourceStrings.Get(26552));
         if (this.horizontalScrollBarHeight == value)
           return;
 
@@ -338,7 +338,7 @@ namespace ComponentOwl.BetterListView
       {
         // This accepts exactly value >= -1. Here -1 means the default indent, 0 means no indent,
         // and -2 or lower is rejected.
-        ArgumentGuard.Require(value == -1 || value >= 0, ResourceStrings.Get(12833));
+        ArgumentGuard.IsTrue(value == -1 || value >= 0, ResourceStrings.Get(12833));
         if (this.columnResizeIndex == value)
           return;
 
@@ -521,7 +521,7 @@ namespace ComponentOwl.BetterListView
       set
       {
         // The same rule applies as for HScrollBarHeight: a width of zero or less is rejected.
-        ArgumentGuard.Require(value > 0, ResourceStrings.Get(26552));
+        ArgumentGuard.IsTrue(value > 0, ResourceStrings.Get(26552));
         if (this.verticalScrollBarWidth == value)
           return;
 
@@ -994,7 +994,7 @@ namespace ComponentOwl.BetterListView
       {
         // Zero is allowed and means no delay. Negative values are rejected and the stored value is
         // unchanged.
-        ArgumentGuard.Require(value >= 0, ResourceStrings.Get(26549));
+        ArgumentGuard.IsTrue(value >= 0, ResourceStrings.Get(26549));
         this.autoSortDelay = value;
       }
     }

@@ -244,7 +244,7 @@ namespace ComponentOwl.BetterListView
 		/// <param name="filename">The file name and path to load the content from.</param>
 		public void LoadContentBinary(string filename)
 		{
-			ArgumentGuard.aa(filename, ResourceStrings.a(29921));
+			ArgumentGuard.NotNull(filename, ResourceStrings.Get(29921));
 
 			using (FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
 			{
@@ -256,8 +256,8 @@ namespace ComponentOwl.BetterListView
 		/// <param name="stream"><see cref="Stream"/> to load the content from.</param>
 		public void LoadContentBinary(Stream stream)
 		{
-			ArgumentGuard.aw(stream, ResourceStrings.a(13427));
-			ArgumentGuard.g(stream.CanRead, ResourceStrings.a(13434));
+			ArgumentGuard.NotNull(stream, ResourceStrings.Get(13427));
+			ArgumentGuard.IsTrue(stream.CanRead, ResourceStrings.Get(13434));
 
 			ApplyContent((BetterListViewContent)new BinaryFormatter().Deserialize(stream));
 		}
@@ -266,7 +266,7 @@ namespace ComponentOwl.BetterListView
 		/// <param name="filename">The file name and path to save the content to.</param>
 		public void SaveContentBinary(string filename)
 		{
-			ArgumentGuard.z(filename, ResourceStrings.a(29921));
+			ArgumentGuard.NotNull(filename, ResourceStrings.Get(29921));
 
 			using (FileStream stream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None))
 			{
@@ -278,8 +278,8 @@ namespace ComponentOwl.BetterListView
 		/// <param name="stream"><see cref="Stream"/> to save the content to.</param>
 		public void SaveContentBinary(Stream stream)
 		{
-			ArgumentGuard.aw(stream, ResourceStrings.a(13427));
-			ArgumentGuard.g(stream.CanWrite, ResourceStrings.a(13417));
+			ArgumentGuard.NotNull(stream, ResourceStrings.Get(13427));
+			ArgumentGuard.IsTrue(stream.CanWrite, ResourceStrings.Get(13417));
 
 			new BinaryFormatter().Serialize(stream, CreateContent());
 		}
@@ -288,7 +288,7 @@ namespace ComponentOwl.BetterListView
 		/// <param name="filename">File name and path to load the content from.</param>
 		public void LoadContentXml(string filename)
 		{
-			ArgumentGuard.aa(filename, ResourceStrings.a(29921));
+			ArgumentGuard.NotNull(filename, ResourceStrings.Get(29921));
 
 			using (XmlTextReader reader = new XmlTextReader(filename))
 			{
@@ -303,7 +303,7 @@ namespace ComponentOwl.BetterListView
 		/// <param name="reader"><see cref="XmlReader"/> to load the content from.</param>
 		public void LoadContentXml(XmlReader reader)
 		{
-			ArgumentGuard.aw(reader, ResourceStrings.a(31591));
+			ArgumentGuard.NotNull(reader, ResourceStrings.Get(31591));
 
 			ApplyContent((BetterListViewContent)new XmlSerializer(typeof(BetterListViewContent)).Deserialize(reader));
 		}
@@ -312,7 +312,7 @@ namespace ComponentOwl.BetterListView
 		/// <param name="filename">The file name and path to save the content to.</param>
 		public void SaveContentXml(string filename)
 		{
-			ArgumentGuard.z(filename, ResourceStrings.a(29921));
+			ArgumentGuard.NotNull(filename, ResourceStrings.Get(29921));
 
 			using (XmlTextWriter writer = new XmlTextWriter(filename, Encoding.UTF8))
 			{
@@ -326,7 +326,7 @@ namespace ComponentOwl.BetterListView
 		/// <param name="writer"><see cref="XmlWriter"/> to save the content to.</param>
 		public void SaveContentXml(XmlWriter writer)
 		{
-			ArgumentGuard.aw(writer, ResourceStrings.a(31526));
+			ArgumentGuard.NotNull(writer, ResourceStrings.Get(31526));
 
 			new XmlSerializer(typeof(BetterListViewContent)).Serialize(writer, CreateContent());
 		}

@@ -561,7 +561,7 @@ namespace ComponentOwl.BetterListView
             if (value.Length < MaximumToolTipTextLength)
                 return value;
 
-            return value.Substring(0, MaximumToolTipTextLength - 1) + ResourceStrings.a(14980);
+            return value.Substring(0, MaximumToolTipTextLength - 1) + ResourceStrings.Get(14980);
         }
         #endregion
     }

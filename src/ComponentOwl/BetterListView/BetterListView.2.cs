@@ -29,8 +29,8 @@ namespace ComponentOwl.BetterListView
 
 			// These checks run after marshalling, so with a cross-thread call they throw on the UI
 			// thread, not in the caller.
-			ArgumentGuard.ThrowIfNull(collection, ResourceStrings.Get(20223));
-			ArgumentGuard.ThrowIfNull(changeInfo, ResourceStrings.Get(26861));
+			ArgumentGuard.NotNull(collection, ResourceStrings.Get(20223));
+			ArgumentGuard.NotNull(changeInfo, ResourceStrings.Get(26861));
 
 			// Copy data into local variables, so there is no need to call properties repeatedly.
 			var _focusedElement_ = CurrentFocus;
@@ -435,7 +435,7 @@ namespace ComponentOwl.BetterListView
 
 			// The default group is not contained in any collection.
 			if (!ReferenceEquals(element, defaultGroup))
-				ArgumentGuard.ThrowIfNull(collection, ResourceStrings.Get(20223));
+				ArgumentGuard.NotNull(collection, ResourceStrings.Get(20223));
 
 			// Copy data into local variables, so there is no need to call properties repeatedly.
 			var _focusedElement_ = CurrentFocus;
@@ -983,7 +983,7 @@ namespace ComponentOwl.BetterListView
 		internal override void OnLayoutPropertyChanged(BetterListViewLayoutBase layout, LayoutPropertyKind layoutPropertyType)
 		{
 			// The layout is required. The cast below decides which set of elements is reset.
-			ArgumentGuard.ThrowIfNull(layout, ResourceStrings.Get(26574));
+			ArgumentGuard.NotNull(layout, ResourceStrings.Get(26574));
 
 			BetterListViewLayoutColumns _columns_ = layout as BetterListViewLayoutColumns;
 			BetterListViewLayoutItems _items_ = layout as BetterListViewLayoutItems;

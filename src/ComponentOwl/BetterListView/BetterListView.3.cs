@@ -22,7 +22,7 @@ namespace ComponentOwl.BetterListView
       {
          ArgumentGuard.Assert(!(this.Items.Count == 0), ResourceStrings.Get(20100));
          ArgumentGuard.Range(row, 0, this.Items.Count - 1, "row");
-         if (this.Columns.Count == 0) ArgumentGuard.Expected(column, 0, "column", ResourceStrings.Get(31039));
+         if (this.Columns.Count == 0) ArgumentGuard.IsEqual(column, 0, "column", ResourceStrings.Get(31039));
          else ArgumentGuard.Range(column, 0, this.Columns.Count - 1, "column");
          if (this.currencyManager == null) return null;
          string propertyName;
@@ -56,7 +56,7 @@ namespace ComponentOwl.BetterListView
       {
          ArgumentGuard.Assert(!(this.Items.Count == 0), ResourceStrings.Get(20100));
          ArgumentGuard.Range(row, 0, this.Items.Count - 1, "row");
-         if (this.Columns.Count == 0) ArgumentGuard.Expected(column, 0, "column", ResourceStrings.Get(31039));
+         if (this.Columns.Count == 0) ArgumentGuard.IsEqual(column, 0, "column", ResourceStrings.Get(31039));
          else ArgumentGuard.Range(column, 0, this.Columns.Count - 1, "column");
          // Unlike GetCellDataValue, writing requires a bound source. The property comes from the
          // display members rather than ValueMember.
@@ -612,7 +612,7 @@ namespace ComponentOwl.BetterListView
       /// <seealso cref="BetterListViewGroup.Address"/>
       public BetterListViewGroup GetGroupFromAddress(BetterListViewAddress address)
       {
-         ArgumentGuard.Check(address, "address");
+         ArgumentGuard.NotNull(address, "address");
          return this.GetGroupByAddress(address, false);
       }
 
@@ -625,7 +625,7 @@ namespace ComponentOwl.BetterListView
       /// <seealso cref="BetterListViewItem.Address"/>
       public BetterListViewItem GetItemFromAddress(BetterListViewAddress address)
       {
-         ArgumentGuard.Check(address, "address");
+         ArgumentGuard.NotNull(address, "address");
          if (address.IsGroup) return null;
          int index;
          Stack<int> subindexes;

@@ -305,7 +305,7 @@ namespace ComponentOwl.BetterListView
 									// OnDragDropException.
 									if ( dataSource != null )
 									{
-										throw new InvalidOperationException( ResourceStrings.GetString( 12533 ) );
+										throw new InvalidOperationException( ResourceStrings.Get( 12533 ) );
 									}
 
 									foreach ( BetterListViewItemCollection ownerCollection in itemOwnership.Keys )
@@ -559,7 +559,7 @@ namespace ComponentOwl.BetterListView
 
 		private static void ShowDragDropError( Exception exception )
 		{
-			MessageBox.Show( exception.ToString( ), ResourceStrings.GetString( 12408 ), MessageBoxButtons.OK, MessageBoxIcon.Hand );
+			MessageBox.Show( exception.ToString( ), ResourceStrings.Get( 12408 ), MessageBoxButtons.OK, MessageBoxIcon.Hand );
 		}
 
 		/// <summary>
@@ -670,7 +670,7 @@ namespace ComponentOwl.BetterListView
 					}
 				default:
 					// An unknown drag type is an error.
-					throw new ApplicationException( String.Format( ResourceStrings.GetString( 12360 ), SelectionState.DragControllerState.DragType ) );
+					throw new ApplicationException( String.Format( ResourceStrings.Get( 12360 ), SelectionState.DragControllerState.DragType ) );
 			}
 		}
 

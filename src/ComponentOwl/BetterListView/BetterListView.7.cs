@@ -859,7 +859,7 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		private void ConfigureComponent()
 		{
-			defaultGroup = new BetterListViewGroup(null, ResourceStrings.GetString(21116), TextAlignmentHorizontal.Left, this);
+			defaultGroup = new BetterListViewGroup(null, ResourceStrings.Get(21116), TextAlignmentHorizontal.Left, this);
 
 			try
 			{

@@ -69,7 +69,7 @@ namespace ComponentOwl.BetterListView
             // The column count is checked first, so an empty control gets its own message instead
             // of a range check against an upper bound of -1.
             ArgumentGuard.Assert(Columns.Count != 0, ResourceStrings.Get(12786));
-            ArgumentGuard.CheckRange(columnIndex, 0, Columns.Count - 1, ResourceStrings.Get(27860));
+            ArgumentGuard.Range(columnIndex, 0, Columns.Count - 1, ResourceStrings.Get(27860));
 
             // This keeps the column's current direction: only a descending column stays
             // descending, and an unsorted column sorts ascending.
@@ -87,7 +87,7 @@ namespace ComponentOwl.BetterListView
         {
             ArgumentGuard.Assert(Columns.Count != 0, ResourceStrings.Get(12786));
 
-            ArgumentGuard.CheckRange(columnIndex, 0, Columns.Count - 1, ResourceStrings.Get(27860));
+            ArgumentGuard.Range(columnIndex, 0, Columns.Count - 1, ResourceStrings.Get(27860));
             ApplySort(columnIndex, BetterListViewSortOptions.None, ascendingOrder);
             RefreshView();
         }
@@ -310,7 +310,7 @@ namespace ComponentOwl.BetterListView
         private void ToggleSortColumn(int columnIndex, BetterListViewSortOptions options)
         {
             ArgumentGuard.Assert(Columns.Count != 0, ResourceStrings.Get(12786));
-            ArgumentGuard.CheckRange(columnIndex, 0, Columns.Count - 1, ResourceStrings.Get(27860));
+            ArgumentGuard.Range(columnIndex, 0, Columns.Count - 1, ResourceStrings.Get(27860));
 
             // This toggles the column: a column now sorted ascending becomes descending, and any
             // other order, including unsorted, becomes ascending. Sort(int) differs by keeping the

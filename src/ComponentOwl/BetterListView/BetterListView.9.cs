@@ -395,11 +395,11 @@ namespace ComponentOwl.BetterListView
          {
             // With the sub-item flag set, the target must be an item whose b is not -1; otherwise
             // an item or a group is accepted.
-            ArgumentGuard.g(focusedElement.a is BetterListViewItem && focusedElement.b != -1, ResourceStrings.a(12646));
+            ArgumentGuard.IsTrue(focusedElement.a is BetterListViewItem && focusedElement.b != -1, ResourceStrings.Get(12646));
          }
          else
          {
-            ArgumentGuard.g(focusedElement.a is BetterListViewItem || focusedElement.a is BetterListViewGroup, ResourceStrings.a(13047));
+            ArgumentGuard.IsTrue(focusedElement.a is BetterListViewItem || focusedElement.a is BetterListViewGroup, ResourceStrings.Get(13047));
          }
 
          if (keyDataOffset)
@@ -1126,7 +1126,7 @@ namespace ComponentOwl.BetterListView
       /// <include file='doc/BetterListView.xml' path='docs/docpage[@file="BetterListView.xml"]/class[@name="BetterListView"]/member[@name="M:BeginEdit(ComponentOwl.BetterListView.BetterListViewSubItem)"]/*' />
       public void BeginEdit(BetterListViewSubItem subItem)
       {
-         ArgumentGuard.aw(subItem, "subItem");
+         ArgumentGuard.NotNull(subItem, "subItem");
 
          // A sub-item outside any collection, or in a collection not attached to a control, is
          // ignored. Otherwise editing starts on its owning control, which need not be this one.

@@ -434,16 +434,16 @@ namespace ComponentOwl.BetterListView
             // is searched.
             ReadOnlyCollection<BetterListViewItem> itemsCache = (((searchSettings.Options & BetterListViewSearchOptions.SelectableItemsOnly) == BetterListViewSearchOptions.SelectableItemsOnly) ? (allItems) : (visibleItems));
 
-            ArgumentGuard.NotNull(queryString, ResourceStrings.GetString(13186));
+            ArgumentGuard.NotNull(queryString, ResourceStrings.Get(13186));
 
             // With an empty cache the only accepted startIndex is 0, and the result is then empty.
             if (itemsCache.Count != 0)
             {
-                ArgumentGuard.InRange<int>(startIndex, 0, itemsCache.Count - 1, "startIndex");
+                ArgumentGuard.Range(startIndex, 0, itemsCache.Count - 1, "startIndex");
             }
             else
             {
-                ArgumentGuard.IsEqual<int>(startIndex, 0, "startIndex", ResourceStrings.GetString(31039));
+                ArgumentGuard.IsEqual<int>(startIndex, 0, "startIndex", ResourceStrings.Get(31039));
             }
 
             // Inactive items at the start position are skipped. If only inactive items remain, the

@@ -540,17 +540,17 @@ namespace ComponentOwl.BetterListView
             // BeginUpdate, so a rejected call never pauses updates.
             ArgumentGuard.CheckFalse(DataBindColumns, ResourceStrings.Get(19884), ResourceStrings.Get(19868));
             // Checked first so that Count - 1 below is never -1.
-            ArgumentGuard.Check(Columns.Count != 0, ResourceStrings.Get(19833));
+            ArgumentGuard.Assert(Columns.Count != 0, ResourceStrings.Get(19833));
 
             // With VisibleIndices the arguments are positions among the displayed headers. They
             // are mapped to Columns indices before the common checks.
             if (visibleIndices)
             {
-                ArgumentGuard.Check(this.columnHeaders.Count != 0, ResourceStrings.Get(19796));
-                ArgumentGuard.CheckRange<int>(indexSource, 0, this.columnHeaders.Count - 1, ResourceStrings.Get(19762));
+                ArgumentGuard.Assert(this.columnHeaders.Count != 0, ResourceStrings.Get(19796));
+                ArgumentGuard.Range(indexSource, 0, this.columnHeaders.Count - 1, ResourceStrings.Get(19762));
                 // The target may equal the count, which means "after the last one". It is an
                 // insertion slot, not an element index.
-                ArgumentGuard.CheckRange<int>(indexTarget, 0, this.columnHeaders.Count, ResourceStrings.Get(19750));
+                ArgumentGuard.Range(indexTarget, 0, this.columnHeaders.Count, ResourceStrings.Get(19750));
 
                 indexSource = this.columnHeaders[indexSource].Index;
                 // A target equal to the visible count maps to Columns.Count, placing the column
@@ -558,9 +558,9 @@ namespace ComponentOwl.BetterListView
                 indexTarget = indexTarget == this.columnHeaders.Count ? Columns.Count : this.columnHeaders[indexTarget].Index;
             }
 
-            ArgumentGuard.Check(Columns.Count != 0, ResourceStrings.Get(19833));
-            ArgumentGuard.CheckRange<int>(indexSource, 0, Columns.Count - 1, ResourceStrings.Get(19762));
-            ArgumentGuard.CheckRange<int>(indexTarget, 0, Columns.Count, ResourceStrings.Get(19750));
+            ArgumentGuard.Assert(Columns.Count != 0, ResourceStrings.Get(19833));
+            ArgumentGuard.Range(indexSource, 0, Columns.Count - 1, ResourceStrings.Get(19762));
+            ArgumentGuard.Range(indexTarget, 0, Columns.Count, ResourceStrings.Get(19750));
 
             // Inserting at the column's own slot or at the slot right after it leaves the order
             // unchanged. For example, source 2 with target 3 removes at 2 and inserts back at 2.
@@ -654,8 +654,8 @@ namespace ComponentOwl.BetterListView
         {
             // The header must belong to this control, because sort state is kept by this control's
             // column indices.
-            ArgumentGuard.CheckNotNull(columnHeader, ResourceStrings.Get(27713));
-            ArgumentGuard.Check(object.ReferenceEquals(columnHeader.ListView, this), ResourceStrings.Get(19754));
+            ArgumentGuard.NotNull(columnHeader, ResourceStrings.Get(27713));
+            ArgumentGuard.IsTrue(object.ReferenceEquals(columnHeader.ListView, this), ResourceStrings.Get(19754));
 
             // Updates stay paused across the handler, the sort and the clicked event. They resume
             // in the finally block, also on the early return after cancellation.

@@ -512,9 +512,9 @@ namespace ComponentOwl.BetterListView
 
 		public void AutoResizeColumn(int columnIndex, BetterListViewColumnHeaderAutoResizeStyle columnHeaderAutoResizeStyle, int extraPadding)
 		{
-			ArgumentGuard.RequireThat(Columns.Count != 0, "There are no columns.");
-			ArgumentGuard.RequireRange(columnIndex, 0, Columns.Count - 1, "columnIndex");
-			ArgumentGuard.RequireThat(extraPadding >= 0, "The value of parameter \"extraPadding\" is not allowed to be negative.");
+			ArgumentGuard.Assert(Columns.Count != 0, "There are no columns.");
+			ArgumentGuard.Range(columnIndex, 0, Columns.Count - 1, "columnIndex");
+			ArgumentGuard.IsTrue(extraPadding >= 0, "The value of parameter \"extraPadding\" is not allowed to be negative.");
 
 			// None is a no-op, though the arguments are still checked first.
 			if (columnHeaderAutoResizeStyle == BetterListViewColumnHeaderAutoResizeStyle.None)
@@ -550,7 +550,7 @@ namespace ComponentOwl.BetterListView
 
 		public void AutoResizeColumns(BetterListViewColumnHeaderAutoResizeStyle columnHeaderAutoResizeStyle, int extraPadding)
 		{
-			ArgumentGuard.RequireThat(extraPadding >= 0, "The value of parameter \"extraPadding\" is not allowed to be negative.");
+			ArgumentGuard.IsTrue(extraPadding >= 0, "The value of parameter \"extraPadding\" is not allowed to be negative.");
 
 			if (columnHeaderAutoResizeStyle == BetterListViewColumnHeaderAutoResizeStyle.None)
 				return;
@@ -885,7 +885,7 @@ namespace ComponentOwl.BetterListView
 
 		public BetterListViewColumnHeaderBounds GetColumnHeaderBounds(BetterListViewColumnHeader columnHeader)
 		{
-			ArgumentGuard.Require(columnHeader, "columnHeader");
+			ArgumentGuard.NotNull(columnHeader, "columnHeader");
 
 			// Null while updating, with headers hidden, for a header that belongs to no list, or
 			// for one whose state is not NeedsLayout.

@@ -195,7 +195,7 @@ namespace ComponentOwl.BetterListView {
         }
 
         // Non-caught exception here means invalid control type.
-        ArgumentGuard.AssertType( embeddedControl, typeof( Control ), "Invalid type of created embedded control -- must be of instance of System.Windows.Forms.Control." );
+        ArgumentGuard.IsOfType( embeddedControl, new Type[] { typeof( Control ) }, "Invalid type of created embedded control -- must be of instance of System.Windows.Forms.Control." );
 
         // (5) Control/editor activation.
         embeddedControl.SetSize( subItem, embeddedControlPlacement );
