@@ -40,7 +40,7 @@ namespace ComponentOwl.BetterListView
             // None and Hot both collapse to Normal, so hovering alone never counts as a state
             // change here. Pressed, Sorted and the sort order still count. Whether hover repaints
             // is decided by the hot-tracking test below.
-            var columnHeaderState = (temp.ColumnHeaderState == BetterListViewColumnHeaderState.None || temp.ColumnHeaderState == BetterListViewColumnHeaderState.Hot ? BetterListViewColumnHeaderState.Normal : temp.ColumnHeaderState);
+            var columnHeaderState = (temp.ColumnHeaderState == BetterListViewColumnHeaderState.Normal || temp.ColumnHeaderState == BetterListViewColumnHeaderState.Hot ? BetterListViewColumnHeaderState.Normal : temp.ColumnHeaderState);
             stateInfoOld = new BetterListViewColumnHeaderStateInfo(columnHeaderState, temp.SortOrder);
           }
           else
@@ -51,7 +51,7 @@ namespace ComponentOwl.BetterListView
           if (columnHeaderNew != null)
           {
             BetterListViewColumnHeaderStateInfo temp = hitTestInfoNew.ColumnHeaderStateInfo;
-            var columnHeaderState = (temp.ColumnHeaderState == BetterListViewColumnHeaderState.None || temp.ColumnHeaderState == BetterListViewColumnHeaderState.Hot ? BetterListViewColumnHeaderState.Normal : temp.ColumnHeaderState);
+            var columnHeaderState = (temp.ColumnHeaderState == BetterListViewColumnHeaderState.Normal || temp.ColumnHeaderState == BetterListViewColumnHeaderState.Hot ? BetterListViewColumnHeaderState.Normal : temp.ColumnHeaderState);
             stateInfoNew = new BetterListViewColumnHeaderStateInfo(columnHeaderState, temp.SortOrder);
           }
           else
@@ -277,7 +277,7 @@ namespace ComponentOwl.BetterListView
       // Only the Rebuild check uses this copy. Every later check reads InvalidationInfo again, so
       // changes made by earlier steps in this pass are seen.
       BetterListViewInvalidationInfo invalidationInfo = InvalidationInfo;
-      if (invalidationInfo.Level == BetterListViewInvalidationLevel.Rebuild) RebuildLayout();
+      if (invalidationInfo.Level == BetterListViewInvalidationLevel.Setup) RebuildLayout();
 
       // Drop focus from an element that is no longer alive
       IBetterListViewStateElement focusedElement = CurrentFocus.Element as IBetterListViewStateElement;
@@ -451,7 +451,7 @@ namespace ComponentOwl.BetterListView
 
     /// <summary>Invalidates the area affected by the specified interaction state.</summary>
     /// <param name="container">The interaction state whose area should be refreshed.</param>
-    private void InvalidateStateArea(InteractionContext container)
+    private void InvalidateStateArea(InteractionState container)
     {
       // Empty means nothing to invalidate. The Normal state returns at the check below, and so do
       // drag or selection states whose items are all dead.
@@ -459,7 +459,7 @@ namespace ComponentOwl.BetterListView
       BetterListViewState state = container.State;
       if (state == BetterListViewState.ColumnBeforeClick)
       {
-        bounds = ((IBetterListViewLayoutElementDisplayable) container.ColumnClick.ColumnHeader).LayoutBounds.BoundsOuter;
+        bounds = ((IBetterListViewLayoutElementDisplayable) container.ColumnReorder.ColumnHeader).LayoutBounds.BoundsOuter;
       }
       else if (state == BetterListViewState.ColumnBeforeResize)
       {
@@ -476,7 +476,7 @@ namespace ComponentOwl.BetterListView
       }
       else if (state == BetterListViewState.ItemBeforeDrag || state == BetterListViewState.ItemDrag)
       {
-        foreach (BetterListViewItem itemDrag in container.Drag.Items)
+        foreach (BetterListViewItem itemDrag in container.DragControllerState.Items)
         {
           // Items that are no longer alive are left out of the union.
           if (!((IBetterListViewStateElement) itemDrag).IsAlive) continue;
@@ -488,7 +488,7 @@ namespace ComponentOwl.BetterListView
       }
       else if (state == BetterListViewState.ItemBeforeSelection || state == BetterListViewState.ItemSelection)
       {
-        foreach (object item in container.Selection.SelectedItems)
+        foreach (object item in container.DragSelection.SelectedItems)
         {
           if (!((IBetterListViewStateElement) item).IsAlive) continue;
           // Selected items use their extended outer bounds, while deselected ones use FluffBounds.
@@ -496,7 +496,7 @@ namespace ComponentOwl.BetterListView
           Rectangle itemBounds = ((IBetterListViewLayoutElementDisplayable) item).LayoutBounds.BoundsOuterExtended;
           bounds = bounds.IsEmpty ? itemBounds : Rectangle.Union(bounds, itemBounds);
         }
-        foreach (BetterListViewItem item in container.Selection.DeselectedItems)
+        foreach (BetterListViewItem item in container.DragSelection.DeselectedItems)
         {
           if (!((IBetterListViewStateElement) item).IsAlive) continue;
           Rectangle itemBounds = FluffBounds(item);
@@ -545,10 +545,10 @@ namespace ComponentOwl.BetterListView
       result.AppendLine(string.Format(" VScrollBarVisible: {0}", VScrollBarVisible));
       result.AppendLine(string.Format(" HScrollBarVisible: {0}", HScrollBarVisible));
       // A disabled range prints "null"; otherwise it prints "minimum, maximum".
-      result.AppendLine(string.Format(" VScrollBarMaximum: {0}", columnRange.Disabled ? "null" : string.Format("{0}, {1}", columnRange.Minimum, columnRange.Maximum)));
-      result.AppendLine(string.Format(" HScrollBarMaximum: {0}", groupRange.Disabled ? "null" : string.Format("{0}, {1}", groupRange.Minimum, groupRange.Maximum)));
-      result.AppendLine(string.Format(" GugScrollBarMaximum: {0}", itemRange.Disabled ? "null" : string.Format("{0}, {1}", itemRange.Minimum, itemRange.Maximum)));
-      result.AppendLine(string.Format(" VNoScrollScrollBarMaximum: {0}", itemScrollRange.Disabled ? "null" : string.Format("{0}, {1}", itemScrollRange.Minimum, itemScrollRange.Maximum)));
+      result.AppendLine(string.Format(" VScrollBarMaximum: {0}", columnRange.IsEmpty ? "null" : string.Format("{0}, {1}", columnRange.Start, columnRange.End)));
+      result.AppendLine(string.Format(" HScrollBarMaximum: {0}", groupRange.IsEmpty ? "null" : string.Format("{0}, {1}", groupRange.Start, groupRange.End)));
+      result.AppendLine(string.Format(" GugScrollBarMaximum: {0}", itemRange.IsEmpty ? "null" : string.Format("{0}, {1}", itemRange.Start, itemRange.End)));
+      result.AppendLine(string.Format(" VNoScrollScrollBarMaximum: {0}", itemScrollRange.IsEmpty ? "null" : string.Format("{0}, {1}", itemScrollRange.Start, itemScrollRange.End)));
 
       result.AppendLine(" [Visible items]");
       // Writes one line per visible item, using the item's ToString.
@@ -563,13 +563,13 @@ namespace ComponentOwl.BetterListView
       result.AppendLine("---------------------------------------------");
       result.AppendLine(string.Format(" InvalidationInfo.Level: {0}", SelectionState.State));
       result.AppendLine(string.Format(" InvalidationInfo.Region: {0}", SelectionState.Info));
-      if (!SelectionState.ColumnClick.IsEmpty)
+      if (!SelectionState.ColumnReorder.IsEmpty)
       {
         result.AppendLine();
         result.AppendLine("---------------------------------------------"); // <--- Column click
         result.AppendLine(ResourceStrings.Get(13951));
         result.AppendLine("---------------------------------------------");
-        result.AppendLine(string.Format(ResourceStrings.Get(13904), SelectionState.ColumnClick.Action));
+        result.AppendLine(string.Format(ResourceStrings.Get(13904), SelectionState.ColumnReorder.Action));
         result.AppendLine(string.Format(ResourceStrings.Get(13888), SelectionState.ColumnReorder.ColumnHeader));
       }
       if (!SelectionState.ColumnResize.IsEmpty)
@@ -604,37 +604,37 @@ namespace ComponentOwl.BetterListView
         result.AppendLine(string.Format(ResourceStrings.Get(14186), SelectionState.CheckBox.SubItem));
         result.AppendLine(string.Format(" [Items] ({0})", Environment.NewLine + SelectionState.CheckBox.Items.ToString(true)));
       }
-      if (!SelectionState.Drag.IsEmpty)
+      if (!SelectionState.DragControllerState.IsEmpty)
       {
         result.AppendLine();
         result.AppendLine("---------------------------------------------"); // <--- Drag
         result.AppendLine(" [InvalidationInfo.DragBeforeItems]");
         result.AppendLine("---------------------------------------------");
-        result.AppendLine(string.Format(" [InvalidationInfo.DragBeforeItems.StartItem] {0}", SelectionState.Drag.StartItem));
-        result.AppendLine(string.Format(" [InvalidationInfo.DragBeforeItems.Items] {0}", Environment.NewLine + SelectionState.Drag.Items.ToString(true)));
-        result.AppendLine(string.Format(" [InvalidationInfo.DragBeforeItems.BoundsStartingPosition] {0}", SelectionState.Drag.BoundsStartingPosition));
+        result.AppendLine(string.Format(" [InvalidationInfo.DragBeforeItems.StartItem] {0}", SelectionState.DragControllerState.StartItem));
+        result.AppendLine(string.Format(" [InvalidationInfo.DragBeforeItems.Items] {0}", Environment.NewLine + SelectionState.DragControllerState.Items.ToString(true)));
+        result.AppendLine(string.Format(" [InvalidationInfo.DragBeforeItems.BoundsStartingPosition] {0}", SelectionState.DragControllerState.BoundsStartingPosition));
       }
-      if (!SelectionState.Selection.IsEmpty)
+      if (!SelectionState.DragSelection.IsEmpty)
       {
         result.AppendLine();
         result.AppendLine("---------------------------------------------"); // <--- Selection
         result.AppendLine(" [InvalidationInfo.SelectBeforeItems]");
         result.AppendLine("---------------------------------------------");
-        result.AppendLine(string.Format(ResourceStrings.Get(13904), SelectionState.Selection.SelectAction));
-        result.AppendLine(string.Format(" [InvalidationInfo.SelectBeforeItems.SelectReason] {0}", SelectionState.Selection.SelectReason));
-        result.AppendLine(string.Format(" [InvalidationInfo.SelectBeforeItems.SelectedItems] {0}", Environment.NewLine + SelectionState.Selection.SelectedItems.ToString(true)));
-        result.AppendLine(string.Format(" [InvalidationInfo.SelectBeforeItems.DeselectedItems] {0}", Environment.NewLine + SelectionState.Selection.DeselectedItems.ToString(true)));
-        result.AppendLine(string.Format(" [InvalidationInfo.SelectBeforeItems.FocusedItemOld] {0}", SelectionState.Selection.FocusedItemOld));
-        result.AppendLine(string.Format(" [InvalidationInfo.SelectBeforeItems.FocusedItemNew] {0}", SelectionState.Selection.FocusedItemNew));
+        result.AppendLine(string.Format(ResourceStrings.Get(13904), SelectionState.DragSelection.SelectAction));
+        result.AppendLine(string.Format(" [InvalidationInfo.SelectBeforeItems.SelectReason] {0}", SelectionState.DragSelection.SelectReason));
+        result.AppendLine(string.Format(" [InvalidationInfo.SelectBeforeItems.SelectedItems] {0}", Environment.NewLine + SelectionState.DragSelection.SelectedItems.ToString(true)));
+        result.AppendLine(string.Format(" [InvalidationInfo.SelectBeforeItems.DeselectedItems] {0}", Environment.NewLine + SelectionState.DragSelection.DeselectedItems.ToString(true)));
+        result.AppendLine(string.Format(" [InvalidationInfo.SelectBeforeItems.FocusedItemOld] {0}", SelectionState.DragSelection.FocusedItemOld));
+        result.AppendLine(string.Format(" [InvalidationInfo.SelectBeforeItems.FocusedItemNew] {0}", SelectionState.DragSelection.FocusedItemNew));
       }
-      if (!SelectionState.Edit.IsEmpty)
+      if (!SelectionState.ItemEdit.IsEmpty)
       {
         result.AppendLine();
         result.AppendLine("---------------------------------------------"); // <--- Edit
         result.AppendLine(ResourceStrings.Get(14447));
         result.AppendLine("---------------------------------------------");
-        result.AppendLine(string.Format(ResourceStrings.Get(14186), SelectionState.Edit.SubItem));
-        result.AppendLine(string.Format(ResourceStrings.Get(14426), SelectionState.Edit.Value));
+        result.AppendLine(string.Format(ResourceStrings.Get(14186), SelectionState.ItemEdit.SubItem));
+        result.AppendLine(string.Format(ResourceStrings.Get(14426), SelectionState.ItemEdit.Value));
       }
       if (!CurrentSelection.IsEmpty)
       {
@@ -645,7 +645,7 @@ namespace ComponentOwl.BetterListView
         result.AppendLine(string.Format(" [InvalidationInfo.SelectBeforeItems.SelectedItems] {0}", Environment.NewLine + CurrentSelection.Items.ToString(true)));
         result.AppendLine(ResourceStrings.Get(14371));
         // Writes one line per selected item together with its address.
-        foreach (KeyValuePair<BetterListViewItem, BetterListViewAddress> pair in CurrentSelection.ItemAddresses)
+        foreach (KeyValuePair<BetterListViewItem, BetterListViewAddress> pair in CurrentSelection.Items)
         {
           result.AppendLine(string.Format(ResourceStrings.Get(14354), pair.Key, pair.Value));
         }
@@ -712,7 +712,7 @@ namespace ComponentOwl.BetterListView
     /// <returns>State information for the specified column header.</returns>
     private BetterListViewColumnHeaderStateInfo GetColumnHeaderState(BetterListViewColumnHeader columnHeader, BetterListViewHitTestLocations hitTestLocations)
     {
-      BetterListViewColumnHeaderStyle columnHeaderStyle = columnHeader.GetStyle(this);
+      BetterListViewColumnHeaderStyle columnHeaderStyle = columnHeader.GetEffectiveStyle(this);
 
       bool isClickable = false;
       bool isSorting = false;
@@ -743,40 +743,40 @@ namespace ComponentOwl.BetterListView
           }
           else
           {
-            columnHeaderState = isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.None;
+            columnHeaderState = isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.Normal;
           }
         }
         else if (SelectionState.State == BetterListViewState.ColumnBeforeClick &&
-                 ReferenceEquals(columnHeader, SelectionState.ColumnClick.ColumnHeader))
+                 ReferenceEquals(columnHeader, SelectionState.ColumnReorder.ColumnHeader))
         {
           // Pressed is shown only on the header being clicked, and only when that header is
           // clickable.
-          columnHeaderState = isClickable ? BetterListViewColumnHeaderState.Pressed : (isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.None);
+          columnHeaderState = isClickable ? BetterListViewColumnHeaderState.Pressed : (isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.Normal);
         }
         else if (SelectionState.State == BetterListViewState.ColumnBeforeResize &&
                  ReferenceEquals(columnHeader, SelectionState.ColumnResize.ColumnHeader))
         {
           // ColumnBeforeResize affects only the header being resized, while ColumnResize below
           // affects every header under the pointer.
-          columnHeaderState = isClickable && isHotTracking ? BetterListViewColumnHeaderState.Hot : (isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.None);
+          columnHeaderState = isClickable && isHotTracking ? BetterListViewColumnHeaderState.Hot : (isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.Normal);
         }
         else if (SelectionState.State == BetterListViewState.ColumnResize)
         {
-          columnHeaderState = isClickable && isHotTracking ? BetterListViewColumnHeaderState.Hot : (isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.None);
+          columnHeaderState = isClickable && isHotTracking ? BetterListViewColumnHeaderState.Hot : (isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.Normal);
         }
         else if (SelectionState.State == BetterListViewState.ColumnReorder)
         {
           // Reordering shows no hover or press feedback.
-          columnHeaderState = isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.None;
+          columnHeaderState = isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.Normal;
         }
         else
         {
-          columnHeaderState = isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.None;
+          columnHeaderState = isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.Normal;
         }
       }
       else
       {
-        columnHeaderState = isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.None;
+        columnHeaderState = isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.Normal;
       }
 
       // The sort order is returned even when the state is None. UpdateHitTest compares it when

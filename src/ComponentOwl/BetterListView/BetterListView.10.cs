@@ -174,14 +174,14 @@ namespace ComponentOwl.BetterListView
                         if (enhancedHitTest)
                             item = layoutItems.GetItemNear(allItems, locationRelative);
                         else
-                            item = layoutItems.GetItemAt(allItems, locationRelative, itemScrollRange.Begin, itemScrollRange.End);
+                            item = layoutItems.GetItemAt(allItems, locationRelative, itemScrollRange.Start, itemScrollRange.End);
                     }
                     else
                     {
                         if (enhancedHitTest)
                             item = layoutItems.GetItemNear(visibleItems, locationRelative);
                         else
-                            item = layoutItems.GetItemAt(visibleItems, locationRelative, itemRange.Begin, itemRange.End);
+                            item = layoutItems.GetItemAt(visibleItems, locationRelative, itemRange.Start, itemRange.End);
                         // For an item that does not allow selecting its children, the search is
                         // repeated within that item and its descendants only. The upper bound is
                         // clamped to the last valid index of visibleItems.
@@ -322,7 +322,7 @@ namespace ComponentOwl.BetterListView
                 Rectangle clientRect = ClientRectangleInner;
                 // Content starts below the column header, so the header height is added to the
                 // vertical offset.
-                return new Point(-scrollOffset.X + clientRect.Left, columnLayoutState.HeaderHeight - scrollOffset.Y + clientRect.Top);
+                return new Point(-scrollOffset.X + clientRect.Left, columnLayoutState.Height - scrollOffset.Y + clientRect.Top);
             }
         }
         internal Point ScrollOffset
@@ -333,7 +333,7 @@ namespace ComponentOwl.BetterListView
             {
                 Point scrollOffset = ScrollOffset;
                 Rectangle clientRect = ClientRectangleInner;
-                return new Point(scrollOffset.X - clientRect.Left, -columnLayoutState.HeaderHeight + scrollOffset.Y - clientRect.Top);
+                return new Point(scrollOffset.X - clientRect.Left, -columnLayoutState.Height + scrollOffset.Y - clientRect.Top);
             }
         }
         private Size GroupLayoutPadding
@@ -397,7 +397,7 @@ namespace ComponentOwl.BetterListView
                 SelectionSnapshot selection = CurrentSelection;
                 // The drag rectangle is rebuilt from the drag start to the current mouse position,
                 // so the selection follows the scrolled content even when the mouse has not moved.
-                SelectByDragRectangle(SelectionState.DragStart, PointToClient(System.Windows.Forms.Control.MousePosition), ref selection);
+                SelectByDragRectangle(SelectionState.DragSelection, PointToClient(System.Windows.Forms.Control.MousePosition), ref selection);
                 SetSelection(selection, BetterListViewSelectionChangeMode.MouseDragSelection);
             }
             Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
@@ -423,7 +423,7 @@ namespace ComponentOwl.BetterListView
                 {
                     // The column seed is clamped the same way, and a reversed range collapses to
                     // its midpoint before the visible range is searched.
-                    columnFirst = Math.Min(Math.Max(columnRange.Begin, 0), columnHeaders.Count - 1);
+                    columnFirst = Math.Min(Math.Max(columnRange.Start, 0), columnHeaders.Count - 1);
                     columnLast = Math.Min(Math.Max(columnRange.End, 0), columnHeaders.Count - 1);
                     if (columnFirst > columnLast)
                     {
@@ -449,12 +449,12 @@ namespace ComponentOwl.BetterListView
                 {
                     // The previous range only seeds the search and is clamped to the current
                     // count. A range of 40..55 with 50 items becomes 40..49.
-                    itemFirst = Math.Min(Math.Max(itemRange.Begin, 0), visibleItems.Count - 1);
+                    itemFirst = Math.Min(Math.Max(itemRange.Start, 0), visibleItems.Count - 1);
                     itemLast = Math.Min(Math.Max(itemRange.End, 0), visibleItems.Count - 1);
                     // Items from the previous range are hidden first; those still in view are
                     // moved back to Display below. When first > last the loop body never runs.
                     for (int indexItem = itemFirst; indexItem <= itemLast; indexItem++)
-                        ((IBetterListViewStateElement)visibleItems[indexItem]).ChangeState(BetterListViewElementState.Hide);
+                        ((IBetterListViewStateElement)visibleItems[indexItem]).SetState(BetterListViewElementState.Hide);
                     if (itemFirst > itemLast)
                     {
                         // A reversed range collapses to its midpoint, so 10..6 becomes 8..8.
@@ -473,7 +473,7 @@ namespace ComponentOwl.BetterListView
                     int selectableMin = int.MaxValue;
                     int selectableMax = int.MinValue;
                     bool selectableFound = false;
-                    for (int indexItem = itemRange.Begin; indexItem <= itemRange.End; indexItem++)
+                    for (int indexItem = itemRange.Start; indexItem <= itemRange.End; indexItem++)
                     {
                         BetterListViewItem item = visibleItems[indexItem];
                         // Items are measured only once they fall in the visible range, so
@@ -482,10 +482,10 @@ namespace ComponentOwl.BetterListView
                         {
                             bool showCheckBox = item.CheckBoxAppearance != BetterListViewCheckBoxAppearance.Hide;
                             layoutItems.MeasureItem(item, graphics, imageList, columnHeaders, FullRowSelect, expandButtonsEnabled && ShowItemExpandButtons, ShowItemExpandButtons && item.AllowShowExpandButton && item.ChildItems.Count != 0, CheckBoxesVisible && (CheckBoxesAlign || showCheckBox), CheckBoxesVisible && showCheckBox, GroupLayoutPadding, itemLayout, levelOffsets);
-                            ((IBetterListViewStateElement)item).ChangeState(BetterListViewElementState.Measure);
+                            ((IBetterListViewStateElement)item).SetState(BetterListViewElementState.Measure);
                         }
                         if (((IBetterListViewStateElement)item).State == ElementState.NeedsLayout)
-                            ((IBetterListViewStateElement)item).ChangeState(BetterListViewElementState.Display);
+                            ((IBetterListViewStateElement)item).SetState(BetterListViewElementState.Display);
                         if (item.IsSelectable)
                         {
                             int selectionIndex = ((IBetterListViewLayoutElementSelectable)item).SelectionIndex;
@@ -518,12 +518,12 @@ namespace ComponentOwl.BetterListView
                 }
                 else
                 {
-                    groupFirst = Math.Min(Math.Max(groupRange.Begin, 0), groups.Count - 1);
+                    groupFirst = Math.Min(Math.Max(groupRange.Start, 0), groups.Count - 1);
                     groupLast = Math.Min(Math.Max(groupRange.End, 0), groups.Count - 1);
                     // Groups in the previous range are hidden first, as items are; those still in
                     // view go back to Display below.
                     for (int indexGroup = groupFirst; indexGroup <= groupLast; indexGroup++)
-                        ((IBetterListViewStateElement)groups[indexGroup]).ChangeState(BetterListViewElementState.Hide);
+                        ((IBetterListViewStateElement)groups[indexGroup]).SetState(BetterListViewElementState.Hide);
                     if (groupFirst > groupLast)
                     {
                         int groupMiddle = (groupFirst + groupLast) >> 1;
@@ -535,11 +535,11 @@ namespace ComponentOwl.BetterListView
                 groupRange = LayoutGroupsCurrent.GetVisibleRange(groups, BoundsContent, ContentOffset, groupFirst, groupLast);
                 if (!groupRange.IsEmpty)
                 {
-                    for (int indexGroup = groupRange.Begin; indexGroup <= groupRange.End; indexGroup++)
+                    for (int indexGroup = groupRange.Start; indexGroup <= groupRange.End; indexGroup++)
                     {
                         BetterListViewGroup group = groups[indexGroup];
                         if (((IBetterListViewStateElement)group).State == ElementState.NeedsLayout)
-                            ((IBetterListViewStateElement)group).ChangeState(BetterListViewElementState.Display);
+                            ((IBetterListViewStateElement)group).SetState(BetterListViewElementState.Display);
                     }
                 }
             }

@@ -215,7 +215,7 @@ namespace ComponentOwl.BetterListView
 				// box layout.
 				foreach (BetterListViewItem item in this)
 				{
-					((IBetterListViewStateElement)item).Clear(BetterListViewElementState.ClearDirty);
+					((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 				}
 
 				this.Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
@@ -250,7 +250,7 @@ namespace ComponentOwl.BetterListView
 
 				foreach (BetterListViewItem item in this)
 				{
-					((IBetterListViewStateElement)item).Clear(BetterListViewElementState.ClearDirty);
+					((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 				}
 
 				this.Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
@@ -397,7 +397,7 @@ namespace ComponentOwl.BetterListView
 				return;
 			}
 
-			if (SelectionState.a == BetterListViewState.ColumnBeforeResize)
+			if (SelectionState.State == BetterListViewState.ColumnBeforeResize)
 			{
 				if ((downInfo.Locations & BetterListViewHitTestLocations.ColumnHeaderBorder) == BetterListViewHitTestLocations.ColumnHeaderBorder)
 				{
@@ -408,11 +408,11 @@ namespace ComponentOwl.BetterListView
 						if (this.Items.Count != 0)
 						{
 							// The double-click must fall within SystemInformation.DoubleClickSize
-							// of SelectionState.d.a. For example, with a 4-pixel width and a
+							// of SelectionState.ColumnResize.StartLocation. For example, with a 4-pixel width and a
 							// stored X of 100, X from 96 to 104 is accepted.
-							if (Math.Abs(ev.X - SelectionState.d.a.X) <= SystemInformation.DoubleClickSize.Width)
+							if (Math.Abs(ev.X - SelectionState.ColumnResize.StartLocation.X) <= SystemInformation.DoubleClickSize.Width)
 							{
-								if (Math.Abs(ev.Y - SelectionState.d.a.Y) <= SystemInformation.DoubleClickSize.Height)
+								if (Math.Abs(ev.Y - SelectionState.ColumnResize.StartLocation.Y) <= SystemInformation.DoubleClickSize.Height)
 								{
 									Dictionary<BetterListViewColumnHeader, BetterListViewColumnHeaderAutoResizeStyle> resizeColumns = new Dictionary<BetterListViewColumnHeader, BetterListViewColumnHeaderAutoResizeStyle>();
 									resizeColumns.Add(downInfo.ColumnHeader, BetterListViewColumnHeaderAutoResizeStyle.HeaderSize | BetterListViewColumnHeaderAutoResizeStyle.ColumnContent);
@@ -425,7 +425,7 @@ namespace ComponentOwl.BetterListView
 				}
 			}
 
-			if (SelectionState.a == BetterListViewState.ItemBeforeDrag || SelectionState.a == BetterListViewState.ItemBeforeLabelEdit || SelectionState.a == BetterListViewState.ItemBeforeSelection || SelectionState.a == BetterListViewState.ItemSelection)
+			if (SelectionState.State == BetterListViewState.ItemBeforeDrag || SelectionState.State == BetterListViewState.ItemBeforeLabelEdit || SelectionState.State == BetterListViewState.ItemBeforeSelection || SelectionState.State == BetterListViewState.ItemSelection)
 			{
 				if ((downInfo.Locations & BetterListViewHitTestLocations.ItemSelection) == BetterListViewHitTestLocations.ItemSelection)
 				{
@@ -433,13 +433,13 @@ namespace ComponentOwl.BetterListView
 					// activates on release in OnMouseUp.
 					if (this.Activation == ItemActivation.Standard || this.Activation == ItemActivation.TwoClick)
 					{
-						if (Math.Abs(ev.X - SelectionState.h.a.X) <= SystemInformation.DoubleClickSize.Width)
+						if (Math.Abs(ev.X - SelectionState.DragSelection.StartLocation.X) <= SystemInformation.DoubleClickSize.Width)
 						{
-							if (Math.Abs(ev.Y - SelectionState.h.a.Y) <= SystemInformation.DoubleClickSize.Height)
+							if (Math.Abs(ev.Y - SelectionState.DragSelection.StartLocation.Y) <= SystemInformation.DoubleClickSize.Height)
 							{
 								BetterListViewItemActivateEventArgs args = new BetterListViewItemActivateEventArgs(downInfo.ItemSelection, BetterListViewItemActivationSource.Mouse);
 
-								state.a = BetterListViewState.Normal;
+								state.State = BetterListViewState.Normal;
 								this.SetSelectionState(state);
 
 								this.OnItemActivate(args);
@@ -453,7 +453,7 @@ namespace ComponentOwl.BetterListView
 			// column headers outside it never reach handlers.
 			if ((downInfo.Locations & BetterListViewHitTestLocations.ContentArea) == BetterListViewHitTestLocations.ContentArea)
 			{
-				state.a = BetterListViewState.Normal;
+				state.State = BetterListViewState.Normal;
 
 				this.SetSelectionState(state);
 
@@ -475,18 +475,18 @@ namespace ComponentOwl.BetterListView
 
 			// When capture is lost during a drag selection, the selection change is still
 			// reported.
-			if (state.a == BetterListViewState.ItemSelection)
+			if (state.State == BetterListViewState.ItemSelection)
 			{
-				this.RaiseSelectedItemsChanged(SelectionState.h.d);
+				this.RaiseSelectedItemsChanged(SelectionState.DragSelection.InitialItems);
 			}
 
 			// Losing capture keeps item drag and label edit states, and any other state returns to
 			// Normal.
-			if (SelectionState.a != BetterListViewState.ItemDrag && SelectionState.a != BetterListViewState.LabelEditInit && SelectionState.a != BetterListViewState.LabelEdit)
+			if (SelectionState.State != BetterListViewState.ItemDrag && SelectionState.State != BetterListViewState.LabelEditInit && SelectionState.State != BetterListViewState.LabelEdit)
 			{
 				InteractionState newState = SelectionState;
 
-				newState.a = BetterListViewState.Normal;
+				newState.State = BetterListViewState.Normal;
 
 				this.SetSelectionState(newState);
 			}
@@ -532,7 +532,7 @@ namespace ComponentOwl.BetterListView
 				#endregion
 
 				#region ContextMenuStrip (ContentArea)
-				if (state.a == BetterListViewState.Normal)
+				if (state.State == BetterListViewState.Normal)
 				{
 					if (this.ColumnsArea.Contains(e.Location) && e.Button == MouseButtons.Right && this.ContextMenuStripColumns != null)
 					{
@@ -540,26 +540,26 @@ namespace ComponentOwl.BetterListView
 					}
 					else if (this.BoundsContent.Contains(e.Location) && e.Button == MouseButtons.Right && this.ContextMenuStrip != null)
 					{
-						selection = new SelectionSnapshot(new BetterListViewGroup[0], new BetterListViewItem[0], selection.c);
+						selection = new SelectionSnapshot(new BetterListViewGroup[0], new BetterListViewItem[0], selection.Anchor);
 
 						contextMenu = this.ContextMenuStrip;
 					}
 				}
 				#endregion
 				#region ColumnBeforeClick
-				if (state.a == BetterListViewState.ColumnBeforeClick)
+				if (state.State == BetterListViewState.ColumnBeforeClick)
 				{
 					// The column action runs only when the release lands on the same header as
-					// state.c.b. Releasing elsewhere only redraws the header.
-					if (ReferenceEquals(info.ColumnHeader, state.c.b))
+					// state.ColumnReorder.ColumnHeader. Releasing elsewhere only redraws the header.
+					if (ReferenceEquals(info.ColumnHeader, state.ColumnReorder.ColumnHeader))
 					{
-						BetterListViewColumnHeaderStyle style = info.ColumnHeader.GetEffectiveColumnHeaderStyle(this);
+						BetterListViewColumnHeaderStyle style = info.ColumnHeader.GetEffectiveStyle(this);
 
 						if (style == BetterListViewColumnHeaderStyle.Clickable || style == BetterListViewColumnHeaderStyle.Sortable || style == BetterListViewColumnHeaderStyle.Unsortable)
 						{
 							// A middle-button release passes true to DoDefaultAction, and left or
 							// right passes false.
-							this.DoDefaultAction(state.c.b, e.Button == MouseButtons.Middle);
+							this.DoDefaultAction(state.ColumnReorder.ColumnHeader, e.Button == MouseButtons.Middle);
 						}
 						else
 						{
@@ -574,7 +574,7 @@ namespace ComponentOwl.BetterListView
 				}
 				#endregion
 				#region ColumnResize
-				if (state.a == BetterListViewState.ColumnResize)
+				if (state.State == BetterListViewState.ColumnResize)
 				{
 					try
 					{
@@ -582,13 +582,13 @@ namespace ComponentOwl.BetterListView
 						// is restored even if SetWidth or an event handler throws.
 						this.BeginUpdate();
 
-						ColumnResizeState resizeState = state.d;
+						ColumnResizeState resizeState = state.ColumnResize;
 
-						// When resizeState.e is set the width is not applied here, but
+						// When resizeState.Resized is set the width is not applied here, but
 						// ColumnWidthChanged is still raised below.
-						if (!resizeState.e)
+						if (!resizeState.Resized)
 						{
-							resizeState.b.SetWidth(resizeState.d, BetterListViewColumnWidthChangeSource.ResizeMouse, false);
+							resizeState.ColumnHeader.SetWidth(resizeState.Width, BetterListViewColumnWidthChangeSource.ResizeMouse, false);
 
 							// Only the Details view clears item dirty state and re-measures after
 							// a width change; other views just redraw.
@@ -596,7 +596,7 @@ namespace ComponentOwl.BetterListView
 							{
 								foreach (BetterListViewItem item in this)
 								{
-									((IBetterListViewStateElement)item).Clear(BetterListViewElementState.ClearDirty);
+									((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 								}
 
 								this.Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
@@ -607,7 +607,7 @@ namespace ComponentOwl.BetterListView
 							}
 						}
 
-						OnColumnWidthChanged(new BetterListViewColumnWidthChangedEventArgs(state.d.b, BetterListViewColumnWidthChangeSource.ResizeMouse));
+						OnColumnWidthChanged(new BetterListViewColumnWidthChangedEventArgs(state.ColumnResize.ColumnHeader, BetterListViewColumnWidthChangeSource.ResizeMouse));
 					}
 					finally
                     {
@@ -616,11 +616,11 @@ namespace ComponentOwl.BetterListView
 				}
 				#endregion
 				#region ColumnReorder
-				if (state.a == BetterListViewState.ColumnReorder)
+				if (state.State == BetterListViewState.ColumnReorder)
 				{
-					ColumnReorderState reorderState = state.e;
+					ColumnReorderState reorderState = state.ColumnReorder;
 					Rectangle boundsColumns = this.ColumnsArea;
-					BetterListViewColumnHeader activeColumnHeader = reorderState.d;
+					BetterListViewColumnHeader activeColumnHeader = reorderState.ColumnHeader;
 					BetterListViewColumnHeaderBounds columnHeaderBounds = (BetterListViewColumnHeaderBounds)((IBetterListViewLayoutElementDisplayable)activeColumnHeader).LayoutBounds;
 					Point origin = this.ItemsOrigin;
 					BetterListViewColumnHeader hintColumnHeader;
@@ -630,7 +630,7 @@ namespace ComponentOwl.BetterListView
 					// columnLayoutState.b - 1] and Y is pinned to the dragged header's row, so a
 					// release outside the header strip still finds a header. For example, with
 					// Left 0 and b 300, X -20 becomes 0 and X 500 becomes 299.
-					this.GetColumnHeaderAt(new Point(Math.Min(Math.Max(e.X, boundsColumns.Left), boundsColumns.Left + this.columnLayoutState.b - 1), columnHeaderBounds.BoundsOuter.Top + origin.Y), out hintColumnHeader, out hintPart);
+					this.GetColumnHeaderAt(new Point(Math.Min(Math.Max(e.X, boundsColumns.Left), boundsColumns.Left + this.columnLayoutState.Width - 1), columnHeaderBounds.BoundsOuter.Top + origin.Y), out hintColumnHeader, out hintPart);
 
 					if (hintColumnHeader != null)
 					{
@@ -640,7 +640,7 @@ namespace ComponentOwl.BetterListView
 						{
 							this.BeginUpdate();
 
-							int indexOld = reorderState.d.Index;
+							int indexOld = reorderState.ColumnHeader.Index;
 							// Dropping on the right part of a header inserts after it. For
 							// example, hint index 2 with HitPart.Right gives indexNew 3, and the
 							// left part gives 2.
@@ -674,13 +674,13 @@ namespace ComponentOwl.BetterListView
 					// The reorder state is disposed and reset even when no header was hit, so a
 					// new reorder always starts from Empty.
 					reorderState.Dispose();
-					state.e = ColumnReorderState.Empty;
+					state.ColumnReorder = ColumnReorderState.Empty;
 
 					this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
 				}
 				#endregion
 				#region GroupBeforeExpand
-				if (state.a == BetterListViewState.GroupBeforeExpand && (info.Locations & BetterListViewHitTestLocations.GroupExpandButton) == BetterListViewHitTestLocations.GroupExpandButton)
+				if (state.State == BetterListViewState.GroupBeforeExpand && (info.Locations & BetterListViewHitTestLocations.GroupExpandButton) == BetterListViewHitTestLocations.GroupExpandButton)
 				{
 					try
 					{
@@ -698,7 +698,7 @@ namespace ComponentOwl.BetterListView
 				#endregion
 				// Group selection requires the release on the same group as the stored
 				// hitTestInfo.
-				if (state.a == BetterListViewState.GroupBeforeSelection && (info.Locations & BetterListViewHitTestLocations.Group) == BetterListViewHitTestLocations.Group && ReferenceEquals(info.Group, hitTestInfo.Group))
+				if (state.State == BetterListViewState.GroupBeforeSelection && (info.Locations & BetterListViewHitTestLocations.Group) == BetterListViewHitTestLocations.Group && ReferenceEquals(info.Group, hitTestInfo.Group))
 				{
 					selectMode = BetterListViewSelectionChangeMode.MouseButton;
 
@@ -707,11 +707,11 @@ namespace ComponentOwl.BetterListView
 					// With MouseFocus alone, the focus target moves and the selection stays.
 					if ((this.GroupHeaderBehavior & BetterListViewGroupHeaderBehavior.MouseSelect) == BetterListViewGroupHeaderBehavior.MouseSelect)
 					{
-						SelectionFlags flags = SelectionFlags.Select;
+						SelectionFlags flags = SelectionFlags.ResetSearch;
 
 						if ((this.GroupHeaderBehavior & BetterListViewGroupHeaderBehavior.MouseFocus) == BetterListViewGroupHeaderBehavior.MouseFocus)
 						{
-							flags |= SelectionFlags.Focus;
+							flags |= SelectionFlags.UpdateFocus;
 						}
 
 						this.UpdateSelection(info.Group, (Control.ModifierKeys & Keys.Control) == Keys.Control, (Control.ModifierKeys & Keys.Shift) == Keys.Shift, flags, BetterListViewSelectionChangeMode.MouseButton, ref selection, ref focusTarget);
@@ -727,19 +727,19 @@ namespace ComponentOwl.BetterListView
 				#region ItemBeforeCheckBoxMouse
 				// A check box toggles only when the release hits the same displayed item as the
 				// stored hitTestInfo, and only for the left button.
-				if (state.a == BetterListViewState.ItemBeforeCheckMouse && ReferenceEquals(info.ItemDisplay, hitTestInfo.ItemDisplay))
+				if (state.State == BetterListViewState.ItemBeforeCheckMouse && ReferenceEquals(info.ItemDisplay, hitTestInfo.ItemDisplay))
 				{
-					CheckState2 localState = state.f;
+					CheckState2 localState = state.CheckBox;
 
 					if (e.Button == MouseButtons.Left)
 					{
 						if ((info.Locations & BetterListViewHitTestLocations.SubItemCheckBox) == BetterListViewHitTestLocations.SubItemCheckBox)
 						{
-							if (localState.b.Contains(info.ItemDisplay))
+							if (localState.Items.Contains(info.ItemDisplay))
 							{
 								BetterListViewSubItem subItem;
 
-								subItem = localState.a;
+								subItem = localState.SubItem;
 
 								try
 								{
@@ -768,7 +768,7 @@ namespace ComponentOwl.BetterListView
 					}
 				}
 				#endregion
-				if (state.a == BetterListViewState.GroupBeforeSelection || state.a == BetterListViewState.ItemBeforeSelection || state.a == BetterListViewState.ItemSelection || state.a == BetterListViewState.ItemBeforeDrag || state.a == BetterListViewState.ItemBeforeLabelEdit)
+				if (state.State == BetterListViewState.GroupBeforeSelection || state.State == BetterListViewState.ItemBeforeSelection || state.State == BetterListViewState.ItemSelection || state.State == BetterListViewState.ItemBeforeDrag || state.State == BetterListViewState.ItemBeforeLabelEdit)
 				{
 					#region Activation.OneClick
 					if (this.Activation == ItemActivation.OneClick)
@@ -780,11 +780,11 @@ namespace ComponentOwl.BetterListView
 								if (info.ItemSelection != null)
 								{
 									// One-click activation requires the release at exactly the
-									// same point as SelectionState.h.a, with no double-click
+									// same point as SelectionState.DragSelection.StartLocation, with no double-click
 									// tolerance.
-									if (e.Location.X == state.h.a.X)
+									if (e.Location.X == state.DragSelection.StartLocation.X)
 									{
-										if (e.Location.Y == state.h.a.Y)
+										if (e.Location.Y == state.DragSelection.StartLocation.Y)
 										{
 											BetterListViewItemActivateEventArgs args = new BetterListViewItemActivateEventArgs(info.ItemSelection, BetterListViewItemActivationSource.Mouse);
 
@@ -795,7 +795,7 @@ namespace ComponentOwl.BetterListView
 												// The state is set to Normal before ItemActivate is
 												// raised, so handlers run outside the pending click
 												// or drag state.
-												state.a = BetterListViewState.Normal;
+												state.State = BetterListViewState.Normal;
 												this.SetSelectionState(state);
 
 												this.OnItemActivate(args);
@@ -814,8 +814,8 @@ namespace ComponentOwl.BetterListView
 					#region Button.Left or state==ItemSelection
 					// This handles a left release of any pending item state except drag selection,
 					// or a right release that ends a drag selection.
-					if (e.Button == MouseButtons.Left && state.a != BetterListViewState.ItemSelection
-						|| e.Button == MouseButtons.Right && state.a == BetterListViewState.ItemSelection)
+					if (e.Button == MouseButtons.Left && state.State != BetterListViewState.ItemSelection
+						|| e.Button == MouseButtons.Right && state.State == BetterListViewState.ItemSelection)
 					{
 						if (info.Group == null && ReferenceEquals(info.ItemSelection, hitTestInfo.ItemSelection))
 						{
@@ -827,9 +827,9 @@ namespace ComponentOwl.BetterListView
 							{
 								Point offset = this.ContentOffset;
 
-								// Only items from itemScrollRange.a to itemScrollRange.b, both
+								// Only items from itemScrollRange.Start to itemScrollRange.End, both
 								// inclusive, are tested against the selection rectangle.
-								for (int index = itemScrollRange.a; index <= itemScrollRange.b; index++)
+								for (int index = itemScrollRange.Start; index <= itemScrollRange.End; index++)
 								{
 									BetterListViewItem item = allItems[index];
 									Rectangle _itemBounds = ((IBetterListViewLayoutElementDisplayable)item).LayoutBounds.BoundsOuterExtended;
@@ -870,9 +870,9 @@ namespace ComponentOwl.BetterListView
 										#region LabelEdit.Start
 										// A label edit needs LabelEdit on, a subitem, the left
 										// button, no modifier keys and exactly one selected item.
-										if (this.LabelEdit && subItem != null && e.Button == MouseButtons.Left && Control.ModifierKeys == Keys.None && selection.q_.Count == 1)
+										if (this.LabelEdit && subItem != null && e.Button == MouseButtons.Left && Control.ModifierKeys == Keys.None && selection.Items.Count == 1)
 										{
-											if (clickThrough || (!clickThrough && !SelectionState.b))
+											if (clickThrough || (!clickThrough && !SelectionState.GotFocusOnClick))
 											{
 												BetterListViewItemBounds editBounds;
 
@@ -890,8 +890,8 @@ namespace ComponentOwl.BetterListView
 
 														// The edit proceeds only if the clicked subitem
 														// belongs to the single selected item.
-														BetterListViewItem[] items = new BetterListViewItem[selection.q_.Count];
-														selection.q_.Keys.CopyTo(items, 0);
+														BetterListViewItem[] items = new BetterListViewItem[selection.Items.Count];
+														selection.Items.Keys.CopyTo(items, 0);
 
 														editing &= ReferenceEquals(subItem.Item, items[0]);
 													}
@@ -906,8 +906,8 @@ namespace ComponentOwl.BetterListView
 													{
 														editing = editBounds.SubItemBounds[0].BoundsCell.Contains(e.Location);
 
-														BetterListViewItem[] items = new BetterListViewItem[selection.q_.Count];
-														selection.q_.Keys.CopyTo(items, 0);
+														BetterListViewItem[] items = new BetterListViewItem[selection.Items.Count];
+														selection.Items.Keys.CopyTo(items, 0);
 
 														editing &= ReferenceEquals(info.ItemSelection, items[0]);
 													}
@@ -934,9 +934,9 @@ namespace ComponentOwl.BetterListView
 										if (editing)
 										{
 											// With SingleClick activation the edit starts at once.
-											// Otherwise it starts only when SelectionState.h.d
+											// Otherwise it starts only when SelectionState.DragSelection.InitialItems
 											// holds the same items as the current selection.
-											if (clickActivated || SelectionState.h.d.EqualsContent(new Set<BetterListViewItem>(selection.q_.Keys)))
+											if (clickActivated || SelectionState.DragSelection.InitialItems.EqualsContent(new Set<BetterListViewItem>(selection.Items.Keys)))
 											{
 												this.BeginSubItemEdit(subItem, (this.LabelEditActivation & BetterListViewLabelEditActivation.Immediate) == BetterListViewLabelEditActivation.Immediate);
 												// BeginSubItemEdit changes SelectionState, so it is
@@ -951,17 +951,17 @@ namespace ComponentOwl.BetterListView
 										#region MultiSelect
 										if (!edited && this.MultiSelect)
 										{
-											SelectionFlags flags = SelectionFlags.Select;
+											SelectionFlags flags = SelectionFlags.ResetSearch;
 
 											// Focus moves with the selection only when ending a
 											// click. Ending a drag selection changes the selection
 											// without moving focus.
-											if (state.a == BetterListViewState.ItemBeforeDrag || state.a == BetterListViewState.ItemBeforeSelection)
+											if (state.State == BetterListViewState.ItemBeforeDrag || state.State == BetterListViewState.ItemBeforeSelection)
 											{
-												flags |= SelectionFlags.Focus;
+												flags |= SelectionFlags.UpdateFocus;
 											}
 
-											if (state.a == BetterListViewState.ItemSelection)
+											if (state.State == BetterListViewState.ItemSelection)
 											{
 												selectMode = BetterListViewSelectionChangeMode.MouseDragSelection;
 											}
@@ -996,7 +996,7 @@ namespace ComponentOwl.BetterListView
                             }
 							else
 							{
-								selection = new SelectionSnapshot(new BetterListViewGroup[0], new BetterListViewItem[0], selection.c);
+								selection = new SelectionSnapshot(new BetterListViewGroup[0], new BetterListViewItem[0], selection.Anchor);
 
 								contextMenu = this.ContextMenuStrip;
 							}
@@ -1007,21 +1007,21 @@ namespace ComponentOwl.BetterListView
 						}
 						else if (this.BoundsContent.Contains(e.Location) && this.ContextMenuStrip != null)
 						{
-							selection = new SelectionSnapshot(new BetterListViewGroup[0], new BetterListViewItem[0], selection.c);
+							selection = new SelectionSnapshot(new BetterListViewGroup[0], new BetterListViewItem[0], selection.Anchor);
 
 							contextMenu = this.ContextMenuStrip;
 						}
 					}
 					#endregion
-					// Ending a drag selection reports the change with state.h.d before the state
+					// Ending a drag selection reports the change with state.DragSelection.InitialItems before the state
 					// is reset.
-					if (state.a == BetterListViewState.ItemSelection)
+					if (state.State == BetterListViewState.ItemSelection)
 					{
-						this.RaiseSelectedItemsChanged(state.h.d);
+						this.RaiseSelectedItemsChanged(state.DragSelection.InitialItems);
 					}
 				}
 				#region ItemBeforeExpand
-				if (state.a == BetterListViewState.ItemBeforeExpand && (info.Locations & BetterListViewHitTestLocations.ItemExpandButton) == BetterListViewHitTestLocations.ItemExpandButton)
+				if (state.State == BetterListViewState.ItemBeforeExpand && (info.Locations & BetterListViewHitTestLocations.ItemExpandButton) == BetterListViewHitTestLocations.ItemExpandButton)
 				{
 					try
 					{
@@ -1041,9 +1041,9 @@ namespace ComponentOwl.BetterListView
 				#region Reset selected state
 				// The LabelEditInit and LabelEdit states are kept so an edit started during this
 				// release is not cancelled by the reset to Normal.
-				if (state.a != BetterListViewState.LabelEditInit && state.a != BetterListViewState.LabelEdit)
+				if (state.State != BetterListViewState.LabelEditInit && state.State != BetterListViewState.LabelEdit)
 				{
-					state.a = BetterListViewState.Normal;
+					state.State = BetterListViewState.Normal;
 				}
 				#endregion
 

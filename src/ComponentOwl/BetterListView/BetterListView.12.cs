@@ -30,7 +30,7 @@ namespace ComponentOwl.BetterListView
         // Empty. The early return compares the raw value, so assigning Empty again still passes
         // the check and triggers a redraw.
         this.hotColor = value.IsEmpty ? defaultHotColor : value;
-        this.InvalidateContent(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+        this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
     }
@@ -49,7 +49,7 @@ namespace ComponentOwl.BetterListView
           return;
 
         this.selectionColor = value.IsEmpty ? defaultSelectionColor : value;
-        this.InvalidateContent(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+        this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
     }
@@ -71,7 +71,7 @@ namespace ComponentOwl.BetterListView
         // ShouldSerializeColorSortedColumn use the same constant, and all three must agree or the
         // designer will write a value that equals the reset value.
         this.selectionForeColor = value.IsEmpty ? defaultInsertionColor : value;
-        this.InvalidateContent(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+        this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
     }
@@ -93,9 +93,9 @@ namespace ComponentOwl.BetterListView
         // Every item is marked dirty before the Setup-level invalidation so that item layout is
         // rebuilt for the new header display mode.
         foreach (BetterListViewItem item in this)
-          ((IBetterListViewStateElement)item).Invalidate(BetterListViewElementState.ClearDirty);
+          ((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 
-        this.InvalidateContent(BetterListViewInvalidationLevel.Setup, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
+        this.Invalidate(BetterListViewInvalidationLevel.Setup, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
     }
@@ -114,7 +114,7 @@ namespace ComponentOwl.BetterListView
           return;
 
         this.emptyText = value;
-        this.InvalidateContent(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+        this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
     }
@@ -245,9 +245,9 @@ namespace ComponentOwl.BetterListView
         if (this.View == BetterListViewView.Details && this.ColumnsVisible)
         {
           foreach (BetterListViewItem item in this)
-            ((IBetterListViewStateElement)item).Invalidate(BetterListViewElementState.ClearDirty);
+            ((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 
-          this.InvalidateContent(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
+          this.Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
           this.RefreshView();
         }
       }
@@ -267,7 +267,7 @@ namespace ComponentOwl.BetterListView
           return;
 
         this.gridLines = value;
-        this.InvalidateContent(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+        this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
     }
@@ -292,12 +292,12 @@ namespace ComponentOwl.BetterListView
         {
           // Invalidate items (because width of the full-width item has changed)
           foreach (BetterListViewItem item in this)
-            ((IBetterListViewStateElement)item).Invalidate(BetterListViewElementState.ClearDirty);
+            ((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 
-          this.InvalidateContent(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
+          this.Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
         }
         else
-          this.InvalidateContent(BetterListViewInvalidationLevel.MeasureContent, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
+          this.Invalidate(BetterListViewInvalidationLevel.MeasureContent, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 
         this.RefreshView();
       }
@@ -320,7 +320,7 @@ namespace ComponentOwl.BetterListView
           return;
 
         this.horizontalScrollBarHeight = value;
-        this.InvalidateContent(BetterListViewInvalidationLevel.MeasureContent, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
+        this.Invalidate(BetterListViewInvalidationLevel.MeasureContent, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
     }
@@ -349,9 +349,9 @@ namespace ComponentOwl.BetterListView
         {
           // Indentation only affects Details view
           foreach (BetterListViewItem item in this)
-            ((IBetterListViewStateElement)item).Invalidate(BetterListViewElementState.ClearDirty);
+            ((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 
-          this.InvalidateContent(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
+          this.Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
           this.RefreshView();
         }
       }
@@ -373,7 +373,7 @@ namespace ComponentOwl.BetterListView
           return;
 
         this.sortedRowsHighlight = value;
-        this.InvalidateContent(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+        this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
     }
@@ -462,14 +462,14 @@ namespace ComponentOwl.BetterListView
 
         // Update columns, items & groups
         foreach (BetterListViewColumnHeader header in this.Columns)
-          ((IBetterListViewStateElement)header).Invalidate(BetterListViewElementState.ClearDirty);
+          ((IBetterListViewStateElement)header).SetState(BetterListViewElementState.ClearDirty);
         foreach (BetterListViewItem item in this)
-          ((IBetterListViewStateElement)item).Invalidate(BetterListViewElementState.ClearDirty);
-        ((IBetterListViewStateElement)this.defaultGroup).Invalidate(BetterListViewElementState.ClearDirty);
+          ((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
+        ((IBetterListViewStateElement)this.defaultGroup).SetState(BetterListViewElementState.ClearDirty);
         foreach (BetterListViewGroup group in this.Groups)
-          ((IBetterListViewStateElement)group).Invalidate(BetterListViewElementState.ClearDirty);
+          ((IBetterListViewStateElement)group).SetState(BetterListViewElementState.ClearDirty);
 
-        this.InvalidateContent(BetterListViewInvalidationLevel.Setup, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
+        this.Invalidate(BetterListViewInvalidationLevel.Setup, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
         // The current selection is taken and re-applied in UserCode mode so that it is kept across
         // the view switch. The focus rectangle is hidden first.
         SelectionSnapshot selection = this.CurrentSelection;
@@ -499,12 +499,12 @@ namespace ComponentOwl.BetterListView
         {
           // Invalidate items (because width of the full-width item has changed)
           foreach (BetterListViewItem item in this)
-            ((IBetterListViewStateElement)item).Invalidate(BetterListViewElementState.ClearDirty);
+            ((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 
-          this.InvalidateContent(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
+          this.Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
         }
         else
-          this.InvalidateContent(BetterListViewInvalidationLevel.MeasureContent, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
+          this.Invalidate(BetterListViewInvalidationLevel.MeasureContent, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 
         this.RefreshView();
       }
@@ -526,7 +526,7 @@ namespace ComponentOwl.BetterListView
           return;
 
         this.verticalScrollBarWidth = value;
-        this.InvalidateContent(BetterListViewInvalidationLevel.MeasureContent, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
+        this.Invalidate(BetterListViewInvalidationLevel.MeasureContent, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
     }
@@ -1043,7 +1043,7 @@ namespace ComponentOwl.BetterListView
         if (newSelection.Count != oldSelection.Items.Count)
         {
           // Force unselection of some items
-          oldSelection.SetItems(this.ConvertSelectionFormat(newSelection), newSelection);
+          oldSelection.SetItems(this.CreateSelectionMap(newSelection), newSelection);
         }
 
         // SetSelection runs in Collapse mode even when nothing was removed, so the new mode is

@@ -181,7 +181,7 @@ namespace ComponentOwl.BetterListView
 				// when at least one header's style here is not Hidden.
 				foreach (BetterListViewColumnHeader header in Columns)
 				{
-					if (header.GetStyle(this) == BetterListViewColumnHeaderStyle.Hidden) continue;
+					if (header.GetEffectiveStyle(this) == BetterListViewColumnHeaderStyle.Hidden) continue;
 					return true;
 				}
 
@@ -367,7 +367,7 @@ namespace ComponentOwl.BetterListView
 			get
 			{
 				// Counts entries in the selection map. It needs no enumeration of Items.
-				return CurrentSelection.ItemMap.Count > 0;
+				return CurrentSelection.Items.Count > 0;
 			}
 		}
 
@@ -1007,7 +1007,7 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return CurrentSelection.ItemMap.Keys;
+				return CurrentSelection.Items.Keys;
 			}
 			set
 			{
@@ -1017,7 +1017,7 @@ namespace ComponentOwl.BetterListView
 				SelectionSnapshot selection = CurrentSelection;
 				// The snapshot is updated from the requested items and then applied as a user-code
 				// change, so the refresh comes after the selection is set.
-				selection.Update(CreateSelectedItems(value), value);
+				selection.SetItems(CreateSelectionMap(value), value);
 
 				this.SetSelection(selection, BetterListViewSelectionChangeMode.UserCode);
 				RefreshView();

@@ -31,7 +31,7 @@ namespace ComponentOwl.BetterListView
 			if (object.ReferenceEquals(item.ListView, this))
 			{
 				// Check if item is valid
-				if (!((IBetterListViewStateElement)item).IsValid)
+				if (!((IBetterListViewStateElement)item).IsAlive)
 				{
 					return (null);
 				}
@@ -54,7 +54,7 @@ namespace ComponentOwl.BetterListView
 						((layoutHorizontal == true) && (searchDirection == SearchDirectionHint.Left)))
 					{
 						// Check item index
-						if (((IBetterListViewLayoutElementDisplayable)item).Index - group.LayoutGrid.LineLength < group.DisplayIndexFirst)
+						if (((IBetterListViewLayoutElementDisplayable)item).LayoutIndex - group.ItemsExtent.LineLength < group.DisplayIndexFirst)
 						{
 							// Item in first row
 							return (null);
@@ -64,7 +64,7 @@ namespace ComponentOwl.BetterListView
 						((layoutHorizontal == true) && (searchDirection == SearchDirectionHint.Right)))
 					{
 						// Check item index
-						if (((IBetterListViewLayoutElementDisplayable)item).Index + group.LayoutGrid.LineLength > group.DisplayIndexLast)
+						if (((IBetterListViewLayoutElementDisplayable)item).LayoutIndex + group.ItemsExtent.LineLength > group.DisplayIndexLast)
 						{
 							// Item in last row
 							return (null);
@@ -74,7 +74,7 @@ namespace ComponentOwl.BetterListView
 						((layoutHorizontal == true) && (searchDirection == SearchDirectionHint.Up)))
 					{
 						// Check item index
-						if (((IBetterListViewLayoutElementDisplayable)item).Index % group.LayoutGrid.LineLength == 0)
+						if (((IBetterListViewLayoutElementDisplayable)item).LayoutIndex % group.ItemsExtent.LineLength == 0)
 						{
 							// Item in first column
 							return (null);
@@ -84,7 +84,7 @@ namespace ComponentOwl.BetterListView
 						((layoutHorizontal == true) && (searchDirection == SearchDirectionHint.Down)))
 					{
 						// Check item index
-						if ((((IBetterListViewLayoutElementDisplayable)item).Index + 1) % group.LayoutGrid.LineLength == 0)
+						if ((((IBetterListViewLayoutElementDisplayable)item).LayoutIndex + 1) % group.ItemsExtent.LineLength == 0)
 						{
 							// Item in last column
 							return (null);
@@ -112,7 +112,7 @@ namespace ComponentOwl.BetterListView
 						// Only the four directions are accepted; any other hint throws.
 						throw (new ApplicationException(string.Format(global::ResourceStrings.Get(13156), searchDirection)));
 				}
-				FocusTarget targetState = GetNavigationTarget(new FocusTarget(item, 0), targetElement);
+				SelectionTarget targetState = GetNavigationTarget(new SelectionTarget(item, 0), targetElement);
 				// Navigation may land on a group or stay on the same item. Both count as having no
 				// neighbour.
 				if ((targetState.Element is BetterListViewItem) && (!object.ReferenceEquals(item, targetState.Element)))
@@ -144,7 +144,7 @@ namespace ComponentOwl.BetterListView
 
 			// Focus and selection are changed on local copies and committed afterwards, focus
 			// first, followed by a single refresh.
-			FocusTarget focus = CurrentFocus;
+			SelectionTarget focus = CurrentFocus;
 			SelectionSnapshot selection = CurrentSelection;
 
 			ApplySelectionChange(element, flags, changeMode, ref selection, ref focus);
@@ -165,7 +165,7 @@ namespace ComponentOwl.BetterListView
 			if (element == null)
 			{
 				isSelected = false;
-				hasSelection = (selection.SelectedItems.Count != 0);
+				hasSelection = (selection.Items.Count != 0);
 				return;
 			}
 
@@ -174,16 +174,16 @@ namespace ComponentOwl.BetterListView
 			BetterListViewItem item = element as BetterListViewItem;
 			if (item != null)
 			{
-				isSelected = selection.SelectedItems.Keys.Contains(item);
-				hasSelection = (selection.SelectedItems.Count != 0);
+				isSelected = selection.Items.Keys.Contains(item);
+				hasSelection = (selection.Items.Count != 0);
 				return;
 			}
 
 			BetterListViewGroup group = element as BetterListViewGroup;
 			if (group != null)
 			{
-				isSelected = selection.SelectedGroups.Contains(group);
-				hasSelection = (selection.SelectedGroups.Count != 0);
+				isSelected = selection.Groups.Contains(group);
+				hasSelection = (selection.Groups.Count != 0);
 				return;
 			}
 
@@ -195,7 +195,7 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		private Rectangle GetSelectionRectangle(Point point)
 		{
-			InteractionContext interaction = SelectionState;
+			InteractionState interaction = SelectionState;
 			global::SelectionState dragState = interaction.DragSelection;
 			Rectangle target = BoundsContent;
 			Point offset = ScrollOffset;
@@ -218,7 +218,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// Completes selection flags out of toggle and extend state and applies the change
 		/// </summary>
-		private void UpdateSelection(BetterListViewElementBase element, bool toggle, bool extend, SelectionFlags flags, BetterListViewSelectionChangeMode changeMode, ref SelectionSnapshot selection, ref FocusTarget focus)
+		private void UpdateSelection(BetterListViewElementBase element, bool toggle, bool extend, SelectionFlags flags, BetterListViewSelectionChangeMode changeMode, ref SelectionSnapshot selection, ref SelectionTarget focus)
 		{
 			// A plain click replaces the selection with the element and makes it the anchor.
 			if ((toggle == false) && (extend == false))
@@ -291,7 +291,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// Calculates new selection out of <paramref name="element" /> and <paramref name="flags" /> and updates <paramref name="selection" /> and <paramref name="focus" />
 		/// </summary>
-		private void ApplySelectionChange(BetterListViewElementBase element, SelectionFlags flags, BetterListViewSelectionChangeMode changeMode, ref SelectionSnapshot selection, ref FocusTarget focus)
+		private void ApplySelectionChange(BetterListViewElementBase element, SelectionFlags flags, BetterListViewSelectionChangeMode changeMode, ref SelectionSnapshot selection, ref SelectionTarget focus)
 		{
 			bool updateFocus = (flags & SelectionFlags.UpdateFocus) == SelectionFlags.UpdateFocus;
 			bool replace = (flags & SelectionFlags.Replace) == SelectionFlags.Replace;
@@ -316,7 +316,7 @@ namespace ComponentOwl.BetterListView
 			// even without SetAnchor, so later ranges start from it.
 			if (anchor == null)
 			{
-				if (focus.IsDefault)
+				if (focus.IsEmpty)
 				{
 					anchor = ShowGroups && (groups.Count != 0) ? groups[0] : null;
 					if (anchor == null)
@@ -364,12 +364,12 @@ namespace ComponentOwl.BetterListView
 					ReadOnlyCollection<BetterListViewItem> operationRange = GetItemsBetween(anchor, element);
 					if (add == true)
 					{
-						items.AddRange(selection.SelectedItems.Keys);
+						items.AddRange(selection.Items.Keys);
 						items.AddRange(operationRange);
 					}
 					else if (remove == true)
 					{
-						items.AddRange(selection.SelectedItems.Keys);
+						items.AddRange(selection.Items.Keys);
 						items.RemoveRange(operationRange);
 					}
 					else
@@ -407,7 +407,7 @@ namespace ComponentOwl.BetterListView
 			else if (add == true)
 			{
 				// Add old selection
-				items.AddRange(selection.SelectedItems.Keys);
+				items.AddRange(selection.Items.Keys);
 
 				BetterListViewItem item = element as BetterListViewItem;
 				if (item != null)
@@ -426,7 +426,7 @@ namespace ComponentOwl.BetterListView
 			else if (remove == true)
 			{
 				// Add old selection
-				items.AddRange(selection.SelectedItems.Keys);
+				items.AddRange(selection.Items.Keys);
 
 				BetterListViewItem item = element as BetterListViewItem;
 				if (item != null)
@@ -456,11 +456,11 @@ namespace ComponentOwl.BetterListView
 				// Set focus to this element
 				if (element is BetterListViewItem)
 				{
-					focus = new FocusTarget((BetterListViewItem)element, 0);
+					focus = new SelectionTarget((BetterListViewItem)element, 0);
 				}
 				else
 				{
-					focus = new FocusTarget((BetterListViewGroup)element);
+					focus = new SelectionTarget((BetterListViewGroup)element);
 				}
 
 				if (changeMode == BetterListViewSelectionChangeMode.Keyboard)
@@ -477,7 +477,7 @@ namespace ComponentOwl.BetterListView
 			}
 
 			// Test if selection result has changed 
-			if (!items.EqualsContent(new Set<BetterListViewItem>(selection.SelectedItems.Keys)))
+			if (!items.EqualsContent(new Set<BetterListViewItem>(selection.Items.Keys)))
 			{
 				// This comparison only decides the focus rectangle. A new snapshot is built
 				// whether or not the content changed.
@@ -541,7 +541,7 @@ namespace ComponentOwl.BetterListView
 
 					if (item != null)
 					{
-						Rectangle boundsItem = ((IBetterListViewLayoutElementDisplayable)item).Bounds.BoundsOuterExtended;
+						Rectangle boundsItem = ((IBetterListViewLayoutElementDisplayable)item).LayoutBounds.BoundsOuterExtended;
 
 						// Get top-level item
 						BetterListViewItem itemRoot = item;
@@ -552,14 +552,14 @@ namespace ComponentOwl.BetterListView
 
 						if (object.ReferenceEquals(item, itemRoot))
 						{
-							targetBounds = ((IBetterListViewLayoutElementDisplayable)item).Bounds.BoundsOuterExtended;
+							targetBounds = ((IBetterListViewLayoutElementDisplayable)item).LayoutBounds.BoundsOuterExtended;
 						}
 						else
 						{
 							// For a child item, the horizontal extent is widened to cover the
 							// top-level item as well, while the child's own top and height are
 							// kept.
-							Rectangle boundsRoot = ((IBetterListViewLayoutElementDisplayable)itemRoot).Bounds.BoundsOuterExtended;
+							Rectangle boundsRoot = ((IBetterListViewLayoutElementDisplayable)itemRoot).LayoutBounds.BoundsOuterExtended;
 							int left = Math.Min(boundsRoot.Left, boundsItem.Left);
 							int right = Math.Max(boundsRoot.Right, boundsItem.Right);
 
@@ -568,7 +568,7 @@ namespace ComponentOwl.BetterListView
 					}
 					else if (group != null)
 					{
-						targetBounds = ((BetterListViewGroupBounds)((IBetterListViewLayoutElementDisplayable)group).Bounds).BoundsSelection;
+						targetBounds = ((BetterListViewGroupBounds)((IBetterListViewLayoutElementDisplayable)group).LayoutBounds).BoundsSelection;
 					}
 					else
 					{
@@ -578,7 +578,7 @@ namespace ComponentOwl.BetterListView
 							return;
 						}
 
-						BetterListViewItemBounds itemBounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)parentItem).Bounds;
+						BetterListViewItemBounds itemBounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)parentItem).LayoutBounds;
 						if (subItem.Index >= itemBounds.SubItemBounds.Count)
 						{
 							return;
@@ -610,10 +610,10 @@ namespace ComponentOwl.BetterListView
 						if (item != null)
 						{
 							// Get item index
-							int itemIndex = ((IBetterListViewLayoutElementDisplayable)item).Index;
+							int itemIndex = ((IBetterListViewLayoutElementDisplayable)item).LayoutIndex;
 
 							// Keep index if item is valid
-							if (((IBetterListViewStateElement)item).IsValid)
+							if (((IBetterListViewStateElement)item).IsAlive)
 							{
 								if (itemIndex < minIndex)
 								{
@@ -648,7 +648,7 @@ namespace ComponentOwl.BetterListView
 					// Get item range bounds
 					Point offset = ContentOffset;
 					// visibleItems is indexed by the layout Index collected above.
-					BetterListViewItemBounds boundsOfRange = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItems[minIndex]).Bounds;
+					BetterListViewItemBounds boundsOfRange = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItems[minIndex]).LayoutBounds;
 					Rectangle boundsOfItem = new Rectangle(boundsOfRange.BoundsOuterExtended.X + offset.X, boundsOfRange.BoundsOuterExtended.Y + offset.Y, boundsOfRange.BoundsOuterExtended.Width, boundsOfRange.BoundsOuterExtended.Height);
 
 					// Stretch first item
@@ -667,7 +667,7 @@ namespace ComponentOwl.BetterListView
 					else
 					{
 						// Get bounds of last item
-						BetterListViewItemBounds itemBoundsEnd = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItems[maxIndex]).Bounds;
+						BetterListViewItemBounds itemBoundsEnd = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItems[maxIndex]).LayoutBounds;
 						Rectangle boundsOfItemEnd = new Rectangle(itemBoundsEnd.BoundsOuterExtended.Left + offset.X, itemBoundsEnd.BoundsOuterExtended.Top + offset.Y, itemBoundsEnd.BoundsOuterExtended.Width, itemBoundsEnd.BoundsOuterExtended.Height);
 
 						// Check if first item is out of range

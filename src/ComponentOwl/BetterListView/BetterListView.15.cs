@@ -22,7 +22,7 @@ namespace ComponentOwl.BetterListView
 		System.Collections.Generic.IEnumerable<BetterListViewItem>
 	{
 		#region Properties
-		internal InteractionContext SelectionState
+		internal InteractionState SelectionState
 		{
 			get
 			{
@@ -38,7 +38,7 @@ namespace ComponentOwl.BetterListView
 			}
 		}
 
-		internal FocusTarget CurrentFocus
+		internal SelectionTarget CurrentFocus
 		{
 			get
 			{
@@ -72,8 +72,8 @@ namespace ComponentOwl.BetterListView
 			BetterListViewItem firstItem = null;
 			BetterListViewItemSet items = new BetterListViewItemSet();
 
-			bool invert = state.e;
-			bool add = state.f;
+			bool invert = state.Invert;
+			bool add = state.Add;
 
 			if (!DragSelectionInversion)
 			{
@@ -98,10 +98,10 @@ namespace ComponentOwl.BetterListView
 				BetterListViewLayoutItems layoutItems = LayoutItemsCurrent;
 				int[] itemIndices = new int[4]
 				{
-					((IBetterListViewLayoutElementSelectable)layoutItems.b(allItems, topLeft)).k,
-					((IBetterListViewLayoutElementSelectable)layoutItems.b(allItems, topRight)).k,
-					((IBetterListViewLayoutElementSelectable)layoutItems.b(allItems, bottomLeft)).k,
-					((IBetterListViewLayoutElementSelectable)layoutItems.b(allItems, bottomRight)).k
+					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(allItems, topLeft)).SelectionIndex,
+					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(allItems, topRight)).SelectionIndex,
+					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(allItems, bottomLeft)).SelectionIndex,
+					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(allItems, bottomRight)).SelectionIndex
 				};
 
 				itemIndexMin = System.Math.Min(System.Math.Min(itemIndices[0], itemIndices[1]), System.Math.Min(itemIndices[2], itemIndices[3]));
@@ -122,10 +122,10 @@ namespace ComponentOwl.BetterListView
 				BetterListViewLayoutGroups layoutGroups = LayoutGroupsCurrent;
 				int[] groupIndices = new int[4]
 				{
-					((IBetterListViewLayoutElementSelectable)layoutGroups.b(groups, topLeft)).k,
-					((IBetterListViewLayoutElementSelectable)layoutGroups.b(groups, topRight)).k,
-					((IBetterListViewLayoutElementSelectable)layoutGroups.b(groups, bottomLeft)).k,
-					((IBetterListViewLayoutElementSelectable)layoutGroups.b(groups, bottomRight)).k
+					((IBetterListViewLayoutElementSelectable)layoutGroups.GetGroupNear(groups, topLeft)).SelectionIndex,
+					((IBetterListViewLayoutElementSelectable)layoutGroups.GetGroupNear(groups, topRight)).SelectionIndex,
+					((IBetterListViewLayoutElementSelectable)layoutGroups.GetGroupNear(groups, bottomLeft)).SelectionIndex,
+					((IBetterListViewLayoutElementSelectable)layoutGroups.GetGroupNear(groups, bottomRight)).SelectionIndex
 				};
 
 				groupIndexMin = System.Math.Min(System.Math.Min(groupIndices[0], groupIndices[1]), System.Math.Min(groupIndices[2], groupIndices[3]));
@@ -142,7 +142,7 @@ namespace ComponentOwl.BetterListView
 				for (int index = itemIndexMin; index <= itemIndexMax; index++)
 				{
 					BetterListViewItem item = allItems[index];
-					System.Drawing.Rectangle boundsSelection = ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).i).BoundsSelection;
+					System.Drawing.Rectangle boundsSelection = ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).LayoutBounds).BoundsSelection;
 					boundsSelection.Offset(contentOffset);
 
 					bool intersects = rectangle.IntersectsWith(boundsSelection);
@@ -150,11 +150,11 @@ namespace ComponentOwl.BetterListView
 
 					if (invert)
 					{
-						isSelected = intersects ^ state.d.Contains(item);
+						isSelected = intersects ^ state.InitialItems.Contains(item);
 					}
 					else if (add)
 					{
-						isSelected = intersects || state.d.Contains(item);
+						isSelected = intersects || state.InitialItems.Contains(item);
 					}
 					else
 					{
@@ -175,7 +175,7 @@ namespace ComponentOwl.BetterListView
 
 			if (invert || add)
 			{
-				foreach (BetterListViewItem item in state.d)
+				foreach (BetterListViewItem item in state.InitialItems)
 				{
 					if (item == null || ((IBetterListViewStateElement)item).State != global::ElementState.Displayed)
 					{
@@ -192,12 +192,12 @@ namespace ComponentOwl.BetterListView
 
 					if (!group.IsExpanded)
 					{
-						System.Drawing.Rectangle boundsOuter = ((IBetterListViewLayoutElementDisplayable)group).i.BoundsOuter;
+						System.Drawing.Rectangle boundsOuter = ((IBetterListViewLayoutElementDisplayable)group).LayoutBounds.BoundsOuter;
 						boundsOuter.Offset(contentOffset);
 
 						if (rectangle.IntersectsWith(boundsOuter))
 						{
-							items.AddRange(group.d(this));
+							items.AddRange(group.GetItems(this));
 						}
 					}
 				}
@@ -205,12 +205,12 @@ namespace ComponentOwl.BetterListView
 
 			if (firstItem != null)
 			{
-				selection.c = firstItem;
+				selection.Anchor = firstItem;
 			}
 
-			selection.a(this.au(items), items);
+			selection.SetItems(this.CreateSelectionMap(items), items);
 
-			this.l(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+			this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
 		}
 
 		private void RaiseSelectedItemsChanged(BetterListViewReadOnlyItemSet items)
@@ -229,8 +229,8 @@ namespace ComponentOwl.BetterListView
 				BetterListViewItemCollection itemsFirst = new BetterListViewItemCollection(items);
 				BetterListViewItemCollection itemsSecond = new BetterListViewItemCollection(selectedItems);
 
-				itemsFirst.Sort(ItemComparers.o_);
-				itemsSecond.Sort(ItemComparers.o_);
+				itemsFirst.Sort(ItemComparers.Default);
+				itemsSecond.Sort(ItemComparers.Default);
 
 				OnSelectedItemsChanged(new BetterListViewSelectedItemsChangedEventArgs(BetterListViewSelectionChangeMode.MouseDragSelectionEnd, itemsFirst, itemsSecond));
 			}
@@ -368,12 +368,12 @@ namespace ComponentOwl.BetterListView
 
 			base.RefreshView();
 
-			this.ExecutePostponedCalls(PostponedCallKind.c);
+			this.ExecutePostponedCalls(PostponedCallKind.EnsureVisible);
 		}
 
-		internal void SetSelectionState(InteractionContext state)
+		internal void SetSelectionState(InteractionState state)
 		{
-			InteractionContext stateOld = SelectionState;
+			InteractionState stateOld = SelectionState;
 
 			if (state == stateOld)
 			{
@@ -382,9 +382,9 @@ namespace ComponentOwl.BetterListView
 
 			arrangeState = state;
 
-			if (stateOld.a == BetterListViewState.ItemSelection && state.a == BetterListViewState.Normal)
+			if (stateOld.State == BetterListViewState.ItemSelection && state.State == BetterListViewState.Normal)
 			{
-				this.l(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+				this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
 
 				return;
 			}
@@ -402,20 +402,20 @@ namespace ComponentOwl.BetterListView
 				return;
 			}
 
-			selectedIndices.a();
-			selectedItemCache.a();
+			selectedIndices.Reset();
+			selectedItemCache.Reset();
 
 			currentSelection = selection;
 
-			if (!selection.q_.EqualsContent(selectionOld.q_) && !IsSelectionChangedSuspended)
+			if (!selection.Items.EqualsContent(selectionOld.Items) && !IsSelectionChangedSuspended)
 			{
 				List<KeyValuePair<BetterListViewItem, BetterListViewAddress>> itemsRemoved = new List<KeyValuePair<BetterListViewItem, BetterListViewAddress>>();
 
-				foreach (KeyValuePair<BetterListViewItem, BetterListViewAddress> pair in selectionOld.q_)
+				foreach (KeyValuePair<BetterListViewItem, BetterListViewAddress> pair in selectionOld.Items)
 				{
 					BetterListViewItem item = pair.Key;
 
-					if (ReferenceEquals(item.ListView, this) && !selection.q_.ContainsKey(item))
+					if (ReferenceEquals(item.ListView, this) && !selection.Items.ContainsKey(item))
 					{
 						itemsRemoved.Add(pair);
 					}
@@ -423,11 +423,11 @@ namespace ComponentOwl.BetterListView
 
 				List<KeyValuePair<BetterListViewItem, BetterListViewAddress>> itemsAdded = new List<KeyValuePair<BetterListViewItem, BetterListViewAddress>>();
 
-				foreach (KeyValuePair<BetterListViewItem, BetterListViewAddress> pair in selection.q_)
+				foreach (KeyValuePair<BetterListViewItem, BetterListViewAddress> pair in selection.Items)
 				{
 					BetterListViewItem item = pair.Key;
 
-					if (ReferenceEquals(item.ListView, this) && !selectionOld.q_.ContainsKey(item))
+					if (ReferenceEquals(item.ListView, this) && !selectionOld.Items.ContainsKey(item))
 					{
 						itemsAdded.Add(pair);
 					}
@@ -457,7 +457,7 @@ namespace ComponentOwl.BetterListView
 						index++;
 					}
 
-					Array.Sort<BetterListViewItem, KeyValuePair<BetterListViewAddress, bool>>(itemsChanged, changes, ItemComparers.o_);
+					Array.Sort<BetterListViewItem, KeyValuePair<BetterListViewAddress, bool>>(itemsChanged, changes, ItemComparers.Default);
 
 					for (index = 0; index < countChanged; index++)
 					{
@@ -469,11 +469,11 @@ namespace ComponentOwl.BetterListView
 					}
 				}
 
-				BetterListViewItemCollection itemsNew = new BetterListViewItemCollection(selection.q_.Keys);
-				BetterListViewItemCollection itemsOld = new BetterListViewItemCollection(selectionOld.q_.Keys);
+				BetterListViewItemCollection itemsNew = new BetterListViewItemCollection(selection.Items.Keys);
+				BetterListViewItemCollection itemsOld = new BetterListViewItemCollection(selectionOld.Items.Keys);
 
-				itemsNew.Sort(ItemComparers.o_);
-				itemsOld.Sort(ItemComparers.o_);
+				itemsNew.Sort(ItemComparers.Default);
+				itemsOld.Sort(ItemComparers.Default);
 
 				OnSelectedItemsChanged(new BetterListViewSelectedItemsChangedEventArgs(mode, itemsNew, itemsOld));
 				OnSelectedIndexChanged(this, EventArgs.Empty);
@@ -488,7 +488,7 @@ namespace ComponentOwl.BetterListView
 
 					foreach (BetterListViewItem item in itemsChanged)
 					{
-						System.Drawing.Rectangle boundsItem = ((IBetterListViewLayoutElementDisplayable)item).i.BoundsOuterExtended;
+						System.Drawing.Rectangle boundsItem = ((IBetterListViewLayoutElementDisplayable)item).LayoutBounds.BoundsOuterExtended;
 
 						top = Math.Min(top, boundsItem.Top);
 						bottom = Math.Max(bottom, boundsItem.Bottom);
@@ -503,7 +503,7 @@ namespace ComponentOwl.BetterListView
 						boundsInvalidated = new System.Drawing.Rectangle(boundsInvalidated.Left, boundsInvalidated.Top - 1, boundsInvalidated.Width, boundsInvalidated.Height + 2);
 					}
 
-					this.m(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsInvalidated);
+					this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsInvalidated);
 				}
 
 				if (itemsNew.Count == 1)
@@ -512,7 +512,7 @@ namespace ComponentOwl.BetterListView
 
 					if (item.ListView != null)
 					{
-						AccessibilityNotifyClients(AccessibleEvents.Selection, AccessibilityHelper.a(item));
+						AccessibilityNotifyClients(AccessibleEvents.Selection, AccessibilityHelper.GetChildId(item));
 					}
 				}
 				else if (itemsAdded.Count == 1 && itemsRemoved.Count == 0)
@@ -521,7 +521,7 @@ namespace ComponentOwl.BetterListView
 
 					if (item.ListView != null)
 					{
-						AccessibilityNotifyClients(AccessibleEvents.SelectionAdd, AccessibilityHelper.a(item));
+						AccessibilityNotifyClients(AccessibleEvents.SelectionAdd, AccessibilityHelper.GetChildId(item));
 					}
 				}
 				else if (itemsAdded.Count == 0 && itemsRemoved.Count == 1)
@@ -530,7 +530,7 @@ namespace ComponentOwl.BetterListView
 
 					if (item.ListView != null)
 					{
-						AccessibilityNotifyClients(AccessibleEvents.SelectionRemove, AccessibilityHelper.a(item));
+						AccessibilityNotifyClients(AccessibleEvents.SelectionRemove, AccessibilityHelper.GetChildId(item));
 					}
 				}
 				else
@@ -545,9 +545,9 @@ namespace ComponentOwl.BetterListView
 			}
 		}
 
-		internal void SetFocusedElement(FocusTarget focus, BetterListViewSelectionChangeMode mode)
+		internal void SetFocusedElement(SelectionTarget focus, BetterListViewSelectionChangeMode mode)
 		{
-			FocusTarget focusOld = CurrentFocus;
+			SelectionTarget focusOld = CurrentFocus;
 
 			if (focus == focusOld)
 			{
@@ -559,12 +559,12 @@ namespace ComponentOwl.BetterListView
 				FocusRectangleDisplay = true;
 			}
 
-			BetterListViewGroup groupOld = focusedElement.a as BetterListViewGroup;
-			BetterListViewGroup groupNew = focus.a as BetterListViewGroup;
-			BetterListViewItem itemOld = focusedElement.a as BetterListViewItem;
-			BetterListViewItem itemNew = focus.a as BetterListViewItem;
-			int columnIndexOld = (itemOld != null) ? focusedElement.b : -1;
-			int columnIndexNew = (itemNew != null) ? focus.b : -1;
+			BetterListViewGroup groupOld = focusedElement.Element as BetterListViewGroup;
+			BetterListViewGroup groupNew = focus.Element as BetterListViewGroup;
+			BetterListViewItem itemOld = focusedElement.Element as BetterListViewItem;
+			BetterListViewItem itemNew = focus.Element as BetterListViewItem;
+			int columnIndexOld = (itemOld != null) ? focusedElement.ColumnIndex : -1;
+			int columnIndexNew = (itemNew != null) ? focus.ColumnIndex : -1;
 
 			BetterListViewFocusedItemChangedEventArgs eventArgs = new BetterListViewFocusedItemChangedEventArgs(groupOld, itemOld, columnIndexOld, groupNew, itemNew, columnIndexNew);
 
@@ -574,21 +574,21 @@ namespace ComponentOwl.BetterListView
 
 			if (groupOld != null && ReferenceEquals(groupOld.ListView, this))
 			{
-				System.Drawing.Rectangle boundsGroupOld = ((IBetterListViewLayoutElementDisplayable)groupOld).i.BoundsOuterExtended;
+				System.Drawing.Rectangle boundsGroupOld = ((IBetterListViewLayoutElementDisplayable)groupOld).LayoutBounds.BoundsOuterExtended;
 				boundsGroupOld.Offset(ContentOffset);
-				this.m(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsGroupOld);
+				this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsGroupOld);
 			}
 
 			if (groupNew != null)
 			{
-				System.Drawing.Rectangle boundsGroupNew = ((IBetterListViewLayoutElementDisplayable)groupNew).i.BoundsOuterExtended;
+				System.Drawing.Rectangle boundsGroupNew = ((IBetterListViewLayoutElementDisplayable)groupNew).LayoutBounds.BoundsOuterExtended;
 				boundsGroupNew.Offset(ContentOffset);
-				this.m(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsGroupNew);
+				this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsGroupNew);
 			}
 
 			if (itemOld != null && ReferenceEquals(itemOld.ListView, this))
 			{
-				System.Drawing.Rectangle boundsItemOld = ((IBetterListViewLayoutElementDisplayable)itemOld).i.BoundsOuterExtended;
+				System.Drawing.Rectangle boundsItemOld = ((IBetterListViewLayoutElementDisplayable)itemOld).LayoutBounds.BoundsOuterExtended;
 				boundsItemOld.Offset(ContentOffset);
 
 				if (singleBoundary)
@@ -596,12 +596,12 @@ namespace ComponentOwl.BetterListView
 					boundsItemOld = new System.Drawing.Rectangle(boundsItemOld.Left, boundsItemOld.Top - 1, boundsItemOld.Width, boundsItemOld.Height + 2);
 				}
 
-				this.m(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsItemOld);
+				this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsItemOld);
 			}
 
 			if (itemNew != null)
 			{
-				System.Drawing.Rectangle boundsItemNew = ((IBetterListViewLayoutElementDisplayable)itemNew).i.BoundsOuterExtended;
+				System.Drawing.Rectangle boundsItemNew = ((IBetterListViewLayoutElementDisplayable)itemNew).LayoutBounds.BoundsOuterExtended;
 				boundsItemNew.Offset(ContentOffset);
 
 				if (singleBoundary)
@@ -609,7 +609,7 @@ namespace ComponentOwl.BetterListView
 					boundsItemNew = new System.Drawing.Rectangle(boundsItemNew.Left, boundsItemNew.Top - 1, boundsItemNew.Width, boundsItemNew.Height + 2);
 				}
 
-				this.m(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsItemNew);
+				this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, boundsItemNew);
 			}
 
 			OnFocusedItemChanged(eventArgs);
@@ -619,7 +619,7 @@ namespace ComponentOwl.BetterListView
 				return;
 			}
 
-			int objectId = AccessibilityHelper.a(itemNew);
+			int objectId = AccessibilityHelper.GetChildId(itemNew);
 
 			if (ViewInternal == BetterListViewViewInternal.DetailsColumns)
 			{

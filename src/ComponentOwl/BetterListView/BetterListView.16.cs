@@ -21,13 +21,13 @@ namespace ComponentOwl.BetterListView
         /// </summary>
         private BetterListViewItemStateInfo GetItemStateInfo(BetterListViewItem item,BetterListViewSubItem subItem,BetterListViewHitTestLocations hitTestLocations)
         {
-            BetterListViewItemState itemState = BetterListViewItemState.None;
-            var state = SelectionState.a;
+            BetterListViewItemState itemState = BetterListViewItemState.Normal;
+            var state = SelectionState.State;
             if ( !ReadOnly )
             {
                 // Item has input focus
                 var focusTarget = CurrentFocus;
-                var focusItem = !focusTarget.c ? focusTarget.a as BetterListViewItem : null;
+                var focusItem = !focusTarget.IsEmpty ? focusTarget.Element as BetterListViewItem : null;
                 if ( ReferenceEquals(focusItem,item) && Focused )
                     itemState |= BetterListViewItemState.Focused;
 
@@ -54,7 +54,7 @@ namespace ComponentOwl.BetterListView
 
             // Item expand button state
             var itemExpandButtonState = ( hitTestLocations & BetterListViewHitTestLocations.ItemExpandButton ) == BetterListViewHitTestLocations.ItemExpandButton ?
-                ( item.IsExpanded ? BetterListViewItemExpandButtonState.MouseExpanded : BetterListViewItemExpandButtonState.MouseCollapsed ) :
+                ( item.IsExpanded ? BetterListViewItemExpandButtonState.ExpandedHot : BetterListViewItemExpandButtonState.CollapsedHot ) :
                 ( item.IsExpanded ? BetterListViewItemExpandButtonState.Expanded : BetterListViewItemExpandButtonState.Collapsed );
 
             // Item sub-item checkboxes state
@@ -69,7 +69,7 @@ namespace ComponentOwl.BetterListView
                 if ( iSubItem == 0 ? item.CheckEnabled : item.SubItems[iSubItem].CheckEnabled )
                 {
                     // Determine item check box state
-                    var hotItem = subItem ?? SelectionState.f.a;
+                    var hotItem = subItem ?? SelectionState.CheckBox.SubItem;
                     bool bMouseOverThisCheckBox;
                     bool bMousePressedThisCheckBox;
                     if ( ReferenceEquals(hotItem,si) )
@@ -84,14 +84,14 @@ namespace ComponentOwl.BetterListView
                         {
                             // For a keyboard check, the pressed look applies whenever the stored
                             // sub-item belongs to this item, wherever the pointer is.
-                            bMouseOverThisCheckBox = bMousePressedThisCheckBox = ReferenceEquals(SelectionState.f.a.Item,item);
+                            bMouseOverThisCheckBox = bMousePressedThisCheckBox = ReferenceEquals(SelectionState.CheckBox.SubItem.Item,item);
                         }
                         else if ( state == BetterListViewState.ItemBeforeCheckMouse )
                         {
                             // For a mouse check, the pressed look holds only while the pointer is
                             // still over the checkbox. Moving off shows the normal look until it
                             // comes back.
-                            bMouseOverThisCheckBox = bMousePressedThisCheckBox = ReferenceEquals(SelectionState.f.a.Item,item) && 
+                            bMouseOverThisCheckBox = bMousePressedThisCheckBox = ReferenceEquals(SelectionState.CheckBox.SubItem.Item,item) && 
                                 ( hitTestLocations & BetterListViewHitTestLocations.SubItemCheckBox ) == BetterListViewHitTestLocations.SubItemCheckBox;
                         }
                         else if ( state == BetterListViewState.Normal )
@@ -188,12 +188,12 @@ namespace ComponentOwl.BetterListView
         /// </summary>
         private BetterListViewGroupStateInfo GetGroupStateInfo(BetterListViewGroup group,BetterListViewHitTestLocations hitTestLocations)
         {
-            var groupState = BetterListViewGroupState.None;
-            var state = SelectionState.a;
+            var groupState = BetterListViewGroupState.Normal;
+            var state = SelectionState.State;
             if ( !ReadOnly )
             {
                 var focusTarget = CurrentFocus;
-                var hotGroup = !focusTarget.c ? focusTarget.a as BetterListViewGroup : null;
+                var hotGroup = !focusTarget.IsEmpty ? focusTarget.Element as BetterListViewGroup : null;
                 if ( ReferenceEquals(hotGroup,group) && Focused )
                     groupState |= BetterListViewGroupState.Focused;
 
@@ -212,7 +212,7 @@ namespace ComponentOwl.BetterListView
                 ( Control.MouseButtons == MouseButtons.Left ?
                     ( group.IsExpanded ? BetterListViewGroupExpandButtonState.ExpandedPressed : BetterListViewGroupExpandButtonState.CollapsedPressed ) :
                     ( group.IsExpanded ? BetterListViewGroupExpandButtonState.ExpandedHot : BetterListViewGroupExpandButtonState.CollapsedHot ) ) :
-                group.IsExpanded ? BetterListViewGroupExpandButtonState.Expanded : BetterListViewGroupExpandButtonState.Collapsed;
+                group.IsExpanded ? BetterListViewGroupExpandButtonState.ExpandedNormal : BetterListViewGroupExpandButtonState.CollapsedNormal;
 
             // Complete group state info
             return new BetterListViewGroupStateInfo(groupState,groupExpandButtonState);
@@ -237,18 +237,18 @@ namespace ComponentOwl.BetterListView
             if ( IsDisposed )
                 return BetterListViewHitTestInfo.Empty;
 
-            var state = SelectionState.a;
+            var state = SelectionState.State;
 
             // Check if any other window got mouse capture
             if ( state != BetterListViewState.ItemDrag )
             {
-                var hWndCaptureHandle = NativeMethods.GetCapture();
+                var hWndCaptureHandle = GetCaptureHandle();
                 if ( hWndCaptureHandle != IntPtr.Zero && hWndCaptureHandle != Handle )
                     return BetterListViewHitTestInfo.Empty;
             }
 
             // Initialize place holders for values to determine
-            var hitTestInfoLocation = BetterListViewHitTestLocations.Custom;
+            var hitTestInfoLocation = BetterListViewHitTestLocations.None;
 
             // Check for column underneath mouse
             BetterListViewColumnHeader columnHeader;
@@ -259,7 +259,7 @@ namespace ComponentOwl.BetterListView
             if ( state == BetterListViewState.ColumnBeforeResize ||
                 state == BetterListViewState.ColumnResize )
             {
-                columnHeader = SelectionState.d.b;
+                columnHeader = SelectionState.ColumnResize.ColumnHeader;
                 colHitPart = BetterListViewHitPart.Right;
             }
             else
@@ -317,7 +317,7 @@ namespace ComponentOwl.BetterListView
 
                 // The layout bounds are cloned before Offset so that shifting them into client
                 // coordinates does not move the stored layout.
-                var columnHeaderBounds = (BetterListViewColumnHeaderBounds)((IBetterListViewLayoutElementDisplayable)columnHeader).i.Clone();
+                var columnHeaderBounds = (BetterListViewColumnHeaderBounds)((IBetterListViewLayoutElementDisplayable)columnHeader).LayoutBounds.Clone();
                 // Column header bounds are shifted by ItemsOrigin, while items, sub-items and
                 // groups below use ContentOffset. Mixing the two would misplace the hit regions.
                 columnHeaderBounds.Offset(ptDisplayRectangleOffset);
@@ -338,7 +338,7 @@ namespace ComponentOwl.BetterListView
             {
                 hitTestInfoLocation |= BetterListViewHitTestLocations.Item;
 
-                var itemBounds2 = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItem).i.Clone();
+                var itemBounds2 = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItem).LayoutBounds.Clone();
                 itemBounds2.Offset(ptHitTestRectangleOffset);
 
                 if ( !itemBounds2.BoundsExpandButton.Size.IsEmpty && itemBounds2.BoundsExpandButton.Contains(ptMouse) )
@@ -361,7 +361,7 @@ namespace ComponentOwl.BetterListView
             {
                 hitTestInfoLocation |= BetterListViewHitTestLocations.Item;
 
-                var itemBounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)hotItem).i.Clone();
+                var itemBounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)hotItem).LayoutBounds.Clone();
                 itemBounds.Offset(ptHitTestRectangleOffset);
 
                 if ( !itemBounds.BoundsSelection.Size.IsEmpty && itemBounds.BoundsSelection.Contains(ptMouse) )
@@ -377,7 +377,7 @@ namespace ComponentOwl.BetterListView
 
                 // The sub-item's bounds are read from its owning item's layout at the sub-item's
                 // index, then cloned before offsetting.
-                var subItemBounds = (BetterListViewSubItemBounds)((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)subItem.Item).i).SubItemBounds[subItem.Index].Clone();
+                var subItemBounds = (BetterListViewSubItemBounds)((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)subItem.Item).LayoutBounds).SubItemBounds[subItem.Index].Clone();
                 subItemBounds.Offset(ptHitTestRectangleOffset);
 
                 var checkBoxAppearance = subItem.Index == 0 ? visibleItem.CheckBoxAppearance : subItem.CheckBoxAppearance;
@@ -400,7 +400,7 @@ namespace ComponentOwl.BetterListView
             {
                 hitTestInfoLocation |= BetterListViewHitTestLocations.Group;
 
-                var groupBounds = (BetterListViewGroupBounds)((IBetterListViewLayoutElementDisplayable)group).i.Clone();
+                var groupBounds = (BetterListViewGroupBounds)((IBetterListViewLayoutElementDisplayable)group).LayoutBounds.Clone();
                 groupBounds.Offset(ptHitTestRectangleOffset);
 
                 if ( !groupBounds.BoundsExpandButton.Size.IsEmpty && groupBounds.BoundsExpandButton.Contains(ptMouse) )
@@ -490,7 +490,7 @@ namespace ComponentOwl.BetterListView
         {
             toolTip = new ToolTip
             {
-                Tag = ToolTipTarget.qa,
+                Tag = ToolTipTarget.Empty,
             };
             toolTip.Draw += HandleDrawToolTip;
             toolTip.Popup += HandlePopupToolTip;

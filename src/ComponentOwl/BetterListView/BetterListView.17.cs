@@ -97,7 +97,7 @@ namespace ComponentOwl.BetterListView
                 result = HitTestResult;
                 var column = result.ColumnHeader;
                 var boundsColumn =
-                    (BetterListViewColumnHeaderBounds) ((IBetterListViewLayoutElementDisplayable) column).i.Clone();
+                    (BetterListViewColumnHeaderBounds) ((IBetterListViewLayoutElementDisplayable) column).LayoutBounds.Clone();
                 boundsColumn.Offset(ItemsOrigin);
 
                 // Work on a copy so the automatic tooltip added below never ends up in the
@@ -188,7 +188,7 @@ namespace ComponentOwl.BetterListView
                 var item = subItem.Item;
                 var boundsSubItem =
                     (BetterListViewSubItemBounds)
-                    ((BetterListViewItemBounds) ((IBetterListViewLayoutElementDisplayable) item).i)
+                    ((BetterListViewItemBounds) ((IBetterListViewLayoutElementDisplayable) item).LayoutBounds)
                         .SubItemBounds[subItem.Index].Clone();
                 // Cloned, so the offset does not alter the item's stored sub-item bounds.
                 boundsSubItem.Offset(ContentOffset);
@@ -257,7 +257,7 @@ namespace ComponentOwl.BetterListView
                 // item hit.
                 var item = HitTestResult.ItemDisplay;
                 var subItem = HitTestResult.SubItem;
-                var boundsItem = (BetterListViewItemBounds) ((IBetterListViewLayoutElementDisplayable) item).i.Clone();
+                var boundsItem = (BetterListViewItemBounds) ((IBetterListViewLayoutElementDisplayable) item).LayoutBounds.Clone();
                 boundsItem.Offset(ContentOffset);
 
                 var toolTipCollection = (BetterListViewToolTipInfoCollection) item.ToolTips.Clone();
@@ -359,7 +359,7 @@ namespace ComponentOwl.BetterListView
             {
                 result = HitTestResult;
                 var group = result.Group;
-                var boundsGroup = (BetterListViewGroupBounds) ((IBetterListViewLayoutElementDisplayable) group).i.Clone();
+                var boundsGroup = (BetterListViewGroupBounds) ((IBetterListViewLayoutElementDisplayable) group).LayoutBounds.Clone();
                 boundsGroup.Offset(ContentOffset);
 
                 var toolTipCollection = (BetterListViewToolTipInfoCollection) group.ToolTips.Clone();
@@ -480,7 +480,7 @@ namespace ComponentOwl.BetterListView
             }
 
             // Nothing is shown unless the previous tag's c is set and a tip was found.
-            if (!aux2.c || toolTipInfo.IsEmpty)
+            if (!aux2.IsEmpty || toolTipInfo.IsEmpty)
                 return;
 
             if (toolTipInfo.ShowOnPartialTextVisibility && !bFull)
@@ -526,9 +526,9 @@ namespace ComponentOwl.BetterListView
 
         private void ClearToolTip()
         {
-            // Removes every text registered on the tooltip and resets the tag to ToolTipTarget.qa.
+            // Removes every text registered on the tooltip and resets the tag to ToolTipTarget.Empty.
             toolTip.RemoveAll();
-            toolTip.Tag = ToolTipTarget.qa;
+            toolTip.Tag = ToolTipTarget.Empty;
         }
 
         private void DisposeToolTip()

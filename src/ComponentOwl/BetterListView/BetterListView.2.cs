@@ -65,7 +65,7 @@ namespace ComponentOwl.BetterListView
 						((IBetterListViewStateElement)_item_).SetState(BetterListViewElementState.ClearDirty);
 
 					// Update everything.
-					InvalidateControl(BetterListViewInvalidationLevel.Setup,
+					Invalidate(BetterListViewInvalidationLevel.Setup,
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 				}
 
@@ -92,16 +92,16 @@ namespace ComponentOwl.BetterListView
 
 						// Unselectable items are computed for the new set and passed along with
 						// it.
-						_selection_.SelectItems(GetUnselectableItems(_new_selection_), _new_selection_);
+						_selection_.SetItems(CreateSelectionMap(_new_selection_), _new_selection_);
 					}
 
 					// Reset check lists.
 					checkedIndices.Reset();
 					checkedItems.Reset();
-					_selection_.Last = null;
+					_selection_.Anchor = null;
 
 					// Update everything.
-					InvalidateControl(BetterListViewInvalidationLevel.Setup,
+					Invalidate(BetterListViewInvalidationLevel.Setup,
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 				}
 
@@ -166,7 +166,7 @@ namespace ComponentOwl.BetterListView
 								_new_selection_.Remove(_descendant_);
 						}
 
-						_selection_.SelectItems(GetUnselectableItems(_new_selection_), _new_selection_);
+						_selection_.SetItems(CreateSelectionMap(_new_selection_), _new_selection_);
 					}
 
 					// Add some overhead for ShowItemExpandButtons.
@@ -214,10 +214,10 @@ namespace ComponentOwl.BetterListView
 						_group_.ResetItems();
 
 					// Reset remaining properties.
-					_selection_.Last = null;
+					_selection_.Anchor = null;
 
 					// Update everything.
-					InvalidateControl(BetterListViewInvalidationLevel.Setup,
+					Invalidate(BetterListViewInvalidationLevel.Setup,
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 
 					// Push item changes to the data source.
@@ -248,7 +248,7 @@ namespace ComponentOwl.BetterListView
 						RebuildSort(false, false);
 
 					// Update control.
-					InvalidateControl(BetterListViewInvalidationLevel.Setup,
+					Invalidate(BetterListViewInvalidationLevel.Setup,
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 
 					// Update data source.
@@ -307,7 +307,7 @@ namespace ComponentOwl.BetterListView
 
 						else if (_columns_ != null || _groups_ != null)
 						{
-							foreach (BetterListViewElement _element_ in changeInfo.Elements.Keys)
+							foreach (BetterListViewElementBase _element_ in changeInfo.Elements.Keys)
 								((IBetterListViewStateElement)_element_).SetState(BetterListViewElementState.MarkDirty);
 						}
 
@@ -359,7 +359,7 @@ namespace ComponentOwl.BetterListView
 
 						else if (_columns_ != null || _groups_ != null)
 						{
-							foreach (BetterListViewElement _element_ in changeInfo.Elements.Keys)
+							foreach (BetterListViewElementBase _element_ in changeInfo.Elements.Keys)
 							{
 								// As with items, only replaced columns or groups that are owned by
 								// this control are marked.
@@ -375,14 +375,14 @@ namespace ComponentOwl.BetterListView
 				}
 
 				// Clear the focused element if it no longer belongs to this control.
-				if (!_focusedElement_.Absent)
+				if (!_focusedElement_.IsEmpty)
 				{
 					// Level -1 or 0 means the focus is on a group or an item itself. A higher
 					// level is a sub-item index, so focus on level 2 of an item that now has only
 					// 2 sub-items is cleared.
-					if (_focusedElement_.Level == -1 || _focusedElement_.Level == 0)
+					if (_focusedElement_.ColumnIndex == -1 || _focusedElement_.ColumnIndex == 0)
 					{
-						BetterListViewElementBase _element_ = _focusedElement_.Item;
+						BetterListViewElementBase _element_ = _focusedElement_.Element;
 
 						BetterListViewGroup _group_ = _element_ as BetterListViewGroup;
 						if (_group_ != null && !ReferenceEquals(_group_.ListView, this))
@@ -394,10 +394,10 @@ namespace ComponentOwl.BetterListView
 					}
 					else
 					{
-						BetterListViewItem _item_ = (BetterListViewItem)_focusedElement_.Item;
+						BetterListViewItem _item_ = (BetterListViewItem)_focusedElement_.Element;
 
-						if (_focusedElement_.Level >= _item_.SubItems.Count ||
-							!ReferenceEquals(_item_.SubItems[_focusedElement_.Level].ListView, this))
+						if (_focusedElement_.ColumnIndex >= _item_.SubItems.Count ||
+							!ReferenceEquals(_item_.SubItems[_focusedElement_.ColumnIndex].ListView, this))
 							_focusedElement_ = SelectionTarget.Empty;
 					}
 				}
@@ -418,10 +418,10 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>
-		/// Internally used by <see cref="ComponentOwl.BetterListView.BetterListViewElement"/> objects.
-		/// <para><see cref="BetterListView"/> handles <see cref="BetterListViewElement"/> object property changes, implementing this method.</para>
+		/// Internally used by <see cref="ComponentOwl.BetterListView.BetterListViewElementBase"/> objects.
+		/// <para><see cref="BetterListView"/> handles <see cref="BetterListViewElementBase"/> object property changes, implementing this method.</para>
 		/// </summary>
-		/// <param name="collection">The collection of the sender <see cref="BetterListViewElement"/>.</param>
+		/// <param name="collection">The collection of the sender <see cref="BetterListViewElementBase"/>.</param>
 		/// <param name="elementPropertyType">Specifies which property of the sender element has changed.</param>
 		/// <param name="element">The element that has raised this event.</param>
 		/// <param name="oldValue">If applicable, the old value of the property.</param>
@@ -469,7 +469,7 @@ namespace ComponentOwl.BetterListView
 					else if (_group_ != null && ((IBetterListViewStateElement)_group_).State == ElementState.Displayed)
 						_group_.Invalidate();
 					else
-						InvalidateControl(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+						Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
 
 					break;
 				}
@@ -504,7 +504,7 @@ namespace ComponentOwl.BetterListView
 				{
 					// The focused item is read before the collapse is handled, so focus can move
 					// to the collapsed item or group if it was on a descendant.
-					BetterListViewItem _original_element_ = !_focusedElement_.Absent ? _focusedElement_.Item as BetterListViewItem : null;
+					BetterListViewItem _original_element_ = !_focusedElement_.IsEmpty ? _focusedElement_.Element as BetterListViewItem : null;
 
 					if (_item_ != null)
 					{
@@ -533,7 +533,7 @@ namespace ComponentOwl.BetterListView
 								if (CollapsedItemUnselection == BetterListViewUnselectionBehavior.SelectParent && ((IBetterListViewStateElement)_item_).IsSelectable)
 									_new_selection_.Add(_item_);
 
-								_selection_.SelectItems(GetUnselectableItems(_new_selection_), _new_selection_);
+								_selection_.SetItems(CreateSelectionMap(_new_selection_), _new_selection_);
 							}
 						}
 
@@ -576,7 +576,7 @@ namespace ComponentOwl.BetterListView
 					_change_mode_ = BetterListViewSelectionChangeMode.Collapse;
 
 					// Update control & control data.
-					InvalidateControl(BetterListViewInvalidationLevel.Setup,
+					Invalidate(BetterListViewInvalidationLevel.Setup,
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 
 					break;
@@ -612,7 +612,7 @@ namespace ComponentOwl.BetterListView
 						if (_index_ != -1 && _level_ == 0 && sortList.Contains(_index_) && !IsSortSuspended)
 							RebuildSort(false, false);
 						else
-							InvalidateControl(BetterListViewInvalidationLevel.Setup,
+							Invalidate(BetterListViewInvalidationLevel.Setup,
 								BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 					}
 
@@ -632,7 +632,7 @@ namespace ComponentOwl.BetterListView
 				{
 					// Reset group lists.
 					defaultGroup.ResetItems();
-					InvalidateControl(BetterListViewInvalidationLevel.Setup,
+					Invalidate(BetterListViewInvalidationLevel.Setup,
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 					break;
 				}
@@ -644,7 +644,7 @@ namespace ComponentOwl.BetterListView
 				case ElementPropertyKind.ItemStyle:
 				{
 					((IBetterListViewStateElement)_item_).SetState(BetterListViewElementState.ClearDirty);
-					InvalidateControl(BetterListViewInvalidationLevel.Setup,
+					Invalidate(BetterListViewInvalidationLevel.Setup,
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 					break;
 				}
@@ -655,7 +655,7 @@ namespace ComponentOwl.BetterListView
 
 				case ElementPropertyKind.VisualOnly:
 				{
-					InvalidateControl(BetterListViewInvalidationLevel.None,
+					Invalidate(BetterListViewInvalidationLevel.None,
 						BetterListViewInvalidationFlags.Draw);
 
 					break;
@@ -685,7 +685,7 @@ namespace ComponentOwl.BetterListView
 					else if (_group_ != null)
 						((IBetterListViewStateElement)_group_).SetState(BetterListViewElementState.ClearDirty);
 
-					InvalidateControl(BetterListViewInvalidationLevel.MeasureElements,
+					Invalidate(BetterListViewInvalidationLevel.MeasureElements,
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 
 					break;
@@ -805,14 +805,14 @@ namespace ComponentOwl.BetterListView
 						{
 							Rectangle _rectangle_ = _displayElement_.LayoutBounds.BoundsSpacing;
 							_rectangle_.Offset(ContentOffset);
-							InvalidateControl(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, _rectangle_);
+							Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, _rectangle_);
 						}
 					}
 					else if (_autoSize_ || !_imageSize_.IsFixed || _imageFrameEmpty_)
 					{
 						// Relayout element.
 						_stateElement_.SetState(BetterListViewElementState.ClearDirty);
-						InvalidateControl(BetterListViewInvalidationLevel.MeasureElements,
+						Invalidate(BetterListViewInvalidationLevel.MeasureElements,
 							BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 					}
 					else if (_stateElement_.State == ElementState.NeedsLayout || _stateElement_.State == ElementState.Displayed)
@@ -852,7 +852,7 @@ namespace ComponentOwl.BetterListView
 						{
 							Rectangle _rectangle_ = _displayElement_.LayoutBounds.BoundsSpacing;
 							_rectangle_.Offset(ContentOffset);
-							InvalidateControl(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, _rectangle_);
+							Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, _rectangle_);
 						}
 
 						#endregion
@@ -880,7 +880,7 @@ namespace ComponentOwl.BetterListView
 					else
 						throw new ApplicationException(string.Format(ResourceStrings.Get(20164), element.GetType().FullName));
 
-					InvalidateControl(BetterListViewInvalidationLevel.MeasureElements,
+					Invalidate(BetterListViewInvalidationLevel.MeasureElements,
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 
 					break;
@@ -892,7 +892,7 @@ namespace ComponentOwl.BetterListView
 
 				case ElementPropertyKind.LayoutChanged:
 				{
-					InvalidateControl(BetterListViewInvalidationLevel.Setup,
+					Invalidate(BetterListViewInvalidationLevel.Setup,
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 					break;
 				}
@@ -909,7 +909,7 @@ namespace ComponentOwl.BetterListView
 						((IBetterListViewStateElement)_item_).SetState(BetterListViewElementState.ClearDirty);
 					}
 
-					InvalidateControl(BetterListViewInvalidationLevel.Setup,
+					Invalidate(BetterListViewInvalidationLevel.Setup,
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 
 					break;
@@ -1107,7 +1107,7 @@ namespace ComponentOwl.BetterListView
 			base.OnGotFocus(e);
 
 			// Update drawing to enable / disable selection colors.
-			InvalidateControl(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+			Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
 
 			RefreshView();
 		}
@@ -1127,13 +1127,13 @@ namespace ComponentOwl.BetterListView
 
 			// Finish item selection.
 			if (_state_.State == BetterListViewState.ItemSelection)
-				RaiseSelectedItemsChanged(_state_.ItemSelectionInfo.InitialItems);
+				RaiseSelectedItemsChanged(_state_.DragSelection.InitialItems);
 
 			// Reset states.
 			_state_.State = BetterListViewState.Normal;
 			SetSelectionState(_state_);
 
-			InvalidateControl(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+			Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
 
 			RefreshView();
 

@@ -486,8 +486,8 @@ namespace ComponentOwl.BetterListView
             // Clamped into the item range. Position 7 with 5 items selects index 4.
             var index = Math.Min(Math.Max(currencyManager.Position, 0), Items.Count - 1);
             var smi = new BetterListViewItem[1] { this.Items[index] };
-            var snapshot = new SelectionSnapshot(this.PreviousSelectedItems(smi), smi, smi[0]);
-            this.SetFocusedElement(new FocusTarget(smi[0], 0), BetterListViewSelectionChangeMode.DataBinding);
+            var snapshot = new SelectionSnapshot(this.CreateSelectionMap(smi), smi, smi[0]);
+            this.SetFocusedElement(new SelectionTarget(smi[0], 0), BetterListViewSelectionChangeMode.DataBinding);
             this.SetSelection(snapshot, BetterListViewSelectionChangeMode.DataBinding);
             EnsureVisible(smi[0].Index);
          }
@@ -677,7 +677,7 @@ namespace ComponentOwl.BetterListView
                {
                   // we're the only viewtype that display child items, detect if last child item was put into horizontal space of parent item:
                   var offset = this.ContentOffset;
-                  var bounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).LayoutInformation.Clone();
+                  var bounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).LayoutBounds.Clone();
                   bounds.Offset(offset);
                   // Only the last item of its owning collection can take a drop meant for an
                   // ancestor level.
@@ -695,7 +695,7 @@ namespace ComponentOwl.BetterListView
                         {
                            level--;
                            parent = parent.ParentItem;
-                           bounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)parent).LayoutInformation.Clone();
+                           bounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)parent).LayoutBounds.Clone();
                            bounds.Offset(offset);
                         } while (position.X < bounds.BoundsOuterExtended.Left && level > 0);
                         return new BetterListViewInsertionLocation(item.Address, dropPart, level);

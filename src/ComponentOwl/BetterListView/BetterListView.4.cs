@@ -26,7 +26,7 @@ namespace ComponentOwl.BetterListView
 				InteractionState state = SelectionState;
 
 				// Drag controller state
-				state.BaseState = BetterListViewState.ItemDrag;
+				state.State = BetterListViewState.ItemDrag;
 
 				// Check if dragging from itself
 				BetterListViewItemDragData data = null;
@@ -378,12 +378,12 @@ namespace ComponentOwl.BetterListView
 									BetterListViewItemSet targetSet = new BetterListViewItemSet( );
 									// Moved items may have left the list, so the restored
 									// selection keeps only items still contained in it.
-									foreach ( BetterListViewItem item in selection.SelectedItems.Keys )
+									foreach ( BetterListViewItem item in selection.Items.Keys )
 									{
 										if ( Contains( item ) ) targetSet.Add( item );
 									}
 
-									selection = new SelectionSnapshot( GetSortedSelectedItems( targetSet ), targetSet, null );
+									selection = new SelectionSnapshot( CreateSelectionMap( targetSet ), targetSet, null );
 								}
 
 								// Calculating addresses change dictionary
@@ -421,18 +421,18 @@ namespace ComponentOwl.BetterListView
 					if ( GetDropDisplayForItem( hoverItem ) == BetterListViewDragDropDisplay.InsertionMark )
 					{
 						insertionMark = BetterListViewInsertionMark.Empty;
-						this.SafeInvalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
+						this.Invalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
 					}
 
 					// Restore state
 					InteractionState state = SelectionState;
-					state.BaseState = BetterListViewState.Normal;
+					state.State = BetterListViewState.Normal;
 
 					BetterListViewItem selectionChangedSafeDataItem2 = null;
 					// The first selected item, if any, becomes the focused element.
-					if ( selection.SelectedItems.Count != 0 )
+					if ( selection.Items.Count != 0 )
 					{
-						foreach ( BetterListViewItem item in selection.SelectedItems.Keys )
+						foreach ( BetterListViewItem item in selection.Items.Keys )
 						{
 							selectionChangedSafeDataItem2 = item;
 							break;
@@ -489,14 +489,14 @@ namespace ComponentOwl.BetterListView
 				if ( GetDropDisplay( ) == BetterListViewDragDropDisplay.InsertionMark )
 				{
 					insertionMark = BetterListViewInsertionMark.Empty;
-					this.SafeInvalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
+					this.Invalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
 				}
 
 				// State and hit test are reset even if no insertion mark was shown.
 				InteractionState state = SelectionState;
 
 				// Reset state
-				state.BaseState = BetterListViewState.Normal;
+				state.State = BetterListViewState.Normal;
 
 				// Clear hit test information
 				BetterListViewHitTestInfo hitTestInfo = BetterListViewHitTestInfo.Empty;
@@ -536,7 +536,7 @@ namespace ComponentOwl.BetterListView
 						InteractionState state = SelectionState;
 
 						// Reset state
-						state.BaseState = BetterListViewState.Normal;
+						state.State = BetterListViewState.Normal;
 
 						// Commit state
 						SetSelectionState( state );
@@ -640,7 +640,7 @@ namespace ComponentOwl.BetterListView
 		private BetterListViewDragDropDisplay GetDropDisplayForItem ( BetterListViewItem item )
 		{
 			// There is no drop display outside an item drag.
-			if ( SelectionState.BaseState != BetterListViewState.ItemDrag )
+			if ( SelectionState.State != BetterListViewState.ItemDrag )
 			{
 				return BetterListViewDragDropDisplay.None;
 			}
@@ -681,7 +681,7 @@ namespace ComponentOwl.BetterListView
 			if ( newInsertionMark != insertionMark )
 			{
 				insertionMark = newInsertionMark;
-				SafeInvalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
+				Invalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
 				return true;
 			}
 			return false;
@@ -784,7 +784,7 @@ namespace ComponentOwl.BetterListView
 		private void ExpandItemUnderCursor ( )
 		{
 			// A tick that arrives after the drag has ended does nothing.
-			if ( SelectionState.BaseState != BetterListViewState.ItemDrag ) return;
+			if ( SelectionState.State != BetterListViewState.ItemDrag ) return;
 
 			Point p = PointToClient( System.Windows.Forms.Control.MousePosition );
 

@@ -32,7 +32,7 @@ namespace ComponentOwl.BetterListView
                 if ( valueNew != valueOld )
                 {
                     focusRectangleVisible = value;
-                    Invalidation( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
+                    Invalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
                 }
             }
         }
@@ -43,7 +43,7 @@ namespace ComponentOwl.BetterListView
             {
                 // Headers are shown only when columns exist and some of them fall in the current
                 // column range.
-                return columnHeaders.Count != 0 && columnRange.Empty == false;
+                return columnHeaders.Count != 0 && columnRange.IsEmpty == false;
             }
         }
 
@@ -53,7 +53,7 @@ namespace ComponentOwl.BetterListView
             {
                 // Even with ShowGroups set, no group headers are drawn when there are no groups or
                 // none are in range.
-                if ( groups.Count == 0 || groupRange.Empty )
+                if ( groups.Count == 0 || groupRange.IsEmpty )
                 {
                     return false;
                 }
@@ -66,7 +66,7 @@ namespace ComponentOwl.BetterListView
         {
             get
             {
-                return visibleItems.Count != 0 && itemRange.Empty == false;
+                return visibleItems.Count != 0 && itemRange.IsEmpty == false;
             }
         }
 
@@ -76,7 +76,7 @@ namespace ComponentOwl.BetterListView
             {
                 // This uses the full item list and the scroll range, unlike ShowItems, which uses
                 // the visible items and the item range.
-                return allItems.Count != 0 && itemScrollRange.Empty == false;
+                return allItems.Count != 0 && itemScrollRange.IsEmpty == false;
             }
         }
         #endregion Properties
@@ -92,7 +92,7 @@ namespace ComponentOwl.BetterListView
                 return;
             }
 
-            Invalidation( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
+            Invalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
             RefreshView();
         }
 
@@ -164,7 +164,7 @@ namespace ComponentOwl.BetterListView
 
                 // A different image list can change image sizes, so elements are remeasured and
                 // repositioned, not only redrawn.
-                Invalidation( BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw );
+                Invalidate( BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw );
                 RefreshView();
             }
         }
@@ -214,7 +214,7 @@ namespace ComponentOwl.BetterListView
 
                         if ( column != null )
                         {
-                            boundsColumnSortingFirst = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)column ).LayoutInfo;
+                            boundsColumnSortingFirst = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)column ).LayoutBounds;
                         }
                     }
 
@@ -227,7 +227,7 @@ namespace ComponentOwl.BetterListView
 
                         if ( column != null )
                         {
-                            boundsColumnSortingFirst = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)column ).LayoutInfo;
+                            boundsColumnSortingFirst = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)column ).LayoutBounds;
                         }
                     }
 
@@ -285,14 +285,14 @@ namespace ComponentOwl.BetterListView
             // but items and group headers are still drawn.
             if ( ShowGroupHeaders && Enabled )
             {
-                for ( int index = groupRange.FirstIndex; index <= groupRange.LastIndex; index++ )
+                for ( int index = groupRange.Start; index <= groupRange.End; index++ )
                 {
                     BetterListViewGroup group = groups[ index ];
 
                     // The default group gets a header only when ShowDefaultGroupHeader is set.
                     if ( ReferenceEquals( group, defaultGroup ) == false || ShowDefaultGroupHeader )
                     {
-                        var bounds = (BetterListViewGroupBounds)( (IBetterListViewLayoutElementDisplayable)group ).LayoutInfo.Clone();
+                        var bounds = (BetterListViewGroupBounds)( (IBetterListViewLayoutElementDisplayable)group ).LayoutBounds.Clone();
                         bounds.Offset( scrollPositionNew );
 
                         if ( invalidationClientRegion.IntersectsWith( bounds.BoundsSpacing ) )
@@ -305,11 +305,11 @@ namespace ComponentOwl.BetterListView
 
             if ( ShowItems && Enabled )
             {
-                for ( int index = itemRange.FirstIndex; index <= itemRange.LastIndex; index++ )
+                for ( int index = itemRange.Start; index <= itemRange.End; index++ )
                 {
                     BetterListViewItem item = visibleItems[ index ];
 
-                    var bounds = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)item ).LayoutInfo.Clone();
+                    var bounds = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)item ).LayoutBounds.Clone();
                     bounds.Offset( scrollPositionNew );
 
                     if ( invalidationClientRegion.IntersectsWith( bounds.BoundsOuterExtended ) )
@@ -339,7 +339,7 @@ namespace ComponentOwl.BetterListView
                     }
                 }
 
-                for ( int index = itemRange.FirstIndex; index <= itemRange.LastIndex; index++ )
+                for ( int index = itemRange.Start; index <= itemRange.End; index++ )
                 {
                     BetterListViewItem item = visibleItems[ index ];
 
@@ -347,7 +347,7 @@ namespace ComponentOwl.BetterListView
                     // visible range.
                     if ( ReferenceEquals( item.ListView, this ) )
                     {
-                        var bounds = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)item ).LayoutInfo.Clone();
+                        var bounds = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)item ).LayoutBounds.Clone();
                         bounds.Offset( scrollPositionNew );
 
                         if ( invalidationClientRegion.IntersectsWith( bounds.BoundsOuterExtended ) )
@@ -360,13 +360,13 @@ namespace ComponentOwl.BetterListView
 
             if ( ShowGroupHeaders )
             {
-                for ( int index = groupRange.FirstIndex; index <= groupRange.LastIndex; index++ )
+                for ( int index = groupRange.Start; index <= groupRange.End; index++ )
                 {
                     BetterListViewGroup group = groups[ index ];
 
                     if ( ReferenceEquals( group, defaultGroup ) == false || ShowDefaultGroupHeader )
                     {
-                        var bounds = (BetterListViewGroupBounds)( (IBetterListViewLayoutElementDisplayable)group ).LayoutInfo.Clone();
+                        var bounds = (BetterListViewGroupBounds)( (IBetterListViewLayoutElementDisplayable)group ).LayoutBounds.Clone();
                         bounds.Offset( scrollPositionNew );
                         // Unlike group backgrounds, group headers are drawn without an
                         // intersection test; the clip still limits what reaches the screen.
@@ -403,10 +403,10 @@ namespace ComponentOwl.BetterListView
                     graphics.FillRectangle( brushBackground, boundsColumns );
                 }
 
-                for ( int index = columnRange.FirstIndex; index <= columnRange.LastIndex; index++ )
+                for ( int index = columnRange.Start; index <= columnRange.End; index++ )
                 {
                     BetterListViewColumnHeader columnHeader = columnHeaders[ index ];
-                    var bounds = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)columnHeader ).LayoutInfo.Clone();
+                    var bounds = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)columnHeader ).LayoutBounds.Clone();
                     bounds.Offset( scrollPositionOld );
 
                     if ( invalidationClientRegion.IntersectsWith( bounds.BoundsOuter ) )
@@ -420,7 +420,7 @@ namespace ComponentOwl.BetterListView
                 // example, with a layout right edge of 300 and ItemsOrigin.X of -50 it is 250.
                 // With a columns area at Left 0 and Width 400, the unused area then spans from 250
                 // with width 400 - 250 + 2 = 152, and the clip trims the two extra pixels.
-                int areaRed = columnRange.Empty ? 0 : ( (IBetterListViewLayoutElementDisplayable)columnHeaders[ columnRange.LastIndex ] ).LayoutInfo.BoundsOuter.Right;
+                int areaRed = columnRange.IsEmpty ? 0 : ( (IBetterListViewLayoutElementDisplayable)columnHeaders[ columnRange.End ] ).LayoutBounds.BoundsOuter.Right;
                 areaRed += scrollPositionOld.X;
 
                 if ( areaRed < boundsColumns.Right )
@@ -439,14 +439,14 @@ namespace ComponentOwl.BetterListView
             {
                 ColumnReorderState data = SelectionState.ColumnReorder;
 
-                var columnBoundsOld = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)data.ColumnHeader ).LayoutInfo.Clone();
+                var columnBoundsOld = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)data.ColumnHeader ).LayoutBounds.Clone();
                 columnBoundsOld.Offset( scrollPositionOld );
 
                 // The dragged column image follows the mouse and also the scrolling done since the
                 // drag began. Example: original left 100, scroll 10 at mouse down and 30 now,
                 // mouse X moved from 120 to 170, giving 100 + 20 + 50 = 170.
                 Rectangle columnMoveRectangle = new Rectangle( columnBoundsOld.BoundsOuter.Left + ( ScrollPositionHorizontal - data.ScrollPositionHorizontal ) +
-                                                               ( mouse.X - data.MouseDownPosition.X ), columnBoundsOld.BoundsOuter.Top, columnBoundsOld.BoundsOuter.Width,
+                                                               ( mouse.X - data.StartLocation.X ), columnBoundsOld.BoundsOuter.Top, columnBoundsOld.BoundsOuter.Width,
                                                                columnBoundsOld.BoundsOuter.Height );
 
                 Bitmap bitmap = SelectionState.ColumnReorder.ColumnImage;
@@ -459,7 +459,7 @@ namespace ComponentOwl.BetterListView
                 // header top, so the hit test lands on a header row even when the pointer is
                 // outside it. If no header is hit, the drop falls back to the right side of the
                 // last column.
-                GetColumnHeaderAt( new Point( Math.Min( Math.Max( mouse.X, boundsColumns.Left ), boundsColumns.Left + columnLayoutState.AreaWidth - 1 ), boundsColumns.Top ),
+                GetColumnHeaderAt( new Point( Math.Min( Math.Max( mouse.X, boundsColumns.Left ), boundsColumns.Left + columnLayoutState.Width - 1 ), boundsColumns.Top ),
                                    out columnHeader, out hitLocation );
 
                 if ( columnHeader == null )
@@ -470,7 +470,7 @@ namespace ComponentOwl.BetterListView
 
                 // These bounds are cloned without an offset, so ItemsOrigin is added to each X
                 // below by hand.
-                columnBoundsOld = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)columnHeader ).LayoutInfo.Clone();
+                columnBoundsOld = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)columnHeader ).LayoutBounds.Clone();
 
                 int columnInsertionMarkX = -1;
 
@@ -488,12 +488,12 @@ namespace ComponentOwl.BetterListView
                 }
                 else if ( columnHeader.Index < Columns.Count - 1 && Columns[ columnHeader.Index + 1 ].Visible )
                 {
-                    columnInsertionMarkX = ( (IBetterListViewLayoutElementDisplayable)Columns[ columnHeader.Index + 1 ] ).LayoutInfo.BoundsOuter.Left + scrollPositionOld.X;
+                    columnInsertionMarkX = ( (IBetterListViewLayoutElementDisplayable)Columns[ columnHeader.Index + 1 ] ).LayoutBounds.BoundsOuter.Left + scrollPositionOld.X;
                 }
 
                 if ( columnInsertionMarkX != -1 )
                 {
-                    ImageHelper.DrawColumnOperationInsertionMark( graphics, new Point( columnInsertionMarkX, columnBoundsOld.BoundsOuter.Top ), columnBoundsOld.BoundsOuter.Height + scrollPositionOld.Y, false,
+                    ImageHelper.DrawInsertionMark( graphics, new Point( columnInsertionMarkX, columnBoundsOld.BoundsOuter.Top ), columnBoundsOld.BoundsOuter.Height + scrollPositionOld.Y, false,
                                                                   ColorInsertionMark.IsEmpty ? ForeColor : ColorInsertionMark, true );
                 }
             }
@@ -513,7 +513,7 @@ namespace ComponentOwl.BetterListView
                 // edge, minus one.
                 if ( data.Resized == false )
                 {
-                    int x = ( (IBetterListViewLayoutElementDisplayable)data.ColumnHeader ).LayoutInfo.BoundsOuter.Left + scrollPositionOld.X + data.ChangeX - 1;
+                    int x = ( (IBetterListViewLayoutElementDisplayable)data.ColumnHeader ).LayoutBounds.BoundsOuter.Left + scrollPositionOld.X + data.Width - 1;
 
                     using ( Pen pen = new Pen( ColorColumnResizeLine ) )
                     {
@@ -525,7 +525,7 @@ namespace ComponentOwl.BetterListView
                         }
                         else
                         {
-                            graphics.DrawLine( pen, x, clientRectangle.Top, x, ( (IBetterListViewLayoutElementDisplayable)data.ColumnHeader ).LayoutInfo.BoundsOuter.Bottom - 1 );
+                            graphics.DrawLine( pen, x, clientRectangle.Top, x, ( (IBetterListViewLayoutElementDisplayable)data.ColumnHeader ).LayoutBounds.BoundsOuter.Bottom - 1 );
                         }
                     }
                 }
@@ -559,7 +559,7 @@ namespace ComponentOwl.BetterListView
         protected override void OnBackColorChanged( EventArgs e )
         {
             base.OnBackColorChanged( e );
-            Invalidation( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
+            Invalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
             RefreshView();
         }
 
@@ -569,7 +569,7 @@ namespace ComponentOwl.BetterListView
             // Label editing ends and a redraw is queued before EnabledChanged handlers run through
             // the base call.
             FinishLabelEdit( true );
-            Invalidation( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
+            Invalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
             RefreshView();
 
             base.OnEnabledChanged( e );
@@ -615,7 +615,7 @@ namespace ComponentOwl.BetterListView
 
             // A new font can change element sizes, so elements are remeasured and repositioned,
             // not only redrawn.
-            Invalidation( BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw );
+            Invalidate( BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw );
 
 
             // RefreshView comes after the base call, so FontChanged handlers run before the view
@@ -628,7 +628,7 @@ namespace ComponentOwl.BetterListView
         protected override void OnForeColorChanged( EventArgs e )
         {
             base.OnForeColorChanged( e );
-            Invalidation( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
+            Invalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
             RefreshView();
         }
 
@@ -644,7 +644,7 @@ namespace ComponentOwl.BetterListView
                     ( (IBetterListViewStateElement)item ).SetState( BetterListViewElementState.ClearDirty );
                 }
 
-                Invalidation( BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw );
+                Invalidate( BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw );
                 RefreshView();
 
                 return;
@@ -797,7 +797,7 @@ namespace ComponentOwl.BetterListView
             if ( insertionMark.InsertionLocation.Address.IsGroup )
             {
                 BetterListViewGroup group = GetGroupByAddress( insertionMark.InsertionLocation.Address, true );
-                var boundsGroup = (BetterListViewGroupBounds)( (IBetterListViewLayoutElementDisplayable)group ).LayoutInfo.Clone();
+                var boundsGroup = (BetterListViewGroupBounds)( (IBetterListViewLayoutElementDisplayable)group ).LayoutBounds.Clone();
                 boundsGroup.Offset( ContentOffset );
                 // The group line starts after the expand button offset and is shortened by the
                 // same amount, so it ends at the selection bounds' right edge.
@@ -820,7 +820,7 @@ namespace ComponentOwl.BetterListView
                 }
 
                 Point scrollPositionNew = ContentOffset;
-                var bounds = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)item ).LayoutInfo.Clone();
+                var bounds = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)item ).LayoutBounds.Clone();
                 bounds.Offset( scrollPositionNew );
 
                 bool viewDetails = View == BetterListViewView.Details;
@@ -840,7 +840,7 @@ namespace ComponentOwl.BetterListView
                         }
                     }
 
-                    var itemBoundsAbove = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)itemCurrent ).LayoutInfo.Clone();
+                    var itemBoundsAbove = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)itemCurrent ).LayoutBounds.Clone();
                     itemBoundsAbove.Offset( scrollPositionNew );
 
                     lineStartPoint = new Point( itemBoundsAbove.BoundsOuterExtended.Left, insertionMark.ShowAfterItem ? bounds.BoundsSpacing.Bottom : bounds.BoundsOuterExtended.Top );
@@ -937,7 +937,7 @@ namespace ComponentOwl.BetterListView
             else
             {
                 subItem = null;
-                itemHitTestLocations = BetterListViewHitTestLocations.Custom;
+                itemHitTestLocations = BetterListViewHitTestLocations.None;
             }
 
             BetterListViewItemStateInfo stateInfo = GetItemStateInfo( item, subItem, itemHitTestLocations );

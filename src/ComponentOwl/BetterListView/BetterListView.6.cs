@@ -466,7 +466,7 @@ namespace ComponentOwl.BetterListView
 		/// is Normal, ItemDrag or ItemBeforeExpand. The button style is resolved even when
 		/// IsDrawing is false.
 		/// </summary>
-		private void ResolveItemStyle(bool IsDrawing, bool HasCursor, BetterListViewItem Item, BetterListViewItemStateInfo ItemInfo, out ItemLayoutInfo ItemStyle, out ExpandButtonStyle ButtonStyle)
+		private void ResolveItemStyle(bool IsDrawing, bool HasCursor, BetterListViewItem Item, BetterListViewItemStateInfo ItemInfo, out ItemLayoutInfo ItemStyle, out BetterListViewItemExpandButtonState ButtonStyle)
 		{
 			BetterListViewItemState ItemState = ItemInfo.ItemState;
 
@@ -546,11 +546,11 @@ namespace ComponentOwl.BetterListView
 
 			// No button when expand buttons are hidden
 			if (!ShowItemExpandButtons)
-				ButtonStyle = ExpandButtonStyle.None;
+				ButtonStyle = BetterListViewItemExpandButtonState.None;
 			else if ((SelectionState.State == BetterListViewState.ItemBeforeExpand || SelectionState.State == BetterListViewState.ItemDrag || SelectionState.State == BetterListViewState.Normal) && object.ReferenceEquals(HitTestResult.ItemDisplay, Item) && (HitTestResult.Locations & BetterListViewHitTestLocations.ItemExpandButton) == BetterListViewHitTestLocations.ItemExpandButton)
-				ButtonStyle = Item.IsExpanded ? ExpandButtonStyle.ExpandedHot : ExpandButtonStyle.CollapsedHot;
+				ButtonStyle = Item.IsExpanded ? BetterListViewItemExpandButtonState.ExpandedHot : BetterListViewItemExpandButtonState.CollapsedHot;
 			else
-				ButtonStyle = Item.IsExpanded ? ExpandButtonStyle.Expanded : ExpandButtonStyle.Collapsed;
+				ButtonStyle = Item.IsExpanded ? BetterListViewItemExpandButtonState.Expanded : BetterListViewItemExpandButtonState.Collapsed;
 		}
 
 		#region Event OnColumnClick

@@ -19,13 +19,13 @@ namespace ComponentOwl.BetterListView
 		/// <param name="eventArgs">An instance of BetterListViewDrawColumnHeaderEventArgs that represents event data.</param>
 		protected virtual void OnDrawColumnHeader(BetterListViewDrawColumnHeaderEventArgs eventArgs)
 		{
-			BetterListViewColumnHeaderStyle columnHeaderStyle = eventArgs.ColumnHeader.GetColumnHeaderStyle(this);
+			BetterListViewColumnHeaderStyle columnHeaderStyle = eventArgs.ColumnHeader.GetEffectiveStyle(this);
 
 			// Built-in painting is skipped when the header style is None, yet the handler below
 			// still runs. A custom handler can therefore draw such headers itself. A disabled
 			// control passes NotSorted, so no sort order is shown while it is disabled.
 			if (columnHeaderStyle != BetterListViewColumnHeaderStyle.None)
-				BackgroundPainter.DrawColumnHeader(eventArgs, ImageListColumns, this.Enabled ? eventArgs.ColumnHeaderStateInfo.SortOrder : BetterListViewSortOrder.NotSorted, this.Enabled, this.LayoutColumns.MaximumTextLines);
+				BackgroundPainter.DrawColumnHeader(eventArgs, ImageListColumns, this.Enabled ? eventArgs.ColumnHeaderStateInfo.SortOrder : BetterListViewSortOrder.None, this.Enabled, this.LayoutColumns.MaximumTextLines);
 
 			// Handlers run after the built-in painting, so anything they draw lands on top of it.
 			if (drawColumnHeaderHandler != null)
@@ -145,7 +145,7 @@ namespace ComponentOwl.BetterListView
 			BetterListViewItemStateInfo stateInfo = eventArgs.ItemStateInfo;
 
 			ItemLayoutInfo layoutInfo;
-			ExpandButtonStyle expandButtonStyle;
+			BetterListViewItemExpandButtonState expandButtonStyle;
 			// Fills layoutInfo and the expand button style. Both are used by the selection
 			// painting and the content painting that follow.
 			this.ResolveItemStyle(drawEnabled, drawFocused, item, stateInfo, out layoutInfo, out expandButtonStyle);
@@ -155,7 +155,7 @@ namespace ComponentOwl.BetterListView
 			// Selection is skipped when the event asks for no selection, or when the resolved
 			// layout info is None. It is painted before the item content below, so text and images
 			// land on top of it.
-			if (drawSelection && layoutInfo != ItemLayoutInfo.None)
+			if (drawSelection && layoutInfo != ItemLayoutInfo.Normal)
 			{
 				// Selection is painted only for an item that is its own SelectableItem. An item
 				// whose SelectableItem is a different object gets no selection here.
@@ -176,7 +176,7 @@ namespace ComponentOwl.BetterListView
 					// The focused column index is passed only when the control has input focus,
 					// focus is not suppressed and focus rests on this very item. In every other
 					// case -1 is passed, so no column is marked as focused.
-					BackgroundPainter.DrawItemSelection(eventArgs.Graphics, eventArgs.ItemBounds, layoutInfo, BackColor, drawSelectionRectangleOptions, (Focused && !CurrentFocus.IsSuppressed && Object.ReferenceEquals(CurrentFocus.Item, eventArgs.Item)) ? CurrentFocus.ColumnIndex : -1);
+					BackgroundPainter.DrawItemSelection(eventArgs.Graphics, eventArgs.ItemBounds, layoutInfo, BackColor, drawSelectionRectangleOptions, (Focused && !CurrentFocus.IsEmpty && Object.ReferenceEquals(CurrentFocus.Element, eventArgs.Item)) ? CurrentFocus.ColumnIndex : -1);
 				}
 			}
 
@@ -185,7 +185,7 @@ namespace ComponentOwl.BetterListView
 			// other views it is the item's own sub-item count. The full-row flag is true in every
 			// view except Details, where FullRowSelect decides. The label edit index is -1 unless
 			// a label edit is running on this item.
-			BackgroundPainter.DrawItem(eventArgs, ImageListCurrent, layout.ImageBorderType, layout.ImageBorderThickness, layout.ImageBorderColor, ColorSearchHighlight, ColorSearchHighlightBorder, ColorSearchHighlightText, layout.DefaultTextAlignmentHorizontal, layout.DefaultTextAlignmentVertical, layoutInfo, expandButtonStyle, eventArgs.ItemStateInfo.CheckBoxStates, View == BetterListViewView.Details ? (ColumnsVisible ? Columns.Count : 1) : eventArgs.Item.SubItems.Count, Enabled, View != BetterListViewView.Details || FullRowSelect, (SelectionState.State == BetterListViewState.LabelEdit && Object.ReferenceEquals(eventArgs.Item, SelectionState.LabelEdit.Location.Item)) ? SelectionState.LabelEdit.Location.Index : -1, CacheImages);
+			BackgroundPainter.DrawItem(eventArgs, ImageListCurrent, layout.ImageBorderType, layout.ImageBorderThickness, layout.ImageBorderColor, ColorSearchHighlight, ColorSearchHighlightBorder, ColorSearchHighlightText, layout.DefaultTextAlignmentHorizontal, layout.DefaultTextAlignmentVertical, layoutInfo, expandButtonStyle, eventArgs.ItemStateInfo.CheckBoxStates, View == BetterListViewView.Details ? (ColumnsVisible ? Columns.Count : 1) : eventArgs.Item.SubItems.Count, Enabled, View != BetterListViewView.Details || FullRowSelect, (SelectionState.State == BetterListViewState.LabelEdit && Object.ReferenceEquals(eventArgs.Item, SelectionState.ItemEdit.SubItem.Item)) ? SelectionState.ItemEdit.SubItem.Index : -1, CacheImages);
 
 			if (drawItemHandler != null)
 				drawItemHandler(this, eventArgs);

@@ -321,7 +321,7 @@ namespace ComponentOwl.BetterListView
 
         private void ApplySort(int columnIndex, BetterListViewSortOptions options, bool ascending)
         {
-            var add = (options & BetterListViewSortOptions.AddColumn) == BetterListViewSortOptions.AddColumn;
+            var add = (options & BetterListViewSortOptions.AddSortingColumn) == BetterListViewSortOptions.AddSortingColumn;
             var remove = (options & BetterListViewSortOptions.RemoveColumn) == BetterListViewSortOptions.RemoveColumn;
             var clicked = (options & BetterListViewSortOptions.ColumnClicked) == BetterListViewSortOptions.ColumnClicked;
 
@@ -810,14 +810,14 @@ namespace ComponentOwl.BetterListView
                                 e.Handled = true;
                                 e.SuppressKeyPress = true;
                                 state.State = BetterListViewState.ItemBeforeCheckKeyboard;
-                                state.BeforeCheck = new CheckState2(subItem ?? item.SubItems[0], itemSet);
+                                state.CheckBox = new CheckState2(subItem ?? item.SubItems[0], itemSet);
                             }
                         }
                         else if (!focus.IsEmpty && focus.Element is BetterListViewItem)
                         {
                             e.Handled = true;
                             e.SuppressKeyPress = true;
-                            UpdateSelection(focus.Element, control, shift, SelectionFlags.Select, BetterListViewSelectionChangeMode.Keyboard, ref selection, ref focus);
+                            UpdateSelection(focus.Element, control, shift, SelectionFlags.ResetSearch, BetterListViewSelectionChangeMode.Keyboard, ref selection, ref focus);
                         }
                     }
 
@@ -831,7 +831,7 @@ namespace ComponentOwl.BetterListView
                             // as it is.
                             if (!control || shift)
                             {
-                                UpdateSelection(focus.Element, control, shift, SelectionFlags.Navigate | SelectionFlags.Select, BetterListViewSelectionChangeMode.Keyboard, ref selection, ref focus);
+                                UpdateSelection(focus.Element, control, shift, SelectionFlags.UpdateFocus | SelectionFlags.ResetSearch, BetterListViewSelectionChangeMode.Keyboard, ref selection, ref focus);
                             }
 
                             EnsureSelectionVisible(focus, false);
@@ -875,7 +875,7 @@ namespace ComponentOwl.BetterListView
 
                     if (state.State == BetterListViewState.ItemBeforeCheckKeyboard)
                     {
-                        var info = state.BeforeCheck;
+                        var info = state.CheckBox;
 
                         // Releasing Space applies the check recorded in OnKeyDown. Releasing any
                         // other key discards it.
@@ -902,7 +902,7 @@ namespace ComponentOwl.BetterListView
                         }
 
                         state.State = BetterListViewState.Normal;
-                        state.BeforeCheck = CheckState2.Empty;
+                        state.CheckBox = CheckState2.Empty;
                     }
 
                     SetSelectionState(state);

@@ -17,7 +17,7 @@ namespace ComponentOwl.BetterListView
       {
          // While a label edit is active, no command key is handled here and the base is skipped
          // too. Returning false leaves the key to normal message dispatch.
-         if (this.SelectionState.a == BetterListViewState.LabelEdit)
+         if (this.SelectionState.State == BetterListViewState.LabelEdit)
          {
             return false;
          }
@@ -33,9 +33,9 @@ namespace ComponentOwl.BetterListView
 
             // Any key except Space drops a pending ItemBeforeCheckKeyboard back to Normal. The
             // change is persisted below even when the key is not handled.
-            if (stateTemp.a == BetterListViewState.ItemBeforeCheckKeyboard && keyData != Keys.Space)
+            if (stateTemp.State == BetterListViewState.ItemBeforeCheckKeyboard && keyData != Keys.Space)
             {
-               stateTemp.a = BetterListViewState.Normal;
+               stateTemp.State = BetterListViewState.Normal;
             }
 
             var keyHandled = false;
@@ -53,18 +53,18 @@ namespace ComponentOwl.BetterListView
                if (keyCode == Keys.Up)
                {
                   focusedElementTemp = this.GetNavigationTarget(focusedElementTemp, BetterListViewTargetElement.Up);
-                  keyDataOffset = focusedElementTemp.b > 0;
+                  keyDataOffset = focusedElementTemp.ColumnIndex > 0;
                   keyHandled = true;
                }
                else if (keyCode == Keys.Down)
                {
                   focusedElementTemp = this.GetNavigationTarget(focusedElementTemp, BetterListViewTargetElement.Down);
-                  keyDataOffset = focusedElementTemp.b > 0;
+                  keyDataOffset = focusedElementTemp.ColumnIndex > 0;
                   keyHandled = true;
                }
                else if (keyCode == Keys.Left)
                {
-                  var focusedGroup = focusedElementTemp.a as BetterListViewGroup;
+                  var focusedGroup = focusedElementTemp.Element as BetterListViewGroup;
 
                   // Collapsing an expanded group takes priority; the scrolling test below runs
                   // only when nothing was collapsed.
@@ -110,17 +110,17 @@ namespace ComponentOwl.BetterListView
                      keyHandled = true;
                   }
 
-                  var focusedItem = focusedElementTemp.a as BetterListViewItem;
+                  var focusedItem = focusedElementTemp.Element as BetterListViewItem;
 
                   if (!keyHandled && focusedItem != null && this.View == BetterListViewView.Details)
                   {
                      // A focus past the first column moves one column left. If sub-item focus is
                      // not allowed, keyHandled stays false, and the block below moves to a group
                      // or scrolls instead of collapsing or going to the parent.
-                     if (focusedElementTemp.b > 0)
+                     if (focusedElementTemp.ColumnIndex > 0)
                      {
-                        var focusedTempItem = (BetterListViewItem)focusedElementTemp.a;
-                        var subItemTempIndex = focusedElementTemp.b - 1;
+                        var focusedTempItem = (BetterListViewItem)focusedElementTemp.Element;
+                        var subItemTempIndex = focusedElementTemp.ColumnIndex - 1;
                         bool allowFocusSubItem;
 
                         switch (this.SubItemFocusBehavior)
@@ -175,7 +175,7 @@ namespace ComponentOwl.BetterListView
                      // items in Details view.
                      if (!keyHandled)
                      {
-                        var nearestGroup = this.at(focusedItem, true);
+                        var nearestGroup = this.GetGroup(focusedItem, true);
 
                         if (nearestGroup != null)
                         {
@@ -216,7 +216,7 @@ namespace ComponentOwl.BetterListView
                }
                else if (keyCode == Keys.Right)
                {
-                  var focusedGroup = focusedElementTemp.a as BetterListViewGroup;
+                  var focusedGroup = focusedElementTemp.Element as BetterListViewGroup;
 
                   if (focusedGroup != null && this.ShowGroupExpandButtons && this.LayoutGroupsCurrent.AllowsExpandableGroups && focusedGroup.AllowShowExpandButton && !focusedGroup.IsExpanded)
                   {
@@ -258,7 +258,7 @@ namespace ComponentOwl.BetterListView
                      keyHandled = true;
                   }
 
-                  var focusedItem = focusedElementTemp.a as BetterListViewItem;
+                  var focusedItem = focusedElementTemp.Element as BetterListViewItem;
 
                   if (!keyHandled && focusedItem != null && this.View == BetterListViewView.Details)
                   {
@@ -276,10 +276,10 @@ namespace ComponentOwl.BetterListView
 
                         keyHandled = true;
                      }
-                     else if (focusedElementTemp.b < ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)focusedItem).i).SubItemBounds.Count - 1)
+                     else if (focusedElementTemp.ColumnIndex < ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)focusedItem).LayoutBounds).SubItemBounds.Count - 1)
                      {
-                        var focusedTempItem = (BetterListViewItem)focusedElementTemp.a;
-                        var subItemTempIndex = focusedElementTemp.b + 1;
+                        var focusedTempItem = (BetterListViewItem)focusedElementTemp.Element;
+                        var subItemTempIndex = focusedElementTemp.ColumnIndex + 1;
                         bool allowFocusSubItem;
 
                         switch (this.SubItemFocusBehavior)
@@ -338,7 +338,7 @@ namespace ComponentOwl.BetterListView
                // Selection and scrolling run only when the target's c is false and the target
                // differs from the current focus. A key that only expanded, collapsed or scrolled
                // leaves the target unchanged and skips this block.
-               if (!focusedElementTemp.c && focusedElementTemp != this.CurrentFocus)
+               if (!focusedElementTemp.IsEmpty && focusedElementTemp != this.CurrentFocus)
                {
                   try
                   {
@@ -349,12 +349,12 @@ namespace ComponentOwl.BetterListView
                      // Perform selection change in suitable modifier mode
                      if (!ctrlPressed || shiftPressed)
 
-                        if (!(focusedElementTemp.a is BetterListViewGroup) || (GroupHeaderBehavior & BetterListViewGroupHeaderBehavior.KeyboardSelectAndFocus) == BetterListViewGroupHeaderBehavior.KeyboardSelectAndFocus)
+                        if (!(focusedElementTemp.Element is BetterListViewGroup) || (GroupHeaderBehavior & BetterListViewGroupHeaderBehavior.KeyboardSelectAndFocus) == BetterListViewGroupHeaderBehavior.KeyboardSelectAndFocus)
                         {
                            // Group headers take the selection only when GroupHeaderBehavior
                            // contains every bit of KeyboardSelectAndFocus; items pass that test
                            // unconditionally.
-                           this.UpdateSelection(focusedElementTemp.a, ctrlPressed, shiftPressed, SelectionFlags.b | SelectionFlags.h, BetterListViewSelectionChangeMode.Keyboard, ref selectedElementLastTemp, ref focusedElementTemp);
+                           this.UpdateSelection(focusedElementTemp.Element, ctrlPressed, shiftPressed, SelectionFlags.UpdateFocus | SelectionFlags.ResetSearch, BetterListViewSelectionChangeMode.Keyboard, ref selectedElementLastTemp, ref focusedElementTemp);
                         }
 
                      // Show the focused element
@@ -395,30 +395,30 @@ namespace ComponentOwl.BetterListView
          {
             // With the sub-item flag set, the target must be an item whose b is not -1; otherwise
             // an item or a group is accepted.
-            ArgumentGuard.IsTrue(focusedElement.a is BetterListViewItem && focusedElement.b != -1, ResourceStrings.Get(12646));
+            ArgumentGuard.IsTrue(focusedElement.Element is BetterListViewItem && focusedElement.ColumnIndex != -1, ResourceStrings.Get(12646));
          }
          else
          {
-            ArgumentGuard.IsTrue(focusedElement.a is BetterListViewItem || focusedElement.a is BetterListViewGroup, ResourceStrings.Get(13047));
+            ArgumentGuard.IsTrue(focusedElement.Element is BetterListViewItem || focusedElement.Element is BetterListViewGroup, ResourceStrings.Get(13047));
          }
 
          if (keyDataOffset)
          {
-            this.EnsureVisible((BetterListViewElementBase)((BetterListViewItem)focusedElement.a).SubItems[focusedElement.b]);
+            this.EnsureVisible((BetterListViewElementBase)((BetterListViewItem)focusedElement.Element).SubItems[focusedElement.ColumnIndex]);
          }
          else
          {
-            this.EnsureVisible(focusedElement.a);
+            this.EnsureVisible(focusedElement.Element);
          }
 
          // Show focused sub item
-         if (focusedElement.b != -1 && (focusedElement.b > 0 || keyDataOffset))
+         if (focusedElement.ColumnIndex != -1 && (focusedElement.ColumnIndex > 0 || keyDataOffset))
          {
-            this.EnsureVisible((BetterListViewElementBase)((BetterListViewItem)focusedElement.a).SubItems[focusedElement.b]);
+            this.EnsureVisible((BetterListViewElementBase)((BetterListViewItem)focusedElement.Element).SubItems[focusedElement.ColumnIndex]);
          }
          else
          {
-            this.EnsureVisible(focusedElement.a);
+            this.EnsureVisible(focusedElement.Element);
          }
       }
 
@@ -427,23 +427,23 @@ namespace ComponentOwl.BetterListView
       {
          // With c set, the source is not used. Focus goes to the first item, else to the first
          // group unless that is the default group, else to po.
-         if (!sourceElement.c)
+         if (!sourceElement.IsEmpty)
          {
-            var sourceItem = sourceElement.a as BetterListViewItem;
+            var sourceItem = sourceElement.Element as BetterListViewItem;
 
             if (sourceItem != null)
             {
                return this.GetItemNavigationTarget(sourceElement, targetElement);
             }
 
-            var sourceGroup = sourceElement.a as BetterListViewGroup;
+            var sourceGroup = sourceElement.Element as BetterListViewGroup;
 
             if (sourceGroup != null)
             {
                return this.GetGroupNavigationTarget(sourceElement, targetElement);
             }
 
-            throw new ApplicationException("BetterListView.CalculateItemElement(): " + sourceElement.a.GetType().FullName + " is not supported type");
+            throw new ApplicationException("BetterListView.CalculateItemElement(): " + sourceElement.Element.GetType().FullName + " is not supported type");
          }
 
          if (this.allItems.Count > 0)
@@ -455,20 +455,20 @@ namespace ComponentOwl.BetterListView
          {
             if (object.ReferenceEquals(this.groups[0], this.defaultGroup))
             {
-               return SelectionTarget.po;
+               return SelectionTarget.Empty;
             }
 
             return new SelectionTarget(this.groups[0]);
          }
 
-         return SelectionTarget.po;
+         return SelectionTarget.Empty;
       }
 
       // This function calculates a view element to be focused by specified navigation element saving its index (for groups)
       private SelectionTarget GetGroupNavigationTarget(SelectionTarget sourceElement, BetterListViewTargetElement targetElement)
       {
-         var sourceGroup = (BetterListViewGroup)sourceElement.a;
-         var sourceIndex = ((IBetterListViewLayoutElementSelectable)sourceGroup).k;
+         var sourceGroup = (BetterListViewGroup)sourceElement.Element;
+         var sourceIndex = ((IBetterListViewLayoutElementSelectable)sourceGroup).SelectionIndex;
          BetterListViewGroup newGroup;
 
          switch (targetElement)
@@ -481,7 +481,7 @@ namespace ComponentOwl.BetterListView
                   newGroupIndex = sourceIndex > 0 ? sourceIndex - 1 : this.groups.Count - 1;
                   newGroup = this.groups[newGroupIndex];
 
-                  if (object.ReferenceEquals(newGroup, this.defaultGroup) && !this.ShowDefaultGroupHeader && newGroup.x_ == -1)
+                  if (object.ReferenceEquals(newGroup, this.defaultGroup) && !this.ShowDefaultGroupHeader && newGroup.SelectionIndexLast == -1)
                   {
                      newGroupIndex = this.groups.Count - 1;
                   }
@@ -500,9 +500,9 @@ namespace ComponentOwl.BetterListView
 
                   // Moving up from a header enters the previous group at its x_ item when that
                   // group is expanded, otherwise its header if shown.
-                  if (newGroup.IsExpanded && newGroup.x_ != -1)
+                  if (newGroup.IsExpanded && newGroup.SelectionIndexLast != -1)
                   {
-                     return new SelectionTarget(this.allItems[newGroup.x_], 0);
+                     return new SelectionTarget(this.allItems[newGroup.SelectionIndexLast], 0);
                   }
 
                   if (this.IsGroupHeaderVisible(newGroup))
@@ -532,9 +532,9 @@ namespace ComponentOwl.BetterListView
 
                   // Down from an expanded header first enters this group's own items at w_, before
                   // the next group is considered. The same holds when there is no next group.
-                  if (sourceGroup.IsExpanded && sourceGroup.w_ != -1)
+                  if (sourceGroup.IsExpanded && sourceGroup.SelectionIndexFirst != -1)
                   {
-                     return new SelectionTarget(this.allItems[sourceGroup.w_], 0);
+                     return new SelectionTarget(this.allItems[sourceGroup.SelectionIndexFirst], 0);
                   }
 
                   if (this.IsGroupHeaderVisible(newGroup))
@@ -545,9 +545,9 @@ namespace ComponentOwl.BetterListView
                   return sourceElement;
                }
 
-               if (sourceGroup.IsExpanded && sourceGroup.w_ != -1)
+               if (sourceGroup.IsExpanded && sourceGroup.SelectionIndexFirst != -1)
                {
-                  return new SelectionTarget(this.allItems[sourceGroup.w_], 0);
+                  return new SelectionTarget(this.allItems[sourceGroup.SelectionIndexFirst], 0);
                }
 
                return sourceElement;
@@ -625,7 +625,7 @@ namespace ComponentOwl.BetterListView
                {
                   newGroup = this.groups[i];
 
-                  if (newGroup.w_ != -1 && this.IsGroupHeaderVisible(newGroup))
+                  if (newGroup.SelectionIndexFirst != -1 && this.IsGroupHeaderVisible(newGroup))
                   {
                      nearestPrevGroup = newGroup;
                      break;
@@ -634,7 +634,7 @@ namespace ComponentOwl.BetterListView
 
                if (nearestPrevGroup != null)
                {
-                  var newElement = this.allItems[sourceGroup.w_ != -1 ? sourceGroup.w_ : nearestPrevGroup.x_];
+                  var newElement = this.allItems[sourceGroup.SelectionIndexFirst != -1 ? sourceGroup.SelectionIndexFirst : nearestPrevGroup.SelectionIndexLast];
                   return this.GetItemNavigationTarget(new SelectionTarget(newElement, 0), BetterListViewTargetElement.PageUp);
                }
 
@@ -642,7 +642,7 @@ namespace ComponentOwl.BetterListView
                // KeyboardFocus. A null result from the layout falls back to the first group.
                if ((this.GroupHeaderBehavior & BetterListViewGroupHeaderBehavior.KeyboardFocus) == BetterListViewGroupHeaderBehavior.KeyboardFocus)
                {
-                  var target = this.LayoutGroupsCurrent.d(this.groups, sourceIndex, this.contentExtent.a, this.groupRange.c, 0, this.groups.Count - 1, BetterListViewTargetElement.PageUp);
+                  var target = this.LayoutGroupsCurrent.GetTargetGroup(this.groups, sourceIndex, this.contentExtent.LineLength, this.groupRange.Count, 0, this.groups.Count - 1, BetterListViewTargetElement.PageUp);
                   target = target ?? this.groups[0];
 
                   if (this.IsGroupHeaderVisible(target))
@@ -659,7 +659,7 @@ namespace ComponentOwl.BetterListView
                {
                   newGroup = this.groups[i];
 
-                  if (newGroup.w_ != -1 && this.IsGroupHeaderVisible(newGroup))
+                  if (newGroup.SelectionIndexFirst != -1 && this.IsGroupHeaderVisible(newGroup))
                   {
                      nearestNextGroup = newGroup;
                      break;
@@ -668,13 +668,13 @@ namespace ComponentOwl.BetterListView
 
                if (nearestNextGroup != null)
                {
-                  var newElement = this.allItems[sourceGroup.w_ != -1 ? sourceGroup.w_ : nearestNextGroup.x_];
+                  var newElement = this.allItems[sourceGroup.SelectionIndexFirst != -1 ? sourceGroup.SelectionIndexFirst : nearestNextGroup.SelectionIndexLast];
                   return this.GetItemNavigationTarget(new SelectionTarget(newElement, 0), BetterListViewTargetElement.PageDown);
                }
 
                if ((this.GroupHeaderBehavior & BetterListViewGroupHeaderBehavior.KeyboardFocus) == BetterListViewGroupHeaderBehavior.KeyboardFocus)
                {
-                  var target = this.LayoutGroupsCurrent.d(this.groups, sourceIndex, this.contentExtent.a, this.groupRange.c, 0, this.groups.Count - 1, BetterListViewTargetElement.PageDown);
+                  var target = this.LayoutGroupsCurrent.GetTargetGroup(this.groups, sourceIndex, this.contentExtent.LineLength, this.groupRange.Count, 0, this.groups.Count - 1, BetterListViewTargetElement.PageDown);
                   // A null result falls back to the last group.
                   target = target ?? this.groups[this.groups.Count - 1];
 
@@ -689,9 +689,9 @@ namespace ComponentOwl.BetterListView
                newGroup = this.groups[0];
 
                // Home prefers the first group's w_ item over its header.
-               if (newGroup.w_ != -1)
+               if (newGroup.SelectionIndexFirst != -1)
                {
-                  return new SelectionTarget(this.allItems[newGroup.w_], 0);
+                  return new SelectionTarget(this.allItems[newGroup.SelectionIndexFirst], 0);
                }
 
                if (this.IsGroupHeaderVisible(newGroup))
@@ -704,9 +704,9 @@ namespace ComponentOwl.BetterListView
                newGroup = this.groups[this.groups.Count - 1];
 
                // End prefers the last group's x_ item over its header.
-               if (newGroup.x_ != -1)
+               if (newGroup.SelectionIndexLast != -1)
                {
-                  return new SelectionTarget(this.allItems[newGroup.x_], 0);
+                  return new SelectionTarget(this.allItems[newGroup.SelectionIndexLast], 0);
                }
 
                if (this.IsGroupHeaderVisible(newGroup))
@@ -723,8 +723,8 @@ namespace ComponentOwl.BetterListView
       // This function calculates a view element to be focused by specified navigation element saving its index (for items)
       private SelectionTarget GetItemNavigationTarget(SelectionTarget sourceElement, BetterListViewTargetElement targetElement)
       {
-         var sourceItem = (BetterListViewItem)sourceElement.a;
-         var sourceGroup = this.at(sourceItem, false);
+         var sourceItem = (BetterListViewItem)sourceElement.Element;
+         var sourceGroup = this.GetGroup(sourceItem, false);
 
          var layoutItems = this.LayoutItemsCurrent;
 
@@ -733,11 +733,11 @@ namespace ComponentOwl.BetterListView
          // The page size comes from itemRange when items are shown, else from groupRange, else 0.
          if (this.ShowItems)
          {
-            pageUpDownMovement = this.itemRange.c;
+            pageUpDownMovement = this.itemRange.Count;
          }
          else if (this.ShowGroupHeaders)
          {
-            pageUpDownMovement = this.groupRange.c;
+            pageUpDownMovement = this.groupRange.Count;
          }
          else
          {
@@ -748,10 +748,10 @@ namespace ComponentOwl.BetterListView
 
          // The layout is asked only when the group has both w_ and x_; otherwise the
          // group-to-group code below decides.
-         if (sourceGroup.w_ != -1 && sourceGroup.x_ != -1)
+         if (sourceGroup.SelectionIndexFirst != -1 && sourceGroup.SelectionIndexLast != -1)
          {
             // The page size is capped at allItems.Count.
-            newViewItem = layoutItems.d(this.allItems, ((IBetterListViewLayoutElementSelectable)sourceItem).k, sourceGroup.y_.a, Math.Min(pageUpDownMovement, this.allItems.Count), sourceGroup.w_, sourceGroup.x_, targetElement);
+            newViewItem = layoutItems.GetTargetItem(this.allItems, ((IBetterListViewLayoutElementSelectable)sourceItem).SelectionIndex, sourceGroup.ItemsExtent.LineLength, Math.Min(pageUpDownMovement, this.allItems.Count), sourceGroup.SelectionIndexFirst, sourceGroup.SelectionIndexLast, targetElement);
          }
          else
          {
@@ -765,17 +765,17 @@ namespace ComponentOwl.BetterListView
             switch (this.SubItemFocusBehavior)
             {
                case BetterListViewSubItemFocusBehavior.None: subItemIndex = 0; break;
-               case BetterListViewSubItemFocusBehavior.All: subItemIndex = sourceElement.b; break;
-               case BetterListViewSubItemFocusBehavior.Auto: subItemIndex = newViewItem.AllowSelectChildItems ? sourceElement.b : 0; break;
+               case BetterListViewSubItemFocusBehavior.All: subItemIndex = sourceElement.ColumnIndex; break;
+               case BetterListViewSubItemFocusBehavior.Auto: subItemIndex = newViewItem.AllowSelectChildItems ? sourceElement.ColumnIndex : 0; break;
                default: throw new ApplicationException("SubItemFocusBehavior = " + this.SubItemFocusBehavior + " is not supported");
             }
 
             // The kept index is capped at the target item's last SubItemBounds index. For example,
             // b 4 on an item with 3 bounds becomes 2.
-            return new SelectionTarget(newViewItem, Math.Min(subItemIndex, ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)newViewItem).i).SubItemBounds.Count - 1));
+            return new SelectionTarget(newViewItem, Math.Min(subItemIndex, ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)newViewItem).LayoutBounds).SubItemBounds.Count - 1));
          }
 
-         var sourceGroupIndex = ((IBetterListViewLayoutElementSelectable)sourceGroup).k;
+         var sourceGroupIndex = ((IBetterListViewLayoutElementSelectable)sourceGroup).SelectionIndex;
 
          switch (targetElement)
          {
@@ -794,7 +794,7 @@ namespace ComponentOwl.BetterListView
                      return new SelectionTarget(sourceGroup);
                   }
 
-                  newGroupIndex = ((IBetterListViewLayoutElementSelectable)sourceGroup).k;
+                  newGroupIndex = ((IBetterListViewLayoutElementSelectable)sourceGroup).SelectionIndex;
 
                   if (this.CircularSelection)
                   {
@@ -812,9 +812,9 @@ namespace ComponentOwl.BetterListView
 
                   sourceGroup = this.groups[newGroupIndex];
 
-                  if (sourceGroup.x_ != -1)
+                  if (sourceGroup.SelectionIndexLast != -1)
                   {
-                     return new SelectionTarget(this.allItems[sourceGroup.x_], sourceElement.b);
+                     return new SelectionTarget(this.allItems[sourceGroup.SelectionIndexLast], sourceElement.ColumnIndex);
                   }
                }
                while (!this.CircularSelection || newGroupIndex != sourceGroupIndex);
@@ -825,7 +825,7 @@ namespace ComponentOwl.BetterListView
 
                do
                {
-                  newGroupIndexDown = ((IBetterListViewLayoutElementSelectable)sourceGroup).k;
+                  newGroupIndexDown = ((IBetterListViewLayoutElementSelectable)sourceGroup).SelectionIndex;
 
                   if (this.CircularSelection)
                   {
@@ -849,9 +849,9 @@ namespace ComponentOwl.BetterListView
                   {
                      return new SelectionTarget(sourceGroup);
                   }
-                  else if (sourceGroup.w_ != -1)
+                  else if (sourceGroup.SelectionIndexFirst != -1)
                   {
-                     return new SelectionTarget(this.allItems[sourceGroup.w_], sourceElement.b);
+                     return new SelectionTarget(this.allItems[sourceGroup.SelectionIndexFirst], sourceElement.ColumnIndex);
                   }
                }
                while (!this.CircularSelection || newGroupIndexDown != sourceGroupIndex);
@@ -866,7 +866,7 @@ namespace ComponentOwl.BetterListView
                   {
                      var group = this.groups[i];
 
-                     if (group.w_ != -1)
+                     if (group.SelectionIndexFirst != -1)
                      {
                         visibleGroup = group;
                         break;
@@ -881,7 +881,7 @@ namespace ComponentOwl.BetterListView
                      {
                         var group = this.groups[i];
 
-                        if (group.w_ != -1)
+                        if (group.SelectionIndexFirst != -1)
                         {
                            visibleGroup = group;
                            break;
@@ -895,7 +895,7 @@ namespace ComponentOwl.BetterListView
                   {
                      var group = this.groups[i];
 
-                     if (group.w_ != -1)
+                     if (group.SelectionIndexFirst != -1)
                      {
                         visibleGroup = group;
                         break;
@@ -909,19 +909,19 @@ namespace ComponentOwl.BetterListView
                   // keeps b.
                   if (layoutItems.OrientationVertical)
                   {
-                     return new SelectionTarget(this.allItems[visibleGroup.x_], sourceElement.b);
+                     return new SelectionTarget(this.allItems[visibleGroup.SelectionIndexLast], sourceElement.ColumnIndex);
                   }
 
                   // Worked example with the fields as used here: visibleGroup u_ 10, v_ 22 and
                   // y_.a 5 give 22 - (12 % 5) = 20. A source item with j 33 in a group with u_ 30
                   // and y_.a 5 adds (33 - 30) % 5 = 3, giving 23, which the next line caps at 22.
                   // Both y_.a values must be non-zero, or the modulo throws DivideByZeroException.
-                  var newIndex = visibleGroup.v_ - ((visibleGroup.v_ - visibleGroup.u_) % visibleGroup.y_.a) + ((((IBetterListViewLayoutElementDisplayable)sourceItem).j - sourceGroup.u_) % sourceGroup.y_.a);
-                  newIndex = Math.Min(newIndex, visibleGroup.v_);
+                  var newIndex = visibleGroup.DisplayIndexLast - ((visibleGroup.DisplayIndexLast - visibleGroup.DisplayIndexFirst) % visibleGroup.ItemsExtent.LineLength) + ((((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex - sourceGroup.DisplayIndexFirst) % sourceGroup.ItemsExtent.LineLength);
+                  newIndex = Math.Min(newIndex, visibleGroup.DisplayIndexLast);
 
                   // Steps back over entries whose ab_ is false. If it runs past index 0, the focus
                   // stays where it was.
-                  while (newIndex >= 0 && !this.visibleItems[newIndex].ab_)
+                  while (newIndex >= 0 && !this.visibleItems[newIndex].IsSelectable)
                   {
                      newIndex--;
                   }
@@ -948,7 +948,7 @@ namespace ComponentOwl.BetterListView
                   {
                      var group = this.groups[i];
 
-                     if (group.w_ != -1)
+                     if (group.SelectionIndexFirst != -1)
                      {
                         visibleGroup2 = group;
                         break;
@@ -961,7 +961,7 @@ namespace ComponentOwl.BetterListView
                      {
                         var group = this.groups[i];
 
-                        if (group.w_ != -1)
+                        if (group.SelectionIndexFirst != -1)
                         {
                            visibleGroup2 = group;
                            break;
@@ -975,7 +975,7 @@ namespace ComponentOwl.BetterListView
                   {
                      var group = this.groups[i];
 
-                     if (group.w_ != -1)
+                     if (group.SelectionIndexFirst != -1)
                      {
                         visibleGroup2 = group;
                         break;
@@ -987,18 +987,18 @@ namespace ComponentOwl.BetterListView
                {
                   if (layoutItems.OrientationVertical)
                   {
-                     return new SelectionTarget(this.allItems[visibleGroup2.w_], sourceElement.b);
+                     return new SelectionTarget(this.allItems[visibleGroup2.SelectionIndexFirst], sourceElement.ColumnIndex);
                   }
 
                   // Example: visibleGroup2 u_ 40 and v_ 47, with a source offset of (33 - 30) % 5
-                  // = 3, give 43, and the next line caps it at v_. sourceGroup.y_.a must be
+                  // = 3, give 43, and the next line caps it at v_. sourceGroup.ItemsExtent.LineLength must be
                   // non-zero.
-                  var newIndex = visibleGroup2.u_ + ((((IBetterListViewLayoutElementDisplayable)sourceItem).j - sourceGroup.u_) % sourceGroup.y_.a);
-                  newIndex = Math.Min(newIndex, visibleGroup2.v_);
+                  var newIndex = visibleGroup2.DisplayIndexFirst + ((((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex - sourceGroup.DisplayIndexFirst) % sourceGroup.ItemsExtent.LineLength);
+                  newIndex = Math.Min(newIndex, visibleGroup2.DisplayIndexLast);
 
                   // Steps forward over entries whose ab_ is false. If it runs past the last
                   // visible entry, the focus stays where it was.
-                  while (newIndex < this.visibleItems.Count && !this.visibleItems[newIndex].ab_)
+                  while (newIndex < this.visibleItems.Count && !this.visibleItems[newIndex].IsSelectable)
                   {
                      newIndex++;
                   }
@@ -1017,18 +1017,18 @@ namespace ComponentOwl.BetterListView
                   return sourceElement;
                }
             case BetterListViewTargetElement.PageUp:
-               var newIndex1 = ((IBetterListViewLayoutElementDisplayable)sourceItem).j;
+               var newIndex1 = ((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex;
                // Example: j 25 and a page of 10 give index 15. If that entry's ab_ is false, the
                // search goes back towards 0, then forward up to but not including j. With no match
                // the focus stays.
                var pageIndex1 = Math.Max(newIndex1 - pageUpDownMovement, 0);
-               var found1 = this.visibleItems[pageIndex1].ab_;
+               var found1 = this.visibleItems[pageIndex1].IsSelectable;
 
                if (!found1)
                {
                   for (var i = pageIndex1 - 1; i >= 0; i--)
                   {
-                     if (this.visibleItems[i].ab_)
+                     if (this.visibleItems[i].IsSelectable)
                      {
                         pageIndex1 = i;
                         found1 = true;
@@ -1041,7 +1041,7 @@ namespace ComponentOwl.BetterListView
                {
                   for (var i = pageIndex1 + 1; i < newIndex1; i++)
                   {
-                     if (this.visibleItems[i].ab_)
+                     if (this.visibleItems[i].IsSelectable)
                      {
                         pageIndex1 = i;
                         found1 = true;
@@ -1052,22 +1052,22 @@ namespace ComponentOwl.BetterListView
 
                if (found1)
                {
-                  return new SelectionTarget(this.visibleItems[pageIndex1], sourceElement.b);
+                  return new SelectionTarget(this.visibleItems[pageIndex1], sourceElement.ColumnIndex);
                }
 
                return sourceElement;
             case BetterListViewTargetElement.PageDown:
-               var newIndex2 = ((IBetterListViewLayoutElementDisplayable)sourceItem).j;
+               var newIndex2 = ((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex;
                // Clamped at the last visible index. The fallback search runs back down to, but not
                // including, j.
                var pageIndex2 = Math.Min(newIndex2 + pageUpDownMovement, this.visibleItems.Count - 1);
-               var found2 = this.visibleItems[pageIndex2].ab_;
+               var found2 = this.visibleItems[pageIndex2].IsSelectable;
 
                if (!found2)
                {
                   for (var i = pageIndex2 + 1; i < this.visibleItems.Count; i++)
                   {
-                     if (this.visibleItems[i].ab_)
+                     if (this.visibleItems[i].IsSelectable)
                      {
                         pageIndex2 = i;
                         found2 = true;
@@ -1080,7 +1080,7 @@ namespace ComponentOwl.BetterListView
                {
                   for (var i = pageIndex2 - 1; i > newIndex2; i--)
                   {
-                     if (this.visibleItems[i].ab_)
+                     if (this.visibleItems[i].IsSelectable)
                      {
                         pageIndex2 = i;
                         found2 = true;
@@ -1091,15 +1091,15 @@ namespace ComponentOwl.BetterListView
 
                if (found2)
                {
-                  return new SelectionTarget(this.visibleItems[pageIndex2], sourceElement.b);
+                  return new SelectionTarget(this.visibleItems[pageIndex2], sourceElement.ColumnIndex);
                }
 
                return sourceElement;
             case BetterListViewTargetElement.Home:
                // Home and End ignore groups and keep the source's b.
-               return new SelectionTarget(this.allItems[0], sourceElement.b);
+               return new SelectionTarget(this.allItems[0], sourceElement.ColumnIndex);
             case BetterListViewTargetElement.End:
-               return new SelectionTarget(this.allItems[this.allItems.Count - 1], sourceElement.b);
+               return new SelectionTarget(this.allItems[this.allItems.Count - 1], sourceElement.ColumnIndex);
             default:
                throw new ApplicationException("BetterListView.CalculateGroupElement(): " + targetElement + " is not supported targetElement");
          }
@@ -1165,7 +1165,7 @@ namespace ComponentOwl.BetterListView
       private void BeginSubItemEdit(BetterListViewSubItem subItem, bool immediate)
       {
          var focusedTempState = this.SelectionState;
-         var editContext = focusedTempState.i;
+         var editContext = focusedTempState.ItemEdit;
 
          // A pending delayed start or an edit already in progress makes the request a no-op, so
          // repeated requests during the double-click wait do not restart the timer.
@@ -1174,16 +1174,16 @@ namespace ComponentOwl.BetterListView
             return;
          }
 
-         if (focusedTempState.a == BetterListViewState.LabelEditInit || focusedTempState.a == BetterListViewState.LabelEdit)
+         if (focusedTempState.State == BetterListViewState.LabelEditInit || focusedTempState.State == BetterListViewState.LabelEdit)
          {
             return;
          }
 
-         editContext.a = subItem;
+         editContext.SubItem = subItem;
 
          // Set changed state variables to local variables to work on
-         focusedTempState.a = BetterListViewState.LabelEditInit;
-         focusedTempState.i = editContext;
+         focusedTempState.State = BetterListViewState.LabelEditInit;
+         focusedTempState.ItemEdit = editContext;
 
          // Perform various state-change work
          this.SetSelectionState(focusedTempState);

@@ -615,13 +615,13 @@ namespace ComponentOwl.BetterListView
             this.SetFocusedElement(SelectionTarget.Empty, BetterListViewSelectionChangeMode.UserCode);
         }
 
-        ((IBetterListViewStateElement)this.defaultGroup).ChangeState(BetterListViewElementState.ClearDirty);
+        ((IBetterListViewStateElement)this.defaultGroup).SetState(BetterListViewElementState.ClearDirty);
 
         // Group headers are marked dirty so their cached measurements are rebuilt with or without
         // the default header. The default group is marked explicitly as well as every group in
         // Groups.
         foreach (BetterListViewGroup group in this.Groups)
-          ((IBetterListViewStateElement)group).ChangeState(BetterListViewElementState.ClearDirty);
+          ((IBetterListViewStateElement)group).SetState(BetterListViewElementState.ClearDirty);
 
         // Header space changes group extents, so elements are measured again and repositioned.
         this.Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
@@ -695,7 +695,7 @@ namespace ComponentOwl.BetterListView
         // Enumerates the control's items and marks each dirty, since its placement depends on
         // grouping.
         foreach (var item in this)
-          ((IBetterListViewStateElement)item).ChangeState(BetterListViewElementState.ClearDirty);
+          ((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 
         // Grouping changes the layout structure, so Setup level is used.
         this.Invalidate(BetterListViewInvalidationLevel.Setup, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
@@ -722,7 +722,7 @@ namespace ComponentOwl.BetterListView
         // Expand buttons change each item's measured size, so every item is marked dirty before
         // remeasuring.
         foreach (var item in this)
-          ((IBetterListViewStateElement)item).ChangeState(BetterListViewElementState.ClearDirty);
+          ((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 
         this.Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
@@ -890,7 +890,7 @@ namespace ComponentOwl.BetterListView
         if (this.groupRange.IsEmpty)
           return null;
 
-        return this.columnHeaders[this.columnRange.Last];
+        return this.columnHeaders[this.columnRange.End];
       }
     }
 

@@ -201,9 +201,9 @@ namespace ComponentOwl.BetterListView
                     // new sizing rule.
                     foreach (BetterListViewItem item in this)
                     {
-                        ((IBetterListViewStateElement)item).ChangeState(BetterListViewElementState.ClearDirty);
+                        ((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
                     }
-                    InternalInvalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
+                    Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
                     
                     RefreshView();
                 }
@@ -248,7 +248,7 @@ namespace ComponentOwl.BetterListView
                 if (value != hotTracking)
                 {
                     hotTracking = value;
-                    InternalInvalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, Rectangle.Empty);
+                    Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw, Rectangle.Empty);
                     RefreshView();
                 }
             }
@@ -448,7 +448,7 @@ namespace ComponentOwl.BetterListView
 
             // Inactive items at the start position are skipped. If only inactive items remain, the
             // result is empty without searching.
-            while ((startIndex < itemsCache.Count) && (((IBetterListViewStateElement)itemsCache[startIndex]).IsActive == false))
+            while ((startIndex < itemsCache.Count) && (((IBetterListViewStateElement)itemsCache[startIndex]).IsAlive == false))
             {
                 ++startIndex;
             }
@@ -630,7 +630,7 @@ namespace ComponentOwl.BetterListView
                 ResetSearchText();
             }
 
-            FocusTarget previousFocus = CurrentFocus;
+            SelectionTarget previousFocus = CurrentFocus;
             SelectionSnapshot previousSelection = CurrentSelection;
 
             bool foundAnything;
@@ -657,7 +657,7 @@ namespace ComponentOwl.BetterListView
 
                 BetterListViewItem focusedItem = FocusedItem;
                 // An inactive or missing focused item makes the search start from layout index 0.
-                int focusedItemIndex = (((focusedItem != null) && (((IBetterListViewStateElement)focusedItem).IsActive == true)) ? (((IBetterListViewLayoutElementDisplayable)focusedItem).LayoutIndex) : (0));
+                int focusedItemIndex = (((focusedItem != null) && (((IBetterListViewStateElement)focusedItem).IsAlive == true)) ? (((IBetterListViewLayoutElementDisplayable)focusedItem).LayoutIndex) : (0));
                 // Keyboard search always forces SelectableItemsOnly. The capacity of 1 passed
                 // below keeps only the first hit for moving the focus.
                 BetterListViewSearchOptions searchOptions = (searchSettings.Options | BetterListViewSearchOptions.SelectableItemsOnly);
@@ -691,7 +691,7 @@ namespace ComponentOwl.BetterListView
                 if (matches.Count != 0)
                 {
                     BetterListViewItem newItem = matches[0];
-                    ApplySelectionChange(newItem, SelectionFlags.Focused | SelectionFlags.Possibly | SelectionFlags.Invalidate, BetterListViewSelectionChangeMode.Keyboard, ref previousSelection, ref previousFocus);
+                    ApplySelectionChange(newItem, SelectionFlags.UpdateFocus | SelectionFlags.Replace | SelectionFlags.SetAnchor, BetterListViewSelectionChangeMode.Keyboard, ref previousSelection, ref previousFocus);
 
                     // A hit counts as found only when selection or focus actually changed. Hitting
                     // the already focused item returns false and does not scroll.

@@ -189,7 +189,7 @@ namespace ComponentOwl.BetterListView
         private ReadOnlyCollection<BetterListViewItem> visibleItems = new ReadOnlyCollection<BetterListViewItem>(new BetterListViewItem[0]);
         private ReadOnlyCollection<BetterListViewItem> allItems = new ReadOnlyCollection<BetterListViewItem>(new BetterListViewItem[0]);
 
-        private ItemLayout itemLayout = ItemLayout.Empty;
+        private LayoutMetrics itemLayout = LayoutMetrics.Empty;
 
         /// <summary>
         /// Holds one element (zero) from the start, so reading the first offset never meets an

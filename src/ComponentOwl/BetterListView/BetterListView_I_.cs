@@ -44,7 +44,7 @@ namespace ComponentOwl.BetterListView
 						{
 							foreach (BetterListViewItem item in visibleItems)
 							{
-								((IBetterListViewStateElement)item).ChangeState(BetterListViewElementState.ClearDirty);
+								((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 							}
 
 							// False for the horizontal bar, so only the vertical bar's width is
@@ -78,17 +78,17 @@ namespace ComponentOwl.BetterListView
 				{
 					foreach (BetterListViewItem item in visibleItems)
 					{
-						((IBetterListViewStateElement)item).ChangeState(BetterListViewElementState.ClearDirty);
+						((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
 					}
 
 					LayoutContent(false, vScrollNeeded | vScrollForced);
 				}
 
-				layoutMetrics = new ScrollBarLayout(hScrollNeeded, vScrollNeeded, hScrollForced, vScrollForced, size);
+				layoutMetrics = new LayoutMetrics(hScrollNeeded, vScrollNeeded, hScrollForced, vScrollForced, size);
 			}
 			else
 			{
-				layoutMetrics = ScrollBarLayout.Empty;
+				layoutMetrics = LayoutMetrics.Empty;
 			}
 
 			// A non-positive content width hides the bar even in ShowAlways mode. The same holds
@@ -137,7 +137,7 @@ namespace ComponentOwl.BetterListView
 		private void LayoutContent(bool hScrollBar, bool vScrollBar)
 		{
 			Graphics graphics = CachedGraphics;
-			BetterListViewLayoutColumns layoutColumns = LayoutColumnsCurrent;
+			BetterListViewLayoutColumns layoutColumns = LayoutColumns;
 			BetterListViewLayoutItems layoutItems = LayoutItemsCurrent;
 			BetterListViewLayoutGroups layoutGroups = LayoutGroupsCurrent;
 			ImageList imageListColumns = ImageListColumns;
@@ -161,7 +161,7 @@ namespace ComponentOwl.BetterListView
 
 						foreach (BetterListViewColumnHeader columnHeader in Columns)
 						{
-							Image columnImage = ImageHelper.GetImage(columnHeader, imageListColumns);
+							Image columnImage = ImageHelper.GetElementImage(columnHeader, imageListColumns);
 
 							if (columnImage != null)
 							{
@@ -221,22 +221,22 @@ namespace ComponentOwl.BetterListView
 						foreach (BetterListViewColumnHeader columnHeader in columnHeaders)
 						{
 							layoutColumns.CalcColumnSize(columnHeader, graphics, imageListColumns, sortList, columnsCalcResult);
-							((IBetterListViewStateElement)columnHeader).ChangeState(BetterListViewElementState.Measure);
+							((IBetterListViewStateElement)columnHeader).SetState(BetterListViewElementState.Measure);
 						}
 
 						// Heights and offsets span every column, 0 to Count - 1, and use the
 						// content size stored by the last scroll bar update, not the bar flags
 						// passed to this method.
-						columnLayoutState = LayoutColumnsCurrent.CalcHeightsAndOffsetsPass1(columnHeaders, 0, columnHeaders.Count - 1, layoutMetrics.ContentSize);
+						columnLayoutState = LayoutColumns.CalcHeightsAndOffsetsPass1(columnHeaders, 0, columnHeaders.Count - 1, layoutMetrics.ContentSize);
 					}
 					else
 					{
 						foreach (BetterListViewColumnHeader columnHeader in columnHeaders)
 						{
-							((IBetterListViewStateElement)columnHeader).ChangeState(BetterListViewElementState.ClearDirty);
+							((IBetterListViewStateElement)columnHeader).SetState(BetterListViewElementState.ClearDirty);
 						}
 
-						columnLayoutState = HeaderLayout.Empty;
+						columnLayoutState = LayoutExtent.Empty;
 					}
 				}
 
@@ -250,7 +250,7 @@ namespace ComponentOwl.BetterListView
 
 						foreach (BetterListViewGroup group in Groups)
 						{
-							Image groupImage = ImageHelper.GetImage(group, imageListGroups);
+							Image groupImage = ImageHelper.GetElementImage(group, imageListGroups);
 
 							if (groupImage != null)
 							{
@@ -294,7 +294,7 @@ namespace ComponentOwl.BetterListView
 
 				if (ShowGroups)
 				{
-					GroupLayout groupPlacement = layoutGroups.PlaceGroups(groups, graphics, preCalcGroupsContentSize, ShowGroupExpandButtons);
+					LayoutMetrics groupPlacement = layoutGroups.PlaceGroups(groups, graphics, preCalcGroupsContentSize, ShowGroupExpandButtons);
 
 					if (!groupPlacement.IsEmpty)
 					{
@@ -305,7 +305,7 @@ namespace ComponentOwl.BetterListView
 								// The default group's header is sized only when
 								// ShowDefaultGroupHeader is set.
 								layoutGroups.SetMinSizeForBestFit(group, graphics, groupPlacement, imageListGroups, !ReferenceEquals(group, defaultGroup) || ShowDefaultGroupHeader);
-								((IBetterListViewStateElement)group).ChangeState(BetterListViewElementState.Measure);
+								((IBetterListViewStateElement)group).SetState(BetterListViewElementState.Measure);
 							}
 						}
 
@@ -317,7 +317,7 @@ namespace ComponentOwl.BetterListView
 					{
 						foreach (BetterListViewGroup group in groups)
 						{
-							((IBetterListViewStateElement)group).ChangeState(BetterListViewElementState.ClearDirty);
+							((IBetterListViewStateElement)group).SetState(BetterListViewElementState.ClearDirty);
 						}
 
 						postCalcGroups2ContentSize = preCalcGroupsContentSize;
@@ -349,7 +349,7 @@ namespace ComponentOwl.BetterListView
 						{
 							for (int j = 0; j < Math.Min(item.SubItems.Count, numberOfBoundSubItems); j++)
 							{
-								Image subItemImage = ImageHelper.GetImage(item.SubItems[j], imageListItems);
+								Image subItemImage = ImageHelper.GetElementImage(item.SubItems[j], imageListItems);
 
 								if (subItemImage != null)
 								{
@@ -417,7 +417,7 @@ namespace ComponentOwl.BetterListView
 						}
 					}
 
-					ItemLayout itemsPlacement = layoutItems.PlaceItems(displayedItemList, graphics, postCalcGroups2ContentSize, columnHeaders, expandButtonsEnabled, CheckBoxesVisible, Indent);
+					LayoutMetrics itemsPlacement = layoutItems.PlaceItems(displayedItemList, graphics, postCalcGroups2ContentSize, columnHeaders, expandButtonsEnabled, CheckBoxesVisible, Indent);
 
 					if (View == BetterListViewView.Details && visibleItems.Count != 0)
 					{
@@ -452,7 +452,7 @@ namespace ComponentOwl.BetterListView
 						itemLayout = itemsPlacement;
 						// During a column resize the dragged column's index is passed, otherwise
 						// -1.
-						int draggedColumn = (SelectionState.State == BetterListViewState.ColumnResize ? SelectionState.ColumnResizeInfo.DraggedColumnHeader.Index : -1);
+						int draggedColumn = (SelectionState.State == BetterListViewState.ColumnResize ? SelectionState.ColumnResize.ColumnHeader.Index : -1);
 
 						foreach (BetterListViewItem item in displayedItemList)
 						{
@@ -462,7 +462,7 @@ namespace ComponentOwl.BetterListView
 							// whose check box is hidden. Only items with a visible check box get
 							// one drawn.
 							layoutItems.CalcItemSize(item, graphics, currentImageList, columnHeaders, FullRowSelect, expandButtonsEnabled && ShowItemExpandButtons, ShowItemExpandButtons && item.AllowShowExpandButton && item.ChildItems.Count != 0, CheckBoxesVisible && (CheckBoxesAlign || showCheckBox), CheckBoxesVisible && showCheckBox, GroupLayoutPadding, itemLayout, levelOffsets, fontHeightCache, draggedColumn);
-							((IBetterListViewStateElement)item).ChangeState(BetterListViewElementState.Arrange);
+							((IBetterListViewStateElement)item).SetState(BetterListViewElementState.Arrange);
 						}
 
 						// Run only after items have been measured, since it reads their outer
@@ -614,7 +614,7 @@ namespace ComponentOwl.BetterListView
 				return;
 
 			bool isInBounds = false;
-			int i = columnRange.LastHitIndex;
+			int i = columnRange.End;
 
 			// Scans from the last hit-tested column back to index 0. After a hit, the scan goes
 			// on: the next visible column that misses ends it, while one that also contains the
@@ -851,7 +851,7 @@ namespace ComponentOwl.BetterListView
 			Point contentToClientOffset = ContentToClientOffset;
 			BetterListViewGroup hitGroup;
 
-			if (groupRange.IsUndefined)
+			if (groupRange.IsEmpty)
 			{
 				hitGroup = null;
 			}
@@ -859,7 +859,7 @@ namespace ComponentOwl.BetterListView
 			{
 				// The hit test runs in content coordinates and only over the groups in groupRange.
 				// An undefined range means no group is hit.
-				hitGroup = layoutGroups.HitTest(groups, new Point(location.X + contentToClientOffset.X, location.Y + contentToClientOffset.Y), groupRange.FirstHitIndex, groupRange.LastHitIndex);
+				hitGroup = layoutGroups.HitTest(groups, new Point(location.X + contentToClientOffset.X, location.Y + contentToClientOffset.Y), groupRange.Start, groupRange.End);
 			}
 
 			if (hitGroup != null)

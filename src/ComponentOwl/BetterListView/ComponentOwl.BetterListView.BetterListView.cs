@@ -25,7 +25,7 @@ namespace ComponentOwl.BetterListView {
       }
 
       if( SelectionState.State == BetterListViewState.LabelEditInit || SelectionState.State == BetterListViewState.LabelEdit ) {
-        InteractionContext stateInfoEdit = SelectionState;
+        InteractionState stateInfoEdit = SelectionState;
         EditContext itemEdit = stateInfoEdit.ItemEdit;
         IBetterListViewEmbeddedControl embeddedControl = itemEdit.EmbeddedControl;
         IBetterListViewEmbeddedControlExtended embeddedControlExt = itemEdit.EmbeddedControl as IBetterListViewEmbeddedControlExtended;
@@ -58,7 +58,7 @@ namespace ComponentOwl.BetterListView {
               ((IBetterListViewStateElement)itemEdit.SubItem.Item).SetState( BetterListViewElementState.ClearDirty );
             }
 
-            InvalidateLayout( BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw );
+            Invalidate( BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw );
             SetSelectionState( stateInfoEdit );
 
             BetterListViewLabelEditCancelEventArgs dotNetArgsCustom = new BetterListViewLabelEditCancelEventArgs( !accept, itemEdit.EmbeddedControl.LabelText, itemEdit.SubItem );
@@ -138,7 +138,7 @@ namespace ComponentOwl.BetterListView {
           // Remove state from item that is no longer displayed in item area.
           ((IBetterListViewStateElement)itemEdit.SubItem.Item).SetState( BetterListViewElementState.ClearDirty );
 
-          InvalidateLayout( BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw );
+          Invalidate( BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw );
           SetSelectionState( stateInfoEdit );
         }
 
@@ -157,7 +157,7 @@ namespace ComponentOwl.BetterListView {
 
 
     private void BeginLabelEdit() {
-      InteractionContext stateInfoEdit = SelectionState;
+      InteractionState stateInfoEdit = SelectionState;
       EditContext itemEdit = stateInfoEdit.ItemEdit;
       BetterListViewSubItem subItem = itemEdit.SubItem;
 
@@ -289,7 +289,7 @@ namespace ComponentOwl.BetterListView {
       BetterListViewItem itemOfSubItem = subItem.Item;
 
       // Item must be visible and lie within the displayed range.
-      if( !((IBetterListViewStateElement)itemOfSubItem).IsVisible || (((IBetterListViewLayoutElementDisplayable)itemOfSubItem).LayoutIndexDisplay < itemRange.FirstIndex) || (((IBetterListViewLayoutElementDisplayable)itemOfSubItem).LayoutIndexDisplay > itemRange.LastIndex) ) {
+      if( !((IBetterListViewStateElement)itemOfSubItem).IsAlive || (((IBetterListViewLayoutElementDisplayable)itemOfSubItem).LayoutIndex < itemRange.Start) || (((IBetterListViewLayoutElementDisplayable)itemOfSubItem).LayoutIndex > itemRange.End) ) {
         FinishLabelEdit( true );
 
         boundsText = Rectangle.Empty;
@@ -539,7 +539,7 @@ namespace ComponentOwl.BetterListView {
             }
           }
 
-          InvalidateLayout( levelNew, flagsNew );
+          Invalidate( levelNew, flagsNew );
           // The layout is processed at once, so that painting after the resize uses the new
           // layout.
           ProcessInvalidation();
@@ -637,7 +637,7 @@ namespace ComponentOwl.BetterListView {
       ElementState state = ((IBetterListViewStateElement)column).State;
 
       // Only ready and visible columns are measured.
-      if( state != ElementState.Ready ) {
+      if( state != ElementState.NeedsLayout ) {
         return;
       }
 

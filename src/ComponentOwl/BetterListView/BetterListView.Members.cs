@@ -1,0 +1,75 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace ComponentOwl.BetterListView
+{
+    public partial class BetterListView
+    {
+        private static bool? isInReleaseMode;
+
+        /// <summary>
+        /// Sets the settings that have no field initializer to their defaults and creates the
+        /// default group, which holds the items of no group.
+        /// </summary>
+        private void InitializeDefaults()
+        {
+            BackColor = SystemColors.Window;
+
+            this.checkBoxes = DefaultCheckBoxes;
+            this.columnReorderMode = DefaultColumnReorderMode;
+            this.contextMenuPlacement = BetterListViewContextMenuPlacement.Default;
+            this.hideSelectionMode = DefaultHideSelectionMode;
+            this.itemReorderMode = DefaultItemReorderMode;
+            this.itemReorderOptions = DefaultItemReorderOptions;
+            this.labelEditActivation = BetterListViewLabelEditActivation.Default;
+            this.labelEditMode = DefaultLabelEditMode;
+            this.labelEditModeSecondary = DefaultLabelEditModeSecondary;
+            this.showToolTips = DefaultShowToolTips;
+            this.showFocusRect = DefaultShowFocusRect;
+            this.virtualMode = DefaultVirtualMode;
+            this.showHeaderDivider = DefaultShowHeaderDivider;
+
+            ConfigureComponent();
+        }
+
+        /// <summary>The scroll bars never keep the focus: it goes back to the list.</summary>
+        private void OnScrollBarGotFocus(object sender, EventArgs e)
+        {
+            if (CanFocus)
+            {
+                Focus();
+            }
+        }
+
+        /// <summary>Whether this assembly was built without debugging support (a release build).</summary>
+        private static bool GetIsInReleaseMode()
+        {
+            if (!isInReleaseMode.HasValue)
+            {
+                object[] attributes = typeof(BetterListView).Assembly.GetCustomAttributes(typeof(DebuggableAttribute), false);
+
+                isInReleaseMode = attributes.Length == 0 || !((DebuggableAttribute)attributes[0]).IsJITTrackingEnabled;
+            }
+
+            return isInReleaseMode.Value;
+        }
+
+        /// <summary>
+        /// Returns the area that an item covers when drawn (in content coordinates): its extended
+        /// outer bounds, one pixel taller on each side when items share a boundary line.
+        /// </summary>
+        private Rectangle FluffBounds(BetterListViewItem item)
+        {
+            Rectangle bounds = ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).LayoutBounds).BoundsOuterExtended;
+
+            if (LayoutItemsCurrent.SingleBoundary)
+            {
+                bounds = new Rectangle(bounds.Left, bounds.Top - 1, bounds.Width, bounds.Height + 2);
+            }
+
+            return bounds;
+        }
+    }
+}
