@@ -238,6 +238,21 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		internal void CalcItemSize(BetterListViewItem item, Graphics graphics, ImageList imageList, IList<BetterListViewColumnHeader> columnHeaders, bool fullRowSelect, bool expandButtonSpace, bool showExpandButton, bool checkBoxSpace, bool showCheckBox, Size groupPadding, LayoutMetrics itemLayout, ReadOnlyCollection<int> levelOffsets, Dictionary<int, int> fontHeightCache, int draggedColumn)
 		{
+			// Handlers of FormatItem may change texts, fonts and images, so they run before the item is measured.
+			// Changes they make are only collected here; the control processes them after this layout pass.
+			if (ListView != null)
+			{
+				try
+				{
+					ListView.BeginUpdate();
+					ListView.OnFormatItem(new BetterListViewFormatItemEventArgs(item));
+				}
+				finally
+				{
+					ListView.EndUpdate(true);
+				}
+			}
+
 			BetterListViewItemBounds bounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).LayoutBounds;
 			ItemContext context = new ItemContext();
 			context.Item = item;
@@ -319,7 +334,7 @@ namespace ComponentOwl.BetterListView
 
 		/// <summary>
 		/// Lays out one row content of a sub-item within <paramref name="cell"/>: check box, image and text one after
-		/// another, vertically centered. Returns the right edge of the image and text content.
+		/// another, vertically centered.
 		/// </summary>
 		protected void ArrangeRowContent(ItemContext context, BetterListViewSubItemBounds subBounds, int columnIndex, Rectangle cell, int contentLeft, bool withCheckBox)
 		{
@@ -334,6 +349,10 @@ namespace ComponentOwl.BetterListView
 			subBounds.BoundsSpacing = cell;
 			subBounds.BoundsOuterExtended = cell;
 
+			// The sub-item (and a hit on it) starts with its check box.
+			int outerLeft = Math.Min(left, right);
+			subBounds.BoundsOuter = new Rectangle(outerLeft, cell.Top, Math.Max(cell.Right - outerLeft, 0), cell.Height);
+
 			if (withCheckBox && context.CheckBoxSpace)
 			{
 				if (context.ShowCheckBox)
@@ -344,7 +363,6 @@ namespace ComponentOwl.BetterListView
 				left += context.CheckBoxSize.Width + ContentGap;
 			}
 
-			subBounds.BoundsOuter = new Rectangle(Math.Min(left, right), cell.Top, Math.Max(cell.Right - left, 0), cell.Height);
 			subBounds.BoundsInner = new Rectangle(Math.Min(left, right), inner.Top, Math.Max(right - left, 0), inner.Height);
 
 			Image image;
