@@ -30,7 +30,9 @@ namespace BetterListViewExample
             {
                 Dock = DockStyle.Fill,
                 CheckBoxes = BetterListViewCheckBoxes.TwoState,
-                ImageList = images
+                ImageList = images,
+                ShowGroups = true,
+                GridLines = BetterListViewGridLines.Vertical
             };
 
             listView.BeginUpdate();

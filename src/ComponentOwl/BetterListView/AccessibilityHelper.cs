@@ -157,6 +157,12 @@ namespace ComponentOwl.BetterListView
                 }
             }
 
+            // Activates the item, as the control's DoDefaultAction(item) does for accessibility.
+            public override void DoDefaultAction()
+            {
+                this.owner.listView.DoDefaultAction(this.item);
+            }
+
             public override AccessibleObject Navigate(AccessibleNavigation navdir)
             {
                 int index = GetChildId(this.item);

@@ -191,12 +191,18 @@ namespace ComponentOwl.BetterListView
 				switch (imageLayout)
 				{
 					case ImageLayout.Tile:
-						using (System.Drawing.Imaging.ImageAttributes attributes = ImageHelper.CreateAttributes(enabled, opacity))
-						using (TextureBrush brush = new TextureBrush(image, new Rectangle(Point.Empty, size), attributes))
+						// The tile is faded beforehand: a texture brush ignores image attributes under Mono.
+						using (Bitmap tile = new Bitmap(size.Width, size.Height))
 						{
-							brush.WrapMode = WrapMode.Tile;
-							brush.TranslateTransform(bounds.Left, bounds.Top);
-							graphics.FillRectangle(brush, bounds);
+							using (Graphics tileGraphics = Graphics.FromImage(tile))
+								ImageHelper.DrawImageDirect(tileGraphics, image, new Rectangle(Point.Empty, size), enabled, opacity);
+
+							using (TextureBrush brush = new TextureBrush(tile))
+							{
+								brush.WrapMode = WrapMode.Tile;
+								brush.TranslateTransform(bounds.Left, bounds.Top);
+								graphics.FillRectangle(brush, bounds);
+							}
 						}
 						break;
 
@@ -281,6 +287,19 @@ namespace ComponentOwl.BetterListView
 			{
 				if ((gridLines & BetterListViewGridLines.Vertical) == BetterListViewGridLines.Vertical && !columnRange.IsEmpty)
 				{
+					// Vertical lines stop at the group header bands, which are drawn later over them.
+					GraphicsState state = graphics.Save();
+					BetterListView listView = columnHeaders.Count != 0 ? columnHeaders[0].ListView : null;
+
+					if (listView != null && listView.ShowGroups)
+					{
+						foreach (BetterListViewGroup group in listView.Groups)
+							ExcludeGroupHeader(graphics, group, offset);
+
+						if (listView.ShowDefaultGroupHeader)
+							ExcludeGroupHeader(graphics, listView.DefaultGroup, offset);
+					}
+
 					for (int index = Math.Max(columnRange.Start, 0); index <= columnRange.End && index < columnHeaders.Count; index++)
 					{
 						BetterListViewElementBounds bounds = ((IBetterListViewLayoutElementDisplayable)columnHeaders[index]).LayoutBounds;
@@ -293,6 +312,8 @@ namespace ComponentOwl.BetterListView
 						if (x >= contentBounds.Left && x < contentBounds.Right)
 							graphics.DrawLine(pen, x, contentBounds.Top, x, contentBounds.Bottom - 1);
 					}
+
+					graphics.Restore(state);
 				}
 
 				if (gridLines != BetterListViewGridLines.Vertical && !itemRange.IsEmpty)
@@ -312,6 +333,16 @@ namespace ComponentOwl.BetterListView
 					}
 				}
 			}
+		}
+
+		private static void ExcludeGroupHeader(Graphics graphics, BetterListViewGroup group, Point offset)
+		{
+			if (((IBetterListViewStateElement)group).State != ElementState.Displayed)
+				return;
+
+			Rectangle header = ((BetterListViewGroupBounds)((IBetterListViewLayoutElementDisplayable)group).LayoutBounds).BoundsSelection;
+			header.Offset(offset);
+			graphics.ExcludeClip(header);
 		}
 
 		/// <summary>

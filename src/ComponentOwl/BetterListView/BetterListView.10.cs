@@ -34,7 +34,8 @@ namespace ComponentOwl.BetterListView
             // An element owned by another list view is measured by that list view.
             if (!object.ReferenceEquals(listView, this))
                 return listView.GetGroupBounds(group);
-            if (((IBetterListViewStateElement)group).State != ElementState.NeedsLayout)
+            ElementState stateGroup = ((IBetterListViewStateElement)group).State;
+            if (stateGroup != ElementState.NeedsLayout && stateGroup != ElementState.Displayed)
                 return null;
             // The clone is moved into client coordinates, so the caller may change it without
             // touching the stored layout.

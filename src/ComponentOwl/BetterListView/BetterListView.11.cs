@@ -653,7 +653,7 @@ namespace ComponentOwl.BetterListView
 							// stay as they are and ColumnReordered is not raised.
 							if (this.ColumnReorderMode != BetterListViewColumnReorderMode.Custom && args.Cancel == false)
 							{
-								this.ReorderColumns(indexOld, indexNew, this.ColumnReorderMode == BetterListViewColumnReorderMode.Enabled ? BetterListViewColumnReorderOptions.Animate : BetterListViewColumnReorderOptions.Default);
+								this.ReorderColumns(indexOld, indexNew, BetterListViewColumnReorderOptions.ReorderItems | (this.ColumnReorderMode == BetterListViewColumnReorderMode.Enabled ? BetterListViewColumnReorderOptions.Animate : BetterListViewColumnReorderOptions.Default));
 
 								reorderedArgs = new BetterListViewColumnReorderedEventArgs(activeColumnHeader, indexOld, indexNew);
 							}

@@ -177,7 +177,8 @@ namespace ComponentOwl.BetterListView
 			{
 				foreach (BetterListViewItem item in state.InitialItems)
 				{
-					if (item == null || ((IBetterListViewStateElement)item).State != global::ElementState.Displayed)
+					// Items the loop above did not visit (not displayed, or outside the rows at the rectangle) keep their state.
+					if (item == null || ((IBetterListViewStateElement)item).State != global::ElementState.Displayed || ((IBetterListViewLayoutElementSelectable)item).SelectionIndex < itemIndexMin || ((IBetterListViewLayoutElementSelectable)item).SelectionIndex > itemIndexMax)
 					{
 						items.Add(item);
 					}
@@ -232,7 +233,7 @@ namespace ComponentOwl.BetterListView
 				itemsFirst.Sort(ItemComparers.Default);
 				itemsSecond.Sort(ItemComparers.Default);
 
-				OnSelectedItemsChanged(new BetterListViewSelectedItemsChangedEventArgs(BetterListViewSelectionChangeMode.MouseDragSelectionEnd, itemsFirst, itemsSecond));
+				OnSelectedItemsChanged(new BetterListViewSelectedItemsChangedEventArgs(BetterListViewSelectionChangeMode.MouseDragSelectionEnd, itemsSecond, itemsFirst));
 			}
 			finally
 			{

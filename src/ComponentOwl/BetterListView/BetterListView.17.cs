@@ -96,6 +96,7 @@ namespace ComponentOwl.BetterListView
             {
                 result = HitTestResult;
                 var column = result.ColumnHeader;
+                element = column;
                 var boundsColumn =
                     (BetterListViewColumnHeaderBounds) ((IBetterListViewLayoutElementDisplayable) column).LayoutBounds.Clone();
                 boundsColumn.Offset(ItemsOrigin);
@@ -186,6 +187,7 @@ namespace ComponentOwl.BetterListView
                 // itself in the next branch.
                 var subItem = HitTestResult.SubItem;
                 var item = subItem.Item;
+                element = subItem;
                 var boundsSubItem =
                     (BetterListViewSubItemBounds)
                     ((BetterListViewItemBounds) ((IBetterListViewLayoutElementDisplayable) item).LayoutBounds)
@@ -257,6 +259,7 @@ namespace ComponentOwl.BetterListView
                 // item hit.
                 var item = HitTestResult.ItemDisplay;
                 var subItem = HitTestResult.SubItem;
+                element = item;
                 var boundsItem = (BetterListViewItemBounds) ((IBetterListViewLayoutElementDisplayable) item).LayoutBounds.Clone();
                 boundsItem.Offset(ContentOffset);
 
@@ -359,6 +362,7 @@ namespace ComponentOwl.BetterListView
             {
                 result = HitTestResult;
                 var group = result.Group;
+                element = group;
                 var boundsGroup = (BetterListViewGroupBounds) ((IBetterListViewLayoutElementDisplayable) group).LayoutBounds.Clone();
                 boundsGroup.Offset(ContentOffset);
 
@@ -528,6 +532,7 @@ namespace ComponentOwl.BetterListView
         {
             // Removes every text registered on the tooltip and resets the tag to ToolTipTarget.Empty.
             toolTip.RemoveAll();
+            toolTip.Hide(this);
             toolTip.Tag = ToolTipTarget.Empty;
         }
 

@@ -200,7 +200,7 @@ namespace ComponentOwl.BetterListView
             {
                this.bindingInProgress = true;
                var oldList = this.currencyManager == null ? null : this.currencyManager.List;
-               var oldDataAvailable = this.currencyManager == null;
+               var oldDataAvailable = this.currencyManager != null;
                // Detach from the old source before dataSource is replaced, so handlers are removed
                // from the object they were added to.
                this.UnsubscribeSourceEvents();
@@ -434,8 +434,14 @@ namespace ComponentOwl.BetterListView
                   // Indices are removed from highest to lowest so earlier removals don't shift
                   // later ones. Removing 1 and 3 ascending would delete the old element 4 in place
                   // of 3.
-                  for (int i = indexes.Count - 1; i >= 0; i--)
-                     this.currencyManager.RemoveAt(indexes[i]);
+                  // Set so that the ItemDeleted this raises doesn't remove a second item.
+                  this.isRedrawSuspended = true;
+                  try
+                  {
+                     for (int i = indexes.Count - 1; i >= 0; i--)
+                        this.currencyManager.RemoveAt(indexes[i]);
+                  }
+                  finally { this.isRedrawSuspended = false; }
                }
                return;
             case BetterListViewElementCollectionChangeType.Sort:

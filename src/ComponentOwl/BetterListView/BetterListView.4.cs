@@ -778,6 +778,7 @@ namespace ComponentOwl.BetterListView
 
 		private void OnDragExpandTimerTick ( object sender, EventArgs e )
 		{
+			StopDragExpandTimer( );
 			ExpandItemUnderCursor( );
 		}
 

@@ -594,10 +594,12 @@ namespace ComponentOwl.BetterListView
             }
 
             defaultGroup.UnscaleImage();
+            ( (IBetterListViewStateElement)defaultGroup ).SetState( BetterListViewElementState.ClearDirty );
 
             foreach ( BetterListViewGroup group in Groups )
             {
                 group.UnscaleImage();
+                ( (IBetterListViewStateElement)group ).SetState( BetterListViewElementState.ClearDirty );
             }
 
             foreach ( BetterListViewItem item in this )

@@ -285,7 +285,7 @@ namespace ComponentOwl.BetterListView
                 }
                 else if (GroupItemCheck)
                 {
-                    foreach (var item in itemsEnumerable)
+                    foreach (var item in items)
                     {
                         item.SetCheckState(newCheckState, mode, false);
                     }

@@ -154,6 +154,8 @@ namespace ComponentOwl.BetterListView
                         {
                            this.BeginUpdate();
                            focusedItem.IsExpanded = false;
+                           // The collapse may unselect descendants (CollapsedItemUnselection); keep that selection.
+                           selectedElementLastTemp = this.CurrentSelection;
                         }
                         finally
                         {

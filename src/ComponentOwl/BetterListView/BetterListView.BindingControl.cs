@@ -380,11 +380,11 @@ namespace ComponentOwl.BetterListView
         // outlives the mode that started it.
         this.FinishLabelEdit(true);
 
-        // True selects Manual for items and leaves the sub-item mode as it is. False also clears
+        // True selects Text for items and leaves the sub-item mode as it is. False also clears
         // the sub-item mode below.
-        BetterListViewLabelEditMode newMode = (value ? BetterListViewLabelEditMode.Manual : BetterListViewLabelEditMode.None);
+        BetterListViewLabelEditMode newMode = (value ? BetterListViewLabelEditMode.Text : BetterListViewLabelEditMode.None);
 
-        if (this.labelEditMode == newMode)
+        if (this.labelEditMode == newMode && this.LabelEdit == value)
           return;
 
         this.labelEditMode = newMode;

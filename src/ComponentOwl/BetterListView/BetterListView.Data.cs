@@ -23,8 +23,8 @@ namespace ComponentOwl.BetterListView
                 switch (view)
                 {
                     case BetterListViewView.Details:
-                        // Details view without visible columns is laid out as List internally.
-                        return ((ColumnsVisible) ? (BetterListViewViewInternal.Details) : (BetterListViewViewInternal.List));
+                        // Details view without visible columns is laid out as rows without cells.
+                        return ((ColumnsVisible) ? (BetterListViewViewInternal.DetailsColumns) : (BetterListViewViewInternal.Details));
                     case BetterListViewView.SmallIcon:
                         return BetterListViewViewInternal.SmallIcon;
                     case BetterListViewView.LargeIcon:

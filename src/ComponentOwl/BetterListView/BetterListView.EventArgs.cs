@@ -381,7 +381,7 @@ namespace ComponentOwl.BetterListView
 	{
 		public BetterListViewItemSearchEventArgs(BetterListViewItemCollection items, string queryString, bool selectionChanged, BetterListViewItemSearchSource searchSource)
 		{
-			Items = items;
+			Matches = items;
 			QueryString = queryString;
 			SelectionChanged = selectionChanged;
 			SearchSource = searchSource;
@@ -390,7 +390,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// Items found.
 		/// </summary>
-		public BetterListViewItemCollection Items { get; }
+		public BetterListViewItemCollection Matches { get; }
 
 		public string QueryString { get; }
 

@@ -151,7 +151,19 @@ namespace ComponentOwl.BetterListView
 			allItems = selectableList.AsReadOnly();
 
 			// Expand buttons take space only in Details view and only when some item has child items.
-			expandButtonsEnabled = hierarchy && childItemsFound;
+			bool expandButtons = hierarchy && childItemsFound;
+
+			// Items are measured with or without the expand button space: when it comes or goes (such as when an
+			// item gets its first child item), every item is measured again.
+			if (expandButtons != expandButtonsEnabled)
+			{
+				foreach (BetterListViewItem item in this)
+				{
+					((IBetterListViewStateElement)item).SetState(BetterListViewElementState.ClearDirty);
+				}
+			}
+
+			expandButtonsEnabled = expandButtons;
 
 			#endregion
 

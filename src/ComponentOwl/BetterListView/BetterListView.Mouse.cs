@@ -80,7 +80,8 @@ namespace ComponentOwl.BetterListView
 			}
 			else if ((locations & BetterListViewHitTestLocations.Group) == BetterListViewHitTestLocations.Group)
 			{
-				if (left)
+				// A right press too: OnMouseUp opens ContextMenuStripGroups from this state.
+				if (left || e.Button == MouseButtons.Right)
 				{
 					state.State = BetterListViewState.GroupBeforeSelection;
 				}
@@ -110,6 +111,20 @@ namespace ComponentOwl.BetterListView
 				BetterListViewItem item = info.ItemSelection;
 
 				state.DragSelection = CreateDragSelection(e.Location);
+
+				// OnMouseUp selects the clicked item only with MultiSelect; a single selection, and a plain press on an
+				// unselected item (so that a click can start a label edit), follow the press.
+				Keys modifiers = Control.ModifierKeys;
+
+				if (left && (!MultiSelect || !item.Selected && (modifiers & (Keys.Control | Keys.Shift)) == Keys.None))
+				{
+					SelectionTarget focus = CurrentFocus;
+					SelectionSnapshot selection = CurrentSelection;
+
+					UpdateSelection(item, (modifiers & Keys.Control) == Keys.Control, (modifiers & Keys.Shift) == Keys.Shift, SelectionFlags.UpdateFocus | SelectionFlags.ResetSearch, BetterListViewSelectionChangeMode.MouseButton, ref selection, ref focus);
+					SetFocusedElement(focus, BetterListViewSelectionChangeMode.MouseButton);
+					SetSelection(selection, BetterListViewSelectionChangeMode.MouseButton);
+				}
 
 				if (left && AllowDrag)
 				{

@@ -64,7 +64,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// Returns the group the item is in: the group of its top-level item. Unless <paramref name="ownGroupOnly"/>
 		/// is set, an item without a group, and any item while groups are not shown, is in the default group,
-		/// where the layout places it.
+		/// where the layout places it; with it set, the item's own group, or null while groups are not shown.
 		/// </summary>
 		internal BetterListViewGroup GetGroup(BetterListViewItem item, bool ownGroupOnly)
 		{
@@ -79,7 +79,7 @@ namespace ComponentOwl.BetterListView
 
 			if (ownGroupOnly)
 			{
-				return group;
+				return ShowGroups ? group : null;
 			}
 
 			return (group == null || !ShowGroups) ? defaultGroup : group;

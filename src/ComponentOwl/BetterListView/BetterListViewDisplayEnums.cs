@@ -99,8 +99,7 @@ namespace ComponentOwl.BetterListView
     {
         None,
         Text,
-        CustomControl,
-        Manual
+        CustomControl
     }
 
     /// <summary>What starts a label edit.</summary>

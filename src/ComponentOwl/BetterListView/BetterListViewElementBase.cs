@@ -331,5 +331,17 @@ namespace ComponentOwl.BetterListView
 			get { return this.items; }
 			set { this.items = value ?? new List<BetterListViewItem>(); }
 		}
+
+		// XML keeps no object references, so each item's group goes as its index in Groups (-1: none);
+		// read after Groups and Items, it puts the items back in their groups.
+		public int[] ItemGroupIndices
+		{
+			get { return this.items.ConvertAll(item => this.groups.IndexOf(item.Group)).ToArray(); }
+			set
+			{
+				for (int index = 0; index < value.Length; index++)
+					this.items[index].Group = value[index] >= 0 ? this.groups[value[index]] : null;
+			}
+		}
 	}
 }

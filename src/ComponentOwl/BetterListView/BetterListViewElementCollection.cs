@@ -111,7 +111,8 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		internal void NotifyCollectionChanged(BetterListViewElementCollectionChangeType changeType, IDictionary<BetterListViewElementBase, int> elements)
 		{
-			if (!this.ownsElements || elements.Count == 0)
+			// A sort that moves nothing is still reported: the sort list (and the sort glyphs) changed.
+			if (!this.ownsElements || (elements.Count == 0 && changeType != BetterListViewElementCollectionChangeType.Sort))
 				return;
 
 			BetterListViewBase control = OwnerControl;
@@ -136,7 +137,7 @@ namespace ComponentOwl.BetterListView
 	/// List of elements of one kind.
 	/// </summary>
 	[Serializable]
-	public abstract class BetterListViewElementCollection<TElement> : BetterListViewElementCollectionBase, IList<TElement>
+	public abstract class BetterListViewElementCollection<TElement> : BetterListViewElementCollectionBase, IList<TElement>, ICollection
 		where TElement : BetterListViewElementBase
 	{
 		private readonly List<TElement> list = new List<TElement>();
@@ -421,6 +422,21 @@ namespace ComponentOwl.BetterListView
 		public void CopyTo(TElement[] array, int arrayIndex)
 		{
 			this.list.CopyTo(array, arrayIndex);
+		}
+
+		void ICollection.CopyTo(Array array, int index)
+		{
+			((ICollection)this.list).CopyTo(array, index);
+		}
+
+		bool ICollection.IsSynchronized
+		{
+			get { return ((ICollection)this.list).IsSynchronized; }
+		}
+
+		object ICollection.SyncRoot
+		{
+			get { return ((ICollection)this.list).SyncRoot; }
 		}
 
 		/// <summary>

@@ -197,17 +197,17 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>
-		/// Two results are equal when they hit the same elements in the same parts and states; the point itself is
-		/// left out, so moving within one part is no change.
+		/// Two results are equal when they hit the same elements in the same locations and states; the point and the
+		/// HitPart of each element (which third of it the point is in) are left out, so moving within one is no change.
 		/// </summary>
 		public bool Equals(BetterListViewHitTestInfo other)
 		{
 			return locations == other.locations &&
-				ReferenceEquals(columnHeader, other.columnHeader) && columnHeaderPart == other.columnHeaderPart &&
-				ReferenceEquals(itemDisplay, other.itemDisplay) && itemPartDisplay == other.itemPartDisplay &&
-				ReferenceEquals(itemSelection, other.itemSelection) && itemPartSelection == other.itemPartSelection &&
-				ReferenceEquals(subItem, other.subItem) && subItemPart == other.subItemPart &&
-				ReferenceEquals(group, other.group) && groupPart == other.groupPart &&
+				ReferenceEquals(columnHeader, other.columnHeader) &&
+				ReferenceEquals(itemDisplay, other.itemDisplay) &&
+				ReferenceEquals(itemSelection, other.itemSelection) &&
+				ReferenceEquals(subItem, other.subItem) &&
+				ReferenceEquals(group, other.group) &&
 				Equals(columnHeaderStateInfo, other.columnHeaderStateInfo) &&
 				Equals(itemStateInfo, other.itemStateInfo) &&
 				Equals(groupStateInfo, other.groupStateInfo);

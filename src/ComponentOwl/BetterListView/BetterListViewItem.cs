@@ -313,7 +313,8 @@ namespace ComponentOwl.BetterListView
 		[XmlIgnore]
 		public object Value
 		{
-			get { return this.value; }
+			// A top-level item of a bound control reads its value from its data row.
+			get { return (Level == 0 && ListView != null && ListView.DataSource != null) ? ListView.GetCellDataValue(Index, 0) : this.value; }
 			set { this.value = value; }
 		}
 
@@ -521,7 +522,8 @@ namespace ComponentOwl.BetterListView
 				if (listView == null || Selected == value)
 					return;
 
-				List<BetterListViewItem> items = new List<BetterListViewItem>(listView.SelectedItemKeys);
+				// Without MultiSelect a newly selected item replaces the selection.
+				List<BetterListViewItem> items = value && !listView.MultiSelect ? new List<BetterListViewItem>() : new List<BetterListViewItem>(listView.SelectedItemKeys);
 
 				if (value)
 					items.Add(this);

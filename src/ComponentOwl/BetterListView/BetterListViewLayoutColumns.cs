@@ -63,7 +63,8 @@ namespace ComponentOwl.BetterListView
 		{
 			BetterListViewColumnHeaderBounds bounds = (BetterListViewColumnHeaderBounds)((IBetterListViewLayoutElementDisplayable)columnHeader).LayoutBounds;
 			int width = columnHeader.Visible ? Math.Max(columnHeader.Width, 0) : 0;
-			int height = sizing.ContentHeight + LayoutPadding.Vertical;
+			// Without a header band (HeaderStyle None) the columns still give the cells their places, with no height.
+			int height = ListView != null && ListView.HeaderStyle == BetterListViewHeaderStyle.None ? 0 : sizing.ContentHeight + LayoutPadding.Vertical;
 
 			bounds.Reset();
 			bounds.SortGlyphVisible = sortList != null && sortList.Contains(columnHeader.Index) && ListView.Columns.SortGlyphsVisible;

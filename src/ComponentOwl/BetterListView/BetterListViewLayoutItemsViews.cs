@@ -352,8 +352,9 @@ namespace ComponentOwl.BetterListView
 		public TileLayout(BetterListView listView)
 			: base(listView)
 		{
-			InitializeDefaults(new Padding(4, 4, 4, 4), 4, 1, TextAlignmentHorizontal.Left);
-			InitializeItems(216, 0, TextAlignmentVertical.Middle, BetterListViewImageBorderType.None, 0);
+			// The default 48 px tile holds three lines of the default font (14 px under Mono) inside its padding.
+			InitializeDefaults(new Padding(4, 3, 4, 3), 4, 1, TextAlignmentHorizontal.Left);
+			InitializeItems(216, 48, TextAlignmentVertical.Middle, BetterListViewImageBorderType.None, 0);
 		}
 
 		public override bool OrientationVertical
@@ -373,6 +374,14 @@ namespace ComponentOwl.BetterListView
 
 			Image image;
 			Size frameSize = GetImageFrame(context, 0, out image);
+			int frameHeight = ItemHeight - padding.Vertical;
+
+			// A fixed tile height limits the image frame; FitImage scales the image into it.
+			if (ItemHeight > 0 && frameHeight > 0 && frameSize.Height > frameHeight)
+			{
+				frameSize = new Size(Math.Max(frameSize.Width * frameHeight / frameSize.Height, 1), frameHeight);
+			}
+
 			int lineCount = item.SubItems.Count;
 			int[] lineHeights = new int[lineCount];
 			int textHeight = 0;

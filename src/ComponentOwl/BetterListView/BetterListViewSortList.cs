@@ -231,23 +231,18 @@ namespace ComponentOwl.BetterListView
 	public class BetterListViewItemComparer : IComparer<BetterListViewItem>
 	{
 		private BetterListViewSortList sortList = new BetterListViewSortList();
-		private BetterListViewColumnHeaderCollection columns;
 		private BetterListViewSortKey[] sortKeys = new BetterListViewSortKey[0];
 
 		/// <summary>
-		/// Takes the sort list and the columns to sort by. The columns' sort keys are read again when the list or the
-		/// columns differ from the last call, or when forceUpdate is set.
+		/// Takes the sort list and the columns to sort by, and reads the columns' sort keys again: a column's style
+		/// changes its key while the list stays the same, so the keys are read on every call (forceUpdate included).
 		/// </summary>
 		public void SetSortList(BetterListViewSortList sortList, BetterListViewColumnHeaderCollection columns, bool forceUpdate)
 		{
 			if (sortList == null)
 				throw new ArgumentNullException("sortList");
 
-			if (!forceUpdate && ReferenceEquals(columns, this.columns) && sortList.EqualsContent(this.sortList))
-				return;
-
 			this.sortList = (BetterListViewSortList)sortList.Clone();
-			this.columns = columns;
 
 			BetterListView listView = columns != null ? columns.OwnerControl as BetterListView : null;
 

@@ -168,6 +168,7 @@ namespace ComponentOwl.BetterListView {
         OnBeforeLabelEdit( args );
 
         if( args.CancelEdit ) {
+          FinishLabelEdit( true );
           return;
         }
 
@@ -198,7 +199,7 @@ namespace ComponentOwl.BetterListView {
         ArgumentGuard.IsOfType( embeddedControl, new Type[] { typeof( Control ) }, "Invalid type of created embedded control -- must be of instance of System.Windows.Forms.Control." );
 
         // (5) Control/editor activation.
-        embeddedControl.SetSize( subItem, embeddedControlPlacement );
+        embeddedControl.SetSize( subItem, args2.ControlPlacement );
         Control control = (Control)embeddedControl;
 
         control.Leave += onEmbeddedControlLeave;
