@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -54,16 +53,12 @@ namespace ComponentOwl.BetterListView
 
         public override AccessibleObject GetFocused()
         {
-            BetterListViewItem item = this.listView.FocusedItem;
-
             if (!this.listView.Focused)
             {
                 return null;
             }
 
-            int index = item != null ? GetChildId(item) : -1;
-
-            return index >= 0 ? GetChild(index) : (AccessibleObject)this;
+            return GetItemChild(this.listView.FocusedItem) ?? this;
         }
 
         public override AccessibleObject GetSelected()
@@ -82,15 +77,14 @@ namespace ComponentOwl.BetterListView
         public override AccessibleObject HitTest(int x, int y)
         {
             Point location = this.listView.PointToClient(new Point(x, y));
-            BetterListViewItem item = this.listView.GetItemAt(location);
-            int index = item != null ? GetChildId(item) : -1;
 
-            if (index >= 0)
-            {
-                return GetChild(index);
-            }
+            return GetItemChild(this.listView.GetItemAt(location)) ?? (this.listView.ClientRectangle.Contains(location) ? this : null);
+        }
 
-            return this.listView.ClientRectangle.Contains(location) ? this : null;
+        // Accessible object of the item; null for no item or one not displayed.
+        private AccessibleObject GetItemChild(BetterListViewItem item)
+        {
+            return item != null ? GetChild(GetChildId(item)) : null;
         }
 
         /// <summary>Accessible object of a displayed item.</summary>
@@ -174,7 +168,7 @@ namespace ComponentOwl.BetterListView
                         return this.owner.GetChild(index + 1);
                     case AccessibleNavigation.Up:
                     case AccessibleNavigation.Previous:
-                        return index > 0 ? this.owner.GetChild(index - 1) : null;
+                        return this.owner.GetChild(index - 1);
                     default:
                         return base.Navigate(navdir);
                 }

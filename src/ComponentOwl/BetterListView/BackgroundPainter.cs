@@ -29,6 +29,14 @@ namespace ComponentOwl.BetterListView
 				(int)Math.Round(color.B * amount + background.B * (1f - amount)));
 		}
 
+		public static void Fill(Graphics graphics, Color color, Rectangle bounds)
+		{
+			using (Brush brush = new SolidBrush(color))
+			{
+				graphics.FillRectangle(brush, bounds);
+			}
+		}
+
 		/// <summary>
 		/// Fill and frame of a highlighted area (hot, selected, drop target) over the background.
 		/// </summary>
@@ -152,10 +160,7 @@ namespace ComponentOwl.BetterListView
 			// A disabled control shows its background toward the system control colour.
 			Color background = enabled ? backColor : PaintColors.Blend(SystemColors.Control, backColor, 0.5f);
 
-			using (Brush brush = new SolidBrush(background))
-			{
-				graphics.FillRectangle(brush, bounds);
-			}
+			PaintColors.Fill(graphics, background, bounds);
 
 			if (eventArgs.DrawSortedColumn && eventArgs.ColumnHeaderBounds != null && !sortedColumnColor.IsEmpty)
 			{
@@ -163,12 +168,7 @@ namespace ComponentOwl.BetterListView
 				Rectangle band = Rectangle.Intersect(bounds, new Rectangle(column.Left, bounds.Top, column.Width, bounds.Height));
 
 				if (band.Width > 0 && band.Height > 0)
-				{
-					using (Brush brush = new SolidBrush(enabled ? sortedColumnColor : PaintColors.Blend(sortedColumnColor, background, 0.4f)))
-					{
-						graphics.FillRectangle(brush, band);
-					}
-				}
+					PaintColors.Fill(graphics, enabled ? sortedColumnColor : PaintColors.Blend(sortedColumnColor, background, 0.4f), band);
 			}
 
 			if (backgroundImage != null && opacity != 0)
@@ -212,11 +212,11 @@ namespace ComponentOwl.BetterListView
 
 					case ImageLayout.Zoom:
 						Size zoomed = ImageHelper.FitSize(size, bounds.Size);
-						ImageHelper.DrawImageDirect(graphics, image, new Rectangle(bounds.Left + (bounds.Width - zoomed.Width) / 2, bounds.Top + (bounds.Height - zoomed.Height) / 2, zoomed.Width, zoomed.Height), enabled, opacity);
+						ImageHelper.DrawImageDirect(graphics, image, new Rectangle(AlignedLocation(bounds, zoomed, ContentAlignment.MiddleCenter), zoomed), enabled, opacity);
 						break;
 
 					case ImageLayout.Center:
-						ImageHelper.DrawImageDirect(graphics, image, new Rectangle(bounds.Left + (bounds.Width - size.Width) / 2, bounds.Top + (bounds.Height - size.Height) / 2, size.Width, size.Height), enabled, opacity);
+						ImageHelper.DrawImageDirect(graphics, image, new Rectangle(AlignedLocation(bounds, size, ContentAlignment.MiddleCenter), size), enabled, opacity);
 						break;
 
 					default:
@@ -361,10 +361,7 @@ namespace ComponentOwl.BetterListView
 
 			Color highlight = SystemColors.Highlight;
 
-			using (Brush brush = new SolidBrush(Color.FromArgb(64, highlight)))
-			{
-				graphics.FillRectangle(brush, rectangle);
-			}
+			PaintColors.Fill(graphics, Color.FromArgb(64, highlight), rectangle);
 
 			using (Pen pen = new Pen(highlight))
 			{
@@ -385,7 +382,6 @@ namespace ComponentOwl.BetterListView
 				return;
 
 			BetterListViewColumnHeaderState state;
-			bool first = false;
 
 			switch (brushes)
 			{
@@ -409,21 +405,9 @@ namespace ComponentOwl.BetterListView
 					break;
 			}
 
-			switch (brushes)
-			{
-				case ColumnHeaderBrushes.FirstNormal:
-				case ColumnHeaderBrushes.FirstHot:
-				case ColumnHeaderBrushes.FirstPressed:
-				case ColumnHeaderBrushes.FirstSorted:
-					first = true;
-					break;
-			}
-
-			bool unused = brushes == ColumnHeaderBrushes.UnusedBackground;
-
 			FillColumnHeader(graphics, bounds, state);
 
-			if (unused)
+			if (brushes == ColumnHeaderBrushes.UnusedBackground)
 				return;
 
 			// Separator on the right edge; every column but the first has a light edge on its left, which
@@ -433,7 +417,7 @@ namespace ComponentOwl.BetterListView
 				graphics.DrawLine(pen, bounds.Right - 1, bounds.Top + HeaderSeparatorMargin, bounds.Right - 1, bounds.Bottom - 1 - HeaderSeparatorMargin);
 			}
 
-			if (!first)
+			if (brushes != ColumnHeaderBrushes.FirstNormal && brushes != ColumnHeaderBrushes.FirstHot && brushes != ColumnHeaderBrushes.FirstPressed && brushes != ColumnHeaderBrushes.FirstSorted)
 			{
 				using (Pen pen = new Pen(SystemColors.Window))
 				{
@@ -516,7 +500,7 @@ namespace ComponentOwl.BetterListView
 			{
 				Rectangle boundsImage = bounds.BoundsImage;
 				boundsImage.Offset(shift, shift);
-				ImageHelper.DrawImage(graphics, columnHeader, image, boundsImage, enabled, false);
+				ImageHelper.DrawImage(graphics, columnHeader, image, boundsImage, TextAlignmentHorizontal.Center, enabled, false);
 			}
 
 			string text = columnHeader.Text;
@@ -690,68 +674,55 @@ namespace ComponentOwl.BetterListView
 			if (look == GroupDrawBounds.None || bounds.Width <= 0 || bounds.Height <= 0)
 				return;
 
-			Color highlight = SystemColors.Highlight;
-			Color gray = SystemColors.GrayText;
-			bool focused = false;
+			Color baseColor = SystemColors.Highlight;
+			float fill = 0f;
+			float frame = 0f;
 
+			// A collapsed group hides its items, so its header highlight is a shade stronger.
 			switch (look)
 			{
-				case GroupDrawBounds.Focused:
-					focused = true;
-					break;
-
 				case GroupDrawBounds.ExpandedHot:
-					PaintColors.FillHighlight(graphics, bounds, highlight, backColor, 0.08f, 0.30f, true);
+				case GroupDrawBounds.ExpandedHotFocused:
+					fill = 0.08f; frame = 0.30f;
 					break;
 				case GroupDrawBounds.CollapsedHot:
-					// A collapsed group hides its items, so its header highlight is a shade stronger.
-					PaintColors.FillHighlight(graphics, bounds, highlight, backColor, 0.12f, 0.38f, true);
-					break;
-				case GroupDrawBounds.ExpandedHotFocused:
-					PaintColors.FillHighlight(graphics, bounds, highlight, backColor, 0.08f, 0.30f, true);
-					focused = true;
-					break;
 				case GroupDrawBounds.CollapsedHotFocused:
-					PaintColors.FillHighlight(graphics, bounds, highlight, backColor, 0.12f, 0.38f, true);
-					focused = true;
+					fill = 0.12f; frame = 0.38f;
 					break;
-
 				case GroupDrawBounds.ExpandedSelected:
-					PaintColors.FillHighlight(graphics, bounds, highlight, backColor, 0.22f, 0.60f, true);
+				case GroupDrawBounds.ExpandedSelectedFocused:
+					fill = 0.22f; frame = 0.60f;
 					break;
 				case GroupDrawBounds.CollapsedSelected:
-					PaintColors.FillHighlight(graphics, bounds, highlight, backColor, 0.28f, 0.68f, true);
-					break;
-				case GroupDrawBounds.ExpandedSelectedFocused:
-					PaintColors.FillHighlight(graphics, bounds, highlight, backColor, 0.22f, 0.60f, true);
-					focused = true;
+					fill = 0.28f; frame = 0.68f;
 					break;
 				case GroupDrawBounds.ExpandedSelectedHot:
-					PaintColors.FillHighlight(graphics, bounds, highlight, backColor, 0.30f, 0.72f, true);
+				case GroupDrawBounds.ExpandedSelectedHotFocused:
+					fill = 0.30f; frame = 0.72f;
 					break;
 				case GroupDrawBounds.CollapsedSelectedHot:
-					PaintColors.FillHighlight(graphics, bounds, highlight, backColor, 0.36f, 0.80f, true);
+					fill = 0.36f; frame = 0.80f;
 					break;
-				case GroupDrawBounds.ExpandedSelectedHotFocused:
-					PaintColors.FillHighlight(graphics, bounds, highlight, backColor, 0.30f, 0.72f, true);
-					focused = true;
-					break;
-
 				case GroupDrawBounds.ExpandedSelectedDisabled:
-					PaintColors.FillHighlight(graphics, bounds, gray, backColor, 0.12f, 0.30f, false);
+					baseColor = SystemColors.GrayText; fill = 0.12f; frame = 0.30f;
 					break;
 				case GroupDrawBounds.CollapsedSelectedDisabled:
-					PaintColors.FillHighlight(graphics, bounds, gray, backColor, 0.16f, 0.36f, false);
+					baseColor = SystemColors.GrayText; fill = 0.16f; frame = 0.36f;
 					break;
 				case GroupDrawBounds.ExpandedSelectedDisabledHot:
-					PaintColors.FillHighlight(graphics, bounds, gray, backColor, 0.18f, 0.42f, false);
+					baseColor = SystemColors.GrayText; fill = 0.18f; frame = 0.42f;
 					break;
 				case GroupDrawBounds.CollapsedSelectedDisabledHot:
-					PaintColors.FillHighlight(graphics, bounds, gray, backColor, 0.22f, 0.48f, false);
+					baseColor = SystemColors.GrayText; fill = 0.22f; frame = 0.48f;
 					break;
 			}
 
-			if (focused)
+			// Disabled (grey) looks have no inner frame.
+			if (fill > 0f)
+				PaintColors.FillHighlight(graphics, bounds, baseColor, backColor, fill, frame, baseColor == SystemColors.Highlight);
+
+			if (look == GroupDrawBounds.Focused || look == GroupDrawBounds.ExpandedHotFocused || look == GroupDrawBounds.CollapsedHotFocused ||
+				look == GroupDrawBounds.ExpandedSelectedFocused || look == GroupDrawBounds.ExpandedSelectedHotFocused)
 				PaintColors.DrawFocus(graphics, bounds, backColor);
 		}
 
@@ -762,50 +733,10 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		private static void DrawGroupExpandButton(Graphics graphics, Rectangle bounds, ExpandButtonImage look, Color backColor, bool enabled)
 		{
-			bool expanded;
-			bool hot = false;
-			bool pressed = false;
-			bool highlight = false;
-
-			switch (look)
-			{
-				case ExpandButtonImage.ExpandedNormal:
-					expanded = true;
-					break;
-				case ExpandButtonImage.ExpandedHot:
-					expanded = true;
-					hot = true;
-					break;
-				case ExpandButtonImage.ExpandedPressed:
-					expanded = true;
-					pressed = true;
-					break;
-				case ExpandButtonImage.CollapsedHot:
-					expanded = false;
-					hot = true;
-					break;
-				case ExpandButtonImage.CollapsedPressed:
-					expanded = false;
-					pressed = true;
-					break;
-				case ExpandButtonImage.CollapsedNormalHighlight:
-					expanded = false;
-					highlight = true;
-					break;
-				case ExpandButtonImage.CollapsedHotHighlight:
-					expanded = false;
-					hot = true;
-					highlight = true;
-					break;
-				case ExpandButtonImage.CollapsedPressedHighlight:
-					expanded = false;
-					pressed = true;
-					highlight = true;
-					break;
-				default:
-					expanded = false;
-					break;
-			}
+			bool expanded = look == ExpandButtonImage.ExpandedNormal || look == ExpandButtonImage.ExpandedHot || look == ExpandButtonImage.ExpandedPressed;
+			bool hot = look == ExpandButtonImage.CollapsedHot || look == ExpandButtonImage.ExpandedHot || look == ExpandButtonImage.CollapsedHotHighlight;
+			bool pressed = look == ExpandButtonImage.CollapsedPressed || look == ExpandButtonImage.ExpandedPressed || look == ExpandButtonImage.CollapsedPressedHighlight;
+			bool highlight = look == ExpandButtonImage.CollapsedNormalHighlight || look == ExpandButtonImage.CollapsedHotHighlight || look == ExpandButtonImage.CollapsedPressedHighlight;
 
 			int size = Math.Min(Math.Min(bounds.Width, bounds.Height), 16);
 
@@ -817,12 +748,12 @@ namespace ComponentOwl.BetterListView
 			if (enabled && (hot || pressed))
 			{
 				if (highlight)
+				{
 					PaintColors.FillHighlight(graphics, plate, SystemColors.Window, backColor, pressed ? 0.55f : 0.75f, 0f, false);
+					PaintColors.DrawFrame(graphics, plate, PaintColors.Blend(SystemColors.Highlight, backColor, pressed ? 0.9f : 0.7f));
+				}
 				else
 					PaintColors.FillHighlight(graphics, plate, SystemColors.Highlight, backColor, pressed ? 0.30f : 0.14f, pressed ? 0.70f : 0.50f, false);
-
-				if (highlight)
-					PaintColors.DrawFrame(graphics, plate, PaintColors.Blend(SystemColors.Highlight, backColor, pressed ? 0.9f : 0.7f));
 			}
 
 			Color color;
@@ -871,12 +802,7 @@ namespace ComponentOwl.BetterListView
 				Color color = item.SubItems[0].BackColor;
 
 				if (!color.IsEmpty && !bounds.BoundsOuter.IsEmpty)
-				{
-					using (Brush brush = new SolidBrush(color))
-					{
-						graphics.FillRectangle(brush, bounds.BoundsOuter);
-					}
-				}
+					PaintColors.Fill(graphics, color, bounds.BoundsOuter);
 
 				return;
 			}
@@ -891,10 +817,7 @@ namespace ComponentOwl.BetterListView
 				if (color.IsEmpty || cell.Width <= 0 || cell.Height <= 0)
 					continue;
 
-				using (Brush brush = new SolidBrush(color))
-				{
-					graphics.FillRectangle(brush, cell);
-				}
+				PaintColors.Fill(graphics, color, cell);
 			}
 		}
 
@@ -1028,7 +951,7 @@ namespace ComponentOwl.BetterListView
 
 				if (image != null && !subItemBounds.BoundsImage.IsEmpty)
 				{
-					ImageHelper.DrawImage(graphics, subItem, image, subItemBounds.BoundsImage, itemEnabled, cacheImages);
+					ImageHelper.DrawImage(graphics, subItem, image, subItemBounds.BoundsImage, TextAlignmentHorizontal.Center, itemEnabled, cacheImages);
 
 					if (imageBorderType != BetterListViewImageBorderType.None)
 					{
@@ -1109,12 +1032,7 @@ namespace ComponentOwl.BetterListView
 			if (box.Width <= 0 || box.Height <= 0)
 				return;
 
-			Color textFill = fill.IsEmpty ? PaintColors.Blend(Color.Yellow, SystemColors.Window, 0.6f) : fill;
-
-			using (Brush brush = new SolidBrush(textFill))
-			{
-				graphics.FillRectangle(brush, box);
-			}
+			PaintColors.Fill(graphics, fill.IsEmpty ? PaintColors.Blend(Color.Yellow, SystemColors.Window, 0.6f) : fill, box);
 
 			if (!border.IsEmpty)
 			{

@@ -1,3 +1,6 @@
+using System;
+using System.Windows.Forms;
+
 namespace ComponentOwl.BetterListView
 {
 	/// <summary>
@@ -14,11 +17,16 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>
-		/// Raises ItemCheck for a check state change made through an item's or sub-item's CheckState.
+		/// Raises ItemCheck for a check state change made through an item's or sub-item's CheckState; false if a
+		/// handler cancels the change.
 		/// </summary>
-		internal void RaiseItemCheck(BetterListViewItemCheckEventArgs eventArgs)
+		internal bool RaiseItemCheck(BetterListViewItem item, BetterListViewSubItem subItem, CheckState currentValue, CheckState newValue, BetterListViewCheckStateChangeMode mode)
 		{
+			BetterListViewItemCollection items = new BetterListViewItemCollection(new BetterListViewItem[] { item });
+			BetterListViewItemCheckEventArgs eventArgs = new BetterListViewItemCheckEventArgs(item, subItem, items, Array.AsReadOnly(new CheckState[] { currentValue }), newValue, mode);
+
 			OnItemCheck(eventArgs);
+			return !eventArgs.Cancel;
 		}
 
 		/// <summary>

@@ -24,7 +24,7 @@ namespace ComponentOwl.BetterListView
 
 			// Taking the focus ends a running label edit through the editor's Leave handler; a pending
 			// (delayed) edit is ended here.
-			if (!Focused)
+			if (gotFocus)
 			{
 				Focus();
 			}

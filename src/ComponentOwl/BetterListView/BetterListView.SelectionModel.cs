@@ -43,7 +43,6 @@ namespace ComponentOwl.BetterListView
 	[Flags]
 	internal enum SelectionFlags
 	{
-		None = 0,
 		/// <summary>Move the focus to the element.</summary>
 		UpdateFocus = 1,
 		/// <summary>The new selection replaces the old one.</summary>
@@ -99,11 +98,6 @@ namespace ComponentOwl.BetterListView
 			get { return !isSet; }
 		}
 
-		public bool Contains(int index)
-		{
-			return isSet && index >= start && index <= end;
-		}
-
 		public bool Equals(AnchorState other)
 		{
 			return isSet == other.isSet && start == other.start && end == other.end;
@@ -117,16 +111,6 @@ namespace ComponentOwl.BetterListView
 		public override int GetHashCode()
 		{
 			return isSet ? (start * 397) ^ end : -1;
-		}
-
-		public static bool operator ==(AnchorState left, AnchorState right)
-		{
-			return left.Equals(right);
-		}
-
-		public static bool operator !=(AnchorState left, AnchorState right)
-		{
-			return !left.Equals(right);
 		}
 
 		public override string ToString()
@@ -209,10 +193,6 @@ namespace ComponentOwl.BetterListView
 	/// </summary>
 	internal sealed class SelectionItemMap : Dictionary<BetterListViewItem, BetterListViewAddress>
 	{
-		public SelectionItemMap()
-		{
-		}
-
 		public SelectionItemMap(IEnumerable<BetterListViewItem> items)
 		{
 			foreach (BetterListViewItem item in items)

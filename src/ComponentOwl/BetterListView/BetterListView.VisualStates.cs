@@ -151,7 +151,6 @@ namespace ComponentOwl.BetterListView
 	[Flags]
 	internal enum ItemDrawFlags
 	{
-		None = 0,
 		/// <summary>Fill and frame the whole selection bounds.</summary>
 		FullOuterBounds = 1,
 		/// <summary>Add the light inner frame inside the outer one.</summary>
@@ -195,7 +194,7 @@ namespace ComponentOwl.BetterListView
 
 		public bool Equals(BetterListViewColumnHeaderStateInfo other)
 		{
-			return isSet == other.isSet && columnHeaderState == other.columnHeaderState && Equals(sortOrder, other.sortOrder);
+			return isSet == other.isSet && columnHeaderState == other.columnHeaderState && sortOrder == other.sortOrder;
 		}
 
 		public override bool Equals(object obj)
@@ -242,7 +241,7 @@ namespace ComponentOwl.BetterListView
 		{
 			this.itemState = itemState;
 			this.expandButtonState = expandButtonState;
-			this.checkBoxStates = checkBoxStates ?? noCheckBoxStates;
+			this.checkBoxStates = checkBoxStates;
 			this.isSet = true;
 		}
 

@@ -26,19 +26,14 @@ namespace ComponentOwl.BetterListView
 			this.isGroup = false;
 		}
 
-		private BetterListViewAddress(int indexGroup)
+		/// <summary>
+		/// Address of the group at the given index (-1 for the default group).
+		/// </summary>
+		internal BetterListViewAddress(int indexGroup)
 		{
 			this.index = -1;
 			this.indexGroup = indexGroup;
 			this.isGroup = true;
-		}
-
-		/// <summary>
-		/// Address of the group at the given index (-1 for the default group).
-		/// </summary>
-		internal static BetterListViewAddress FromGroup(int indexGroup)
-		{
-			return new BetterListViewAddress(indexGroup);
 		}
 
 		/// <summary>

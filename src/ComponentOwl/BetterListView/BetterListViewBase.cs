@@ -565,6 +565,17 @@ namespace ComponentOwl.BetterListView
             }
         }
 
+        private void DisposeGraphics()
+        {
+            DisposeDrawingBuffer();
+
+            if (this.cachedGraphics != null)
+            {
+                this.cachedGraphics.Dispose();
+                this.cachedGraphics = null;
+            }
+        }
+
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
@@ -577,14 +588,7 @@ namespace ComponentOwl.BetterListView
 
         protected override void OnHandleDestroyed(EventArgs e)
         {
-            DisposeDrawingBuffer();
-
-            if (this.cachedGraphics != null)
-            {
-                this.cachedGraphics.Dispose();
-                this.cachedGraphics = null;
-            }
-
+            DisposeGraphics();
             base.OnHandleDestroyed(e);
         }
 
@@ -693,13 +697,7 @@ namespace ComponentOwl.BetterListView
                     this.autoScrollTimer = null;
                 }
 
-                DisposeDrawingBuffer();
-
-                if (this.cachedGraphics != null)
-                {
-                    this.cachedGraphics.Dispose();
-                    this.cachedGraphics = null;
-                }
+                DisposeGraphics();
             }
 
             base.Dispose(disposing);

@@ -103,14 +103,10 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>Creates a deep copy of the bounds.</summary>
-		public abstract BetterListViewElementBounds Clone();
-
-		protected void CopyTo(BetterListViewElementBounds target)
+		public virtual BetterListViewElementBounds Clone()
 		{
-			target.boundsOuter = boundsOuter;
-			target.boundsOuterExtended = boundsOuterExtended;
-			target.boundsSpacing = boundsSpacing;
-			target.boundsInner = boundsInner;
+			// The bounds are values, so a member-wise copy is deep; item bounds copy their sub-item bounds themselves.
+			return (BetterListViewElementBounds)MemberwiseClone();
 		}
 
 		internal static Rectangle Move(Rectangle rectangle, int dx, int dy)
@@ -121,15 +117,10 @@ namespace ComponentOwl.BetterListView
 	}
 
 	/// <summary>
-	/// Bounds of a sub-item (a cell of an item).
+	/// Bounds of an element that shows an image and a text: a sub-item, a group header or a column header.
 	/// </summary>
-	public class BetterListViewSubItemBounds : BetterListViewElementBounds
+	public abstract class BetterListViewContentBounds : BetterListViewElementBounds
 	{
-		/// <summary>Whole cell of the sub-item (in Details view the column's part of the row).</summary>
-		public Rectangle BoundsCell { get; set; }
-
-		public Rectangle BoundsCheckBox { get; set; }
-
 		/// <summary>Area reserved for the image.</summary>
 		public Rectangle BoundsImageFrame { get; set; }
 
@@ -144,8 +135,6 @@ namespace ComponentOwl.BetterListView
 		public override void Offset(int dx, int dy)
 		{
 			base.Offset(dx, dy);
-			BoundsCell = Move(BoundsCell, dx, dy);
-			BoundsCheckBox = Move(BoundsCheckBox, dx, dy);
 			BoundsImageFrame = Move(BoundsImageFrame, dx, dy);
 			BoundsImage = Move(BoundsImage, dx, dy);
 			BoundsText = Move(BoundsText, dx, dy);
@@ -154,25 +143,35 @@ namespace ComponentOwl.BetterListView
 		public override void Reset()
 		{
 			base.Reset();
-			BoundsCell = Rectangle.Empty;
-			BoundsCheckBox = Rectangle.Empty;
 			BoundsImageFrame = Rectangle.Empty;
 			BoundsImage = Rectangle.Empty;
 			BoundsText = Rectangle.Empty;
 			IsTextShrunk = false;
 		}
+	}
 
-		public override BetterListViewElementBounds Clone()
+	/// <summary>
+	/// Bounds of a sub-item (a cell of an item).
+	/// </summary>
+	public class BetterListViewSubItemBounds : BetterListViewContentBounds
+	{
+		/// <summary>Whole cell of the sub-item (in Details view the column's part of the row).</summary>
+		public Rectangle BoundsCell { get; set; }
+
+		public Rectangle BoundsCheckBox { get; set; }
+
+		public override void Offset(int dx, int dy)
 		{
-			BetterListViewSubItemBounds clone = new BetterListViewSubItemBounds();
-			CopyTo(clone);
-			clone.BoundsCell = BoundsCell;
-			clone.BoundsCheckBox = BoundsCheckBox;
-			clone.BoundsImageFrame = BoundsImageFrame;
-			clone.BoundsImage = BoundsImage;
-			clone.BoundsText = BoundsText;
-			clone.IsTextShrunk = IsTextShrunk;
-			return clone;
+			base.Offset(dx, dy);
+			BoundsCell = Move(BoundsCell, dx, dy);
+			BoundsCheckBox = Move(BoundsCheckBox, dx, dy);
+		}
+
+		public override void Reset()
+		{
+			base.Reset();
+			BoundsCell = Rectangle.Empty;
+			BoundsCheckBox = Rectangle.Empty;
 		}
 	}
 
@@ -238,10 +237,7 @@ namespace ComponentOwl.BetterListView
 
 		public override BetterListViewElementBounds Clone()
 		{
-			BetterListViewItemBounds clone = new BetterListViewItemBounds();
-			CopyTo(clone);
-			clone.BoundsExpandButton = BoundsExpandButton;
-			clone.BoundsSelection = BoundsSelection;
+			BetterListViewItemBounds clone = (BetterListViewItemBounds)base.Clone();
 			BetterListViewSubItemBounds[] subItems = new BetterListViewSubItemBounds[subItemBounds.Count];
 			for (int i = 0; i < subItems.Length; i++)
 			{
@@ -256,20 +252,12 @@ namespace ComponentOwl.BetterListView
 	/// Bounds of a group: its header and, through <see cref="BetterListViewElementBounds.BoundsOuterExtended"/> and
 	/// <see cref="BetterListViewElementBounds.BoundsSpacing"/>, the area of its items.
 	/// </summary>
-	public class BetterListViewGroupBounds : BetterListViewElementBounds
+	public class BetterListViewGroupBounds : BetterListViewContentBounds
 	{
 		public Rectangle BoundsExpandButton { get; set; }
 
-		public Rectangle BoundsImageFrame { get; set; }
-
-		public Rectangle BoundsImage { get; set; }
-
-		public Rectangle BoundsText { get; set; }
-
 		/// <summary>Area of the header that is drawn as selected and hit tested.</summary>
 		public Rectangle BoundsSelection { get; set; }
-
-		public bool IsTextShrunk { get; set; }
 
 		// Measured by the group layout, kept for placing the header.
 		internal Size TextSize;
@@ -282,9 +270,6 @@ namespace ComponentOwl.BetterListView
 		{
 			base.Offset(dx, dy);
 			BoundsExpandButton = Move(BoundsExpandButton, dx, dy);
-			BoundsImageFrame = Move(BoundsImageFrame, dx, dy);
-			BoundsImage = Move(BoundsImage, dx, dy);
-			BoundsText = Move(BoundsText, dx, dy);
 			BoundsSelection = Move(BoundsSelection, dx, dy);
 		}
 
@@ -292,49 +277,19 @@ namespace ComponentOwl.BetterListView
 		{
 			base.Reset();
 			BoundsExpandButton = Rectangle.Empty;
-			BoundsImageFrame = Rectangle.Empty;
-			BoundsImage = Rectangle.Empty;
-			BoundsText = Rectangle.Empty;
 			BoundsSelection = Rectangle.Empty;
-			IsTextShrunk = false;
-		}
-
-		public override BetterListViewElementBounds Clone()
-		{
-			BetterListViewGroupBounds clone = new BetterListViewGroupBounds();
-			CopyTo(clone);
-			clone.BoundsExpandButton = BoundsExpandButton;
-			clone.BoundsImageFrame = BoundsImageFrame;
-			clone.BoundsImage = BoundsImage;
-			clone.BoundsText = BoundsText;
-			clone.BoundsSelection = BoundsSelection;
-			clone.IsTextShrunk = IsTextShrunk;
-			clone.TextSize = TextSize;
-			clone.ImageSize = ImageSize;
-			clone.HeaderHeight = HeaderHeight;
-			clone.HeaderVisible = HeaderVisible;
-			clone.ExpandButtonVisible = ExpandButtonVisible;
-			return clone;
 		}
 	}
 
 	/// <summary>
 	/// Bounds of a column header.
 	/// </summary>
-	public class BetterListViewColumnHeaderBounds : BetterListViewElementBounds
+	public class BetterListViewColumnHeaderBounds : BetterListViewContentBounds
 	{
 		/// <summary>Area around the right edge of the header where the mouse resizes the column.</summary>
 		public Rectangle BoundsBorder { get; set; }
 
-		public Rectangle BoundsImageFrame { get; set; }
-
-		public Rectangle BoundsImage { get; set; }
-
-		public Rectangle BoundsText { get; set; }
-
 		public Rectangle BoundsSortGlyph { get; set; }
-
-		public bool IsTextShrunk { get; set; }
 
 		// Measured by the column layout, kept for placing the header content.
 		internal Size TextSize;
@@ -345,9 +300,6 @@ namespace ComponentOwl.BetterListView
 		{
 			base.Offset(dx, dy);
 			BoundsBorder = Move(BoundsBorder, dx, dy);
-			BoundsImageFrame = Move(BoundsImageFrame, dx, dy);
-			BoundsImage = Move(BoundsImage, dx, dy);
-			BoundsText = Move(BoundsText, dx, dy);
 			BoundsSortGlyph = Move(BoundsSortGlyph, dx, dy);
 		}
 
@@ -355,27 +307,7 @@ namespace ComponentOwl.BetterListView
 		{
 			base.Reset();
 			BoundsBorder = Rectangle.Empty;
-			BoundsImageFrame = Rectangle.Empty;
-			BoundsImage = Rectangle.Empty;
-			BoundsText = Rectangle.Empty;
 			BoundsSortGlyph = Rectangle.Empty;
-			IsTextShrunk = false;
-		}
-
-		public override BetterListViewElementBounds Clone()
-		{
-			BetterListViewColumnHeaderBounds clone = new BetterListViewColumnHeaderBounds();
-			CopyTo(clone);
-			clone.BoundsBorder = BoundsBorder;
-			clone.BoundsImageFrame = BoundsImageFrame;
-			clone.BoundsImage = BoundsImage;
-			clone.BoundsText = BoundsText;
-			clone.BoundsSortGlyph = BoundsSortGlyph;
-			clone.IsTextShrunk = IsTextShrunk;
-			clone.TextSize = TextSize;
-			clone.ImageSize = ImageSize;
-			clone.SortGlyphVisible = SortGlyphVisible;
-			return clone;
 		}
 	}
 

@@ -15,8 +15,6 @@ namespace ComponentOwl.BetterListView
 		private string text = string.Empty;
 		private int width = 60;
 		private bool visible = true;
-		private bool allowResize = true;
-		private bool preferredSortOrderAscending = true;
 		private BetterListViewColumnHeaderStyle style = BetterListViewColumnHeaderStyle.Sortable;
 		private string displayMember = string.Empty;
 		private string valueMember = string.Empty;
@@ -25,9 +23,6 @@ namespace ComponentOwl.BetterListView
 		private TextAlignmentHorizontal alignHorizontal = TextAlignmentHorizontal.Default;
 		private TextAlignmentHorizontal alignHorizontalImage = TextAlignmentHorizontal.Default;
 		private TextAlignmentVertical alignVerticalImage = TextAlignmentVertical.Default;
-
-		[NonSerialized]
-		private BetterListViewToolTipInfoCollection toolTips;
 
 		[NonSerialized]
 		private BetterListViewColumnHeaderBounds layoutBounds;
@@ -51,18 +46,7 @@ namespace ComponentOwl.BetterListView
 		public string Text
 		{
 			get { return this.text; }
-			set
-			{
-				value = value ?? string.Empty;
-
-				if (this.text == value)
-					return;
-
-				string oldValue = this.text;
-
-				this.text = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.text, value ?? string.Empty, ElementPropertyKind.MeasureChanged); }
 		}
 
 		/// <summary>
@@ -113,25 +97,14 @@ namespace ComponentOwl.BetterListView
 		public bool Visible
 		{
 			get { return this.visible; }
-			set
-			{
-				if (this.visible == value)
-					return;
-
-				this.visible = value;
-				OnPropertyChanged(ElementPropertyKind.LayoutChanged, !value, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.visible, value, ElementPropertyKind.LayoutChanged); }
 		}
 
 		/// <summary>
 		/// Whether the user can resize the column with the mouse.
 		/// </summary>
 		[DefaultValue(true)]
-		public bool AllowResize
-		{
-			get { return this.allowResize; }
-			set { this.allowResize = value; }
-		}
+		public bool AllowResize { get; set; } = true;
 
 		/// <summary>
 		/// Behaviour of the header.
@@ -200,11 +173,7 @@ namespace ComponentOwl.BetterListView
 		/// Whether the first click on the header sorts ascending.
 		/// </summary>
 		[DefaultValue(true)]
-		public bool PreferredSortOrderAscending
-		{
-			get { return this.preferredSortOrderAscending; }
-			set { this.preferredSortOrderAscending = value; }
-		}
+		public bool PreferredSortOrderAscending { get; set; } = true;
 
 		/// <summary>
 		/// Member of the data source shown in the column.
@@ -264,16 +233,7 @@ namespace ComponentOwl.BetterListView
 
 				return listView != null ? listView.FontColumns : Control.DefaultFont;
 			}
-			set
-			{
-				if (ReferenceEquals(this.font, value))
-					return;
-
-				Font oldValue = this.font;
-
-				this.font = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureElements, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.font, value, ElementPropertyKind.MeasureElements); }
 		}
 
 		/// <summary>
@@ -291,16 +251,7 @@ namespace ComponentOwl.BetterListView
 
 				return listView != null ? listView.ForeColorColumns : Control.DefaultForeColor;
 			}
-			set
-			{
-				if (this.foreColor == value)
-					return;
-
-				Color oldValue = this.foreColor;
-
-				this.foreColor = value;
-				OnPropertyChanged(ElementPropertyKind.Draw, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.foreColor, value, ElementPropertyKind.Draw); }
 		}
 
 		/// <summary>
@@ -310,16 +261,7 @@ namespace ComponentOwl.BetterListView
 		public TextAlignmentHorizontal AlignHorizontal
 		{
 			get { return this.alignHorizontal; }
-			set
-			{
-				if (this.alignHorizontal == value)
-					return;
-
-				TextAlignmentHorizontal oldValue = this.alignHorizontal;
-
-				this.alignHorizontal = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.alignHorizontal, value, ElementPropertyKind.MeasureChanged); }
 		}
 
 		/// <summary>
@@ -329,16 +271,7 @@ namespace ComponentOwl.BetterListView
 		public TextAlignmentHorizontal AlignHorizontalImage
 		{
 			get { return this.alignHorizontalImage; }
-			set
-			{
-				if (this.alignHorizontalImage == value)
-					return;
-
-				TextAlignmentHorizontal oldValue = this.alignHorizontalImage;
-
-				this.alignHorizontalImage = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.alignHorizontalImage, value, ElementPropertyKind.MeasureChanged); }
 		}
 
 		/// <summary>
@@ -348,26 +281,7 @@ namespace ComponentOwl.BetterListView
 		public TextAlignmentVertical AlignVerticalImage
 		{
 			get { return this.alignVerticalImage; }
-			set
-			{
-				if (this.alignVerticalImage == value)
-					return;
-
-				TextAlignmentVertical oldValue = this.alignVerticalImage;
-
-				this.alignVerticalImage = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
-			}
-		}
-
-		/// <summary>
-		/// Tool tips of the header.
-		/// </summary>
-		[Browsable(false)]
-		[XmlIgnore]
-		public BetterListViewToolTipInfoCollection ToolTips
-		{
-			get { return this.toolTips ?? (this.toolTips = new BetterListViewToolTipInfoCollection()); }
+			set { SetProperty(ref this.alignVerticalImage, value, ElementPropertyKind.MeasureChanged); }
 		}
 
 		BetterListViewElementBounds IBetterListViewLayoutElementDisplayable.LayoutBounds

@@ -62,7 +62,6 @@ namespace ComponentOwl.BetterListView
     [Flags]
     public enum BetterListViewHotTracking
     {
-        None = 0,
         ColumnHeaderHot = 1,
         GroupHot = 2,
         ItemHot = 4,

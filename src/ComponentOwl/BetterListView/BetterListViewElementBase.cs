@@ -32,12 +32,6 @@ namespace ComponentOwl.BetterListView
 	public abstract class BetterListViewElementBase : IBetterListViewStateElement
 	{
 		[NonSerialized]
-		private int index = -1;
-
-		[NonSerialized]
-		private BetterListViewElementCollectionBase ownerCollection;
-
-		[NonSerialized]
 		private ElementState state;
 
 		private string name = string.Empty;
@@ -46,27 +40,24 @@ namespace ComponentOwl.BetterListView
 		private int imageIndex = -1;
 		private string imageKey = string.Empty;
 
+		[NonSerialized]
+		private BetterListViewToolTipInfoCollection toolTips;
+
 		/// <summary>
 		/// Index of the element in its owner collection; -1 if the element is in none.
 		/// </summary>
 		[Browsable(false)]
 		[XmlIgnore]
-		public int Index
-		{
-			get { return this.index; }
-			internal set { this.index = value; }
-		}
+		[field: NonSerialized]
+		public int Index { get; internal set; } = -1;
 
 		/// <summary>
 		/// The collection that owns the element, or null.
 		/// </summary>
 		[Browsable(false)]
 		[XmlIgnore]
-		public BetterListViewElementCollectionBase OwnerCollection
-		{
-			get { return this.ownerCollection; }
-			internal set { this.ownerCollection = value; }
-		}
+		[field: NonSerialized]
+		public BetterListViewElementCollectionBase OwnerCollection { get; internal set; }
 
 		/// <summary>
 		/// The control that holds the element, or null.
@@ -75,7 +66,7 @@ namespace ComponentOwl.BetterListView
 		[XmlIgnore]
 		public virtual BetterListView ListView
 		{
-			get { return this.ownerCollection != null ? this.ownerCollection.OwnerControl as BetterListView : null; }
+			get { return OwnerCollection != null ? OwnerCollection.OwnerControl as BetterListView : null; }
 		}
 
 		/// <summary>
@@ -96,17 +87,7 @@ namespace ComponentOwl.BetterListView
 		public virtual Image Image
 		{
 			get { return this.image; }
-			set
-			{
-				if (ReferenceEquals(this.image, value))
-					return;
-
-				Image oldValue = this.image;
-
-				this.image = value;
-				UnscaleImage();
-				OnPropertyChanged(ElementPropertyKind.ImageChanged, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.image, value, ElementPropertyKind.ImageChanged); }
 		}
 
 		/// <summary>
@@ -121,14 +102,7 @@ namespace ComponentOwl.BetterListView
 				if (value < -1)
 					throw new ArgumentOutOfRangeException("value");
 
-				if (this.imageIndex == value)
-					return;
-
-				int oldValue = this.imageIndex;
-
-				this.imageIndex = value;
-				UnscaleImage();
-				OnPropertyChanged(ElementPropertyKind.ImageChanged, oldValue, EventArgs.Empty);
+				SetProperty(ref this.imageIndex, value, ElementPropertyKind.ImageChanged);
 			}
 		}
 
@@ -139,19 +113,17 @@ namespace ComponentOwl.BetterListView
 		public virtual string ImageKey
 		{
 			get { return this.imageKey; }
-			set
-			{
-				value = value ?? string.Empty;
+			set { SetProperty(ref this.imageKey, value ?? string.Empty, ElementPropertyKind.ImageChanged); }
+		}
 
-				if (this.imageKey == value)
-					return;
-
-				string oldValue = this.imageKey;
-
-				this.imageKey = value;
-				UnscaleImage();
-				OnPropertyChanged(ElementPropertyKind.ImageChanged, oldValue, EventArgs.Empty);
-			}
+		/// <summary>
+		/// Tool tips of the element.
+		/// </summary>
+		[Browsable(false)]
+		[XmlIgnore]
+		public BetterListViewToolTipInfoCollection ToolTips
+		{
+			get { return this.toolTips ?? (this.toolTips = new BetterListViewToolTipInfoCollection()); }
 		}
 
 		/// <summary>
@@ -189,7 +161,7 @@ namespace ComponentOwl.BetterListView
 				return;
 			}
 
-			IBetterListViewLayoutElementDisplayable displayable = GetDisplayable();
+			IBetterListViewLayoutElementDisplayable displayable = this as IBetterListViewLayoutElementDisplayable;
 			BetterListViewElementBounds bounds = displayable != null ? displayable.LayoutBounds : null;
 
 			if (bounds == null)
@@ -206,11 +178,23 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>
-		/// The element's layout part, if it is laid out on its own.
+		/// Sets a property's field and reports the change with the old value, unless the value is the same
+		/// (values and strings compare by value, other objects by reference).
 		/// </summary>
-		internal virtual IBetterListViewLayoutElementDisplayable GetDisplayable()
+		internal void SetProperty<T>(ref T field, T value, ElementPropertyKind kind)
 		{
-			return this as IBetterListViewLayoutElementDisplayable;
+			if (field is ValueType || field is string ? Equals(field, value) : ReferenceEquals(field, value))
+				return;
+
+			T oldValue = field;
+
+			field = value;
+
+			// A new image makes the scaled copy stale before the control hears of the change.
+			if (kind == ElementPropertyKind.ImageChanged)
+				UnscaleImage();
+
+			OnPropertyChanged(kind, oldValue, EventArgs.Empty);
 		}
 
 		/// <summary>
@@ -218,9 +202,9 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		internal void OnPropertyChanged(ElementPropertyKind kind, object oldValue, EventArgs eventArgs)
 		{
-			if (this.ownerCollection != null)
+			if (OwnerCollection != null)
 			{
-				this.ownerCollection.NotifyElementPropertyChanged(kind, this, oldValue, eventArgs);
+				OwnerCollection.NotifyElementPropertyChanged(kind, this, oldValue, eventArgs);
 				return;
 			}
 

@@ -60,14 +60,16 @@ namespace ComponentOwl.BetterListView
 	public abstract class BetterListViewElementCollectionBase
 	{
 		private readonly bool ownsElements;
+		private readonly BetterListViewElementBase ownerElement;
 
 		[NonSerialized]
 		private BetterListViewBase ownerControl;
 
 		/// <param name="ownsElements">True if the collection owns the elements put in it (sets their owner collection and index).</param>
-		protected BetterListViewElementCollectionBase(bool ownsElements)
+		protected BetterListViewElementCollectionBase(bool ownsElements, BetterListViewElementBase ownerElement)
 		{
 			this.ownsElements = ownsElements;
+			this.ownerElement = ownerElement;
 		}
 
 		/// <summary>
@@ -101,9 +103,9 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// The element that holds this collection (the parent item of child items, the item of sub-items), if any.
 		/// </summary>
-		internal virtual BetterListViewElementBase OwnerElement
+		internal BetterListViewElementBase OwnerElement
 		{
-			get { return null; }
+			get { return this.ownerElement; }
 		}
 
 		/// <summary>
@@ -143,12 +145,20 @@ namespace ComponentOwl.BetterListView
 		private readonly List<TElement> list = new List<TElement>();
 
 		protected BetterListViewElementCollection(bool ownsElements)
-			: base(ownsElements)
+			: base(ownsElements, null)
+		{
+		}
+
+		/// <summary>
+		/// Creates the owning collection held by an element (child items, sub-items).
+		/// </summary>
+		protected BetterListViewElementCollection(BetterListViewElementBase ownerElement)
+			: base(true, ownerElement)
 		{
 		}
 
 		protected BetterListViewElementCollection(IEnumerable<TElement> elements)
-			: base(false)
+			: base(false, null)
 		{
 			if (elements == null)
 				throw new ArgumentNullException("elements");
@@ -328,22 +338,6 @@ namespace ComponentOwl.BetterListView
 			}
 
 			RemoveIndices(new List<int>(indices));
-		}
-
-		/// <summary>
-		/// Removes count elements starting at index.
-		/// </summary>
-		public void RemoveRange(int index, int count)
-		{
-			if (index < 0 || count < 0 || index + count > this.list.Count)
-				throw new ArgumentOutOfRangeException("index");
-
-			var indices = new List<int>(count);
-
-			for (int i = 0; i < count; i++)
-				indices.Add(index + i);
-
-			RemoveIndices(indices);
 		}
 
 		public void Clear()
@@ -572,8 +566,6 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		internal BetterListViewGroup _group;
 
-		private readonly BetterListViewItem owner;
-
 		/// <summary>
 		/// Creates a collection that holds items without owning them.
 		/// </summary>
@@ -599,9 +591,8 @@ namespace ComponentOwl.BetterListView
 		/// Creates the child item collection of an item.
 		/// </summary>
 		internal BetterListViewItemCollection(BetterListViewItem owner)
-			: base(true)
+			: base(owner)
 		{
-			this.owner = owner;
 		}
 
 		/// <summary>
@@ -609,12 +600,7 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		public BetterListViewItem Owner
 		{
-			get { return this.owner; }
-		}
-
-		internal override BetterListViewElementBase OwnerElement
-		{
-			get { return this.owner; }
+			get { return (BetterListViewItem)OwnerElement; }
 		}
 	}
 
@@ -663,28 +649,22 @@ namespace ComponentOwl.BetterListView
 				return;
 
 			// The item leaves its former group and, through AttachItem (skipped for this item), joins this one.
-			this.itemInCallback = element;
-
-			try
-			{
-				element.Group = this._group;
-			}
-			finally
-			{
-				this.itemInCallback = null;
-			}
+			SetGroup(element, this._group);
 		}
 
 		protected override void OnRemoving(BetterListViewItem element)
 		{
-			if (!this._initManualCallback || !ReferenceEquals(element.Group, this._group))
-				return;
+			if (this._initManualCallback && ReferenceEquals(element.Group, this._group))
+				SetGroup(element, null);
+		}
 
-			this.itemInCallback = element;
+		private void SetGroup(BetterListViewItem item, BetterListViewGroup group)
+		{
+			this.itemInCallback = item;
 
 			try
 			{
-				element.Group = null;
+				item.Group = group;
 			}
 			finally
 			{
@@ -699,12 +679,9 @@ namespace ComponentOwl.BetterListView
 	[Serializable]
 	public class BetterListViewSubItemCollection : BetterListViewElementCollection<BetterListViewSubItem>
 	{
-		private readonly BetterListViewItem item;
-
 		internal BetterListViewSubItemCollection(BetterListViewItem item)
-			: base(true)
+			: base(item)
 		{
-			this.item = item;
 		}
 
 		/// <summary>
@@ -712,12 +689,7 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		public BetterListViewItem Item
 		{
-			get { return this.item; }
-		}
-
-		internal override BetterListViewElementBase OwnerElement
-		{
-			get { return this.item; }
+			get { return (BetterListViewItem)OwnerElement; }
 		}
 	}
 
@@ -727,14 +699,6 @@ namespace ComponentOwl.BetterListView
 	[Serializable]
 	public class BetterListViewGroupCollection : BetterListViewElementCollection<BetterListViewGroup>
 	{
-		/// <summary>
-		/// Creates a collection that holds groups without owning them.
-		/// </summary>
-		public BetterListViewGroupCollection()
-			: base(false)
-		{
-		}
-
 		public BetterListViewGroupCollection(bool ownsElements)
 			: base(ownsElements)
 		{

@@ -32,9 +32,6 @@ namespace ComponentOwl.BetterListView
 		[NonSerialized]
 		private BetterListView ownerListView;
 
-		[NonSerialized]
-		private BetterListViewToolTipInfoCollection toolTips;
-
 		// Top-level items of the group in the control, in the control's order; built on demand, dropped by ResetItems.
 		[NonSerialized]
 		private ReadOnlyCollection<BetterListViewItem> cachedItems;
@@ -50,21 +47,6 @@ namespace ComponentOwl.BetterListView
 
 		[NonSerialized]
 		private int selectionIndex = -1;
-
-		[NonSerialized]
-		private LayoutExtent itemsExtent;
-
-		[NonSerialized]
-		private int displayIndexFirst = -1;
-
-		[NonSerialized]
-		private int displayIndexLast = -1;
-
-		[NonSerialized]
-		private int selectionIndexFirst = -1;
-
-		[NonSerialized]
-		private int selectionIndexLast = -1;
 
 		public BetterListViewGroup()
 		{
@@ -118,7 +100,7 @@ namespace ComponentOwl.BetterListView
 		[XmlIgnore]
 		public BetterListViewAddress Address
 		{
-			get { return BetterListViewAddress.FromGroup(this.ownerListView != null ? -1 : Index); }
+			get { return new BetterListViewAddress(this.ownerListView != null ? -1 : Index); }
 		}
 
 		/// <summary>
@@ -140,18 +122,7 @@ namespace ComponentOwl.BetterListView
 		public string Header
 		{
 			get { return this.header; }
-			set
-			{
-				value = value ?? string.Empty;
-
-				if (this.header == value)
-					return;
-
-				string oldValue = this.header;
-
-				this.header = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.header, value ?? string.Empty, ElementPropertyKind.MeasureChanged); }
 		}
 
 		/// <summary>
@@ -161,16 +132,7 @@ namespace ComponentOwl.BetterListView
 		public TextAlignmentHorizontal HeaderAlignmentHorizontal
 		{
 			get { return this.headerAlignmentHorizontal; }
-			set
-			{
-				if (this.headerAlignmentHorizontal == value)
-					return;
-
-				TextAlignmentHorizontal oldValue = this.headerAlignmentHorizontal;
-
-				this.headerAlignmentHorizontal = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.headerAlignmentHorizontal, value, ElementPropertyKind.MeasureChanged); }
 		}
 
 		/// <summary>
@@ -180,16 +142,7 @@ namespace ComponentOwl.BetterListView
 		public TextAlignmentHorizontal HeaderAlignmentHorizontalImage
 		{
 			get { return this.headerAlignmentHorizontalImage; }
-			set
-			{
-				if (this.headerAlignmentHorizontalImage == value)
-					return;
-
-				TextAlignmentHorizontal oldValue = this.headerAlignmentHorizontalImage;
-
-				this.headerAlignmentHorizontalImage = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.headerAlignmentHorizontalImage, value, ElementPropertyKind.MeasureChanged); }
 		}
 
 		/// <summary>
@@ -199,16 +152,7 @@ namespace ComponentOwl.BetterListView
 		public TextAlignmentVertical HeaderAlignmentVerticalImage
 		{
 			get { return this.headerAlignmentVerticalImage; }
-			set
-			{
-				if (this.headerAlignmentVerticalImage == value)
-					return;
-
-				TextAlignmentVertical oldValue = this.headerAlignmentVerticalImage;
-
-				this.headerAlignmentVerticalImage = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.headerAlignmentVerticalImage, value, ElementPropertyKind.MeasureChanged); }
 		}
 
 		/// <summary>
@@ -226,16 +170,7 @@ namespace ComponentOwl.BetterListView
 
 				return listView != null ? listView.FontGroups : DefaultFont;
 			}
-			set
-			{
-				if (ReferenceEquals(this.font, value))
-					return;
-
-				Font oldValue = this.font;
-
-				this.font = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureElements, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.font, value, ElementPropertyKind.MeasureElements); }
 		}
 
 		/// <summary>
@@ -253,26 +188,7 @@ namespace ComponentOwl.BetterListView
 
 				return listView != null ? listView.ForeColorGroups : DefaultForeColor;
 			}
-			set
-			{
-				if (this.foreColor == value)
-					return;
-
-				Color oldValue = this.foreColor;
-
-				this.foreColor = value;
-				OnPropertyChanged(ElementPropertyKind.Draw, oldValue, EventArgs.Empty);
-			}
-		}
-
-		/// <summary>
-		/// Tool tips of the group header.
-		/// </summary>
-		[Browsable(false)]
-		[XmlIgnore]
-		public BetterListViewToolTipInfoCollection ToolTips
-		{
-			get { return this.toolTips ?? (this.toolTips = new BetterListViewToolTipInfoCollection()); }
+			set { SetProperty(ref this.foreColor, value, ElementPropertyKind.Draw); }
 		}
 
 		#endregion
@@ -306,14 +222,7 @@ namespace ComponentOwl.BetterListView
 		public bool AllowShowExpandButton
 		{
 			get { return this.allowShowExpandButton; }
-			set
-			{
-				if (this.allowShowExpandButton == value)
-					return;
-
-				this.allowShowExpandButton = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, !value, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.allowShowExpandButton, value, ElementPropertyKind.MeasureChanged); }
 		}
 
 		#endregion
@@ -411,47 +320,32 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// Grid of the group's items as the group layout placed them (LineLength items per line).
 		/// </summary>
-		internal LayoutExtent ItemsExtent
-		{
-			get { return this.itemsExtent; }
-			set { this.itemsExtent = value; }
-		}
+		[field: NonSerialized]
+		internal LayoutExtent ItemsExtent { get; set; }
 
 		/// <summary>
 		/// Layout index (in the control's visible items) of the group's first shown item; -1 for none.
 		/// </summary>
-		internal int DisplayIndexFirst
-		{
-			get { return this.displayIndexFirst; }
-			set { this.displayIndexFirst = value; }
-		}
+		[field: NonSerialized]
+		internal int DisplayIndexFirst { get; set; } = -1;
 
 		/// <summary>
 		/// Layout index of the group's last shown item; -1 for none.
 		/// </summary>
-		internal int DisplayIndexLast
-		{
-			get { return this.displayIndexLast; }
-			set { this.displayIndexLast = value; }
-		}
+		[field: NonSerialized]
+		internal int DisplayIndexLast { get; set; } = -1;
 
 		/// <summary>
 		/// Selection index (in the control's selectable items) of the group's first item; -1 for none.
 		/// </summary>
-		internal int SelectionIndexFirst
-		{
-			get { return this.selectionIndexFirst; }
-			set { this.selectionIndexFirst = value; }
-		}
+		[field: NonSerialized]
+		internal int SelectionIndexFirst { get; set; } = -1;
 
 		/// <summary>
 		/// Selection index of the group's last item; -1 for none.
 		/// </summary>
-		internal int SelectionIndexLast
-		{
-			get { return this.selectionIndexLast; }
-			set { this.selectionIndexLast = value; }
-		}
+		[field: NonSerialized]
+		internal int SelectionIndexLast { get; set; } = -1;
 
 		BetterListViewElementBounds IBetterListViewLayoutElementDisplayable.LayoutBounds
 		{
@@ -475,10 +369,7 @@ namespace ComponentOwl.BetterListView
 		{
 			this.layoutIndex = -1;
 			this.selectionIndex = -1;
-			this.displayIndexFirst = -1;
-			this.displayIndexLast = -1;
-			this.selectionIndexFirst = -1;
-			this.selectionIndexLast = -1;
+			DisplayIndexFirst = DisplayIndexLast = SelectionIndexFirst = SelectionIndexLast = -1;
 		}
 
 		#endregion

@@ -110,12 +110,6 @@ namespace ComponentOwl.BetterListView
 			this.groupPart = groupPart;
 		}
 
-		/// <summary>Tested point, in client coordinates.</summary>
-		public Point Location
-		{
-			get { return location; }
-		}
-
 		public BetterListViewHitTestLocations Locations
 		{
 			get { return locations; }

@@ -47,8 +47,6 @@ namespace ComponentOwl.BetterListView
     /// <summary>Pending invalidation: level, flags and the client region to redraw (empty means all of it).</summary>
     public struct BetterListViewInvalidationInfo
     {
-        public static readonly BetterListViewInvalidationInfo Empty = new BetterListViewInvalidationInfo(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.None, Rectangle.Empty);
-
         private readonly BetterListViewInvalidationLevel level;
         private readonly BetterListViewInvalidationFlags flags;
         private readonly Rectangle region;

@@ -36,9 +36,6 @@ namespace ComponentOwl.BetterListView
 		private BetterListViewSearchHighlight searchHighlight = BetterListViewSearchHighlight.Empty;
 
 		[NonSerialized]
-		private BetterListViewToolTipInfoCollection toolTips;
-
-		[NonSerialized]
 		private BetterListViewItemBounds layoutBounds;
 
 		[NonSerialized]
@@ -279,16 +276,6 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>
-		/// Tool tips of the item area.
-		/// </summary>
-		[Browsable(false)]
-		[XmlIgnore]
-		public BetterListViewToolTipInfoCollection ToolTips
-		{
-			get { return this.toolTips ?? (this.toolTips = new BetterListViewToolTipInfoCollection()); }
-		}
-
-		/// <summary>
 		/// Part of the text that the last search matched.
 		/// </summary>
 		[Browsable(false)]
@@ -467,17 +454,8 @@ namespace ComponentOwl.BetterListView
 
 			BetterListView listView = ListView;
 
-			if (raiseItemCheck && listView != null)
-			{
-				BetterListViewItemCollection items = new BetterListViewItemCollection(new BetterListViewItem[] { this });
-				List<CheckState> currentValue = new List<CheckState>(new CheckState[] { this.checkState });
-				BetterListViewItemCheckEventArgs eventArgs = new BetterListViewItemCheckEventArgs(this, this.subItems[0], items, currentValue.AsReadOnly(), newCheckState, mode);
-
-				listView.RaiseItemCheck(eventArgs);
-
-				if (eventArgs.Cancel)
-					return;
-			}
+			if (raiseItemCheck && listView != null && !listView.RaiseItemCheck(this, this.subItems[0], this.checkState, newCheckState, mode))
+				return;
 
 			SetCheckStateInner(newCheckState, mode, false);
 		}
@@ -541,14 +519,7 @@ namespace ComponentOwl.BetterListView
 		public bool Selectable
 		{
 			get { return this.selectable; }
-			set
-			{
-				if (this.selectable == value)
-					return;
-
-				this.selectable = value;
-				OnPropertyChanged(ElementPropertyKind.LayoutChanged, !value, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.selectable, value, ElementPropertyKind.LayoutChanged); }
 		}
 
 		/// <summary>
@@ -591,14 +562,7 @@ namespace ComponentOwl.BetterListView
 		public bool AllowSelectChildItems
 		{
 			get { return this.allowSelectChildItems; }
-			set
-			{
-				if (this.allowSelectChildItems == value)
-					return;
-
-				this.allowSelectChildItems = value;
-				OnPropertyChanged(ElementPropertyKind.LayoutChanged, !value, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.allowSelectChildItems, value, ElementPropertyKind.LayoutChanged); }
 		}
 
 		/// <summary>
@@ -608,14 +572,7 @@ namespace ComponentOwl.BetterListView
 		public bool Enabled
 		{
 			get { return this.enabled; }
-			set
-			{
-				if (this.enabled == value)
-					return;
-
-				this.enabled = value;
-				OnPropertyChanged(ElementPropertyKind.LayoutChanged, !value, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.enabled, value, ElementPropertyKind.LayoutChanged); }
 		}
 
 		#endregion
@@ -629,14 +586,7 @@ namespace ComponentOwl.BetterListView
 		public bool AllowShowExpandButton
 		{
 			get { return this.allowShowExpandButton; }
-			set
-			{
-				if (this.allowShowExpandButton == value)
-					return;
-
-				this.allowShowExpandButton = value;
-				OnPropertyChanged(ElementPropertyKind.ItemStyle, !value, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.allowShowExpandButton, value, ElementPropertyKind.ItemStyle); }
 		}
 
 		/// <summary>
@@ -646,14 +596,7 @@ namespace ComponentOwl.BetterListView
 		public bool AllowSortChildItems
 		{
 			get { return this.allowSortChildItems; }
-			set
-			{
-				if (this.allowSortChildItems == value)
-					return;
-
-				this.allowSortChildItems = value;
-				OnPropertyChanged(ElementPropertyKind.SortKey, !value, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.allowSortChildItems, value, ElementPropertyKind.SortKey); }
 		}
 
 		/// <summary>
@@ -663,16 +606,7 @@ namespace ComponentOwl.BetterListView
 		public BetterListViewDragDropDisplay CustomDropDisplayExternal
 		{
 			get { return this.customDropDisplayExternal; }
-			set
-			{
-				if (this.customDropDisplayExternal == value)
-					return;
-
-				BetterListViewDragDropDisplay oldValue = this.customDropDisplayExternal;
-
-				this.customDropDisplayExternal = value;
-				OnPropertyChanged(ElementPropertyKind.VisualOnly, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.customDropDisplayExternal, value, ElementPropertyKind.VisualOnly); }
 		}
 
 		/// <summary>
@@ -682,16 +616,7 @@ namespace ComponentOwl.BetterListView
 		public BetterListViewDragDropDisplay CustomDropDisplayInternal
 		{
 			get { return this.customDropDisplayInternal; }
-			set
-			{
-				if (this.customDropDisplayInternal == value)
-					return;
-
-				BetterListViewDragDropDisplay oldValue = this.customDropDisplayInternal;
-
-				this.customDropDisplayInternal = value;
-				OnPropertyChanged(ElementPropertyKind.VisualOnly, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.customDropDisplayInternal, value, ElementPropertyKind.VisualOnly); }
 		}
 
 		#endregion

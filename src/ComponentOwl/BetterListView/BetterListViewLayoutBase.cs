@@ -36,24 +36,14 @@ namespace ComponentOwl.BetterListView
 		public bool AutoSizeImages
 		{
 			get { return autoSizeImages; }
-			set
-			{
-				if (autoSizeImages == value) return;
-				autoSizeImages = value;
-				OnPropertyChanged(LayoutPropertyKind.Bounds);
-			}
+			set { SetProperty(ref autoSizeImages, value, LayoutPropertyKind.Bounds); }
 		}
 
 		/// <summary>Whether the text height follows the largest font of the elements.</summary>
 		public bool AutoSizeText
 		{
 			get { return autoSizeText; }
-			set
-			{
-				if (autoSizeText == value) return;
-				autoSizeText = value;
-				OnPropertyChanged(LayoutPropertyKind.Bounds);
-			}
+			set { SetProperty(ref autoSizeText, value, LayoutPropertyKind.Bounds); }
 		}
 
 		/// <summary>Size of element images. The control sets it while measuring when <see cref="AutoSizeImages"/> is on.</summary>
@@ -77,9 +67,7 @@ namespace ComponentOwl.BetterListView
 			set
 			{
 				ArgumentGuard.IsTrue(value >= 1, "MaximumTextLines must be at least 1.");
-				if (maximumTextLines == value) return;
-				maximumTextLines = value;
-				OnPropertyChanged(LayoutPropertyKind.Bounds);
+				SetProperty(ref maximumTextLines, value, LayoutPropertyKind.Bounds);
 			}
 		}
 
@@ -87,12 +75,7 @@ namespace ComponentOwl.BetterListView
 		public Padding LayoutPadding
 		{
 			get { return layoutPadding; }
-			set
-			{
-				if (layoutPadding == value) return;
-				layoutPadding = value;
-				OnPropertyChanged(LayoutPropertyKind.Bounds);
-			}
+			set { SetProperty(ref layoutPadding, value, LayoutPropertyKind.Bounds); }
 		}
 
 		/// <summary>Space between neighbouring elements.</summary>
@@ -102,9 +85,7 @@ namespace ComponentOwl.BetterListView
 			set
 			{
 				ArgumentGuard.IsTrue(value >= 0, "ElementSpacing cannot be negative.");
-				if (elementSpacing == value) return;
-				elementSpacing = value;
-				OnPropertyChanged(LayoutPropertyKind.Bounds);
+				SetProperty(ref elementSpacing, value, LayoutPropertyKind.Bounds);
 			}
 		}
 
@@ -112,20 +93,18 @@ namespace ComponentOwl.BetterListView
 		public TextAlignmentHorizontal DefaultTextAlignmentHorizontal
 		{
 			get { return defaultTextAlignmentHorizontal; }
-			set
-			{
-				if (defaultTextAlignmentHorizontal == value) return;
-				defaultTextAlignmentHorizontal = value;
-				OnPropertyChanged(LayoutPropertyKind.Refresh);
-			}
+			set { SetProperty(ref defaultTextAlignmentHorizontal, value, LayoutPropertyKind.Refresh); }
 		}
 
 		/// <summary>Whether the elements follow one another downwards (and the content scrolls vertically).</summary>
 		public abstract bool OrientationVertical { get; }
 
-		/// <summary>Tells the control that a property of this layout has changed.</summary>
-		protected void OnPropertyChanged(LayoutPropertyKind kind)
+		/// <summary>Sets a property's field and, when its value changes, tells the control.</summary>
+		protected void SetProperty<T>(ref T field, T value, LayoutPropertyKind kind)
 		{
+			if (EqualityComparer<T>.Default.Equals(field, value)) return;
+			field = value;
+
 			if (listView != null)
 			{
 				listView.OnLayoutPropertyChanged(this, kind);
@@ -150,18 +129,26 @@ namespace ComponentOwl.BetterListView
 		/// <summary>Frame of an image of the given size: the image size limits scale it down, fixed sizes keep the frame.</summary>
 		internal static Size GetImageFrame(BetterListViewImageSize sizes, Image image)
 		{
-			if (sizes.IsFixed)
+			// Every element gets the frame of the largest image, so texts stay aligned.
+			if (sizes.IsFixed || !sizes.IsEmpty)
 			{
-				return sizes.Maximum;
-			}
-
-			if (!sizes.IsEmpty)
-			{
-				// Every element gets the frame of the largest image, so texts stay aligned.
 				return sizes.Maximum;
 			}
 
 			return image != null ? image.Size : Size.Empty;
+		}
+
+		/// <summary>Lines of the given height that a text of the given height takes, from 1 to <see cref="MaximumTextLines"/>.</summary>
+		protected int CountLines(int textHeight, int lineHeight)
+		{
+			lineHeight = Math.Max(lineHeight, 1);
+			return Math.Max(1, Math.Min(maximumTextLines, (textHeight + lineHeight - 1) / lineHeight));
+		}
+
+		/// <summary>The rectangle without the padding (never of negative size).</summary>
+		protected static Rectangle Deflate(Rectangle rectangle, Padding padding)
+		{
+			return new Rectangle(rectangle.Left + padding.Left, rectangle.Top + padding.Top, Math.Max(rectangle.Width - padding.Horizontal, 0), Math.Max(rectangle.Height - padding.Vertical, 0));
 		}
 
 		internal static TextAlignmentHorizontal Resolve(TextAlignmentHorizontal alignment, TextAlignmentHorizontal defaultAlignment)
@@ -193,8 +180,8 @@ namespace ComponentOwl.BetterListView
 			return height;
 		}
 
-		/// <summary>Range of the elements, searched from the given seed outwards, whose bounds moved by the offset meet the area.</summary>
-		internal static AnchorState GetVisibleRange<T>(IList<T> elements, Rectangle area, Point offset, int first, int last, bool extended)
+		/// <summary>Range of the elements whose bounds moved by the offset meet the area.</summary>
+		internal static AnchorState GetVisibleRange<T>(IList<T> elements, Rectangle area, Point offset, bool extended)
 		{
 			if (elements.Count == 0 || area.Width <= 0 || area.Height <= 0)
 			{
@@ -231,8 +218,28 @@ namespace ComponentOwl.BetterListView
 			return indexFirst == -1 ? AnchorState.Empty : new AnchorState(indexFirst, indexLast);
 		}
 
+		/// <summary>Element from first to last whose extended bounds are nearest to the point; null for an empty range.</summary>
+		internal static T GetNearest<T>(IList<T> elements, Point location, int first, int last) where T : class
+		{
+			T nearest = null;
+			long distanceNearest = long.MaxValue;
+
+			for (int index = Math.Max(first, 0); index <= Math.Min(last, elements.Count - 1); index++)
+			{
+				long distance = Distance(((IBetterListViewLayoutElementDisplayable)elements[index]).LayoutBounds.BoundsOuterExtended, location);
+
+				if (distance < distanceNearest)
+				{
+					distanceNearest = distance;
+					nearest = elements[index];
+				}
+			}
+
+			return nearest;
+		}
+
 		/// <summary>Distance from a point to a rectangle (0 inside), squared.</summary>
-		internal static long Distance(Rectangle rectangle, Point point)
+		private static long Distance(Rectangle rectangle, Point point)
 		{
 			long dx = point.X < rectangle.Left ? rectangle.Left - point.X : (point.X >= rectangle.Right ? point.X - rectangle.Right + 1 : 0);
 			long dy = point.Y < rectangle.Top ? rectangle.Top - point.Y : (point.Y >= rectangle.Bottom ? point.Y - rectangle.Bottom + 1 : 0);

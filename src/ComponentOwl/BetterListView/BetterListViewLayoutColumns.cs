@@ -77,11 +77,7 @@ namespace ComponentOwl.BetterListView
 				bounds.TextSize = new Size(bounds.TextSize.Width, TextMeasurer.GetTextHeight(graphics, columnHeader.Font, lines));
 			}
 
-			Rectangle outer = new Rectangle(0, 0, width, height);
-			bounds.BoundsOuter = outer;
-			bounds.BoundsOuterExtended = outer;
-			bounds.BoundsSpacing = outer;
-			Arrange(bounds, columnHeader);
+			Arrange(bounds, columnHeader, new Rectangle(0, 0, width, height));
 		}
 
 		/// <summary>
@@ -137,11 +133,7 @@ namespace ComponentOwl.BetterListView
 
 				if (index >= first && index <= last)
 				{
-					Rectangle outer = new Rectangle(x, 0, width, height);
-					bounds.BoundsOuter = outer;
-					bounds.BoundsOuterExtended = outer;
-					bounds.BoundsSpacing = outer;
-					Arrange(bounds, columnHeader);
+					Arrange(bounds, columnHeader, new Rectangle(x, 0, width, height));
 				}
 
 				x += width;
@@ -150,12 +142,13 @@ namespace ComponentOwl.BetterListView
 			return new LayoutExtent(columnHeaders.Count, x, height);
 		}
 
-		/// <summary>Arranges image, text and sort glyph within the header's outer bounds.</summary>
-		private void Arrange(BetterListViewColumnHeaderBounds bounds, BetterListViewColumnHeader columnHeader)
+		/// <summary>Sets the header's outer bounds and arranges image, text and sort glyph within them.</summary>
+		private void Arrange(BetterListViewColumnHeaderBounds bounds, BetterListViewColumnHeader columnHeader, Rectangle outer)
 		{
-			Rectangle outer = bounds.BoundsOuter;
-			Padding padding = LayoutPadding;
-			Rectangle inner = new Rectangle(outer.Left + padding.Left, outer.Top + padding.Top, Math.Max(outer.Width - padding.Horizontal, 0), Math.Max(outer.Height - padding.Vertical, 0));
+			bounds.BoundsOuter = outer;
+			bounds.BoundsOuterExtended = outer;
+			bounds.BoundsSpacing = outer;
+			Rectangle inner = Deflate(outer, LayoutPadding);
 
 			bounds.BoundsInner = inner;
 			bounds.BoundsBorder = new Rectangle(outer.Right - BorderWidth, outer.Top, BorderWidth * 2, outer.Height);
@@ -273,9 +266,7 @@ namespace ComponentOwl.BetterListView
 			int available = columnHeader.Width - LayoutPadding.Horizontal;
 			bool shrunk;
 			Size size = TextMeasurer.MeasureText(graphics, columnHeader.Text, columnHeader.Font, Math.Max(available, 1), MaximumTextLines, out shrunk);
-			int lineHeight = Math.Max(TextMeasurer.GetTextHeight(graphics, columnHeader.Font, 1), 1);
-
-			return Math.Max(1, Math.Min(MaximumTextLines, (size.Height + lineHeight - 1) / lineHeight));
+			return CountLines(size.Height, TextMeasurer.GetTextHeight(graphics, columnHeader.Font, 1));
 		}
 	}
 }

@@ -31,24 +31,14 @@ namespace ComponentOwl.BetterListView
 		public Padding HeaderPadding
 		{
 			get { return headerPadding; }
-			set
-			{
-				if (headerPadding == value) return;
-				headerPadding = value;
-				OnPropertyChanged(LayoutPropertyKind.Bounds);
-			}
+			set { SetProperty(ref headerPadding, value, LayoutPropertyKind.Bounds); }
 		}
 
 		/// <summary>Alignment of header images whose own alignment is Default.</summary>
 		public TextAlignmentHorizontal DefaultImageAlignmentHorizontal
 		{
 			get { return defaultImageAlignmentHorizontal; }
-			set
-			{
-				if (defaultImageAlignmentHorizontal == value) return;
-				defaultImageAlignmentHorizontal = value;
-				OnPropertyChanged(LayoutPropertyKind.Refresh);
-			}
+			set { SetProperty(ref defaultImageAlignmentHorizontal, value, LayoutPropertyKind.Refresh); }
 		}
 
 		/// <summary>What a resize of the control requires, given what the item layout requires.</summary>
@@ -133,7 +123,7 @@ namespace ComponentOwl.BetterListView
 				return LayoutExtent.Empty;
 			}
 
-			return LayoutGroupsCore(groups, first, last, pageSize, ListView.ItemList, ListView.LayoutItemsCurrent);
+			return LayoutGroupsCore(groups, Math.Max(first, 0), Math.Min(last, groups.Count - 1), pageSize, ListView.ItemList, ListView.LayoutItemsCurrent);
 		}
 
 		/// <summary>Places all groups and their items again with the last page size.</summary>
@@ -157,7 +147,7 @@ namespace ComponentOwl.BetterListView
 			heightExceeded = extent.Height > size.Height;
 		}
 
-		/// <summary>Places the groups and their items; returns groups per line and the size of the content.</summary>
+		/// <summary>Places the groups from first to last (within the list) and their items; returns groups per line and the size of the content.</summary>
 		protected abstract LayoutExtent LayoutGroupsCore(IList<BetterListViewGroup> groups, int first, int last, Size pageSize, IList<BetterListViewItem> items, BetterListViewLayoutItems layoutItems);
 
 		/// <summary>Width of the headers in a page of the given width: at least the width of the column headers.</summary>
@@ -200,7 +190,7 @@ namespace ComponentOwl.BetterListView
 			bounds.BoundsOuter = header;
 			bounds.BoundsSelection = header;
 
-			Rectangle inner = new Rectangle(header.Left + headerPadding.Left, header.Top + headerPadding.Top, Math.Max(header.Width - headerPadding.Horizontal, 0), Math.Max(header.Height - headerPadding.Vertical, 0));
+			Rectangle inner = Deflate(header, headerPadding);
 			bounds.BoundsInner = inner;
 
 			if (!bounds.HeaderVisible || header.Height == 0)
@@ -276,7 +266,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>Range of groups whose area shows in the content area (client coordinates) with bounds moved by the offset.</summary>
 		internal AnchorState GetVisibleRange(IList<BetterListViewGroup> groups, Rectangle contentArea, Point offset, int first, int last)
 		{
-			return GetVisibleRange(groups, contentArea, offset, first, last, true);
+			return GetVisibleRange(groups, contentArea, offset, true);
 		}
 
 		/// <summary>Group from first to last whose area contains the point (content coordinates); the header is preferred.</summary>
@@ -308,21 +298,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>Group nearest to the point (content coordinates); null only when there are no groups.</summary>
 		internal BetterListViewGroup GetGroupNear(IList<BetterListViewGroup> groups, Point location)
 		{
-			BetterListViewGroup groupNearest = null;
-			long distanceNearest = long.MaxValue;
-
-			foreach (BetterListViewGroup group in groups)
-			{
-				long distance = Distance(((IBetterListViewLayoutElementDisplayable)group).LayoutBounds.BoundsOuterExtended, location);
-
-				if (distance < distanceNearest)
-				{
-					distanceNearest = distance;
-					groupNearest = group;
-				}
-			}
-
-			return groupNearest;
+			return GetNearest(groups, location, 0, groups.Count - 1);
 		}
 
 		/// <summary>
@@ -413,9 +389,6 @@ namespace ComponentOwl.BetterListView
 
 		protected override LayoutExtent LayoutGroupsCore(IList<BetterListViewGroup> groups, int first, int last, Size pageSize, IList<BetterListViewItem> items, BetterListViewLayoutItems layoutItems)
 		{
-			first = Math.Max(first, 0);
-			last = Math.Min(last, groups.Count - 1);
-
 			Padding padding = LayoutPadding;
 			int spacing = ElementSpacing;
 			int width = GetHeaderWidth(pageSize.Width);
@@ -473,9 +446,6 @@ namespace ComponentOwl.BetterListView
 
 		protected override LayoutExtent LayoutGroupsCore(IList<BetterListViewGroup> groups, int first, int last, Size pageSize, IList<BetterListViewItem> items, BetterListViewLayoutItems layoutItems)
 		{
-			first = Math.Max(first, 0);
-			last = Math.Min(last, groups.Count - 1);
-
 			Padding padding = LayoutPadding;
 			int spacing = ElementSpacing;
 			int headerHeight = 0;

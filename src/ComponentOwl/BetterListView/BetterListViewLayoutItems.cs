@@ -45,8 +45,17 @@ namespace ComponentOwl.BetterListView
 			imageBorderThickness = borderThickness;
 		}
 
+		// Most views place items in rows that follow one another downwards.
+		public override bool OrientationVertical
+		{
+			get { return true; }
+		}
+
 		/// <summary>Whether neighbouring items in a line follow one another downwards (rows of Details, columns of List).</summary>
-		public abstract bool DirectionVertical { get; }
+		public virtual bool DirectionVertical
+		{
+			get { return false; }
+		}
 
 		/// <summary>Whether items touch each other, so a selection frame is shared with the neighbours.</summary>
 		public virtual bool SingleBoundary
@@ -61,9 +70,7 @@ namespace ComponentOwl.BetterListView
 			set
 			{
 				ArgumentGuard.IsTrue(value >= 0, "ItemWidth cannot be negative.");
-				if (itemWidth == value) return;
-				itemWidth = value;
-				OnPropertyChanged(LayoutPropertyKind.Bounds);
+				SetProperty(ref itemWidth, value, LayoutPropertyKind.Bounds);
 			}
 		}
 
@@ -74,9 +81,7 @@ namespace ComponentOwl.BetterListView
 			set
 			{
 				ArgumentGuard.IsTrue(value >= 0, "ItemHeight cannot be negative.");
-				if (itemHeight == value) return;
-				itemHeight = value;
-				OnPropertyChanged(LayoutPropertyKind.Bounds);
+				SetProperty(ref itemHeight, value, LayoutPropertyKind.Bounds);
 			}
 		}
 
@@ -97,23 +102,13 @@ namespace ComponentOwl.BetterListView
 		public TextAlignmentVertical DefaultTextAlignmentVertical
 		{
 			get { return defaultTextAlignmentVertical; }
-			set
-			{
-				if (defaultTextAlignmentVertical == value) return;
-				defaultTextAlignmentVertical = value;
-				OnPropertyChanged(LayoutPropertyKind.Refresh);
-			}
+			set { SetProperty(ref defaultTextAlignmentVertical, value, LayoutPropertyKind.Refresh); }
 		}
 
 		public BetterListViewImageBorderType ImageBorderType
 		{
 			get { return imageBorderType; }
-			set
-			{
-				if (imageBorderType == value) return;
-				imageBorderType = value;
-				OnPropertyChanged(LayoutPropertyKind.Bounds);
-			}
+			set { SetProperty(ref imageBorderType, value, LayoutPropertyKind.Bounds); }
 		}
 
 		public int ImageBorderThickness
@@ -122,21 +117,14 @@ namespace ComponentOwl.BetterListView
 			set
 			{
 				ArgumentGuard.IsTrue(value >= 0, "ImageBorderThickness cannot be negative.");
-				if (imageBorderThickness == value) return;
-				imageBorderThickness = value;
-				OnPropertyChanged(LayoutPropertyKind.Bounds);
+				SetProperty(ref imageBorderThickness, value, LayoutPropertyKind.Bounds);
 			}
 		}
 
 		public Color ImageBorderColor
 		{
 			get { return imageBorderColor; }
-			set
-			{
-				if (imageBorderColor == value) return;
-				imageBorderColor = value;
-				OnPropertyChanged(LayoutPropertyKind.Refresh);
-			}
+			set { SetProperty(ref imageBorderColor, value, LayoutPropertyKind.Refresh); }
 		}
 
 		/// <summary>What a resize of the control requires from this layout: new element bounds and positions.</summary>
@@ -332,6 +320,27 @@ namespace ComponentOwl.BetterListView
 			return image != null ? BetterListViewImageSize.Fit(frame, image.Size, subItem.AlignHorizontalImage, subItem.AlignVerticalImage) : Rectangle.Empty;
 		}
 
+		/// <summary>Sets the measured bounds of an item: the area it takes (spacing and extended bounds), its own, content and selection bounds.</summary>
+		protected static void SetItemBounds(BetterListViewItemBounds bounds, Rectangle area, Rectangle outer, Rectangle inner, Rectangle selection)
+		{
+			bounds.BoundsSpacing = area;
+			bounds.BoundsOuterExtended = area;
+			bounds.BoundsOuter = outer;
+			bounds.BoundsInner = inner;
+			bounds.BoundsSelection = selection;
+		}
+
+		/// <summary>Places the check box (if shown) at the left, centered on the middle; returns the left of what follows it.</summary>
+		protected static int PlaceCheckBox(ItemContext context, BetterListViewSubItemBounds subBounds, int left, int middle)
+		{
+			if (context.ShowCheckBox)
+			{
+				subBounds.BoundsCheckBox = new Rectangle(left, middle - (context.CheckBoxSize.Height >> 1), context.CheckBoxSize.Width, context.CheckBoxSize.Height);
+			}
+
+			return left + context.CheckBoxSize.Width + ContentGap;
+		}
+
 		/// <summary>
 		/// Lays out one row content of a sub-item within <paramref name="cell"/>: check box, image and text one after
 		/// another, vertically centered.
@@ -339,8 +348,7 @@ namespace ComponentOwl.BetterListView
 		protected void ArrangeRowContent(ItemContext context, BetterListViewSubItemBounds subBounds, int columnIndex, Rectangle cell, int contentLeft, bool withCheckBox)
 		{
 			BetterListViewSubItem subItem = context.Item.SubItems[columnIndex];
-			Padding padding = LayoutPadding;
-			Rectangle inner = new Rectangle(cell.Left + padding.Left, cell.Top + padding.Top, Math.Max(cell.Width - padding.Horizontal, 0), Math.Max(cell.Height - padding.Vertical, 0));
+			Rectangle inner = Deflate(cell, LayoutPadding);
 			int left = Math.Max(contentLeft, inner.Left);
 			int right = Math.Max(inner.Right, left);
 			int middle = inner.Top + (inner.Height >> 1);
@@ -355,12 +363,7 @@ namespace ComponentOwl.BetterListView
 
 			if (withCheckBox && context.CheckBoxSpace)
 			{
-				if (context.ShowCheckBox)
-				{
-					subBounds.BoundsCheckBox = new Rectangle(left, middle - (context.CheckBoxSize.Height >> 1), context.CheckBoxSize.Width, context.CheckBoxSize.Height);
-				}
-
-				left += context.CheckBoxSize.Width + ContentGap;
+				left = PlaceCheckBox(context, subBounds, left, middle);
 			}
 
 			subBounds.BoundsInner = new Rectangle(Math.Min(left, right), inner.Top, Math.Max(right - left, 0), inner.Height);
@@ -582,7 +585,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>Range of items from the list that show in the content area (client coordinates) with bounds moved by the offset.</summary>
 		internal AnchorState GetVisibleRange(IList<BetterListViewItem> items, Rectangle contentArea, Point offset, int first, int last)
 		{
-			return GetVisibleRange(items, contentArea, offset, first, last, false);
+			return GetVisibleRange(items, contentArea, offset, false);
 		}
 
 		/// <summary>Item from first to last whose bounds contain the point (content coordinates); null if none.</summary>
@@ -613,30 +616,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>Item from first to last nearest to the point (content coordinates).</summary>
 		internal BetterListViewItem GetItemNear(IList<BetterListViewItem> items, Point location, int first, int last)
 		{
-			first = Math.Max(first, 0);
-			last = Math.Min(last, items.Count - 1);
-
-			BetterListViewItem itemNearest = null;
-			long distanceNearest = long.MaxValue;
-
-			for (int index = first; index <= last; index++)
-			{
-				BetterListViewItem item = items[index];
-				long distance = Distance(((IBetterListViewLayoutElementDisplayable)item).LayoutBounds.BoundsOuterExtended, location);
-
-				if (distance < distanceNearest)
-				{
-					distanceNearest = distance;
-					itemNearest = item;
-
-					if (distance == 0)
-					{
-						break;
-					}
-				}
-			}
-
-			return itemNearest;
+			return GetNearest(items, location, first, last);
 		}
 
 		/// <summary>

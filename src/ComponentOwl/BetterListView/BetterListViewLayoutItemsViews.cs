@@ -17,11 +17,6 @@ namespace ComponentOwl.BetterListView
 			InitializeDefaults(new Padding(3, 1, 3, 1), 0, 1, TextAlignmentHorizontal.Left);
 		}
 
-		public override bool OrientationVertical
-		{
-			get { return true; }
-		}
-
 		public override bool DirectionVertical
 		{
 			get { return true; }
@@ -114,12 +109,8 @@ namespace ComponentOwl.BetterListView
 				ArrangeRowContent(context, bounds.SubItemBounds[index], index, cell, index == 0 ? contentLeft + LayoutPadding.Left : cell.Left, index == 0);
 			}
 
-			Rectangle row = new Rectangle(rowLeft, 0, Math.Max(rowRight - rowLeft, 0), height);
-			bounds.BoundsSpacing = row;
-			bounds.BoundsOuterExtended = row;
-			bounds.BoundsOuter = new Rectangle(contentLeft, 0, Math.Max(rowRight - contentLeft, 0), height);
-			bounds.BoundsInner = new Rectangle(contentLeft + LayoutPadding.Left, LayoutPadding.Top, Math.Max(rowRight - contentLeft - LayoutPadding.Horizontal, 0), Math.Max(height - LayoutPadding.Vertical, 0));
-			bounds.BoundsSelection = new Rectangle(contentLeft, 0, Math.Max((context.FullRowSelect ? rowRight : firstCellRight) - contentLeft, 0), height);
+			Rectangle outer = new Rectangle(contentLeft, 0, Math.Max(rowRight - contentLeft, 0), height);
+			SetItemBounds(bounds, new Rectangle(rowLeft, 0, Math.Max(rowRight - rowLeft, 0), height), outer, Deflate(outer, LayoutPadding), new Rectangle(contentLeft, 0, Math.Max((context.FullRowSelect ? rowRight : firstCellRight) - contentLeft, 0), height));
 		}
 
 		protected override LayoutExtent PlaceCore(IList<BetterListViewItem> items, int first, int last, Point origin, Size area)
@@ -177,13 +168,8 @@ namespace ComponentOwl.BetterListView
 
 			ArrangeRowContent(context, subBounds, 0, cell, 0, true);
 
-			bounds.BoundsSpacing = cell;
-			bounds.BoundsOuterExtended = cell;
-			bounds.BoundsOuter = subBounds.BoundsOuter;
-			bounds.BoundsInner = subBounds.BoundsInner;
-
 			int selectionLeft = !subBounds.BoundsImageFrame.IsEmpty ? subBounds.BoundsImageFrame.Left : subBounds.BoundsText.Left;
-			bounds.BoundsSelection = new Rectangle(selectionLeft, 0, Math.Max(cell.Right - selectionLeft, 0), height);
+			SetItemBounds(bounds, cell, subBounds.BoundsOuter, subBounds.BoundsInner, new Rectangle(selectionLeft, 0, Math.Max(cell.Right - selectionLeft, 0), height));
 		}
 	}
 
@@ -219,16 +205,6 @@ namespace ComponentOwl.BetterListView
 		{
 			InitializeDefaults(new Padding(2, 1, 4, 1), 2, 1, TextAlignmentHorizontal.Left);
 		}
-
-		public override bool OrientationVertical
-		{
-			get { return true; }
-		}
-
-		public override bool DirectionVertical
-		{
-			get { return false; }
-		}
 	}
 
 	/// <summary>
@@ -243,16 +219,6 @@ namespace ComponentOwl.BetterListView
 		{
 			this.defaultTextWidth = defaultTextWidth;
 			InitializeItems(0, 0, TextAlignmentVertical.Top, BetterListViewImageBorderType.None, 0);
-		}
-
-		public override bool OrientationVertical
-		{
-			get { return true; }
-		}
-
-		public override bool DirectionVertical
-		{
-			get { return false; }
 		}
 
 		protected override void MeasureItemCore(ItemContext context, BetterListViewItemBounds bounds)
@@ -272,7 +238,7 @@ namespace ComponentOwl.BetterListView
 
 			bool isShrunk;
 			Size textSize = TextMeasurer.MeasureText(context.Graphics, subItem.Text, subItem.Font, textWidth, MaximumTextLines, out isShrunk);
-			int lines = Math.Max(1, Math.Min(MaximumTextLines, (textSize.Height + lineHeight - 1) / Math.Max(lineHeight, 1)));
+			int lines = CountLines(textSize.Height, lineHeight);
 			int textHeight = Math.Max(lines * lineHeight, EmptyTextSize.Height);
 
 			int y = padding.Top;
@@ -309,11 +275,7 @@ namespace ComponentOwl.BetterListView
 			subBounds.BoundsOuterExtended = cell;
 			subBounds.BoundsInner = new Rectangle(padding.Left, padding.Top, textWidth, Math.Max(cell.Height - padding.Vertical, 0));
 
-			bounds.BoundsSpacing = cell;
-			bounds.BoundsOuterExtended = cell;
-			bounds.BoundsOuter = cell;
-			bounds.BoundsInner = subBounds.BoundsInner;
-			bounds.BoundsSelection = cell;
+			SetItemBounds(bounds, cell, cell, subBounds.BoundsInner, cell);
 		}
 	}
 
@@ -357,16 +319,6 @@ namespace ComponentOwl.BetterListView
 			InitializeItems(216, 48, TextAlignmentVertical.Middle, BetterListViewImageBorderType.None, 0);
 		}
 
-		public override bool OrientationVertical
-		{
-			get { return true; }
-		}
-
-		public override bool DirectionVertical
-		{
-			get { return false; }
-		}
-
 		protected override void MeasureItemCore(ItemContext context, BetterListViewItemBounds bounds)
 		{
 			BetterListViewItem item = context.Item;
@@ -403,12 +355,7 @@ namespace ComponentOwl.BetterListView
 
 			if (context.CheckBoxSpace)
 			{
-				if (context.ShowCheckBox)
-				{
-					first.BoundsCheckBox = new Rectangle(left, middle - (context.CheckBoxSize.Height >> 1), context.CheckBoxSize.Width, context.CheckBoxSize.Height);
-				}
-
-				left += context.CheckBoxSize.Width + ContentGap;
+				left = PlaceCheckBox(context, first, left, middle);
 			}
 
 			if (!frameSize.IsEmpty)
@@ -441,11 +388,7 @@ namespace ComponentOwl.BetterListView
 				y += lineHeights[index];
 			}
 
-			bounds.BoundsSpacing = cell;
-			bounds.BoundsOuterExtended = cell;
-			bounds.BoundsOuter = cell;
-			bounds.BoundsInner = new Rectangle(padding.Left, padding.Top, Math.Max(width - padding.Horizontal, 0), Math.Max(height - padding.Vertical, 0));
-			bounds.BoundsSelection = cell;
+			SetItemBounds(bounds, cell, cell, Deflate(cell, padding), cell);
 		}
 	}
 }

@@ -205,8 +205,8 @@ namespace ComponentOwl.BetterListView
 	}
 
 	/// <summary>
-	/// Size of images in a layout: images smaller than <see cref="Minimum"/> keep their size, larger than
-	/// <see cref="Maximum"/> are scaled down.
+	/// Size of images in a layout: images larger than <see cref="Maximum"/> are scaled down; equal minimum and maximum
+	/// give every image the same frame.
 	/// </summary>
 	public struct BetterListViewImageSize
 	{
@@ -224,12 +224,6 @@ namespace ComponentOwl.BetterListView
 		{
 			this.minimum = minimum;
 			this.maximum = new Size(Math.Max(minimum.Width, maximum.Width), Math.Max(minimum.Height, maximum.Height));
-		}
-
-		/// <summary>Space reserved for an image even when it is smaller or missing.</summary>
-		public Size Minimum
-		{
-			get { return minimum; }
 		}
 
 		/// <summary>Largest size of an image; larger images are scaled down.</summary>
@@ -260,7 +254,12 @@ namespace ComponentOwl.BetterListView
 				return new Rectangle(frame.Location, Size.Empty);
 			}
 
-			Size size = Scale(imageSize, frame.Size);
+			return Align(frame, Scale(imageSize, frame.Size), alignHorizontal, alignVertical);
+		}
+
+		/// <summary>Places a size that fits into the frame by the alignments (Default centers).</summary>
+		internal static Rectangle Align(Rectangle frame, Size size, TextAlignmentHorizontal alignHorizontal, TextAlignmentVertical alignVertical)
+		{
 			int x;
 			int y;
 
@@ -321,9 +320,7 @@ namespace ComponentOwl.BetterListView
 				return 0;
 			}
 
-			int lineHeight = graphics != null
-				? TextRenderer.MeasureText(graphics, "Ag", font, new Size(int.MaxValue, int.MaxValue), FormatSingleLine).Height
-				: TextRenderer.MeasureText("Ag", font, new Size(int.MaxValue, int.MaxValue), FormatSingleLine).Height;
+			int lineHeight = Measure(graphics, "Ag", font, int.MaxValue, FormatSingleLine).Height;
 
 			return Math.Max(lineHeight, font.Height) * lines;
 		}
@@ -336,9 +333,7 @@ namespace ComponentOwl.BetterListView
 				return Size.Empty;
 			}
 
-			return graphics != null
-				? TextRenderer.MeasureText(graphics, text, font, new Size(int.MaxValue, int.MaxValue), FormatSingleLine)
-				: TextRenderer.MeasureText(text, font, new Size(int.MaxValue, int.MaxValue), FormatSingleLine);
+			return Measure(graphics, text, font, int.MaxValue, FormatSingleLine);
 		}
 
 		/// <summary>
@@ -361,19 +356,14 @@ namespace ComponentOwl.BetterListView
 				return single;
 			}
 
-			int lineHeight = GetTextHeight(graphics, font, 1);
-
 			if (maxLines <= 1)
 			{
 				isShrunk = true;
 				return new Size(maxWidth, single.Height);
 			}
 
-			Size wrapped = graphics != null
-				? TextRenderer.MeasureText(graphics, text, font, new Size(maxWidth, int.MaxValue), FormatMultiLine)
-				: TextRenderer.MeasureText(text, font, new Size(maxWidth, int.MaxValue), FormatMultiLine);
-
-			int maxHeight = lineHeight * maxLines;
+			Size wrapped = Measure(graphics, text, font, maxWidth, FormatMultiLine);
+			int maxHeight = GetTextHeight(graphics, font, 1) * maxLines;
 
 			if (wrapped.Height > maxHeight || wrapped.Width > maxWidth)
 			{
@@ -381,6 +371,12 @@ namespace ComponentOwl.BetterListView
 			}
 
 			return new Size(Math.Min(wrapped.Width, maxWidth), Math.Min(wrapped.Height, maxHeight));
+		}
+
+		private static Size Measure(Graphics graphics, string text, Font font, int maxWidth, TextFormatFlags flags)
+		{
+			Size proposed = new Size(maxWidth, int.MaxValue);
+			return graphics != null ? TextRenderer.MeasureText(graphics, text, font, proposed, flags) : TextRenderer.MeasureText(text, font, proposed, flags);
 		}
 	}
 }

@@ -168,16 +168,6 @@ namespace ComponentOwl.BetterListView
 		{
 			return (this.columnIndex * 397) ^ (this.index * 31) ^ this.length;
 		}
-
-		public static bool operator ==(BetterListViewSearchHighlight left, BetterListViewSearchHighlight right)
-		{
-			return left.Equals(right);
-		}
-
-		public static bool operator !=(BetterListViewSearchHighlight left, BetterListViewSearchHighlight right)
-		{
-			return !left.Equals(right);
-		}
 	}
 
 	/// <summary>

@@ -11,15 +11,13 @@ namespace ComponentOwl.BetterListView
 	/// </summary>
 	public abstract class BetterListViewLiveCollection<T> : IReadOnlyList<T>
 	{
-		private readonly BetterListView listView;
+		private readonly Func<List<T>> build;
 		private List<T> cache;
 
-		internal BetterListViewLiveCollection(BetterListView listView)
+		/// <param name="build">Computes the list from the control.</param>
+		internal BetterListViewLiveCollection(Func<List<T>> build)
 		{
-			if (listView == null)
-				throw new ArgumentNullException("listView");
-
-			this.listView = listView;
+			this.build = build;
 		}
 
 		public int Count
@@ -30,21 +28,6 @@ namespace ComponentOwl.BetterListView
 		public T this[int index]
 		{
 			get { return List[index]; }
-		}
-
-		public bool Contains(T value)
-		{
-			return List.Contains(value);
-		}
-
-		public int IndexOf(T value)
-		{
-			return List.IndexOf(value);
-		}
-
-		public void CopyTo(T[] array, int arrayIndex)
-		{
-			List.CopyTo(array, arrayIndex);
 		}
 
 		public IEnumerator<T> GetEnumerator()
@@ -65,19 +48,9 @@ namespace ComponentOwl.BetterListView
 			this.cache = null;
 		}
 
-		internal BetterListView ListView
-		{
-			get { return this.listView; }
-		}
-
-		/// <summary>
-		/// Computes the list from the control.
-		/// </summary>
-		internal abstract List<T> Build();
-
 		private List<T> List
 		{
-			get { return this.cache ?? (this.cache = Build()); }
+			get { return this.cache ?? (this.cache = this.build()); }
 		}
 
 		/// <summary>
@@ -110,12 +83,7 @@ namespace ComponentOwl.BetterListView
 
 		internal static List<int> GetIndices(List<BetterListViewItem> items)
 		{
-			var indices = new List<int>(items.Count);
-
-			foreach (BetterListViewItem item in items)
-				indices.Add(item.Index);
-
-			return indices;
+			return items.ConvertAll(item => item.Index);
 		}
 	}
 
@@ -125,13 +93,8 @@ namespace ComponentOwl.BetterListView
 	public sealed class BetterListViewSelectedItemCollection : BetterListViewLiveCollection<BetterListViewItem>
 	{
 		internal BetterListViewSelectedItemCollection(BetterListView listView)
-			: base(listView)
+			: base(() => GetSelectedItems(listView))
 		{
-		}
-
-		internal override List<BetterListViewItem> Build()
-		{
-			return GetSelectedItems(ListView);
 		}
 	}
 
@@ -141,13 +104,8 @@ namespace ComponentOwl.BetterListView
 	public sealed class BetterListViewSelectedIndexCollection : BetterListViewLiveCollection<int>
 	{
 		internal BetterListViewSelectedIndexCollection(BetterListView listView)
-			: base(listView)
+			: base(() => GetIndices(GetSelectedItems(listView)))
 		{
-		}
-
-		internal override List<int> Build()
-		{
-			return GetIndices(GetSelectedItems(ListView));
 		}
 	}
 
@@ -157,13 +115,8 @@ namespace ComponentOwl.BetterListView
 	public sealed class BetterListViewCheckedItemCollection : BetterListViewLiveCollection<BetterListViewItem>
 	{
 		internal BetterListViewCheckedItemCollection(BetterListView listView)
-			: base(listView)
+			: base(() => GetCheckedItems(listView))
 		{
-		}
-
-		internal override List<BetterListViewItem> Build()
-		{
-			return GetCheckedItems(ListView);
 		}
 	}
 
@@ -173,13 +126,8 @@ namespace ComponentOwl.BetterListView
 	public sealed class BetterListViewCheckedIndexCollection : BetterListViewLiveCollection<int>
 	{
 		internal BetterListViewCheckedIndexCollection(BetterListView listView)
-			: base(listView)
+			: base(() => GetIndices(GetCheckedItems(listView)))
 		{
-		}
-
-		internal override List<int> Build()
-		{
-			return GetIndices(GetCheckedItems(ListView));
 		}
 	}
 }

@@ -192,23 +192,6 @@ namespace ComponentOwl.BetterListView
 			this.list.RemoveAll(sortInfo => sortInfo.ColumnIndex >= count);
 		}
 
-		/// <summary>
-		/// True when both lists hold the same entries in the same order.
-		/// </summary>
-		public bool EqualsContent(BetterListViewSortList other)
-		{
-			if (other == null || other.list.Count != this.list.Count)
-				return false;
-
-			for (int i = 0; i < this.list.Count; i++)
-			{
-				if (!this.list[i].Equals(other.list[i]))
-					return false;
-			}
-
-			return true;
-		}
-
 		public object Clone()
 		{
 			return new BetterListViewSortList(this.list);
@@ -260,14 +243,10 @@ namespace ComponentOwl.BetterListView
 
 		public virtual int Compare(BetterListViewItem itemA, BetterListViewItem itemB)
 		{
-			if (ReferenceEquals(itemA, itemB))
-				return 0;
+			int? order = ItemComparers.CompareNulls(itemA, itemB);
 
-			if (itemA == null)
-				return -1;
-
-			if (itemB == null)
-				return 1;
+			if (order.HasValue)
+				return order.Value;
 
 			for (int i = 0; i < this.sortList.Count; i++)
 			{
@@ -291,10 +270,7 @@ namespace ComponentOwl.BetterListView
 			if (sortKey == BetterListViewSortKey.Undefined)
 				return 0;
 
-			if (subItemA == null || subItemB == null)
-				return subItemA == null ? (subItemB == null ? 0 : -1) : 1;
-
-			return string.Compare(subItemA.Text, subItemB.Text, StringComparison.CurrentCulture);
+			return ItemComparers.CompareNulls(subItemA, subItemB) ?? string.Compare(subItemA.Text, subItemB.Text, StringComparison.CurrentCulture);
 		}
 
 		private static BetterListViewSubItem GetSubItem(BetterListViewItem item, int columnIndex)
@@ -313,18 +289,31 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		public static readonly IComparer<BetterListViewItem> Default = new TreeOrderComparer();
 
+		/// <summary>
+		/// Orders the same object (or two nulls) as equal and null first; null when two objects must be compared.
+		/// </summary>
+		internal static int? CompareNulls(object a, object b)
+		{
+			if (ReferenceEquals(a, b))
+				return 0;
+
+			if (a == null)
+				return -1;
+
+			if (b == null)
+				return 1;
+
+			return null;
+		}
+
 		private sealed class TreeOrderComparer : IComparer<BetterListViewItem>
 		{
 			public int Compare(BetterListViewItem itemA, BetterListViewItem itemB)
 			{
-				if (ReferenceEquals(itemA, itemB))
-					return 0;
+				int? order = CompareNulls(itemA, itemB);
 
-				if (itemA == null)
-					return -1;
-
-				if (itemB == null)
-					return 1;
+				if (order.HasValue)
+					return order.Value;
 
 				List<int> pathA = GetPath(itemA);
 				List<int> pathB = GetPath(itemB);
@@ -363,14 +352,10 @@ namespace ComponentOwl.BetterListView
 
 		public int Compare(TGroup groupA, TGroup groupB)
 		{
-			if (ReferenceEquals(groupA, groupB))
-				return 0;
+			int? order = ItemComparers.CompareNulls(groupA, groupB);
 
-			if (groupA == null)
-				return -1;
-
-			if (groupB == null)
-				return 1;
+			if (order.HasValue)
+				return order.Value;
 
 			int result = groupA.Index.CompareTo(groupB.Index);
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
@@ -22,9 +21,6 @@ namespace ComponentOwl.BetterListView
 		private TextAlignmentVertical alignVerticalImage = TextAlignmentVertical.Default;
 		private CheckState checkState = CheckState.Unchecked;
 		private BetterListViewCheckBoxAppearance checkBoxAppearance = BetterListViewCheckBoxAppearance.Hide;
-
-		[NonSerialized]
-		private BetterListViewToolTipInfoCollection toolTips;
 
 		// The font in use while no own font is set (the control's item font), kept until the fonts change.
 		[NonSerialized]
@@ -152,16 +148,7 @@ namespace ComponentOwl.BetterListView
 		public Color ForeColor
 		{
 			get { return this.foreColor; }
-			set
-			{
-				if (this.foreColor == value)
-					return;
-
-				Color oldValue = this.foreColor;
-
-				this.foreColor = value;
-				OnPropertyChanged(ElementPropertyKind.Draw, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.foreColor, value, ElementPropertyKind.Draw); }
 		}
 
 		/// <summary>
@@ -171,16 +158,7 @@ namespace ComponentOwl.BetterListView
 		public Color BackColor
 		{
 			get { return this.backColor; }
-			set
-			{
-				if (this.backColor == value)
-					return;
-
-				Color oldValue = this.backColor;
-
-				this.backColor = value;
-				OnPropertyChanged(ElementPropertyKind.Draw, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.backColor, value, ElementPropertyKind.Draw); }
 		}
 
 		/// <summary>
@@ -210,16 +188,7 @@ namespace ComponentOwl.BetterListView
 		public TextAlignmentHorizontal AlignHorizontalImage
 		{
 			get { return this.alignHorizontalImage; }
-			set
-			{
-				if (this.alignHorizontalImage == value)
-					return;
-
-				TextAlignmentHorizontal oldValue = this.alignHorizontalImage;
-
-				this.alignHorizontalImage = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.alignHorizontalImage, value, ElementPropertyKind.MeasureChanged); }
 		}
 
 		/// <summary>
@@ -229,26 +198,7 @@ namespace ComponentOwl.BetterListView
 		public TextAlignmentVertical AlignVerticalImage
 		{
 			get { return this.alignVerticalImage; }
-			set
-			{
-				if (this.alignVerticalImage == value)
-					return;
-
-				TextAlignmentVertical oldValue = this.alignVerticalImage;
-
-				this.alignVerticalImage = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
-			}
-		}
-
-		/// <summary>
-		/// Tool tips of the sub-item.
-		/// </summary>
-		[Browsable(false)]
-		[XmlIgnore]
-		public BetterListViewToolTipInfoCollection ToolTips
-		{
-			get { return this.toolTips ?? (this.toolTips = new BetterListViewToolTipInfoCollection()); }
+			set { SetProperty(ref this.alignVerticalImage, value, ElementPropertyKind.MeasureChanged); }
 		}
 
 		#region Check box
@@ -270,16 +220,7 @@ namespace ComponentOwl.BetterListView
 		public BetterListViewCheckBoxAppearance CheckBoxAppearance
 		{
 			get { return this.checkBoxAppearance; }
-			set
-			{
-				if (this.checkBoxAppearance == value)
-					return;
-
-				BetterListViewCheckBoxAppearance oldValue = this.checkBoxAppearance;
-
-				this.checkBoxAppearance = value;
-				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
-			}
+			set { SetProperty(ref this.checkBoxAppearance, value, ElementPropertyKind.MeasureChanged); }
 		}
 
 		/// <summary>
@@ -308,17 +249,8 @@ namespace ComponentOwl.BetterListView
 			BetterListViewItem item = Item;
 			BetterListView listView = ListView;
 
-			if (raiseItemCheck && item != null && listView != null)
-			{
-				BetterListViewItemCollection items = new BetterListViewItemCollection(new BetterListViewItem[] { item });
-				List<CheckState> currentValue = new List<CheckState>(new CheckState[] { this.checkState });
-				BetterListViewItemCheckEventArgs eventArgs = new BetterListViewItemCheckEventArgs(item, this, items, currentValue.AsReadOnly(), newCheckState, mode);
-
-				listView.RaiseItemCheck(eventArgs);
-
-				if (eventArgs.Cancel)
-					return;
-			}
+			if (raiseItemCheck && item != null && listView != null && !listView.RaiseItemCheck(item, this, this.checkState, newCheckState, mode))
+				return;
 
 			CheckState oldValue = this.checkState;
 

@@ -235,16 +235,6 @@ namespace ComponentOwl.BetterListView
 			this.bounds = bounds;
 		}
 
-		public BetterListViewElementBase Element
-		{
-			get { return element; }
-		}
-
-		public Rectangle Bounds
-		{
-			get { return bounds; }
-		}
-
 		public bool IsEmpty
 		{
 			get { return element == null && bounds.IsEmpty; }

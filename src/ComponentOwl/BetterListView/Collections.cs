@@ -29,11 +29,6 @@ namespace ComponentOwl.BetterListView.Collections
 		/// <summary>
 		/// Lists the values, one a line when multiline is set, otherwise separated by commas.
 		/// </summary>
-		public string ToString(bool multiline)
-		{
-			return Join(this, multiline);
-		}
-
 		internal static string Join(IEnumerable<T> values, bool multiline)
 		{
 			return string.Join(multiline ? Environment.NewLine : ", ", values);
@@ -45,10 +40,6 @@ namespace ComponentOwl.BetterListView.Collections
 	/// </summary>
 	public class SortedSet<T> : System.Collections.Generic.SortedSet<T>
 	{
-		public SortedSet()
-		{
-		}
-
 		public SortedSet(IComparer<T> comparer)
 			: base(comparer)
 		{
@@ -99,11 +90,6 @@ namespace ComponentOwl.BetterListView.Collections
 		public bool EqualsContent(IEnumerable<T> other)
 		{
 			return other != null && this.set.SetEquals(other);
-		}
-
-		public void CopyTo(T[] array, int arrayIndex)
-		{
-			this.set.CopyTo(array, arrayIndex);
 		}
 
 		/// <summary>

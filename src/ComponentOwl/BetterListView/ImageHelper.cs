@@ -95,16 +95,9 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>
-		/// Draws the element's image fitted into the bounds (keeping its aspect ratio, centered), greyed out when
-		/// not enabled. With cache on, a scaled or greyed copy is kept on the element for later paints.
-		/// </summary>
-		public static void DrawImage(Graphics graphics, object element, Image image, Rectangle bounds, bool enabled, bool cache)
-		{
-			DrawImage(graphics, element, image, bounds, TextAlignmentHorizontal.Center, enabled, cache);
-		}
-
-		/// <summary>
-		/// Draws the image fitted into the bounds, placed horizontally by the alignment and centered vertically.
+		/// Draws the element's image fitted into the bounds (keeping its aspect ratio), placed horizontally by the
+		/// alignment and centered vertically, greyed out when not enabled. With cache on, a scaled or greyed copy is
+		/// kept on the element for later paints.
 		/// </summary>
 		public static void DrawImage(Graphics graphics, object element, Image image, Rectangle bounds, TextAlignmentHorizontal alignment, bool enabled, bool cache)
 		{
@@ -112,22 +105,7 @@ namespace ComponentOwl.BetterListView
 				return;
 
 			Size size = FitSize(image.Size, bounds.Size);
-			int x;
-
-			switch (alignment)
-			{
-				case TextAlignmentHorizontal.Left:
-					x = bounds.Left;
-					break;
-				case TextAlignmentHorizontal.Right:
-					x = bounds.Right - size.Width;
-					break;
-				default:
-					x = bounds.Left + (bounds.Width - size.Width) / 2;
-					break;
-			}
-
-			Rectangle target = new Rectangle(x, bounds.Top + (bounds.Height - size.Height) / 2, size.Width, size.Height);
+			Rectangle target = BetterListViewImageSize.Align(bounds, size, alignment, TextAlignmentVertical.Middle);
 
 			if (enabled && size == image.Size)
 			{
