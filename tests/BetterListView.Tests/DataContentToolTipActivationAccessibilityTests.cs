@@ -77,6 +77,10 @@ namespace BetterListView.Tests
                     source.ListView.Items[0].ChildItems.Add(new BetterListViewItem(new[] { "child", "c" }));
                     source.ListView.Items[0].CheckState = CheckState.Checked;
                     source.ListView.Columns[1].Width = 33;
+                    // Colours and fonts go through XML as its invariant text, as binary keeps them.
+                    source.ListView.Columns[0].ForeColor = Color.Red;
+                    source.ListView.Groups[0].Font = new Font(FontFamily.GenericSansSerif, 13);
+                    source.ListView.Items[2].SubItems[1].BackColor = Color.FromArgb(128, 1, 2, 3);
                     var memory = new MemoryStream();
                     var ways = new Action<TestListView, TestListView>[]
                     {
@@ -106,6 +110,9 @@ namespace BetterListView.Tests
                         Assert.Equal("child", Assert.Single(loaded.Items[0].ChildItems).Text);
                         Assert.Equal(CheckState.Checked, loaded.Items[0].CheckState);
                         Assert.Equal(33, loaded.Columns[1].Width);
+                        Assert.Equal(Color.Red, loaded.Columns[0].ForeColor);
+                        Assert.Equal(13, loaded.Groups[0].Font.Size);
+                        Assert.Equal(Color.FromArgb(128, 1, 2, 3), loaded.Items[2].SubItems[1].BackColor);
                     }
                 }
             }
@@ -427,6 +434,35 @@ namespace BetterListView.Tests
                 ListViewForm.Pump();
                 Assert.Equal(0, list.GetChildCount());
                 Assert.Equal(-1, AccessibilityHelper.GetChildId(listView.Items[1]));
+            }
+        }
+
+        [Fact]
+        public void BoundListRefusesNewItemsUnchangedAndFollowsColumnChanges()
+        {
+            using (var host = new ListViewForm().Show())
+            {
+                var listView = host.ListView;
+                var people = new BindingList<Person> { new Person { Name = "Cid", Age = 3 }, new Person { Name = "Ann", Age = 1 } };
+                Func<string> shown = () => string.Join(" ", listView.Items.Cast<BetterListViewItem>().Select(i => string.Join(",", i.SubItems.Cast<BetterListViewSubItem>().Select(s => s.Text))));
+                listView.DisplayMember = "Name";
+                listView.DataSource = people;
+                ListViewForm.Pump();
+
+                // Columns added or removed while bound re-bind the items to the columns' members.
+                listView.Columns.Add(new BetterListViewColumnHeader("Name") { DisplayMember = "Name" });
+                listView.Columns.Add(new BetterListViewColumnHeader("Age") { DisplayMember = "Age" });
+                Assert.Equal("Cid,3 Ann,1", shown());
+                listView.Columns.RemoveAt(1);
+                Assert.Equal("Cid Ann", shown());
+
+                // Added or set items are refused before the list changes, also with a sort active.
+                listView.Sort(0, true);
+                Assert.Throws<InvalidOperationException>(() => listView.Items.Add(new BetterListViewItem(new[] { "Bob" })));
+                Assert.Throws<InvalidOperationException>(() => listView.Items[0] = new BetterListViewItem(new[] { "Bob" }));
+                Assert.Equal("Ann Cid", shown());
+                Assert.Equal(new[] { "Ann", "Cid" }, people.Select(p => p.Name));
+                Assert.False(((CurrencyManager)listView.BindingContext[people]).IsBindingSuspended);
             }
         }
 

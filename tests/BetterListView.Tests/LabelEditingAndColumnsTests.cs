@@ -464,6 +464,32 @@ namespace BetterListView.Tests
         }
 
         [Fact]
+        public void VisibleIndicesSkipHiddenColumnsAndCellsStayUnderTheirHeaders()
+        {
+            using (var host = new ListViewForm().Fill(1).Show())
+            {
+                var listView = host.ListView;
+                listView.Columns.Add(new BetterListViewColumnHeader("Third") { Width = 50 });
+                listView.Items[0].SubItems.Add(new BetterListViewSubItem("third 0"));
+                listView.Columns[0].Visible = false;
+                ListViewForm.Pump();
+
+                // Shown are "Value" and "Third": visible 0 after visible 1 puts "Value" last.
+                listView.ReorderColumns(0, 2, BetterListViewColumnReorderOptions.VisibleIndices);
+                Assert.Equal(new[] { "Name", "Third", "Value" }, Texts(listView.Columns));
+                System.Func<int, Rectangle> cell = column => listView.GetSubItemBounds(listView.Items[0].SubItems[column]).BoundsCell;
+                ListViewForm.Pump();
+                Assert.Equal(0, cell(0).Width);
+                Assert.Equal(HeaderBounds(listView, 2).Left, cell(2).Left);
+
+                // Shown again, the column takes its cells back.
+                listView.Columns[0].Visible = true;
+                ListViewForm.Pump();
+                Assert.Equal(new[] { 0, 1, 2 }.Select(c => HeaderBounds(listView, c).Left), new[] { 0, 1, 2 }.Select(c => cell(c).Left));
+            }
+        }
+
+        [Fact]
         public void AutoResizeWaitsForEndUpdateAndTakesTheLargerMeasure()
         {
             using (var host = new ListViewForm().Fill(2).Show())

@@ -174,7 +174,7 @@ namespace BetterListView.Tests
         }
 
         [Fact]
-        public void ColumnStyleDecidesWhatAClickDoesAndASortKeyFollowsStyleChanges()
+        public void ColumnStyleDecidesWhatAClickDoesNotWhatCodeSorts()
         {
             using (var host = Make("b|2", "c|1", "a|3"))
             {
@@ -202,11 +202,12 @@ namespace BetterListView.Tests
                 Assert.Equal(1, clicked);
                 Assert.Equal("", Sorted(listView));
 
-                // A column sorted while it has no sort key sorts once its style gives it one.
+                // Code sorts by any column, a clickable one or one without a header band.
                 listView.Sort(1, true);
-                Assert.Equal("a|3,b|2,c|1", Order(listView));
-                listView.Columns[1].Style = BetterListViewColumnHeaderStyle.Sortable;
                 Assert.Equal("c|1,b|2,a|3", Order(listView));
+                listView.HeaderStyle = BetterListViewHeaderStyle.None;
+                listView.Sort(1, false);
+                Assert.Equal("a|3,b|2,c|1", Order(listView));
             }
         }
 
@@ -268,7 +269,7 @@ namespace BetterListView.Tests
         }
 
         [Fact]
-        public void GlyphAppearsEvenWhenTheSortMovesNoItem()
+        public void GlyphAppearsEvenWhenTheSortMovesNoItemAndGoesOnUnsort()
         {
             using (var host = Make("a|1", "b|2"))
             {
@@ -276,6 +277,8 @@ namespace BetterListView.Tests
                 listView.Sort(1, true);
                 ListViewForm.Pump();
                 Assert.False(listView.GetColumnHeaderBounds(listView.Columns[1]).BoundsSortGlyph.IsEmpty);
+                listView.Unsort();
+                Assert.True(listView.GetColumnHeaderBounds(listView.Columns[1]).BoundsSortGlyph.IsEmpty);
             }
         }
 
@@ -437,11 +440,26 @@ namespace BetterListView.Tests
                 Thread.Sleep(400);
                 Type(listView, " c");
                 Assert.Same(listView.Items[0], listView.FocusedItem);
+                Assert.Equal("", Highlights(listView));
 
                 listView.SearchSettings = Settings(BetterListViewSearchMode.Disabled, BetterListViewSearchOptions.None);
                 Thread.Sleep(400);
                 Type(listView, "b");
                 Assert.Same(listView.Items[0], listView.FocusedItem);
+            }
+        }
+
+        [Fact]
+        public void TypingStartsAtTheFirstItemAndCountsOnlySelectableItems()
+        {
+            using (var host = Make("x|0", "bat|1", "bee|2", "bed|3"))
+            {
+                var listView = host.ListView;
+                listView.Items[0].Selectable = false;
+                Type(listView, "b");
+                Assert.Same(listView.Items[1], listView.FocusedItem);
+                Type(listView, "b");
+                Assert.Same(listView.Items[2], listView.FocusedItem);
             }
         }
     }

@@ -57,6 +57,7 @@ namespace ComponentOwl.BetterListView
 					sortList.Clear();
 
 					// Propagate the column change to the data binding.
+					bindingMemberInfos = BuildDisplayMembers(displayMemberInfo);
 					ApplyListChange(ListChangedType.PropertyDescriptorChanged, -1);
 
 					// Column changes alter every item's sub-item layout, so all items are marked

@@ -97,10 +97,10 @@ namespace ComponentOwl.BetterListView
         /// </summary>
         public void Unsort()
         {
-            // Only the sort criteria are cleared and a redraw requested. RebuildSort is not
-            // called.
+            // Only the sort criteria are cleared, the headers (sort glyphs) measured again and a
+            // redraw requested. RebuildSort is not called.
             sortList.Clear();
-            Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
+            Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
             RefreshView();
         }
         #endregion

@@ -656,8 +656,9 @@ namespace ComponentOwl.BetterListView
                 }
 
                 BetterListViewItem focusedItem = FocusedItem;
-                // An inactive or missing focused item makes the search start from layout index 0.
-                int focusedItemIndex = (((focusedItem != null) && (((IBetterListViewStateElement)focusedItem).IsAlive == true)) ? (((IBetterListViewLayoutElementDisplayable)focusedItem).LayoutIndex) : (0));
+                // Index of the focused item among the searched (selectable) items; -1 when it is
+                // inactive or missing, so that the search starts from index 0.
+                int focusedItemIndex = (((focusedItem != null) && (((IBetterListViewStateElement)focusedItem).IsAlive == true)) ? (((IBetterListViewLayoutElementSelectable)focusedItem).SelectionIndex) : (-1));
                 // Keyboard search always forces SelectableItemsOnly. The capacity of 1 passed
                 // below keeps only the first hit for moving the focus.
                 BetterListViewSearchOptions searchOptions = (searchSettings.Options | BetterListViewSearchOptions.SelectableItemsOnly);
@@ -668,7 +669,8 @@ namespace ComponentOwl.BetterListView
                     if (dataMember.Length == 1)
                     {
                         // The first keystroke does not highlight. Highlights appear only once at
-                        // least two characters have been typed.
+                        // least two characters have been typed; those of the previous search go.
+                        if ((searchOptions & BetterListViewSearchOptions.UpdateSearchHighlight) == BetterListViewSearchOptions.UpdateSearchHighlight) RemoveSearchHighlight();
                         searchOptions &= ~BetterListViewSearchOptions.UpdateSearchHighlight;
                     }
                     BetterListViewSearchSettings searchStrategy = new BetterListViewSearchSettings(BetterListViewSearchMode.Prefix, searchOptions, searchSettings.SubItemIndices);
@@ -685,7 +687,7 @@ namespace ComponentOwl.BetterListView
                     // then "br" keeps the current item if it still matches. It only moves when the
                     // longer text no longer fits.
                     BetterListViewSearchSettings searchStrategy = new BetterListViewSearchSettings(searchSettings.Mode, searchOptions, searchSettings.SubItemIndices);
-                    matches = FindItemsMatching(dataMember, focusedItemIndex, searchStrategy, 1);
+                    matches = FindItemsMatching(dataMember, Math.Max(focusedItemIndex, 0), searchStrategy, 1);
                 }
                 
                 if (matches.Count != 0)

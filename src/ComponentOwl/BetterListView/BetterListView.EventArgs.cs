@@ -59,6 +59,10 @@ namespace ComponentOwl.BetterListView
 
 		public int IndexOld { get; }
 
+		/// <summary>
+		/// The insertion slot of ColumnReorder (counted before the column was taken from its old place), not the
+		/// column's final index.
+		/// </summary>
 		public int IndexNew { get; }
 	}
 

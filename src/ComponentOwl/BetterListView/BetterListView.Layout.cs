@@ -55,6 +55,12 @@ namespace ComponentOwl.BetterListView
 			{
 				foreach (BetterListViewColumnHeader columnHeader in Columns)
 				{
+					// Hidden columns are not shown headers: visible indices (ReorderColumns) count without them.
+					if (!columnHeader.Visible)
+					{
+						continue;
+					}
+
 					((IBetterListViewLayoutElementDisplayable)columnHeader).LayoutIndex = columnList.Count;
 					columnList.Add(columnHeader);
 				}

@@ -70,5 +70,14 @@ namespace ComponentOwl.BetterListView
 
             return bounds;
         }
+
+        /// <summary>
+        /// Lets the items collection refuse, before the list changes, an added or set item that the
+        /// data binding refuses (SyncItemChangesToData throws for them while bound).
+        /// </summary>
+        internal void CheckItemChangeToData(BetterListViewElementCollectionChangeType changeType)
+        {
+            SyncItemChangesToData(new BetterListViewElementCollectionChangeInfo(changeType, new System.Collections.Generic.Dictionary<BetterListViewElementBase, int>()));
+        }
     }
 }

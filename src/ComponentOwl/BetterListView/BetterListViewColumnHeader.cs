@@ -97,7 +97,15 @@ namespace ComponentOwl.BetterListView
 		public bool Visible
 		{
 			get { return this.visible; }
-			set { SetProperty(ref this.visible, value, ElementPropertyKind.LayoutChanged); }
+			set
+			{
+				if (this.visible == value)
+					return;
+
+				SetProperty(ref this.visible, value, ElementPropertyKind.LayoutChanged);
+				// The shown headers change (above) and every item's cells move, as after a width change.
+				OnPropertyChanged(ElementPropertyKind.MeasureChanged, !value, EventArgs.Empty);
+			}
 		}
 
 		/// <summary>
@@ -122,7 +130,7 @@ namespace ComponentOwl.BetterListView
 
 				this.style = value;
 
-				// The style decides whether the header shows a sort glyph and whether the column sorts.
+				// The style decides whether the header shows a sort glyph and whether a click sorts.
 				OnPropertyChanged(ElementPropertyKind.MeasureChanged, oldValue, EventArgs.Empty);
 				OnPropertyChanged(ElementPropertyKind.SortKey, oldValue, EventArgs.Empty);
 			}
@@ -144,7 +152,8 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>
-		/// What the column sorts by in the given control: Undefined unless its style sorts.
+		/// What a click on the header sorts by in the given control: Undefined unless its style sorts (the headers
+		/// then need no room for sort glyphs). Sorting from code takes any column.
 		/// </summary>
 		internal BetterListViewSortKey GetSortKey(BetterListView listView)
 		{
@@ -252,6 +261,24 @@ namespace ComponentOwl.BetterListView
 				return listView != null ? listView.ForeColorColumns : Control.DefaultForeColor;
 			}
 			set { SetProperty(ref this.foreColor, value, ElementPropertyKind.Draw); }
+		}
+
+		[Browsable(false)]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		[XmlElement("Font")]
+		public string FontXml
+		{
+			get { return ToXml(this.font); }
+			set { Font = FontFromXml(value); }
+		}
+
+		[Browsable(false)]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		[XmlElement("ForeColor")]
+		public string ForeColorXml
+		{
+			get { return ToXml(this.foreColor); }
+			set { ForeColor = ColorFromXml(value); }
 		}
 
 		/// <summary>

@@ -126,6 +126,28 @@ namespace ComponentOwl.BetterListView
 			get { return this.toolTips ?? (this.toolTips = new BetterListViewToolTipInfoCollection()); }
 		}
 
+		// Fonts and colours as XML content keeps them (XmlSerializer takes neither type): their converters' invariant
+		// text, null for none.
+		internal static string ToXml(Font font)
+		{
+			return font != null ? new FontConverter().ConvertToInvariantString(font) : null;
+		}
+
+		internal static string ToXml(Color color)
+		{
+			return color.IsEmpty ? null : new ColorConverter().ConvertToInvariantString(color);
+		}
+
+		internal static Font FontFromXml(string text)
+		{
+			return text != null ? (Font)new FontConverter().ConvertFromInvariantString(text) : null;
+		}
+
+		internal static Color ColorFromXml(string text)
+		{
+			return text != null ? (Color)new ColorConverter().ConvertFromInvariantString(text) : Color.Empty;
+		}
+
 		/// <summary>
 		/// Drops the scaled copy of the element's image that the painter keeps.
 		/// </summary>

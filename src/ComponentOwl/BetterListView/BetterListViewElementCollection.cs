@@ -219,6 +219,7 @@ namespace ComponentOwl.BetterListView
 					return;
 
 				CheckFree(value);
+				CheckChange(BetterListViewElementCollectionChangeType.Set);
 				OnRemoving(elementOld);
 				Detach(elementOld);
 
@@ -283,6 +284,7 @@ namespace ComponentOwl.BetterListView
 				throw new ArgumentNullException("elements");
 			}
 
+			CheckChange(BetterListViewElementCollectionChangeType.Add);
 			this.list.InsertRange(index, added);
 			UpdateIndices(index);
 
@@ -452,6 +454,13 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>
+		/// Called before an element is added or set; throws to refuse the change.
+		/// </summary>
+		internal virtual void CheckChange(BetterListViewElementCollectionChangeType changeType)
+		{
+		}
+
+		/// <summary>
 		/// Called after an element has come into the collection.
 		/// </summary>
 		protected virtual void OnInserted(TElement element)
@@ -601,6 +610,16 @@ namespace ComponentOwl.BetterListView
 		public BetterListViewItem Owner
 		{
 			get { return (BetterListViewItem)OwnerElement; }
+		}
+
+		// The control's top-level items follow a bound data source, which takes no added or set items: they are
+		// refused before the list changes, so the list stays as the source is (changes of the control's own are let through).
+		internal override void CheckChange(BetterListViewElementCollectionChangeType changeType)
+		{
+			BetterListView listView = OwnerControl as BetterListView;
+
+			if (listView != null && OwnsElements && Owner == null && !GroupChanged)
+				listView.CheckItemChangeToData(changeType);
 		}
 	}
 

@@ -191,6 +191,24 @@ namespace ComponentOwl.BetterListView
 			set { SetProperty(ref this.foreColor, value, ElementPropertyKind.Draw); }
 		}
 
+		[Browsable(false)]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		[XmlElement("Font")]
+		public string FontXml
+		{
+			get { return ToXml(this.font); }
+			set { Font = FontFromXml(value); }
+		}
+
+		[Browsable(false)]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		[XmlElement("ForeColor")]
+		public string ForeColorXml
+		{
+			get { return ToXml(this.foreColor); }
+			set { ForeColor = ColorFromXml(value); }
+		}
+
 		#endregion
 
 		#region Expanding

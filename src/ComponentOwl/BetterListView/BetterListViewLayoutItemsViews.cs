@@ -32,7 +32,8 @@ namespace ComponentOwl.BetterListView
 			BetterListViewItem item = context.Item;
 			IList<BetterListViewColumnHeader> columns = context.ColumnHeaders;
 			bool hasColumns = columns != null && columns.Count != 0;
-			int cellCount = hasColumns ? Math.Min(item.SubItems.Count, columns.Count) : Math.Min(item.SubItems.Count, 1);
+			// The shown headers leave out hidden columns; a sub-item belongs to the column of its index.
+			int cellCount = hasColumns ? Math.Min(item.SubItems.Count, ListView.Columns.Count) : Math.Min(item.SubItems.Count, 1);
 			int dimension = CollapseButtonDimension;
 			int indentation = context.GroupPadding.Width + context.LevelIndent;
 			int expandWidth = context.ExpandButtonSpace ? dimension : 0;
@@ -46,7 +47,7 @@ namespace ComponentOwl.BetterListView
 
 				for (int index = 0; index < cellCount; index++)
 				{
-					if (!hasColumns || columns[index].Visible)
+					if (!hasColumns || IsShown(columns, ListView.Columns[index]))
 					{
 						height = Math.Max(height, MeasureRowContentHeight(context, index, index == 0));
 					}
@@ -81,6 +82,7 @@ namespace ComponentOwl.BetterListView
 				indentation = context.LevelIndent;
 			}
 
+			int hiddenLeft = rowLeft;
 			int indentLeft = rowLeft + indentation;
 			int contentLeft = indentLeft + expandWidth;
 			int middle = height >> 1;
@@ -97,8 +99,19 @@ namespace ComponentOwl.BetterListView
 
 				if (hasColumns)
 				{
-					Rectangle column = ((IBetterListViewLayoutElementDisplayable)columns[index]).LayoutBounds.BoundsOuter;
-					cell = new Rectangle(column.Left, 0, columns[index].Visible ? column.Width : 0, height);
+					BetterListViewColumnHeader columnHeader = ListView.Columns[index];
+					Rectangle column = ((IBetterListViewLayoutElementDisplayable)columnHeader).LayoutBounds.BoundsOuter;
+
+					// A hidden column has no header bounds: its cell is empty, after the shown cell before it.
+					if (IsShown(columns, columnHeader))
+					{
+						cell = new Rectangle(column.Left, 0, column.Width, height);
+						hiddenLeft = column.Right;
+					}
+					else
+					{
+						cell = new Rectangle(hiddenLeft, 0, 0, height);
+					}
 				}
 				else
 				{
@@ -111,6 +124,12 @@ namespace ComponentOwl.BetterListView
 
 			Rectangle outer = new Rectangle(contentLeft, 0, Math.Max(rowRight - contentLeft, 0), height);
 			SetItemBounds(bounds, new Rectangle(rowLeft, 0, Math.Max(rowRight - rowLeft, 0), height), outer, Deflate(outer, LayoutPadding), new Rectangle(contentLeft, 0, Math.Max((context.FullRowSelect ? rowRight : firstCellRight) - contentLeft, 0), height));
+		}
+
+		private static bool IsShown(IList<BetterListViewColumnHeader> columns, BetterListViewColumnHeader column)
+		{
+			int index = ((IBetterListViewLayoutElementDisplayable)column).LayoutIndex;
+			return index >= 0 && index < columns.Count && ReferenceEquals(columns[index], column);
 		}
 
 		protected override LayoutExtent PlaceCore(IList<BetterListViewItem> items, int first, int last, Point origin, Size area)

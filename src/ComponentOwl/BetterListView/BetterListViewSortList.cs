@@ -217,8 +217,8 @@ namespace ComponentOwl.BetterListView
 		private BetterListViewSortKey[] sortKeys = new BetterListViewSortKey[0];
 
 		/// <summary>
-		/// Takes the sort list and the columns to sort by, and reads the columns' sort keys again: a column's style
-		/// changes its key while the list stays the same, so the keys are read on every call (forceUpdate included).
+		/// Takes the sort list and the columns to sort by. Every column sorts by its text here, whatever its style: the
+		/// style only decides what a header click does, and code may sort by any column (also with HeaderStyle None).
 		/// </summary>
 		public void SetSortList(BetterListViewSortList sortList, BetterListViewColumnHeaderCollection columns, bool forceUpdate)
 		{
@@ -227,8 +227,6 @@ namespace ComponentOwl.BetterListView
 
 			this.sortList = (BetterListViewSortList)sortList.Clone();
 
-			BetterListView listView = columns != null ? columns.OwnerControl as BetterListView : null;
-
 			this.sortKeys = new BetterListViewSortKey[this.sortList.Count];
 
 			for (int i = 0; i < this.sortList.Count; i++)
@@ -236,7 +234,7 @@ namespace ComponentOwl.BetterListView
 				int columnIndex = this.sortList[i].ColumnIndex;
 
 				this.sortKeys[i] = columns != null && columnIndex < columns.Count
-					? columns[columnIndex].GetSortKey(listView)
+					? BetterListViewSortKey.Text
 					: BetterListViewSortKey.Undefined;
 			}
 		}

@@ -161,6 +161,33 @@ namespace ComponentOwl.BetterListView
 			set { SetProperty(ref this.backColor, value, ElementPropertyKind.Draw); }
 		}
 
+		[Browsable(false)]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		[XmlElement("Font")]
+		public string FontXml
+		{
+			get { return ToXml(this.font); }
+			set { Font = FontFromXml(value); }
+		}
+
+		[Browsable(false)]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		[XmlElement("ForeColor")]
+		public string ForeColorXml
+		{
+			get { return ToXml(this.foreColor); }
+			set { ForeColor = ColorFromXml(value); }
+		}
+
+		[Browsable(false)]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		[XmlElement("BackColor")]
+		public string BackColorXml
+		{
+			get { return ToXml(this.backColor); }
+			set { BackColor = ColorFromXml(value); }
+		}
+
 		/// <summary>
 		/// Horizontal alignment of the text.
 		/// </summary>
