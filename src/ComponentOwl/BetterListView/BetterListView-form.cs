@@ -37,7 +37,7 @@ namespace ComponentOwl.BetterListView
           if (columnHeaderOld != null)
           {
             BetterListViewColumnHeaderStateInfo temp = hitTestInfoOld.ColumnHeaderStateInfo;
-            // None and Hot both collapse to Normal, so hovering alone never counts as a state
+            // Hot collapses to Normal, so hovering alone never counts as a state
             // change here. Pressed, Sorted and the sort order still count. Whether hover repaints
             // is decided by the hot-tracking test below.
             var columnHeaderState = (temp.ColumnHeaderState == BetterListViewColumnHeaderState.Normal || temp.ColumnHeaderState == BetterListViewColumnHeaderState.Hot ? BetterListViewColumnHeaderState.Normal : temp.ColumnHeaderState);
@@ -270,11 +270,11 @@ namespace ComponentOwl.BetterListView
     /// Applies pending invalidation in a fixed order: rebuild, focus check, layout with column
     /// auto-resize, scroll-bar visibility, position recalculation, scroll bars, ensure-visible,
     /// layout cache, redraw. Levels are compared with &gt;=, so a higher level also runs every step
-    /// guarded by a lower one. Only Rebuild is matched exactly.
+    /// guarded by a lower one. Only Setup, the top level, is matched exactly.
     /// </summary>
     private void ProcessInvalidation()
     {
-      // Only the Rebuild check uses this copy. Every later check reads InvalidationInfo again, so
+      // Only the Setup check uses this copy. Every later check reads InvalidationInfo again, so
       // changes made by earlier steps in this pass are seen.
       BetterListViewInvalidationInfo invalidationInfo = InvalidationInfo;
       if (invalidationInfo.Level == BetterListViewInvalidationLevel.Setup) RebuildLayout();
@@ -544,7 +544,7 @@ namespace ComponentOwl.BetterListView
       result.AppendLine(string.Format(" LastGroupsWidth: {0}", lastClickY));
       result.AppendLine(string.Format(" VScrollBarVisible: {0}", VScrollBarVisible));
       result.AppendLine(string.Format(" HScrollBarVisible: {0}", HScrollBarVisible));
-      // A disabled range prints "null"; otherwise it prints "minimum, maximum".
+      // An empty range prints "null"; otherwise it prints "start, end".
       result.AppendLine(string.Format(" VScrollBarMaximum: {0}", columnRange.IsEmpty ? "null" : string.Format("{0}, {1}", columnRange.Start, columnRange.End)));
       result.AppendLine(string.Format(" HScrollBarMaximum: {0}", groupRange.IsEmpty ? "null" : string.Format("{0}, {1}", groupRange.Start, groupRange.End)));
       result.AppendLine(string.Format(" GugScrollBarMaximum: {0}", itemRange.IsEmpty ? "null" : string.Format("{0}, {1}", itemRange.Start, itemRange.End)));
@@ -716,7 +716,7 @@ namespace ComponentOwl.BetterListView
 
       bool isClickable = false;
       bool isSorting = false;
-      // A header with style None is neither clickable nor sorting, so it always comes out as None.
+      // A header with style None is neither clickable nor sorting, so it always comes out as Normal.
       if (columnHeaderStyle != BetterListViewColumnHeaderStyle.None)
       {
         // Clickable, Sortable and Unsortable all count as clickable; other styles do not.
@@ -732,7 +732,7 @@ namespace ComponentOwl.BetterListView
       BetterListViewColumnHeaderState columnHeaderState;
       // Hover and press states apply only while the hit-test locations include ColumnHeader,
       // outside design mode and when not read-only. Otherwise the header shows only Sorted or
-      // None.
+      // Normal.
       if ((hitTestLocations & BetterListViewHitTestLocations.ColumnHeader) == BetterListViewHitTestLocations.ColumnHeader && !DesignMode && !ReadOnly)
       {
         if (SelectionState.State == BetterListViewState.Normal)
@@ -779,7 +779,7 @@ namespace ComponentOwl.BetterListView
         columnHeaderState = isSorting ? BetterListViewColumnHeaderState.Sorted : BetterListViewColumnHeaderState.Normal;
       }
 
-      // The sort order is returned even when the state is None. UpdateHitTest compares it when
+      // The sort order is returned even when the state is Normal. UpdateHitTest compares it when
       // deciding whether to repaint.
       return new BetterListViewColumnHeaderStateInfo(columnHeaderState, columnHeader.SortOrder);
     }

@@ -627,9 +627,9 @@ namespace ComponentOwl.BetterListView
 					BetterListViewHitPart hintPart;
 
 					// The X coordinate is clamped into [boundsColumns.Left, Left +
-					// columnLayoutState.b - 1] and Y is pinned to the dragged header's row, so a
+					// columnLayoutState.Width - 1] and Y is pinned to the dragged header's row, so a
 					// release outside the header strip still finds a header. For example, with
-					// Left 0 and b 300, X -20 becomes 0 and X 500 becomes 299.
+					// Left 0 and Width 300, X -20 becomes 0 and X 500 becomes 299.
 					this.GetColumnHeaderAt(new Point(Math.Min(Math.Max(e.X, boundsColumns.Left), boundsColumns.Left + this.columnLayoutState.Width - 1), columnHeaderBounds.BoundsOuter.Top + origin.Y), out hintColumnHeader, out hintPart);
 
 					if (hintColumnHeader != null)

@@ -46,7 +46,7 @@ namespace ComponentOwl.BetterListView
 
 				if (checkEdges == true)
 				{
-					// The edge checks treat Index as a cell in a grid of LineLength cells per
+					// The edge checks treat LayoutIndex as a cell in a grid of LineLength cells per
 					// line. Example: with LineLength 4, a group starting at index 8 and an item at
 					// 10, 10 - 4 = 6 is below 8, so the item is in the first row and Up yields
 					// null.
@@ -647,7 +647,7 @@ namespace ComponentOwl.BetterListView
 
 					// Get item range bounds
 					Point offset = ContentOffset;
-					// visibleItems is indexed by the layout Index collected above.
+					// visibleItems is indexed by the LayoutIndex collected above.
 					BetterListViewItemBounds boundsOfRange = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItems[minIndex]).LayoutBounds;
 					Rectangle boundsOfItem = new Rectangle(boundsOfRange.BoundsOuterExtended.X + offset.X, boundsOfRange.BoundsOuterExtended.Y + offset.Y, boundsOfRange.BoundsOuterExtended.Width, boundsOfRange.BoundsOuterExtended.Height);
 

@@ -483,7 +483,7 @@ namespace ComponentOwl.BetterListView
                 ClearToolTip();
             }
 
-            // Nothing is shown unless the previous tag's c is set and a tip was found.
+            // Nothing is shown unless the previous tag is empty and a tip was found.
             if (!aux2.IsEmpty || toolTipInfo.IsEmpty)
                 return;
 

@@ -91,7 +91,7 @@ namespace ComponentOwl.BetterListView
 							_new_selection_.RemoveRange(_group_.GetAllItems(this));
 						}
 
-						// Unselectable items are computed for the new set and passed along with
+						// The selected groups are computed for the new set and passed along with
 						// it.
 						_selection_.SetItems(CreateSelectionMap(_new_selection_), _new_selection_);
 					}
@@ -378,8 +378,8 @@ namespace ComponentOwl.BetterListView
 				// Clear the focused element if it no longer belongs to this control.
 				if (!_focusedElement_.IsEmpty)
 				{
-					// Level -1 or 0 means the focus is on a group or an item itself. A higher
-					// level is a sub-item index, so focus on level 2 of an item that now has only
+					// ColumnIndex -1 or 0 means the focus is on a group or an item itself. A higher
+					// index is a sub-item index, so focus on index 2 of an item that now has only
 					// 2 sub-items is cleared.
 					if (_focusedElement_.ColumnIndex == -1 || _focusedElement_.ColumnIndex == 0)
 					{
@@ -545,7 +545,7 @@ namespace ComponentOwl.BetterListView
 							{
 								if (ReferenceEquals(_item_in_, _original_element_))
 								{
-									// Level 0 targets the item itself, not one of its sub-items.
+									// ColumnIndex 0 targets the item itself, not one of its sub-items.
 									_focusedElement_ = new SelectionTarget(_item_, 0);
 									break;
 								}

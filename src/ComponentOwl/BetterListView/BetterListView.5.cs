@@ -236,7 +236,7 @@ namespace ComponentOwl.BetterListView
 
             if ( boundsColumnSortingFirst != null )
             {
-                // The offset is applied to the result of Clone, not to the column's LayoutInfo,
+                // The offset is applied to the result of Clone, not to the column's LayoutBounds,
                 // which later passes read again unshifted.
                 boundsColumnSortingFirst = (BetterListViewColumnHeaderBounds)boundsColumnSortingFirst.Clone();
                 boundsColumnSortingFirst.Offset( scrollPositionOld );
@@ -509,7 +509,7 @@ namespace ComponentOwl.BetterListView
                 ColumnResizeState data = SelectionState.ColumnResize;
 
                 // The guide line is shown only while the resize is still being tracked, not after
-                // it has been applied. It is placed ChangeX pixels from the column's scrolled left
+                // it has been applied. It is placed Width pixels from the column's scrolled left
                 // edge, minus one.
                 if ( data.Resized == false )
                 {
@@ -923,7 +923,7 @@ namespace ComponentOwl.BetterListView
             BetterListViewHitTestLocations itemHitTestLocations;
 
             // The item under the hit test gets the full hit locations. An item sharing the hit's
-            // selectable item gets only ItemSelection. All others get Custom and no sub-item.
+            // selectable item gets only ItemSelection. All others get None and no sub-item.
             if ( ReferenceEquals( hitTestInfo.ItemDisplay, item ) )
             {
                 subItem = hitTestInfo.SubItem;

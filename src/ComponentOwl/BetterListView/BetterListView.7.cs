@@ -23,7 +23,7 @@ namespace ComponentOwl.BetterListView
 
 			// Built-in painting is skipped when the header style is None, yet the handler below
 			// still runs. A custom handler can therefore draw such headers itself. A disabled
-			// control passes NotSorted, so no sort order is shown while it is disabled.
+			// control passes None, so no sort order is shown while it is disabled.
 			if (columnHeaderStyle != BetterListViewColumnHeaderStyle.None)
 				BackgroundPainter.DrawColumnHeader(eventArgs, ImageListColumns, this.Enabled ? eventArgs.ColumnHeaderStateInfo.SortOrder : BetterListViewSortOrder.None, this.Enabled, this.LayoutColumns.MaximumTextLines);
 
@@ -153,7 +153,7 @@ namespace ComponentOwl.BetterListView
 			bool drawSelection = eventArgs.DrawSelection;
 
 			// Selection is skipped when the event asks for no selection, or when the resolved
-			// layout info is None. It is painted before the item content below, so text and images
+			// layout info is Normal. It is painted before the item content below, so text and images
 			// land on top of it.
 			if (drawSelection && layoutInfo != ItemLayoutInfo.Normal)
 			{
@@ -174,7 +174,7 @@ namespace ComponentOwl.BetterListView
 							drawSelectionRectangleOptions |= ItemDrawFlags.FullInnerBounds;
 
 					// The focused column index is passed only when the control has input focus,
-					// focus is not suppressed and focus rests on this very item. In every other
+					// focus is not empty and focus rests on this very item. In every other
 					// case -1 is passed, so no column is marked as focused.
 					BackgroundPainter.DrawItemSelection(eventArgs.Graphics, eventArgs.ItemBounds, layoutInfo, BackColor, drawSelectionRectangleOptions, (Focused && !CurrentFocus.IsEmpty && Object.ReferenceEquals(CurrentFocus.Element, eventArgs.Item)) ? CurrentFocus.ColumnIndex : -1);
 				}

@@ -136,7 +136,7 @@ namespace ComponentOwl.BetterListView
                         if (allowFocusSubItem)
                         {
                            // Skips hidden columns leftwards but never goes below 0, so index 0 is
-                           // used even if its column is hidden. For example, from b 3 with columns
+                           // used even if its column is hidden. For example, from ColumnIndex 3 with columns
                            // 2 and 1 hidden, the result is 0.
                            while (subItemTempIndex > 0 && !this.Columns[subItemTempIndex].Visible)
                            {
@@ -337,7 +337,7 @@ namespace ComponentOwl.BetterListView
                   }
                }
 
-               // Selection and scrolling run only when the target's c is false and the target
+               // Selection and scrolling run only when the target is not empty and the target
                // differs from the current focus. A key that only expanded, collapsed or scrolled
                // leaves the target unchanged and skips this block.
                if (!focusedElementTemp.IsEmpty && focusedElementTemp != this.CurrentFocus)
@@ -395,7 +395,7 @@ namespace ComponentOwl.BetterListView
       {
          if (keyDataOffset)
          {
-            // With the sub-item flag set, the target must be an item whose b is not -1; otherwise
+            // With the sub-item flag set, the target must be an item whose ColumnIndex is not -1; otherwise
             // an item or a group is accepted.
             ArgumentGuard.IsTrue(focusedElement.Element is BetterListViewItem && focusedElement.ColumnIndex != -1, ResourceStrings.Get(12646));
          }
@@ -427,8 +427,8 @@ namespace ComponentOwl.BetterListView
       // This function calculates a view element to be focused by specified navigation element saving its index
       private SelectionTarget GetNavigationTarget(SelectionTarget sourceElement, BetterListViewTargetElement targetElement)
       {
-         // With c set, the source is not used. Focus goes to the first item, else to the first
-         // group unless that is the default group, else to po.
+         // With an empty source, focus goes to the first item, else to the first
+         // group unless that is the default group, else to Empty.
          if (!sourceElement.IsEmpty)
          {
             var sourceItem = sourceElement.Element as BetterListViewItem;
@@ -500,7 +500,7 @@ namespace ComponentOwl.BetterListView
                {
                   newGroup = this.groups[newGroupIndex];
 
-                  // Moving up from a header enters the previous group at its x_ item when that
+                  // Moving up from a header enters the previous group at its SelectionIndexLast item when that
                   // group is expanded, otherwise its header if shown.
                   if (newGroup.IsExpanded && newGroup.SelectionIndexLast != -1)
                   {
@@ -532,7 +532,7 @@ namespace ComponentOwl.BetterListView
                {
                   newGroup = this.groups[newGroupIndex2];
 
-                  // Down from an expanded header first enters this group's own items at w_, before
+                  // Down from an expanded header first enters this group's own items at SelectionIndexFirst, before
                   // the next group is considered. The same holds when there is no next group.
                   if (sourceGroup.IsExpanded && sourceGroup.SelectionIndexFirst != -1)
                   {
@@ -621,8 +621,8 @@ namespace ComponentOwl.BetterListView
             case BetterListViewTargetElement.PageUp:
                BetterListViewGroup nearestPrevGroup = null;
 
-               // Finds the nearest earlier group that has w_ and a visible header. Paging then
-               // restarts from an item: this group's w_ if it has one, else that group's x_.
+               // Finds the nearest earlier group that has SelectionIndexFirst and a visible header. Paging
+               // restarts from an item: this group's SelectionIndexFirst if set, else that group's SelectionIndexLast.
                for (var i = sourceIndex - 1; i >= 0; i--)
                {
                   newGroup = this.groups[i];
@@ -690,7 +690,7 @@ namespace ComponentOwl.BetterListView
             case BetterListViewTargetElement.Home:
                newGroup = this.groups[0];
 
-               // Home prefers the first group's w_ item over its header.
+               // Home prefers the first group's SelectionIndexFirst item over its header.
                if (newGroup.SelectionIndexFirst != -1)
                {
                   return new SelectionTarget(this.allItems[newGroup.SelectionIndexFirst], 0);
@@ -705,7 +705,7 @@ namespace ComponentOwl.BetterListView
             case BetterListViewTargetElement.End:
                newGroup = this.groups[this.groups.Count - 1];
 
-               // End prefers the last group's x_ item over its header.
+               // End prefers the last group's SelectionIndexLast item over its header.
                if (newGroup.SelectionIndexLast != -1)
                {
                   return new SelectionTarget(this.allItems[newGroup.SelectionIndexLast], 0);
@@ -748,7 +748,7 @@ namespace ComponentOwl.BetterListView
 
          BetterListViewItem newViewItem;
 
-         // The layout is asked only when the group has both w_ and x_; otherwise the
+         // The layout is asked only when the group has both SelectionIndexFirst and SelectionIndexLast; otherwise the
          // group-to-group code below decides.
          if (sourceGroup.SelectionIndexFirst != -1 && sourceGroup.SelectionIndexLast != -1)
          {
@@ -773,7 +773,7 @@ namespace ComponentOwl.BetterListView
             }
 
             // The kept index is capped at the target item's last SubItemBounds index. For example,
-            // b 4 on an item with 3 bounds becomes 2.
+            // ColumnIndex 4 on an item with 3 bounds becomes 2.
             return new SelectionTarget(newViewItem, Math.Min(subItemIndex, ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)newViewItem).LayoutBounds).SubItemBounds.Count - 1));
          }
 
@@ -790,7 +790,7 @@ namespace ComponentOwl.BetterListView
                {
                   // The current group's header is checked first, so Up from its edge lands on its
                   // own header when that header is shown. Only then does the loop move to earlier
-                  // groups and enter their x_ item.
+                  // groups and enter their SelectionIndexLast item.
                   if (this.IsGroupHeaderVisible(sourceGroup))
                   {
                      return new SelectionTarget(sourceGroup);
@@ -845,7 +845,7 @@ namespace ComponentOwl.BetterListView
 
                   sourceGroup = this.groups[newGroupIndexDown];
 
-                  // Down prefers the next group's header and enters its w_ item only when the
+                  // Down prefers the next group's header and enters its SelectionIndexFirst item only when the
                   // header is hidden.
                   if (this.IsGroupHeaderVisible(sourceGroup))
                   {
@@ -907,21 +907,22 @@ namespace ComponentOwl.BetterListView
 
                if (visibleGroup != null)
                {
-                  // In vertical orientation the move lands on the neighbour group's x_ item and
-                  // keeps b.
+                  // In vertical orientation the move lands on the neighbour group's SelectionIndexLast item and
+                  // keeps ColumnIndex.
                   if (layoutItems.OrientationVertical)
                   {
                      return new SelectionTarget(this.allItems[visibleGroup.SelectionIndexLast], sourceElement.ColumnIndex);
                   }
 
-                  // Worked example with the fields as used here: visibleGroup u_ 10, v_ 22 and
-                  // y_.a 5 give 22 - (12 % 5) = 20. A source item with j 33 in a group with u_ 30
-                  // and y_.a 5 adds (33 - 30) % 5 = 3, giving 23, which the next line caps at 22.
-                  // Both y_.a values must be non-zero, or the modulo throws DivideByZeroException.
+                  // Worked example: visibleGroup DisplayIndexFirst 10, DisplayIndexLast 22 and LineLength
+                  // 5 give 22 - (12 % 5) = 20. A source item with LayoutIndex 33 in a group with
+                  // DisplayIndexFirst 30 and LineLength 5 adds (33 - 30) % 5 = 3, giving 23, which the next
+                  // line caps at 22. Both LineLength values must be non-zero, or the modulo throws
+                  // DivideByZeroException.
                   var newIndex = visibleGroup.DisplayIndexLast - ((visibleGroup.DisplayIndexLast - visibleGroup.DisplayIndexFirst) % visibleGroup.ItemsExtent.LineLength) + ((((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex - sourceGroup.DisplayIndexFirst) % sourceGroup.ItemsExtent.LineLength);
                   newIndex = Math.Min(newIndex, visibleGroup.DisplayIndexLast);
 
-                  // Steps back over entries whose ab_ is false. If it runs past index 0, the focus
+                  // Steps back over entries whose IsSelectable is false. If it runs past index 0, the focus
                   // stays where it was.
                   while (newIndex >= 0 && !this.visibleItems[newIndex].IsSelectable)
                   {
@@ -992,13 +993,13 @@ namespace ComponentOwl.BetterListView
                      return new SelectionTarget(this.allItems[visibleGroup2.SelectionIndexFirst], sourceElement.ColumnIndex);
                   }
 
-                  // Example: visibleGroup2 u_ 40 and v_ 47, with a source offset of (33 - 30) % 5
-                  // = 3, give 43, and the next line caps it at v_. sourceGroup.ItemsExtent.LineLength must be
-                  // non-zero.
+                  // Example: visibleGroup2 DisplayIndexFirst 40 and DisplayIndexLast 47, with a source offset
+                  // of (33 - 30) % 5 = 3, give 43, and the next line caps it at DisplayIndexLast.
+                  // sourceGroup.ItemsExtent.LineLength must be non-zero.
                   var newIndex = visibleGroup2.DisplayIndexFirst + ((((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex - sourceGroup.DisplayIndexFirst) % sourceGroup.ItemsExtent.LineLength);
                   newIndex = Math.Min(newIndex, visibleGroup2.DisplayIndexLast);
 
-                  // Steps forward over entries whose ab_ is false. If it runs past the last
+                  // Steps forward over entries whose IsSelectable is false. If it runs past the last
                   // visible entry, the focus stays where it was.
                   while (newIndex < this.visibleItems.Count && !this.visibleItems[newIndex].IsSelectable)
                   {
@@ -1020,8 +1021,8 @@ namespace ComponentOwl.BetterListView
                }
             case BetterListViewTargetElement.PageUp:
                var newIndex1 = ((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex;
-               // Example: j 25 and a page of 10 give index 15. If that entry's ab_ is false, the
-               // search goes back towards 0, then forward up to but not including j. With no match
+               // Example: LayoutIndex 25 and a page of 10 give index 15. If that entry's IsSelectable is
+               // false, the search goes back towards 0, then forward up to but not including LayoutIndex. With no match
                // the focus stays.
                var pageIndex1 = Math.Max(newIndex1 - pageUpDownMovement, 0);
                var found1 = this.visibleItems[pageIndex1].IsSelectable;
@@ -1061,7 +1062,7 @@ namespace ComponentOwl.BetterListView
             case BetterListViewTargetElement.PageDown:
                var newIndex2 = ((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex;
                // Clamped at the last visible index. The fallback search runs back down to, but not
-               // including, j.
+               // including, LayoutIndex.
                var pageIndex2 = Math.Min(newIndex2 + pageUpDownMovement, this.visibleItems.Count - 1);
                var found2 = this.visibleItems[pageIndex2].IsSelectable;
 
@@ -1098,7 +1099,7 @@ namespace ComponentOwl.BetterListView
 
                return sourceElement;
             case BetterListViewTargetElement.Home:
-               // Home and End ignore groups and keep the source's b.
+               // Home and End ignore groups and keep the source's ColumnIndex.
                return new SelectionTarget(this.allItems[0], sourceElement.ColumnIndex);
             case BetterListViewTargetElement.End:
                return new SelectionTarget(this.allItems[this.allItems.Count - 1], sourceElement.ColumnIndex);

@@ -1,3 +1,6 @@
+// Small support types of the control: the control initializer, globals, the empty text, the designer
+// (a plain ControlDesigner) and BetterListViewLicenseProvider, a stand-in licence provider that grants no
+// licence.
 using System;
 using System.ComponentModel;
 using System.Drawing;

@@ -616,7 +616,7 @@ namespace ComponentOwl.BetterListView
 			bool isInBounds = false;
 			int i = columnRange.End;
 
-			// Scans from the last hit-tested column back to index 0. After a hit, the scan goes
+			// Scans from the last column in columnRange back to index 0. After a hit, the scan goes
 			// on: the next visible column that misses ends it, while one that also contains the
 			// point replaces the hit. With borders included, the left column of two overlapping at
 			// a border therefore wins.
@@ -858,7 +858,7 @@ namespace ComponentOwl.BetterListView
 			else
 			{
 				// The hit test runs in content coordinates and only over the groups in groupRange.
-				// An undefined range means no group is hit.
+				// An empty range means no group is hit.
 				hitGroup = layoutGroups.HitTest(groups, new Point(location.X + contentToClientOffset.X, location.Y + contentToClientOffset.Y), groupRange.Start, groupRange.End);
 			}
 

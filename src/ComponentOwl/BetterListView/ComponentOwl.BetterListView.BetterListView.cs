@@ -289,7 +289,7 @@ namespace ComponentOwl.BetterListView {
 
       BetterListViewItem itemOfSubItem = subItem.Item;
 
-      // Item must be visible and lie within the displayed range.
+      // Item must be alive and lie within the displayed range.
       if( !((IBetterListViewStateElement)itemOfSubItem).IsAlive || (((IBetterListViewLayoutElementDisplayable)itemOfSubItem).LayoutIndex < itemRange.Start) || (((IBetterListViewLayoutElementDisplayable)itemOfSubItem).LayoutIndex > itemRange.End) ) {
         FinishLabelEdit( true );
 
