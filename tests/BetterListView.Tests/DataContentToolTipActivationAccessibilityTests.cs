@@ -224,10 +224,10 @@ namespace BetterListView.Tests
                 listView.ContextMenuStripGroups = menu("Groups");
                 listView.ContextMenuStripColumns = menu("Columns");
                 listView.ContextMenuStripPlacement = BetterListViewContextMenuPlacement.BelowWithFlip;
-                listView.Click(point, Keys.None, MouseButtons.Right);
+                listView.Click(point, MouseButtons.Right);
                 Rectangle group = listView.GetGroupBounds(listView.Groups[0]).BoundsOuter;
-                listView.Click(new Point(group.Left + 30, group.Top + group.Height / 2), Keys.None, MouseButtons.Right);
-                listView.Click(new Point(30, listView.GetColumnHeaderBounds(listView.Columns[0]).BoundsOuter.Top + 5), Keys.None, MouseButtons.Right);
+                listView.Click(new Point(group.Left + 30, group.Top + group.Height / 2), MouseButtons.Right);
+                listView.Click(new Point(30, listView.GetColumnHeaderBounds(listView.Columns[0]).BoundsOuter.Top + 5), MouseButtons.Right);
                 Assert.Equal(new[] { "Items", "Groups", "Columns" }, opened);
             }
         }

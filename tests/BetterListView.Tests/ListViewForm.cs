@@ -56,7 +56,7 @@ namespace BetterListView.Tests
 
     internal sealed class TestListView : ComponentOwl.BetterListView.BetterListView
     {
-        public void Click(Point point, Keys modifiers = Keys.None, MouseButtons button = MouseButtons.Left)
+        public void Click(Point point, MouseButtons button = MouseButtons.Left)
         {
             var args = new MouseEventArgs(button, 1, point.X, point.Y, 0);
             OnMouseDown(args);

@@ -105,7 +105,7 @@ namespace BetterListView.Tests
                 Assert.Equal("after True 1", events.Last());
 
                 // The middle button adds a column to the sort.
-                listView.Click(Header(listView, 0), Keys.None, MouseButtons.Middle);
+                listView.Click(Header(listView, 0), MouseButtons.Middle);
                 Assert.Equal("1D,0A", Sorted(listView));
                 Assert.Equal("a|2,b|1,c|1", Order(listView));
 
@@ -292,14 +292,14 @@ namespace BetterListView.Tests
                 listView.Sort(0, true);
                 Assert.Equal("a|1,a|2,b|0,b|1", Order(listView));
 
-                listView.Click(Header(listView, 1), Keys.None, MouseButtons.Middle);
-                listView.Click(Header(listView, 1), Keys.None, MouseButtons.Middle);
+                listView.Click(Header(listView, 1), MouseButtons.Middle);
+                listView.Click(Header(listView, 1), MouseButtons.Middle);
                 Assert.Equal("0A,1D", Sorted(listView));
                 Assert.Equal("a|2,a|1,b|1,b|0", Order(listView));
 
                 listView.AllowMultiColumnSorting = false;
                 Assert.Equal("0A", Sorted(listView));
-                listView.Click(Header(listView, 1), Keys.None, MouseButtons.Middle);
+                listView.Click(Header(listView, 1), MouseButtons.Middle);
                 Assert.Equal("1A", Sorted(listView));
 
                 // Removing a column forgets the sort; a sort list naming missing columns is cut to the columns.
@@ -352,7 +352,7 @@ namespace BetterListView.Tests
                 Assert.False(highlighted(0));
 
                 listView.SortedColumnsRowsHighlight = BetterListViewSortedColumnsRowsHighlight.ShowMultiColumnOnly;
-                listView.Click(Header(listView, 0), Keys.None, MouseButtons.Middle);
+                listView.Click(Header(listView, 0), MouseButtons.Middle);
                 Assert.True(highlighted(1));
 
                 listView.SortedColumnsRowsHighlight = BetterListViewSortedColumnsRowsHighlight.Hide;
