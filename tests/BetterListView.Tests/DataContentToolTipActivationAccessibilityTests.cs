@@ -235,12 +235,12 @@ namespace BetterListView.Tests
         [Fact]
         public void AccessibleObjectListsItemsAndFollowsFocusAndSelection()
         {
-            using (var host = new ListViewForm().Fill(3).Show())
+            using (var host = new ListViewForm().Fill(40).Show())
             {
                 var listView = host.ListView;
                 AccessibleObject list = listView.AccessibilityObject;
                 Assert.Equal(AccessibleRole.List, list.Role);
-                Assert.Equal(3, list.GetChildCount());
+                Assert.Equal(40, list.GetChildCount());
                 AccessibleObject second = list.GetChild(1);
                 Assert.Equal("item 1", second.Name);
                 Assert.Equal(AccessibleRole.ListItem, second.Role);
@@ -268,6 +268,10 @@ namespace BetterListView.Tests
 
                 Rectangle first = list.GetChild(0).Bounds;
                 Assert.Equal("item 0", list.HitTest(first.Left + 2, first.Top + 2).Name);
+
+                // An item laid out below the visible area is off screen; one in view is not.
+                Assert.Equal(AccessibleStates.Offscreen, list.GetChild(39).State & (AccessibleStates.Offscreen | AccessibleStates.Invisible));
+                Assert.Equal(AccessibleStates.None, list.GetChild(0).State & AccessibleStates.Offscreen);
             }
         }
 

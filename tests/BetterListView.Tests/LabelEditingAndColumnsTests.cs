@@ -167,6 +167,28 @@ namespace BetterListView.Tests
         }
 
         [Fact]
+        public void ListTakesTheFocusBackWhenTheEditorEndsTheEdit()
+        {
+            using (var host = new ListViewForm().Fill(3).Show())
+            {
+                var listView = host.ListView;
+                listView.LabelEdit = true;
+                host.Form.Activate();
+                listView.BeginEdit(listView.Items[0].SubItems[0]);
+                var editor = Editor(listView);
+                editor.Focus();
+                ListViewForm.Pump();
+                Assert.True(editor.Focused);
+
+                // Return accepts, and the list holds the focus that the next key goes to.
+                editor.Text = "renamed";
+                Type(editor, Keys.Enter);
+                Assert.Equal("renamed", listView.Items[0].Text);
+                Assert.True(listView.Focused);
+            }
+        }
+
+        [Fact]
         public void EditEndsByFocusAsDefaultAcceptSaysUnlessTheEditorRefuses()
         {
             using (var host = new ListViewForm().Fill(3).Show())

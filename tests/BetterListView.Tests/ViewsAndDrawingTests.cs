@@ -119,6 +119,11 @@ namespace BetterListView.Tests
                 using (Bitmap bitmap = listView.Snapshot())
                     Assert.True(CountColor(bitmap, image, Color.Blue) > 500);
 
+                // Reset: the view uses the main image list again.
+                listView.SetImageListItems(BetterListViewView.LargeIcon, null);
+                ListViewForm.Pump();
+                Assert.Equal(new Size(16, 16), listView.GetItemBounds(listView.Items[0]).SubItemBounds[0].BoundsImage.Size);
+
                 listView.View = BetterListViewView.Details;
                 ListViewForm.Pump();
                 Assert.Equal(new Size(16, 16), listView.GetItemBounds(listView.Items[0]).SubItemBounds[0].BoundsImage.Size);

@@ -132,9 +132,15 @@ namespace ComponentOwl.BetterListView
                         state |= AccessibleStates.Focused;
                     }
 
-                    if (GetBounds().IsEmpty)
+                    Rectangle bounds = GetBounds();
+
+                    if (bounds.IsEmpty)
                     {
                         state |= AccessibleStates.Invisible | AccessibleStates.Offscreen;
+                    }
+                    else if (!listView.BoundsContent.IntersectsWith(bounds))
+                    {
+                        state |= AccessibleStates.Offscreen;
                     }
 
                     return state;

@@ -321,9 +321,9 @@ namespace ComponentOwl.BetterListView
 			get
 			{
 				ImageList imageList;
-				// A view with no registered image list reads as null.
+				// A view with no image list of its own uses the main image list.
 				if (imageListsByView.TryGetValue(View, out imageList)) return imageList;
-				return null;
+				return ImageList;
 			}
 			set
 			{

@@ -114,6 +114,8 @@ namespace ComponentOwl.BetterListView {
 
             // Remove control and unsubscribe events.
             Control embeddedControlDotNet = (Control)itemEdit.EmbeddedControl;
+            // The list takes back the focus that the editor held; focus moved elsewhere stays there.
+            Boolean editorFocused = embeddedControlDotNet.ContainsFocus;
             // The control is detached and unsubscribed before Dispose, so its handlers no longer
             // reach this list while it is torn down.
             Controls.Remove( embeddedControlDotNet );
@@ -123,6 +125,9 @@ namespace ComponentOwl.BetterListView {
             itemEdit.EmbeddedControl.RequestCancel -= invalidateHandler;
             // Dispose the control.
             embeddedControlDotNet.Dispose();
+            if( editorFocused ) {
+              Focus();
+            }
 
             if( isDisplayed ) {
               // Sorting is resumed only on the path that suspended it. The argument is true
