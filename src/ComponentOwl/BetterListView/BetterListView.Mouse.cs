@@ -412,10 +412,11 @@ namespace ComponentOwl.BetterListView
 
 			DoDragDrop(data, AllowedDragEffects);
 
-			// The drop or leave handlers reset the state; a drag that never entered this control is reset here.
+			// The drop or leave handlers reset an item-drag state, and may run after DoDragDrop has returned
+			// (as under Mono); any other state, of a drag that never entered this control, is reset here.
 			InteractionState stateAfter = SelectionState;
 
-			if (stateAfter.State != BetterListViewState.Normal)
+			if (stateAfter.State != BetterListViewState.Normal && stateAfter.State != BetterListViewState.ItemDrag)
 			{
 				stateAfter.State = BetterListViewState.Normal;
 				SetSelectionState(stateAfter);
