@@ -65,6 +65,28 @@ namespace BetterListView.Tests
         }
 
         [Fact]
+        public void ListBoundAndScrolledBeforeItsFormIsShownShowsThatOnceShown()
+        {
+            using (var host = new ListViewForm())
+            {
+                var listView = host.ListView;
+                var people = new BindingList<Person>(Enumerable.Range(0, 40).Select(i => new Person { Name = "P" + i }).ToList());
+                int sourceChanged = 0;
+                listView.DataSourceChanged += (s, e) => sourceChanged++;
+                listView.DisplayMember = "Name";
+                listView.DataSource = people;
+                listView.EnsureVisible(listView.Items[35]);
+                Assert.Equal(1, sourceChanged);
+
+                host.Show();
+                Assert.Equal("Name", listView.DisplayMember);
+                Assert.Equal("P0", listView.Items[0].Text);
+                Rectangle bounds = listView.GetItemBounds(listView.Items[35]).BoundsOuter;
+                Assert.True(listView.ClientRectangle.Contains(bounds), bounds.ToString());
+            }
+        }
+
+        [Fact]
         public void ContentSavedToFileAndStreamLoadsBack()
         {
             string file = Path.GetTempFileName();

@@ -988,10 +988,10 @@ namespace ComponentOwl.BetterListView
         public void EnsureVisible(ICollection<BetterListViewItem> items)
         {
             BoundsRequest request = new BoundsRequest(items);
-            // While an update is in progress, scrolling is queued as a postponed call and run
-            // later, after layout. The true in the parameters tells ScrollIntoView it runs
-            // postponed.
-            if (IsUpdating == true)
+            // While an update is in progress, or before the control has a window (and so a
+            // layout), scrolling is queued as a postponed call and run later, after layout. The
+            // true in the parameters tells ScrollIntoView it runs postponed.
+            if (IsUpdating == true || !IsHandleCreated)
             {
                 object[] parameters = new object[] { request, true };
                 QueuePostponedCall(BetterListViewPostponedCallType.EnsureVisible, new EnsureVisibleHandler(ScrollIntoView), parameters, PostponedCallKind.BottomFixed);
@@ -1009,7 +1009,7 @@ namespace ComponentOwl.BetterListView
         public void EnsureVisible(BetterListViewElementBase element)
         {
             BoundsRequest request = new BoundsRequest(element);
-            if (IsUpdating == true)
+            if (IsUpdating == true || !IsHandleCreated)
             {
                 object[] parameters = new object[] { request, true };
                 QueuePostponedCall(BetterListViewPostponedCallType.EnsureVisible, new EnsureVisibleHandler(ScrollIntoView), parameters, PostponedCallKind.BottomFixed);
@@ -1027,7 +1027,7 @@ namespace ComponentOwl.BetterListView
         public void EnsureVisible(Rectangle area)
         {
             BoundsRequest request = new BoundsRequest(area);
-            if (IsUpdating == true)
+            if (IsUpdating == true || !IsHandleCreated)
             {
                 object[] parameters = new object[] { request, true };
                 QueuePostponedCall(BetterListViewPostponedCallType.EnsureVisible, new EnsureVisibleHandler(ScrollIntoView), parameters, PostponedCallKind.BottomFixed);
