@@ -58,6 +58,9 @@ namespace BetterListView.Tests
                 Assert.Equal("Bea", listView.SelectedValue);
                 listView.SelectedValue = people[2].Name;
                 Assert.Equal(2, manager.Position);
+                // An equal value that is another instance selects the item too.
+                listView.SelectedValue = new string("Ann".ToCharArray());
+                Assert.Equal(0, manager.Position);
                 listView.SelectedValues = new List<object> { "Ann", "Cid" }.AsReadOnly();
                 Assert.Equal(new[] { 0, 2 }, listView.SelectedIndices.Cast<int>().OrderBy(i => i));
                 Assert.Equal(new[] { "Ann", "Cid" }, listView.SelectedValues.Cast<string>().OrderBy(v => v));

@@ -135,6 +135,12 @@ namespace BetterListView.Tests
                 Assert.Same(listView.Items[3], listView.GetItemAtNearest(new Point(row.Left + 5, listView.GetItemRect(3).Bottom + 40)));
                 Assert.Same(item, listView.GetItemFromAddress(item.Address));
                 Assert.Same(group, listView.GetGroupFromAddress(group.Address));
+
+                // With groups and no columns there is no bottom column.
+                Assert.Same(listView.Columns[1], listView.BottomColumn);
+                listView.Columns.Clear();
+                ListViewForm.Pump();
+                Assert.Null(listView.BottomColumn);
             }
         }
 
@@ -199,6 +205,22 @@ namespace BetterListView.Tests
                 Assert.Equal("a,b", Texts(listView.Items));
                 Assert.Same(listView.Groups[0], listView.Items[0].Group);
             }
+
+            // Bound data: a top-level item cannot go inside another.
+            using (var host = Reorderable(0))
+            {
+                var listView = host.ListView;
+                listView.ItemReorderOptions = BetterListViewItemReorderOptions.AllowCreateChild;
+                listView.DataSource = new System.ComponentModel.BindingList<DataContentToolTipActivationAccessibilityTests.Person>
+                    { new DataContentToolTipActivationAccessibilityTests.Person { Name = "a" }, new DataContentToolTipActivationAccessibilityTests.Person { Name = "b" } };
+                ListViewForm.Pump();
+                var reasons = BetterListViewItemReorderInvalidationReasons.None;
+                listView.CheckItemReorder += (s, e) => reasons = e.InvalidationReasons;
+
+                DragAndDrop(listView, DragData(listView.DragSourceID, listView.Items[0]), InItem(listView, listView.Items[1], 0), false);
+                Assert.Equal(BetterListViewDropPart.Inside, listView.InsertionMark.InsertionLocation.DropPart);
+                Assert.Equal(BetterListViewItemReorderInvalidationReasons.NotTopLevel, reasons);
+            }
         }
 
         [Fact]
@@ -239,6 +261,7 @@ namespace BetterListView.Tests
                 Assert.IsType<ApplicationException>(reported);
                 Assert.Same(failure, reported.InnerException);
                 Assert.False(listView.IsUpdating);
+                Assert.False(listView.IsSelectionChangedSuspended);
             }
         }
 

@@ -396,6 +396,14 @@ namespace BetterListView.Tests
                 PressArrow(listView, Keys.Left);
                 Assert.Same(a1, listView.FocusedItem);
                 Assert.Null(listView.FocusedGroup);
+
+                // In rows of icons the first item of a group's row has no item on its left.
+                listView.ShowGroups = true;
+                listView.Items.Add(new BetterListViewItem(new[] { "b2" }) { Group = second });
+                listView.View = BetterListViewView.LargeIcon;
+                ListViewForm.Pump();
+                Assert.Null(listView.FindNearestItem(listView.Items[2], SearchDirectionHint.Left));
+                Assert.Same(listView.Items[2], listView.FindNearestItem(listView.Items[3], SearchDirectionHint.Left));
             }
         }
 

@@ -78,6 +78,18 @@ namespace BetterListView.Tests
                     "before sub 2", "cancel? new sub", "after new sub",
                 }, events);
             }
+
+            // A label that is partly hidden is scrolled into view, and the editor stands over it there.
+            using (var host = new ListViewForm().Fill(40).Show())
+            {
+                var listView = host.ListView;
+                listView.LabelEdit = true;
+                var item = listView.Items.First(i => listView.GetItemBounds(i)?.BoundsOuter.Bottom > listView.ClientSize.Height);
+                listView.BeginEdit(item.SubItems[0]);
+                Rectangle text = TextBounds(listView, item.Index);
+                var editor = Editor(listView);
+                Assert.Equal(text.Top + (text.Height - editor.Height) / 2, editor.Top);
+            }
         }
 
         [Fact]

@@ -43,6 +43,31 @@ namespace BetterListView.Tests
 
                 listView.Click(new Point(300, 300));
                 Assert.False(listView.IsAnythingSelected);
+
+                // Control and click adds the item and moves the focus to it.
+                listView.Click(Row(listView, 1));
+                HoldKey("ctrl", () => listView.Click(Row(listView, 3)));
+                Assert.Equal(new[] { 1, 3 }, listView.SelectedIndices);
+                Assert.Same(listView.Items[3], listView.FocusedItem);
+            }
+        }
+
+        // Holds a real key (xdotool) while the action runs, so that the control reads it from the keyboard.
+        private static void HoldKey(string key, Action action)
+        {
+            // Key events go to the window under the pointer (no window manager sets the focus); the pointer goes back after.
+            Point saved = Cursor.Position;
+            System.Diagnostics.Process.Start("xdotool", "mousemove 490 390 keydown " + key).WaitForExit();
+            ListViewForm.Pump();
+            try
+            {
+                action();
+            }
+            finally
+            {
+                System.Diagnostics.Process.Start("xdotool", "keyup " + key).WaitForExit();
+                Cursor.Position = saved;
+                ListViewForm.Pump();
             }
         }
 

@@ -1085,10 +1085,10 @@ namespace ComponentOwl.BetterListView
 		/// <param name="e">A <see cref="T:System.Windows.Forms.MouseEventArgs"/> that contains the event data.</param>
 		protected override void OnMouseWheel(MouseEventArgs e)
 		{
-			// The wheel is ignored while updating, when read-only, and whenever any modifier key
-			// is held. base.OnMouseWheel is still called below, so the MouseWheel event is always
-			// raised.
-			if (!base.IsUpdating && !this.ReadOnly && Control.ModifierKeys == Keys.None)
+			// The wheel is ignored while updating, when read-only, and whenever a modifier key
+			// other than Shift is held. base.OnMouseWheel is still called below, so the MouseWheel
+			// event is always raised.
+			if (!base.IsUpdating && !this.ReadOnly && (Control.ModifierKeys == Keys.None || Control.ModifierKeys == Keys.Shift))
 			{
 				// A zero delta would produce no movement, so nothing is computed.
 				if (e.Delta != 0)

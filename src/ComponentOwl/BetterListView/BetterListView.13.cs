@@ -667,9 +667,9 @@ namespace ComponentOwl.BetterListView
 					object valueThis = item.Value;
 
 					if (valueThis == null) continue;
-					// Matching is by reference, not by Equals. A separately boxed number or an
-					// equal but distinct string never matches, and the selection is then cleared.
-					if (!ReferenceEquals(value, valueThis)) continue;
+					// Matching is by Equals, so a separately boxed number or an equal but distinct
+					// string matches too.
+					if (!Equals(value, valueThis)) continue;
 
 					// Only the first item in Items order whose Value matches is selected, even
 					// when several items share that Value.
@@ -707,8 +707,8 @@ namespace ComponentOwl.BetterListView
 			}
 			set
 			{
-				// Unlike SelectedValue, matching goes through the set's Contains rather than
-				// ReferenceEquals, and every item whose Value is in the set gets selected.
+				// Matching goes through the set's Contains, and every item whose Value is in the set
+				// gets selected.
 				Set<object> valueSet = new Set<object>(value);
 				BetterListViewItemSet set = new BetterListViewItemSet();
 

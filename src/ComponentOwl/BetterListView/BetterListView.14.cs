@@ -47,9 +47,9 @@ namespace ComponentOwl.BetterListView
 				if (checkEdges == true)
 				{
 					// The edge checks treat LayoutIndex as a cell in a grid of LineLength cells per
-					// line. Example: with LineLength 4, a group starting at index 8 and an item at
-					// 10, 10 - 4 = 6 is below 8, so the item is in the first row and Up yields
-					// null.
+					// line, which starts at the group's DisplayIndexFirst. Example: with LineLength
+					// 4, a group starting at index 8 and an item at 10, 10 - 4 = 6 is below 8, so
+					// the item is in the first row and Up yields null.
 					if (((layoutVertical == true) && (searchDirection == SearchDirectionHint.Up)) ||
 						((layoutHorizontal == true) && (searchDirection == SearchDirectionHint.Left)))
 					{
@@ -74,7 +74,7 @@ namespace ComponentOwl.BetterListView
 						((layoutHorizontal == true) && (searchDirection == SearchDirectionHint.Up)))
 					{
 						// Check item index
-						if (((IBetterListViewLayoutElementDisplayable)item).LayoutIndex % group.ItemsExtent.LineLength == 0)
+						if ((((IBetterListViewLayoutElementDisplayable)item).LayoutIndex - group.DisplayIndexFirst) % group.ItemsExtent.LineLength == 0)
 						{
 							// Item in first column
 							return (null);
@@ -84,7 +84,7 @@ namespace ComponentOwl.BetterListView
 						((layoutHorizontal == true) && (searchDirection == SearchDirectionHint.Down)))
 					{
 						// Check item index
-						if ((((IBetterListViewLayoutElementDisplayable)item).LayoutIndex + 1) % group.ItemsExtent.LineLength == 0)
+						if ((((IBetterListViewLayoutElementDisplayable)item).LayoutIndex - group.DisplayIndexFirst + 1) % group.ItemsExtent.LineLength == 0)
 						{
 							// Item in last column
 							return (null);
@@ -268,18 +268,17 @@ namespace ComponentOwl.BetterListView
 
 				if (isSelected)
 				{
-					// Toggle alone flips the element. These assignments drop the caller's flags,
-					// so in this branch only SetAnchor reaches ApplySelectionChange along with the
-					// mode.
-					flags = SelectionFlags.Remove;
+					// Toggle alone flips the element; the caller's flags (focus, search reset) are
+					// kept.
+					flags |= SelectionFlags.Remove;
 				}
 				else if ((MultiSelect == false) && anySelected)
 				{
-					flags = SelectionFlags.Replace;
+					flags |= SelectionFlags.Replace;
 				}
 				else
 				{
-					flags = SelectionFlags.Add;
+					flags |= SelectionFlags.Add;
 				}
 
 				flags |= SelectionFlags.SetAnchor;

@@ -6,6 +6,7 @@ using System.ComponentModel.Design;
 using System.Drawing;
 using System.IO;
 using System.Resources;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Windows.Forms;
@@ -260,7 +261,43 @@ namespace ComponentOwl.BetterListView
 			ArgumentGuard.NotNull(stream, ResourceStrings.Get(13427));
 			ArgumentGuard.IsTrue(stream.CanRead, ResourceStrings.Get(13434));
 
-			ApplyContent((BetterListViewContent)new BinaryFormatter().Deserialize(stream));
+			ApplyContent((BetterListViewContent)new BinaryFormatter { Binder = new ContentBinder() }.Deserialize(stream));
+		}
+
+		/// <summary>
+		/// Lets a binary content stream name only the types that saved content is made of: this library's own, and the
+		/// lists, fonts, colours, images and enums of the framework that they hold. Any other type stops the load before
+		/// an object of it is made.
+		/// </summary>
+		private sealed class ContentBinder : SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				Type type = Type.GetType(typeName + ", " + assemblyName, false);
+
+				if (type == null || !IsContentType(type))
+				{
+					throw new SerializationException(typeName);
+				}
+
+				return type;
+			}
+
+			private static bool IsContentType(Type type)
+			{
+				if (type.IsArray)
+				{
+					return IsContentType(type.GetElementType());
+				}
+
+				if (type.IsGenericType)
+				{
+					return type.GetGenericTypeDefinition() == typeof(List<>) && IsContentType(type.GetGenericArguments()[0]);
+				}
+
+				return type.Assembly == typeof(BetterListView).Assembly || type.IsEnum || type.IsPrimitive || type == typeof(string) ||
+					type == typeof(Font) || type == typeof(Color) || typeof(Image).IsAssignableFrom(type);
+			}
 		}
 
 		/// <summary>Saves content of the control to specified file.</summary>

@@ -402,10 +402,10 @@ namespace ComponentOwl.BetterListView
             }
             this.Items.Clear();
             this.Items.AddRange(newItems);
-            this.Items.EndInternalUpdate();
          }
          finally
          {
+            this.Items.EndInternalUpdate();
             this.EndUpdate();
             this.isRedrawSuspended = false;
          }

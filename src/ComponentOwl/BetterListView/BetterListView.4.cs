@@ -448,11 +448,10 @@ namespace ComponentOwl.BetterListView
 
 					SetFocusedElement( selectionChangedSafeDataItemLocation2, BetterListViewSelectionChangeMode.DragDrop );
 					SetSelection( selection, BetterListViewSelectionChangeMode.DragDrop );
-
-					ResumeSelectionChanged( );
 				}
 				finally
 				{
+					ResumeSelectionChanged( );
 					EndUpdate( );
 				}
 

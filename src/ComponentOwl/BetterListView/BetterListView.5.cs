@@ -853,7 +853,7 @@ namespace ComponentOwl.BetterListView
                     // Dropping inside a Details item draws the line below it at the child indent,
                     // and the length is clamped so it cannot go negative.
                     int indentChild = LayoutItemsCurrent.GetChildItemOffset( graphics, Indent, item.Level + 1 );
-                    lineStartPoint = new Point( indentChild, bounds.BoundsSpacing.Bottom );
+                    lineStartPoint = new Point( bounds.BoundsOuterExtended.Left + indentChild, bounds.BoundsSpacing.Bottom );
                     lineDrawingLength = Math.Max( bounds.BoundsOuterExtended.Width - indentChild, 0 );
                 }
                 else

@@ -365,12 +365,13 @@ namespace ComponentOwl.BetterListView
 					// Bound data keep top-level items apart from nested ones
 					if (dataSource != null)
 					{
-						// A null target parent, meaning top level, counts as level 0.
-						int TargetLevel = (TargetParent != null) ? TargetParent.Level : 0;
+						// The levels are those of the items' places: a null parent, meaning top
+						// level, gives level 0, and a parent at level 0 gives level 1.
+						int TargetLevel = (TargetParent != null) ? TargetParent.Level + 1 : 0;
 						foreach (BetterListViewItem SourceItem in eventArgs.SourceItems)
 						{
 							BetterListViewItem SourceParent = SourceItem.ParentItem;
-							int SourceLevel = (SourceParent != null) ? SourceParent.Level : 0;
+							int SourceLevel = (SourceParent != null) ? SourceParent.Level + 1 : 0;
 							// A move is rejected only when the levels differ and one side is level
 							// 0. For example, levels 0 and 2 are rejected, while levels 1 and 2
 							// are allowed. This check runs only for bound data.
@@ -746,11 +747,11 @@ namespace ComponentOwl.BetterListView
 				// current layout's default alignment instead.
 				switch ((eventArgs.SubItem == null) ? TextAlignmentHorizontal.Default : eventArgs.SubItem.AlignHorizontal == TextAlignmentHorizontal.Default ? LayoutItemsCurrent.DefaultTextAlignmentHorizontal : eventArgs.SubItem.AlignHorizontal)
 				{
-					// Only right alignment changes the editor's alignment; centre and default both
-					// produce MiddleLeft.
+					// Centre and right alignment change the editor's alignment; default produces
+					// MiddleLeft.
 					case TextAlignmentHorizontal.Center:
 					{
-						TextAlign = ContentAlignment.MiddleLeft;
+						TextAlign = ContentAlignment.MiddleCenter;
 						break;
 					}
 					case TextAlignmentHorizontal.Right:

@@ -887,7 +887,7 @@ namespace ComponentOwl.BetterListView
       get
       {
         // Null when the range is empty, so callers must handle a missing column.
-        if (this.groupRange.IsEmpty)
+        if (this.columnRange.IsEmpty)
           return null;
 
         return this.columnHeaders[this.columnRange.End];

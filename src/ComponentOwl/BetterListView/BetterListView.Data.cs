@@ -523,6 +523,11 @@ namespace ComponentOwl.BetterListView
                         }
                         continue;
                     }
+                    // White space before a word, or after another white space, starts no word.
+                    if (Char.IsWhiteSpace(c))
+                    {
+                        continue;
+                    }
                     if (word.Length == 0)
                     {
                         firstWordPosition = i;

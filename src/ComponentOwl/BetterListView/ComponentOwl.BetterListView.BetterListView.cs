@@ -248,10 +248,14 @@ namespace ComponentOwl.BetterListView {
         // Be sure the whole editor will be visible.
         EnsureVisible( new Rectangle( args2.ControlPlacement.Bounds.Left + adjustControlX, args2.ControlPlacement.Bounds.Top + adjustControlY, control.Width, control.Height ) );
 
-        // Scrolling may have changed the layout, therefore the bounds are computed again.
+        // Scrolling may have changed the layout, therefore the bounds are computed again and the
+        // editor moves as far as the cell did.
+        Rectangle rectangleEditActivationCellOld = rectangleEditActivationCell;
         if( !TryGetSubItemBounds( itemEdit.SubItem, out rectangleEditActivationText, out rectangleEditActivationCell ) ) {
           return;
         }
+        adjustControlX += rectangleEditActivationCell.Left - rectangleEditActivationCellOld.Left;
+        adjustControlY += rectangleEditActivationCell.Top - rectangleEditActivationCellOld.Top;
 
         Rectangle boundsClient = BoundsContent;
 
@@ -514,6 +518,7 @@ namespace ComponentOwl.BetterListView {
       BetterListViewLayoutItems itemLayout = LayoutItemsCurrent;
       if( itemLayout != null && ClientSizeInner.Width > 0 && ClientSizeInner.Height > 0 ) {
         if( CachedGraphics == null ) {
+          base.OnResize( eventArgs );
           return;
         }
 
