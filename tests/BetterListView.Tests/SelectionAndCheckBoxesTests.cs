@@ -46,18 +46,19 @@ namespace BetterListView.Tests
 
                 // Control and click adds the item and moves the focus to it.
                 listView.Click(Row(listView, 1));
-                HoldKey("ctrl", () => listView.Click(Row(listView, 3)));
+                HoldKey(listView, "ctrl", () => listView.Click(Row(listView, 3)));
                 Assert.Equal(new[] { 1, 3 }, listView.SelectedIndices);
                 Assert.Same(listView.Items[3], listView.FocusedItem);
             }
         }
 
         // Holds a real key (xdotool) while the action runs, so that the control reads it from the keyboard.
-        private static void HoldKey(string key, Action action)
+        private static void HoldKey(Control control, string key, Action action)
         {
             // Key events go to the window under the pointer (no window manager sets the focus); the pointer goes back after.
             Point saved = Cursor.Position;
-            System.Diagnostics.Process.Start("xdotool", "mousemove 490 390 keydown " + key).WaitForExit();
+            Point inside = control.PointToScreen(new Point(control.Width - 10, control.Height - 10));
+            System.Diagnostics.Process.Start("xdotool", "mousemove " + inside.X + " " + inside.Y + " keydown " + key).WaitForExit();
             ListViewForm.Pump();
             try
             {
