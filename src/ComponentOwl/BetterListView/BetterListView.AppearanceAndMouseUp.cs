@@ -92,17 +92,17 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return textAlignment;
+				return backgroundImageAlignment;
 			}
 			set
 			{
 				// Setting the current value again returns early, with no invalidate or refresh.
-				if (textAlignment == value)
+				if (backgroundImageAlignment == value)
 				{
 					return;
 				}
 
-				this.textAlignment = value;
+				this.backgroundImageAlignment = value;
 
 				this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
 
@@ -122,16 +122,16 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return alpha;
+				return backgroundImageOpacity;
 			}
 			set
 			{
-				if (alpha == value)
+				if (backgroundImageOpacity == value)
 				{
 					return;
 				}
 
-				this.alpha = value;
+				this.backgroundImageOpacity = value;
 
 				this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
 
@@ -237,16 +237,16 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return allowColumnReorder;
+				return checkBoxesAlign;
 			}
 			set
 			{
-				if (allowColumnReorder == value)
+				if (checkBoxesAlign == value)
 				{
 					return;
 				}
 
-				this.allowColumnReorder = value;
+				this.checkBoxesAlign = value;
 
 				foreach (BetterListViewItem item in this)
 				{
@@ -271,12 +271,12 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return backColor;
+				return colorColumnResizeLine;
 			}
 			set
 			{
-				// An empty color falls back to defaultBackColor.
-				this.backColor = value.IsEmpty ? defaultBackColor : value;
+				// An empty color falls back to defaultColorColumnResizeLine.
+				this.colorColumnResizeLine = value.IsEmpty ? defaultColorColumnResizeLine : value;
 			}
 		}
 
@@ -292,17 +292,17 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return foreColor;
+				return colorGridLines;
 			}
 			set
 			{
-				if (foreColor == value)
+				if (colorGridLines == value)
 				{
 					return;
 				}
 
-				// An empty color falls back to controlBackColor.
-				this.foreColor = value.IsEmpty ? controlBackColor : value;
+				// An empty color falls back to defaultColorGridLines.
+				this.colorGridLines = value.IsEmpty ? defaultColorGridLines : value;
 
 				this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
 
@@ -348,17 +348,17 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return gridColor;
+				return colorSearchHighlight;
 			}
 			set
 			{
-				if (gridColor == value)
+				if (colorSearchHighlight == value)
 				{
 					return;
 				}
 
-				// An empty color falls back to defaultGridColor.
-				this.gridColor = value.IsEmpty ? defaultGridColor : value;
+				// An empty color falls back to defaultColorSearchHighlight.
+				this.colorSearchHighlight = value.IsEmpty ? defaultColorSearchHighlight : value;
 
 				this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
 

@@ -22,11 +22,11 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.headerContextMenu;
+        return this.contextMenuStripItems;
       }
       set
       {
-        this.headerContextMenu = value;
+        this.contextMenuStripItems = value;
       }
     }
 
@@ -38,11 +38,11 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.showHeaderDivider;
+        return this.dragSelectionInversion;
       }
       set
       {
-        this.showHeaderDivider = value;
+        this.dragSelectionInversion = value;
       }
     }
 
@@ -70,11 +70,11 @@ namespace ComponentOwl.BetterListView
     public bool GroupItemCheck {
       get
       {
-        return this.showGroupCounts;
+        return this.groupItemCheck;
       }
       set
       {
-        this.showGroupCounts = value;
+        this.groupItemCheck = value;
       }
     }
 
@@ -210,15 +210,15 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.imageListCache;
+        return this.columnImageList;
       }
       set
       {
         // Reference comparison, so assigning the same instance again does not trigger a repaint.
-        if (object.ReferenceEquals(this.imageListCache, value))
+        if (object.ReferenceEquals(this.columnImageList, value))
           return;
 
-        this.imageListCache = value;
+        this.columnImageList = value;
         // The repaint is skipped while column headers are hidden, because nothing on screen uses
         // this list then.
         if (this.ShowColumnHeaders)
@@ -237,14 +237,14 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.largeImageList;
+        return this.groupImageList;
       }
       set
       {
-        if (object.ReferenceEquals(this.largeImageList, value))
+        if (object.ReferenceEquals(this.groupImageList, value))
           return;
 
-        this.largeImageList = value;
+        this.groupImageList = value;
         // The repaint is skipped while group headers are hidden.
         if (this.ShowGroupHeaders)
         {
@@ -261,16 +261,16 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.dragDropDisplay;
+        return this.itemDropDisplayExternal;
       }
       set
       {
         // The stored value is never Default. Assigning Default normalizes it to Highlight, so this
         // check does not stop it; Highlight is written again and the insertion mark is cleared.
-        if (value == this.dragDropDisplay)
+        if (value == this.itemDropDisplayExternal)
           return;
 
-        this.dragDropDisplay = (value == BetterListViewDragDropDisplay.Default ? BetterListViewDragDropDisplay.Highlight : value);
+        this.itemDropDisplayExternal = (value == BetterListViewDragDropDisplay.Default ? BetterListViewDragDropDisplay.Highlight : value);
         // Any insertion mark computed under the previous display mode is dropped so it is not
         // drawn.
         this.insertionMark = BetterListViewInsertionMark.Empty;
@@ -287,15 +287,15 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.dragDropInsertionDisplay;
+        return this.itemDropDisplayInternal;
       }
       set
       {
-        if (value == this.dragDropInsertionDisplay)
+        if (value == this.itemDropDisplayInternal)
           return;
 
         // Default normalizes to InsertionMark for drags within the control.
-        this.dragDropInsertionDisplay = (value == BetterListViewDragDropDisplay.Default ? BetterListViewDragDropDisplay.InsertionMark : value);
+        this.itemDropDisplayInternal = (value == BetterListViewDragDropDisplay.Default ? BetterListViewDragDropDisplay.InsertionMark : value);
         this.insertionMark = BetterListViewInsertionMark.Empty;
 
         this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
@@ -371,8 +371,8 @@ namespace ComponentOwl.BetterListView
       {
         // True when either items or sub-items allow editing, so enabling editing only for
         // sub-items also reads as true.
-        return this.labelEditMode != BetterListViewLabelEditMode.None ||
-          (this.labelEditModeSecondary != BetterListViewLabelEditMode.None);
+        return this.labelEditModeItems != BetterListViewLabelEditMode.None ||
+          (this.labelEditModeSubItems != BetterListViewLabelEditMode.None);
       }
       set
       {
@@ -384,13 +384,13 @@ namespace ComponentOwl.BetterListView
         // the sub-item mode below.
         BetterListViewLabelEditMode newMode = (value ? BetterListViewLabelEditMode.Text : BetterListViewLabelEditMode.None);
 
-        if (this.labelEditMode == newMode && this.LabelEdit == value)
+        if (this.labelEditModeItems == newMode && this.LabelEdit == value)
           return;
 
-        this.labelEditMode = newMode;
+        this.labelEditModeItems = newMode;
 
         if (!value)
-          this.labelEditModeSecondary = BetterListViewLabelEditMode.None;
+          this.labelEditModeSubItems = BetterListViewLabelEditMode.None;
 
         // Accessibility clients are told that the control's editable state may have changed.
         this.AccessibilityNotifyClients(AccessibleEvents.StateChange, 0);
@@ -423,11 +423,11 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.allowItemReorder;
+        return this.labelEditDefaultAccept;
       }
       set
       {
-        this.allowItemReorder = value;
+        this.labelEditDefaultAccept = value;
       }
     }
 
@@ -439,14 +439,14 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.labelEditMode;
+        return this.labelEditModeItems;
       }
       set
       {
         // Ends any open edit first, as LabelEdit does. RefreshProperties makes the grid re-read
         // LabelEdit, which is derived from this mode.
         this.FinishLabelEdit(true);
-        this.labelEditMode = value;
+        this.labelEditModeItems = value;
         this.AccessibilityNotifyClients(AccessibleEvents.StateChange, 0);
       }
     }
@@ -458,45 +458,45 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.labelEditModeSecondary;
+        return this.labelEditModeSubItems;
       }
       set
       {
         // Ends any open edit first and notifies accessibility clients, the same as for items.
         this.FinishLabelEdit(true);
-        this.labelEditModeSecondary = value;
+        this.labelEditModeSubItems = value;
         this.AccessibilityNotifyClients(AccessibleEvents.StateChange, 0);
       }
     }
 
     /// <include file='Help/Documentation.xml' path='BetterListView/Properties/MaximumAutoSizeWidth/*' />
-    [DefaultValue(1024)]
+    [DefaultValue(DefaultMaximumAutoSizeWidth)]
     [Category("Behavior")]
     [Description("Maximum allowed automatic size of the column")]
     public int MaximumAutoSizeWidth
     {
       get
       {
-        return this.maxItemsPerLoad;
+        return this.maximumAutoSizeWidth;
       }
       set
       {
         // Zero is accepted. Negative widths are rejected.
         ArgumentGuard.IsTrue(value >= 0, "Value cannot be less than 0");
 
-        this.maxItemsPerLoad = value;
+        this.maximumAutoSizeWidth = value;
       }
     }
 
     /// <include file='Help/Documentation.xml' path='BetterListView/Properties/MouseWheelScrollExtent/*' />
-    [DefaultValue(2f)]
+    [DefaultValue(DefaultMouseWheelScrollExtent)]
     [Category("Behavior")]
     [Description("Relative number of items to scroll for a single mouse wheel detent")]
     public float MouseWheelScrollExtent
     {
       get
       {
-        return this.insertionMarkWidth;
+        return this.mouseWheelScrollExtent;
       }
       set
       {
@@ -505,7 +505,7 @@ namespace ComponentOwl.BetterListView
         // always scrolls forward in its own direction.
         ArgumentGuard.IsTrue(value > 0f, "Value has to be greater than 0");
 
-        this.insertionMarkWidth = value;
+        this.mouseWheelScrollExtent = value;
       }
     }
 
@@ -517,18 +517,18 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.showInsertionMark;
+        return this.multiSelect;
       }
       set
       {
-        if (this.showInsertionMark == value)
+        if (this.multiSelect == value)
           return;
 
-        this.showInsertionMark = value;
+        this.multiSelect = value;
         // Turning multi-selection off while several items are selected keeps only the first entry
-        // of selectedItemCache. Turning it on leaves the selection unchanged.
+        // of selectedItems. Turning it on leaves the selection unchanged.
         if (!value && this.SelectedItemKeys.Count > 1)
-          this.SelectedItemKeys = new BetterListViewItem[1] { this.selectedItemCache[0] };
+          this.SelectedItemKeys = new BetterListViewItem[1] { this.selectedItems[0] };
       }
     }
 
@@ -540,14 +540,14 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.allowAutoArrange;
+        return this.readOnly;
       }
       set
       {
-        if (this.allowAutoArrange == value)
+        if (this.readOnly == value)
           return;
 
-        this.allowAutoArrange = value;
+        this.readOnly = value;
 
         // Only appearance changes here, so a redraw without re-layout is enough.
         this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
@@ -571,14 +571,14 @@ namespace ComponentOwl.BetterListView
     }
 
     /// <include file='Help/Documentation.xml' path='BetterListView/Properties/SearchTimeoutDelay/*' />
-    [DefaultValue(1000)]
+    [DefaultValue(DefaultSearchTimeoutDelay)]
     [Category("Behavior")]
     [Description("Period between searches after the user stopped typing (in milliseconds)")]
     public int SearchTimeoutDelay
     {
       get
       {
-        return this.autoArrangeDelay;
+        return this.searchTimeoutDelay;
       }
       set
       {
@@ -586,7 +586,7 @@ namespace ComponentOwl.BetterListView
         // accepted, negatives are not.
         ArgumentGuard.IsTrue(value >= 0, "Value cannot be less than 0");
 
-        this.autoArrangeDelay = value;
+        this.searchTimeoutDelay = value;
       }
     }
 
@@ -598,14 +598,14 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.hotTrackingEnabled;
+        return this.showDefaultGroupHeader;
       }
       set
       {
-        if (this.hotTrackingEnabled == value)
+        if (this.showDefaultGroupHeader == value)
           return;
 
-        this.hotTrackingEnabled = value;
+        this.showDefaultGroupHeader = value;
 
         // Hiding the header must not leave focus on an element that is no longer drawn, so focus
         // on the default group is cleared.
@@ -637,14 +637,14 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.selectOnHover;
+        return this.showEmptyGroups;
       }
       set
       {
-        if (this.selectOnHover == value)
+        if (this.showEmptyGroups == value)
           return;
 
-        this.selectOnHover = value;
+        this.showEmptyGroups = value;
 
         // Showing or hiding empty groups changes which groups take part in layout, so a full setup
         // is needed.
@@ -661,14 +661,14 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.showScrollBars;
+        return this.showGroupExpandButtons;
       }
       set
       {
-        if (this.showScrollBars == value)
+        if (this.showGroupExpandButtons == value)
           return;
 
-        this.showScrollBars = value;
+        this.showGroupExpandButtons = value;
 
         // Expand buttons take space in group headers, so elements are measured again.
         this.Invalidate(BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
@@ -684,14 +684,14 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.horizontalScroll;
+        return this.showGroups;
       }
       set
       {
-        if (this.horizontalScroll == value)
+        if (this.showGroups == value)
           return;
 
-        this.horizontalScroll = value;
+        this.showGroups = value;
         // Enumerates the control's items and marks each dirty, since its placement depends on
         // grouping.
         foreach (var item in this)
@@ -711,14 +711,14 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.isRefreshPending;
+        return this.showItemExpandButtons;
       }
       set
       {
-        if (this.isRefreshPending == value)
+        if (this.showItemExpandButtons == value)
           return;
 
-        this.isRefreshPending = value;
+        this.showItemExpandButtons = value;
         // Expand buttons change each item's measured size, so every item is marked dirty before
         // remeasuring.
         foreach (var item in this)
@@ -737,11 +737,11 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.ownerDraw;
+        return this.showToolTips;
       }
       set
       {
-        this.ownerDraw = value;
+        this.showToolTips = value;
       }
     }
 
@@ -753,11 +753,11 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.doubleBuffered;
+        return this.showToolTipsColumns;
       }
       set
       {
-        this.doubleBuffered = value;
+        this.showToolTipsColumns = value;
       }
     }
 
@@ -769,11 +769,11 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.showFirstLetter;
+        return this.showToolTipsGroups;
       }
       set
       {
-        this.showFirstLetter = value;
+        this.showToolTipsGroups = value;
       }
     }
 
@@ -785,11 +785,11 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.searchWrap;
+        return this.showToolTipsSubItems;
       }
       set
       {
-        this.searchWrap = value;
+        this.showToolTipsSubItems = value;
       }
     }
 
@@ -801,14 +801,14 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.allowSearch;
+        return this.sortVirtual;
       }
       set
       {
-        if (this.allowSearch == value)
+        if (this.sortVirtual == value)
           return;
 
-        this.allowSearch = value;
+        this.sortVirtual = value;
         // Turning virtual sorting off while a sort is active rebuilds the sort so items are
         // physically reordered. Turning it on leaves the current order untouched.
         if (this.sortList.Count > 0 && !value)
@@ -909,14 +909,14 @@ namespace ComponentOwl.BetterListView
     /// </summary>
     internal bool ShouldSerializeAllowDrop()
     {
-      return this.showFocusRect;
+      return this.allowDrop;
     }
 
     void RefreshAllowDrop()
     {
       // Drop stays enabled while item reordering is on, even when the stored flag is false. Both
       // item reordering and external drops need drag events.
-      base.AllowDrop = this.showFocusRect || this.ItemReorderMode != BetterListViewItemReorderMode.Disabled;
+      base.AllowDrop = this.allowDrop || this.ItemReorderMode != BetterListViewItemReorderMode.Disabled;
     }
 
     /// <summary>

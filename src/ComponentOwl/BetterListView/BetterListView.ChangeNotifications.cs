@@ -204,7 +204,7 @@ namespace ComponentOwl.BetterListView
 
 					// Reset lists that depend on DisplayIndex members in whole items' hierarchy.
 					selectedIndices.Reset();
-					selectedItemCache.Reset();
+					selectedItems.Reset();
 					checkedIndices.Reset();
 					checkedItems.Reset();
 

@@ -214,7 +214,7 @@ namespace ComponentOwl.BetterListView
 
 					// An empty result resets every header's state, and the header layout becomes
 					// Empty.
-					ColumnSizing columnsCalcResult = layoutColumns.Calculate(columnHeaders, graphics, sortList, imageListCache, allSortkeysUndefined);
+					ColumnSizing columnsCalcResult = layoutColumns.Calculate(columnHeaders, graphics, sortList, columnImageList, allSortkeysUndefined);
 
 					if (!columnsCalcResult.IsEmpty)
 					{

@@ -88,13 +88,13 @@ namespace ComponentOwl.BetterListView
         {
             get
             {
-                return (autoScrollPending);
+                return (dataBindPosition);
             }
             set
             {
-                if (autoScrollPending != value)
+                if (dataBindPosition != value)
                 {
-                    autoScrollPending = value;
+                    dataBindPosition = value;
                     // Switching on while a currency manager exists selects the current data item
                     // at once.
                     if ((value == true) && (currencyManager != null))
@@ -278,11 +278,11 @@ namespace ComponentOwl.BetterListView
         {
             get
             {
-                return (enableGroupCollapse);
+                return (optimizedInvalidation);
             }
             set
             {
-                enableGroupCollapse = value;
+                optimizedInvalidation = value;
             }
         }
 
@@ -293,11 +293,11 @@ namespace ComponentOwl.BetterListView
         {
             get
             {
-                return (enableItemCollapse);
+                return (smoothScroll);
             }
             set
             {
-                enableItemCollapse = value;
+                smoothScroll = value;
             }
         }
 
@@ -308,11 +308,11 @@ namespace ComponentOwl.BetterListView
         {
             get
             {
-                return (enableAutoExpand);
+                return (sortOnCollectionChange);
             }
             set
             {
-                enableAutoExpand = value;
+                sortOnCollectionChange = value;
             }
         }
 

@@ -20,16 +20,16 @@ namespace ComponentOwl.BetterListView
     [Description("Color of the label highlight rectangle border.")]
     public Color ColorSearchHighlightBorder
     {
-      get { return this.hotColor; }
+      get { return this.colorSearchHighlightBorder; }
       set
       {
-        if (this.hotColor == value)
+        if (this.colorSearchHighlightBorder == value)
           return;
 
         // Empty is replaced by the default, so once this setter has run the getter never returns
         // Empty. The early return compares the raw value, so assigning Empty again still passes
         // the check and triggers a redraw.
-        this.hotColor = value.IsEmpty ? defaultHotColor : value;
+        this.colorSearchHighlightBorder = value.IsEmpty ? defaultColorSearchHighlightBorder : value;
         this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
@@ -42,13 +42,13 @@ namespace ComponentOwl.BetterListView
     [Description("Color of the label text within highlight rectangle.")]
     public Color ColorSearchHighlightText
     {
-      get { return this.selectionColor; }
+      get { return this.colorSearchHighlightText; }
       set
       {
-        if (this.selectionColor == value)
+        if (this.colorSearchHighlightText == value)
           return;
 
-        this.selectionColor = value.IsEmpty ? defaultSelectionColor : value;
+        this.colorSearchHighlightText = value.IsEmpty ? defaultColorSearchHighlightText : value;
         this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
@@ -61,16 +61,16 @@ namespace ComponentOwl.BetterListView
     [Description("Color of the sorted column background")]
     public Color ColorSortedColumn
     {
-      get { return this.selectionForeColor; }
+      get { return this.colorSortedColumn; }
       set
       {
-        if (this.selectionForeColor == value)
+        if (this.colorSortedColumn == value)
           return;
 
-        // Empty maps to defaultInsertionColor. ResetColorSortedColumn and
+        // Empty maps to defaultColorSortedColumn. ResetColorSortedColumn and
         // ShouldSerializeColorSortedColumn use the same constant, and all three must agree or the
         // designer will write a value that equals the reset value.
-        this.selectionForeColor = value.IsEmpty ? defaultInsertionColor : value;
+        this.colorSortedColumn = value.IsEmpty ? defaultColorSortedColumn : value;
         this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
         this.RefreshView();
       }
@@ -129,15 +129,15 @@ namespace ComponentOwl.BetterListView
     {
       // A null field means the column font follows the control's Font, so later changes to Font
       // also show up here.
-      get { return this.font != null ? this.font : this.Font; }
+      get { return this.fontColumns != null ? this.fontColumns : this.Font; }
       set
       {
         // The comparison is by reference, so assigning a different Font instance with identical
         // values still raises OnFontChanged.
-        if (object.ReferenceEquals(this.font, value))
+        if (object.ReferenceEquals(this.fontColumns, value))
           return;
 
-        this.font = value;
+        this.fontColumns = value;
         this.OnFontChanged(EventArgs.Empty);
       }
     }
@@ -151,13 +151,13 @@ namespace ComponentOwl.BetterListView
     {
       // Unlike FontColumns, a null field falls back to the group default font, not the control's
       // Font.
-      get { return this.headerFont != null ? this.headerFont : BetterListViewGroup.DefaultFont; }
+      get { return this.fontGroups != null ? this.fontGroups : BetterListViewGroup.DefaultFont; }
       set
       {
-        if (object.ReferenceEquals(this.headerFont, value))
+        if (object.ReferenceEquals(this.fontGroups, value))
           return;
 
-        this.headerFont = value;
+        this.fontGroups = value;
         this.OnFontChanged(EventArgs.Empty);
       }
     }
@@ -194,13 +194,13 @@ namespace ComponentOwl.BetterListView
     public Color ForeColorColumns
     {
       // An Empty field means the column text colour follows the control's ForeColor.
-      get { return !this.groupBackColor.IsEmpty ? this.groupBackColor : this.ForeColor; }
+      get { return !this.foreColorColumns.IsEmpty ? this.foreColorColumns : this.ForeColor; }
       set
       {
-        if (this.groupBackColor == value)
+        if (this.foreColorColumns == value)
           return;
 
-        this.groupBackColor = value;
+        this.foreColorColumns = value;
         this.OnForeColorChanged(EventArgs.Empty);
       }
     }
@@ -233,12 +233,12 @@ namespace ComponentOwl.BetterListView
     [DefaultValue(true)]
     public bool FullRowSelect
     {
-      get { return this.showGroups; }
+      get { return this.fullRowSelect; }
       set
       {
-        if (this.showGroups == value)
+        if (this.fullRowSelect == value)
           return;
-        this.showGroups = value;
+        this.fullRowSelect = value;
 
         // Outside Details view, or when columns are hidden, the value is only stored and no
         // re-measure or redraw is requested.
@@ -279,13 +279,13 @@ namespace ComponentOwl.BetterListView
     [Description("Display of the horizontal scroll bar")]
     public BetterListViewScrollBarDisplayMode HScrollBarDisplayMode
     {
-      get { return this.scrollBarMode; }
+      get { return this.hScrollBarDisplayMode; }
       set
       {
-        if (this.scrollBarMode == value)
+        if (this.hScrollBarDisplayMode == value)
           return;
 
-        this.scrollBarMode = value;
+        this.hScrollBarDisplayMode = value;
         // In Details view with auto-sized items, item width depends on scroll bar visibility, so
         // each item must be re-measured. Otherwise only content measurement is invalidated.
         if (this.View == BetterListViewView.Details && this.autoSizeItemsInDetailsView)
@@ -330,19 +330,19 @@ namespace ComponentOwl.BetterListView
     /// </summary>
     [Category("Appearance")]
     [Description("Indentation of child items (in pixels)")]
-    [DefaultValue(-1)]
+    [DefaultValue(DefaultIndent)]
     public int Indent
     {
-      get { return this.columnResizeIndex; }
+      get { return this.indent; }
       set
       {
         // This accepts exactly value >= -1. Here -1 means the default indent, 0 means no indent,
         // and -2 or lower is rejected.
-        ArgumentGuard.IsTrue(value == -1 || value >= 0, ResourceStrings.Get(12833));
-        if (this.columnResizeIndex == value)
+        ArgumentGuard.IsTrue(value == DefaultIndent || value >= 0, ResourceStrings.Get(12833));
+        if (this.indent == value)
           return;
 
-        this.columnResizeIndex = value;
+        this.indent = value;
         // Only Details view is re-measured. In other views the value is stored without
         // invalidation.
         if (this.View == BetterListViewView.Details)
@@ -488,13 +488,13 @@ namespace ComponentOwl.BetterListView
     [Description("Display of the vertical scroll bar")]
     public BetterListViewScrollBarDisplayMode VScrollBarDisplayMode
     {
-      get { return this.scrollBarModeV; }
+      get { return this.vScrollBarDisplayMode; }
       set
       {
-        if (this.scrollBarModeV == value)
+        if (this.vScrollBarDisplayMode == value)
           return;
 
-        this.scrollBarModeV = value;
+        this.vScrollBarDisplayMode = value;
         if (this.View == BetterListViewView.Details && this.autoSizeItemsInDetailsView)
         {
           // Invalidate items (because width of the full-width item has changed)
@@ -551,12 +551,12 @@ namespace ComponentOwl.BetterListView
 
     private void ResetColorColumnResizeLine()
     {
-      this.ColorColumnResizeLine = defaultBackColor;
+      this.ColorColumnResizeLine = defaultColorColumnResizeLine;
     }
 
     private void ResetColorGridLines()
     {
-      this.ColorGridLines = controlBackColor;
+      this.ColorGridLines = defaultColorGridLines;
     }
 
     private void ResetColorInsertionMark()
@@ -566,22 +566,22 @@ namespace ComponentOwl.BetterListView
 
     private void ResetColorSearchHighlight()
     {
-      this.ColorSearchHighlight = defaultGridColor;
+      this.ColorSearchHighlight = defaultColorSearchHighlight;
     }
 
     private void ResetColorSearchHighlightBorder()
     {
-      this.ColorSearchHighlightBorder = defaultHotColor;
+      this.ColorSearchHighlightBorder = defaultColorSearchHighlightBorder;
     }
 
     private void ResetColorSearchHighlightText()
     {
-      this.ColorSearchHighlightText = defaultSelectionColor;
+      this.ColorSearchHighlightText = defaultColorSearchHighlightText;
     }
 
     private void ResetColorSortedColumn()
     {
-      this.ColorSortedColumn = defaultInsertionColor;
+      this.ColorSortedColumn = defaultColorSortedColumn;
     }
 
     private void ResetColumnsDisplayMode()
@@ -600,12 +600,12 @@ namespace ComponentOwl.BetterListView
     /// </summary>
     private void ResetFontColumns()
     { 
-      this.font = null;
+      this.fontColumns = null;
     }
 
     private void ResetFontGroups()
     {
-      this.headerFont = null;
+      this.fontGroups = null;
     }
 
     /// <summary>
@@ -628,7 +628,7 @@ namespace ComponentOwl.BetterListView
     /// </summary>
     private void ResetForeColorColumns()
     {
-      this.groupBackColor = Color.Empty;
+      this.foreColorColumns = Color.Empty;
     }
 
     private void ResetForeColorGroups()
@@ -692,7 +692,7 @@ namespace ComponentOwl.BetterListView
 
     private bool ShouldSerializeBackgroundImageOpacity()
     {
-      return this.BackgroundImageOpacity != 255;
+      return this.BackgroundImageOpacity != DefaultBackgroundImageOpacity;
     }
 
     private bool ShouldSerializeCheckBoxes()
@@ -702,12 +702,12 @@ namespace ComponentOwl.BetterListView
 
     private bool ShouldSerializeColorColumnResizeLine()
     {
-      return this.ColorColumnResizeLine != defaultBackColor;
+      return this.ColorColumnResizeLine != defaultColorColumnResizeLine;
     }
 
     private bool ShouldSerializeColorGridLines()
     {
-      return this.ColorGridLines != controlBackColor;
+      return this.ColorGridLines != defaultColorGridLines;
     }
 
     private bool ShouldSerializeColorInsertionMark()
@@ -717,22 +717,22 @@ namespace ComponentOwl.BetterListView
 
     private bool ShouldSerializeColorSearchHighlight()
     {
-      return this.ColorSearchHighlight != defaultGridColor;
+      return this.ColorSearchHighlight != defaultColorSearchHighlight;
     }
 
     private bool ShouldSerializeColorSearchHighlightBorder()
     {
-      return this.ColorSearchHighlightBorder != defaultHotColor;
+      return this.ColorSearchHighlightBorder != defaultColorSearchHighlightBorder;
     }
 
     private bool ShouldSerializeColorSearchHighlightText()
     {
-      return this.ColorSearchHighlightText != defaultSelectionColor;
+      return this.ColorSearchHighlightText != defaultColorSearchHighlightText;
     }
 
     private bool ShouldSerializeColorSortedColumn()
     {
-      return this.ColorSortedColumn != defaultInsertionColor;
+      return this.ColorSortedColumn != defaultColorSortedColumn;
     }
 
     private bool ShouldSerializeColumnsDisplayMode()
@@ -747,7 +747,7 @@ namespace ComponentOwl.BetterListView
 
     private bool ShouldSerializeFontColumns()
     {
-      return this.font != null;
+      return this.fontColumns != null;
     }
 
     /// <summary>
@@ -757,7 +757,7 @@ namespace ComponentOwl.BetterListView
     /// </summary>
     private bool ShouldSerializeFontGroups()
     {
-      return this.headerFont != null && !object.Equals(this.headerFont, BetterListViewGroup.DefaultFont);
+      return this.fontGroups != null && !object.Equals(this.fontGroups, BetterListViewGroup.DefaultFont);
     }
 
     /// <summary>
@@ -773,7 +773,7 @@ namespace ComponentOwl.BetterListView
 
     private bool ShouldSerializeForeColorColumns()
     {
-      return !this.groupBackColor.IsEmpty;
+      return !this.foreColorColumns.IsEmpty;
     }
 
     /// <summary>
@@ -854,8 +854,8 @@ namespace ComponentOwl.BetterListView
     [DefaultValue(true)]
     public bool AllowAutoScroll
     {
-      get { return this.allowLabelEdit; }
-      set { this.allowLabelEdit = value; }
+      get { return this.allowAutoScroll; }
+      set { this.allowAutoScroll = value; }
     }
 
     /// <summary>
@@ -866,8 +866,8 @@ namespace ComponentOwl.BetterListView
     [DefaultValue(true)]
     public bool AllowAutoToolTips
     {
-      get { return this.allowSelection; }
-      set { this.allowSelection = value; }
+      get { return this.allowAutoToolTips; }
+      set { this.allowAutoToolTips = value; }
     }
 
     /// <summary>
@@ -878,8 +878,8 @@ namespace ComponentOwl.BetterListView
     [DefaultValue(true)]
     public bool AllowAutoToolTipsColumns
     {
-      get { return this.allowHover; }
-      set { this.allowHover = value; }
+      get { return this.allowAutoToolTipsColumns; }
+      set { this.allowAutoToolTipsColumns = value; }
     }
 
     /// <summary>
@@ -890,8 +890,8 @@ namespace ComponentOwl.BetterListView
     [DefaultValue(true)]
     public bool AllowAutoToolTipsGroups
     {
-      get { return this.allowDrag; }
-      set { this.allowDrag = value; }
+      get { return this.allowAutoToolTipsGroups; }
+      set { this.allowAutoToolTipsGroups = value; }
     }
 
     /// <summary>
@@ -902,8 +902,8 @@ namespace ComponentOwl.BetterListView
     [DefaultValue(true)]
     public bool AllowAutoToolTipsSubItems
     {
-      get { return this.allowDrop; }
-      set { this.allowDrop = value; }
+      get { return this.allowAutoToolTipsSubItems; }
+      set { this.allowAutoToolTipsSubItems = value; }
     }
 
     /// <summary>
@@ -928,8 +928,8 @@ namespace ComponentOwl.BetterListView
     [DefaultValue(false)]
     public bool AllowDrag
     {
-      get { return this.showToolTips; }
-      set { this.showToolTips = value; }
+      get { return this.allowDrag; }
+      set { this.allowDrag = value; }
     }
 
     /// <summary>
@@ -948,10 +948,10 @@ namespace ComponentOwl.BetterListView
       {
         // The setter compares and stores its own field, then calls RefreshAllowDrop. The getter
         // reads base.AllowDrop instead of that field.
-        if (this.showFocusRect == value)
+        if (this.allowDrop == value)
           return;
 
-        this.showFocusRect = value;
+        this.allowDrop = value;
         this.RefreshAllowDrop();
       }
     }
@@ -964,10 +964,10 @@ namespace ComponentOwl.BetterListView
     [DefaultValue(true)]
     public bool AllowMultiColumnSorting
     {
-      get { return this.fullRowSelect; }
+      get { return this.allowMultiColumnSorting; }
       set
       {
-        if (this.fullRowSelect == value)
+        if (this.allowMultiColumnSorting == value)
           return;
 
         // Turning multi-column sorting off replaces the sort list with a new list that holds only
@@ -977,7 +977,7 @@ namespace ComponentOwl.BetterListView
         if (value == false && this.sortList.Count > 1)
           this.sortList = new BetterListViewSortList(new BetterListViewSortInfo[] { this.sortList[0] });
 
-        this.fullRowSelect = value;
+        this.allowMultiColumnSorting = value;
       }
     }
 
@@ -986,16 +986,16 @@ namespace ComponentOwl.BetterListView
     /// </summary>
     [Category("Behavior")]
     [Description("Time period (in milliseconds) before group or item is expanded when dragging data over it")]
-    [DefaultValue(1000)]
+    [DefaultValue(DefaultAutoExpandDelay)]
     public int AutoExpandDelay
     {
-      get { return this.autoSortDelay; }
+      get { return this.autoExpandDelay; }
       set
       {
         // Zero is allowed and means no delay. Negative values are rejected and the stored value is
         // unchanged.
         ArgumentGuard.IsTrue(value >= 0, ResourceStrings.Get(26549));
-        this.autoSortDelay = value;
+        this.autoExpandDelay = value;
       }
     }
 
@@ -1007,8 +1007,8 @@ namespace ComponentOwl.BetterListView
     [DefaultValue(false)]
     public bool CircularSelection
     {
-      get { return this.virtualMode; }
-      set { this.virtualMode = value; }
+      get { return this.circularSelection; }
+      set { this.circularSelection = value; }
     }
 
     /// <summary>
@@ -1124,11 +1124,11 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.groupContextMenu;
+        return this.contextMenuStripColumns;
       }
       set
       {
-        this.groupContextMenu = value;
+        this.contextMenuStripColumns = value;
       }
     }
 
@@ -1142,11 +1142,11 @@ namespace ComponentOwl.BetterListView
     {
       get
       {
-        return this.itemContextMenu;
+        return this.contextMenuStripGroups;
       }
       set
       {
-        this.itemContextMenu = value;
+        this.contextMenuStripGroups = value;
       }
     }
 

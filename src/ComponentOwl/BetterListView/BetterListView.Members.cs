@@ -23,12 +23,12 @@ namespace ComponentOwl.BetterListView
             this.itemReorderMode = DefaultItemReorderMode;
             this.itemReorderOptions = DefaultItemReorderOptions;
             this.labelEditActivation = BetterListViewLabelEditActivation.Default;
-            this.labelEditMode = DefaultLabelEditMode;
-            this.labelEditModeSecondary = DefaultLabelEditModeSecondary;
-            this.showToolTips = DefaultShowToolTips;
-            this.showFocusRect = DefaultShowFocusRect;
-            this.virtualMode = DefaultVirtualMode;
-            this.showHeaderDivider = DefaultShowHeaderDivider;
+            this.labelEditModeItems = DefaultLabelEditModeItems;
+            this.labelEditModeSubItems = DefaultLabelEditModeSubItems;
+            this.allowDrag = DefaultAllowDrag;
+            this.allowDrop = DefaultAllowDrop;
+            this.circularSelection = DefaultCircularSelection;
+            this.dragSelectionInversion = DefaultDragSelectionInversion;
 
             ConfigureComponent();
         }

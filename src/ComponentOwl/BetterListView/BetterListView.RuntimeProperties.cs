@@ -635,7 +635,7 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return selectedItemCache;
+				return selectedItems;
 			}
 		}
 

@@ -770,7 +770,7 @@ namespace ComponentOwl.BetterListView
 		{
 			// Build ListViewSelectedIndexCollection and ListViewSelectedItemCollection
 			selectedIndices = new BetterListViewSelectedIndexCollection(this);
-			selectedItemCache = new BetterListViewSelectedItemCollection(this);
+			selectedItems = new BetterListViewSelectedItemCollection(this);
 
 			// Build ListViewCheckedIndexCollection and ListViewCheckedItemCollection
 			checkedIndices = new BetterListViewCheckedIndexCollection(this);

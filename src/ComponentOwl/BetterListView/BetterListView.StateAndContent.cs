@@ -441,7 +441,7 @@ namespace ComponentOwl.BetterListView
 			}
 
 			selectedIndices.Reset();
-			selectedItemCache.Reset();
+			selectedItems.Reset();
 
 			currentSelection = selection;
 

@@ -55,12 +55,12 @@ namespace ComponentOwl.BetterListView
         /// </summary>
         static BetterListView()
         {
-            defaultBackColor = Color.FromArgb(128, SystemColors.ControlDark);
-            controlBackColor = SystemColors.Control;
-            defaultGridColor = Color.FromArgb(254, 228, 101);
-            defaultHotColor = Color.FromArgb(255, 171, 0);
-            defaultSelectionColor = SystemColors.ControlText;
-            defaultInsertionColor = Color.FromArgb(64, SystemColors.Control);
+            defaultColorColumnResizeLine = Color.FromArgb(128, SystemColors.ControlDark);
+            defaultColorGridLines = SystemColors.Control;
+            defaultColorSearchHighlight = Color.FromArgb(254, 228, 101);
+            defaultColorSearchHighlightBorder = Color.FromArgb(255, 171, 0);
+            defaultColorSearchHighlightText = SystemColors.ControlText;
+            defaultColorSortedColumn = Color.FromArgb(64, SystemColors.Control);
 
             // The read-only set holds only index 0.
             defaultSearchSettings = new BetterListViewSearchSettings(

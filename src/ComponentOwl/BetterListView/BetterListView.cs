@@ -35,67 +35,67 @@ namespace ComponentOwl.BetterListView
         /// </summary>
         public const int DefaultIndent = -1;
 
-        private const ContentAlignment DefaultTextAlignment = ContentAlignment.BottomRight;
-        private const byte DefaultAlpha = 255;
+        private const ContentAlignment DefaultBackgroundImageAlignment = ContentAlignment.BottomRight;
+        private const byte DefaultBackgroundImageOpacity = 255;
         private const BetterListViewCheckBoxes DefaultCheckBoxes = BetterListViewCheckBoxes.Hide;
-        private const bool DefaultAllowColumnReorder = true;
+        private const bool DefaultCheckBoxesAlign = true;
         private const BetterListViewColumnHeaderDisplayMode DefaultHeaderDisplayMode = BetterListViewColumnHeaderDisplayMode.ShowDetails;
-        private const bool DefaultShowGroups = true;
+        private const bool DefaultFullRowSelect = true;
         private const BetterListViewGridLines DefaultGridLines = BetterListViewGridLines.Vertical;
         private const BetterListViewScrollBarDisplayMode DefaultScrollBarMode = BetterListViewScrollBarDisplayMode.ShowIfNeeded;
         private const BetterListViewSortedColumnsRowsHighlight DefaultSortedHighlight = BetterListViewSortedColumnsRowsHighlight.ShowMultiColumnOnly;
         private const BetterListViewView DefaultView = BetterListViewView.Details;
         private const ItemActivation DefaultItemActivation = ItemActivation.Standard;
-        private const bool DefaultAllowLabelEdit = true;
-        private const bool DefaultAllowSelection = true;
-        private const bool DefaultAllowHover = true;
-        private const bool DefaultAllowDrag = true;
-        private const bool DefaultAllowDrop = true;
+        private const bool DefaultAllowAutoScroll = true;
+        private const bool DefaultAllowAutoToolTips = true;
+        private const bool DefaultAllowAutoToolTipsColumns = true;
+        private const bool DefaultAllowAutoToolTipsGroups = true;
+        private const bool DefaultAllowAutoToolTipsSubItems = true;
         private const DragDropEffects DefaultDragEffects = DragDropEffects.Move | DragDropEffects.Scroll;
-        private const bool DefaultShowToolTips = false;
-        private const bool DefaultShowFocusRect = false;
-        private const bool DefaultFullRowSelect = true;
-        private const int DefaultAutoSortDelay = 1000;
-        private const bool DefaultVirtualMode = false;
+        private const bool DefaultAllowDrag = false;
+        private const bool DefaultAllowDrop = false;
+        private const bool DefaultAllowMultiColumnSorting = true;
+        private const int DefaultAutoExpandDelay = 1000;
+        private const bool DefaultCircularSelection = false;
         private const BetterListViewUnselectionBehavior DefaultUnselectionBehavior = BetterListViewUnselectionBehavior.SelectParent;
         private const BetterListViewColumnReorderMode DefaultColumnReorderMode = BetterListViewColumnReorderMode.Disabled;
-        private const bool DefaultShowHeaderDivider = false;
+        private const bool DefaultDragSelectionInversion = false;
         private const BetterListViewGroupHeaderBehavior DefaultGroupHeaderBehavior = BetterListViewGroupHeaderBehavior.All;
-        private const bool DefaultShowGroupCounts = true;
+        private const bool DefaultGroupItemCheck = true;
         private const BetterListViewHeaderStyle DefaultHeaderStyle = BetterListViewHeaderStyle.Clickable;
         private const bool DefaultHeaderClickable = true;
         private const BetterListViewHideSelectionMode DefaultHideSelectionMode = BetterListViewHideSelectionMode.Hide;
-        private const BetterListViewDragDropDisplay DefaultDragDropHighlight = BetterListViewDragDropDisplay.Highlight;
-        private const BetterListViewDragDropDisplay DefaultDragDropInsertionMark = BetterListViewDragDropDisplay.InsertionMark;
+        private const BetterListViewDragDropDisplay DefaultItemDropDisplayExternal = BetterListViewDragDropDisplay.Highlight;
+        private const BetterListViewDragDropDisplay DefaultItemDropDisplayInternal = BetterListViewDragDropDisplay.InsertionMark;
         private const BetterListViewItemReorderMode DefaultItemReorderMode = BetterListViewItemReorderMode.Disabled;
         private const BetterListViewItemReorderOptions DefaultItemReorderOptions = BetterListViewItemReorderOptions.None;
-        private const bool DefaultAllowItemReorder = true;
-        private const BetterListViewLabelEditMode DefaultLabelEditMode = BetterListViewLabelEditMode.None;
-        private const BetterListViewLabelEditMode DefaultLabelEditModeSecondary = BetterListViewLabelEditMode.None;
-        private const int DefaultMaxItemsPerLoad = 1024;
-        private const float DefaultInsertionMarkWidth = 2F;
-        private const bool DefaultShowInsertionMark = true;
-        private const bool DefaultAllowAutoArrange = false;
-        private const int DefaultAutoArrangeDelay = 1000;
-        private const bool DefaultHotTrackingEnabled = true;
-        private const bool DefaultSelectOnHover = false;
-        private const bool DefaultShowScrollBars = true;
-        private const bool DefaultHorizontalScroll = false;
-        private const bool DefaultSmoothScroll = true;
-        private const bool DefaultOwnerDraw = false;
-        private const bool DefaultDoubleBuffered = false;
-        private const bool DefaultShowFirstLetter = false;
-        private const bool DefaultSearchWrap = false;
-        private const bool DefaultAllowSearch = false;
+        private const bool DefaultLabelEditDefaultAccept = true;
+        private const BetterListViewLabelEditMode DefaultLabelEditModeItems = BetterListViewLabelEditMode.None;
+        private const BetterListViewLabelEditMode DefaultLabelEditModeSubItems = BetterListViewLabelEditMode.None;
+        private const int DefaultMaximumAutoSizeWidth = 1024;
+        private const float DefaultMouseWheelScrollExtent = 2F;
+        private const bool DefaultMultiSelect = true;
+        private const bool DefaultReadOnly = false;
+        private const int DefaultSearchTimeoutDelay = 1000;
+        private const bool DefaultShowDefaultGroupHeader = true;
+        private const bool DefaultShowEmptyGroups = false;
+        private const bool DefaultShowGroupExpandButtons = true;
+        private const bool DefaultShowGroups = false;
+        private const bool DefaultShowItemExpandButtons = true;
+        private const bool DefaultShowToolTips = false;
+        private const bool DefaultShowToolTipsColumns = false;
+        private const bool DefaultShowToolTipsGroups = false;
+        private const bool DefaultShowToolTipsSubItems = false;
+        private const bool DefaultSortVirtual = false;
         private const BetterListViewSubItemFocusBehavior DefaultSubItemFocusBehavior = BetterListViewSubItemFocusBehavior.Auto;
         private const bool DefaultShowEmptyText = false;
         private const bool DefaultShowGridLinesAlways = true;
         private const bool DefaultMultiSelectWrap = false;
         private const BetterListViewHotTracking DefaultHotTracking = BetterListViewHotTracking.AllHot;
         private const int DefaultSearchDelay = 1000;
-        private const bool DefaultEnableGroupCollapse = true;
-        private const bool DefaultEnableItemCollapse = true;
-        private const bool DefaultEnableAutoExpand = true;
+        private const bool DefaultOptimizedInvalidation = true;
+        private const bool DefaultSmoothScroll = true;
+        private const bool DefaultSortOnCollectionChange = true;
 
         #endregion
         #region Private state
@@ -223,55 +223,55 @@ namespace ComponentOwl.BetterListView
         private bool isDoubleClick;
 
         // Appearance
-        private static readonly Color defaultBackColor;
-        private static readonly Color controlBackColor;
-        private static readonly Color defaultGridColor;
-        private static readonly Color defaultHotColor;
-        private static readonly Color defaultSelectionColor;
-        private static readonly Color defaultInsertionColor;
+        private static readonly Color defaultColorColumnResizeLine;
+        private static readonly Color defaultColorGridLines;
+        private static readonly Color defaultColorSearchHighlight;
+        private static readonly Color defaultColorSearchHighlightBorder;
+        private static readonly Color defaultColorSearchHighlightText;
+        private static readonly Color defaultColorSortedColumn;
 
-        private ContentAlignment textAlignment = DefaultTextAlignment;
-        private byte alpha = DefaultAlpha;
+        private ContentAlignment backgroundImageAlignment = DefaultBackgroundImageAlignment;
+        private byte backgroundImageOpacity = DefaultBackgroundImageOpacity;
 
         private BetterListViewCheckBoxes checkBoxes;
 
-        private bool allowColumnReorder = DefaultAllowColumnReorder;
+        private bool checkBoxesAlign = DefaultCheckBoxesAlign;
 
-        private Color backColor = defaultBackColor;
-        private Color foreColor = controlBackColor;
+        private Color colorColumnResizeLine = defaultColorColumnResizeLine;
+        private Color colorGridLines = defaultColorGridLines;
 
         private Color insertionMarkColor = BetterListViewInsertionMark.Empty.Color;
 
-        private Color gridColor = defaultGridColor;
-        private Color hotColor = defaultHotColor;
-        private Color selectionColor = defaultSelectionColor;
-        private Color selectionForeColor = defaultInsertionColor;
+        private Color colorSearchHighlight = defaultColorSearchHighlight;
+        private Color colorSearchHighlightBorder = defaultColorSearchHighlightBorder;
+        private Color colorSearchHighlightText = defaultColorSearchHighlightText;
+        private Color colorSortedColumn = defaultColorSortedColumn;
 
         private BetterListViewColumnHeaderDisplayMode headerDisplayMode = DefaultHeaderDisplayMode;
 
         private BetterListViewEmptyText emptyText = BetterListViewEmptyText.Empty;
-        private Font font;
-        private Font headerFont;
-        private Color groupBackColor = Color.Empty;
+        private Font fontColumns;
+        private Font fontGroups;
+        private Color foreColorColumns = Color.Empty;
         private Color groupForeColor = Color.Empty;
 
-        private bool showGroups = DefaultShowGroups;
+        private bool fullRowSelect = DefaultFullRowSelect;
 
         private BetterListViewGridLines gridLines = DefaultGridLines;
 
-        private BetterListViewScrollBarDisplayMode scrollBarMode = DefaultScrollBarMode;
+        private BetterListViewScrollBarDisplayMode hScrollBarDisplayMode = DefaultScrollBarMode;
 
         private int horizontalScrollBarHeight = SystemInformation.HorizontalScrollBarHeight;
         /// <summary>
-        /// -1 means no column is being resized; any valid column index is zero or greater.
+        /// DefaultIndent (-1) means the default indent; zero or more is the indent in pixels.
         /// </summary>
-        private int columnResizeIndex = -1;
+        private int indent = DefaultIndent;
 
         private BetterListViewSortedColumnsRowsHighlight sortedRowsHighlight = DefaultSortedHighlight;
 
         private BetterListViewToolTipInfo toolTipInfo = BetterListViewToolTipInfo.Empty;
 
-        private BetterListViewScrollBarDisplayMode scrollBarModeV = DefaultScrollBarMode;
+        private BetterListViewScrollBarDisplayMode vScrollBarDisplayMode = DefaultScrollBarMode;
 
         private BetterListViewView view = DefaultView;
 
@@ -283,24 +283,24 @@ namespace ComponentOwl.BetterListView
         /// <summary>
         /// Set from a literal equal to DefaultItemActivation rather than from the constant, so
         /// changing the constant alone leaves this field as it is. The same holds for the literal
-        /// initializers of the flags, effects and delays below.
+        /// initializers of the flags and effects below.
         /// </summary>
         private ItemActivation itemActivation = ItemActivation.Standard;
 
-        private bool allowLabelEdit = true;
-        private bool allowSelection = true;
-        private bool allowHover = true;
-        private bool allowDrag = true;
-        private bool allowDrop = true;
-        private bool showToolTips;
-        private bool showFocusRect;
-        private bool fullRowSelect = true;
+        private bool allowAutoScroll = true;
+        private bool allowAutoToolTips = true;
+        private bool allowAutoToolTipsColumns = true;
+        private bool allowAutoToolTipsGroups = true;
+        private bool allowAutoToolTipsSubItems = true;
+        private bool allowDrag;
+        private bool allowDrop;
+        private bool allowMultiColumnSorting = true;
 
         private DragDropEffects dragEffects = DragDropEffects.Move | DragDropEffects.Scroll;
 
-        private int autoSortDelay = 1000;
+        private int autoExpandDelay = DefaultAutoExpandDelay;
 
-        private bool virtualMode;
+        private bool circularSelection;
 
         private BetterListViewUnselectionBehavior unselectionBehavior = BetterListViewUnselectionBehavior.SelectParent;
 
@@ -314,15 +314,15 @@ namespace ComponentOwl.BetterListView
 
         private BetterListViewContextMenuPlacement contextMenuPlacement;
 
-        private ContextMenuStrip groupContextMenu;
-        private ContextMenuStrip itemContextMenu;
-        private ContextMenuStrip headerContextMenu;
+        private ContextMenuStrip contextMenuStripColumns;
+        private ContextMenuStrip contextMenuStripGroups;
+        private ContextMenuStrip contextMenuStripItems;
 
         // Groups
-        private bool showHeaderDivider;
+        private bool dragSelectionInversion;
 
         private BetterListViewGroupHeaderBehavior groupHeaderBehavior = DefaultGroupHeaderBehavior;
-        private bool showGroupCounts = true;
+        private bool groupItemCheck = true;
 
         private readonly BetterListViewGroupCollection groupCollection;
 
@@ -333,12 +333,12 @@ namespace ComponentOwl.BetterListView
         private BetterListViewHideSelectionMode hideSelectionMode;
 
         // Image lists
-        private ImageList imageListCache;
-        private ImageList largeImageList;
+        private ImageList columnImageList;
+        private ImageList groupImageList;
 
         // Drag and drop
-        private BetterListViewDragDropDisplay dragDropDisplay = BetterListViewDragDropDisplay.Highlight;
-        private BetterListViewDragDropDisplay dragDropInsertionDisplay = BetterListViewDragDropDisplay.InsertionMark;
+        private BetterListViewDragDropDisplay itemDropDisplayExternal = BetterListViewDragDropDisplay.Highlight;
+        private BetterListViewDragDropDisplay itemDropDisplayInternal = BetterListViewDragDropDisplay.InsertionMark;
 
         private BetterListViewItemReorderMode itemReorderMode;
         private BetterListViewItemReorderOptions itemReorderOptions;
@@ -349,34 +349,34 @@ namespace ComponentOwl.BetterListView
         // Label editing
         private BetterListViewLabelEditActivation labelEditActivation;
 
-        private bool allowItemReorder = true;
+        private bool labelEditDefaultAccept = true;
 
-        private BetterListViewLabelEditMode labelEditMode;
-        private BetterListViewLabelEditMode labelEditModeSecondary;
+        private BetterListViewLabelEditMode labelEditModeItems;
+        private BetterListViewLabelEditMode labelEditModeSubItems;
 
         // Scrolling and insertion mark
-        private int maxItemsPerLoad = 1024;
-        private float insertionMarkWidth = 2F;
+        private int maximumAutoSizeWidth = DefaultMaximumAutoSizeWidth;
+        private float mouseWheelScrollExtent = DefaultMouseWheelScrollExtent;
 
-        private bool showInsertionMark = true;
+        private bool multiSelect = true;
 
-        private bool allowAutoArrange;
+        private bool readOnly;
 
         // Searching
         private BetterListViewSearchSettings searchSettings = defaultSearchSettings;
 
-        private int autoArrangeDelay = 1000;
+        private int searchTimeoutDelay = DefaultSearchTimeoutDelay;
 
-        private bool hotTrackingEnabled = true;
-        private bool selectOnHover;
-        private bool showScrollBars = true;
-        private bool horizontalScroll;
-        private bool isRefreshPending = true;
-        private bool ownerDraw;
-        private bool doubleBuffered;
-        private bool showFirstLetter;
-        private bool searchWrap;
-        private bool allowSearch;
+        private bool showDefaultGroupHeader = true;
+        private bool showEmptyGroups;
+        private bool showGroupExpandButtons = true;
+        private bool showGroups;
+        private bool showItemExpandButtons = true;
+        private bool showToolTips;
+        private bool showToolTipsColumns;
+        private bool showToolTipsGroups;
+        private bool showToolTipsSubItems;
+        private bool sortVirtual;
 
         private BetterListViewSubItemFocusBehavior subItemFocusBehavior = BetterListViewSubItemFocusBehavior.Auto;
 
@@ -392,7 +392,7 @@ namespace ComponentOwl.BetterListView
 
         private bool dataBindColumns;
 
-        private bool autoScrollPending = true;
+        private bool dataBindPosition = true;
 
         // Data bindings
         private object dataSource;
@@ -405,15 +405,15 @@ namespace ComponentOwl.BetterListView
 
         private int maximumToolTipTextLength = 1000;
 
-        private bool enableGroupCollapse = true;
-        private bool enableItemCollapse = true;
-        private bool enableAutoExpand = true;
+        private bool optimizedInvalidation = true;
+        private bool smoothScroll = true;
+        private bool sortOnCollectionChange = true;
 
         private string dataMember = string.Empty;
         private DateTime lastRefreshTime = DateTime.MinValue;
 
         private BetterListViewSelectedIndexCollection selectedIndices;
-        private BetterListViewSelectedItemCollection selectedItemCache;
+        private BetterListViewSelectedItemCollection selectedItems;
 
         private BetterListViewCheckedIndexCollection checkedIndices;
         private BetterListViewCheckedItemCollection checkedItems;
