@@ -417,7 +417,7 @@ namespace ComponentOwl.BetterListView
 									Dictionary<BetterListViewColumnHeader, BetterListViewColumnHeaderAutoResizeStyle> resizeColumns = new Dictionary<BetterListViewColumnHeader, BetterListViewColumnHeaderAutoResizeStyle>();
 									resizeColumns.Add(downInfo.ColumnHeader, BetterListViewColumnHeaderAutoResizeStyle.HeaderSize | BetterListViewColumnHeaderAutoResizeStyle.ColumnContent);
 
-									this.AutoResizeColumns2(resizeColumns, 0, false);
+									this.AutoResizeColumnsCore(resizeColumns, 0, false);
 								}
 							}
 						}
@@ -627,10 +627,10 @@ namespace ComponentOwl.BetterListView
 					BetterListViewHitPart hintPart;
 
 					// The X coordinate is clamped into [boundsColumns.Left, Left +
-					// columnLayoutState.Width - 1] and Y is pinned to the dragged header's row, so a
+					// columnsExtent.Width - 1] and Y is pinned to the dragged header's row, so a
 					// release outside the header strip still finds a header. For example, with
 					// Left 0 and Width 300, X -20 becomes 0 and X 500 becomes 299.
-					this.GetColumnHeaderAt(new Point(Math.Min(Math.Max(e.X, boundsColumns.Left), boundsColumns.Left + this.columnLayoutState.Width - 1), columnHeaderBounds.BoundsOuter.Top + origin.Y), out hintColumnHeader, out hintPart);
+					this.GetColumnHeaderAt(new Point(Math.Min(Math.Max(e.X, boundsColumns.Left), boundsColumns.Left + this.columnsExtent.Width - 1), columnHeaderBounds.BoundsOuter.Top + origin.Y), out hintColumnHeader, out hintPart);
 
 					if (hintColumnHeader != null)
 					{
@@ -697,8 +697,8 @@ namespace ComponentOwl.BetterListView
 				}
 				#endregion
 				// Group selection requires the release on the same group as the stored
-				// hitTestInfo.
-				if (state.State == BetterListViewState.GroupBeforeSelection && (info.Locations & BetterListViewHitTestLocations.Group) == BetterListViewHitTestLocations.Group && ReferenceEquals(info.Group, hitTestInfo.Group))
+				// mouseDownHitTestInfo.
+				if (state.State == BetterListViewState.GroupBeforeSelection && (info.Locations & BetterListViewHitTestLocations.Group) == BetterListViewHitTestLocations.Group && ReferenceEquals(info.Group, mouseDownHitTestInfo.Group))
 				{
 					selectMode = BetterListViewSelectionChangeMode.MouseButton;
 
@@ -726,10 +726,10 @@ namespace ComponentOwl.BetterListView
 				}
 				#region ItemBeforeCheckBoxMouse
 				// A check box toggles only when the release hits the same displayed item as the
-				// stored hitTestInfo, and only for the left button.
-				if (state.State == BetterListViewState.ItemBeforeCheckMouse && ReferenceEquals(info.ItemDisplay, hitTestInfo.ItemDisplay))
+				// stored mouseDownHitTestInfo, and only for the left button.
+				if (state.State == BetterListViewState.ItemBeforeCheckMouse && ReferenceEquals(info.ItemDisplay, mouseDownHitTestInfo.ItemDisplay))
 				{
-					CheckState2 localState = state.CheckBox;
+					CheckBoxToggleState localState = state.CheckBox;
 
 					if (e.Button == MouseButtons.Left)
 					{
@@ -817,21 +817,21 @@ namespace ComponentOwl.BetterListView
 					if (e.Button == MouseButtons.Left && state.State != BetterListViewState.ItemSelection
 						|| e.Button == MouseButtons.Right && state.State == BetterListViewState.ItemSelection)
 					{
-						if (info.Group == null && ReferenceEquals(info.ItemSelection, hitTestInfo.ItemSelection))
+						if (info.Group == null && ReferenceEquals(info.ItemSelection, mouseDownHitTestInfo.ItemSelection))
 						{
 							Rectangle eligibleBounds = this.GetSelectionRectangle(e.Location);
 							BetterListViewItem eligibleItem = null;
 							int eligibleCount = 0;
 
-							if (this.ShowSubItemRows)
+							if (this.ShowSelectableItems)
 							{
 								Point offset = this.ContentOffset;
 
-								// Only items from itemScrollRange.Start to itemScrollRange.End, both
+								// Only items from selectableItemRange.Start to selectableItemRange.End, both
 								// inclusive, are tested against the selection rectangle.
-								for (int index = itemScrollRange.Start; index <= itemScrollRange.End; index++)
+								for (int index = selectableItemRange.Start; index <= selectableItemRange.End; index++)
 								{
-									BetterListViewItem item = allItems[index];
+									BetterListViewItem item = selectableItems[index];
 									Rectangle _itemBounds = ((IBetterListViewLayoutElementDisplayable)item).LayoutBounds.BoundsOuterExtended;
 
 									_itemBounds.Offset(offset);
@@ -1069,7 +1069,7 @@ namespace ComponentOwl.BetterListView
 			// stays null, so no menu is passed.
 			if (contextMenu != null)
             {
-            	this.Guard(contextMenu, this.PointToScreen(e.Location), this.ContextMenuStripPlacement);
+            	this.ShowContextMenu(contextMenu, this.PointToScreen(e.Location), this.ContextMenuStripPlacement);
             }
 			
 			base.OnMouseUp(e);

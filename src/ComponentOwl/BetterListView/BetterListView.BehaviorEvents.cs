@@ -257,10 +257,10 @@ namespace ComponentOwl.BetterListView
 		[Description("Occurs when the label for an item is edited by the user"), Category("Behavior")]
 		public event BetterListViewLabelEditEventHandler AfterLabelEdit
 		{
-			// AfterLabelEdit keeps its subscribers in labelEditHandler, apart from both
+			// AfterLabelEdit keeps its subscribers in afterLabelEditHandler, apart from both
 			// cancellable label edit events.
-			[MethodImpl(MethodImplOptions.Synchronized)] add { labelEditHandler += value; }
-			[MethodImpl(MethodImplOptions.Synchronized)] remove { labelEditHandler -= value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] add { afterLabelEditHandler += value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] remove { afterLabelEditHandler -= value; }
 		}
 
 		/// <summary>
@@ -269,8 +269,8 @@ namespace ComponentOwl.BetterListView
 		/// <param name="eventArgs">An instance of BetterListViewLabelEditEventArgs that represents event data.</param>
 		protected virtual void OnAfterLabelEdit(BetterListViewLabelEditEventArgs eventArgs)
 		{
-			if (labelEditHandler != null)
-				labelEditHandler(this, eventArgs);
+			if (afterLabelEditHandler != null)
+				afterLabelEditHandler(this, eventArgs);
 		}
 
 		#endregion
@@ -283,10 +283,10 @@ namespace ComponentOwl.BetterListView
 		[Description("Occurs when the label for an item is edited by the user; label edit still can be cancelled"), Category("Behavior")]
 		public event BetterListViewLabelEditCancelEventHandler AfterLabelEditCancel
 		{
-			// AfterLabelEditCancel has its own list in labelEditCancelHandler, so subscribing here
+			// AfterLabelEditCancel has its own list in afterLabelEditCancelHandler, so subscribing here
 			// does not subscribe to BeforeLabelEdit.
-			[MethodImpl(MethodImplOptions.Synchronized)] add { labelEditCancelHandler += value; }
-			[MethodImpl(MethodImplOptions.Synchronized)] remove { labelEditCancelHandler -= value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] add { afterLabelEditCancelHandler += value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] remove { afterLabelEditCancelHandler -= value; }
 		}
 
 		/// <summary>
@@ -295,8 +295,8 @@ namespace ComponentOwl.BetterListView
 		/// <param name="eventArgs">An instance of BetterListViewLabelEditCancelEventArgs that represents event data.</param>
 		protected virtual void OnAfterLabelEditCancel(BetterListViewLabelEditCancelEventArgs eventArgs)
 		{
-			if (labelEditCancelHandler != null)
-				labelEditCancelHandler(this, eventArgs);
+			if (afterLabelEditCancelHandler != null)
+				afterLabelEditCancelHandler(this, eventArgs);
 		}
 
 		#endregion
@@ -333,8 +333,8 @@ namespace ComponentOwl.BetterListView
 		[Description("Occurs before items are being selected by the mouse"), Category("Behavior")]
 		public event CancelEventHandler BeforeDragSelection
 		{
-			[MethodImpl(MethodImplOptions.Synchronized)] add { cancelHandler += value; }
-			[MethodImpl(MethodImplOptions.Synchronized)] remove { cancelHandler -= value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] add { beforeDragSelectionHandler += value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] remove { beforeDragSelectionHandler -= value; }
 		}
 
 		/// <summary>
@@ -343,8 +343,8 @@ namespace ComponentOwl.BetterListView
 		/// <param name="eventArgs">An instance of CancelEventArgs that represents event data.</param>
 		protected virtual void OnBeforeDragSelection(CancelEventArgs eventArgs)
 		{
-			if (cancelHandler != null)
-				cancelHandler(this, eventArgs);
+			if (beforeDragSelectionHandler != null)
+				beforeDragSelectionHandler(this, eventArgs);
 		}
 
 		#endregion
@@ -381,11 +381,11 @@ namespace ComponentOwl.BetterListView
 		[Description("Occurs when the user starts editing the label of an item"), Category("Behavior")]
 		public event BetterListViewLabelEditCancelEventHandler BeforeLabelEdit
 		{
-			// BeforeLabelEdit keeps its subscribers in labelEditCancelledHandler. That field is
-			// separate from labelEditCancelHandler, which AfterLabelEditCancel uses, even though
+			// BeforeLabelEdit keeps its subscribers in beforeLabelEditHandler. That field is
+			// separate from afterLabelEditCancelHandler, which AfterLabelEditCancel uses, even though
 			// both events share one handler type.
-			[MethodImpl(MethodImplOptions.Synchronized)] add { labelEditCancelledHandler += value; }
-			[MethodImpl(MethodImplOptions.Synchronized)] remove { labelEditCancelledHandler -= value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] add { beforeLabelEditHandler += value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] remove { beforeLabelEditHandler -= value; }
 		}
 
 		/// <summary>
@@ -394,8 +394,8 @@ namespace ComponentOwl.BetterListView
 		/// <param name="eventArgs">An instance of BetterListViewLabelEditCancelEventArgs that represents event data.</param>
 		protected virtual void OnBeforeLabelEdit(BetterListViewLabelEditCancelEventArgs eventArgs)
 		{
-			if (labelEditCancelledHandler != null)
-				labelEditCancelledHandler(this, eventArgs);
+			if (beforeLabelEditHandler != null)
+				beforeLabelEditHandler(this, eventArgs);
 		}
 
 		#endregion
@@ -504,8 +504,8 @@ namespace ComponentOwl.BetterListView
 		[Description("Occurs when ToolTip pops up"), Category("Behavior")]
 		public event PopupEventHandler PopupToolTip
 		{
-			[MethodImpl(MethodImplOptions.Synchronized)] add { popupHandler += value; }
-			[MethodImpl(MethodImplOptions.Synchronized)] remove { popupHandler -= value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] add { popupToolTipHandler += value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] remove { popupToolTipHandler -= value; }
 		}
 
 		/// <summary>
@@ -514,8 +514,8 @@ namespace ComponentOwl.BetterListView
 		/// <param name="eventArgs">Instance of PopupEventArgs that represents event data.</param>
 		protected virtual void OnPopupToolTip(PopupEventArgs eventArgs)
 		{
-			if (popupHandler != null)
-				popupHandler(this, eventArgs);
+			if (popupToolTipHandler != null)
+				popupToolTipHandler(this, eventArgs);
 		}
 
 		#endregion
@@ -528,10 +528,10 @@ namespace ComponentOwl.BetterListView
 		[Description("Occurs when selected item index has changed"), Category("Behavior")]
 		public event EventHandler SelectedIndexChanged
 		{
-			// SelectedIndexChanged keeps its subscribers in scrollHandler, and
+			// SelectedIndexChanged keeps its subscribers in selectedIndexChangedHandler, and
 			// OnSelectedIndexChanged invokes that field.
-			[MethodImpl(MethodImplOptions.Synchronized)] add { scrollHandler += value; }
-			[MethodImpl(MethodImplOptions.Synchronized)] remove { scrollHandler -= value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] add { selectedIndexChangedHandler += value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] remove { selectedIndexChangedHandler -= value; }
 		}
 
 		/// <summary>
@@ -543,8 +543,8 @@ namespace ComponentOwl.BetterListView
 		{
 			// The caller's sender is passed on as given, whereas the other raisers always pass
 			// this.
-			if (scrollHandler != null)
-				scrollHandler(sender, eventArgs);
+			if (selectedIndexChangedHandler != null)
+				selectedIndexChangedHandler(sender, eventArgs);
 		}
 
 		#endregion
@@ -581,9 +581,9 @@ namespace ComponentOwl.BetterListView
 		[Description("Occurs when DataSource property changes"), Category("Data")]
 		public event EventHandler DataSourceChanged
 		{
-			// DataSourceChanged keeps its subscribers in sizeChangedHandler.
-			[MethodImpl(MethodImplOptions.Synchronized)] add { sizeChangedHandler += value; }
-			[MethodImpl(MethodImplOptions.Synchronized)] remove { sizeChangedHandler -= value; }
+			// DataSourceChanged keeps its subscribers in dataSourceChangedHandler.
+			[MethodImpl(MethodImplOptions.Synchronized)] add { dataSourceChangedHandler += value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] remove { dataSourceChangedHandler -= value; }
 		}
 
 		/// <summary>
@@ -592,8 +592,8 @@ namespace ComponentOwl.BetterListView
 		/// <param name="eventArgs">An instance of EventArgs that represents event data.</param>
 		protected virtual void OnDataSourceChanged(EventArgs eventArgs)
 		{
-			if (sizeChangedHandler != null)
-				sizeChangedHandler(this, eventArgs);
+			if (dataSourceChangedHandler != null)
+				dataSourceChangedHandler(this, eventArgs);
 		}
 
 		#endregion
@@ -606,9 +606,9 @@ namespace ComponentOwl.BetterListView
 		[Description("Occurs when DisplayMember property changed"), Category("Data")]
 		public event EventHandler DisplayMemberChanged
 		{
-			// DisplayMemberChanged keeps its subscribers in visibleChangedHandler.
-			[MethodImpl(MethodImplOptions.Synchronized)] add { visibleChangedHandler += value; }
-			[MethodImpl(MethodImplOptions.Synchronized)] remove { visibleChangedHandler -= value; }
+			// DisplayMemberChanged keeps its subscribers in displayMemberChangedHandler.
+			[MethodImpl(MethodImplOptions.Synchronized)] add { displayMemberChangedHandler += value; }
+			[MethodImpl(MethodImplOptions.Synchronized)] remove { displayMemberChangedHandler -= value; }
 		}
 
 		/// <summary>
@@ -617,8 +617,8 @@ namespace ComponentOwl.BetterListView
 		/// <param name="eventArgs">An instance of EventArgs that represents event data.</param>
 		protected virtual void OnDisplayMemberChanged(EventArgs eventArgs)
 		{
-			if (visibleChangedHandler != null)
-				visibleChangedHandler(this, eventArgs);
+			if (displayMemberChangedHandler != null)
+				displayMemberChangedHandler(this, eventArgs);
 		}
 
 		#endregion
@@ -857,7 +857,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// Creates the default group and sets its properties.
 		/// </summary>
-		private void ConfigureComponent()
+		private void CreateDefaultGroup()
 		{
 			defaultGroup = new BetterListViewGroup(null, ResourceStrings.Get(21116), TextAlignmentHorizontal.Left, this);
 

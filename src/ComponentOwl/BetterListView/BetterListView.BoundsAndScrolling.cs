@@ -146,7 +146,7 @@ namespace ComponentOwl.BetterListView
         #region Helper
         private void HitTestItem(Point location, bool selectableOnly, bool enhancedHitTest, out BetterListViewItem item, out BetterListViewHitPart hitPart)
         {
-            if (!ShowItems || selectableOnly && itemScrollRange.IsEmpty || !selectableOnly && itemRange.IsEmpty)
+            if (!ShowItems || selectableOnly && selectableItemRange.IsEmpty || !selectableOnly && itemRange.IsEmpty)
             {
                 item = null;
                 hitPart = BetterListViewHitPart.Undefined;
@@ -167,15 +167,15 @@ namespace ComponentOwl.BetterListView
                     // point into content coordinates. With scroll (0,100), inner client origin
                     // (2,2) and a 24 pixel header, client (10,50) becomes content (8,124).
                     Point locationRelative = new Point(location.X + offset.X, location.Y + offset.Y);
-                    // Selectable hit tests search allItems within itemScrollRange, which holds
+                    // Selectable hit tests search selectableItems within selectableItemRange, which holds
                     // selection indices. Other hit tests search visibleItems within itemRange,
                     // which holds layout indices.
                     if (selectableOnly)
                     {
                         if (enhancedHitTest)
-                            item = layoutItems.GetItemNear(allItems, locationRelative);
+                            item = layoutItems.GetItemNear(selectableItems, locationRelative);
                         else
-                            item = layoutItems.GetItemAt(allItems, locationRelative, itemScrollRange.Start, itemScrollRange.End);
+                            item = layoutItems.GetItemAt(selectableItems, locationRelative, selectableItemRange.Start, selectableItemRange.End);
                     }
                     else
                     {
@@ -188,11 +188,11 @@ namespace ComponentOwl.BetterListView
                         // clamped to the last valid index of visibleItems.
                         if (item != null && !item.AllowSelectChildItems)
                         {
-                            BetterListViewItem lastAvailableChildItem = item.LastAvailableChildItem;
-                            if (lastAvailableChildItem != null)
+                            BetterListViewItem lastVisibleDescendant = item.LastVisibleDescendant;
+                            if (lastVisibleDescendant != null)
                             {
                                 int visibleItemRangeMin = ((IBetterListViewLayoutElementDisplayable)item).LayoutIndex;
-                                int visibleItemRangeMax = Math.Min(((IBetterListViewLayoutElementDisplayable)lastAvailableChildItem).LayoutIndex, visibleItems.Count - 1);
+                                int visibleItemRangeMax = Math.Min(((IBetterListViewLayoutElementDisplayable)lastVisibleDescendant).LayoutIndex, visibleItems.Count - 1);
                                 if (enhancedHitTest)
                                     item = layoutItems.GetItemNear(visibleItems, locationRelative, visibleItemRangeMin, visibleItemRangeMax);
                                 else
@@ -323,7 +323,7 @@ namespace ComponentOwl.BetterListView
                 Rectangle clientRect = ClientRectangleInner;
                 // Content starts below the column header, so the header height is added to the
                 // vertical offset.
-                return new Point(-scrollOffset.X + clientRect.Left, columnLayoutState.Height - scrollOffset.Y + clientRect.Top);
+                return new Point(-scrollOffset.X + clientRect.Left, columnsExtent.Height - scrollOffset.Y + clientRect.Top);
             }
         }
         internal Point ScrollOffset
@@ -334,7 +334,7 @@ namespace ComponentOwl.BetterListView
             {
                 Point scrollOffset = ScrollOffset;
                 Rectangle clientRect = ClientRectangleInner;
-                return new Point(scrollOffset.X - clientRect.Left, -columnLayoutState.Height + scrollOffset.Y - clientRect.Top);
+                return new Point(scrollOffset.X - clientRect.Left, -columnsExtent.Height + scrollOffset.Y - clientRect.Top);
             }
         }
         private Size GroupLayoutPadding
@@ -351,23 +351,23 @@ namespace ComponentOwl.BetterListView
         #region Implementation >> Ereignisse >> System >> Windows >> Forms >> Control
         protected override void OnScrollBarScroll(object sender, ScrollEventArgs e)
         {
-            // isCachedValid is true only while the thumb is being dragged. At EndScroll it is
+            // isThumbTracking is true only while the thumb is being dragged. At EndScroll it is
             // cleared, and without smooth scrolling the deferred layout is applied once here.
             if (e.Type == ScrollEventType.EndScroll)
             {
-                isCachedValid = false;
+                isThumbTracking = false;
                 if (!SmoothScroll)
                     ApplyScrollState();
             }
             else
-                isCachedValid = e.Type == ScrollEventType.ThumbTrack;
+                isThumbTracking = e.Type == ScrollEventType.ThumbTrack;
             base.OnScrollBarScroll(sender, e);
         }
         protected override void OnScrollBarValueChanged(object sender, EventArgs e)
         {
             // Without smooth scrolling, value changes during a thumb drag skip the layout update
             // until EndScroll; every other kind of scroll applies it at once.
-            if (SmoothScroll || !isCachedValid)
+            if (SmoothScroll || !isThumbTracking)
                 ApplyScrollState();
             base.OnScrollBarValueChanged(sender, e);
         }
@@ -497,15 +497,15 @@ namespace ComponentOwl.BetterListView
                     }
                     // The scroll range spans the lowest and highest SelectionIndex of the
                     // selectable items in view. It is empty when none of them is selectable.
-                    itemScrollRange = selectableFound ? new AnchorState(selectableMin, selectableMax) : AnchorState.Empty;
+                    selectableItemRange = selectableFound ? new AnchorState(selectableMin, selectableMax) : AnchorState.Empty;
                 }
                 else
-                    itemScrollRange = AnchorState.Empty;
+                    selectableItemRange = AnchorState.Empty;
             }
             else
             {
                 itemRange = AnchorState.Empty;
-                itemScrollRange = AnchorState.Empty;
+                selectableItemRange = AnchorState.Empty;
             }
 
             if (groups.Count != 0)

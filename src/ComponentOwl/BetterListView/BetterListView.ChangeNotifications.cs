@@ -93,7 +93,7 @@ namespace ComponentOwl.BetterListView
 
 						// The selected groups are computed for the new set and passed along with
 						// it.
-						_selection_.SetItems(CreateSelectionMap(_new_selection_), _new_selection_);
+						_selection_.SetItems(GetSelectedGroups(_new_selection_), _new_selection_);
 					}
 
 					// Reset check lists.
@@ -167,7 +167,7 @@ namespace ComponentOwl.BetterListView
 								_new_selection_.Remove(_descendant_);
 						}
 
-						_selection_.SetItems(CreateSelectionMap(_new_selection_), _new_selection_);
+						_selection_.SetItems(GetSelectedGroups(_new_selection_), _new_selection_);
 					}
 
 					// Add some overhead for ShowItemExpandButtons.
@@ -222,7 +222,7 @@ namespace ComponentOwl.BetterListView
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 
 					// Push item changes to the data source.
-					if (!((BetterListViewElementCollection<BetterListViewItem>)_items_).GroupChanged && _items_.Owner == null)
+					if (!_items_.IsInternalUpdate && _items_.Owner == null)
 						SyncItemChangesToData(changeInfo);
 				}
 
@@ -253,7 +253,7 @@ namespace ComponentOwl.BetterListView
 						BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw);
 
 					// Update data source.
-					if (_subItems_.Item.Level == 0 && !isRedrawSuspended && currencyManager != null)
+					if (_subItems_.Item.Level == 0 && !dataSyncInProgress && currencyManager != null)
 					{
 						for (int i = 0; i < Math.Min(_subItems_.Count, Columns.Count); i++)
 							DataUpdateSubItemToSource(currencyManager, bindingMemberInfos, _subItems_[i]);
@@ -534,7 +534,7 @@ namespace ComponentOwl.BetterListView
 								if (CollapsedItemUnselection == BetterListViewUnselectionBehavior.SelectParent && ((IBetterListViewStateElement)_item_).IsSelectable)
 									_new_selection_.Add(_item_);
 
-								_selection_.SetItems(CreateSelectionMap(_new_selection_), _new_selection_);
+								_selection_.SetItems(GetSelectedGroups(_new_selection_), _new_selection_);
 							}
 						}
 
@@ -619,7 +619,7 @@ namespace ComponentOwl.BetterListView
 
 					// Update data source.
 					if (elementPropertyType == ElementPropertyKind.SubItemText2)
-						if (_subItem_ != null && _subItem_.Item.Level == 0 && _subItem_.Index < Columns.Count && !isRedrawSuspended && currencyManager != null)
+						if (_subItem_ != null && _subItem_.Item.Level == 0 && _subItem_.Index < Columns.Count && !dataSyncInProgress && currencyManager != null)
 							DataUpdateSubItemToSource(currencyManager, bindingMemberInfos, _subItem_);
 
 					break;

@@ -227,7 +227,7 @@ namespace ComponentOwl.BetterListView
 						// Heights and offsets span every column, 0 to Count - 1, and use the
 						// content size stored by the last scroll bar update, not the bar flags
 						// passed to this method.
-						columnLayoutState = LayoutColumns.CalcHeightsAndOffsetsPass1(columnHeaders, 0, columnHeaders.Count - 1, layoutMetrics.ContentSize);
+						columnsExtent = LayoutColumns.CalcHeightsAndOffsets(columnHeaders, 0, columnHeaders.Count - 1, layoutMetrics.ContentSize);
 					}
 					else
 					{
@@ -236,7 +236,7 @@ namespace ComponentOwl.BetterListView
 							((IBetterListViewStateElement)columnHeader).SetState(BetterListViewElementState.ClearDirty);
 						}
 
-						columnLayoutState = LayoutExtent.Empty;
+						columnsExtent = LayoutExtent.Empty;
 					}
 				}
 
@@ -304,7 +304,7 @@ namespace ComponentOwl.BetterListView
 							{
 								// The default group's header is sized only when
 								// ShowDefaultGroupHeader is set.
-								layoutGroups.SetMinSizeForBestFit(group, graphics, groupPlacement, imageListGroups, !ReferenceEquals(group, defaultGroup) || ShowDefaultGroupHeader);
+								layoutGroups.MeasureGroupHeader(group, graphics, groupPlacement, imageListGroups, !ReferenceEquals(group, defaultGroup) || ShowDefaultGroupHeader);
 								((IBetterListViewStateElement)group).SetState(BetterListViewElementState.Measure);
 							}
 						}
@@ -481,7 +481,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// Takes the smallest width and smallest height, each on its own, over visible items that
 		/// are measured, awaiting layout or displayed. The result is never below EmptyTextSize.
-		/// With no such item both stay int.MaxValue, and so does cachedSize.
+		/// With no such item both stay int.MaxValue, and so does minimumItemSize.
 		/// </summary>
 		private void ComputeMinimumItemSize()
 		{
@@ -502,7 +502,7 @@ namespace ComponentOwl.BetterListView
 				maxItemHeight = Math.Min(maxItemHeight, bounds.Height);
 			}
 
-			cachedSize = new Size(Math.Max(maxItemWidth, LayoutItemsCurrent.EmptyTextSize.Width), Math.Max(maxItemHeight, LayoutItemsCurrent.EmptyTextSize.Height));
+			minimumItemSize = new Size(Math.Max(maxItemWidth, LayoutItemsCurrent.EmptyTextSize.Width), Math.Max(maxItemHeight, LayoutItemsCurrent.EmptyTextSize.Height));
 		}
 
 		public void AutoResizeColumn(int columnIndex, BetterListViewColumnHeaderAutoResizeStyle columnHeaderAutoResizeStyle)
@@ -527,14 +527,14 @@ namespace ComponentOwl.BetterListView
 			// of at once.
 			if (IsUpdating)
 			{
-				QueuePostponedCall(BetterListViewPostponedCallType.AutoResizeColumns, new ColumnAutoResizeHandler(AutoResizeColumns2), new object[] { resizeDictionary, extraPadding, true }, PostponedCallKind.Default);
+				QueuePostponedCall(BetterListViewPostponedCallType.AutoResizeColumns, new ColumnAutoResizeHandler(AutoResizeColumnsCore), new object[] { resizeDictionary, extraPadding, true }, PostponedCallKind.Default);
 			}
 			else
 			{
 				try
 				{
 					BeginUpdate();
-					AutoResizeColumns2(resizeDictionary, extraPadding, true);
+					AutoResizeColumnsCore(resizeDictionary, extraPadding, true);
 				}
 				finally
 				{
@@ -565,14 +565,14 @@ namespace ComponentOwl.BetterListView
 
 			if (IsUpdating)
 			{
-				QueuePostponedCall(BetterListViewPostponedCallType.AutoResizeColumns, new ColumnAutoResizeHandler(AutoResizeColumns2), new object[] { resizeDictionary, extraPadding, true }, PostponedCallKind.Default);
+				QueuePostponedCall(BetterListViewPostponedCallType.AutoResizeColumns, new ColumnAutoResizeHandler(AutoResizeColumnsCore), new object[] { resizeDictionary, extraPadding, true }, PostponedCallKind.Default);
 			}
 			else
 			{
 				try
 				{
 					BeginUpdate();
-					AutoResizeColumns2(resizeDictionary, extraPadding, true);
+					AutoResizeColumnsCore(resizeDictionary, extraPadding, true);
 				}
 				finally
 				{

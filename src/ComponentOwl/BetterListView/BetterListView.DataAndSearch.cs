@@ -432,7 +432,7 @@ namespace ComponentOwl.BetterListView
             // SelectableItemsOnly chooses which cache is searched. The same choice is made again
             // inside FindItemsMatching, so startIndex is checked against the same collection that
             // is searched.
-            ReadOnlyCollection<BetterListViewItem> itemsCache = (((searchSettings.Options & BetterListViewSearchOptions.SelectableItemsOnly) == BetterListViewSearchOptions.SelectableItemsOnly) ? (allItems) : (visibleItems));
+            ReadOnlyCollection<BetterListViewItem> itemsCache = (((searchSettings.Options & BetterListViewSearchOptions.SelectableItemsOnly) == BetterListViewSearchOptions.SelectableItemsOnly) ? (selectableItems) : (visibleItems));
 
             ArgumentGuard.NotNull(queryString, ResourceStrings.Get(13186));
 
@@ -626,7 +626,7 @@ namespace ComponentOwl.BetterListView
             }
 
             DateTime timestamp = DateTime.Now;
-            TimeSpan timespan = timestamp.Subtract(lastRefreshTime);
+            TimeSpan timespan = timestamp.Subtract(lastSearchKeyTime);
 
             // If more than SearchTimeoutDelay milliseconds passed since the previous key, the
             // typed text starts over. Otherwise the key is appended to it.
@@ -641,19 +641,19 @@ namespace ComponentOwl.BetterListView
             bool foundAnything;
             // White space cannot start a search. A leading space is ignored and reports nothing
             // found, but a space in the middle of typed text is kept.
-            if ((dataMember.Length == 0) && (Char.IsWhiteSpace(ch) == true))
+            if ((searchText.Length == 0) && (Char.IsWhiteSpace(ch) == true))
             {
                 foundAnything = false;
             }
             else
             {
-                dataMember += ch;
+                searchText += ch;
                 
                 bool allSimilar = true;
-                char firstChar = dataMember[0];
-                for (int i = 1; i < dataMember.Length; ++i)
+                char firstChar = searchText[0];
+                for (int i = 1; i < searchText.Length; ++i)
                 {
-                    if (dataMember[i] != firstChar)
+                    if (searchText[i] != firstChar)
                     {
                         allSimilar = false;
                         break;
@@ -671,7 +671,7 @@ namespace ComponentOwl.BetterListView
                 BetterListViewItemCollection matches;
                 if (allSimilar == true)
                 {
-                    if (dataMember.Length == 1)
+                    if (searchText.Length == 1)
                     {
                         // The first keystroke does not highlight. Highlights appear only once at
                         // least two characters have been typed; those of the previous search go.
@@ -684,7 +684,7 @@ namespace ComponentOwl.BetterListView
                     // first character, so "bb" moves to the next item starting with B rather than
                     // looking for "BB". With 5 visible items and focus at index 4, the search
                     // wraps to start at 0.
-                    matches = FindItemsMatching(dataMember[0].ToString(CultureInfo.InvariantCulture), ((focusedItemIndex + 1) % visibleItems.Count), searchStrategy, 1);
+                    matches = FindItemsMatching(searchText[0].ToString(CultureInfo.InvariantCulture), ((focusedItemIndex + 1) % visibleItems.Count), searchStrategy, 1);
                 }
                 else
                 {
@@ -692,7 +692,7 @@ namespace ComponentOwl.BetterListView
                     // then "br" keeps the current item if it still matches. It only moves when the
                     // longer text no longer fits.
                     BetterListViewSearchSettings searchStrategy = new BetterListViewSearchSettings(searchSettings.Mode, searchOptions, searchSettings.SubItemIndices);
-                    matches = FindItemsMatching(dataMember, Math.Max(focusedItemIndex, 0), searchStrategy, 1);
+                    matches = FindItemsMatching(searchText, Math.Max(focusedItemIndex, 0), searchStrategy, 1);
                 }
                 
                 if (matches.Count != 0)
@@ -713,13 +713,13 @@ namespace ComponentOwl.BetterListView
                     foundAnything = false;
                 }
 
-                BetterListViewItemSearchEventArgs searchData = new BetterListViewItemSearchEventArgs(matches, dataMember, foundAnything, BetterListViewItemSearchSource.Keyboard);
+                BetterListViewItemSearchEventArgs searchData = new BetterListViewItemSearchEventArgs(matches, searchText, foundAnything, BetterListViewItemSearchSource.Keyboard);
                 OnItemSearch(searchData);
             }
 
             // The time is stored after every key, even when nothing matched. The timeout therefore
             // runs from the last keystroke.
-            lastRefreshTime = DateTime.Now;
+            lastSearchKeyTime = DateTime.Now;
 
             if (foundAnything == true)
             {
@@ -732,14 +732,14 @@ namespace ComponentOwl.BetterListView
 
         private void ResetSearchText()
         {
-            dataMember = String.Empty;
+            searchText = String.Empty;
         }
         
         private BetterListViewItemCollection FindItemsMatching(string queryString, int origin, BetterListViewSearchSettings searchSettings, int suggestedCapacity)
         {
             bool selectableItemsOnly = ((searchSettings.Options & BetterListViewSearchOptions.SelectableItemsOnly) == BetterListViewSearchOptions.SelectableItemsOnly);
 
-            if ((selectableItemsOnly == true) && (ShowSubItemRows == false))
+            if ((selectableItemsOnly == true) && (ShowSelectableItems == false))
             {
                 return (new BetterListViewItemCollection());
             }
@@ -751,7 +751,7 @@ namespace ComponentOwl.BetterListView
                 return (new BetterListViewItemCollection());
             }
 
-            ReadOnlyCollection<BetterListViewItem> itemsCache = ((selectableItemsOnly == true) ? (allItems) : (visibleItems));
+            ReadOnlyCollection<BetterListViewItem> itemsCache = ((selectableItemsOnly == true) ? (selectableItems) : (visibleItems));
             
             // The capacity hint also sizes both lists. With 0 they are sized for the whole
             // collection.
@@ -920,14 +920,14 @@ namespace ComponentOwl.BetterListView
             {
                 // Elements flagged as incomplete were found only to refresh highlights. They are
                 // left out here, so the result never holds more than the capacity allows.
-                if (element.IsIncomplete == false)
+                if (element.IsOverCapacity == false)
                 {
                     matches.Add(element.Item);
                 }
             }
             foreach (SearchResultElement element in substrMatches)
             {
-                if (element.IsIncomplete == false)
+                if (element.IsOverCapacity == false)
                 {
                     matches.Add(element.Item);
                 }

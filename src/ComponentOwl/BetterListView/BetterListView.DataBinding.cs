@@ -109,7 +109,7 @@ namespace ComponentOwl.BetterListView
          {
             // While set, the ListChanged raised by writing the value back makes ApplyListChange
             // return early, so the items aren't rebuilt in the middle of an edit.
-            isRedrawSuspended = true;
+            dataSyncInProgress = true;
             var displayMemberPropertyName = currentDisplayMembers[subItem.Index].BindingField;
 
             var propertyMode = !string.IsNullOrEmpty(displayMemberPropertyName);
@@ -155,7 +155,7 @@ namespace ComponentOwl.BetterListView
          }
          finally
          {
-            isRedrawSuspended = false;
+            dataSyncInProgress = false;
          }
       }
 
@@ -273,7 +273,7 @@ namespace ComponentOwl.BetterListView
          if (this.dataSource is ISupportInitializeNotification && !((ISupportInitializeNotification)this.dataSource).IsInitialized)
          {
             ((ISupportInitializeNotification)this.dataSource).Initialized += this.OnDataSourceInitialized;
-            this.isSortingPending = true;
+            this.isInitializedHandlerAdded = true;
          }
          this.isBindingContextReady = true;
       }
@@ -282,7 +282,7 @@ namespace ComponentOwl.BetterListView
          if (this.dataSource is IComponent) ((IComponent)this.dataSource).Disposed -= this.OnDataSourceDisposed;
          // Initialized is detached only when a pending subscription was recorded by
          // SubscribeSourceEvents.
-         if (this.dataSource is ISupportInitializeNotification && this.isSortingPending)
+         if (this.dataSource is ISupportInitializeNotification && this.isInitializedHandlerAdded)
          {
             ((ISupportInitializeNotification)this.dataSource).Initialized -= this.OnDataSourceInitialized;
             this.isBindingContextReady = false;
@@ -290,7 +290,7 @@ namespace ComponentOwl.BetterListView
       }
       private void ApplyListChange(ListChangedType changeType, int index)
       {
-         var aw_update = this.isRedrawSuspended;
+         var aw_update = this.dataSyncInProgress;
          if (aw_update) return;
          if (this.currencyManager == null) return;
          switch (changeType)
@@ -352,12 +352,12 @@ namespace ComponentOwl.BetterListView
 
       private void RebuildColumnsFromData()
       {
-         if (this.isRedrawSuspended || this.currencyManager == null) return;
+         if (this.dataSyncInProgress || this.currencyManager == null) return;
          try
          {
             // Set so that nested rebuild calls return early. It is cleared in finally, so
             // RebuildItemsFromData can run right after in ApplyListChange.
-            this.isRedrawSuspended = true;
+            this.dataSyncInProgress = true;
             this.BeginUpdate();
             this.Columns.BeginInternalUpdate();
             var newColumns = new BetterListViewColumnHeaderCollection();
@@ -381,13 +381,13 @@ namespace ComponentOwl.BetterListView
          {
             this.Columns.EndInternalUpdate();
             this.EndUpdate();
-            this.isRedrawSuspended = false;
+            this.dataSyncInProgress = false;
          }
       }
 
       private void RebuildItemsFromData()
       {
-         if (this.isRedrawSuspended || this.currencyManager == null) return;
+         if (this.dataSyncInProgress || this.currencyManager == null) return;
          try
          {
             this.BeginUpdate();
@@ -407,7 +407,7 @@ namespace ComponentOwl.BetterListView
          {
             this.Items.EndInternalUpdate();
             this.EndUpdate();
-            this.isRedrawSuspended = false;
+            this.dataSyncInProgress = false;
          }
       }
 
@@ -417,7 +417,7 @@ namespace ComponentOwl.BetterListView
       /// <param name="info">Information about the change.</param>
       private void SyncItemChangesToData(BetterListViewElementCollectionChangeInfo info)
       {
-         if (this.isRedrawSuspended) return;
+         if (this.dataSyncInProgress) return;
          if (this.currencyManager == null) return;
          switch (info.ChangeType)
          {
@@ -435,13 +435,13 @@ namespace ComponentOwl.BetterListView
                   // later ones. Removing 1 and 3 ascending would delete the old element 4 in place
                   // of 3.
                   // Set so that the ItemDeleted this raises doesn't remove a second item.
-                  this.isRedrawSuspended = true;
+                  this.dataSyncInProgress = true;
                   try
                   {
                      for (int i = indexes.Count - 1; i >= 0; i--)
                         this.currencyManager.RemoveAt(indexes[i]);
                   }
-                  finally { this.isRedrawSuspended = false; }
+                  finally { this.dataSyncInProgress = false; }
                }
                return;
             case BetterListViewElementCollectionChangeType.Sort:
@@ -480,38 +480,38 @@ namespace ComponentOwl.BetterListView
       private void SelectCurrentDataItem()
       {
          if (!DataBindPosition) return;
-         if (isRedrawSuspended || currencyManager == null) return;
+         if (dataSyncInProgress || currencyManager == null) return;
          // Position -1 means there is no current record; the selection is left as it is.
          if (currencyManager.Position == -1) return; // don't re-set items in current manager.
          try
          {
             // Set so that the selection change below doesn't write back to Position through
             // SyncPositionFromItems.
-            this.isRedrawSuspended = true;
+            this.dataSyncInProgress = true;
             if (this.Items.Count == 0) return;
             // Clamped into the item range. Position 7 with 5 items selects index 4.
             var index = Math.Min(Math.Max(currencyManager.Position, 0), Items.Count - 1);
             var smi = new BetterListViewItem[1] { this.Items[index] };
-            var snapshot = new SelectionSnapshot(this.CreateSelectionMap(smi), smi, smi[0]);
+            var snapshot = new SelectionSnapshot(this.GetSelectedGroups(smi), smi, smi[0]);
             this.SetFocusedElement(new SelectionTarget(smi[0], 0), BetterListViewSelectionChangeMode.DataBinding);
             this.SetSelection(snapshot, BetterListViewSelectionChangeMode.DataBinding);
             EnsureVisible(smi[0].Index);
          }
-         finally { this.isRedrawSuspended = false; }
+         finally { this.dataSyncInProgress = false; }
       }
 
       private void SyncPositionFromItems()
       {
-         if (isRedrawSuspended || currencyManager == null) return;
+         if (dataSyncInProgress || currencyManager == null) return;
          try
          {
-            isRedrawSuspended = true;
+            dataSyncInProgress = true;
             // The first selected index becomes the current record. It is written only when it
             // differs, to avoid a PositionChanged round trip.
             if (this.DataBindPosition && currencyManager != null && selectedIndices.Count != 0 && currencyManager.Position != selectedIndices[0])
                currencyManager.Position = selectedIndices[0];
          }
-         finally { isRedrawSuspended = false; }
+         finally { dataSyncInProgress = false; }
       }
 
       /// <summary>

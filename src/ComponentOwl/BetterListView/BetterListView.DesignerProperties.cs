@@ -1043,7 +1043,7 @@ namespace ComponentOwl.BetterListView
         if (newSelection.Count != oldSelection.Items.Count)
         {
           // Force unselection of some items
-          oldSelection.SetItems(this.CreateSelectionMap(newSelection), newSelection);
+          oldSelection.SetItems(this.GetSelectedGroups(newSelection), newSelection);
         }
 
         // SetSelection runs in Collapse mode even when nothing was removed, so the new mode is

@@ -352,13 +352,13 @@ namespace ComponentOwl.BetterListView
 												// assignments. It is then restored to its previous
 												// value, not forced to true.
 												GroupItemCollection groupItems = ( GroupItemCollection ) targetGroup.Items;
-												bool _originalInitManualCallback = groupItems._initManualCallback;
-												groupItems._initManualCallback = false;
+												bool originalSetsItemGroup = groupItems.setsItemGroup;
+												groupItems.setsItemGroup = false;
 												foreach ( BetterListViewItem item in insertRangeDataItems )
 												{
 													item.Group = targetGroup;
 												}
-												groupItems._initManualCallback = _originalInitManualCallback;
+												groupItems.setsItemGroup = originalSetsItemGroup;
 											}
 										}
 										else
@@ -383,7 +383,7 @@ namespace ComponentOwl.BetterListView
 										if ( Contains( item ) ) targetSet.Add( item );
 									}
 
-									selection = new SelectionSnapshot( CreateSelectionMap( targetSet ), targetSet, null );
+									selection = new SelectionSnapshot( GetSelectedGroups( targetSet ), targetSet, null );
 								}
 
 								// Calculating addresses change dictionary

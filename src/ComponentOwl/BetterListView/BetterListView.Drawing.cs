@@ -70,13 +70,13 @@ namespace ComponentOwl.BetterListView
             }
         }
 
-        private bool ShowSubItemRows
+        private bool ShowSelectableItems
         {
             get
             {
                 // This uses the full item list and the scroll range, unlike ShowItems, which uses
                 // the visible items and the item range.
-                return allItems.Count != 0 && itemScrollRange.IsEmpty == false;
+                return selectableItems.Count != 0 && selectableItemRange.IsEmpty == false;
             }
         }
         #endregion Properties
@@ -297,7 +297,7 @@ namespace ComponentOwl.BetterListView
 
                         if ( invalidationClientRegion.IntersectsWith( bounds.BoundsSpacing ) )
                         {
-                            DrawGroupBackground2( graphics, group, bounds );
+                            DrawGroupBackgroundInternal( graphics, group, bounds );
                         }
                     }
                 }
@@ -314,7 +314,7 @@ namespace ComponentOwl.BetterListView
 
                     if ( invalidationClientRegion.IntersectsWith( bounds.BoundsOuterExtended ) )
                     {
-                        DrawItemBackground2( graphics, item, bounds );
+                        DrawItemBackgroundInternal( graphics, item, bounds );
                     }
                 }
             }
@@ -331,8 +331,8 @@ namespace ComponentOwl.BetterListView
                                                          GridLines,
                                                          columnHeaders,
                                                          columnRange,
-                                                         allItems,
-                                                         itemScrollRange,
+                                                         selectableItems,
+                                                         selectableItemRange,
                                                          contentBoundsInner,
                                                          scrollPositionNew,
                                                          ColorGridLines );
@@ -352,7 +352,7 @@ namespace ComponentOwl.BetterListView
 
                         if ( invalidationClientRegion.IntersectsWith( bounds.BoundsOuterExtended ) )
                         {
-                            DrawItem2( graphics, item, bounds );
+                            DrawItemInternal( graphics, item, bounds );
                         }
                     }
                 }
@@ -370,14 +370,14 @@ namespace ComponentOwl.BetterListView
                         bounds.Offset( scrollPositionNew );
                         // Unlike group backgrounds, group headers are drawn without an
                         // intersection test; the clip still limits what reaches the screen.
-                        DrawGroup2( graphics, group, bounds );
+                        DrawGroupInternal( graphics, group, bounds );
                     }
                 }
             }
 
             if ( ShowItems || ShowGroupHeaders )
             {
-                DrawInsertionMark2( graphics, InsertionMark );
+                DrawInsertionMarkInternal( graphics, InsertionMark );
             }
 
             #endregion
@@ -459,7 +459,7 @@ namespace ComponentOwl.BetterListView
                 // header top, so the hit test lands on a header row even when the pointer is
                 // outside it. If no header is hit, the drop falls back to the right side of the
                 // last column.
-                GetColumnHeaderAt( new Point( Math.Min( Math.Max( mouse.X, boundsColumns.Left ), boundsColumns.Left + columnLayoutState.Width - 1 ), boundsColumns.Top ),
+                GetColumnHeaderAt( new Point( Math.Min( Math.Max( mouse.X, boundsColumns.Left ), boundsColumns.Left + columnsExtent.Width - 1 ), boundsColumns.Top ),
                                    out columnHeader, out hitLocation );
 
                 if ( columnHeader == null )
@@ -663,12 +663,12 @@ namespace ComponentOwl.BetterListView
             base.OnVisibleChanged( eventArgs );
         }
 
-        void DrawGroupBackground2( Graphics graphics, BetterListViewGroup group, BetterListViewGroupBounds bounds )
+        void DrawGroupBackgroundInternal( Graphics graphics, BetterListViewGroup group, BetterListViewGroupBounds bounds )
         {
             OnDrawGroupBackground( new BetterListViewDrawGroupBackgroundEventArgs( graphics, group, bounds ) );
         }
 
-        void DrawGroup2( Graphics graphics, BetterListViewGroup group, BetterListViewGroupBounds bounds )
+        void DrawGroupInternal( Graphics graphics, BetterListViewGroup group, BetterListViewGroupBounds bounds )
         {
             // Hit-test locations are passed only to the group under the hit test; every other
             // group is drawn as if the mouse were elsewhere.
@@ -783,7 +783,7 @@ namespace ComponentOwl.BetterListView
             }
         }
 
-        void DrawInsertionMark2( Graphics graphics, BetterListViewInsertionMark insertionMark )
+        void DrawInsertionMarkInternal( Graphics graphics, BetterListViewInsertionMark insertionMark )
         {
             // Nothing is drawn while disabled, for an empty mark or location, or when dropping On
             // an element, which has no line position.
@@ -803,7 +803,7 @@ namespace ComponentOwl.BetterListView
                 boundsGroup.Offset( ContentOffset );
                 // The group line starts after the expand button offset and is shortened by the
                 // same amount, so it ends at the selection bounds' right edge.
-                int boundsOffset = LayoutGroupsCurrent.GetHorizontallyCenteredExpandButtonOffset( group );
+                int boundsOffset = LayoutGroupsCurrent.GetExpandButtonOffset( group );
                 boundsGroup.Offset( new Point( boundsOffset, 0 ) );
 
                 lineStartPoint = new Point( boundsGroup.BoundsSelection.Left, boundsGroup.BoundsSelection.Bottom - 1 );
@@ -911,12 +911,12 @@ namespace ComponentOwl.BetterListView
             OnDrawInsertionMark( new BetterListViewDrawInsertionMarkEventArgs( graphics, insertionMark.InsertionLocation, lineStartPoint, lineDrawingLength, lineHorizontal, color, insertionMark.Enabled ) );
         }
 
-        void DrawItemBackground2( Graphics graphics, BetterListViewItem item, BetterListViewItemBounds bounds )
+        void DrawItemBackgroundInternal( Graphics graphics, BetterListViewItem item, BetterListViewItemBounds bounds )
         {
             OnDrawItemBackground( new BetterListViewDrawItemBackgroundEventArgs( graphics, item, bounds ) );
         }
 
-        void DrawItem2( Graphics graphics, BetterListViewItem item, BetterListViewItemBounds bounds )
+        void DrawItemInternal( Graphics graphics, BetterListViewItem item, BetterListViewItemBounds bounds )
         {
             BetterListViewHitTestInfo hitTestInfo = HitTestResult;
             BetterListViewSubItem subItem;

@@ -438,30 +438,30 @@ namespace ComponentOwl.BetterListView
         }
 
         /// <summary>
-        /// Each call adds one nesting level to lastClickX and must be paired with one
+        /// Each call adds one nesting level to selectionChangedSuspendCount and must be paired with one
         /// ResumeSelectionChanged.
         /// </summary>
         public void SuppressSelectionChanged()
         {
-            lastClickX++;
+            selectionChangedSuspendCount++;
         }
 
         /// <summary>
-        /// Clamped at zero, so an unmatched resume leaves lastClickX at 0 instead of going
+        /// Clamped at zero, so an unmatched resume leaves selectionChangedSuspendCount at 0 instead of going
         /// negative. A later suppress then still counts from 0.
         /// </summary>
         public void ResumeSelectionChanged()
         {
-            lastClickX = Math.Max(lastClickX - 1,0);
+            selectionChangedSuspendCount = Math.Max(selectionChangedSuspendCount - 1,0);
         }
 
         /// <summary>
-        /// Each call adds one level to lastClickY. Sorting resumes only after the same number of
+        /// Each call adds one level to sortSuspendCount. Sorting resumes only after the same number of
         /// ResumeSort calls.
         /// </summary>
         public void SuspendSort()
         {
-            lastClickY++;
+            sortSuspendCount++;
         }
 
         public void ResumeSort()
@@ -470,7 +470,7 @@ namespace ComponentOwl.BetterListView
         }
 
         /// <summary>
-        /// Suspensions nest through the lastClickY counter. A resume at zero returns without
+        /// Suspensions nest through the sortSuspendCount counter. A resume at zero returns without
         /// change, and only the call that brings the count to zero can rebuild the sort. It does so
         /// only when suppressSort is false and sortList holds entries. For example, two SuspendSort
         /// calls give 2; the first resume leaves 1 and does nothing, and the second reaches 0 and
@@ -478,11 +478,11 @@ namespace ComponentOwl.BetterListView
         /// </summary>
         public void ResumeSort(bool suppressSort)
         {
-            if ( lastClickY == 0 )
+            if ( sortSuspendCount == 0 )
                 return;
-            var iResumeCount = lastClickY - 1;
-            lastClickY = iResumeCount;
-            if ( lastClickY == 0 && !suppressSort && sortList.Count != 0 )
+            var iResumeCount = sortSuspendCount - 1;
+            sortSuspendCount = iResumeCount;
+            if ( sortSuspendCount == 0 && !suppressSort && sortList.Count != 0 )
                 RebuildSort(false,false);
         }
 

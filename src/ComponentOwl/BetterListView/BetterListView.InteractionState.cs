@@ -42,7 +42,7 @@ namespace ComponentOwl.BetterListView
 			State = BetterListViewState.Normal,
 			ColumnReorder = ColumnReorderState.Empty,
 			ColumnResize = ColumnResizeState.Empty,
-			CheckBox = CheckState2.Empty,
+			CheckBox = CheckBoxToggleState.Empty,
 			DragControllerState = ItemGroupDragState.Empty,
 			DragSelection = global::SelectionState.Empty,
 			ItemEdit = EditContext.Empty
@@ -57,7 +57,7 @@ namespace ComponentOwl.BetterListView
 		public ColumnResizeState ColumnResize { get; set; }
 
 		/// <summary>Check box toggle waiting for the release of the mouse button or the Space key.</summary>
-		public CheckState2 CheckBox { get; set; }
+		public CheckBoxToggleState CheckBox { get; set; }
 
 		/// <summary>Items dragged from this control or dragged over it.</summary>
 		public ItemGroupDragState DragControllerState { get; set; }
@@ -138,7 +138,7 @@ namespace ComponentOwl.BetterListView
 			: this()
 		{
 			ColumnHeader = columnHeader;
-			Action = action;
+			Button = action;
 			StartLocation = startLocation;
 			ScrollPositionHorizontal = scrollPositionHorizontal;
 			TargetIndex = columnHeader.Index;
@@ -147,7 +147,7 @@ namespace ComponentOwl.BetterListView
 		public BetterListViewColumnHeader ColumnHeader { get; set; }
 
 		/// <summary>Mouse button that pressed the header.</summary>
-		public MouseButtons Action { get; set; }
+		public MouseButtons Button { get; set; }
 
 		/// <summary>Mouse location (client coordinates) where the header was pressed.</summary>
 		public Point StartLocation { get; set; }
@@ -187,7 +187,7 @@ namespace ComponentOwl.BetterListView
 			: this()
 		{
 			ColumnHeader = columnHeader;
-			Action = action;
+			Button = action;
 			StartLocation = startLocation;
 			StartWidth = startWidth;
 			Width = startWidth;
@@ -196,7 +196,7 @@ namespace ComponentOwl.BetterListView
 		public BetterListViewColumnHeader ColumnHeader { get; set; }
 
 		/// <summary>Mouse button that pressed the border.</summary>
-		public MouseButtons Action { get; set; }
+		public MouseButtons Button { get; set; }
 
 		/// <summary>Mouse location (client coordinates) where the border was pressed.</summary>
 		public Point StartLocation { get; set; }
@@ -220,11 +220,11 @@ namespace ComponentOwl.BetterListView
 	/// A check box toggle waiting for the release of the mouse button or the Space key: the sub-item whose check box
 	/// is toggled and the items whose check state changes with it.
 	/// </summary>
-	internal struct CheckState2
+	internal struct CheckBoxToggleState
 	{
-		public static readonly CheckState2 Empty = new CheckState2();
+		public static readonly CheckBoxToggleState Empty = new CheckBoxToggleState();
 
-		public CheckState2(BetterListViewSubItem subItem, BetterListViewReadOnlyItemSet items)
+		public CheckBoxToggleState(BetterListViewSubItem subItem, BetterListViewReadOnlyItemSet items)
 			: this()
 		{
 			SubItem = subItem;

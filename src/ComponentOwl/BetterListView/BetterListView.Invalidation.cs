@@ -138,7 +138,7 @@ namespace ComponentOwl.BetterListView
             Rectangle bounds1;
             if (itemOld != null)
             {
-              bounds1 = FluffBounds(itemOld);
+              bounds1 = GetItemInvalidationBounds(itemOld);
               bounds1.Offset(offset);
             }
             else
@@ -148,7 +148,7 @@ namespace ComponentOwl.BetterListView
             Rectangle bounds2;
             if (itemNew != null)
             {
-              bounds2 = FluffBounds(itemNew);
+              bounds2 = GetItemInvalidationBounds(itemNew);
               bounds2.Offset(offset);
             }
             else
@@ -240,7 +240,7 @@ namespace ComponentOwl.BetterListView
       }
 
       // Store the new hit test information
-      hitTestInfo2 = hitTestInfoNew;
+      hitTestResult = hitTestInfoNew;
 
       // Raise the HitTestChanged event
       OnHitTestChanged(new BetterListViewHitTestChangedEventArgs(hitTestInfoOld, hitTestInfoNew));
@@ -472,7 +472,7 @@ namespace ComponentOwl.BetterListView
       else if (state == BetterListViewState.ItemBeforeCheckKeyboard || state == BetterListViewState.ItemBeforeCheckMouse)
       {
         BetterListViewItem itemCheck = container.CheckBox.SubItem.Item;
-        bounds = FluffBounds(itemCheck);
+        bounds = GetItemInvalidationBounds(itemCheck);
       }
       else if (state == BetterListViewState.ItemBeforeDrag || state == BetterListViewState.ItemDrag)
       {
@@ -480,7 +480,7 @@ namespace ComponentOwl.BetterListView
         {
           // Items that are no longer alive are left out of the union.
           if (!((IBetterListViewStateElement) itemDrag).IsAlive) continue;
-          Rectangle itemDragBounds = FluffBounds(itemDrag);
+          Rectangle itemDragBounds = GetItemInvalidationBounds(itemDrag);
           // The first bounds are taken as they are, because Rectangle.Union with Empty stretches
           // to the origin. For example, Union(Empty, (50, 40, 10, 10)) gives (0, 0, 60, 50).
           bounds = bounds.IsEmpty ? itemDragBounds : Rectangle.Union(bounds, itemDragBounds);
@@ -491,7 +491,7 @@ namespace ComponentOwl.BetterListView
         foreach (object item in container.DragSelection.SelectedItems)
         {
           if (!((IBetterListViewStateElement) item).IsAlive) continue;
-          // Selected items use their extended outer bounds, while deselected ones use FluffBounds.
+          // Selected items use their extended outer bounds, while deselected ones use GetItemInvalidationBounds.
           // Each selected entry is cast to both layout interfaces, so it must implement them.
           Rectangle itemBounds = ((IBetterListViewLayoutElementDisplayable) item).LayoutBounds.BoundsOuterExtended;
           bounds = bounds.IsEmpty ? itemBounds : Rectangle.Union(bounds, itemBounds);
@@ -499,7 +499,7 @@ namespace ComponentOwl.BetterListView
         foreach (BetterListViewItem item in container.DragSelection.DeselectedItems)
         {
           if (!((IBetterListViewStateElement) item).IsAlive) continue;
-          Rectangle itemBounds = FluffBounds(item);
+          Rectangle itemBounds = GetItemInvalidationBounds(item);
           bounds = bounds.IsEmpty ? itemBounds : Rectangle.Union(bounds, itemBounds);
         }
       }
@@ -540,15 +540,15 @@ namespace ComponentOwl.BetterListView
       result.AppendLine(ResourceStrings.Get(27730));
       result.AppendLine("---------------------------------------------");
       result.AppendLine(string.Format(" IsUpdating: {0}", IsUpdating));
-      result.AppendLine(string.Format(" LastColumnsWidth: {0}", lastClickX));
-      result.AppendLine(string.Format(" LastGroupsWidth: {0}", lastClickY));
+      result.AppendLine(string.Format(" LastColumnsWidth: {0}", selectionChangedSuspendCount));
+      result.AppendLine(string.Format(" LastGroupsWidth: {0}", sortSuspendCount));
       result.AppendLine(string.Format(" VScrollBarVisible: {0}", VScrollBarVisible));
       result.AppendLine(string.Format(" HScrollBarVisible: {0}", HScrollBarVisible));
       // An empty range prints "null"; otherwise it prints "start, end".
       result.AppendLine(string.Format(" VScrollBarMaximum: {0}", columnRange.IsEmpty ? "null" : string.Format("{0}, {1}", columnRange.Start, columnRange.End)));
       result.AppendLine(string.Format(" HScrollBarMaximum: {0}", groupRange.IsEmpty ? "null" : string.Format("{0}, {1}", groupRange.Start, groupRange.End)));
       result.AppendLine(string.Format(" GugScrollBarMaximum: {0}", itemRange.IsEmpty ? "null" : string.Format("{0}, {1}", itemRange.Start, itemRange.End)));
-      result.AppendLine(string.Format(" VNoScrollScrollBarMaximum: {0}", itemScrollRange.IsEmpty ? "null" : string.Format("{0}, {1}", itemScrollRange.Start, itemScrollRange.End)));
+      result.AppendLine(string.Format(" VNoScrollScrollBarMaximum: {0}", selectableItemRange.IsEmpty ? "null" : string.Format("{0}, {1}", selectableItemRange.Start, selectableItemRange.End)));
 
       result.AppendLine(" [Visible items]");
       // Writes one line per visible item, using the item's ToString.
@@ -569,7 +569,7 @@ namespace ComponentOwl.BetterListView
         result.AppendLine("---------------------------------------------"); // <--- Column click
         result.AppendLine(ResourceStrings.Get(13951));
         result.AppendLine("---------------------------------------------");
-        result.AppendLine(string.Format(ResourceStrings.Get(13904), SelectionState.ColumnReorder.Action));
+        result.AppendLine(string.Format(ResourceStrings.Get(13904), SelectionState.ColumnReorder.Button));
         result.AppendLine(string.Format(ResourceStrings.Get(13888), SelectionState.ColumnReorder.ColumnHeader));
       }
       if (!SelectionState.ColumnResize.IsEmpty)
@@ -578,7 +578,7 @@ namespace ComponentOwl.BetterListView
         result.AppendLine("---------------------------------------------"); // <--- Column resize
         result.AppendLine(ResourceStrings.Get(13858));
         result.AppendLine("---------------------------------------------");
-        result.AppendLine(string.Format(ResourceStrings.Get(13904), SelectionState.ColumnResize.Action));
+        result.AppendLine(string.Format(ResourceStrings.Get(13904), SelectionState.ColumnResize.Button));
         result.AppendLine(string.Format(ResourceStrings.Get(13888), SelectionState.ColumnResize.ColumnHeader));
         result.AppendLine(string.Format(ResourceStrings.Get(13848), SelectionState.ColumnResize.StartWidth));
         result.AppendLine(string.Format(ResourceStrings.Get(14321), SelectionState.ColumnResize.StartLocation));
@@ -590,7 +590,7 @@ namespace ComponentOwl.BetterListView
         result.AppendLine("---------------------------------------------"); // <--- Column reorder
         result.AppendLine(ResourceStrings.Get(14282));
         result.AppendLine("---------------------------------------------");
-        result.AppendLine(string.Format(ResourceStrings.Get(13904), SelectionState.ColumnReorder.Action));
+        result.AppendLine(string.Format(ResourceStrings.Get(13904), SelectionState.ColumnReorder.Button));
         result.AppendLine(string.Format(ResourceStrings.Get(14241), SelectionState.ColumnReorder.StartLocation));
         result.AppendLine(string.Format(ResourceStrings.Get(13888), SelectionState.ColumnReorder.ColumnHeader));
         result.AppendLine(string.Format(ResourceStrings.Get(14215), SelectionState.ColumnReorder.TargetIndex));

@@ -43,7 +43,7 @@ namespace ComponentOwl.BetterListView {
         // Reset state info.
         stateInfoEdit.State = BetterListViewState.Normal;
         // State is reset before any event is raised or the control is removed. Handlers that end
-        // editing only while the state is LabelEdit, such as OnLabelEditLeave, then do nothing if
+        // editing only while the state is LabelEdit, such as OnEmbeddedControlLostFocus, then do nothing if
         // focus leaves the editor during the steps below.
         stateInfoEdit.ItemEdit = EditContext.Empty;
 
@@ -120,9 +120,9 @@ namespace ComponentOwl.BetterListView {
             // reach this list while it is torn down.
             Controls.Remove( embeddedControlDotNet );
             embeddedControlDotNet.Leave -= onEmbeddedControlLeave;
-            embeddedControlDotNet.LostFocus -= layoutChangedHandler;
+            embeddedControlDotNet.LostFocus -= onEmbeddedControlLostFocus;
             itemEdit.EmbeddedControl.RequestAccept -= onEmbeddedRequestAccept;
-            itemEdit.EmbeddedControl.RequestCancel -= invalidateHandler;
+            itemEdit.EmbeddedControl.RequestCancel -= onEmbeddedRequestCancel;
             // Dispose the control.
             embeddedControlDotNet.Dispose();
             if( editorFocused ) {
@@ -208,9 +208,9 @@ namespace ComponentOwl.BetterListView {
         Control control = (Control)embeddedControl;
 
         control.Leave += onEmbeddedControlLeave;
-        control.LostFocus += layoutChangedHandler;
+        control.LostFocus += onEmbeddedControlLostFocus;
         embeddedControl.RequestAccept += onEmbeddedRequestAccept;
-        embeddedControl.RequestCancel += invalidateHandler;
+        embeddedControl.RequestCancel += onEmbeddedRequestCancel;
 
         // The control is kept hidden and behind other children until it is placed, so it is never
         // shown at its initial location.
@@ -320,13 +320,13 @@ namespace ComponentOwl.BetterListView {
 
 
 
-    private void OnLabelEditCancelRequested( Object sender, EventArgs e ) {
+    private void OnEmbeddedControlLeave( Object sender, EventArgs e ) {
       FinishLabelEdit( false );
     }
 
 
 
-    private void OnLabelEditLeave( Object sender, EventArgs e ) {
+    private void OnEmbeddedControlLostFocus( Object sender, EventArgs e ) {
       // Only a running edit is finished. Leaving during LabelEditInit has no effect.
       if( SelectionState.State == BetterListViewState.LabelEdit ) {
         FinishLabelEdit( false );
@@ -370,7 +370,7 @@ namespace ComponentOwl.BetterListView {
 
       // A zero or negative size would give no valid layout, so group bounds are left as they are.
       if( layoutSize.Width > 0 && layoutSize.Height > 0 ) {
-        LayoutGroupsCurrent.SetBoundsAndLayoutGroups( groups, layoutSize, CachedGraphics, ImageListGroups, ShowGroupExpandButtons, ShowDefaultGroupHeader ? null : defaultGroup );
+        LayoutGroupsCurrent.UpdateHeaderVisibility( groups, layoutSize, CachedGraphics, ImageListGroups, ShowGroupExpandButtons, ShowDefaultGroupHeader ? null : defaultGroup );
       }
       if( ShowGroups && groups.Count != 0 && !layoutMetrics.ForceSinglePage ) {
         contentExtent = LayoutGroupsCurrent.LayoutGroups( groups, 0, groups.Count - 1, layoutMetrics.PageSize );
@@ -398,8 +398,8 @@ namespace ComponentOwl.BetterListView {
         if( columnHeaders.Count != 0 ) {
           // Scrollable distance is the extent beyond one page. Content 1000 high with a 300 page
           // gives 700; content smaller than the page gives 0.
-          layoutWidthMax = Math.Max( layoutWidthMax, columnLayoutState.Width - layoutMetrics.PageSize.Width );
-          layoutHeightMax = Math.Max( layoutHeightMax, columnLayoutState.Height - layoutMetrics.PageSize.Height );
+          layoutWidthMax = Math.Max( layoutWidthMax, columnsExtent.Width - layoutMetrics.PageSize.Width );
+          layoutHeightMax = Math.Max( layoutHeightMax, columnsExtent.Height - layoutMetrics.PageSize.Height );
         }
         if( groups.Count != 0 ) {
           layoutWidthMax = Math.Max( layoutWidthMax, contentExtent.Width - layoutMetrics.PageSize.Width );
@@ -434,7 +434,7 @@ namespace ComponentOwl.BetterListView {
             HScrollBar.Maximum = layoutWidthMax + largeChange - 1;
 
             // Update other values.
-            HScrollBar.SmallChange = LayoutItemsCurrent.DirectionVertical && LayoutItemsCurrent.OrientationVertical ? cachedSize.Height : cachedSize.Width;
+            HScrollBar.SmallChange = LayoutItemsCurrent.DirectionVertical && LayoutItemsCurrent.OrientationVertical ? minimumItemSize.Height : minimumItemSize.Width;
             HScrollBar.LargeChange = largeChange;
             // The old position is clamped into the new range. With the numbers above, an old value
             // of 850 becomes 700.
@@ -460,7 +460,7 @@ namespace ComponentOwl.BetterListView {
             VScrollBar.Maximum = layoutHeightMax + largeChange - 1;
 
             // Update other values.
-            VScrollBar.SmallChange = !LayoutItemsCurrent.DirectionVertical && !LayoutItemsCurrent.OrientationVertical ? cachedSize.Width : cachedSize.Height;
+            VScrollBar.SmallChange = !LayoutItemsCurrent.DirectionVertical && !LayoutItemsCurrent.OrientationVertical ? minimumItemSize.Width : minimumItemSize.Height;
             VScrollBar.LargeChange = largeChange;
             VScrollBar.Value = Math.Min( Math.Max( oldValue, VScrollBar.Minimum ), VScrollBar.Maximum - VScrollBar.LargeChange + 1 );
 
@@ -494,8 +494,8 @@ namespace ComponentOwl.BetterListView {
 
       // Subtract space occupied by column headers.
       if( columnHeaders.Count != 0 ) {
-        x += columnLayoutState.Height;
-        contentHeight -= columnLayoutState.Height;
+        x += columnsExtent.Height;
+        contentHeight -= columnsExtent.Height;
       }
 
       // With ShowIfNeeded the flags decide. A 300 px high area with a 20 px horizontal bar leaves
@@ -600,7 +600,7 @@ namespace ComponentOwl.BetterListView {
       columnHeaders = new ReadOnlyCollection<BetterListViewColumnHeader>( new BetterListViewColumnHeader[] { } );
       groups = new ReadOnlyCollection<BetterListViewGroup>( new BetterListViewGroup[] { } );
       visibleItems = new ReadOnlyCollection<BetterListViewItem>( new BetterListViewItem[] { } );
-      allItems = new ReadOnlyCollection<BetterListViewItem>( new BetterListViewItem[] { } );
+      selectableItems = new ReadOnlyCollection<BetterListViewItem>( new BetterListViewItem[] { } );
     }
 
 
@@ -611,12 +611,12 @@ namespace ComponentOwl.BetterListView {
     /// <param name="columns">Collection of columns to be auto-resized with their resize styles.</param>
     /// <param name="additionalWidth">Width added to the measured width of each column.</param>
     /// <param name="fromUser">Specifies whether the width change originates from the user interface.</param>
-    private void AutoResizeColumns2( Dictionary<BetterListViewColumnHeader, BetterListViewColumnHeaderAutoResizeStyle> columns, Int32 additionalWidth, Boolean fromUser ) {
+    private void AutoResizeColumnsCore( Dictionary<BetterListViewColumnHeader, BetterListViewColumnHeaderAutoResizeStyle> columns, Int32 additionalWidth, Boolean fromUser ) {
       foreach( KeyValuePair<BetterListViewColumnHeader,BetterListViewColumnHeaderAutoResizeStyle> item in columns ) {
         BetterListViewColumnHeader header = item.Key;
         BetterListViewColumnHeaderAutoResizeStyle style = item.Value;
 
-        AutoResizeColumn2( header, style, additionalWidth, fromUser );
+        AutoResizeColumnCore( header, style, additionalWidth, fromUser );
       }
     }
 
@@ -631,7 +631,7 @@ namespace ComponentOwl.BetterListView {
     /// <param name="resizeType">Specifies what content determines the width of the column.</param>
     /// <param name="additionalWidth">Width added to the measured width of the column.</param>
     /// <param name="fromUser">Specifies whether the width change originates from the user interface.</param>
-    private void AutoResizeColumn2( BetterListViewColumnHeader column, BetterListViewColumnHeaderAutoResizeStyle resizeType, Int32 additionalWidth, Boolean fromUser ) {
+    private void AutoResizeColumnCore( BetterListViewColumnHeader column, BetterListViewColumnHeaderAutoResizeStyle resizeType, Int32 additionalWidth, Boolean fromUser ) {
       // Only columns inserted in this list are measured, since measuring uses this list's graphics
       // and layouts.
       Boolean inserted = object.ReferenceEquals( column.ListView, this );
@@ -670,7 +670,7 @@ namespace ComponentOwl.BetterListView {
       // HeaderSize and ColumnContent are flags. When both are set, the larger of the two widths
       // wins.
       if( (resizeType & BetterListViewColumnHeaderAutoResizeStyle.HeaderSize) == BetterListViewColumnHeaderAutoResizeStyle.HeaderSize ) {
-        widthMax = Math.Max( widthMax, layoutColumns.TextSizeCalculateForColumnHeader(column, g, ImageListColumns, Columns.SortGlyphsVisible && sortList.Contains(column.Index) ) );
+        widthMax = Math.Max( widthMax, layoutColumns.MeasureColumnHeaderWidth(column, g, ImageListColumns, Columns.SortGlyphsVisible && sortList.Contains(column.Index) ) );
       }
 
       if( (resizeType & BetterListViewColumnHeaderAutoResizeStyle.ColumnContent) == BetterListViewColumnHeaderAutoResizeStyle.ColumnContent ) {

@@ -154,7 +154,7 @@ namespace ComponentOwl.BetterListView
 
 			groups = groupList.AsReadOnly();
 			visibleItems = itemList.AsReadOnly();
-			allItems = selectableList.AsReadOnly();
+			selectableItems = selectableList.AsReadOnly();
 
 			// Expand buttons take space only in Details view and only when some item has child items.
 			bool expandButtons = hierarchy && childItemsFound;

@@ -30,7 +30,7 @@ namespace ComponentOwl.BetterListView
             this.circularSelection = DefaultCircularSelection;
             this.dragSelectionInversion = DefaultDragSelectionInversion;
 
-            ConfigureComponent();
+            CreateDefaultGroup();
         }
 
         /// <summary>The scroll bars never keep the focus: it goes back to the list.</summary>
@@ -59,7 +59,7 @@ namespace ComponentOwl.BetterListView
         /// Returns the area that an item covers when drawn (in content coordinates): its extended
         /// outer bounds, one pixel taller on each side when items share a boundary line.
         /// </summary>
-        private Rectangle FluffBounds(BetterListViewItem item)
+        private Rectangle GetItemInvalidationBounds(BetterListViewItem item)
         {
             Rectangle bounds = ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).LayoutBounds).BoundsOuterExtended;
 

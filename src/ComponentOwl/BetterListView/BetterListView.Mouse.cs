@@ -48,7 +48,7 @@ namespace ComponentOwl.BetterListView
 			bool left = e.Button == MouseButtons.Left;
 
 			// OnMouseUp compares the release with the elements pressed here.
-			hitTestInfo = info;
+			mouseDownHitTestInfo = info;
 
 			state.State = BetterListViewState.Normal;
 			state.GotFocusOnClick = gotFocus;
@@ -101,7 +101,7 @@ namespace ComponentOwl.BetterListView
 
 					// A selected item's check box changes the check state of all selected items.
 					state.State = BetterListViewState.ItemBeforeCheckMouse;
-					state.CheckBox = new CheckState2(info.SubItem, item.Selected
+					state.CheckBox = new CheckBoxToggleState(info.SubItem, item.Selected
 						? new BetterListViewReadOnlyItemSet(SelectedItemKeys)
 						: new BetterListViewReadOnlyItemSet(new BetterListViewItem[] { item }));
 				}

@@ -448,9 +448,9 @@ namespace ComponentOwl.BetterListView
             throw new ApplicationException("BetterListView.CalculateItemElement(): " + sourceElement.Element.GetType().FullName + " is not supported type");
          }
 
-         if (this.allItems.Count > 0)
+         if (this.selectableItems.Count > 0)
          {
-            return new SelectionTarget(this.allItems[0], 0);
+            return new SelectionTarget(this.selectableItems[0], 0);
          }
 
          if (this.ShowGroups && this.groups.Count > 0)
@@ -504,10 +504,10 @@ namespace ComponentOwl.BetterListView
                   // group is expanded, otherwise its header if shown.
                   if (newGroup.IsExpanded && newGroup.SelectionIndexLast != -1)
                   {
-                     return new SelectionTarget(this.allItems[newGroup.SelectionIndexLast], 0);
+                     return new SelectionTarget(this.selectableItems[newGroup.SelectionIndexLast], 0);
                   }
 
-                  if (this.IsGroupHeaderVisible(newGroup))
+                  if (this.IsGroupHeaderFocusable(newGroup))
                   {
                      return new SelectionTarget(newGroup);
                   }
@@ -536,10 +536,10 @@ namespace ComponentOwl.BetterListView
                   // the next group is considered. The same holds when there is no next group.
                   if (sourceGroup.IsExpanded && sourceGroup.SelectionIndexFirst != -1)
                   {
-                     return new SelectionTarget(this.allItems[sourceGroup.SelectionIndexFirst], 0);
+                     return new SelectionTarget(this.selectableItems[sourceGroup.SelectionIndexFirst], 0);
                   }
 
-                  if (this.IsGroupHeaderVisible(newGroup))
+                  if (this.IsGroupHeaderFocusable(newGroup))
                   {
                      return new SelectionTarget(newGroup);
                   }
@@ -549,7 +549,7 @@ namespace ComponentOwl.BetterListView
 
                if (sourceGroup.IsExpanded && sourceGroup.SelectionIndexFirst != -1)
                {
-                  return new SelectionTarget(this.allItems[sourceGroup.SelectionIndexFirst], 0);
+                  return new SelectionTarget(this.selectableItems[sourceGroup.SelectionIndexFirst], 0);
                }
 
                return sourceElement;
@@ -575,7 +575,7 @@ namespace ComponentOwl.BetterListView
                {
                   newGroup = this.groups[newGroupIndex3];
 
-                  if (this.IsGroupHeaderVisible(newGroup))
+                  if (this.IsGroupHeaderFocusable(newGroup))
                   {
                      return new SelectionTarget(newGroup);
                   }
@@ -607,7 +607,7 @@ namespace ComponentOwl.BetterListView
                {
                   newGroup = this.groups[newGroupIndex4];
 
-                  if (this.IsGroupHeaderVisible(newGroup))
+                  if (this.IsGroupHeaderFocusable(newGroup))
                   {
                      return new SelectionTarget(newGroup);
                   }
@@ -627,7 +627,7 @@ namespace ComponentOwl.BetterListView
                {
                   newGroup = this.groups[i];
 
-                  if (newGroup.SelectionIndexFirst != -1 && this.IsGroupHeaderVisible(newGroup))
+                  if (newGroup.SelectionIndexFirst != -1 && this.IsGroupHeaderFocusable(newGroup))
                   {
                      nearestPrevGroup = newGroup;
                      break;
@@ -636,7 +636,7 @@ namespace ComponentOwl.BetterListView
 
                if (nearestPrevGroup != null)
                {
-                  var newElement = this.allItems[sourceGroup.SelectionIndexFirst != -1 ? sourceGroup.SelectionIndexFirst : nearestPrevGroup.SelectionIndexLast];
+                  var newElement = this.selectableItems[sourceGroup.SelectionIndexFirst != -1 ? sourceGroup.SelectionIndexFirst : nearestPrevGroup.SelectionIndexLast];
                   return this.GetItemNavigationTarget(new SelectionTarget(newElement, 0), BetterListViewTargetElement.PageUp);
                }
 
@@ -647,7 +647,7 @@ namespace ComponentOwl.BetterListView
                   var target = this.LayoutGroupsCurrent.GetTargetGroup(this.groups, sourceIndex, this.contentExtent.LineLength, this.groupRange.Count, 0, this.groups.Count - 1, BetterListViewTargetElement.PageUp);
                   target = target ?? this.groups[0];
 
-                  if (this.IsGroupHeaderVisible(target))
+                  if (this.IsGroupHeaderFocusable(target))
                   {
                      return new SelectionTarget(target);
                   }
@@ -661,7 +661,7 @@ namespace ComponentOwl.BetterListView
                {
                   newGroup = this.groups[i];
 
-                  if (newGroup.SelectionIndexFirst != -1 && this.IsGroupHeaderVisible(newGroup))
+                  if (newGroup.SelectionIndexFirst != -1 && this.IsGroupHeaderFocusable(newGroup))
                   {
                      nearestNextGroup = newGroup;
                      break;
@@ -670,7 +670,7 @@ namespace ComponentOwl.BetterListView
 
                if (nearestNextGroup != null)
                {
-                  var newElement = this.allItems[sourceGroup.SelectionIndexFirst != -1 ? sourceGroup.SelectionIndexFirst : nearestNextGroup.SelectionIndexLast];
+                  var newElement = this.selectableItems[sourceGroup.SelectionIndexFirst != -1 ? sourceGroup.SelectionIndexFirst : nearestNextGroup.SelectionIndexLast];
                   return this.GetItemNavigationTarget(new SelectionTarget(newElement, 0), BetterListViewTargetElement.PageDown);
                }
 
@@ -680,7 +680,7 @@ namespace ComponentOwl.BetterListView
                   // A null result falls back to the last group.
                   target = target ?? this.groups[this.groups.Count - 1];
 
-                  if (this.IsGroupHeaderVisible(target))
+                  if (this.IsGroupHeaderFocusable(target))
                   {
                      return new SelectionTarget(target);
                   }
@@ -693,10 +693,10 @@ namespace ComponentOwl.BetterListView
                // Home prefers the first group's SelectionIndexFirst item over its header.
                if (newGroup.SelectionIndexFirst != -1)
                {
-                  return new SelectionTarget(this.allItems[newGroup.SelectionIndexFirst], 0);
+                  return new SelectionTarget(this.selectableItems[newGroup.SelectionIndexFirst], 0);
                }
 
-               if (this.IsGroupHeaderVisible(newGroup))
+               if (this.IsGroupHeaderFocusable(newGroup))
                {
                   return new SelectionTarget(newGroup);
                }
@@ -708,10 +708,10 @@ namespace ComponentOwl.BetterListView
                // End prefers the last group's SelectionIndexLast item over its header.
                if (newGroup.SelectionIndexLast != -1)
                {
-                  return new SelectionTarget(this.allItems[newGroup.SelectionIndexLast], 0);
+                  return new SelectionTarget(this.selectableItems[newGroup.SelectionIndexLast], 0);
                }
 
-               if (this.IsGroupHeaderVisible(newGroup))
+               if (this.IsGroupHeaderFocusable(newGroup))
                {
                   return new SelectionTarget(newGroup);
                }
@@ -752,8 +752,8 @@ namespace ComponentOwl.BetterListView
          // group-to-group code below decides.
          if (sourceGroup.SelectionIndexFirst != -1 && sourceGroup.SelectionIndexLast != -1)
          {
-            // The page size is capped at allItems.Count.
-            newViewItem = layoutItems.GetTargetItem(this.allItems, ((IBetterListViewLayoutElementSelectable)sourceItem).SelectionIndex, sourceGroup.ItemsExtent.LineLength, Math.Min(pageUpDownMovement, this.allItems.Count), sourceGroup.SelectionIndexFirst, sourceGroup.SelectionIndexLast, targetElement);
+            // The page size is capped at selectableItems.Count.
+            newViewItem = layoutItems.GetTargetItem(this.selectableItems, ((IBetterListViewLayoutElementSelectable)sourceItem).SelectionIndex, sourceGroup.ItemsExtent.LineLength, Math.Min(pageUpDownMovement, this.selectableItems.Count), sourceGroup.SelectionIndexFirst, sourceGroup.SelectionIndexLast, targetElement);
          }
          else
          {
@@ -791,7 +791,7 @@ namespace ComponentOwl.BetterListView
                   // The current group's header is checked first, so Up from its edge lands on its
                   // own header when that header is shown. Only then does the loop move to earlier
                   // groups and enter their SelectionIndexLast item.
-                  if (this.IsGroupHeaderVisible(sourceGroup))
+                  if (this.IsGroupHeaderFocusable(sourceGroup))
                   {
                      return new SelectionTarget(sourceGroup);
                   }
@@ -816,7 +816,7 @@ namespace ComponentOwl.BetterListView
 
                   if (sourceGroup.SelectionIndexLast != -1)
                   {
-                     return new SelectionTarget(this.allItems[sourceGroup.SelectionIndexLast], sourceElement.ColumnIndex);
+                     return new SelectionTarget(this.selectableItems[sourceGroup.SelectionIndexLast], sourceElement.ColumnIndex);
                   }
                }
                while (!this.CircularSelection || newGroupIndex != sourceGroupIndex);
@@ -847,13 +847,13 @@ namespace ComponentOwl.BetterListView
 
                   // Down prefers the next group's header and enters its SelectionIndexFirst item only when the
                   // header is hidden.
-                  if (this.IsGroupHeaderVisible(sourceGroup))
+                  if (this.IsGroupHeaderFocusable(sourceGroup))
                   {
                      return new SelectionTarget(sourceGroup);
                   }
                   else if (sourceGroup.SelectionIndexFirst != -1)
                   {
-                     return new SelectionTarget(this.allItems[sourceGroup.SelectionIndexFirst], sourceElement.ColumnIndex);
+                     return new SelectionTarget(this.selectableItems[sourceGroup.SelectionIndexFirst], sourceElement.ColumnIndex);
                   }
                }
                while (!this.CircularSelection || newGroupIndexDown != sourceGroupIndex);
@@ -911,7 +911,7 @@ namespace ComponentOwl.BetterListView
                   // keeps ColumnIndex.
                   if (layoutItems.OrientationVertical)
                   {
-                     return new SelectionTarget(this.allItems[visibleGroup.SelectionIndexLast], sourceElement.ColumnIndex);
+                     return new SelectionTarget(this.selectableItems[visibleGroup.SelectionIndexLast], sourceElement.ColumnIndex);
                   }
 
                   // Worked example: visibleGroup DisplayIndexFirst 10, DisplayIndexLast 22 and LineLength
@@ -990,7 +990,7 @@ namespace ComponentOwl.BetterListView
                {
                   if (layoutItems.OrientationVertical)
                   {
-                     return new SelectionTarget(this.allItems[visibleGroup2.SelectionIndexFirst], sourceElement.ColumnIndex);
+                     return new SelectionTarget(this.selectableItems[visibleGroup2.SelectionIndexFirst], sourceElement.ColumnIndex);
                   }
 
                   // Example: visibleGroup2 DisplayIndexFirst 40 and DisplayIndexLast 47, with a source offset
@@ -1100,9 +1100,9 @@ namespace ComponentOwl.BetterListView
                return sourceElement;
             case BetterListViewTargetElement.Home:
                // Home and End ignore groups and keep the source's ColumnIndex.
-               return new SelectionTarget(this.allItems[0], sourceElement.ColumnIndex);
+               return new SelectionTarget(this.selectableItems[0], sourceElement.ColumnIndex);
             case BetterListViewTargetElement.End:
-               return new SelectionTarget(this.allItems[this.allItems.Count - 1], sourceElement.ColumnIndex);
+               return new SelectionTarget(this.selectableItems[this.selectableItems.Count - 1], sourceElement.ColumnIndex);
             default:
                throw new ApplicationException("BetterListView.CalculateGroupElement(): " + targetElement + " is not supported targetElement");
          }
@@ -1211,10 +1211,10 @@ namespace ComponentOwl.BetterListView
          this.labelEditTimer.Interval = SystemInformation.DoubleClickTime;
          this.labelEditTimer.Tick += this.OnLabelEditTimerTick;
 
-         this.onEmbeddedControlLeave = this.OnLabelEditCancelRequested;
-         this.layoutChangedHandler = this.OnLabelEditLeave;
+         this.onEmbeddedControlLeave = this.OnEmbeddedControlLeave;
+         this.onEmbeddedControlLostFocus = this.OnEmbeddedControlLostFocus;
          this.onEmbeddedRequestAccept = this.OnEmbeddedAcceptRequested;
-         this.invalidateHandler = this.OnEmbeddedCancelRequested;
+         this.onEmbeddedRequestCancel = this.OnEmbeddedCancelRequested;
       }
 
       // This function performs edit end action by mouse or keyboard

@@ -382,7 +382,7 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return lastClickX != 0;
+				return selectionChangedSuspendCount != 0;
 			}
 		}
 
@@ -397,7 +397,7 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return lastClickY != 0;
+				return sortSuspendCount != 0;
 			}
 		}
 
@@ -1017,7 +1017,7 @@ namespace ComponentOwl.BetterListView
 				SelectionSnapshot selection = CurrentSelection;
 				// The snapshot is updated from the requested items and then applied as a user-code
 				// change, so the refresh comes after the selection is set.
-				selection.SetItems(CreateSelectionMap(value), value);
+				selection.SetItems(GetSelectedGroups(value), value);
 
 				this.SetSelection(selection, BetterListViewSelectionChangeMode.UserCode);
 				RefreshView();

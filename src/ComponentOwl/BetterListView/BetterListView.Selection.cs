@@ -21,7 +21,7 @@ namespace ComponentOwl.BetterListView
 		/// Returns the groups whose selectable items are all among the given items: the group part of a
 		/// selection snapshot. A group counts as selected when all its items are.
 		/// </summary>
-		internal List<BetterListViewGroup> CreateSelectionMap(IEnumerable<BetterListViewItem> items)
+		internal List<BetterListViewGroup> GetSelectedGroups(IEnumerable<BetterListViewItem> items)
 		{
 			Set<BetterListViewItem> itemSet = items as Set<BetterListViewItem> ?? new Set<BetterListViewItem>(items);
 			List<BetterListViewGroup> selectedGroups = new List<BetterListViewGroup>();

@@ -320,7 +320,7 @@ namespace ComponentOwl.BetterListView
 					anchor = ShowGroups && (groups.Count != 0) ? groups[0] : null;
 					if (anchor == null)
 					{
-						anchor = allItems[0];
+						anchor = selectableItems[0];
 					}
 				}
 				else
@@ -487,7 +487,7 @@ namespace ComponentOwl.BetterListView
 			}
 
 			// Get new selection state
-			selection = new SelectionSnapshot(CreateSelectionMap(items), items, anchor);
+			selection = new SelectionSnapshot(GetSelectedGroups(items), items, anchor);
 		}
 
 		/// <summary>
@@ -932,17 +932,17 @@ namespace ComponentOwl.BetterListView
 
 					for (int indexItem = indexStart; indexItem <= indexEnd; indexItem++)
 					{
-						items.Add(allItems[indexItem]);
+						items.Add(selectableItems[indexItem]);
 					}
 				}
 			}
 			else
 			{
 				// Without groups the range is contiguous, with SelectionIndex used directly as the
-				// index into allItems.
+				// index into selectableItems.
 				for (int indexItem = ((IBetterListViewLayoutElementSelectable)itemFirst).SelectionIndex; indexItem <= ((IBetterListViewLayoutElementSelectable)itemLast).SelectionIndex; indexItem++)
 				{
-					items.Add(allItems[indexItem]);
+					items.Add(selectableItems[indexItem]);
 				}
 			}
 

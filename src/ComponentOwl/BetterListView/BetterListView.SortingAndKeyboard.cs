@@ -128,7 +128,7 @@ namespace ComponentOwl.BetterListView
         /// set in GroupHeaderBehavior. The default group's header also needs
         /// ShowDefaultGroupHeader.
         /// </summary>
-        private bool IsGroupHeaderVisible(BetterListViewGroup group)
+        private bool IsGroupHeaderFocusable(BetterListViewGroup group)
         {
             if (!ShowGroups)
             {
@@ -641,7 +641,7 @@ namespace ComponentOwl.BetterListView
                                         throw new ApplicationException(string.Format(ResourceStrings.Get(12727), ContextMenuStripPlacement));
                                 }
 
-                                Guard(ContextMenuStripItems, menuLocation, ContextMenuStripPlacement);
+                                ShowContextMenu(ContextMenuStripItems, menuLocation, ContextMenuStripPlacement);
                             }
                         }
                         else if (ContextMenuStrip != null)
@@ -669,7 +669,7 @@ namespace ComponentOwl.BetterListView
                                     throw new ApplicationException(string.Format(ResourceStrings.Get(12727), ContextMenuStripPlacement));
                             }
 
-                            Guard(ContextMenuStrip, menuLocation, ContextMenuStripPlacement);
+                            ShowContextMenu(ContextMenuStrip, menuLocation, ContextMenuStripPlacement);
                         }
                     }
                     else if (e.KeyCode == Keys.Enter)
@@ -810,7 +810,7 @@ namespace ComponentOwl.BetterListView
                                 e.Handled = true;
                                 e.SuppressKeyPress = true;
                                 state.State = BetterListViewState.ItemBeforeCheckKeyboard;
-                                state.CheckBox = new CheckState2(subItem ?? item.SubItems[0], itemSet);
+                                state.CheckBox = new CheckBoxToggleState(subItem ?? item.SubItems[0], itemSet);
                             }
                         }
                         else if (!focus.IsEmpty && focus.Element is BetterListViewItem)
@@ -902,7 +902,7 @@ namespace ComponentOwl.BetterListView
                         }
 
                         state.State = BetterListViewState.Normal;
-                        state.CheckBox = CheckState2.Empty;
+                        state.CheckBox = CheckBoxToggleState.Empty;
                     }
 
                     SetSelectionState(state);

@@ -27,7 +27,7 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return arrangeState;
+				return interactionState;
 			}
 		}
 
@@ -51,7 +51,7 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				return hitTestInfo2;
+				return hitTestResult;
 			}
 		}
 		#endregion // Properties
@@ -92,17 +92,17 @@ namespace ComponentOwl.BetterListView
 
 			int itemIndexMin;
 			int itemIndexMax;
-			bool showItems = ShowSubItemRows;
+			bool showItems = ShowSelectableItems;
 
 			if (showItems)
 			{
 				BetterListViewLayoutItems layoutItems = LayoutItemsCurrent;
 				int[] itemIndices = new int[4]
 				{
-					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(allItems, topLeft)).SelectionIndex,
-					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(allItems, topRight)).SelectionIndex,
-					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(allItems, bottomLeft)).SelectionIndex,
-					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(allItems, bottomRight)).SelectionIndex
+					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(selectableItems, topLeft)).SelectionIndex,
+					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(selectableItems, topRight)).SelectionIndex,
+					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(selectableItems, bottomLeft)).SelectionIndex,
+					((IBetterListViewLayoutElementSelectable)layoutItems.GetItemNear(selectableItems, bottomRight)).SelectionIndex
 				};
 
 				itemIndexMin = System.Math.Min(System.Math.Min(itemIndices[0], itemIndices[1]), System.Math.Min(itemIndices[2], itemIndices[3]));
@@ -142,7 +142,7 @@ namespace ComponentOwl.BetterListView
 			{
 				for (int index = itemIndexMin; index <= itemIndexMax; index++)
 				{
-					BetterListViewItem item = allItems[index];
+					BetterListViewItem item = selectableItems[index];
 					System.Drawing.Rectangle boundsSelection = ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).LayoutBounds).BoundsSelection;
 					boundsSelection.Offset(contentOffset);
 
@@ -210,7 +210,7 @@ namespace ComponentOwl.BetterListView
 				selection.Anchor = firstItem;
 			}
 
-			selection.SetItems(this.CreateSelectionMap(items), items);
+			selection.SetItems(this.GetSelectedGroups(items), items);
 
 			this.Invalidate(BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw);
 		}
@@ -418,7 +418,7 @@ namespace ComponentOwl.BetterListView
 				return;
 			}
 
-			arrangeState = state;
+			interactionState = state;
 
 			if (stateOld.State == BetterListViewState.ItemSelection && state.State == BetterListViewState.Normal)
 			{

@@ -109,8 +109,8 @@ namespace ComponentOwl.BetterListView
         private BindingMemberInfo[] bindingMemberInfos = new BindingMemberInfo[] { new BindingMemberInfo(string.Empty) };
         private bool bindingInProgress;
         private bool isBindingContextReady;
-        private bool isSortingPending;
-        private bool isRedrawSuspended;
+        private bool isInitializedHandlerAdded;
+        private bool dataSyncInProgress;
 
         private Timer dragExpandTimer;
 
@@ -148,21 +148,21 @@ namespace ComponentOwl.BetterListView
         private BetterListViewDrawItemBackgroundEventHandler drawItemBackgroundHandler;
         private BetterListViewFormatItemEventHandler formatItemHandler;
         private BetterListViewAfterItemSortEventHandler afterItemSortHandler;
-        private BetterListViewLabelEditEventHandler labelEditHandler;
-        private BetterListViewLabelEditCancelEventHandler labelEditCancelHandler;
+        private BetterListViewLabelEditEventHandler afterLabelEditHandler;
+        private BetterListViewLabelEditCancelEventHandler afterLabelEditCancelHandler;
         private BetterListViewAfterLabelEditEmbeddedControlEventHandler afterLabelEditEmbeddedControlHandler;
-        private CancelEventHandler cancelHandler;
+        private CancelEventHandler beforeDragSelectionHandler;
         private BetterListViewBeforeItemSortEventHandler beforeItemSortHandler;
-        private BetterListViewLabelEditCancelEventHandler labelEditCancelledHandler;
+        private BetterListViewLabelEditCancelEventHandler beforeLabelEditHandler;
         private BetterListViewCheckedItemsChangedEventHandler checkedItemsChangedHandler;
         private DrawToolTipEventHandler drawToolTipHandler;
         private BetterListViewFocusedItemChangedEventHandler focusedItemChangedHandler;
         private BetterListViewItemSelectionChangedEventHandler itemSelectionChangedHandler;
-        private PopupEventHandler popupHandler;
-        private EventHandler scrollHandler;
+        private PopupEventHandler popupToolTipHandler;
+        private EventHandler selectedIndexChangedHandler;
         private BetterListViewSelectedItemsChangedEventHandler selectedItemsChangedHandler;
-        private EventHandler sizeChangedHandler;
-        private EventHandler visibleChangedHandler;
+        private EventHandler dataSourceChangedHandler;
+        private EventHandler displayMemberChangedHandler;
         private BetterListViewBeforeDragEventHandler beforeDragHandler;
         private BetterListViewDragDropEffectSettingEventHandler dragDropEffectSettingHandler;
         private BetterListViewDragDropExceptionEventHandler dragDropExceptionHandler;
@@ -176,9 +176,9 @@ namespace ComponentOwl.BetterListView
         private BetterListViewGroup defaultGroup;
         private Timer labelEditTimer;
         private EventHandler onEmbeddedControlLeave;
-        private EventHandler layoutChangedHandler;
+        private EventHandler onEmbeddedControlLostFocus;
         private EventHandler onEmbeddedRequestAccept;
-        private EventHandler invalidateHandler;
+        private EventHandler onEmbeddedRequestCancel;
 
         // Layout
         private SortedDictionary<BetterListViewViewInternal, BetterListViewLayoutGroups> layoutGroupsByView = new SortedDictionary<BetterListViewViewInternal, BetterListViewLayoutGroups>();
@@ -187,7 +187,7 @@ namespace ComponentOwl.BetterListView
         private ReadOnlyCollection<BetterListViewColumnHeader> columnHeaders = new ReadOnlyCollection<BetterListViewColumnHeader>(new BetterListViewColumnHeader[0]);
         private ReadOnlyCollection<BetterListViewGroup> groups = new ReadOnlyCollection<BetterListViewGroup>(new BetterListViewGroup[0]);
         private ReadOnlyCollection<BetterListViewItem> visibleItems = new ReadOnlyCollection<BetterListViewItem>(new BetterListViewItem[0]);
-        private ReadOnlyCollection<BetterListViewItem> allItems = new ReadOnlyCollection<BetterListViewItem>(new BetterListViewItem[0]);
+        private ReadOnlyCollection<BetterListViewItem> selectableItems = new ReadOnlyCollection<BetterListViewItem>(new BetterListViewItem[0]);
 
         private LayoutMetrics itemLayout = LayoutMetrics.Empty;
 
@@ -198,25 +198,25 @@ namespace ComponentOwl.BetterListView
         private ReadOnlyCollection<int> levelOffsets = new ReadOnlyCollection<int>(new int[1]);
         private LayoutMetrics layoutMetrics;
 
-        private LayoutExtent columnLayoutState;
+        private LayoutExtent columnsExtent;
         private LayoutExtent contentExtent;
 
         private bool expandButtonsEnabled;
-        private Size cachedSize;
+        private Size minimumItemSize;
 
         private AnchorState columnRange = AnchorState.Empty;
         private AnchorState groupRange = AnchorState.Empty;
         private AnchorState itemRange = AnchorState.Empty;
-        private AnchorState itemScrollRange = AnchorState.Empty;
+        private AnchorState selectableItemRange = AnchorState.Empty;
 
         private ReadOnlyCollection<BetterListViewColumnHeader> cachedColumnHeaders;
         private ReadOnlyCollection<BetterListViewGroup> cachedGroups;
         private ReadOnlyCollection<BetterListViewItem> cachedItems;
 
-        private bool isCachedValid;
+        private bool isThumbTracking;
 
-        // Latest hit test
-        private BetterListViewHitTestInfo hitTestInfo = BetterListViewHitTestInfo.Empty;
+        // Hit test of the last mouse press
+        private BetterListViewHitTestInfo mouseDownHitTestInfo = BetterListViewHitTestInfo.Empty;
 
         // Double-click tracking
         private DateTime lastClickTime = DateTime.MinValue;
@@ -409,8 +409,8 @@ namespace ComponentOwl.BetterListView
         private bool smoothScroll = true;
         private bool sortOnCollectionChange = true;
 
-        private string dataMember = string.Empty;
-        private DateTime lastRefreshTime = DateTime.MinValue;
+        private string searchText = string.Empty;
+        private DateTime lastSearchKeyTime = DateTime.MinValue;
 
         private BetterListViewSelectedIndexCollection selectedIndices;
         private BetterListViewSelectedItemCollection selectedItems;
@@ -418,15 +418,15 @@ namespace ComponentOwl.BetterListView
         private BetterListViewCheckedIndexCollection checkedIndices;
         private BetterListViewCheckedItemCollection checkedItems;
 
-        private InteractionState arrangeState = InteractionState.Empty;
+        private InteractionState interactionState = InteractionState.Empty;
 
         private SelectionSnapshot currentSelection = SelectionSnapshot.Empty;
         private SelectionTarget focusedElement = SelectionTarget.Empty;
 
-        private BetterListViewHitTestInfo hitTestInfo2 = BetterListViewHitTestInfo.Empty;
+        private BetterListViewHitTestInfo hitTestResult = BetterListViewHitTestInfo.Empty;
 
-        private int lastClickX;
-        private int lastClickY;
+        private int selectionChangedSuspendCount;
+        private int sortSuspendCount;
 
         // Postponed calls
         private readonly Dictionary<BetterListViewPostponedCallType, PostponedCall> postponedCalls = new Dictionary<BetterListViewPostponedCallType, PostponedCall>(Enum.GetNames(typeof(BetterListViewPostponedCallType)).Length);
@@ -741,7 +741,7 @@ namespace ComponentOwl.BetterListView
         /// working area. For example, Y 900 with height 200 against a bottom of 1040 gives 1100, so
         /// it opens AboveLeft. Other placements use the default direction.
         /// </summary>
-        private void Guard(ContextMenuStrip contextMenu, Point location, BetterListViewContextMenuPlacement placement)
+        private void ShowContextMenu(ContextMenuStrip contextMenu, Point location, BetterListViewContextMenuPlacement placement)
         {
             contextMenu.Show(location, (placement == BetterListViewContextMenuPlacement.BelowWithFlip) ? ((location.Y + contextMenu.Height < SystemInformation.WorkingArea.Bottom) ? ToolStripDropDownDirection.BelowLeft : ToolStripDropDownDirection.AboveLeft) : ToolStripDropDownDirection.Default);
         }

@@ -19,7 +19,7 @@ namespace ComponentOwl.BetterListView
 	}
 
 	/// <summary>
-	/// Element that takes part in selection: its index among the selectable elements (allItems or groups).
+	/// Element that takes part in selection: its index among the selectable elements (selectableItems or groups).
 	/// </summary>
 	internal interface IBetterListViewLayoutElementSelectable
 	{

@@ -173,7 +173,7 @@ namespace ComponentOwl.BetterListView
 		/// True while the control changes the collection itself (between BeginInternalUpdate and EndInternalUpdate,
 		/// as data binding does): such changes are not written back to the data source.
 		/// </summary>
-		internal bool GroupChanged
+		internal bool IsInternalUpdate
 		{
 			get { return this.internalUpdateLevel != 0; }
 		}
@@ -618,7 +618,7 @@ namespace ComponentOwl.BetterListView
 		{
 			BetterListView listView = OwnerControl as BetterListView;
 
-			if (listView != null && OwnsElements && Owner == null && !GroupChanged)
+			if (listView != null && OwnsElements && Owner == null && !IsInternalUpdate)
 				listView.CheckItemChangeToData(changeType);
 		}
 	}
@@ -633,7 +633,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// When true, adding or removing an item here sets the item's Group.
 		/// </summary>
-		internal bool _initManualCallback = true;
+		internal bool setsItemGroup = true;
 
 		[NonSerialized]
 		private BetterListViewItem itemInCallback;
@@ -664,7 +664,7 @@ namespace ComponentOwl.BetterListView
 
 		protected override void OnInserted(BetterListViewItem element)
 		{
-			if (!this._initManualCallback || ReferenceEquals(element.Group, this._group))
+			if (!this.setsItemGroup || ReferenceEquals(element.Group, this._group))
 				return;
 
 			// The item leaves its former group and, through AttachItem (skipped for this item), joins this one.
@@ -673,7 +673,7 @@ namespace ComponentOwl.BetterListView
 
 		protected override void OnRemoving(BetterListViewItem element)
 		{
-			if (this._initManualCallback && ReferenceEquals(element.Group, this._group))
+			if (this.setsItemGroup && ReferenceEquals(element.Group, this._group))
 				SetGroup(element, null);
 		}
 

@@ -190,7 +190,7 @@ namespace ComponentOwl.BetterListView
 		/// The last descendant shown under the item (following the last child of each expanded item), or null
 		/// when the item shows no child items.
 		/// </summary>
-		internal BetterListViewItem LastAvailableChildItem
+		internal BetterListViewItem LastVisibleDescendant
 		{
 			get
 			{

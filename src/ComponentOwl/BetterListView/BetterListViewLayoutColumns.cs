@@ -84,7 +84,7 @@ namespace ComponentOwl.BetterListView
 		/// Places the headers from first to last side by side, all of the height of the tallest one. Returns the number
 		/// of headers, their total width and the header height.
 		/// </summary>
-		internal LayoutExtent CalcHeightsAndOffsetsPass1(IList<BetterListViewColumnHeader> columnHeaders, int first, int last, Size contentSize)
+		internal LayoutExtent CalcHeightsAndOffsets(IList<BetterListViewColumnHeader> columnHeaders, int first, int last, Size contentSize)
 		{
 			// The headers keep their own widths; the content size does not stretch them.
 			return Place(columnHeaders, first, last);
@@ -189,7 +189,7 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>Preferred width of a header: padding, image, text and sort glyph.</summary>
-		internal int TextSizeCalculateForColumnHeader(BetterListViewColumnHeader columnHeader, Graphics graphics, ImageList imageList, bool sortGlyphVisible)
+		internal int MeasureColumnHeaderWidth(BetterListViewColumnHeader columnHeader, Graphics graphics, ImageList imageList, bool sortGlyphVisible)
 		{
 			int width = LayoutPadding.Horizontal + TextMeasurer.MeasureText(graphics, columnHeader.Text, columnHeader.Font).Width;
 			Size frame = GetImageFrame(ImageSize, ImageHelper.GetElementImage(columnHeader, imageList));

@@ -64,7 +64,7 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>Measures the header of a group: the height it needs and the sizes of its parts.</summary>
-		internal void SetMinSizeForBestFit(BetterListViewGroup group, Graphics graphics, LayoutMetrics groupLayout, ImageList imageList, bool showHeader)
+		internal void MeasureGroupHeader(BetterListViewGroup group, Graphics graphics, LayoutMetrics groupLayout, ImageList imageList, bool showHeader)
 		{
 			BetterListViewGroupBounds bounds = (BetterListViewGroupBounds)((IBetterListViewLayoutElementDisplayable)group).LayoutBounds;
 			bool showExpandButton = ListView != null && ListView.ShowGroupExpandButtons && AllowsExpandableGroups && group.AllowShowExpandButton;
@@ -91,7 +91,7 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>Sets which group shows no header and measures headers whose visibility changed.</summary>
-		internal void SetBoundsAndLayoutGroups(IList<BetterListViewGroup> groups, Size layoutSize, Graphics graphics, ImageList imageList, bool showExpandButtons, BetterListViewGroup groupHidden)
+		internal void UpdateHeaderVisibility(IList<BetterListViewGroup> groups, Size layoutSize, Graphics graphics, ImageList imageList, bool showExpandButtons, BetterListViewGroup groupHidden)
 		{
 			hiddenGroup = groupHidden;
 
@@ -102,7 +102,7 @@ namespace ComponentOwl.BetterListView
 
 				if (visible != bounds.HeaderVisible)
 				{
-					SetMinSizeForBestFit(group, graphics, LayoutMetrics.Empty, imageList, visible);
+					MeasureGroupHeader(group, graphics, LayoutMetrics.Empty, imageList, visible);
 				}
 
 				bounds.ExpandButtonVisible = showExpandButtons && AllowsExpandableGroups && group.AllowShowExpandButton;
@@ -352,7 +352,7 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>Horizontal distance from the left of the header to its content after the expand button.</summary>
-		internal int GetHorizontallyCenteredExpandButtonOffset(BetterListViewGroup group)
+		internal int GetExpandButtonOffset(BetterListViewGroup group)
 		{
 			BetterListViewGroupBounds bounds = (BetterListViewGroupBounds)((IBetterListViewLayoutElementDisplayable)group).LayoutBounds;
 

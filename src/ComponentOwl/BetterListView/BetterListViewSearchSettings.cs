@@ -197,7 +197,7 @@ namespace ComponentOwl.BetterListView
 			get { return this.highlight; }
 		}
 
-		public bool IsIncomplete
+		public bool IsOverCapacity
 		{
 			get { return this.isIncomplete; }
 		}
