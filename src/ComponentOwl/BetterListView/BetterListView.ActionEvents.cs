@@ -11,7 +11,6 @@ using System.Windows.Forms.ComponentModel;
 using System.Windows.Forms.Design;
 using System.Security.Cryptography;
 
-using ComponentOwl.BetterListView.Tools;
 
 namespace ComponentOwl.BetterListView
 {

@@ -540,7 +540,7 @@ namespace ComponentOwl.BetterListView
 
             // The border is drawn only within the invalidated region, and the clip is widened
             // again afterwards.
-            if ( ControlInitializer.DrawingModeEnhanced )
+            if ( Application.RenderWithVisualStyles )
             {
                 graphics.SetClip( clientRectangle );
                 graphics.IntersectClip( invalidationClientRegion );

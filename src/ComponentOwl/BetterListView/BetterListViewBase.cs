@@ -480,12 +480,12 @@ namespace ComponentOwl.BetterListView
         }
 
         /// <summary>
-        /// Draws the control. The control draws its content and calls this last; in the classic
-        /// drawing mode this draws a sunken border (the enhanced mode has the control draw a flat one).
+        /// Draws the control. The control draws its content and calls this last; without visual
+        /// styles this draws a sunken border (with them the control draws a flat one).
         /// </summary>
         protected virtual void DrawingRedrawCore(Graphics graphics)
         {
-            if (!ControlInitializer.DrawingModeEnhanced)
+            if (!Application.RenderWithVisualStyles)
             {
                 Rectangle bounds = ClientRectangleInner;
 

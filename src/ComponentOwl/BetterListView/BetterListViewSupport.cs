@@ -12,15 +12,6 @@ namespace ComponentOwl.BetterListView
     /// <summary>Sets up a new control for drawing.</summary>
     internal static class ControlInitializer
     {
-        /// <summary>Whether the control is drawn with visual styles (themed border), rather than in the classic way.</summary>
-        public static bool DrawingModeEnhanced
-        {
-            get
-            {
-                return Application.RenderWithVisualStyles;
-            }
-        }
-
         /// <summary>Makes the control paint itself, from its off-screen buffer.</summary>
         public static void Initialize(BetterListViewBase control)
         {
@@ -121,9 +112,4 @@ namespace ComponentOwl.BetterListView
             return null;
         }
     }
-}
-
-// BetterListView.6.cs imports this namespace; it holds no type of its own.
-namespace ComponentOwl.BetterListView.Tools
-{
 }
