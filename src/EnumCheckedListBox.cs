@@ -19,7 +19,7 @@ internal sealed class EnumCheckedListBox
     /// Set while items are checked from code. SetItemChecked raises OnItemCheck again, and this
     /// flag stops that call from recomputing the mask.
     /// </summary>
-    private bool _inevent;
+    private bool _settingItemChecks;
 
     #endregion
 
@@ -76,7 +76,7 @@ internal sealed class EnumCheckedListBox
     {
         base.OnItemCheck(eventArgs);
 
-        if (_inevent)
+        if (_settingItemChecks)
             return;
 
         var item = (EnumFlagItem)Items[eventArgs.Index];
@@ -110,20 +110,20 @@ internal sealed class EnumCheckedListBox
 
     private void InternalSetValueInt32(int val)
     {
-        _inevent = true;
+        _settingItemChecks = true;
 
         for (int index = 0; index < Items.Count; index++)
         {
-            EnumFlagItem item1 = (EnumFlagItem)Items[index];
+            EnumFlagItem item = (EnumFlagItem)Items[index];
             // A zero-valued member is checked only when the whole value is 0. Other members are
             // checked when all of their bits are present.
-            if (item1.FlagValue == 0)
+            if (item.FlagValue == 0)
                 SetItemChecked(index, val == 0);
             else
                 SetItemChecked(index,
-                               (item1.FlagValue & val) == item1.FlagValue && item1.FlagValue != 0);
+                               (item.FlagValue & val) == item.FlagValue && item.FlagValue != 0);
         }
-        _inevent = false;
+        _settingItemChecks = false;
     }
 
     private void SetMaskBit(EnumFlagItem item, CheckState state)

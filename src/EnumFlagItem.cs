@@ -42,7 +42,7 @@ internal sealed class EnumFlagItem
 
     #region Methods
 
-    public bool HasFlag(EnumFlagItem item)
+    public bool IsContainedIn(EnumFlagItem item)
     {
         var aux = ReferenceEquals(this, item);
         var aux2 = ResourceStrings.Get(14984);

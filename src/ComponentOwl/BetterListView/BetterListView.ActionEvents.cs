@@ -344,12 +344,12 @@ namespace ComponentOwl.BetterListView
 				{
 					// For a non-group address this must resolve to an item. Neither it nor its
 					// ancestors are null-checked before use.
-					BetterListViewItem ParentItem = GetItemFromAddress(eventArgs.InsertionLocation.Address);
+					BetterListViewItem TargetItem = GetItemFromAddress(eventArgs.InsertionLocation.Address);
 
 					// Obtain parent in supplied depth context
-					int Depth = Math.Max(ParentItem.Level - eventArgs.InsertionLocation.Level, 0);
+					int Depth = Math.Max(TargetItem.Level - eventArgs.InsertionLocation.Level, 0);
 					for (int i = 0; i < Depth; i++)
-						ParentItem = ParentItem.ParentItem;
+						TargetItem = TargetItem.ParentItem;
 
 					// Obtain parent from insertion mark
 					BetterListViewItem TargetParent;
@@ -357,9 +357,9 @@ namespace ComponentOwl.BetterListView
 					// places the source next to the item, so the new parent is the item's parent,
 					// which is null at top level.
 					if (eventArgs.InsertionLocation.DropPart == BetterListViewDropPart.Inside || eventArgs.InsertionLocation.DropPart == BetterListViewDropPart.On )
-						TargetParent = ParentItem;
+						TargetParent = TargetItem;
 					else
-						TargetParent = ParentItem.ParentItem;
+						TargetParent = TargetItem.ParentItem;
 
 					// Bound data keep top-level items apart from nested ones
 					if (dataSource != null)
@@ -464,14 +464,14 @@ namespace ComponentOwl.BetterListView
 		/// before any style is chosen, so hidden states never reach the decision. The expand button
 		/// is drawn hot only when the last hit test lies on this item's expand button and the state
 		/// is Normal, ItemDrag or ItemBeforeExpand. The button style is resolved even when
-		/// IsDrawing is false.
+		/// DrawEnabled is false.
 		/// </summary>
-		private void ResolveItemStyle(bool IsDrawing, bool HasCursor, BetterListViewItem Item, BetterListViewItemStateInfo ItemInfo, out ItemLayoutInfo ItemStyle, out BetterListViewItemExpandButtonState ButtonStyle)
+		private void ResolveItemStyle(bool DrawEnabled, bool DrawFocused, BetterListViewItem Item, BetterListViewItemStateInfo ItemInfo, out ItemLayoutInfo ItemStyle, out BetterListViewItemExpandButtonState ButtonStyle)
 		{
 			BetterListViewItemState ItemState = ItemInfo.ItemState;
 
 			// Hide selection and focus when the control has no focus
-			if (HideSelectionMode == BetterListViewHideSelectionMode.Hide && !HasCursor)
+			if (HideSelectionMode == BetterListViewHideSelectionMode.Hide && !DrawFocused)
 				ItemState &= ~(BetterListViewItemState.Selected | BetterListViewItemState.Focused);
 
 			// Hide hover while drag/drop operation
@@ -488,7 +488,7 @@ namespace ComponentOwl.BetterListView
 			bool IsDroppable = SelectionState.State == BetterListViewState.ItemDrag && (ItemState & BetterListViewItemState.DropHighlight) == BetterListViewItemState.DropHighlight;
 
 			// Decide view paradigm
-			if (IsDrawing)
+			if (DrawEnabled)
 			{
 				// The priority is drop target, then selected, then hot, then focused; an item that
 				// is both hot and droppable gets the drop style.
@@ -509,7 +509,7 @@ namespace ComponentOwl.BetterListView
 					// style.
 					if (IsHot)
 					{
-						if (HasCursor)
+						if (DrawFocused)
 							// Selected and hot, possibly focused
 							ItemStyle = IsFocused ? ItemLayoutInfo.SelectedHotFocused : ItemLayoutInfo.SelectedHot;
 						else
@@ -518,7 +518,7 @@ namespace ComponentOwl.BetterListView
 					}
 					else
 					{
-						if (HasCursor)
+						if (DrawFocused)
 							// Selected, possibly focused
 							ItemStyle = IsFocused ? ItemLayoutInfo.SelectedFocused : ItemLayoutInfo.SelectedActive;
 						else
@@ -537,7 +537,7 @@ namespace ComponentOwl.BetterListView
 			}
 			else
 			{
-				// Outside drawing, only Selected or Normal is produced; hot and focus do not
+				// When disabled, only Selected or Normal is produced; hot and focus do not
 				// affect the result.
 				if (IsSelected)
 					// Just selected

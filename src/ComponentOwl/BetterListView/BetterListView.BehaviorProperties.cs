@@ -185,10 +185,10 @@ namespace ComponentOwl.BetterListView
         // instances return null, and so does an empty map.
         ImageList result = null;
 
-        foreach (var imageSpace in this.imageListsByView.Values)
+        foreach (var imageList in this.imageListsByView.Values)
           if (result == null)
-            result = imageSpace;
-          else if (!object.ReferenceEquals(result, imageSpace))
+            result = imageList;
+          else if (!object.ReferenceEquals(result, imageList))
             return null;
 
         return result;

@@ -39,9 +39,9 @@ namespace ComponentOwl.BetterListView
                 return null;
             // The clone is moved into client coordinates, so the caller may change it without
             // touching the stored layout.
-            var layoutElement = (BetterListViewGroupBounds)((IBetterListViewLayoutElementDisplayable)group).LayoutBounds.Clone();
-            layoutElement.Offset(ContentOffset);
-            return layoutElement;
+            var bounds = (BetterListViewGroupBounds)((IBetterListViewLayoutElementDisplayable)group).LayoutBounds.Clone();
+            bounds.Offset(ContentOffset);
+            return bounds;
         }
 
         public Rectangle GetGroupRect(int indexGroup)
@@ -71,9 +71,9 @@ namespace ComponentOwl.BetterListView
             {
                 case ElementState.Displayed:
                 case ElementState.NeedsLayout:
-                    var layoutElement = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).LayoutBounds.Clone();
-                    layoutElement.Offset(ContentOffset);
-                    return layoutElement;
+                    var bounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).LayoutBounds.Clone();
+                    bounds.Offset(ContentOffset);
+                    return bounds;
                 default:
                     return null;
             }

@@ -189,15 +189,15 @@ namespace ComponentOwl.BetterListView
 					// Remove overhead for ShowItemExpandButtons.
 					if (_removed_items_.Count != 0 && ShowItemExpandButtons && expandButtonsEnabled)
 					{
-						bool _last_item_with_child_items_removed_ = false;
+						bool _child_items_removed_ = false;
 
 						foreach (BetterListViewItem _item_ in _removed_items_)
 						{
 							if (_item_.ChildItems.Count != 0)
-							{ _last_item_with_child_items_removed_ = true; break; }
+							{ _child_items_removed_ = true; break; }
 						}
 
-						if (_last_item_with_child_items_removed_)
+						if (_child_items_removed_)
 							foreach (BetterListViewItem _item_ in this)
 								((IBetterListViewStateElement)_item_).SetState(BetterListViewElementState.ClearDirty);
 					}
@@ -233,19 +233,19 @@ namespace ComponentOwl.BetterListView
 				if (_subItems_ != null)
 				{
 					// Resort if one of the sorted columns is affected.
-					bool _invalidate_columns_ = false;
+					bool _sorted_column_changed_ = false;
 
 					// The sort list holds column indices, which are compared with sub-item indices
 					// here. Only a change in a sorted column triggers a resort.
 					foreach (BetterListViewSubItem _sub_item_ in _subItems_)
 					{
 						if (sortList.Contains(_sub_item_.Index))
-						{ _invalidate_columns_ = true; break; }
+						{ _sorted_column_changed_ = true; break; }
 					}
 
 					((IBetterListViewStateElement)_subItems_.Item).SetState(BetterListViewElementState.ClearDirty);
 
-					if (_invalidate_columns_ && SortOnCollectionChange && !IsSortSuspended)
+					if (_sorted_column_changed_ && SortOnCollectionChange && !IsSortSuspended)
 						RebuildSort(false, false);
 
 					// Update control.
@@ -936,30 +936,30 @@ namespace ComponentOwl.BetterListView
 			if (_columnHeader_ != null)
 			{
 				// Fire ColumnWidthChanged event.
-				BetterListViewColumnWidthChangedEventArgs _e1_ = eventArgs as BetterListViewColumnWidthChangedEventArgs;
-				if (_e1_ != null) OnColumnWidthChanged(_e1_);
+				BetterListViewColumnWidthChangedEventArgs _columnWidthChangedArgs_ = eventArgs as BetterListViewColumnWidthChangedEventArgs;
+				if (_columnWidthChangedArgs_ != null) OnColumnWidthChanged(_columnWidthChangedArgs_);
 			}
 
 			if (_item_ != null)
 			{
 				// Fire ItemCollapse event.
-				BetterListViewItemCollapseEventArgs _e2_ = eventArgs as BetterListViewItemCollapseEventArgs;
-				if (_e2_ != null) OnItemCollapse(_e2_);
+				BetterListViewItemCollapseEventArgs _itemCollapseArgs_ = eventArgs as BetterListViewItemCollapseEventArgs;
+				if (_itemCollapseArgs_ != null) OnItemCollapse(_itemCollapseArgs_);
 
 				// Fire ItemExpand event.
-				BetterListViewItemExpandEventArgs _e3_ = eventArgs as BetterListViewItemExpandEventArgs;
-				if (_e3_ != null) OnItemExpand(_e3_);
+				BetterListViewItemExpandEventArgs _itemExpandArgs_ = eventArgs as BetterListViewItemExpandEventArgs;
+				if (_itemExpandArgs_ != null) OnItemExpand(_itemExpandArgs_);
 			}
 
 			if (_group_ != null)
 			{
 				// Fire GroupCollapse event.
-				BetterListViewGroupCollapseEventArgs _e4_ = eventArgs as BetterListViewGroupCollapseEventArgs;
-				if (_e4_ != null) OnGroupCollapse(_e4_);
+				BetterListViewGroupCollapseEventArgs _groupCollapseArgs_ = eventArgs as BetterListViewGroupCollapseEventArgs;
+				if (_groupCollapseArgs_ != null) OnGroupCollapse(_groupCollapseArgs_);
 
 				// Fire GroupExpand event.
-				BetterListViewGroupExpandEventArgs _e5_ = eventArgs as BetterListViewGroupExpandEventArgs;
-				if (_e5_ != null) OnGroupExpand(_e5_);
+				BetterListViewGroupExpandEventArgs _groupExpandArgs_ = eventArgs as BetterListViewGroupExpandEventArgs;
+				if (_groupExpandArgs_ != null) OnGroupExpand(_groupExpandArgs_);
 			}
 
 			#endregion

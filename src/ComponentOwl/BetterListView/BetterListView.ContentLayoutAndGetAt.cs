@@ -290,7 +290,7 @@ namespace ComponentOwl.BetterListView
 				Size preCalcGroupsContentSize = GetContentBounds(hScrollBar, vScrollBar).Size;
 
 				// Recalculate all Group sizes
-				Size postCalcGroups2ContentSize;
+				Size postCalcGroupsContentSize;
 
 				if (ShowGroups)
 				{
@@ -311,7 +311,7 @@ namespace ComponentOwl.BetterListView
 
 						// Items are then placed in the content size that results from group
 						// placement.
-						postCalcGroups2ContentSize = groupPlacement.ContentSize;
+						postCalcGroupsContentSize = groupPlacement.ContentSize;
 					}
 					else
 					{
@@ -320,12 +320,12 @@ namespace ComponentOwl.BetterListView
 							((IBetterListViewStateElement)group).SetState(BetterListViewElementState.ClearDirty);
 						}
 
-						postCalcGroups2ContentSize = preCalcGroupsContentSize;
+						postCalcGroupsContentSize = preCalcGroupsContentSize;
 					}
 				}
 				else
 				{
-					postCalcGroups2ContentSize = preCalcGroupsContentSize;
+					postCalcGroupsContentSize = preCalcGroupsContentSize;
 				}
 
 				// Handle Item sizes (complete images and text)
@@ -405,7 +405,7 @@ namespace ComponentOwl.BetterListView
 
 					// Recalculate all item sizes and locations
 					ImageList currentImageList = ImageListCurrent;
-					List<BetterListViewItem> displayedItemList = new List<BetterListViewItem>();
+					List<BetterListViewItem> itemsToMeasure = new List<BetterListViewItem>();
 
 					// Only items still in NeedsMeasure are placed and measured. Others keep their
 					// earlier layout.
@@ -413,33 +413,33 @@ namespace ComponentOwl.BetterListView
 					{
 						if (((IBetterListViewStateElement)item).State == global::ElementState.NeedsMeasure)
 						{
-							displayedItemList.Add(item);
+							itemsToMeasure.Add(item);
 						}
 					}
 
-					LayoutMetrics itemsPlacement = layoutItems.PlaceItems(displayedItemList, graphics, postCalcGroups2ContentSize, columnHeaders, expandButtonsEnabled, CheckBoxesVisible, Indent);
+					LayoutMetrics itemsPlacement = layoutItems.PlaceItems(itemsToMeasure, graphics, postCalcGroupsContentSize, columnHeaders, expandButtonsEnabled, CheckBoxesVisible, Indent);
 
 					if (View == BetterListViewView.Details && visibleItems.Count != 0)
 					{
 						// Recalculate Level Indents
-						int chNumberOfLevelsInList = 1;
+						int levelCount = 1;
 
 						// The number of levels is one more than the deepest level. For example,
 						// items at levels 0 to 2 give three indent entries.
 						foreach (BetterListViewItem item in visibleItems)
 						{
-							chNumberOfLevelsInList = Math.Max(chNumberOfLevelsInList, item.Level + 1);
+							levelCount = Math.Max(levelCount, item.Level + 1);
 						}
 
-						int[] chLevelIndents = new int[chNumberOfLevelsInList];
+						int[] levelIndents = new int[levelCount];
 						int collapseButtonDimension = layoutItems.CalcCollapseButtonDimension(graphics, Indent);
 
-						for (int i = 0; i < chLevelIndents.Length; i++)
+						for (int i = 0; i < levelIndents.Length; i++)
 						{
-							chLevelIndents[i] = layoutItems.CalcLevelIndent(i, collapseButtonDimension);
+							levelIndents[i] = layoutItems.CalcLevelIndent(i, collapseButtonDimension);
 						}
 
-						levelOffsets = new ReadOnlyCollection<int>(chLevelIndents);
+						levelOffsets = new ReadOnlyCollection<int>(levelIndents);
 					}
 					else
 					{
@@ -454,7 +454,7 @@ namespace ComponentOwl.BetterListView
 						// -1.
 						int draggedColumn = (SelectionState.State == BetterListViewState.ColumnResize ? SelectionState.ColumnResize.ColumnHeader.Index : -1);
 
-						foreach (BetterListViewItem item in displayedItemList)
+						foreach (BetterListViewItem item in itemsToMeasure)
 						{
 							bool showCheckBox = item.CheckBoxAppearance != BetterListViewCheckBoxAppearance.Hide;
 
@@ -485,8 +485,8 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		private void ComputeMinimumItemSize()
 		{
-			int maxItemWidth = int.MaxValue;
-			int maxItemHeight = int.MaxValue;
+			int minItemWidth = int.MaxValue;
+			int minItemHeight = int.MaxValue;
 
 			foreach (BetterListViewItem item in visibleItems)
 			{
@@ -498,11 +498,11 @@ namespace ComponentOwl.BetterListView
 				}
 
 				Rectangle bounds = ((IBetterListViewLayoutElementDisplayable)item).LayoutBounds.BoundsOuter;
-				maxItemWidth = Math.Min(maxItemWidth, bounds.Width);
-				maxItemHeight = Math.Min(maxItemHeight, bounds.Height);
+				minItemWidth = Math.Min(minItemWidth, bounds.Width);
+				minItemHeight = Math.Min(minItemHeight, bounds.Height);
 			}
 
-			minimumItemSize = new Size(Math.Max(maxItemWidth, LayoutItemsCurrent.EmptyTextSize.Width), Math.Max(maxItemHeight, LayoutItemsCurrent.EmptyTextSize.Height));
+			minimumItemSize = new Size(Math.Max(minItemWidth, LayoutItemsCurrent.EmptyTextSize.Width), Math.Max(minItemHeight, LayoutItemsCurrent.EmptyTextSize.Height));
 		}
 
 		public void AutoResizeColumn(int columnIndex, BetterListViewColumnHeaderAutoResizeStyle columnHeaderAutoResizeStyle)
@@ -622,27 +622,27 @@ namespace ComponentOwl.BetterListView
 			// a border therefore wins.
 			for (; i >= 0; --i)
 			{
-				BetterListViewColumnHeader columnHeader2 = columnHeaders[i];
-				BetterListViewColumnHeaderBounds bounds = (BetterListViewColumnHeaderBounds)((IBetterListViewLayoutElementDisplayable)columnHeader2).LayoutBounds;
+				BetterListViewColumnHeader currentHeader = columnHeaders[i];
+				BetterListViewColumnHeaderBounds bounds = (BetterListViewColumnHeaderBounds)((IBetterListViewLayoutElementDisplayable)currentHeader).LayoutBounds;
 
-				if (!columnHeader2.Visible)
+				if (!currentHeader.Visible)
 					continue;
 
-				Rectangle boundsOuter1 = bounds.BoundsOuter;
+				Rectangle hitBounds = bounds.BoundsOuter;
 				Rectangle boundsBorder = bounds.BoundsBorder;
 
-				if (includeBorders && columnHeader2.AllowResize)
+				if (includeBorders && currentHeader.AllowResize)
 				{
-					boundsOuter1 = new Rectangle(boundsOuter1.Left, boundsOuter1.Top, boundsBorder.Right - boundsOuter1.Left, boundsOuter1.Height);
+					hitBounds = new Rectangle(hitBounds.Left, hitBounds.Top, boundsBorder.Right - hitBounds.Left, hitBounds.Height);
 				}
 
 				Point itemsOrigin = ItemsOrigin;
 				// Layout bounds are relative to ItemsOrigin and are moved into client coordinates
 				// before testing.
-				boundsOuter1.Offset(itemsOrigin);
+				hitBounds.Offset(itemsOrigin);
 				boundsBorder.Offset(itemsOrigin);
 
-				if (!boundsOuter1.Contains(location))
+				if (!hitBounds.Contains(location))
 				{
 					if (isInBounds)
 						return;
@@ -650,28 +650,28 @@ namespace ComponentOwl.BetterListView
 					continue;
 				}
 
-				columnHeader = columnHeader2;
+				columnHeader = currentHeader;
 				columnHeaderPart = BetterListViewHitPart.Other;
 
 				// Check for vertical positioning
-				if (location.Y >= (boundsOuter1.Top + boundsOuter1.Bottom) >> 1)
+				if (location.Y >= (hitBounds.Top + hitBounds.Bottom) >> 1)
 				{
 					columnHeaderPart |= BetterListViewHitPart.Bottom;
 				}
 
 				// Check for horizontal positioning
-				if (location.X >= (boundsOuter1.Left + boundsOuter1.Right) >> 1)
+				if (location.X >= (hitBounds.Left + hitBounds.Right) >> 1)
 				{
 					columnHeaderPart |= BetterListViewHitPart.Right;
 				}
 
 				// Check if the header is hit in the middle third
-				if (location.Y >= boundsOuter1.Top + (boundsOuter1.Height / 3) && location.Y < boundsOuter1.Top + (2 * boundsOuter1.Height / 3))
+				if (location.Y >= hitBounds.Top + (hitBounds.Height / 3) && location.Y < hitBounds.Top + (2 * hitBounds.Height / 3))
 				{
 					columnHeaderPart |= BetterListViewHitPart.VCenter;
 				}
 
-				if (location.X >= boundsOuter1.Left + (boundsOuter1.Width / 3) && location.X < boundsOuter1.Left + (2 * boundsOuter1.Width / 3))
+				if (location.X >= hitBounds.Left + (hitBounds.Width / 3) && location.X < hitBounds.Left + (2 * hitBounds.Width / 3))
 				{
 					columnHeaderPart |= BetterListViewHitPart.HCenter;
 				}
@@ -868,13 +868,13 @@ namespace ComponentOwl.BetterListView
 
 				BetterListViewGroupBounds bounds = (BetterListViewGroupBounds)((IBetterListViewLayoutElementDisplayable)hitGroup).LayoutBounds;
 				Point contentOffset = ContentOffset;
-				Rectangle boundsContent2 = new Rectangle(bounds.BoundsSelection.Left + contentOffset.X, bounds.BoundsSelection.Top + contentOffset.Y, bounds.BoundsSelection.Width, bounds.BoundsSelection.Height);
+				Rectangle boundsSelection = new Rectangle(bounds.BoundsSelection.Left + contentOffset.X, bounds.BoundsSelection.Top + contentOffset.Y, bounds.BoundsSelection.Width, bounds.BoundsSelection.Height);
 
 				// A group is reported only if the point is also inside its selection bounds, moved
 				// to client coordinates. It then gets only Top or Bottom, never Other.
-				if (boundsContent2.Contains(location))
+				if (boundsSelection.Contains(location))
 				{
-					groupPart = location.Y < (boundsContent2.Top + boundsContent2.Bottom) >> 1 ? BetterListViewHitPart.Top : BetterListViewHitPart.Bottom;
+					groupPart = location.Y < (boundsSelection.Top + boundsSelection.Bottom) >> 1 ? BetterListViewHitPart.Top : BetterListViewHitPart.Bottom;
 					return;
 				}
 			}

@@ -171,14 +171,14 @@ namespace ComponentOwl.BetterListView
          base.OnBindingContextChanged(e);
       }
 
-      private void UpdateDataSource(object new_dataSource, BindingMemberInfo new_dataMember, bool members_changed)
+      private void UpdateDataSource(object new_dataSource, BindingMemberInfo new_displayMember, bool members_changed)
       {
          // disable binding has this highest priority
          if (this.bindingInProgress) return;
          var new_source_changed = !object.ReferenceEquals(this.dataSource, new_dataSource);
          // now check if member changed
          var is_different = false;
-         var new_displayMembers = this.BuildDisplayMembers(new_dataMember);
+         var new_displayMembers = this.BuildDisplayMembers(new_displayMember);
          if (this.bindingMemberInfos.Length != new_displayMembers.Length) is_different = true;
          else
          {
@@ -205,7 +205,7 @@ namespace ComponentOwl.BetterListView
                // from the object they were added to.
                this.UnsubscribeSourceEvents();
                this.dataSource = new_dataSource;
-               this.displayMemberInfo = new_dataMember;
+               this.displayMemberInfo = new_displayMember;
                this.SubscribeSourceEvents();
                if (this.isBindingContextReady)
                {
@@ -451,18 +451,18 @@ namespace ComponentOwl.BetterListView
                // the element at 0 moved to 2 and the one at 2 moved to 0, then itemsList[2] takes
                // list[0] and itemsList[0] takes list[2]. Indices not in the map keep their
                // position.
-               var left2Right = new Dictionary<int, int>();
+               var newIndexByOldIndex = new Dictionary<int, int>();
                foreach (KeyValuePair<BetterListViewElementBase, int> pair in info.Elements)
                {
                   var item = pair.Key;
                   var status_index = pair.Value;
-                  left2Right.Add(status_index, item.Index);
+                  newIndexByOldIndex.Add(status_index, item.Index);
                }
                var list = this.currencyManager.List;
                var itemsList = new object[list.Count];
                for (var i = 0; i < list.Count; i++)
                {
-                  if (left2Right.ContainsKey(i)) itemsList[left2Right[i]] = list[i];
+                  if (newIndexByOldIndex.ContainsKey(i)) itemsList[newIndexByOldIndex[i]] = list[i];
                   else itemsList[i] = list[i];
                }
                // The new order is built in a separate array first and then copied back, because
@@ -471,7 +471,7 @@ namespace ComponentOwl.BetterListView
                   list[i] = itemsList[i];
                // Move the current record along with its element so the position still points at
                // the same data object after the reorder.
-               if (currentposition != -1 && left2Right.ContainsKey(currentposition)) this.currencyManager.Position = left2Right[currentposition];
+               if (currentposition != -1 && newIndexByOldIndex.ContainsKey(currentposition)) this.currencyManager.Position = newIndexByOldIndex[currentposition];
                this.currencyManager.ResumeBinding();
                break;
          }
@@ -491,11 +491,11 @@ namespace ComponentOwl.BetterListView
             if (this.Items.Count == 0) return;
             // Clamped into the item range. Position 7 with 5 items selects index 4.
             var index = Math.Min(Math.Max(currencyManager.Position, 0), Items.Count - 1);
-            var smi = new BetterListViewItem[1] { this.Items[index] };
-            var snapshot = new SelectionSnapshot(this.GetSelectedGroups(smi), smi, smi[0]);
-            this.SetFocusedElement(new SelectionTarget(smi[0], 0), BetterListViewSelectionChangeMode.DataBinding);
+            var itemsToSelect = new BetterListViewItem[1] { this.Items[index] };
+            var snapshot = new SelectionSnapshot(this.GetSelectedGroups(itemsToSelect), itemsToSelect, itemsToSelect[0]);
+            this.SetFocusedElement(new SelectionTarget(itemsToSelect[0], 0), BetterListViewSelectionChangeMode.DataBinding);
             this.SetSelection(snapshot, BetterListViewSelectionChangeMode.DataBinding);
-            EnsureVisible(smi[0].Index);
+            EnsureVisible(itemsToSelect[0].Index);
          }
          finally { this.dataSyncInProgress = false; }
       }

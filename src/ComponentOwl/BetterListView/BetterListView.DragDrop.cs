@@ -40,8 +40,8 @@ namespace ComponentOwl.BetterListView
 					}
 				}
 
-				// Check if drag and drop should be localized
-				bool localized = ( ( data != null ) && ( data.DragSourceID.Equals( this.DragSourceID, StringComparison.Ordinal ) ) );
+				// Check whether the drag started in this control
+				bool isFromThisControl = ( ( data != null ) && ( data.DragSourceID.Equals( this.DragSourceID, StringComparison.Ordinal ) ) );
 
 				// Type of drag-n-drop
 				BetterListViewDragDropType dragType;
@@ -49,13 +49,13 @@ namespace ComponentOwl.BetterListView
 				// and a drag from this control.
 				if ( ( ItemReorderMode != BetterListViewItemReorderMode.Disabled ) &&
 					( data != null ) &&
-					( localized == true ) )
+					( isFromThisControl == true ) )
 				{
 					dragType = BetterListViewDragDropType.Reordering;
 				}
 				else
 				{
-					dragType = ( localized ) ? ( BetterListViewDragDropType.FromCurrentListView ) : ( BetterListViewDragDropType.FromExternalListView );
+					dragType = ( isFromThisControl ) ? ( BetterListViewDragDropType.FromCurrentListView ) : ( BetterListViewDragDropType.FromExternalListView );
 				}
 
 				// Data
@@ -203,20 +203,20 @@ namespace ComponentOwl.BetterListView
 									foreach ( BetterListViewItem currentItem in dataItems.Items )
 									{
 										// Assume is top item
-										bool isItemInWrongLevel = false;
+										bool hasDraggedAncestor = false;
 
 										// Go up by hierarchy and try to find any of the collection that have been selected
 										for ( BetterListViewItem scannedItem = currentItem.ParentItem; scannedItem != null; scannedItem = scannedItem.ParentItem )
 										{
 											if ( dataItems.Items.Contains( scannedItem ) )
 											{
-												isItemInWrongLevel = true;
+												hasDraggedAncestor = true;
 												break;
 											}
 										}
 
 										// Add item to valid items, if this item is indeed at top level
-										if ( isItemInWrongLevel == false ) insertRangeDataItems.Add( currentItem );
+										if ( hasDraggedAncestor == false ) insertRangeDataItems.Add( currentItem );
 									}
 								}
 								else
@@ -277,10 +277,10 @@ namespace ComponentOwl.BetterListView
 								}
 								else
 								{
-									BetterListViewItem targetItemCollection = targetAddress.ParentAddress != null ? 
+									BetterListViewItem targetParentItem = targetAddress.ParentAddress != null ? 
 										this.GetItemFromAddress( targetAddress.ParentAddress ) : null;
-									newOwnerCollection = targetItemCollection != null ? 
-										targetItemCollection.ChildItems : Items;
+									newOwnerCollection = targetParentItem != null ? 
+										targetParentItem.ChildItems : Items;
 									// Dragged items that already sit in the target collection
 									// before the target index are removed before the insert, so
 									// each one moves the target one place left. For example,
@@ -323,9 +323,9 @@ namespace ComponentOwl.BetterListView
 									foreach ( KeyValuePair<BetterListViewItemCollection, List<BetterListViewItem>> kv in itemOwnership )
 									{
 										BetterListViewItemCollection ownerCollection = kv.Key;
-										List<BetterListViewItem> ownerGroup = kv.Value;
+										List<BetterListViewItem> ownerItems = kv.Value;
 
-										ownerCollection.RemoveRange( ownerGroup );
+										ownerCollection.RemoveRange( ownerItems );
 									}
 
 									// reset group
@@ -428,25 +428,25 @@ namespace ComponentOwl.BetterListView
 					InteractionState state = SelectionState;
 					state.State = BetterListViewState.Normal;
 
-					BetterListViewItem selectionChangedSafeDataItem2 = null;
+					BetterListViewItem firstSelectedItem = null;
 					// The first selected item, if any, becomes the focused element.
 					if ( selection.Items.Count != 0 )
 					{
 						foreach ( BetterListViewItem item in selection.Items.Keys )
 						{
-							selectionChangedSafeDataItem2 = item;
+							firstSelectedItem = item;
 							break;
 						}
 					}
-					SelectionTarget selectionChangedSafeDataItemLocation2 =
-						selectionChangedSafeDataItem2 != null ?
-						new SelectionTarget( selectionChangedSafeDataItem2, 0 ) :
+					SelectionTarget focusTarget =
+						firstSelectedItem != null ?
+						new SelectionTarget( firstSelectedItem, 0 ) :
 						SelectionTarget.Empty;
 
 					// Commit state BEFORE calling user-events (because they might change it!)
 					SetSelectionState( state );
 
-					SetFocusedElement( selectionChangedSafeDataItemLocation2, BetterListViewSelectionChangeMode.DragDrop );
+					SetFocusedElement( focusTarget, BetterListViewSelectionChangeMode.DragDrop );
 					SetSelection( selection, BetterListViewSelectionChangeMode.DragDrop );
 				}
 				finally
@@ -815,14 +815,14 @@ namespace ComponentOwl.BetterListView
 			}
 		}
 
-		private BetterListViewGroup GetGroupByAddress ( BetterListViewAddress address, bool useDummy )
+		private BetterListViewGroup GetGroupByAddress ( BetterListViewAddress address, bool useDefaultGroup )
 		{
-			// A group index of -1 means no group. It maps to the default group when useDummy is
+			// A group index of -1 means no group. It maps to the default group when useDefaultGroup is
 			// set. An out-of-range index gives null.
 			int groupIndex = address.IndexGroup;
 			if ( groupIndex == -1 )
 			{
-				if ( useDummy ) return defaultGroup;
+				if ( useDefaultGroup ) return defaultGroup;
 				return null;
 			}
 			if ( groupIndex < 0 || groupIndex >= this.Groups.Count ) return null;
@@ -832,20 +832,20 @@ namespace ComponentOwl.BetterListView
 		private void DrawColumnHeaderBackgroundInternal ( Graphics g, BetterListViewColumnHeader columnHeader, BetterListViewColumnHeaderBounds bounds )
 		{
 			// Hit locations are passed only for the header currently under the hit test.
-			BetterListViewColumnHeaderStateInfo ohst = GetColumnHeaderState( columnHeader,
+			BetterListViewColumnHeaderStateInfo stateInfo = GetColumnHeaderState( columnHeader,
 				ReferenceEquals( HitTestResult.ColumnHeader, columnHeader ) ?
 				HitTestResult.Locations :
 				BetterListViewHitTestLocations.None );
-			OnDrawColumnHeaderBackground( new BetterListViewDrawColumnHeaderBackgroundEventArgs( g, columnHeader, bounds, ohst ) );
+			OnDrawColumnHeaderBackground( new BetterListViewDrawColumnHeaderBackgroundEventArgs( g, columnHeader, bounds, stateInfo ) );
 		}
 
 		private void DrawColumnHeaderInternal ( Graphics g, BetterListViewColumnHeader columnHeader, BetterListViewColumnHeaderBounds bounds )
 		{
-			BetterListViewColumnHeaderStateInfo ohst = GetColumnHeaderState( columnHeader,
+			BetterListViewColumnHeaderStateInfo stateInfo = GetColumnHeaderState( columnHeader,
 				ReferenceEquals( HitTestResult.ColumnHeader, columnHeader ) ?
 				HitTestResult.Locations :
 				BetterListViewHitTestLocations.None );
-			OnDrawColumnHeader( new BetterListViewDrawColumnHeaderEventArgs( g, columnHeader, bounds, ohst ) );
+			OnDrawColumnHeader( new BetterListViewDrawColumnHeaderEventArgs( g, columnHeader, bounds, stateInfo ) );
 		}
 
 		/// <summary>

@@ -187,8 +187,8 @@ namespace ComponentOwl.BetterListView
             // Two offsets are in use. Column headers and the sorted-column highlight are shifted
             // by ItemsOrigin; groups, items, grid lines and insertion marks are shifted by
             // ContentOffset. Mixing them up misplaces one layer against the other.
-            Point scrollPositionOld = ItemsOrigin;
-            Point scrollPositionNew = ContentOffset;
+            Point itemsOrigin = ItemsOrigin;
+            Point contentOffset = ContentOffset;
 
             Rectangle invalidationClientRegion = InvalidationInfo.Region;
 
@@ -239,7 +239,7 @@ namespace ComponentOwl.BetterListView
                 // The offset is applied to the result of Clone, not to the column's LayoutBounds,
                 // which later passes read again unshifted.
                 boundsColumnSortingFirst = (BetterListViewColumnHeaderBounds)boundsColumnSortingFirst.Clone();
-                boundsColumnSortingFirst.Offset( scrollPositionOld );
+                boundsColumnSortingFirst.Offset( itemsOrigin );
             }
 
             Rectangle contentBounds = GetContentBounds( HScrollBarVisible, VScrollBarVisible );
@@ -293,7 +293,7 @@ namespace ComponentOwl.BetterListView
                     if ( ReferenceEquals( group, defaultGroup ) == false || ShowDefaultGroupHeader )
                     {
                         var bounds = (BetterListViewGroupBounds)( (IBetterListViewLayoutElementDisplayable)group ).LayoutBounds.Clone();
-                        bounds.Offset( scrollPositionNew );
+                        bounds.Offset( contentOffset );
 
                         if ( invalidationClientRegion.IntersectsWith( bounds.BoundsSpacing ) )
                         {
@@ -310,7 +310,7 @@ namespace ComponentOwl.BetterListView
                     BetterListViewItem item = visibleItems[ index ];
 
                     var bounds = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)item ).LayoutBounds.Clone();
-                    bounds.Offset( scrollPositionNew );
+                    bounds.Offset( contentOffset );
 
                     if ( invalidationClientRegion.IntersectsWith( bounds.BoundsOuterExtended ) )
                     {
@@ -334,7 +334,7 @@ namespace ComponentOwl.BetterListView
                                                          selectableItems,
                                                          selectableItemRange,
                                                          contentBoundsInner,
-                                                         scrollPositionNew,
+                                                         contentOffset,
                                                          ColorGridLines );
                     }
                 }
@@ -348,7 +348,7 @@ namespace ComponentOwl.BetterListView
                     if ( ReferenceEquals( item.ListView, this ) )
                     {
                         var bounds = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)item ).LayoutBounds.Clone();
-                        bounds.Offset( scrollPositionNew );
+                        bounds.Offset( contentOffset );
 
                         if ( invalidationClientRegion.IntersectsWith( bounds.BoundsOuterExtended ) )
                         {
@@ -367,7 +367,7 @@ namespace ComponentOwl.BetterListView
                     if ( ReferenceEquals( group, defaultGroup ) == false || ShowDefaultGroupHeader )
                     {
                         var bounds = (BetterListViewGroupBounds)( (IBetterListViewLayoutElementDisplayable)group ).LayoutBounds.Clone();
-                        bounds.Offset( scrollPositionNew );
+                        bounds.Offset( contentOffset );
                         // Unlike group backgrounds, group headers are drawn without an
                         // intersection test; the clip still limits what reaches the screen.
                         DrawGroupInternal( graphics, group, bounds );
@@ -407,7 +407,7 @@ namespace ComponentOwl.BetterListView
                 {
                     BetterListViewColumnHeader columnHeader = columnHeaders[ index ];
                     var bounds = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)columnHeader ).LayoutBounds.Clone();
-                    bounds.Offset( scrollPositionOld );
+                    bounds.Offset( itemsOrigin );
 
                     if ( invalidationClientRegion.IntersectsWith( bounds.BoundsOuter ) )
                     {
@@ -420,13 +420,13 @@ namespace ComponentOwl.BetterListView
                 // example, with a layout right edge of 300 and ItemsOrigin.X of -50 it is 250.
                 // With a columns area at Left 0 and Width 400, the unused area then spans from 250
                 // with width 400 - 250 + 2 = 152, and the clip trims the two extra pixels.
-                int areaRed = columnRange.IsEmpty ? 0 : ( (IBetterListViewLayoutElementDisplayable)columnHeaders[ columnRange.End ] ).LayoutBounds.BoundsOuter.Right;
-                areaRed += scrollPositionOld.X;
+                int columnsRight = columnRange.IsEmpty ? 0 : ( (IBetterListViewLayoutElementDisplayable)columnHeaders[ columnRange.End ] ).LayoutBounds.BoundsOuter.Right;
+                columnsRight += itemsOrigin.X;
 
-                if ( areaRed < boundsColumns.Right )
+                if ( columnsRight < boundsColumns.Right )
                 {
-                    Rectangle boundsUniformColumnHeaderArea = new Rectangle( areaRed, boundsColumns.Top,
-                                                                             boundsColumns.Width - areaRed + 2, boundsColumns.Height );
+                    Rectangle boundsUniformColumnHeaderArea = new Rectangle( columnsRight, boundsColumns.Top,
+                                                                             boundsColumns.Width - columnsRight + 2, boundsColumns.Height );
 
                     if ( invalidationClientRegion.IntersectsWith( boundsUniformColumnHeaderArea ) )
                     {
@@ -440,7 +440,7 @@ namespace ComponentOwl.BetterListView
                 ColumnReorderState data = SelectionState.ColumnReorder;
 
                 var columnBoundsOld = (BetterListViewColumnHeaderBounds)( (IBetterListViewLayoutElementDisplayable)data.ColumnHeader ).LayoutBounds.Clone();
-                columnBoundsOld.Offset( scrollPositionOld );
+                columnBoundsOld.Offset( itemsOrigin );
 
                 // The dragged column image follows the mouse and also the scrolling done since the
                 // drag began. Example: original left 100, scroll 10 at mouse down and 30 now,
@@ -480,20 +480,20 @@ namespace ComponentOwl.BetterListView
                 // otherwise it stays -1 and no mark is drawn.
                 if ( columnHeader.Index == Columns.Count - 1 && ( hitLocation & BetterListViewHitPart.Right ) == BetterListViewHitPart.Right )
                 {
-                    columnInsertionMarkX = ( columnBoundsOld.BoundsOuter.Right - 1 ) + scrollPositionOld.X;
+                    columnInsertionMarkX = ( columnBoundsOld.BoundsOuter.Right - 1 ) + itemsOrigin.X;
                 }
                 else if ( ( hitLocation & BetterListViewHitPart.Right ) != BetterListViewHitPart.Right )
                 {
-                    columnInsertionMarkX = columnBoundsOld.BoundsOuter.Left + scrollPositionOld.X;
+                    columnInsertionMarkX = columnBoundsOld.BoundsOuter.Left + itemsOrigin.X;
                 }
                 else if ( columnHeader.Index < Columns.Count - 1 && Columns[ columnHeader.Index + 1 ].Visible )
                 {
-                    columnInsertionMarkX = ( (IBetterListViewLayoutElementDisplayable)Columns[ columnHeader.Index + 1 ] ).LayoutBounds.BoundsOuter.Left + scrollPositionOld.X;
+                    columnInsertionMarkX = ( (IBetterListViewLayoutElementDisplayable)Columns[ columnHeader.Index + 1 ] ).LayoutBounds.BoundsOuter.Left + itemsOrigin.X;
                 }
 
                 if ( columnInsertionMarkX != -1 )
                 {
-                    ImageHelper.DrawInsertionMark( graphics, new Point( columnInsertionMarkX, columnBoundsOld.BoundsOuter.Top ), columnBoundsOld.BoundsOuter.Height + scrollPositionOld.Y, false,
+                    ImageHelper.DrawInsertionMark( graphics, new Point( columnInsertionMarkX, columnBoundsOld.BoundsOuter.Top ), columnBoundsOld.BoundsOuter.Height + itemsOrigin.Y, false,
                                                                   ColorInsertionMark.IsEmpty ? ForeColor : ColorInsertionMark, true );
                 }
             }
@@ -513,7 +513,7 @@ namespace ComponentOwl.BetterListView
                 // edge, minus one.
                 if ( data.Resized == false )
                 {
-                    int x = ( (IBetterListViewLayoutElementDisplayable)data.ColumnHeader ).LayoutBounds.BoundsOuter.Left + scrollPositionOld.X + data.Width - 1;
+                    int x = ( (IBetterListViewLayoutElementDisplayable)data.ColumnHeader ).LayoutBounds.BoundsOuter.Left + itemsOrigin.X + data.Width - 1;
 
                     using ( Pen pen = new Pen( ColorColumnResizeLine ) )
                     {
@@ -821,9 +821,9 @@ namespace ComponentOwl.BetterListView
                     return; //does not display insertion mark for not visible items
                 }
 
-                Point scrollPositionNew = ContentOffset;
+                Point contentOffset = ContentOffset;
                 var bounds = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)item ).LayoutBounds.Clone();
-                bounds.Offset( scrollPositionNew );
+                bounds.Offset( contentOffset );
 
                 bool viewDetails = View == BetterListViewView.Details;
 
@@ -843,7 +843,7 @@ namespace ComponentOwl.BetterListView
                     }
 
                     var itemBoundsAbove = (BetterListViewItemBounds)( (IBetterListViewLayoutElementDisplayable)itemCurrent ).LayoutBounds.Clone();
-                    itemBoundsAbove.Offset( scrollPositionNew );
+                    itemBoundsAbove.Offset( contentOffset );
 
                     lineStartPoint = new Point( itemBoundsAbove.BoundsOuterExtended.Left, insertionMark.ShowAfterItem ? bounds.BoundsSpacing.Bottom : bounds.BoundsOuterExtended.Top );
                     lineDrawingLength = itemBoundsAbove.BoundsOuterExtended.Width;

@@ -64,15 +64,15 @@ namespace ComponentOwl.BetterListView
                 // Stays UncheckedNormal if the check state matches none of the three cases below.
                 var checkBoxState = CheckBoxState.UncheckedNormal;
 
-                var si = item.SubItems[iSubItem];
-                var itemCheckState = iSubItem == 0 ? item.CheckState : si.CheckState;
+                var currentSubItem = item.SubItems[iSubItem];
+                var itemCheckState = iSubItem == 0 ? item.CheckState : currentSubItem.CheckState;
                 if ( iSubItem == 0 ? item.CheckEnabled : item.SubItems[iSubItem].CheckEnabled )
                 {
                     // Determine item check box state
-                    var hotItem = subItem ?? SelectionState.CheckBox.SubItem;
+                    var hotSubItem = subItem ?? SelectionState.CheckBox.SubItem;
                     bool bMouseOverThisCheckBox;
                     bool bMousePressedThisCheckBox;
-                    if ( ReferenceEquals(hotItem,si) )
+                    if ( ReferenceEquals(hotSubItem,currentSubItem) )
                     {
                         // In design mode or read-only the checkbox is always drawn plainly, never
                         // hot or pressed.
@@ -193,8 +193,8 @@ namespace ComponentOwl.BetterListView
             if ( !ReadOnly )
             {
                 var focusTarget = CurrentFocus;
-                var hotGroup = !focusTarget.IsEmpty ? focusTarget.Element as BetterListViewGroup : null;
-                if ( ReferenceEquals(hotGroup,group) && Focused )
+                var focusGroup = !focusTarget.IsEmpty ? focusTarget.Element as BetterListViewGroup : null;
+                if ( ReferenceEquals(focusGroup,group) && Focused )
                     groupState |= BetterListViewGroupState.Focused;
 
                 // MouseHighlight is suppressed during group drag&drop, because the placeholder is drawn independently of the group
@@ -338,17 +338,17 @@ namespace ComponentOwl.BetterListView
             {
                 hitTestInfoLocation |= BetterListViewHitTestLocations.Item;
 
-                var itemBounds2 = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItem).LayoutBounds.Clone();
-                itemBounds2.Offset(ptHitTestRectangleOffset);
+                var visibleItemBounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItem).LayoutBounds.Clone();
+                visibleItemBounds.Offset(ptHitTestRectangleOffset);
 
-                if ( !itemBounds2.BoundsExpandButton.Size.IsEmpty && itemBounds2.BoundsExpandButton.Contains(ptMouse) )
+                if ( !visibleItemBounds.BoundsExpandButton.Size.IsEmpty && visibleItemBounds.BoundsExpandButton.Contains(ptMouse) )
                     hitTestInfoLocation |= BetterListViewHitTestLocations.ItemExpandButton;
 
-                var itemBoundsImage = itemBounds2.SubItemBounds[0].BoundsImage;
+                var itemBoundsImage = visibleItemBounds.SubItemBounds[0].BoundsImage;
                 if ( !itemBoundsImage.Size.IsEmpty && itemBoundsImage.Contains(ptMouse) )
                     hitTestInfoLocation |= BetterListViewHitTestLocations.ItemImage;
 
-                var itemBoundsText = itemBounds2.SubItemBounds[0].BoundsText;
+                var itemBoundsText = visibleItemBounds.SubItemBounds[0].BoundsText;
                 var subItem0 = visibleItem.SubItems[0];
                 // ItemText is set only when ItemImage is not, so the image wins where the two
                 // overlap. The image test must therefore run first.

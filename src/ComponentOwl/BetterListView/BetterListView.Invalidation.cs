@@ -437,7 +437,7 @@ namespace ComponentOwl.BetterListView
       postponedCalls.Remove(type);
 
       // Perform the invocation
-      Invoke(postponedCall.deleg, postponedCall.arguments);
+      Invoke(postponedCall.method, postponedCall.arguments);
 
       // True means the delegate ran. False means there is no handle, nothing is pending of this
       // type, or the wait level is above level; in the last case the call stays queued. The entry

@@ -61,9 +61,9 @@ namespace ComponentOwl.BetterListView {
             Invalidate( BetterListViewInvalidationLevel.MeasureElements, BetterListViewInvalidationFlags.Position | BetterListViewInvalidationFlags.Draw );
             SetSelectionState( stateInfoEdit );
 
-            BetterListViewLabelEditCancelEventArgs dotNetArgsCustom = new BetterListViewLabelEditCancelEventArgs( !accept, itemEdit.EmbeddedControl.LabelText, itemEdit.SubItem );
+            BetterListViewLabelEditCancelEventArgs labelEditArgs = new BetterListViewLabelEditCancelEventArgs( !accept, itemEdit.EmbeddedControl.LabelText, itemEdit.SubItem );
             // Event has to be raised before control is removed, because handler might event need the control instance or e.g. IME state.
-            OnAfterLabelEditCancel( dotNetArgsCustom );
+            OnAfterLabelEditCancel( labelEditArgs );
 
             // Checked again because OnAfterLabelEditCancel handlers may have removed the item from
             // this list while handling the event.
@@ -81,8 +81,8 @@ namespace ComponentOwl.BetterListView {
               columnIndex = itemEdit.SubItem.Index;
 
               // If edit end was not canceled, set the data.
-              if( !dotNetArgsCustom.CancelEdit ) {
-                embeddedControl.SetData( itemEdit.SubItem, dotNetArgsCustom.Label );
+              if( !labelEditArgs.CancelEdit ) {
+                embeddedControl.SetData( itemEdit.SubItem, labelEditArgs.Label );
 
                 // When label edit ends, resolve valid instance of itemEdit.Item to compute index of the item that was changed.
                 if( itemIndex < Items.Count ) {
@@ -101,8 +101,8 @@ namespace ComponentOwl.BetterListView {
               // Raise special event for built-in custom controls.
               if( (columnIndex == 0 && LabelEditModeItems == BetterListViewLabelEditMode.CustomControl) || (columnIndex != 0 && LabelEditModeSubItems == BetterListViewLabelEditMode.CustomControl) ) {
                 OnAfterLabelEditEmbeddedControl( new BetterListViewAfterLabelEditEmbeddedControlEventArgs(
-                  dotNetArgsCustom.CancelEdit,
-                  dotNetArgsCustom.Label,
+                  labelEditArgs.CancelEdit,
+                  labelEditArgs.Label,
                   itemEdit.SubItem,
                   itemEdit.EmbeddedControl
                 ) );
@@ -110,7 +110,7 @@ namespace ComponentOwl.BetterListView {
             }
 
             // Raise event before ResumeSort() to avoid any item changes made by user after sort invalidation.
-            OnAfterLabelEdit( dotNetArgsCustom );
+            OnAfterLabelEdit( labelEditArgs );
 
             // Remove control and unsubscribe events.
             Control embeddedControlDotNet = (Control)itemEdit.EmbeddedControl;
@@ -192,8 +192,8 @@ namespace ComponentOwl.BetterListView {
 
         // (4) Raise event for custom embedded controller provider.
         BetterListViewEmbeddedControlPlacement embeddedControlPlacement = new BetterListViewEmbeddedControlPlacement( rectangleEditActivationText, rectangleEditActivationCell, true, controlAlignment );
-        BetterListViewRequestEmbeddedControlEventArgs args2 = new BetterListViewRequestEmbeddedControlEventArgs( subItem, embeddedControlPlacement );
-        IBetterListViewEmbeddedControl embeddedControl = OnRequestEmbeddedControl( args2 );
+        BetterListViewRequestEmbeddedControlEventArgs requestArgs = new BetterListViewRequestEmbeddedControlEventArgs( subItem, embeddedControlPlacement );
+        IBetterListViewEmbeddedControl embeddedControl = OnRequestEmbeddedControl( requestArgs );
         // A null control means no editor is provided, and the edit is finished instead of started.
         if( embeddedControl == null ) {
           FinishLabelEdit( true );
@@ -204,7 +204,7 @@ namespace ComponentOwl.BetterListView {
         ArgumentGuard.IsOfType( embeddedControl, new Type[] { typeof( Control ) }, "Invalid type of created embedded control -- must be of instance of System.Windows.Forms.Control." );
 
         // (5) Control/editor activation.
-        embeddedControl.SetSize( subItem, args2.ControlPlacement );
+        embeddedControl.SetSize( subItem, requestArgs.ControlPlacement );
         Control control = (Control)embeddedControl;
 
         control.Leave += onEmbeddedControlLeave;
@@ -224,29 +224,29 @@ namespace ComponentOwl.BetterListView {
         // Determine horizontal adjustment of editcontrol when text alignment within item cell is used.
         Int32 adjustControlX = 0;
         Int32 adjustControlY = 0;
-        // Alignment is read from args2, whose placement the RequestEmbeddedControl handler may
+        // Alignment is read from requestArgs, whose placement the RequestEmbeddedControl handler may
         // have changed. Any of the nine ContentAlignment values can therefore arrive here.
-        if( args2.ControlPlacement.Alignment == ContentAlignment.TopLeft || args2.ControlPlacement.Alignment == ContentAlignment.MiddleLeft || args2.ControlPlacement.Alignment == ContentAlignment.BottomLeft ) {
+        if( requestArgs.ControlPlacement.Alignment == ContentAlignment.TopLeft || requestArgs.ControlPlacement.Alignment == ContentAlignment.MiddleLeft || requestArgs.ControlPlacement.Alignment == ContentAlignment.BottomLeft ) {
           adjustControlX = 0;
-        } else if( args2.ControlPlacement.Alignment == ContentAlignment.TopCenter || args2.ControlPlacement.Alignment == ContentAlignment.MiddleCenter || args2.ControlPlacement.Alignment == ContentAlignment.BottomCenter ) {
+        } else if( requestArgs.ControlPlacement.Alignment == ContentAlignment.TopCenter || requestArgs.ControlPlacement.Alignment == ContentAlignment.MiddleCenter || requestArgs.ControlPlacement.Alignment == ContentAlignment.BottomCenter ) {
           // Centres the control in the placement bounds. Bounds width 100 and control width 60
           // give 20; a control wider than the bounds gives a negative shift.
-          adjustControlX = (args2.ControlPlacement.Bounds.Width - control.Width) / 2;
-        } else if( args2.ControlPlacement.Alignment == ContentAlignment.TopRight || args2.ControlPlacement.Alignment == ContentAlignment.MiddleRight || args2.ControlPlacement.Alignment == ContentAlignment.BottomRight ) {
-          adjustControlX = args2.ControlPlacement.Bounds.Width - control.Width;
+          adjustControlX = (requestArgs.ControlPlacement.Bounds.Width - control.Width) / 2;
+        } else if( requestArgs.ControlPlacement.Alignment == ContentAlignment.TopRight || requestArgs.ControlPlacement.Alignment == ContentAlignment.MiddleRight || requestArgs.ControlPlacement.Alignment == ContentAlignment.BottomRight ) {
+          adjustControlX = requestArgs.ControlPlacement.Bounds.Width - control.Width;
         }
 
         // Determine vertical adjustment of editcontrol.
-        if( args2.ControlPlacement.Alignment == ContentAlignment.TopLeft || args2.ControlPlacement.Alignment == ContentAlignment.TopCenter || args2.ControlPlacement.Alignment == ContentAlignment.TopRight ) {
+        if( requestArgs.ControlPlacement.Alignment == ContentAlignment.TopLeft || requestArgs.ControlPlacement.Alignment == ContentAlignment.TopCenter || requestArgs.ControlPlacement.Alignment == ContentAlignment.TopRight ) {
           adjustControlY = 0;
-        } else if( args2.ControlPlacement.Alignment == ContentAlignment.MiddleLeft || args2.ControlPlacement.Alignment == ContentAlignment.MiddleCenter || args2.ControlPlacement.Alignment == ContentAlignment.MiddleRight ) {
-          adjustControlY = (args2.ControlPlacement.Bounds.Height - control.Height) / 2;
-        } else if( args2.ControlPlacement.Alignment == ContentAlignment.BottomLeft || args2.ControlPlacement.Alignment == ContentAlignment.BottomCenter || args2.ControlPlacement.Alignment == ContentAlignment.BottomRight ) {
-          adjustControlY = args2.ControlPlacement.Bounds.Height - control.Height;
+        } else if( requestArgs.ControlPlacement.Alignment == ContentAlignment.MiddleLeft || requestArgs.ControlPlacement.Alignment == ContentAlignment.MiddleCenter || requestArgs.ControlPlacement.Alignment == ContentAlignment.MiddleRight ) {
+          adjustControlY = (requestArgs.ControlPlacement.Bounds.Height - control.Height) / 2;
+        } else if( requestArgs.ControlPlacement.Alignment == ContentAlignment.BottomLeft || requestArgs.ControlPlacement.Alignment == ContentAlignment.BottomCenter || requestArgs.ControlPlacement.Alignment == ContentAlignment.BottomRight ) {
+          adjustControlY = requestArgs.ControlPlacement.Bounds.Height - control.Height;
         }
 
         // Be sure the whole editor will be visible.
-        EnsureVisible( new Rectangle( args2.ControlPlacement.Bounds.Left + adjustControlX, args2.ControlPlacement.Bounds.Top + adjustControlY, control.Width, control.Height ) );
+        EnsureVisible( new Rectangle( requestArgs.ControlPlacement.Bounds.Left + adjustControlX, requestArgs.ControlPlacement.Bounds.Top + adjustControlY, control.Width, control.Height ) );
 
         // Scrolling may have changed the layout, therefore the bounds are computed again and the
         // editor moves as far as the cell did.
@@ -260,7 +260,7 @@ namespace ComponentOwl.BetterListView {
         Rectangle boundsClient = BoundsContent;
 
         // Ensure control is located within the list and has final location.
-        control.Location = new Point( Math.Max( Math.Min( args2.ControlPlacement.Bounds.Left + adjustControlX, boundsClient.Right - control.Width ), boundsClient.Left ), Math.Max( Math.Min( args2.ControlPlacement.Bounds.Top + adjustControlY, boundsClient.Bottom - control.Height ), boundsClient.Top ) );
+        control.Location = new Point( Math.Max( Math.Min( requestArgs.ControlPlacement.Bounds.Left + adjustControlX, boundsClient.Right - control.Width ), boundsClient.Left ), Math.Max( Math.Min( requestArgs.ControlPlacement.Bounds.Top + adjustControlY, boundsClient.Bottom - control.Height ), boundsClient.Top ) );
 
         // Prepare edit info.
         itemEdit.SubItem = subItem;
@@ -378,13 +378,13 @@ namespace ComponentOwl.BetterListView {
         // Create faked empty layout for header.
         ((IBetterListViewLayoutElementDisplayable)groups[0]).LayoutBounds.Reset();
         // Layout items without group headers.
-        LayoutExtent imageDisplayItemCellSize = LayoutItemsCurrent.LayoutItems( visibleItems, 0, visibleItems.Count - 1, layoutMetrics.PageSize );
-        contentExtent = new LayoutExtent( 1, imageDisplayItemCellSize.Width, imageDisplayItemCellSize.Height );
+        LayoutExtent itemsExtent = LayoutItemsCurrent.LayoutItems( visibleItems, 0, visibleItems.Count - 1, layoutMetrics.PageSize );
+        contentExtent = new LayoutExtent( 1, itemsExtent.Width, itemsExtent.Height );
 
         // Setup faked header.
         BetterListViewGroup fakedDefaultGroupHeader = groups[0];
-        fakedDefaultGroupHeader.ItemsExtent = imageDisplayItemCellSize;
-        ((IBetterListViewLayoutElementDisplayable)fakedDefaultGroupHeader).LayoutBounds.BoundsSpacing = new Rectangle( 0, 0, imageDisplayItemCellSize.Width, imageDisplayItemCellSize.Height );
+        fakedDefaultGroupHeader.ItemsExtent = itemsExtent;
+        ((IBetterListViewLayoutElementDisplayable)fakedDefaultGroupHeader).LayoutBounds.BoundsSpacing = new Rectangle( 0, 0, itemsExtent.Width, itemsExtent.Height );
       } else {
         contentExtent = LayoutExtent.Empty;
       }
@@ -487,14 +487,13 @@ namespace ComponentOwl.BetterListView {
     /// <param name="heightExceeded">Specifies, whether content height exceeds the available height.</param>
     protected override Rectangle GetContentBounds( Boolean widthExceeded, Boolean heightExceeded ) {
       Rectangle retVal = ClientRectangleInner;
-      // x carries the top edge of the content area, not a horizontal position.
-      Int32 x = retVal.Top;
+      Int32 top = retVal.Top;
       Int32 contentWidth = retVal.Width;
       Int32 contentHeight = retVal.Height;
 
       // Subtract space occupied by column headers.
       if( columnHeaders.Count != 0 ) {
-        x += columnsExtent.Height;
+        top += columnsExtent.Height;
         contentHeight -= columnsExtent.Height;
       }
 
@@ -509,14 +508,14 @@ namespace ComponentOwl.BetterListView {
       }
 
       // Return final layout size.
-      return new Rectangle( retVal.Left, x, Math.Max( contentWidth, 0 ), Math.Max( contentHeight, 0 ) );
+      return new Rectangle( retVal.Left, top, Math.Max( contentWidth, 0 ), Math.Max( contentHeight, 0 ) );
     }
 
 
 
     protected override void OnResize( EventArgs eventArgs ) {
-      BetterListViewLayoutItems itemLayout = LayoutItemsCurrent;
-      if( itemLayout != null && ClientSizeInner.Width > 0 && ClientSizeInner.Height > 0 ) {
+      BetterListViewLayoutItems layoutItems = LayoutItemsCurrent;
+      if( layoutItems != null && ClientSizeInner.Width > 0 && ClientSizeInner.Height > 0 ) {
         if( CachedGraphics == null ) {
           base.OnResize( eventArgs );
           return;
@@ -527,7 +526,7 @@ namespace ComponentOwl.BetterListView {
 
           // Focus is restored afterwards in case relayout moved it away from the list.
           Boolean focused = this.Focused;
-          BetterListViewInvalidationInfo info = itemLayout.InvalidationInfo;
+          BetterListViewInvalidationInfo info = layoutItems.InvalidationInfo;
           BetterListViewInvalidationInfo infoNew = LayoutGroupsCurrent.InvalidationInfoRedirect( info );
           // The new level is at least ElementBounds and depends on the enum's numeric order. A
           // resize therefore always recomputes element bounds.

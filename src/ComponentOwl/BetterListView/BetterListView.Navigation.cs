@@ -28,8 +28,8 @@ namespace ComponentOwl.BetterListView
          {
             var stateTemp = this.SelectionState;
             var focusedElementTemp = this.CurrentFocus;
-            var selectedElementLastTemp = this.CurrentSelection;
-            var keyDataOffset = false;
+            var selection = this.CurrentSelection;
+            var showSubItem = false;
 
             // Any key except Space drops a pending ItemBeforeCheckKeyboard back to Normal. The
             // change is persisted below even when the key is not handled.
@@ -53,13 +53,13 @@ namespace ComponentOwl.BetterListView
                if (keyCode == Keys.Up)
                {
                   focusedElementTemp = this.GetNavigationTarget(focusedElementTemp, BetterListViewTargetElement.Up);
-                  keyDataOffset = focusedElementTemp.ColumnIndex > 0;
+                  showSubItem = focusedElementTemp.ColumnIndex > 0;
                   keyHandled = true;
                }
                else if (keyCode == Keys.Down)
                {
                   focusedElementTemp = this.GetNavigationTarget(focusedElementTemp, BetterListViewTargetElement.Down);
-                  keyDataOffset = focusedElementTemp.ColumnIndex > 0;
+                  showSubItem = focusedElementTemp.ColumnIndex > 0;
                   keyHandled = true;
                }
                else if (keyCode == Keys.Left)
@@ -144,7 +144,7 @@ namespace ComponentOwl.BetterListView
                            }
 
                            focusedElementTemp = new SelectionTarget(focusedTempItem, subItemTempIndex);
-                           keyDataOffset = true;
+                           showSubItem = true;
                            keyHandled = true;
                         }
                      }
@@ -155,7 +155,7 @@ namespace ComponentOwl.BetterListView
                            this.BeginUpdate();
                            focusedItem.IsExpanded = false;
                            // The collapse may unselect descendants (CollapsedItemUnselection); keep that selection.
-                           selectedElementLastTemp = this.CurrentSelection;
+                           selection = this.CurrentSelection;
                         }
                         finally
                         {
@@ -168,7 +168,7 @@ namespace ComponentOwl.BetterListView
                      {
                         // With nothing to collapse, Left climbs to the parent item at index 0.
                         focusedElementTemp = new SelectionTarget(focusedItem.ParentItem, 0);
-                        keyDataOffset = false;
+                        showSubItem = false;
                         keyHandled = true;
                      }
 
@@ -182,7 +182,7 @@ namespace ComponentOwl.BetterListView
                         if (nearestGroup != null)
                         {
                            focusedElementTemp = new SelectionTarget(nearestGroup);
-                           keyDataOffset = false;
+                           showSubItem = false;
                         }
                         else
                         {
@@ -212,7 +212,7 @@ namespace ComponentOwl.BetterListView
                      // Fallback for views other than Details and for groups that were not handled
                      // above.
                      focusedElementTemp = this.GetNavigationTarget(focusedElementTemp, BetterListViewTargetElement.Left);
-                     keyDataOffset = false;
+                     showSubItem = false;
                      keyHandled = true;
                   }
                }
@@ -302,7 +302,7 @@ namespace ComponentOwl.BetterListView
                            }
 
                            focusedElementTemp = new SelectionTarget(focusedTempItem, subItemTempIndex);
-                           keyDataOffset = true;
+                           showSubItem = true;
                            keyHandled = true;
                         }
                      }
@@ -332,7 +332,7 @@ namespace ComponentOwl.BetterListView
                   if (!keyHandled)
                   {
                      focusedElementTemp = this.GetNavigationTarget(focusedElementTemp, BetterListViewTargetElement.Right);
-                     keyDataOffset = false;
+                     showSubItem = false;
                      keyHandled = true;
                   }
                }
@@ -356,11 +356,11 @@ namespace ComponentOwl.BetterListView
                            // Group headers take the selection only when GroupHeaderBehavior
                            // contains every bit of KeyboardSelectAndFocus; items pass that test
                            // unconditionally.
-                           this.UpdateSelection(focusedElementTemp.Element, ctrlPressed, shiftPressed, SelectionFlags.UpdateFocus | SelectionFlags.ResetSearch, BetterListViewSelectionChangeMode.Keyboard, ref selectedElementLastTemp, ref focusedElementTemp);
+                           this.UpdateSelection(focusedElementTemp.Element, ctrlPressed, shiftPressed, SelectionFlags.UpdateFocus | SelectionFlags.ResetSearch, BetterListViewSelectionChangeMode.Keyboard, ref selection, ref focusedElementTemp);
                         }
 
                      // Show the focused element
-                     this.EnsureSelectionVisible(focusedElementTemp, keyDataOffset);
+                     this.EnsureSelectionVisible(focusedElementTemp, showSubItem);
                   }
                   finally
                   {
@@ -374,7 +374,7 @@ namespace ComponentOwl.BetterListView
             // These run on every path past the edit, updating and read-only checks, handled or
             // not, so the stored selection, focus and hit test are resynchronised from the
             // temporaries.
-            this.SetSelection(selectedElementLastTemp, BetterListViewSelectionChangeMode.Keyboard);
+            this.SetSelection(selection, BetterListViewSelectionChangeMode.Keyboard);
             this.SetFocusedElement(focusedElementTemp, BetterListViewSelectionChangeMode.Keyboard);
             this.UpdateHitTest(this.HitTest());
             // Redraw
@@ -391,9 +391,9 @@ namespace ComponentOwl.BetterListView
          return base.ProcessCmdKey(ref msg, keyData);
       }
 
-      private void EnsureSelectionVisible(SelectionTarget focusedElement, bool keyDataOffset)
+      private void EnsureSelectionVisible(SelectionTarget focusedElement, bool showSubItem)
       {
-         if (keyDataOffset)
+         if (showSubItem)
          {
             // With the sub-item flag set, the target must be an item whose ColumnIndex is not -1; otherwise
             // an item or a group is accepted.
@@ -404,7 +404,7 @@ namespace ComponentOwl.BetterListView
             ArgumentGuard.IsTrue(focusedElement.Element is BetterListViewItem || focusedElement.Element is BetterListViewGroup, ResourceStrings.Get(13047));
          }
 
-         if (keyDataOffset)
+         if (showSubItem)
          {
             this.EnsureVisible((BetterListViewElementBase)((BetterListViewItem)focusedElement.Element).SubItems[focusedElement.ColumnIndex]);
          }
@@ -414,7 +414,7 @@ namespace ComponentOwl.BetterListView
          }
 
          // Show focused sub item
-         if (focusedElement.ColumnIndex != -1 && (focusedElement.ColumnIndex > 0 || keyDataOffset))
+         if (focusedElement.ColumnIndex != -1 && (focusedElement.ColumnIndex > 0 || showSubItem))
          {
             this.EnsureVisible((BetterListViewElementBase)((BetterListViewItem)focusedElement.Element).SubItems[focusedElement.ColumnIndex]);
          }
@@ -517,20 +517,20 @@ namespace ComponentOwl.BetterListView
 
                return sourceElement;
             case BetterListViewTargetElement.Down:
-               int newGroupIndex2;
+               int newGroupIndexDown;
 
                if (this.CircularSelection)
                {
-                  newGroupIndex2 = sourceIndex < this.groups.Count - 1 ? sourceIndex + 1 : 0;
+                  newGroupIndexDown = sourceIndex < this.groups.Count - 1 ? sourceIndex + 1 : 0;
                }
                else
                {
-                  newGroupIndex2 = sourceIndex + 1;
+                  newGroupIndexDown = sourceIndex + 1;
                }
 
-               if (newGroupIndex2 < this.groups.Count && newGroupIndex2 != sourceIndex)
+               if (newGroupIndexDown < this.groups.Count && newGroupIndexDown != sourceIndex)
                {
-                  newGroup = this.groups[newGroupIndex2];
+                  newGroup = this.groups[newGroupIndexDown];
 
                   // Down from an expanded header first enters this group's own items at SelectionIndexFirst, before
                   // the next group is considered. The same holds when there is no next group.
@@ -560,20 +560,20 @@ namespace ComponentOwl.BetterListView
                   return sourceElement;
                }
 
-               int newGroupIndex3;
+               int newGroupIndexLeft;
 
                if (this.CircularSelection)
                {
-                  newGroupIndex3 = sourceIndex > 0 ? sourceIndex - 1 : this.groups.Count - 1;
+                  newGroupIndexLeft = sourceIndex > 0 ? sourceIndex - 1 : this.groups.Count - 1;
                }
                else
                {
-                  newGroupIndex3 = sourceIndex - 1;
+                  newGroupIndexLeft = sourceIndex - 1;
                }
 
-               if (newGroupIndex3 >= 0 && newGroupIndex3 != sourceIndex)
+               if (newGroupIndexLeft >= 0 && newGroupIndexLeft != sourceIndex)
                {
-                  newGroup = this.groups[newGroupIndex3];
+                  newGroup = this.groups[newGroupIndexLeft];
 
                   if (this.IsGroupHeaderFocusable(newGroup))
                   {
@@ -592,20 +592,20 @@ namespace ComponentOwl.BetterListView
                   return sourceElement;
                }
 
-               int newGroupIndex4;
+               int newGroupIndexRight;
 
                if (this.CircularSelection)
                {
-                  newGroupIndex4 = sourceIndex < this.groups.Count - 1 ? sourceIndex + 1 : 0;
+                  newGroupIndexRight = sourceIndex < this.groups.Count - 1 ? sourceIndex + 1 : 0;
                }
                else
                {
-                  newGroupIndex4 = sourceIndex + 1;
+                  newGroupIndexRight = sourceIndex + 1;
                }
 
-               if (newGroupIndex4 < this.groups.Count && newGroupIndex4 != sourceIndex)
+               if (newGroupIndexRight < this.groups.Count && newGroupIndexRight != sourceIndex)
                {
-                  newGroup = this.groups[newGroupIndex4];
+                  newGroup = this.groups[newGroupIndexRight];
 
                   if (this.IsGroupHeaderFocusable(newGroup))
                   {
@@ -943,7 +943,7 @@ namespace ComponentOwl.BetterListView
                   return sourceElement;
                }
             case BetterListViewTargetElement.Right:
-               BetterListViewGroup visibleGroup2 = null;
+               BetterListViewGroup visibleGroupRight = null;
 
                if (this.CircularSelection)
                {
@@ -953,12 +953,12 @@ namespace ComponentOwl.BetterListView
 
                      if (group.SelectionIndexFirst != -1)
                      {
-                        visibleGroup2 = group;
+                        visibleGroupRight = group;
                         break;
                      }
                   }
 
-                  if (visibleGroup2 == null)
+                  if (visibleGroupRight == null)
                   {
                      for (var i = 0; i <= sourceGroupIndex; i++)
                      {
@@ -966,7 +966,7 @@ namespace ComponentOwl.BetterListView
 
                         if (group.SelectionIndexFirst != -1)
                         {
-                           visibleGroup2 = group;
+                           visibleGroupRight = group;
                            break;
                         }
                      }
@@ -980,24 +980,24 @@ namespace ComponentOwl.BetterListView
 
                      if (group.SelectionIndexFirst != -1)
                      {
-                        visibleGroup2 = group;
+                        visibleGroupRight = group;
                         break;
                      }
                   }
                }
 
-               if (visibleGroup2 != null)
+               if (visibleGroupRight != null)
                {
                   if (layoutItems.OrientationVertical)
                   {
-                     return new SelectionTarget(this.selectableItems[visibleGroup2.SelectionIndexFirst], sourceElement.ColumnIndex);
+                     return new SelectionTarget(this.selectableItems[visibleGroupRight.SelectionIndexFirst], sourceElement.ColumnIndex);
                   }
 
-                  // Example: visibleGroup2 DisplayIndexFirst 40 and DisplayIndexLast 47, with a source offset
+                  // Example: visibleGroupRight DisplayIndexFirst 40 and DisplayIndexLast 47, with a source offset
                   // of (33 - 30) % 5 = 3, give 43, and the next line caps it at DisplayIndexLast.
                   // sourceGroup.ItemsExtent.LineLength must be non-zero.
-                  var newIndex = visibleGroup2.DisplayIndexFirst + ((((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex - sourceGroup.DisplayIndexFirst) % sourceGroup.ItemsExtent.LineLength);
-                  newIndex = Math.Min(newIndex, visibleGroup2.DisplayIndexLast);
+                  var newIndex = visibleGroupRight.DisplayIndexFirst + ((((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex - sourceGroup.DisplayIndexFirst) % sourceGroup.ItemsExtent.LineLength);
+                  newIndex = Math.Min(newIndex, visibleGroupRight.DisplayIndexLast);
 
                   // Steps forward over entries whose IsSelectable is false. If it runs past the last
                   // visible entry, the focus stays where it was.
@@ -1020,81 +1020,81 @@ namespace ComponentOwl.BetterListView
                   return sourceElement;
                }
             case BetterListViewTargetElement.PageUp:
-               var newIndex1 = ((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex;
+               var pageUpSourceIndex = ((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex;
                // Example: LayoutIndex 25 and a page of 10 give index 15. If that entry's IsSelectable is
                // false, the search goes back towards 0, then forward up to but not including LayoutIndex. With no match
                // the focus stays.
-               var pageIndex1 = Math.Max(newIndex1 - pageUpDownMovement, 0);
-               var found1 = this.visibleItems[pageIndex1].IsSelectable;
+               var pageUpIndex = Math.Max(pageUpSourceIndex - pageUpDownMovement, 0);
+               var pageUpFound = this.visibleItems[pageUpIndex].IsSelectable;
 
-               if (!found1)
+               if (!pageUpFound)
                {
-                  for (var i = pageIndex1 - 1; i >= 0; i--)
+                  for (var i = pageUpIndex - 1; i >= 0; i--)
                   {
                      if (this.visibleItems[i].IsSelectable)
                      {
-                        pageIndex1 = i;
-                        found1 = true;
+                        pageUpIndex = i;
+                        pageUpFound = true;
                         break;
                      }
                   }
                }
 
-               if (!found1)
+               if (!pageUpFound)
                {
-                  for (var i = pageIndex1 + 1; i < newIndex1; i++)
+                  for (var i = pageUpIndex + 1; i < pageUpSourceIndex; i++)
                   {
                      if (this.visibleItems[i].IsSelectable)
                      {
-                        pageIndex1 = i;
-                        found1 = true;
+                        pageUpIndex = i;
+                        pageUpFound = true;
                         break;
                      }
                   }
                }
 
-               if (found1)
+               if (pageUpFound)
                {
-                  return new SelectionTarget(this.visibleItems[pageIndex1], sourceElement.ColumnIndex);
+                  return new SelectionTarget(this.visibleItems[pageUpIndex], sourceElement.ColumnIndex);
                }
 
                return sourceElement;
             case BetterListViewTargetElement.PageDown:
-               var newIndex2 = ((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex;
+               var pageDownSourceIndex = ((IBetterListViewLayoutElementDisplayable)sourceItem).LayoutIndex;
                // Clamped at the last visible index. The fallback search runs back down to, but not
                // including, LayoutIndex.
-               var pageIndex2 = Math.Min(newIndex2 + pageUpDownMovement, this.visibleItems.Count - 1);
-               var found2 = this.visibleItems[pageIndex2].IsSelectable;
+               var pageDownIndex = Math.Min(pageDownSourceIndex + pageUpDownMovement, this.visibleItems.Count - 1);
+               var pageDownFound = this.visibleItems[pageDownIndex].IsSelectable;
 
-               if (!found2)
+               if (!pageDownFound)
                {
-                  for (var i = pageIndex2 + 1; i < this.visibleItems.Count; i++)
+                  for (var i = pageDownIndex + 1; i < this.visibleItems.Count; i++)
                   {
                      if (this.visibleItems[i].IsSelectable)
                      {
-                        pageIndex2 = i;
-                        found2 = true;
+                        pageDownIndex = i;
+                        pageDownFound = true;
                         break;
                      }
                   }
                }
 
-               if (!found2)
+               if (!pageDownFound)
                {
-                  for (var i = pageIndex2 - 1; i > newIndex2; i--)
+                  for (var i = pageDownIndex - 1; i > pageDownSourceIndex; i--)
                   {
                      if (this.visibleItems[i].IsSelectable)
                      {
-                        pageIndex2 = i;
-                        found2 = true;
+                        pageDownIndex = i;
+                        pageDownFound = true;
                         break;
                      }
                   }
                }
 
-               if (found2)
+               if (pageDownFound)
                {
-                  return new SelectionTarget(this.visibleItems[pageIndex2], sourceElement.ColumnIndex);
+                  return new SelectionTarget(this.visibleItems[pageDownIndex], sourceElement.ColumnIndex);
                }
 
                return sourceElement;
@@ -1167,8 +1167,8 @@ namespace ComponentOwl.BetterListView
       // This method performs begin edit action by mouse or keyboard
       private void BeginSubItemEdit(BetterListViewSubItem subItem, bool immediate)
       {
-         var focusedTempState = this.SelectionState;
-         var editContext = focusedTempState.ItemEdit;
+         var state = this.SelectionState;
+         var editContext = state.ItemEdit;
 
          // A pending delayed start or an edit already in progress makes the request a no-op, so
          // repeated requests during the double-click wait do not restart the timer.
@@ -1177,7 +1177,7 @@ namespace ComponentOwl.BetterListView
             return;
          }
 
-         if (focusedTempState.State == BetterListViewState.LabelEditInit || focusedTempState.State == BetterListViewState.LabelEdit)
+         if (state.State == BetterListViewState.LabelEditInit || state.State == BetterListViewState.LabelEdit)
          {
             return;
          }
@@ -1185,11 +1185,11 @@ namespace ComponentOwl.BetterListView
          editContext.SubItem = subItem;
 
          // Set changed state variables to local variables to work on
-         focusedTempState.State = BetterListViewState.LabelEditInit;
-         focusedTempState.ItemEdit = editContext;
+         state.State = BetterListViewState.LabelEditInit;
+         state.ItemEdit = editContext;
 
          // Perform various state-change work
-         this.SetSelectionState(focusedTempState);
+         this.SetSelectionState(state);
 
          // The state is switched to LabelEditInit before either path, which also makes further
          // requests return early.
@@ -1218,10 +1218,10 @@ namespace ComponentOwl.BetterListView
       }
 
       // This function performs edit end action by mouse or keyboard
-      private bool FinishLabelEdit(bool focusingRequest)
+      private bool FinishLabelEdit(bool forceEnd)
       {
          // We just pass LabelEditDefaultAccept property as accepting flag for the callers who do not know.
-         return this.EndLabelEdit(focusingRequest, this.LabelEditDefaultAccept);
+         return this.EndLabelEdit(forceEnd, this.LabelEditDefaultAccept);
       }
       #endregion
    }

@@ -227,10 +227,10 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				SelectionTarget focusedItem = CurrentFocus;
+				SelectionTarget focus = CurrentFocus;
 
-				if (focusedItem.IsEmpty) return null;
-				return focusedItem.Element as BetterListViewGroup;
+				if (focus.IsEmpty) return null;
+				return focus.Element as BetterListViewGroup;
 			}
 			set
 			{

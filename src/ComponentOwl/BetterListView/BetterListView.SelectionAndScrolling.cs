@@ -200,19 +200,19 @@ namespace ComponentOwl.BetterListView
 			Rectangle target = BoundsContent;
 			Point offset = ScrollOffset;
 
-			int left = Math.Min(Math.Max(point.X, target.Left), target.Right - 1);
-			int top = Math.Min(Math.Max(point.Y, target.Top), target.Bottom - 1);
+			int currentX = Math.Min(Math.Max(point.X, target.Left), target.Right - 1);
+			int currentY = Math.Min(Math.Max(point.Y, target.Top), target.Bottom - 1);
 			// The drag start is stored with the scroll offset of that moment, and adding the
 			// change in offset keeps it fixed to the content. Example: start Y 50 at offset 0, now
 			// at offset 30, gives 20.
-			int right = dragState.StartLocation.X + (dragState.StartScrollOffset.X - offset.X);
-			// left and top hold the current point, which is clamped to the content area, and right
-			// and bottom hold the unclamped start. Min and Abs put them in order, and +1 counts
+			int startX = dragState.StartLocation.X + (dragState.StartScrollOffset.X - offset.X);
+			// currentX and currentY hold the current point, which is clamped to the content area, and
+			// startX and startY hold the unclamped start. Min and Abs put them in order, and +1 counts
 			// both corners, so a drag that has not moved gives a 1 by 1 rectangle.
-			int bottom = dragState.StartLocation.Y + (dragState.StartScrollOffset.Y - offset.Y);
+			int startY = dragState.StartLocation.Y + (dragState.StartScrollOffset.Y - offset.Y);
 
 			// Return selection rectangle
-			return (new Rectangle(Math.Min(left, right), Math.Min(top, bottom), Math.Abs(left - right) + 1, Math.Abs(top - bottom) + 1));
+			return (new Rectangle(Math.Min(currentX, startX), Math.Min(currentY, startY), Math.Abs(currentX - startX) + 1, Math.Abs(currentY - startY) + 1));
 		}
 
 		/// <summary>
@@ -493,7 +493,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// Scrolls the requested element, items or bounds into view
 		/// </summary>
-		private void ScrollIntoView(BoundsRequest request, bool refreshView)
+		private void ScrollIntoView(BoundsRequest request, bool suppressRefresh)
 		{
 			Rectangle displayBounds = BoundsContent;
 
@@ -647,8 +647,8 @@ namespace ComponentOwl.BetterListView
 					// Get item range bounds
 					Point offset = ContentOffset;
 					// visibleItems is indexed by the LayoutIndex collected above.
-					BetterListViewItemBounds boundsOfRange = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItems[minIndex]).LayoutBounds;
-					Rectangle boundsOfItem = new Rectangle(boundsOfRange.BoundsOuterExtended.X + offset.X, boundsOfRange.BoundsOuterExtended.Y + offset.Y, boundsOfRange.BoundsOuterExtended.Width, boundsOfRange.BoundsOuterExtended.Height);
+					BetterListViewItemBounds itemBoundsStart = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItems[minIndex]).LayoutBounds;
+					Rectangle boundsOfItem = new Rectangle(itemBoundsStart.BoundsOuterExtended.X + offset.X, itemBoundsStart.BoundsOuterExtended.Y + offset.Y, itemBoundsStart.BoundsOuterExtended.Width, itemBoundsStart.BoundsOuterExtended.Height);
 
 					// Stretch first item
 					int xdeltaStart = GetScrollDelta(boundsOfItem.Left, boundsOfItem.Right, displayBounds.Left, displayBounds.Right - 1);
@@ -759,7 +759,7 @@ namespace ComponentOwl.BetterListView
 			finally
 			{
 				// EndUpdate and draw changes
-				EndUpdate(refreshView);
+				EndUpdate(suppressRefresh);
 			}
 		}
 

@@ -353,7 +353,7 @@ namespace ComponentOwl.BetterListView
             RebuildSort(clicked, false);
         }
 
-        private void RebuildSort(bool firstActor, bool forceUpdate)
+        private void RebuildSort(bool columnClicked, bool forceUpdate)
         {
             BetterListViewItemComparer comparer = itemComparer;
             BetterListViewSortList sortList = this.sortList;
@@ -388,7 +388,7 @@ namespace ComponentOwl.BetterListView
             }
 
             // Raise event
-            OnAfterItemSort(new BetterListViewAfterItemSortEventArgs(firstActor, this.sortList));
+            OnAfterItemSort(new BetterListViewAfterItemSortEventArgs(columnClicked, this.sortList));
         }
 
         private bool CanTypeToSearch

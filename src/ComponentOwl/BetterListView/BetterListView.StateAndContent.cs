@@ -228,13 +228,13 @@ namespace ComponentOwl.BetterListView
 			{
 				BeginUpdate();
 
-				BetterListViewItemCollection itemsFirst = new BetterListViewItemCollection(items);
-				BetterListViewItemCollection itemsSecond = new BetterListViewItemCollection(selectedItems);
+				BetterListViewItemCollection itemsOld = new BetterListViewItemCollection(items);
+				BetterListViewItemCollection itemsNew = new BetterListViewItemCollection(selectedItems);
 
-				itemsFirst.Sort(ItemComparers.Default);
-				itemsSecond.Sort(ItemComparers.Default);
+				itemsOld.Sort(ItemComparers.Default);
+				itemsNew.Sort(ItemComparers.Default);
 
-				OnSelectedItemsChanged(new BetterListViewSelectedItemsChangedEventArgs(BetterListViewSelectionChangeMode.MouseDragSelectionEnd, itemsSecond, itemsFirst));
+				OnSelectedItemsChanged(new BetterListViewSelectedItemsChangedEventArgs(BetterListViewSelectionChangeMode.MouseDragSelectionEnd, itemsNew, itemsOld));
 			}
 			finally
 			{

@@ -85,7 +85,7 @@ namespace ComponentOwl.BetterListView
             // Set when the element's text is shrunk by layout or reaches outside the visible
             // content bounds. Tips with ShowOnPartialTextVisibility are shown only when it is
             // true.
-            var bFull = false;
+            var textPartiallyVisible = false;
             var toolTipInfo = BetterListViewToolTipInfo.Empty;
             var mouseLoc = PointToClient(MousePosition);
             var isDetailsView = ViewInternal == BetterListViewViewInternal.DetailsColumns;
@@ -170,13 +170,13 @@ namespace ComponentOwl.BetterListView
                 // lies outside the content area. With scroll bars visible, that area is smaller.
                 if (boundsColumn.IsTextShrunk)
                 {
-                    bFull = true;
+                    textPartiallyVisible = true;
                 }
                 else
                 {
                     var vr = boundsColumn.BoundsText;
                     var br = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
-                    bFull = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
+                    textPartiallyVisible = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
                 }
             }
 
@@ -240,13 +240,13 @@ namespace ComponentOwl.BetterListView
 
                 if (boundsSubItem.IsTextShrunk)
                 {
-                    bFull = true;
+                    textPartiallyVisible = true;
                 }
                 else
                 {
                     var vr = boundsSubItem.BoundsText;
                     var br = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
-                    bFull = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
+                    textPartiallyVisible = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
                 }
             }
 
@@ -347,13 +347,13 @@ namespace ComponentOwl.BetterListView
                 // Truncation is judged only by the first sub-item's text.
                 if (boundsItem.SubItemBounds[0].IsTextShrunk)
                 {
-                    bFull = true;
+                    textPartiallyVisible = true;
                 }
                 else
                 {
                     var vr = boundsItem.SubItemBounds[0].BoundsText;
                     var br = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
-                    bFull = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
+                    textPartiallyVisible = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
                 }
             }
 
@@ -429,13 +429,13 @@ namespace ComponentOwl.BetterListView
 
                 if (boundsGroup.IsTextShrunk)
                 {
-                    bFull = true;
+                    textPartiallyVisible = true;
                 }
                 else
                 {
                     var vr = boundsGroup.BoundsText;
                     var br = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
-                    bFull = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
+                    textPartiallyVisible = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
                 }
             }
 
@@ -469,25 +469,25 @@ namespace ComponentOwl.BetterListView
 
                     // Forced false, so a tip here that needs partial text visibility is never
                     // shown.
-                    bFull = false;
+                    textPartiallyVisible = false;
                 }
             }
 
-            var aux = new ToolTipTarget(element, rect);
-            var aux2 = (ToolTipTarget) toolTip.Tag;
+            var toolTipTarget = new ToolTipTarget(element, rect);
+            var toolTipTargetOld = (ToolTipTarget) toolTip.Tag;
 
             // Moving to a different target hides the old tip at once, even if the new target has
             // no tip.
-            if (aux != aux2)
+            if (toolTipTarget != toolTipTargetOld)
             {
                 ClearToolTip();
             }
 
             // Nothing is shown unless the previous tag is empty and a tip was found.
-            if (!aux2.IsEmpty || toolTipInfo.IsEmpty)
+            if (!toolTipTargetOld.IsEmpty || toolTipInfo.IsEmpty)
                 return;
 
-            if (toolTipInfo.ShowOnPartialTextVisibility && !bFull)
+            if (toolTipInfo.ShowOnPartialTextVisibility && !textPartiallyVisible)
                 return;
 
             // ClearToolTip resets Tag, so the new target is stored only after clearing. SetToolTip
@@ -495,7 +495,7 @@ namespace ComponentOwl.BetterListView
             ClearToolTip();
 
             ApplyToolTipOptions();
-            toolTip.Tag = aux;
+            toolTip.Tag = toolTipTarget;
 
             // An empty colour means "not set" and falls back to the tooltip defaults.
             toolTip.BackColor = toolTipInfo.ToolTipBackColor.IsEmpty

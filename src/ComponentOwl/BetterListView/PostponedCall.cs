@@ -33,13 +33,13 @@ namespace ComponentOwl.BetterListView
     /// <summary>A call waiting for the control to be updated.</summary>
     internal struct PostponedCall
     {
-        public readonly Delegate deleg;
+        public readonly Delegate method;
         public readonly object[] arguments;
         public readonly PostponedCallKind waitLevel;
 
-        public PostponedCall(Delegate deleg, object[] arguments, PostponedCallKind waitLevel)
+        public PostponedCall(Delegate method, object[] arguments, PostponedCallKind waitLevel)
         {
-            this.deleg = deleg;
+            this.method = method;
             this.arguments = arguments;
             this.waitLevel = waitLevel;
         }
