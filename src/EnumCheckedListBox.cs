@@ -33,10 +33,7 @@ internal sealed class EnumCheckedListBox
         get { return (Enum)Enum.ToObject(_enumType, ValueInt32); }
         set
         {
-            var aux = value;
-            var aux2 = ResourceStrings.Get(31339);
-
-            ArgumentGuard.NotNull(aux, aux2);
+            ArgumentGuard.NotNull(value, ResourceStrings.Get(31339));
 
             // The type is taken first, then the items are rebuilt, and only then checked to match
             // the value.

@@ -29,10 +29,7 @@ internal sealed class EnumFlagItem
 
     public EnumFlagItem(string name, int value)
     {
-        var aux = name;
-        var aux2 = ResourceStrings.Get(14976);
-
-        ArgumentGuard.NotNull(aux, aux2);
+        ArgumentGuard.NotNull(name, ResourceStrings.Get(14976));
 
         _name = name;
         _value = value;
@@ -44,10 +41,7 @@ internal sealed class EnumFlagItem
 
     public bool IsContainedIn(EnumFlagItem item)
     {
-        var aux = ReferenceEquals(this, item);
-        var aux2 = ResourceStrings.Get(14984);
-
-        ArgumentGuard.FailIf(aux, aux2);
+        ArgumentGuard.FailIf(ReferenceEquals(this, item), ResourceStrings.Get(14984));
 
         // Only a single-flag item can be contained in another item's value.
         return IsSingleFlag && ((_value & item.FlagValue) == _value);

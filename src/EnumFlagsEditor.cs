@@ -29,8 +29,7 @@ internal sealed class EnumFlagsEditor
         {
             // The incoming value is converted to the property's declared enum type so the list is
             // built from that type's members.
-            var val = (Enum)Convert.ChangeType(value, context.PropertyDescriptor.PropertyType);
-            _editor.EnumValue = val;
+            _editor.EnumValue = (Enum)Convert.ChangeType(value, context.PropertyDescriptor.PropertyType);
             // Blocks until the drop-down closes; the checked items then make up the returned
             // value.
             service.DropDownControl(_editor);

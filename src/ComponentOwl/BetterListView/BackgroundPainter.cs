@@ -529,7 +529,7 @@ namespace ComponentOwl.BetterListView
 
 		private static void DrawSortGlyph(Graphics graphics, Rectangle bounds, bool ascending, bool enabled)
 		{
-			int width = Math.Min(bounds.Width, 9);
+			int width = Math.Min(bounds.Width, BetterListViewLayoutColumns.SortGlyphSize.Width);
 
 			if ((width & 1) == 0)
 				width--;

@@ -1171,7 +1171,7 @@ namespace ComponentOwl.BetterListView
 
 				case CursorKind.Hand:
 					// Hand sets the native cursor directly and leaves base.Cursor as it is.
-					BetterListView.NativeMethods.SetCursor(BetterListView.NativeMethods.LoadCursor(0, 32649));
+					BetterListView.NativeMethods.SetCursor(BetterListView.NativeMethods.LoadCursor(0, BetterListView.NativeMethods.IDC_HAND));
 					return;
 
 				default:

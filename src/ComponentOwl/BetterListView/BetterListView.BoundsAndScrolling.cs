@@ -153,8 +153,7 @@ namespace ComponentOwl.BetterListView
             }
             else
             {
-                Rectangle contentRect = BoundsContent;
-                if (!contentRect.Contains(location))
+                if (!BoundsContent.Contains(location))
                 {
                     item = null;
                     hitPart = BetterListViewHitPart.Undefined;
@@ -239,15 +238,13 @@ namespace ComponentOwl.BetterListView
             // method returns without laying out items separately.
             if (ShowGroups && groups.Count != 0)
             {
-                BetterListViewLayoutGroups layoutGroups = LayoutGroupsCurrent;
-                layoutGroups.Update(groups, visibleItems, columnHeaders.Count != 0 ? (BetterListViewColumnHeaderBounds)((IBetterListViewLayoutElementDisplayable)columnHeaders[0]).LayoutBounds : null, layoutMetrics.ItemHeight, LayoutItemsCurrent);
+                LayoutGroupsCurrent.Update(groups, visibleItems, columnHeaders.Count != 0 ? (BetterListViewColumnHeaderBounds)((IBetterListViewLayoutElementDisplayable)columnHeaders[0]).LayoutBounds : null, layoutMetrics.ItemHeight, LayoutItemsCurrent);
                 return true;
             }
             if (visibleItems.Count == 0)
                 return true;
             ((IBetterListViewLayoutElementDisplayable)groups[0]).LayoutBounds.Reset();
-            BetterListViewLayoutItems layoutItems = LayoutItemsCurrent;
-            layoutItems.Update(visibleItems, columnHeaders.Count != 0 ? (BetterListViewColumnHeaderBounds)((IBetterListViewLayoutElementDisplayable)columnHeaders[0]).LayoutBounds : null, 0, visibleItems.Count - 1, layoutMetrics.ItemHeight, Size.Empty);
+            LayoutItemsCurrent.Update(visibleItems, columnHeaders.Count != 0 ? (BetterListViewColumnHeaderBounds)((IBetterListViewLayoutElementDisplayable)columnHeaders[0]).LayoutBounds : null, 0, visibleItems.Count - 1, layoutMetrics.ItemHeight, Size.Empty);
             return true;
         }
         #endregion
@@ -343,8 +340,7 @@ namespace ComponentOwl.BetterListView
             {
                 // Only the left and top group padding are used, and the result is empty when
                 // groups are hidden.
-                Size itemAreaOffset = this.ShowGroups ? new Size(this.LayoutGroupsCurrent.LayoutPadding.Left, this.LayoutGroupsCurrent.LayoutPadding.Top) : Size.Empty;
-                return itemAreaOffset;
+                return this.ShowGroups ? new Size(this.LayoutGroupsCurrent.LayoutPadding.Left, this.LayoutGroupsCurrent.LayoutPadding.Top) : Size.Empty;
             }
         }
         #endregion
@@ -378,8 +374,7 @@ namespace ComponentOwl.BetterListView
             // The visible ranges must be recomputed before the drag selection and the hit test
             // below, because both read them.
             UpdateLayoutCache();
-            var invalidationData = SelectionState;
-            if (invalidationData.State == BetterListViewState.LabelEdit)
+            if (SelectionState.State == BetterListViewState.LabelEdit)
             {
                 try
                 {

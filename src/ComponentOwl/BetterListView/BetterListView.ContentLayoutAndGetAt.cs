@@ -21,8 +21,7 @@ namespace ComponentOwl.BetterListView
 			bool hScrollForced = false;
 			bool vScrollForced = false;
 
-			Rectangle preCalcBounds = GetContentBounds(false, false);
-			Size size = preCalcBounds.Size;
+			Size size = GetContentBounds(false, false).Size;
 
 			if ((columnHeaders.Count != 0 || visibleItems.Count != 0 || groups.Count != 0) && size.Width > 0 && size.Height > 0)
 			{
@@ -31,8 +30,7 @@ namespace ComponentOwl.BetterListView
 				// measured again with the bars found so far.
 				if (UpdateScrollOverflow(size, ref hScrollNeeded, ref vScrollNeeded, ref hScrollForced, ref vScrollForced))
 				{
-					Rectangle preCalcPass2Bounds = GetContentBounds(hScrollNeeded | hScrollForced, vScrollNeeded | vScrollForced);
-					size = preCalcPass2Bounds.Size;
+					size = GetContentBounds(hScrollNeeded | hScrollForced, vScrollNeeded | vScrollForced).Size;
 
 					if (size.Width > 0 && size.Height > 0)
 					{
@@ -58,14 +56,12 @@ namespace ComponentOwl.BetterListView
 					// Third and fourth passes: the bars settled in pass two can change the area
 					// once more, and the size from the last pass is the one stored in
 					// layoutMetrics.
-					Rectangle postCalcPass3Bounds = GetContentBounds(hScrollNeeded | hScrollForced, vScrollNeeded | vScrollForced);
-					size = postCalcPass3Bounds.Size;
+					size = GetContentBounds(hScrollNeeded | hScrollForced, vScrollNeeded | vScrollForced).Size;
 
 					if (size.Width > 0 && size.Height > 0)
 					{
 						UpdateScrollOverflow(size, ref hScrollNeeded, ref vScrollNeeded, ref hScrollForced, ref vScrollForced);
-						Rectangle postCalcPass4Bounds = GetContentBounds(hScrollNeeded | hScrollForced, vScrollNeeded | vScrollForced);
-						size = postCalcPass4Bounds.Size;
+						size = GetContentBounds(hScrollNeeded | hScrollForced, vScrollNeeded | vScrollForced).Size;
 					}
 					else
 					{

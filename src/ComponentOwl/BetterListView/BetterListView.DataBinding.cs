@@ -290,8 +290,7 @@ namespace ComponentOwl.BetterListView
       }
       private void ApplyListChange(ListChangedType changeType, int index)
       {
-         var aw_update = this.dataSyncInProgress;
-         if (aw_update) return;
+         if (this.dataSyncInProgress) return;
          if (this.currencyManager == null) return;
          switch (changeType)
          {
@@ -392,10 +391,9 @@ namespace ComponentOwl.BetterListView
          {
             this.BeginUpdate();
             this.Items.BeginInternalUpdate();
-            var count = this.currencyManager.Count;
             // All items are created before the collection is touched, then swapped in with one
             // Clear and AddRange.
-            var newItems = new BetterListViewItem[count];
+            var newItems = new BetterListViewItem[this.currencyManager.Count];
             for (int i = 0; i < this.currencyManager.Count; i++)
             {
                newItems[i] = this.DataCreateItem(this.currencyManager, this.bindingMemberInfos, i);
@@ -454,9 +452,7 @@ namespace ComponentOwl.BetterListView
                var newIndexByOldIndex = new Dictionary<int, int>();
                foreach (KeyValuePair<BetterListViewElementBase, int> pair in info.Elements)
                {
-                  var item = pair.Key;
-                  var status_index = pair.Value;
-                  newIndexByOldIndex.Add(status_index, item.Index);
+                  newIndexByOldIndex.Add(pair.Value, pair.Key.Index);
                }
                var list = this.currencyManager.List;
                var itemsList = new object[list.Count];
@@ -661,15 +657,14 @@ namespace ComponentOwl.BetterListView
          // x and y are screen coordinates; hit testing needs client coordinates.
          var position = this.PointToClient(new Point(x, y));
          var group = this.GetGroupAt(position);
-         var group_alt = group;
-         if (group_alt != null)
+         if (group != null)
          {
             // dropping on a group
-            var items = group_alt.GetItems(this);
+            var items = group.GetItems(this);
             // An expanded group with items takes the drop before its first item at level 0;
             // otherwise the drop goes inside the group.
-            if (group_alt.IsExpanded && items.Count != 0) return new BetterListViewInsertionLocation(items[0].Address, BetterListViewDropPart.Before, 0);
-            return new BetterListViewInsertionLocation(group_alt.Address, BetterListViewDropPart.Inside);
+            if (group.IsExpanded && items.Count != 0) return new BetterListViewInsertionLocation(items[0].Address, BetterListViewDropPart.Before, 0);
+            return new BetterListViewInsertionLocation(group.Address, BetterListViewDropPart.Inside);
          }
          var directionvertical = this.LayoutItemsCurrent.DirectionVertical;
          BetterListViewItem item;

@@ -271,7 +271,7 @@ namespace ComponentOwl.BetterListView
 									else
 									{
 										// An empty group gets index 0 at the top level.
-										newItemAddress = new BetterListViewAddress( 0, ( BetterListViewAddress ) null );
+										newItemAddress = new BetterListViewAddress( 0, null );
 									}
 									newOwnerCollection = Items;
 								}

@@ -26,10 +26,7 @@ namespace ComponentOwl.BetterListView
             }
             set
             {
-                bool valueNew = value;
-                bool valueOld = focusRectangleVisible;
-
-                if ( valueNew != valueOld )
+                if ( value != focusRectangleVisible )
                 {
                     focusRectangleVisible = value;
                     Invalidate( BetterListViewInvalidationLevel.None, BetterListViewInvalidationFlags.Draw );
@@ -944,8 +941,7 @@ namespace ComponentOwl.BetterListView
 
             BetterListViewItemStateInfo stateInfo = GetItemStateInfo( item, subItem, itemHitTestLocations );
 
-            BetterListViewDrawItemEventArgs event_ = new BetterListViewDrawItemEventArgs( graphics, Enabled, Focused, item, bounds, stateInfo );
-            OnDrawItem( event_ );
+            OnDrawItem( new BetterListViewDrawItemEventArgs( graphics, Enabled, Focused, item, bounds, stateInfo ) );
         }
         #endregion Methods
     }

@@ -480,8 +480,7 @@ namespace ComponentOwl.BetterListView
         {
             if ( sortSuspendCount == 0 )
                 return;
-            var iResumeCount = sortSuspendCount - 1;
-            sortSuspendCount = iResumeCount;
+            sortSuspendCount--;
             if ( sortSuspendCount == 0 && !suppressSort && sortList.Count != 0 )
                 RebuildSort(false,false);
         }

@@ -274,10 +274,7 @@ namespace ComponentOwl.BetterListView
     /// </summary>
     private void ProcessInvalidation()
     {
-      // Only the Setup check uses this copy. Every later check reads InvalidationInfo again, so
-      // changes made by earlier steps in this pass are seen.
-      BetterListViewInvalidationInfo invalidationInfo = InvalidationInfo;
-      if (invalidationInfo.Level == BetterListViewInvalidationLevel.Setup) RebuildLayout();
+      if (InvalidationInfo.Level == BetterListViewInvalidationLevel.Setup) RebuildLayout();
 
       // Drop focus from an element that is no longer alive
       IBetterListViewStateElement focusedElement = CurrentFocus.Element as IBetterListViewStateElement;

@@ -290,8 +290,7 @@ namespace ComponentOwl.BetterListView {
       if( subItem.Item == null ) {
         // Sub-item does not belong to any item, so there is nothing to be edited.
         FinishLabelEdit( false );
-        Rectangle r = Rectangle.Empty;
-        boundsText = r;
+        boundsText = Rectangle.Empty;
         boundsCell = Rectangle.Empty;
         return false;
       }
@@ -352,9 +351,7 @@ namespace ComponentOwl.BetterListView {
     /// Lays out groups and items within the content area and updates bounds and ranges of scroll bars.
     /// </summary>
     private void UpdateScrollBars() {
-      Rectangle clientConvenient = BoundsContent;
-
-      Size size = clientConvenient.Size;
+      Size size = BoundsContent.Size;
       Size layoutSize;
 
       // In Details view, the layout spans at least the whole width of column headers.
@@ -612,10 +609,7 @@ namespace ComponentOwl.BetterListView {
     /// <param name="fromUser">Specifies whether the width change originates from the user interface.</param>
     private void AutoResizeColumnsCore( Dictionary<BetterListViewColumnHeader, BetterListViewColumnHeaderAutoResizeStyle> columns, Int32 additionalWidth, Boolean fromUser ) {
       foreach( KeyValuePair<BetterListViewColumnHeader,BetterListViewColumnHeaderAutoResizeStyle> item in columns ) {
-        BetterListViewColumnHeader header = item.Key;
-        BetterListViewColumnHeaderAutoResizeStyle style = item.Value;
-
-        AutoResizeColumnCore( header, style, additionalWidth, fromUser );
+        AutoResizeColumnCore( item.Key, item.Value, additionalWidth, fromUser );
       }
     }
 

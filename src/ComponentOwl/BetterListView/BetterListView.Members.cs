@@ -61,7 +61,7 @@ namespace ComponentOwl.BetterListView
         /// </summary>
         private Rectangle GetItemInvalidationBounds(BetterListViewItem item)
         {
-            Rectangle bounds = ((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)item).LayoutBounds).BoundsOuterExtended;
+            Rectangle bounds = ((IBetterListViewLayoutElementDisplayable)item).LayoutBounds.BoundsOuterExtended;
 
             if (LayoutItemsCurrent.SingleBoundary)
             {

@@ -406,7 +406,7 @@ namespace ComponentOwl.BetterListView
 
          if (showSubItem)
          {
-            this.EnsureVisible((BetterListViewElementBase)((BetterListViewItem)focusedElement.Element).SubItems[focusedElement.ColumnIndex]);
+            this.EnsureVisible(((BetterListViewItem)focusedElement.Element).SubItems[focusedElement.ColumnIndex]);
          }
          else
          {
@@ -416,7 +416,7 @@ namespace ComponentOwl.BetterListView
          // Show focused sub item
          if (focusedElement.ColumnIndex != -1 && (focusedElement.ColumnIndex > 0 || showSubItem))
          {
-            this.EnsureVisible((BetterListViewElementBase)((BetterListViewItem)focusedElement.Element).SubItems[focusedElement.ColumnIndex]);
+            this.EnsureVisible(((BetterListViewItem)focusedElement.Element).SubItems[focusedElement.ColumnIndex]);
          }
          else
          {

@@ -195,8 +195,7 @@ namespace ComponentOwl.BetterListView
 		/// </summary>
 		private Rectangle GetSelectionRectangle(Point point)
 		{
-			InteractionState interaction = SelectionState;
-			global::SelectionState dragState = interaction.DragSelection;
+			global::SelectionState dragState = SelectionState.DragSelection;
 			Rectangle target = BoundsContent;
 			Point offset = ScrollOffset;
 
@@ -800,13 +799,10 @@ namespace ComponentOwl.BetterListView
 			else
 			{
 				// Target is larger than clip area
-				int rightTest = right;
-				int leftTest = clipLeft;
-
 				// A span at least as wide as the clip is moved only when it lies wholly outside
 				// the clip. It is then aligned to clipLeft, so its leading edge shows rather than
 				// its end.
-				if ((rightTest < leftTest) || (left > clipRight))
+				if ((right < clipLeft) || (left > clipRight))
 				{
 					return (clipLeft - left);
 				}

@@ -356,10 +356,7 @@ namespace ComponentOwl.BetterListView
         private void RebuildSort(bool columnClicked, bool forceUpdate)
         {
             BetterListViewItemComparer comparer = itemComparer;
-            BetterListViewSortList sortList = this.sortList;
-            BetterListViewColumnHeaderCollection list = Columns;
-
-            comparer.SetSortList(sortList, list, forceUpdate);
+            comparer.SetSortList(this.sortList, Columns, forceUpdate);
 
             // When sorting is virtual or there are no items, nothing is reordered: only the
             // measurements and the column area are refreshed.
@@ -395,9 +392,7 @@ namespace ComponentOwl.BetterListView
         {
             get
             {
-                BetterListViewSearchSettings ss = this.SearchSettings;
-
-                if (ss.Mode == BetterListViewSearchMode.Disabled)
+                if (this.SearchSettings.Mode == BetterListViewSearchMode.Disabled)
                 {
                     return false;
                 }

@@ -632,9 +632,7 @@ namespace ComponentOwl.BetterListView
                     // column's new index.
                     foreach (KeyValuePair<BetterListViewColumnHeader, bool> columnInfo in sortedColumns)
                     {
-                        BetterListViewColumnHeader sortColumn = columnInfo.Key;
-                        bool orderAscending = columnInfo.Value;
-                        sortInfoList.Add(new BetterListViewSortInfo(sortColumn.Index, orderAscending));
+                        sortInfoList.Add(new BetterListViewSortInfo(columnInfo.Key.Index, columnInfo.Value));
                     }
                     // The sort list is replaced as a whole rather than edited in place.
                     this.sortList = new BetterListViewSortList(sortInfoList);

@@ -227,7 +227,7 @@ namespace ComponentOwl.BetterListView
 
 				this.isExpanded = value;
 
-				EventArgs eventArgs = value ? (EventArgs)new BetterListViewGroupExpandEventArgs(this) : new BetterListViewGroupCollapseEventArgs(this);
+				EventArgs eventArgs = value ? new BetterListViewGroupExpandEventArgs(this) : new BetterListViewGroupCollapseEventArgs(this);
 
 				OnPropertyChanged(ElementPropertyKind.ItemCollapsed, !value, eventArgs);
 			}

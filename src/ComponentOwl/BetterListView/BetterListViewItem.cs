@@ -180,7 +180,7 @@ namespace ComponentOwl.BetterListView
 
 				this.isExpanded = value;
 
-				EventArgs eventArgs = value ? (EventArgs)new BetterListViewItemExpandEventArgs(this) : new BetterListViewItemCollapseEventArgs(this);
+				EventArgs eventArgs = value ? new BetterListViewItemExpandEventArgs(this) : new BetterListViewItemCollapseEventArgs(this);
 
 				OnPropertyChanged(ElementPropertyKind.ItemCollapsed, !value, eventArgs);
 			}
