@@ -385,13 +385,13 @@ namespace ComponentOwl.BetterListView
 				return;
 			}
 
-			MouseEventArgs ev = e as MouseEventArgs;
+			MouseEventArgs mouseArgs = e as MouseEventArgs;
 			InteractionState state = SelectionState;
-			BetterListViewHitTestInfo downInfo = ev != null ? this.HitTest(ev.Location) : HitTestResult;
+			BetterListViewHitTestInfo downInfo = mouseArgs != null ? this.HitTest(mouseArgs.Location) : HitTestResult;
 
 			// Double-clicks that are not plain left-button mouse double-clicks only raise the base
 			// event, with no resize or activation.
-			if (base.IsUpdating || this.ReadOnly || ev == null || ev.Button != MouseButtons.Left)
+			if (base.IsUpdating || this.ReadOnly || mouseArgs == null || mouseArgs.Button != MouseButtons.Left)
 			{
 				base.OnDoubleClick(e);
 				return;
@@ -410,9 +410,9 @@ namespace ComponentOwl.BetterListView
 							// The double-click must fall within SystemInformation.DoubleClickSize
 							// of SelectionState.ColumnResize.StartLocation. For example, with a 4-pixel width and a
 							// stored X of 100, X from 96 to 104 is accepted.
-							if (Math.Abs(ev.X - SelectionState.ColumnResize.StartLocation.X) <= SystemInformation.DoubleClickSize.Width)
+							if (Math.Abs(mouseArgs.X - SelectionState.ColumnResize.StartLocation.X) <= SystemInformation.DoubleClickSize.Width)
 							{
-								if (Math.Abs(ev.Y - SelectionState.ColumnResize.StartLocation.Y) <= SystemInformation.DoubleClickSize.Height)
+								if (Math.Abs(mouseArgs.Y - SelectionState.ColumnResize.StartLocation.Y) <= SystemInformation.DoubleClickSize.Height)
 								{
 									Dictionary<BetterListViewColumnHeader, BetterListViewColumnHeaderAutoResizeStyle> resizeColumns = new Dictionary<BetterListViewColumnHeader, BetterListViewColumnHeaderAutoResizeStyle>();
 									resizeColumns.Add(downInfo.ColumnHeader, BetterListViewColumnHeaderAutoResizeStyle.HeaderSize | BetterListViewColumnHeaderAutoResizeStyle.ColumnContent);
@@ -433,9 +433,9 @@ namespace ComponentOwl.BetterListView
 					// activates on release in OnMouseUp.
 					if (this.Activation == ItemActivation.Standard || this.Activation == ItemActivation.TwoClick)
 					{
-						if (Math.Abs(ev.X - SelectionState.DragSelection.StartLocation.X) <= SystemInformation.DoubleClickSize.Width)
+						if (Math.Abs(mouseArgs.X - SelectionState.DragSelection.StartLocation.X) <= SystemInformation.DoubleClickSize.Width)
 						{
-							if (Math.Abs(ev.Y - SelectionState.DragSelection.StartLocation.Y) <= SystemInformation.DoubleClickSize.Height)
+							if (Math.Abs(mouseArgs.Y - SelectionState.DragSelection.StartLocation.Y) <= SystemInformation.DoubleClickSize.Height)
 							{
 								BetterListViewItemActivateEventArgs args = new BetterListViewItemActivateEventArgs(downInfo.ItemSelection, BetterListViewItemActivationSource.Mouse);
 
@@ -729,17 +729,17 @@ namespace ComponentOwl.BetterListView
 				// stored mouseDownHitTestInfo, and only for the left button.
 				if (state.State == BetterListViewState.ItemBeforeCheckMouse && ReferenceEquals(info.ItemDisplay, mouseDownHitTestInfo.ItemDisplay))
 				{
-					CheckBoxToggleState localState = state.CheckBox;
+					CheckBoxToggleState pendingCheck = state.CheckBox;
 
 					if (e.Button == MouseButtons.Left)
 					{
 						if ((info.Locations & BetterListViewHitTestLocations.SubItemCheckBox) == BetterListViewHitTestLocations.SubItemCheckBox)
 						{
-							if (localState.Items.Contains(info.ItemDisplay))
+							if (pendingCheck.Items.Contains(info.ItemDisplay))
 							{
 								BetterListViewSubItem subItem;
 
-								subItem = localState.SubItem;
+								subItem = pendingCheck.SubItem;
 
 								try
 								{

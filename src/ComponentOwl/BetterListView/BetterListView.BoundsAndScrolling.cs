@@ -249,7 +249,7 @@ namespace ComponentOwl.BetterListView
         }
         #endregion
         #endregion
-        #region Implementation >> Eigenschaften >> Außenansicht
+        #region Layout areas
         internal Rectangle ColumnsArea
         {
             get
@@ -311,7 +311,7 @@ namespace ComponentOwl.BetterListView
             }
         }
         #endregion
-        #region Implementation >> Eigenschaften >> Innenansicht
+        #region Content offsets
         internal Point ContentOffset
         {
             get
@@ -344,7 +344,7 @@ namespace ComponentOwl.BetterListView
             }
         }
         #endregion
-        #region Implementation >> Ereignisse >> System >> Windows >> Forms >> Control
+        #region Scroll bar events
         protected override void OnScrollBarScroll(object sender, ScrollEventArgs e)
         {
             // isThumbTracking is true only while the thumb is being dragged. At EndScroll it is
@@ -368,7 +368,7 @@ namespace ComponentOwl.BetterListView
             base.OnScrollBarValueChanged(sender, e);
         }
         #endregion
-        #region Implementation >> Methoden >> Gemeinsam
+        #region Scrolling and visible ranges
         private void ApplyScrollState()
         {
             // The visible ranges must be recomputed before the drag selection and the hit test

@@ -296,7 +296,7 @@ namespace ComponentOwl.BetterListView
 					{
 						foreach (BetterListViewGroup group in groups)
 						{
-							if (((IBetterListViewStateElement)group).State == global::ElementState.NeedsMeasure)
+							if (((IBetterListViewStateElement)group).State == ElementState.NeedsMeasure)
 							{
 								// The default group's header is sized only when
 								// ShowDefaultGroupHeader is set.
@@ -407,7 +407,7 @@ namespace ComponentOwl.BetterListView
 					// earlier layout.
 					foreach (BetterListViewItem item in visibleItems)
 					{
-						if (((IBetterListViewStateElement)item).State == global::ElementState.NeedsMeasure)
+						if (((IBetterListViewStateElement)item).State == ElementState.NeedsMeasure)
 						{
 							itemsToMeasure.Add(item);
 						}
@@ -486,9 +486,9 @@ namespace ComponentOwl.BetterListView
 
 			foreach (BetterListViewItem item in visibleItems)
 			{
-				global::ElementState state = ((IBetterListViewStateElement)item).State;
+				ElementState state = ((IBetterListViewStateElement)item).State;
 
-				if (state != global::ElementState.Measured && state != global::ElementState.NeedsLayout && state != global::ElementState.Displayed)
+				if (state != ElementState.Measured && state != ElementState.NeedsLayout && state != ElementState.Displayed)
 				{
 					continue;
 				}
@@ -900,7 +900,7 @@ namespace ComponentOwl.BetterListView
 				return listView.GetColumnHeaderBounds(columnHeader);
 			}
 
-			if (((IBetterListViewStateElement)columnHeader).State != global::ElementState.NeedsLayout)
+			if (((IBetterListViewStateElement)columnHeader).State != ElementState.NeedsLayout)
 			{
 				return null;
 			}

@@ -114,25 +114,25 @@ namespace ComponentOwl.BetterListView
 
             var propertyMode = !string.IsNullOrEmpty(displayMemberPropertyName);
             System.Type valueType;
-            TypeConverter format;
+            TypeConverter converter;
             PropertyDescriptor property;
             if (propertyMode)
             {
                property = currentDataManager.GetItemProperties().Find(displayMemberPropertyName, false);
                valueType = property.PropertyType;
-               format = property.Converter;
+               converter = property.Converter;
             }
             else
             {
                var item = currentDataManager.List[subItem.Item.Index];
                valueType = item.GetType();
-               format = TypeDescriptor.GetConverter(item);
+               converter = TypeDescriptor.GetConverter(item);
                property = null;
             }
-            if (format == null)
+            if (converter == null)
                // conversion means two different things in this context:
-               // value = valueType -> displayMember = format.ConvertTo(value, typeof(string));
-               // displayMember = typeof(string) -> value = format.ConvertFrom(displayMember);
+               // value = valueType -> displayMember = converter.ConvertTo(value, typeof(string));
+               // displayMember = typeof(string) -> value = converter.ConvertFrom(displayMember);
                throw new InvalidOperationException(string.Format("Format is undefined for type {0}.", valueType.FullName));
             try
             {
@@ -143,8 +143,8 @@ namespace ComponentOwl.BetterListView
                   if (property.Converter != null && property.Converter.CanConvertFrom(typeof(string)))
                      property.SetValue(currentDataManager.List[subItem.Item.Index], property.Converter.ConvertFromString(subItem.Text));
                }
-               else if (format.CanConvertFrom(typeof(string)))
-                  currentDataManager.List[subItem.Item.Index] = format.ConvertFromString(subItem.Text);
+               else if (converter.CanConvertFrom(typeof(string)))
+                  currentDataManager.List[subItem.Item.Index] = converter.ConvertFromString(subItem.Text);
             }
             catch (Exception ex)
             {
@@ -520,15 +520,15 @@ namespace ComponentOwl.BetterListView
       private string FormatCellText(object source, int index, PropertyDescriptor property)
       {
          // value = source[property.Name]
-         // value = valueType -> displayMember = format.ConvertTo(value, typeof(string));
+         // value = valueType -> displayMember = converter.ConvertTo(value, typeof(string));
          if (property != null)
          {
-            var r = property.GetValue(source);
-            var cnvtr = property.Converter;
+            var value = property.GetValue(source);
+            var converter = property.Converter;
             // A null property value falls through to the rule below, so column 0 then shows the
             // whole row object's text rather than an empty string.
-            if (r != null && cnvtr != null) return cnvtr.ConvertToString(r);
-            if (r != null) return r.ToString();
+            if (value != null && converter != null) return converter.ConvertToString(value);
+            if (value != null) return value.ToString();
          }
          // Without a usable property, column 0 shows the row object converted to text; every other
          // column is empty.

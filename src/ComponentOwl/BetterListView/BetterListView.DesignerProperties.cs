@@ -357,7 +357,7 @@ namespace ComponentOwl.BetterListView
       }
     }
 
-    #region ColorSortedColumn
+    #region SortedColumnsRowsHighlight
 
     /// <summary>
     /// Highlight mode of a sorted column ([ColorSortedColumn] defines the background color)
@@ -378,7 +378,7 @@ namespace ComponentOwl.BetterListView
       }
     }
 
-    #endregion ColorSortedColumn
+    #endregion SortedColumnsRowsHighlight
 
     /// <summary>
     /// Size of the tile item

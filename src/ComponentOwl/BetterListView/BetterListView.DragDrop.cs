@@ -32,7 +32,7 @@ namespace ComponentOwl.BetterListView
 				BetterListViewItemDragData data = null;
 				// Only DataObject payloads are checked for item drag data. Anything else is
 				// treated as an external drag with an empty item collection.
-				if ( drgevent.Data is System.Windows.Forms.DataObject )
+				if ( drgevent.Data is DataObject )
 				{
 					if ( drgevent.Data.GetDataPresent( typeof( BetterListViewItemDragData ) ) )
 					{
@@ -118,7 +118,7 @@ namespace ComponentOwl.BetterListView
 
 				Point clientPoint = PointToClient( new Point( drgevent.X, drgevent.Y ) );
 
-				if ( drgevent.Data is System.Windows.Forms.DataObject )
+				if ( drgevent.Data is DataObject )
 				{
 					if ( drgevent.Data.GetDataPresent( typeof( BetterListViewItemDragData ) ) )
 					{
@@ -786,7 +786,7 @@ namespace ComponentOwl.BetterListView
 			// A tick that arrives after the drag has ended does nothing.
 			if ( SelectionState.State != BetterListViewState.ItemDrag ) return;
 
-			Point p = PointToClient( System.Windows.Forms.Control.MousePosition );
+			Point p = PointToClient( MousePosition );
 
 			BetterListViewItem hitItem = GetItemAt( p );
 

@@ -294,8 +294,8 @@ namespace ComponentOwl.BetterListView
             var groupStateInfo = BetterListViewGroupStateInfo.Empty;
 
             // Create local values for offsetting mouse pointer
-            var ptDisplayRectangleOffset = ItemsOrigin;
-            var ptHitTestRectangleOffset = ContentOffset;
+            var itemsOrigin = ItemsOrigin;
+            var contentOffset = ContentOffset;
 
             // Get current layout
             var layoutItemsCurrent = LayoutItemsCurrent;
@@ -320,7 +320,7 @@ namespace ComponentOwl.BetterListView
                 var columnHeaderBounds = (BetterListViewColumnHeaderBounds)((IBetterListViewLayoutElementDisplayable)columnHeader).LayoutBounds.Clone();
                 // Column header bounds are shifted by ItemsOrigin, while items, sub-items and
                 // groups below use ContentOffset. Mixing the two would misplace the hit regions.
-                columnHeaderBounds.Offset(ptDisplayRectangleOffset);
+                columnHeaderBounds.Offset(itemsOrigin);
                 if ( !columnHeaderBounds.BoundsImage.Size.IsEmpty && columnHeaderBounds.BoundsImage.Contains(ptMouse) )
                     hitTestInfoLocation |= BetterListViewHitTestLocations.ColumnHeaderImage;
                 if ( !columnHeaderBounds.BoundsText.Size.IsEmpty && columnHeaderBounds.BoundsText.Contains(ptMouse) )
@@ -339,7 +339,7 @@ namespace ComponentOwl.BetterListView
                 hitTestInfoLocation |= BetterListViewHitTestLocations.Item;
 
                 var visibleItemBounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)visibleItem).LayoutBounds.Clone();
-                visibleItemBounds.Offset(ptHitTestRectangleOffset);
+                visibleItemBounds.Offset(contentOffset);
 
                 if ( !visibleItemBounds.BoundsExpandButton.Size.IsEmpty && visibleItemBounds.BoundsExpandButton.Contains(ptMouse) )
                     hitTestInfoLocation |= BetterListViewHitTestLocations.ItemExpandButton;
@@ -362,7 +362,7 @@ namespace ComponentOwl.BetterListView
                 hitTestInfoLocation |= BetterListViewHitTestLocations.Item;
 
                 var itemBounds = (BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)hotItem).LayoutBounds.Clone();
-                itemBounds.Offset(ptHitTestRectangleOffset);
+                itemBounds.Offset(contentOffset);
 
                 if ( !itemBounds.BoundsSelection.Size.IsEmpty && itemBounds.BoundsSelection.Contains(ptMouse) )
                     hitTestInfoLocation |= BetterListViewHitTestLocations.ItemSelection;
@@ -378,7 +378,7 @@ namespace ComponentOwl.BetterListView
                 // The sub-item's bounds are read from its owning item's layout at the sub-item's
                 // index, then cloned before offsetting.
                 var subItemBounds = (BetterListViewSubItemBounds)((BetterListViewItemBounds)((IBetterListViewLayoutElementDisplayable)subItem.Item).LayoutBounds).SubItemBounds[subItem.Index].Clone();
-                subItemBounds.Offset(ptHitTestRectangleOffset);
+                subItemBounds.Offset(contentOffset);
 
                 var checkBoxAppearance = subItem.Index == 0 ? visibleItem.CheckBoxAppearance : subItem.CheckBoxAppearance;
                 if ( checkBoxAppearance != BetterListViewCheckBoxAppearance.None && !subItemBounds.BoundsCheckBox.Size.IsEmpty && subItemBounds.BoundsCheckBox.Contains(ptMouse) )
@@ -401,7 +401,7 @@ namespace ComponentOwl.BetterListView
                 hitTestInfoLocation |= BetterListViewHitTestLocations.Group;
 
                 var groupBounds = (BetterListViewGroupBounds)((IBetterListViewLayoutElementDisplayable)group).LayoutBounds.Clone();
-                groupBounds.Offset(ptHitTestRectangleOffset);
+                groupBounds.Offset(contentOffset);
 
                 if ( !groupBounds.BoundsExpandButton.Size.IsEmpty && groupBounds.BoundsExpandButton.Contains(ptMouse) )
                     hitTestInfoLocation |= BetterListViewHitTestLocations.GroupExpandButton;

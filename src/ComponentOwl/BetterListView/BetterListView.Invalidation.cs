@@ -447,20 +447,20 @@ namespace ComponentOwl.BetterListView
     #region InvalidateStateArea
 
     /// <summary>Invalidates the area affected by the specified interaction state.</summary>
-    /// <param name="container">The interaction state whose area should be refreshed.</param>
-    private void InvalidateStateArea(InteractionState container)
+    /// <param name="interaction">The interaction state whose area should be refreshed.</param>
+    private void InvalidateStateArea(InteractionState interaction)
     {
       // Empty means nothing to invalidate. The Normal state returns at the check below, and so do
       // drag or selection states whose items are all dead.
       Rectangle bounds = Rectangle.Empty;
-      BetterListViewState state = container.State;
+      BetterListViewState state = interaction.State;
       if (state == BetterListViewState.ColumnBeforeClick)
       {
-        bounds = ((IBetterListViewLayoutElementDisplayable) container.ColumnReorder.ColumnHeader).LayoutBounds.BoundsOuter;
+        bounds = ((IBetterListViewLayoutElementDisplayable) interaction.ColumnReorder.ColumnHeader).LayoutBounds.BoundsOuter;
       }
       else if (state == BetterListViewState.ColumnBeforeResize)
       {
-        bounds = ((IBetterListViewLayoutElementDisplayable) container.ColumnResize.ColumnHeader).LayoutBounds.BoundsOuter;
+        bounds = ((IBetterListViewLayoutElementDisplayable) interaction.ColumnResize.ColumnHeader).LayoutBounds.BoundsOuter;
       }
       else if (state == BetterListViewState.ColumnReorder)
       {
@@ -468,12 +468,12 @@ namespace ComponentOwl.BetterListView
       }
       else if (state == BetterListViewState.ItemBeforeCheckKeyboard || state == BetterListViewState.ItemBeforeCheckMouse)
       {
-        BetterListViewItem itemCheck = container.CheckBox.SubItem.Item;
+        BetterListViewItem itemCheck = interaction.CheckBox.SubItem.Item;
         bounds = GetItemInvalidationBounds(itemCheck);
       }
       else if (state == BetterListViewState.ItemBeforeDrag || state == BetterListViewState.ItemDrag)
       {
-        foreach (BetterListViewItem itemDrag in container.DragControllerState.Items)
+        foreach (BetterListViewItem itemDrag in interaction.DragControllerState.Items)
         {
           // Items that are no longer alive are left out of the union.
           if (!((IBetterListViewStateElement) itemDrag).IsAlive) continue;
@@ -485,7 +485,7 @@ namespace ComponentOwl.BetterListView
       }
       else if (state == BetterListViewState.ItemBeforeSelection || state == BetterListViewState.ItemSelection)
       {
-        foreach (object item in container.DragSelection.SelectedItems)
+        foreach (object item in interaction.DragSelection.SelectedItems)
         {
           if (!((IBetterListViewStateElement) item).IsAlive) continue;
           // Selected items use their extended outer bounds, while deselected ones use GetItemInvalidationBounds.
@@ -493,7 +493,7 @@ namespace ComponentOwl.BetterListView
           Rectangle itemBounds = ((IBetterListViewLayoutElementDisplayable) item).LayoutBounds.BoundsOuterExtended;
           bounds = bounds.IsEmpty ? itemBounds : Rectangle.Union(bounds, itemBounds);
         }
-        foreach (BetterListViewItem item in container.DragSelection.DeselectedItems)
+        foreach (BetterListViewItem item in interaction.DragSelection.DeselectedItems)
         {
           if (!((IBetterListViewStateElement) item).IsAlive) continue;
           Rectangle itemBounds = GetItemInvalidationBounds(item);

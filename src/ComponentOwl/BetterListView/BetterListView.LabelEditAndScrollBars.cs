@@ -113,18 +113,18 @@ namespace ComponentOwl.BetterListView {
             OnAfterLabelEdit( labelEditArgs );
 
             // Remove control and unsubscribe events.
-            Control embeddedControlDotNet = (Control)itemEdit.EmbeddedControl;
+            Control editorControl = (Control)itemEdit.EmbeddedControl;
             // The list takes back the focus that the editor held; focus moved elsewhere stays there.
-            Boolean editorFocused = embeddedControlDotNet.ContainsFocus;
+            Boolean editorFocused = editorControl.ContainsFocus;
             // The control is detached and unsubscribed before Dispose, so its handlers no longer
             // reach this list while it is torn down.
-            Controls.Remove( embeddedControlDotNet );
-            embeddedControlDotNet.Leave -= onEmbeddedControlLeave;
-            embeddedControlDotNet.LostFocus -= onEmbeddedControlLostFocus;
+            Controls.Remove( editorControl );
+            editorControl.Leave -= onEmbeddedControlLeave;
+            editorControl.LostFocus -= onEmbeddedControlLostFocus;
             itemEdit.EmbeddedControl.RequestAccept -= onEmbeddedRequestAccept;
             itemEdit.EmbeddedControl.RequestCancel -= onEmbeddedRequestCancel;
             // Dispose the control.
-            embeddedControlDotNet.Dispose();
+            editorControl.Dispose();
             if( editorFocused ) {
               Focus();
             }
@@ -654,9 +654,9 @@ namespace ComponentOwl.BetterListView {
       DetailsColumnsLayout layout = (DetailsColumnsLayout)(layoutItemsByView[BetterListViewViewInternal.DetailsColumns]);
       // In DetailsColumns view, item level can differ among other items, therefore, indentation level of the item with deepest level has to be used.
       Int32 maximumDeepestLevelIndent = layout.MaximumIndentationWidth(g, Indent);
-      Int32 postfixPrefixWidth = ( layout.LayoutPadding.Left );
+      Int32 leftPadding = ( layout.LayoutPadding.Left );
       if( groups.Count != 0 && ShowGroups ) {
-        postfixPrefixWidth += this.LayoutGroupsCurrent.LayoutPadding.Left;
+        leftPadding += this.LayoutGroupsCurrent.LayoutPadding.Left;
       }
       Int32 widthMax = 0;
 
@@ -675,7 +675,7 @@ namespace ComponentOwl.BetterListView {
             if( column.Index < item.SubItems.Count ) {
               // Each item adds its own indentation from its level, plus the left padding of the
               // item layout and, with groups shown, of the group layout.
-              Int32 itemSubItemIndentWidth = postfixPrefixWidth + layout.CalculateSubItemIndentationWidth( item.Level, maximumDeepestLevelIndent );
+              Int32 itemSubItemIndentWidth = leftPadding + layout.CalculateSubItemIndentationWidth( item.Level, maximumDeepestLevelIndent );
               widthMax = Math.Max( widthMax, layout.LayoutItemSubItemDetailsMeasure( g, item, images, column.Index, ShowItemExpandButtons, CheckBoxesVisible, MaximumAutoSizeWidth ) + itemSubItemIndentWidth );
             }
           }
@@ -703,7 +703,7 @@ namespace ComponentOwl.BetterListView {
       Boolean overflowYnew = false;
 
       if( columnHeaders.Count != 0 ) {
-        LayoutColumns.IsOverflow( columnHeaders, sizeVirtual, ref overflowXnew, ref overflowYnew );
+        LayoutColumns.CheckOverflows( columnHeaders, sizeVirtual, ref overflowXnew, ref overflowYnew );
       }
 
       Boolean widthExceededPartial = false;
@@ -711,7 +711,7 @@ namespace ComponentOwl.BetterListView {
       if( ShowGroups ) {
         LayoutGroupsCurrent.CheckOverflows( groups, visibleItems, this.LayoutItemsCurrent, sizeVirtual, ref widthExceededPartial, ref heightExceededPartial );
       } else if( visibleItems.Count != 0 ) {
-        LayoutItemsCurrent.IsOverflow( visibleItems, 0, visibleItems.Count - 1, sizeVirtual, ref widthExceededPartial, ref heightExceededPartial );
+        LayoutItemsCurrent.CheckOverflows( visibleItems, 0, visibleItems.Count - 1, sizeVirtual, ref widthExceededPartial, ref heightExceededPartial );
       }
 
       if( View == BetterListViewView.Details && columnHeaders.Count != 0 ) {

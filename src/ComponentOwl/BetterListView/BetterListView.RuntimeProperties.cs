@@ -241,8 +241,8 @@ namespace ComponentOwl.BetterListView
 
 				// A null group, a detached group or a group owned by another control clears the
 				// focus instead of throwing.
-				SelectionTarget after = ((value == null) || (value.OwnerCollection == null) || (value.OwnerCollection.OwnerControl == null) || !ReferenceEquals(value.OwnerCollection.OwnerControl, this)) ? SelectionTarget.Empty : new SelectionTarget(value);
-				SetFocusedElement(after, BetterListViewSelectionChangeMode.UserCode);
+				SelectionTarget newFocus = ((value == null) || (value.OwnerCollection == null) || (value.OwnerCollection.OwnerControl == null) || !ReferenceEquals(value.OwnerCollection.OwnerControl, this)) ? SelectionTarget.Empty : new SelectionTarget(value);
+				SetFocusedElement(newFocus, BetterListViewSelectionChangeMode.UserCode);
 
 				RefreshView();
 			}
@@ -258,10 +258,10 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				SelectionTarget focusedItem = CurrentFocus;
+				SelectionTarget focus = CurrentFocus;
 
-				if (focusedItem.IsEmpty) return null;
-				return focusedItem.Element as BetterListViewItem;
+				if (focus.IsEmpty) return null;
+				return focus.Element as BetterListViewItem;
 			}
 			set
 			{
@@ -270,8 +270,8 @@ namespace ComponentOwl.BetterListView
 
 				// Besides ownership, the item must be Selectable. Otherwise focus is cleared.
 				// Focus lands on column 0.
-				SelectionTarget after = ((value == null) || (value.OwnerCollection == null) || !value.Selectable || (value.OwnerCollection.OwnerControl == null) || !ReferenceEquals(value.OwnerCollection.OwnerControl, this)) ? SelectionTarget.Empty : new SelectionTarget(value, 0);
-				SetFocusedElement(after, BetterListViewSelectionChangeMode.UserCode);
+				SelectionTarget newFocus = ((value == null) || (value.OwnerCollection == null) || !value.Selectable || (value.OwnerCollection.OwnerControl == null) || !ReferenceEquals(value.OwnerCollection.OwnerControl, this)) ? SelectionTarget.Empty : new SelectionTarget(value, 0);
+				SetFocusedElement(newFocus, BetterListViewSelectionChangeMode.UserCode);
 
 				RefreshView();
 			}
@@ -287,9 +287,9 @@ namespace ComponentOwl.BetterListView
 		{
 			get
 			{
-				SelectionTarget focusedItem = CurrentFocus;
+				SelectionTarget focus = CurrentFocus;
 
-				if (focusedItem.IsEmpty) return null;
+				if (focus.IsEmpty) return null;
 				BetterListViewItem item = CurrentFocus.Element as BetterListViewItem;
 
 				// When focus is on a group, there is no sub-item to return.
@@ -303,8 +303,8 @@ namespace ComponentOwl.BetterListView
 
 				// The sub-item's Index becomes the focused column, and its owning Item becomes the
 				// focused element.
-				SelectionTarget after = ((value == null) || (value.OwnerCollection == null) || (value.OwnerCollection.OwnerControl == null) || !ReferenceEquals(value.OwnerCollection.OwnerControl, this)) ? SelectionTarget.Empty : new SelectionTarget(value.Item, value.Index);
-				SetFocusedElement(after, BetterListViewSelectionChangeMode.UserCode);
+				SelectionTarget newFocus = ((value == null) || (value.OwnerCollection == null) || (value.OwnerCollection.OwnerControl == null) || !ReferenceEquals(value.OwnerCollection.OwnerControl, this)) ? SelectionTarget.Empty : new SelectionTarget(value.Item, value.Index);
+				SetFocusedElement(newFocus, BetterListViewSelectionChangeMode.UserCode);
 
 				RefreshView();
 			}
@@ -374,7 +374,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// Gets whether the <see cref="BetterListViewSelectedIndexCollection"/> and <see cref="BetterListViewSelectedItemCollection"/> change of <see cref="SelectedIndices"/> and <see cref="SelectedItems"/> respectively is currently suspended.
 		/// </summary>
-		/// <seealso cref="SuspendSelectionChanged"/>
+		/// <seealso cref="SuppressSelectionChanged"/>
 		/// <value>Returns <c>true</c> if selection change event handling is suspended, <c>false</c> otherwise.</value>
 		[Browsable(false)]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]

@@ -368,7 +368,7 @@ namespace ComponentOwl.BetterListView
             }
             else
             {
-                // Note _itemComparer.SetSortList(...) before recursive sort              
+                // Note itemComparer.SetSortList(...) before recursive sort              
                 try
                 {
                     BeginUpdate();
@@ -870,7 +870,7 @@ namespace ComponentOwl.BetterListView
 
                     if (state.State == BetterListViewState.ItemBeforeCheckKeyboard)
                     {
-                        var info = state.CheckBox;
+                        var pendingCheck = state.CheckBox;
 
                         // Releasing Space applies the check recorded in OnKeyDown. Releasing any
                         // other key discards it.
@@ -878,7 +878,7 @@ namespace ComponentOwl.BetterListView
                         {
                             BetterListViewItemCollection items = new BetterListViewItemCollection();
 
-                            foreach (BetterListViewItem item in info.Items)
+                            foreach (BetterListViewItem item in pendingCheck.Items)
                             {
                                 items.Add(item);
                             }
@@ -886,7 +886,7 @@ namespace ComponentOwl.BetterListView
                             try
                             {
                                 BeginUpdate();
-                                ChangeCheckState(info.SubItem, items, BetterListViewCheckStateChangeMode.Keyboard);
+                                ChangeCheckState(pendingCheck.SubItem, items, BetterListViewCheckStateChangeMode.Keyboard);
                             }
                             finally
                             {

@@ -179,7 +179,7 @@ namespace ComponentOwl.BetterListView
 				foreach (BetterListViewItem item in state.InitialItems)
 				{
 					// Items the loop above did not visit (not displayed, or outside the rows at the rectangle) keep their state.
-					if (item == null || ((IBetterListViewStateElement)item).State != global::ElementState.Displayed || ((IBetterListViewLayoutElementSelectable)item).SelectionIndex < itemIndexMin || ((IBetterListViewLayoutElementSelectable)item).SelectionIndex > itemIndexMax)
+					if (item == null || ((IBetterListViewStateElement)item).State != ElementState.Displayed || ((IBetterListViewLayoutElementSelectable)item).SelectionIndex < itemIndexMin || ((IBetterListViewLayoutElementSelectable)item).SelectionIndex > itemIndexMax)
 					{
 						items.Add(item);
 					}

@@ -17,12 +17,12 @@ using ComponentOwl.BetterListView.Collections;
 
 namespace ComponentOwl.BetterListView
 {
-    #region NetNative
+    #region BetterListView
 
     public partial class BetterListView
         : BetterListViewBase, IEnumerable<BetterListViewItem>
     {
-        #region Private Static Variables
+        #region NativeMethods
         /// <summary>
         /// Win32 imports from user32. IDC_HAND is the Win32 resource id of the system hand cursor,
         /// passed to LoadCursor as lpCursorName.
@@ -119,10 +119,10 @@ namespace ComponentOwl.BetterListView
                     if (elementToolTip.Location != BetterListViewToolTipLocation.Text)
                         continue;
 
-                    var r = elementToolTip.Bounds;
-                    r.Offset(boundsColumn.BoundsInner.Location);
+                    var toolTipBounds = elementToolTip.Bounds;
+                    toolTipBounds.Offset(boundsColumn.BoundsInner.Location);
 
-                    if (!r.Contains(mouseLoc))
+                    if (!toolTipBounds.Contains(mouseLoc))
                         continue;
 
                     rect = elementToolTip.Bounds;
@@ -174,9 +174,9 @@ namespace ComponentOwl.BetterListView
                 }
                 else
                 {
-                    var vr = boundsColumn.BoundsText;
-                    var br = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
-                    textPartiallyVisible = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
+                    var textBounds = boundsColumn.BoundsText;
+                    var contentBounds = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
+                    textPartiallyVisible = textBounds.Left < contentBounds.Left || textBounds.Right > contentBounds.Right || textBounds.Top < contentBounds.Top || textBounds.Bottom > contentBounds.Bottom;
                 }
             }
 
@@ -207,10 +207,10 @@ namespace ComponentOwl.BetterListView
                     if (elementToolTip.Location != BetterListViewToolTipLocation.Text)
                         continue;
 
-                    var r = elementToolTip.Bounds;
-                    r.Offset(boundsSubItem.BoundsInner.Location);
+                    var toolTipBounds = elementToolTip.Bounds;
+                    toolTipBounds.Offset(boundsSubItem.BoundsInner.Location);
 
-                    if (!r.Contains(mouseLoc))
+                    if (!toolTipBounds.Contains(mouseLoc))
                         continue;
 
                     rect = elementToolTip.Bounds;
@@ -244,9 +244,9 @@ namespace ComponentOwl.BetterListView
                 }
                 else
                 {
-                    var vr = boundsSubItem.BoundsText;
-                    var br = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
-                    textPartiallyVisible = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
+                    var textBounds = boundsSubItem.BoundsText;
+                    var contentBounds = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
+                    textPartiallyVisible = textBounds.Left < contentBounds.Left || textBounds.Right > contentBounds.Right || textBounds.Top < contentBounds.Top || textBounds.Bottom > contentBounds.Bottom;
                 }
             }
 
@@ -275,10 +275,10 @@ namespace ComponentOwl.BetterListView
                     if (elementToolTip.Location != BetterListViewToolTipLocation.Text)
                         continue;
 
-                    var r = elementToolTip.Bounds;
-                    r.Offset(boundsItem.BoundsInner.Location);
+                    var toolTipBounds = elementToolTip.Bounds;
+                    toolTipBounds.Offset(boundsItem.BoundsInner.Location);
 
-                    if (!r.Contains(mouseLoc))
+                    if (!toolTipBounds.Contains(mouseLoc))
                         continue;
 
                     rect = elementToolTip.Bounds;
@@ -351,9 +351,9 @@ namespace ComponentOwl.BetterListView
                 }
                 else
                 {
-                    var vr = boundsItem.SubItemBounds[0].BoundsText;
-                    var br = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
-                    textPartiallyVisible = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
+                    var textBounds = boundsItem.SubItemBounds[0].BoundsText;
+                    var contentBounds = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
+                    textPartiallyVisible = textBounds.Left < contentBounds.Left || textBounds.Right > contentBounds.Right || textBounds.Top < contentBounds.Top || textBounds.Bottom > contentBounds.Bottom;
                 }
             }
 
@@ -379,10 +379,10 @@ namespace ComponentOwl.BetterListView
                     if (elementToolTip.Location != BetterListViewToolTipLocation.Text)
                         continue;
 
-                    var r = elementToolTip.Bounds;
-                    r.Offset(boundsGroup.BoundsInner.Location);
+                    var toolTipBounds = elementToolTip.Bounds;
+                    toolTipBounds.Offset(boundsGroup.BoundsInner.Location);
 
-                    if (!r.Contains(mouseLoc))
+                    if (!toolTipBounds.Contains(mouseLoc))
                         continue;
 
                     rect = elementToolTip.Bounds;
@@ -433,9 +433,9 @@ namespace ComponentOwl.BetterListView
                 }
                 else
                 {
-                    var vr = boundsGroup.BoundsText;
-                    var br = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
-                    textPartiallyVisible = vr.Left < br.Left || vr.Right > br.Right || vr.Top < br.Top || vr.Bottom > br.Bottom;
+                    var textBounds = boundsGroup.BoundsText;
+                    var contentBounds = GetContentBounds(HScrollBarVisible, VScrollBarVisible);
+                    textPartiallyVisible = textBounds.Left < contentBounds.Left || textBounds.Right > contentBounds.Right || textBounds.Top < contentBounds.Top || textBounds.Bottom > contentBounds.Bottom;
                 }
             }
 
@@ -445,14 +445,14 @@ namespace ComponentOwl.BetterListView
                 // Empty content area shows only the control's own ToolTipInfo, if one is set.
                 if (!ToolTipInfo.IsEmpty)
                 {
-                    var r = ClientRectangleInner;
+                    var clientBounds = ClientRectangleInner;
                     if (ToolTipInfo.Location == BetterListViewToolTipLocation.Text)
                     {
                         var elementToolTip = ToolTipInfo;
                         // Text tip bounds are relative to the top-left of ClientRectangleInner.
-                        var r2 = new Rectangle(r.Left + elementToolTip.Bounds.Left, r.Top + elementToolTip.Bounds.Top,
+                        var toolTipBounds = new Rectangle(clientBounds.Left + elementToolTip.Bounds.Left, clientBounds.Top + elementToolTip.Bounds.Top,
                                                elementToolTip.Bounds.Width, elementToolTip.Bounds.Height);
-                        if (r2.Contains(mouseLoc))
+                        if (toolTipBounds.Contains(mouseLoc))
                         {
                             rect = elementToolTip.Bounds;
                             toolTipInfo = elementToolTip;
@@ -463,7 +463,7 @@ namespace ComponentOwl.BetterListView
                     // inner client area.
                     if (toolTipInfo.IsEmpty)
                     {
-                        rect = r;
+                        rect = clientBounds;
                         toolTipInfo = ToolTipInfo;
                     }
 

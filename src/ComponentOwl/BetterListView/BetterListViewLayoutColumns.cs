@@ -208,7 +208,7 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>Whether the headers are wider or taller than the given size.</summary>
-		internal void IsOverflow(IList<BetterListViewColumnHeader> columnHeaders, Size size, ref bool overflowX, ref bool overflowY)
+		internal void CheckOverflows(IList<BetterListViewColumnHeader> columnHeaders, Size size, ref bool overflowX, ref bool overflowY)
 		{
 			int width = 0;
 			int height = 0;

@@ -468,7 +468,7 @@ namespace ComponentOwl.BetterListView
 		}
 
 		/// <summary>Whether the items from first to last, placed in the given size, overflow it.</summary>
-		internal void IsOverflow(IList<BetterListViewItem> items, int first, int last, Size size, ref bool widthExceeded, ref bool heightExceeded)
+		internal void CheckOverflows(IList<BetterListViewItem> items, int first, int last, Size size, ref bool widthExceeded, ref bool heightExceeded)
 		{
 			LayoutExtent extent = LayoutItemsAt(items, first, last, Point.Empty, size);
 			widthExceeded = extent.Width > size.Width;
