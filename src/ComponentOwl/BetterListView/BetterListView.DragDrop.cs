@@ -352,13 +352,13 @@ namespace ComponentOwl.BetterListView
 												// assignments. It is then restored to its previous
 												// value, not forced to true.
 												GroupItemCollection groupItems = ( GroupItemCollection ) targetGroup.Items;
-												bool originalSetsItemGroup = groupItems.setsItemGroup;
-												groupItems.setsItemGroup = false;
+												bool _originalInitManualCallback = groupItems._initManualCallback;
+												groupItems._initManualCallback = false;
 												foreach ( BetterListViewItem item in insertRangeDataItems )
 												{
 													item.Group = targetGroup;
 												}
-												groupItems.setsItemGroup = originalSetsItemGroup;
+												groupItems._initManualCallback = _originalInitManualCallback;
 											}
 										}
 										else

@@ -134,11 +134,11 @@ namespace ComponentOwl.BetterListView
 	{
 		public static readonly ColumnReorderState Empty = new ColumnReorderState();
 
-		public ColumnReorderState(BetterListViewColumnHeader columnHeader, MouseButtons action, Point startLocation, int scrollPositionHorizontal)
+		public ColumnReorderState(BetterListViewColumnHeader columnHeader, MouseButtons button, Point startLocation, int scrollPositionHorizontal)
 			: this()
 		{
 			ColumnHeader = columnHeader;
-			Button = action;
+			Button = button;
 			StartLocation = startLocation;
 			ScrollPositionHorizontal = scrollPositionHorizontal;
 			TargetIndex = columnHeader.Index;
@@ -183,11 +183,11 @@ namespace ComponentOwl.BetterListView
 	{
 		public static readonly ColumnResizeState Empty = new ColumnResizeState();
 
-		public ColumnResizeState(BetterListViewColumnHeader columnHeader, MouseButtons action, Point startLocation, int startWidth)
+		public ColumnResizeState(BetterListViewColumnHeader columnHeader, MouseButtons button, Point startLocation, int startWidth)
 			: this()
 		{
 			ColumnHeader = columnHeader;
-			Button = action;
+			Button = button;
 			StartLocation = startLocation;
 			StartWidth = startWidth;
 			Width = startWidth;

@@ -633,7 +633,7 @@ namespace ComponentOwl.BetterListView
 		/// <summary>
 		/// When true, adding or removing an item here sets the item's Group.
 		/// </summary>
-		internal bool setsItemGroup = true;
+		internal bool _initManualCallback = true;
 
 		[NonSerialized]
 		private BetterListViewItem itemInCallback;
@@ -664,7 +664,7 @@ namespace ComponentOwl.BetterListView
 
 		protected override void OnInserted(BetterListViewItem element)
 		{
-			if (!this.setsItemGroup || ReferenceEquals(element.Group, this._group))
+			if (!this._initManualCallback || ReferenceEquals(element.Group, this._group))
 				return;
 
 			// The item leaves its former group and, through AttachItem (skipped for this item), joins this one.
@@ -673,7 +673,7 @@ namespace ComponentOwl.BetterListView
 
 		protected override void OnRemoving(BetterListViewItem element)
 		{
-			if (this.setsItemGroup && ReferenceEquals(element.Group, this._group))
+			if (this._initManualCallback && ReferenceEquals(element.Group, this._group))
 				SetGroup(element, null);
 		}
 

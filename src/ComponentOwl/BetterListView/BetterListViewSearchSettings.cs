@@ -178,13 +178,13 @@ namespace ComponentOwl.BetterListView
 	{
 		private readonly BetterListViewItem item;
 		private readonly BetterListViewSearchHighlight highlight;
-		private readonly bool isIncomplete;
+		private readonly bool isOverCapacity;
 
-		public SearchResultElement(BetterListViewItem item, BetterListViewSearchHighlight highlight, bool isIncomplete)
+		public SearchResultElement(BetterListViewItem item, BetterListViewSearchHighlight highlight, bool isOverCapacity)
 		{
 			this.item = item;
 			this.highlight = highlight;
-			this.isIncomplete = isIncomplete;
+			this.isOverCapacity = isOverCapacity;
 		}
 
 		public BetterListViewItem Item
@@ -199,7 +199,7 @@ namespace ComponentOwl.BetterListView
 
 		public bool IsOverCapacity
 		{
-			get { return this.isIncomplete; }
+			get { return this.isOverCapacity; }
 		}
 	}
 }
