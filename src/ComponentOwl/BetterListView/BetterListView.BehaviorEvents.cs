@@ -528,8 +528,6 @@ namespace ComponentOwl.BetterListView
 		[Description("Occurs when selected item index has changed"), Category("Behavior")]
 		public event EventHandler SelectedIndexChanged
 		{
-			// SelectedIndexChanged keeps its subscribers in selectedIndexChangedHandler, and
-			// OnSelectedIndexChanged invokes that field.
 			[MethodImpl(MethodImplOptions.Synchronized)] add { selectedIndexChangedHandler += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)] remove { selectedIndexChangedHandler -= value; }
 		}
@@ -581,7 +579,6 @@ namespace ComponentOwl.BetterListView
 		[Description("Occurs when DataSource property changes"), Category("Data")]
 		public event EventHandler DataSourceChanged
 		{
-			// DataSourceChanged keeps its subscribers in dataSourceChangedHandler.
 			[MethodImpl(MethodImplOptions.Synchronized)] add { dataSourceChangedHandler += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)] remove { dataSourceChangedHandler -= value; }
 		}
@@ -606,7 +603,6 @@ namespace ComponentOwl.BetterListView
 		[Description("Occurs when DisplayMember property changed"), Category("Data")]
 		public event EventHandler DisplayMemberChanged
 		{
-			// DisplayMemberChanged keeps its subscribers in displayMemberChangedHandler.
 			[MethodImpl(MethodImplOptions.Synchronized)] add { displayMemberChangedHandler += value; }
 			[MethodImpl(MethodImplOptions.Synchronized)] remove { displayMemberChangedHandler -= value; }
 		}
